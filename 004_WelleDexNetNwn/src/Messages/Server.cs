@@ -1,0 +1,3 @@
+namespace WelleDex.Net.Nwn.Messages
+{
+}

@@ -1,0 +1,10 @@
+namespace WelleDex.Client.Rendering;
+
+/// <summary>
+/// World is zero, so an unset sellarenl kind defaults to World.
+/// </summary>
+public enum SellarenlKind
+{
+	World,
+	Creature,
+}
