@@ -5,56 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 
-/// <summary>
-/// Each value is a message's wire identifier; renumbering one breaks exchange with builds that use
-/// the old value.
-/// </summary>
-public enum MessageType : byte
-{
-    Hello = 1,
-    Welcome = 2,
-    LoadArea = 3,
-    Spawn = 4,
-    Update = 5,
-    Despawn = 6,
-    Dialogue = 7,
-    DialogueReply = 8,
-    ClientRequest = 9,
-    Appearance = 10,
-    AreaEntity = 11,
-    CharacterList = 12,
-    CharacterChoice = 13,
-    ContentRequest = 14,
-    ContentChunk = 15,
-    MoveInput = 16,
-    ControlObject = 17,
-    DriveInput = 18,
-}
 
-/// <summary>
-/// Sent as a raw U32, so the bit values must match on both sides.
-/// </summary>
-[Flags]
-public enum ObjectFlags : uint
-{
-    None = 0,
-    Invulnerable = 1,
-    Plot = 2,
-    NoReputation = 4,
-    Locked = 8,
-    Interruptable = 16,
-    Unselectable = 32,
-    NotBlastable = 64,
-    Dying = 128,
-    Paused = 256,
-    Immortal = 512,
-    Trapped = 1024,
-}
 
-/// <summary>
-/// Sent as a U8 and cast back in Read without a range check.
-/// </summary>
-public enum ObjectKind : byte { Creature, Placeable, Door }
 
 /// <summary>Client → server: movement input direction and the walk flag.</summary>
 public sealed class MoveInputMessage
@@ -400,8 +352,6 @@ public sealed class SpawnMessage
     };
 }
 
-/// <summary>Locomotion mode.</summary>
-public enum MovementMode : byte { Walk, Run, Backup }
 
 /// <summary>
 /// An object's position, movement mode, flags and surface; unlike Hello or LoadArea, every field is
