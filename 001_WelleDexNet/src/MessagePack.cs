@@ -96,6 +96,8 @@ public enum ActionKind : byte
     MoveTo,
     OpenDoor,
     CloseDoor,
+    /// <summary>Plays a movement animation on the performer.</summary>
+    Locomote,
 }
 
 public enum ContentKind : byte
@@ -109,6 +111,8 @@ public enum VaultMode : byte
 {
     Local,
     Server,
+    /// <summary>No vault: characters are neither chosen from nor saved to one.</summary>
+    None,
 }
 
 public struct TileInfo
@@ -124,7 +128,7 @@ public struct TileInfo
 }
 
 /// <summary>
-/// Members are single bits and combine. Bits 0 to 20 are in use, and the uint leaves room for 32.
+/// Members are single bits and combine. All 32 bits of the uint are in use.
 /// </summary>
 [System.Flags]
 public enum ObjectFlags : uint
@@ -153,6 +157,19 @@ public enum ObjectFlags : uint
     Blinded = 1 << 19,
     /// <summary>Dropping to the ground from the killing blow.</summary>
     Dying = 1 << 20,
+    /// <summary>The creature has its back to the creator of the effect cowering it.</summary>
+    IsNotFacingMe = 1 << 21,
+    Confused = 1 << 22,
+    Cowering = 1 << 23,
+    Dazed = 1 << 24,
+    Tornado = 1 << 25,
+    Frightened = 1 << 26,
+    Invisible = 1 << 27,
+    Hidden = 1 << 28,
+    Lootable = 1 << 29,
+    Bleeding = 1 << 30,
+    /// <summary>A placeable shown in its destroyed state.</summary>
+    Destroyed = 1u << 31,
 }
 
 public enum ObjectKind : byte

@@ -86,7 +86,7 @@ public static class Driving
         {
             Movement.Stop(c);
             c.Speed = 0;
-            c.Mode = MovementMode.Still;
+            c.Mode = MovementMode.Stand;
             world.MarkChanged(c);
             return;
         }
@@ -107,7 +107,7 @@ public static class Driving
         // Walking is requested explicitly, or whenever the keyboard is not moving forward.
         c.WalkRequested = drive.Walk || (!drive.Mouse && y <= 0);
         float speed = Movement.MaxSpeed(world, c, out bool run);
-        MovementMode mode = MovementMode.Still;
+        MovementMode mode = MovementMode.Stand;
         Vector2 direction;
         if (drive.Mouse)
         {
@@ -150,10 +150,10 @@ public static class Driving
             {
                 // Strafing moves at 0.8 of full speed.
                 speed *= 0.8f;
-                mode = x < 0 ? MovementMode.StepLeft : MovementMode.StepRight;
+                mode = x < 0 ? MovementMode.StrafeLeft : MovementMode.StrafeRight;
             }
             else if (y < 0) mode = MovementMode.Backward;
-            else if (y > 0) mode = x == 0 ? run ? MovementMode.Forward : MovementMode.Walking
+            else if (y > 0) mode = x == 0 ? run ? MovementMode.Run : MovementMode.Walk
                 : run ? x < 0 ? MovementMode.RunForwardLeft : MovementMode.RunForwardRight
                 : x < 0 ? MovementMode.WalkForwardLeft : MovementMode.WalkForwardRight;
             else if (turn > 0) mode = drive.Turn > 0 ? MovementMode.TurnRight : MovementMode.TurnLeft;
@@ -182,7 +182,7 @@ public static class Driving
                 c.Position = next;
                 c.Area.CreatureGrid.Update(c);
             }
-            else mode = MovementMode.Still;
+            else mode = MovementMode.Stand;
         }
         c.Mode = mode;
         world.MarkChanged(c);

@@ -70,7 +70,7 @@ public sealed class GameServer : IWorldOutput
         // A character with no levels counts as level 1.
         int level = Math.Max(1, c.TotalLevel);
         if (level >= Admin.MinLevel && level <= Admin.MaxLevel) return true;
-        s.Send(new ChatMessage { Channel = ChatChannel.ServerTell, Text = $"This server takes characters of level {Admin.MinLevel} to {Admin.MaxLevel}." }.Write(), reliable: true);
+        s.Send(new ChatMessage { Channel = ChatChannel.Server, Text = $"This server takes characters of level {Admin.MinLevel} to {Admin.MaxLevel}." }.Write(), reliable: true);
         return false;
     }
 
@@ -132,7 +132,7 @@ public sealed class GameServer : IWorldOutput
         finally { s.CommittingArea = false; }
         if (creature.Society.PerceptionArea != area.Id)
         {
-            creature.Society.PerceptionArea = WorldService.InvalidObject;
+            creature.Society.PerceptionArea = GameObject.InvalidId;
             creature.Society.NextPerception = -1;
         }
         World.System<MapExploration>().Sync(creature);
@@ -203,7 +203,7 @@ public sealed class GameServer : IWorldOutput
 
     public void TrackOrder(
         Creature pc, GameAction action, Vector3 position)
-        => _commandReticles.Track(pc, action, position, WorldService.InvalidObject);
+        => _commandReticles.Track(pc, action, position, GameObject.InvalidId);
 
     /// <summary>The world being run; replaced when the server switches module.</summary>
     public World World { get; private set; }
@@ -390,7 +390,7 @@ public sealed class GameServer : IWorldOutput
         // Periodic saves happen only in server-vault mode with a positive interval. The timer
         // restarts from zero, so overshoot is dropped: with interval 300 and dt 0.033, a save
         // happens about every 9091 ticks.
-        if (_options.ExportInterval > 0 && _options.Vault == VaultMode.ServerVault
+        if (_options.ExportInterval > 0 && _options.Vault == VaultMode.Server
             && (_exportTimer += dt) >= _options.ExportInterval)
         {
             _exportTimer = 0;
@@ -444,7 +444,7 @@ public sealed class GameServer : IWorldOutput
                     or "item-info" or "player-list" or "quickbar" or "spellbook" or "examine")) return;
         }
         // While loading, input that would move or act in the world is dropped, not queued.
-        if (s.IsAreaLoading && r.Type is MessageType.MoveInput or MessageType.Action or MessageType.DialogReply
+        if (s.IsAreaLoading && r.Type is MessageType.MoveInput or MessageType.ActionRequest or MessageType.DialogReply
                 or MessageType.DriveInput) return;
         switch (r.Type)
         {
@@ -498,7 +498,7 @@ public sealed class GameServer : IWorldOutput
                 if (s.Creature == null) break;
                 Driving.Receive(World, s.Creature, DriveInputMessage.Read(r));
                 break;
-            case MessageType.Action:
+            case MessageType.ActionRequest:
                 if (s.Creature == null) break;
                 HandleAction(s, ActionRequestMessage.Read(r));
                 break;
@@ -525,7 +525,7 @@ public sealed class GameServer : IWorldOutput
     {
         switch (a.Action)
         {
-            case ActionKind.Gesture:
+            case ActionKind.Emote:
                 if (Emotes.All.FirstOrDefault(e => e.Key == a.Argument) is { } emote)
                 {
                     var before = NwnxEvent.Begin(World, "NWNX_ON_INPUT_EMOTE", s.Creature)?
@@ -536,14 +536,14 @@ public sealed class GameServer : IWorldOutput
                 else Broadcast(s.Area, new PlayAnimationMessage
                     { ObjectId = s.Creature.Id, Animation = a.Argument, Gesture = true }.Write());
                 break;
-            case ActionKind.CombatMode:
+            case ActionKind.ToggleStance:
                 s.Creature.InCombat = !s.Creature.InCombat;
                 World.MarkChanged(s.Creature);
                 break;
             case ActionKind.Locomote:
                 Broadcast(s.Area, new PlayAnimationMessage { ObjectId = s.Creature.Id, Animation = a.Argument }.Write());
                 break;
-            case ActionKind.Move:
+            case ActionKind.MoveTo:
                 if (s.Creature.IsDying || !ActionQueues.Accepts(s.Creature)) break;
                 var move = NwnxEvent.Begin(World, "NWNX_ON_INPUT_WALK_TO_WAYPOINT", s.Creature)?.Add("AREA", s.Creature.Area)
                     .Position("POS_", a.Position).Add("RUN_TO_POINT", a.Run);
@@ -554,12 +554,12 @@ public sealed class GameServer : IWorldOutput
                 Movement.Stop(s.Creature);
                 var travel = new MoveAction { Target = a.Position, Run = a.Run, Range = 0.3f, AllowBackward = true };
                 s.Creature.Actions.Add(travel);
-                _commandReticles.Track(s.Creature, travel, a.Position, WorldService.InvalidObject);
-                s.Creature.MoveBlockedBy = WorldService.InvalidObject;
+                _commandReticles.Track(s.Creature, travel, a.Position, GameObject.InvalidId);
+                s.Creature.MoveBlockedBy = GameObject.InvalidId;
                 // Steps the queue at once, so the walk starts this tick rather than next.
-                ActionQueues.Step(World, s.Creature);
+                ActionQueues.Step(World, s.Creature, 0);
                 break;
-            case ActionKind.Interact:
+            case ActionKind.Use:
             case ActionKind.Talk:
                 if (s.Creature.IsDying || !ActionQueues.Accepts(s.Creature)) break;
                 Interact(s.Creature, World.Get(a.Target), a.Action == ActionKind.Talk);
@@ -587,16 +587,16 @@ public sealed class GameServer : IWorldOutput
         if (_options.DevCommands && chat.Text.StartsWith('/') && DevCommand(pc, chat.Text)) return;
 
         // Muting covers every channel but the Dungeon Master channel.
-        if (chat.Channel is not ChatChannel.DmTalk && World.System<DungeonMasterSystem>().IsMuted(s))
+        if (chat.Channel is not ChatChannel.Dm && World.System<DungeonMasterSystem>().IsMuted(s))
         { SendMessage(pc, "You have been muted by a Dungeon Master."); return; }
 
         int volume = chat.Channel switch
         {
             ChatChannel.Whisper => 1,
             ChatChannel.Shout => 2,
-            ChatChannel.PartyChat => 5,
+            ChatChannel.Party => 5,
             ChatChannel.Tell => 6,
-            ChatChannel.DmTalk => 4,
+            ChatChannel.Dm => 4,
             _ => 0,
         };
         // The chat script may rewrite the text and the volume; an empty result suppresses the
@@ -615,10 +615,10 @@ public sealed class GameServer : IWorldOutput
         {
             1 => ChatChannel.Whisper,
             2 => ChatChannel.Shout,
-            5 => ChatChannel.PartyChat,
+            5 => ChatChannel.Party,
             6 => ChatChannel.Tell,
-            4 => ChatChannel.DmTalk,
-            _ => ChatChannel.Speak,
+            4 => ChatChannel.Dm,
+            _ => ChatChannel.Talk,
         };
         if (ChatPlugin.Intercept(World, ChatPlugin.Channel(before.Int("ChatVolume"), s.IsDM),
                 text, pc, null)) return;
@@ -627,13 +627,13 @@ public sealed class GameServer : IWorldOutput
             Speaker = pc.Id, Channel = volume_, SpeakerName = pc.Name.Resolve(World.Resources.Talk),
             Text = text,
         }.Write();
-        if (volume_ == ChatChannel.DmTalk)
+        if (volume_ == ChatChannel.Dm)
         {
             // Dungeon Master chat reaches every Dungeon Master and the speaker.
             foreach (var other in _sessions)
                 if (other.IsDM || ReferenceEquals(other, s)) other.Send(msg, reliable: true);
         }
-        else if (volume_ == ChatChannel.PartyChat)
+        else if (volume_ == ChatChannel.Party)
         {
             var party = PartyService.Of(World);
             // Ensure gives the speaker a party if none exists, so the speaker always hears their
@@ -690,7 +690,7 @@ public sealed class GameServer : IWorldOutput
                 var store = parts.Length > 1
                     ? World.ByTag(parts[1]).OfType<Store>().FirstOrDefault()
                     : World.AllObjects.OfType<Store>().OrderBy(s => s.Area == pc.Area ? Vector3.Distance(s.Position, pc.Position) : float.MaxValue).FirstOrDefault();
-                if (store != null) World.Inventory.OpenStore(store, pc);
+                if (store != null) World.Inventory.OpenStore(store, pc, 0, 0);
                 return true;
             case "journal":
                 var journal = World.System<JournalService>();
@@ -704,7 +704,7 @@ public sealed class GameServer : IWorldOutput
                         // one out, and always at least one. Five entries give 3, two give 1.
                         int through = q == quests.Count - 1 ? entries.Count : Math.Max(1, Math.Min(entries.Count - 1, 3));
                         foreach (var e in entries.Take(through).Where(entry => !entry.End || q == quests.Count - 1))
-                            journal.Add(quests[q].Tag, e.Id, pc, flash: false, message: false, notify: true);
+                            journal.Add(quests[q].Tag, e.Id, pc, false, false, true);
                     }
                     return true;
                 }
@@ -714,7 +714,7 @@ public sealed class GameServer : IWorldOutput
                 if (cat == null) return true;
                 int entry = parts.Length > 2 && int.TryParse(parts[2], out int ej)
                     ? ej : cat.Entries.Keys.Min();
-                journal.Add(cat.Tag, entry, pc, flash: false, message: false, notify: true);
+                journal.Add(cat.Tag, entry, pc, false, false, true);
                 return true;
             case "cast":
                 if (parts.Length <= 1 || !int.TryParse(parts[1], out int spell)) return false;
@@ -730,7 +730,7 @@ public sealed class GameServer : IWorldOutput
                 ActionQueues.Clear(World, pc);
                 // Lands 1.2 units to the side of the container and faces back toward it.
                 World.Jump(pc, new WelleDex.Game.Objects.Location(placeable.Area.Id, placeable.Position + new Vector3(1.2f, 0, 0), 180));
-                pc.Actions.Add(new InteractAction { Target = placeable.Id });
+                pc.Actions.Add(new Conversations.InteractAction { Target = placeable.Id });
                 return true;
             case "kill":
                 HitPoints.Kill(World, pc, pc.Id, false);
@@ -789,14 +789,14 @@ public sealed class GameServer : IWorldOutput
         if (target is WelleDex.Game.Objects.Item loot)
         {
             // Only items lying loose on the ground can be picked up.
-            if (loot.Possessor == WorldService.InvalidObject && loot.UseableOnGround && ActionQueues.Accepts(pc))
+            if (loot.Possessor == GameObject.InvalidId && loot.UseableOnGround && ActionQueues.Accepts(pc))
                 pc.Actions.Add(new PickUpItemAction { ItemId = loot.Id });
         }
         else if (target is Trigger || (target is Door && !talk))
         {
             var approach = new MoveAction { TargetObject = target.Id, Run = true, Range = 1.8f };
             pc.Actions.Add(approach);
-            _commandReticles.Track(pc, approach, target.Position, WorldService.InvalidObject);
+            _commandReticles.Track(pc, approach, target.Position, GameObject.InvalidId);
             World.System<TransitionService>().Click(pc, target);
         }
         else if (target is PcObject { IsDead: false } other
@@ -818,8 +818,8 @@ public sealed class GameServer : IWorldOutput
             };
             pc.Actions.Add(approach);
             // Creature targets get no ground reticle.
-            if (target is not PcObject) _commandReticles.Track(pc, approach, target.Position, WorldService.InvalidObject);
-            pc.Actions.Add(new InteractAction { Target = target.Id, Talk = talk, Type = talk || target is PcObject ? 7 : 15, Clicked = true });
+            if (target is not PcObject) _commandReticles.Track(pc, approach, target.Position, GameObject.InvalidId);
+            pc.Actions.Add(new Conversations.InteractAction { Target = target.Id, Talk = talk, Type = talk || target is PcObject ? 7 : 15, Clicked = true });
         }
     }
 
@@ -831,7 +831,7 @@ public sealed class GameServer : IWorldOutput
             Players = _sessions.Count(x => x.Creature is not null && !x.IsDM),
             MaxPlayers = _options.MaxPlayers, MinLevel = Admin.MinLevel, MaxLevel = Admin.MaxLevel,
             Password = Admin.PlayerPassword.Length > 0,
-            ServerVault = _options.Vault == VaultMode.ClientCopy,
+            ServerVault = _options.Vault == VaultMode.Local,
         }) }.Write();
 
     private void Login(PlayerSession s, HelloMessage hello)
@@ -839,7 +839,7 @@ public sealed class GameServer : IWorldOutput
         // Only sessions already playing count toward the limit; a limit of zero means no limit.
         if (_options.MaxPlayers > 0 && _sessions.Count(x => x != s && x.Creature != null) >= _options.MaxPlayers)
         {
-            s.Send(new ChatMessage { Channel = ChatChannel.ServerTell, Text = "The server is full." }.Write(), reliable: true);
+            s.Send(new ChatMessage { Channel = ChatChannel.Server, Text = "The server is full." }.Write(), reliable: true);
             s.Connection.Disconnect(); return;
         }
         s.PlayerName = hello.PlayerName; s.AreaReadyHandshake = hello.AreaReadyHandshake;
@@ -859,12 +859,12 @@ public sealed class GameServer : IWorldOutput
         }
         // In server-vault selection mode a player name stays tied to the key it was first used
         // with.
-        if (!hello.DM && _options.Vault == VaultMode.ServerVault
+        if (!hello.DM && _options.Vault == VaultMode.Server
             && _options.CharacterSelection
             && !NwnxSession.StickyName(NwnxSession.StickyNameBefore(World, hello.PlayerName, hello.PlayerKey, hello.DM),
                 World, hello.PlayerName, hello.PlayerKey))
         {
-            s.Send(new ChatMessage { Channel = ChatChannel.ServerTell,
+            s.Send(new ChatMessage { Channel = ChatChannel.Server,
                 Text = "That player name is in use with a different key." }.Write(), reliable: true);
             s.Connection.Disconnect(); return;
         }
@@ -885,7 +885,7 @@ public sealed class GameServer : IWorldOutput
                 catch (Exception ex)
                 {
                     Console.WriteLine($"[server] loading {folder} failed: {ex}");
-                    s.Send(new ChatMessage { Channel = ChatChannel.ServerTell,
+                    s.Send(new ChatMessage { Channel = ChatChannel.Server,
                         Text = $"The saved game could not be loaded: {ex.Message}" }.Write(), reliable: true);
                 }
                 // If the load left this session without a creature, login runs again; LoadOnLogin
@@ -897,7 +897,7 @@ public sealed class GameServer : IWorldOutput
                  && string.IsNullOrEmpty(_options.DefaultCharacter))
             s.Send(new CharacterListMessage { Mode = _options.Vault,
                 AllowNew = _options.AllowCharacterCreation,
-                Characters = _options.Vault == VaultMode.ServerVault ? ServerVault.List(World, s.PlayerName) : new() }.Write(), reliable: true);
+                Characters = _options.Vault == VaultMode.Server ? ServerVault.List(World, s.PlayerName) : new() }.Write(), reliable: true);
         else
         {
             var pc = CreatePlayerCreature(hello);
@@ -920,7 +920,7 @@ public sealed class GameServer : IWorldOutput
         PcObject pc = null;
         try
         {
-            if (_options.Vault == VaultMode.ServerVault && choice.File.Length > 0)
+            if (_options.Vault == VaultMode.Server && choice.File.Length > 0)
             {
                 var bic = ServerVault.Load(World, s.PlayerName, choice.File);
                 if (bic != null)
@@ -931,17 +931,17 @@ public sealed class GameServer : IWorldOutput
                     {
                         if (!Legal(s, bic, out pc)) return;
                     }
-                    else pc = World.Creatures.FromTemplate(bic, addToArea: false);
+                    else pc = World.Creatures.FromTemplate(bic);
                     pc.VaultFile = Path.GetFileNameWithoutExtension(choice.File);
                 }
             }
-            else if (_options.Vault == VaultMode.ClientCopy && choice.Bic.Length > 0
+            else if (_options.Vault == VaultMode.Local && choice.Bic.Length > 0
                      && !Legal(s, Gff.Read(choice.Bic), out pc)) return;
         }
         catch (Exception ex) when (ex is InvalidDataException or EndOfStreamException or IOException)
         { Console.WriteLine($"[server] {s.PlayerName}: unreadable character: {ex.Message}"); }
         if (pc == null)
-        { s.Send(new ChatMessage { Channel = ChatChannel.ServerTell, Text = "That character could not be loaded." }.Write(), reliable: true); return; }
+        { s.Send(new ChatMessage { Channel = ChatChannel.Server, Text = "That character could not be loaded." }.Write(), reliable: true); return; }
         if (!AdmitLevel(s, pc))
         { if (pc.Id != 0) World.Destroy(pc); return; }
         SetPlayerSpeeds(pc);
@@ -953,7 +953,7 @@ public sealed class GameServer : IWorldOutput
         // With enforcement off there is no error list, and the creature returns unregistered and
         // accepted.
         var errors = _options.EnforceLegalCharacters ? LegalCharacterCheck.Check(World, bic) : null;
-        c = World.Creatures.FromTemplate(bic, addToArea: false);
+        c = World.Creatures.FromTemplate(bic);
         if (errors is null) return true;
         // Registered and tied to the session only while the plugin judges it, then untied. A
         // rejected creature is destroyed.
@@ -968,7 +968,7 @@ public sealed class GameServer : IWorldOutput
         // listed.
         string message = !string.IsNullOrEmpty(text) ? text
             : "That character is not legal on this server: " + string.Join(" ", errors.Take(5).Select(e => e.Message));
-        s.Send(new ChatMessage { Channel = ChatChannel.ServerTell, Text = message }.Write(), reliable: true);
+        s.Send(new ChatMessage { Channel = ChatChannel.Server, Text = message }.Write(), reliable: true);
         World.Destroy(c);
         return false;
     }
@@ -1051,8 +1051,7 @@ public sealed class GameServer : IWorldOutput
             string path = new[] { World.System<PersistenceSystem>().UserRoot, World.Resources.Paths.UserRoot }
                 .Select(root => Path.Combine(root, "localvault", name + ".bic"))
                 .FirstOrDefault(File.Exists);
-            if (path != null) c = World.Creatures.FromTemplate(Gff.Read(File.ReadAllBytes(path)),
-                addToArea: false);
+            if (path != null) c = World.Creatures.FromTemplate(Gff.Read(File.ReadAllBytes(path)));
         }
         if (c == null)
         {
@@ -1124,7 +1123,7 @@ public sealed class GameServer : IWorldOutput
         // Perception starts over in the new area.
         if (s.Creature is { } pc && pc.Society.PerceptionArea != area.Id)
         {
-            pc.Society.PerceptionArea = WorldService.InvalidObject;
+            pc.Society.PerceptionArea = GameObject.InvalidId;
             pc.Society.NextPerception = -1;
         }
         // The plugin's area-change event wraps the area description; its After runs once that is
@@ -1154,7 +1153,7 @@ public sealed class GameServer : IWorldOutput
         if (!Admin.Enabled(s.IsDM ? 17 : 28)) return;
         uint id = (uint)(joined ? s.IsDM ? 6611 : 6610 : s.IsDM ? 6613 : 6612);
         string text = World.Resources.TlkString(id).Replace("<PlayerName>", s.PlayerName) + ".";
-        var message = new ChatMessage { Channel = ChatChannel.ServerTell, Text = text }.Write();
+        var message = new ChatMessage { Channel = ChatChannel.Server, Text = text }.Write();
         // A join is also told to the joiner; a leave goes only to the others. Sessions without a
         // creature hear neither.
         foreach (var other in _sessions) if (other.Creature != null && (joined || !ReferenceEquals(other, s))) other.Send(message, reliable: true);
@@ -1170,7 +1169,7 @@ public sealed class GameServer : IWorldOutput
         {
             PvpSetting.Full => 8013u, PvpSetting.None => 8015u, _ => 8014u,
         };
-        s.Send(new ChatMessage { Channel = ChatChannel.ServerTell,
+        s.Send(new ChatMessage { Channel = ChatChannel.Server,
             Text = "[Server] " + World.Resources.TlkString(id) }.Write(), reliable: true);
     }
 
@@ -1189,7 +1188,7 @@ public sealed class GameServer : IWorldOutput
         // A scripted override gives true or false and wins outright. Null means no override, and
         // the built-in rules below decide.
         if (Visibility.Any && s.Creature != o
-            && Visibility.Hidden(s.Creature?.Id ?? WorldService.InvalidObject, s.IsDM, o.Id) is { } ledger)
+            && Visibility.Hidden(s.Creature?.Id ?? GameObject.InvalidId, s.IsDM, o.Id) is { } ledger)
             return ledger;
         // An undetectable creature is hidden from every non-Dungeon-Master session except the one
         // set as its owner. Dungeon Masters always see it.
@@ -1372,7 +1371,7 @@ public sealed class GameServer : IWorldOutput
                 spawn.Flags = (c.IsDead && !c.SelectableWhenDead && World.System<CorpseSystem>().LootFor(c) == null ? 0 : ObjectFlags.Selectable)
                     | (World.System<CorpseSystem>().LootFor(c) != null ? ObjectFlags.Lootable : 0)
                     | (c.IsDead ? ObjectFlags.Dead : 0)
-                    | (Convo.IsInConversation(c) ? ObjectFlags.Conversation : 0)
+                    | (Convo.IsInConversation(c) ? ObjectFlags.Talking : 0)
                     | (c.IsDead ? 0 : ConditionFlags(c))
                     | (c.IsDying ? ObjectFlags.Bleeding : 0);
                 break;
@@ -1395,7 +1394,7 @@ public sealed class GameServer : IWorldOutput
                     | (d.Locked ? ObjectFlags.Locked : 0)
                     | (d.IsTransition || d.Script("OnClick").Length > 0
                         ? ObjectFlags.Transition : 0)
-                    | (d.OpenedSide == 2 ? ObjectFlags.OpenReverse : 0)
+                    | (d.OpenedSide == 2 ? ObjectFlags.OpenSide2 : 0)
                     | (d.Broken ? ObjectFlags.Dead : 0);
                 break;
             case WelleDex.Game.Objects.Item item:
@@ -1552,7 +1551,7 @@ public sealed class GameServer : IWorldOutput
                 new EventContext().Set("Exiting", s.Creature.Id));
             // Saved before the creature is destroyed. Dungeon Masters and sessions booted without
             // saving are skipped.
-            if (_options.Vault == VaultMode.ServerVault && _options.CharacterSelection && !s.IsDM && !s.SkipVaultSave)
+            if (_options.Vault == VaultMode.Server && _options.CharacterSelection && !s.IsDM && !s.SkipVaultSave)
             {
                 try { ServerVault.Export(World, s.Creature); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -1570,7 +1569,7 @@ public sealed class GameServer : IWorldOutput
         var bytes = new ChatMessage
         {
             Speaker = speaker.Id,
-            Channel = volume switch { 1 => ChatChannel.Whisper, 2 => ChatChannel.Shout, _ => ChatChannel.Speak },
+            Channel = volume switch { 1 => ChatChannel.Whisper, 2 => ChatChannel.Shout, _ => ChatChannel.Talk },
             SpeakerName = speaker.Name.Resolve(World.Resources.Talk), Text = text,
         }.Write();
         if (volume == 2) Broadcast(null, bytes);
@@ -1608,7 +1607,7 @@ public sealed class GameServer : IWorldOutput
             _pendingLooks.Add(drawn.Id);
         }
         string json = System.Text.Json.JsonSerializer.Serialize(data);
-        var msg = new NotifyMessage { Kind = kind, Subject = subject?.Id ?? WorldService.InvalidObject, Json = json }.Write();
+        var msg = new NotifyMessage { Kind = kind, Subject = subject?.Id ?? GameObject.InvalidId, Json = json }.Write();
         // A notice about a player's own creature addressed to that player goes to it alone.
         if (player != null && subject == player) { player.Player?.Send(msg, reliable: true); return; }
         var area = subject as Area ?? subject?.Area;
@@ -1661,14 +1660,14 @@ public sealed class GameServer : IWorldOutput
     {
         if (FeedbackPlugin.Hides(World, pc, kind, message)) return;
         FamiliarPossession.SessionOf(pc)?.Send(new ChatMessage
-        { Channel = ChatChannel.ServerTell, Text = text }.Write(), reliable: true);
+        { Channel = ChatChannel.Server, Text = text }.Write(), reliable: true);
     }
 
     /// <summary>How near a creature its faction members must stand to see its floating text.</summary>
     public const float FloatingTextFactionRange = 30f;
     public void FloatingText(PcObject over, string text, bool toFaction)
     {
-        var everyone = new ChatMessage { Speaker = over.Id, Channel = ChatChannel.ServerTell, SpeakerName = "", Text = text }.Write();
+        var everyone = new ChatMessage { Speaker = over.Id, Channel = ChatChannel.Server, SpeakerName = "", Text = text }.Write();
         var sender = FamiliarPossession.SessionOf(over);
         if (!toFaction) { sender?.Send(everyone, reliable: true); return; }
         foreach (var session in _sessions)
@@ -1716,7 +1715,7 @@ public sealed class GameServer : IWorldOutput
                     // The creature being played: the player's own, or the avatar a Dungeon Master is piloting.
                     var pc = s.IsDM ? old.System<DungeonMasterSystem>().Avatar(s) ?? s.Creature : s.PlayerCreature;
                     // Local variables stay behind.
-                    var gff = ObjectSerializer.CreatureGff(old, pc, uint.MaxValue);
+                    var gff = ObjectSerializer.CreatureGff(old, pc, uint.MaxValue, true);
                     gff.SetList("VarTable", new());
                     return (Session: s, Gff: gff, VaultFile: pc.VaultFile);
                 }).ToList();
@@ -1732,7 +1731,7 @@ public sealed class GameServer : IWorldOutput
                 throw new InvalidDataException("Module has no valid entry area.");
             // Characters are rebuilt in the new world before the switch, so a failure here still
             // leaves the old world in place.
-            var creatures = transfer.Select(t => (t.Session, Creature: next.Creatures.FromTemplate(t.Gff, addToArea: false),
+            var creatures = transfer.Select(t => (t.Session, Creature: next.Creatures.FromTemplate(t.Gff),
                 t.VaultFile)).ToList();
             var content = _options.ServeContent ? new ContentServer(next) : null;
             foreach (var client in _sessions)

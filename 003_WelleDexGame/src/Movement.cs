@@ -151,9 +151,9 @@ public static class Movement
         if (moved && c.Overrides?.LockOrientationTo is { } lockId && lockId != 0x7f000000 && world.Get(lockId) is { } lockTarget && lockTarget.Area == c.Area)
             c.Facing = MathF.Atan2(lockTarget.Position.Y - c.Position.Y, lockTarget.Position.X - c.Position.X);
         // Set only on the step that stops a moving creature, from whether it is in combat.
-        if (!moved && c.Mode != MovementMode.Stopped) c.IdleStance = !c.InCombat;
+        if (!moved && c.Mode != MovementMode.Stand) c.IdleStance = !c.InCombat;
         if (moved) NwnxMovement.Moved(world, c);
-        var mode = !moved ? MovementMode.Stopped : c.MoveBackward ? MovementMode.WalkingBackward : walking ? MovementMode.Walking : MovementMode.Running;
+        var mode = !moved ? MovementMode.Stand : c.MoveBackward ? MovementMode.Backward : walking ? MovementMode.Walk : MovementMode.Run;
         // Also sends a creature whose speed or mode changed without moving, such as one that has
         // just stopped.
         if (moved || runRate != c.Speed || mode != c.Mode)

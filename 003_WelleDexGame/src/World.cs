@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Numerics;
 using WelleDex.Aurora;
 using WelleDex.Aurora.Formats;
-using WelleDex.Aurora.Low;
 using WelleDex.Aurora.Models;
 using WelleDex.Aurora.Resources;
 using WelleDex.Game.Areas;

@@ -59,7 +59,7 @@ public partial class Main : Node3D
         // Open the nearest container and take its first item.
         if (Nearest(containerName) is uint chest)
         {
-            _session.Send(new ActionRequestMessage { Action = ActionKind.UseObject, Target = chest }.Write(), true);
+            _session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = chest }.Write(), true);
             await Notice(notices, "container-open", 15);
             await Wait(1.5);
             var opened = notices.LastOrDefault(n => n.Kind == "container-open");
@@ -89,7 +89,7 @@ public partial class Main : Node3D
         // Buy the cheapest item from the nearest merchant and sell a consumable.
         if (Nearest(merchant) is uint m)
         {
-            _session.Send(new ActionRequestMessage { Action = ActionKind.UseObject, Target = m }.Write(), true);
+            _session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = m }.Write(), true);
             var opened = await Notice(notices, "store-open", 20);
             await Wait(2.0);
             await Shot(dir, "05_store");

@@ -92,6 +92,14 @@ public partial class Main : Node3D
         Directory.CreateDirectory(dir);
         var readings = new List<object>();
         bool passed = true;
+        void Check(string name, bool result)
+        {
+            readings.Add(new { name, result });
+            // Once one reading fails, passed stays false, but later readings are still logged and
+            // recorded.
+            passed &= result;
+            GD.Print($"[options-switch] {name}={result}");
+        }
         try
         {
             await Wait(3);
@@ -169,6 +177,22 @@ public partial class Main : Node3D
         Directory.CreateDirectory(dir);
         var checks = new List<object>();
         bool passed = false;
+        void Check(string name, bool ok) => this.Check(checks, name, ok);
+        async Task WaitUntil(Func<bool> ready)
+        {
+            // Polls every 0.1 s for at most a minute; the checks that follow judge the outcome.
+            for (int i = 0; i < 600 && !ready(); i++) await Wait(0.1);
+        }
+        void Move(Vector2 at)
+        {
+            _interaction.PointerOverride = at;
+            Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
+        }
+        static void Press(Vector2 at, MouseButton button, bool down)
+        {
+            var e = new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, Pressed = down };
+            Godot.Input.ParseInputEvent(e);
+        }
         try
         {
             // Waiting for the first load to settle means the checks below observe the load started
@@ -298,6 +322,7 @@ public partial class Main : Node3D
     {
         var checks = new List<object>();
         bool passed = false;
+        void Check(string name, bool ok) => this.Check(checks, name, ok);
         try
         {
             await Wait(3);
@@ -313,6 +338,18 @@ public partial class Main : Node3D
             await Wait(1.5);
 
             var items = WelleDex.Client.UI.Classic.ClassicInventory.Current!;
+            // Shift-clicks the carried entry in the pack and reports whether it left the pack.
+            async Task<bool> SellByShift(WelleDex.Client.UI.ItemEntry item)
+            {
+                var at = items.Inventory.Grid.ScreenCentreOf(item);
+                Mouse(new InputEventMouseMotion { Position = at, GlobalPosition = at });
+                Mouse(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, ShiftPressed = true,
+                    Position = at, GlobalPosition = at, ButtonMask = MouseButtonMask.Left });
+                Mouse(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, ShiftPressed = true,
+                    Position = at, GlobalPosition = at });
+                await Wait(1.2);
+                return !items.Data.Carried.Any(i => i.Id == item.Id);
+            }
             Check("store and inventory open", items.Store.Visible && items.Inventory.IsOpen);
             // First throws if no carried item has that base item.
             var potion = items.Data.Carried.First(i => i.BaseItem == 47);
@@ -345,6 +382,7 @@ public partial class Main : Node3D
     {
         var checks = new List<object>();
         bool passed = false;
+        void Check(string name, bool ok) => this.Check(checks, name, ok);
         try
         {
             await Wait(3);
@@ -367,6 +405,32 @@ public partial class Main : Node3D
             // confirm window.
             var items = WelleDex.Client.UI.Classic.ClassicInventory.Current;
             Check("store open", items != null ? items.Store.Visible && items.Inventory.IsOpen : Store!.Visible);
+            // Where an entry is shown in the pack, in whichever layout is open.
+            Vector2 RowScreenPoint(WelleDex.Client.UI.ItemEntry entry) => items != null
+                ? items.Inventory.Grid.ScreenCentreOf(entry)
+                : Inventory.FindChildren("*", "Control", true, false).OfType<Control>()
+                    .First(c => c.IsVisibleInTree() && (c is WelleDex.Client.UI.Kit.ItemSlot s ? s.Item : (c as WelleDex.Client.UI.Kit.ItemRow)?.Item)?.Id == entry.Id)
+                    .GetGlobalRect().GetCenter();
+            async Task OpenRadialOn(WelleDex.Client.UI.ItemEntry entry, Vector2 at)
+            {
+                MouseAt(at);
+                RightButton(at, true);
+                RightButton(at, false);
+                await Wait(0.6);
+                GD.Print($"[store-radial] ring on {entry.Name}: open={radial.IsOpen}");
+            }
+            // The ring clockwise from north; a hidden wedge reads as "".
+            string[] RingLabels() => radial.Shown.Select(e => e.Hidden ? "" : e.Label).ToArray();
+            async Task ChooseLabel(string label)
+            {
+                radial.Choose(label);
+                await Wait(0.4);
+            }
+            async Task CloseRadial()
+            {
+                radial.Close();
+                await Wait(0.3);
+            }
 
             var sword = Inventory.Carried.First(i => i.BaseItem == 1);
             await OpenRadialOn(sword, RowScreenPoint(sword));
@@ -385,7 +449,7 @@ public partial class Main : Node3D
             // Without the classic inventory no confirm window is expected, so asked is true.
             bool asked = items == null || items.Confirm.IsOpen;
             await Shot(dir, "b_sell_confirm");
-            if (items != null) ConfirmSale();
+            if (items != null) PressEnter();
             await Wait(1.2);
             // The sword counts as sold if it no longer exists or has another owner.
             bool gone = world.Get<WelleDex.Game.Objects.Item>(sword.Id) == null || !ReferenceEquals(world.Inventory.Owner(world.Get<WelleDex.Game.Objects.Item>(sword.Id)!), pc);
@@ -440,7 +504,7 @@ public partial class Main : Node3D
             if (items != null)
             {
                 Check("ring Buy asks first", items.Confirm.IsOpen);
-                ConfirmSale();
+                PressEnter();
             }
             await Wait(1.2);
             // A lower gold total is the only sign of the purchase.

@@ -111,7 +111,7 @@ public partial class Main : Node3D
             ButtonIndex = b,
             Pressed = pressed,
             ButtonMask = pressed ? (b == MouseButton.Left ? MouseButtonMask.Left : MouseButtonMask.Right)
-                                 : MouseButtonMask.None,
+                                 : default,
         });
     }
     // Moves the mouse in steps, optionally with the left button held.
@@ -128,7 +128,7 @@ public partial class Main : Node3D
                 Position = p,
                 GlobalPosition = p,
                 Relative = (to - from) / steps,
-                ButtonMask = held ? MouseButtonMask.Left : MouseButtonMask.None,
+                ButtonMask = held ? MouseButtonMask.Left : default,
             });
             // 0.03 s per step, so the default 10 steps take about 0.3 s.
             await Wait(0.03);
@@ -176,6 +176,19 @@ public partial class Main : Node3D
             var hud = GetChildren(false).OfType<Hud>().Single();
             Vector2 portrait = classic ? new Vector2(1245, 50)
                 : hud.Player.GlobalPosition + new Vector2(44, 50);
+            static void Check(bool value, string name)
+            {
+                GD.Print($"[action-queue] {name}={value}");
+                if (!value) throw new InvalidOperationException(name);
+            }
+            async Task Key(Godot.Key key)
+            {
+                Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
+                await Wait(.05);
+                Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key });
+                await Wait(.08);
+            }
+            Task Remove(int index) => ClickQueue(classic, hud, index);
             await Key(Godot.Key.F1);
             await Click(portrait);
             await Key(Godot.Key.F2);
@@ -289,7 +302,11 @@ public partial class Main : Node3D
             ActionBar.Set(0, 4, new BarSlot { Kind = "spell", Id = 46, Class = (int)ClassId.Cleric });
 
             // Starts a fresh record list, which is serialized into state.json at the end.
-            records = new List<object>();
+            var records = new List<object>();
+            Task State(string name, bool prepared = false) => UseSecondDoomSlot(records, dir, name, prepared ? 1 : 0);
+            Task Count(string name, int prepared, int potions) => UseInScene(records, dir, name, prepared, potions);
+            Item Unstack(int stack) => AddRawBottle(world, pc, stack);
+            void Use() => PrimeDoomAndPickSecond();
             await State("00_spell_unprepared");
 
             // Memorizing only marks the slot. It becomes castable after the RestoreSpells call

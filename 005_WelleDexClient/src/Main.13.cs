@@ -84,6 +84,67 @@ public partial class Main
             var destination = classic == null
                 ? ActionBar.SlotViews[11].GetGlobalRect().GetCenter()
                 : Descendants<ClassicQuickSlot>(this).Single(s => s.Index == 11 && s.IsVisibleInTree()).GetGlobalRect().GetCenter();
+            async Task CaptureItem(Item item)
+            {
+                var entry = Inventory.Carried.Single(i => i.Id == item.Id);
+                Vector2 source;
+                if (classic is null)
+                {
+                    source = grid.GetGlobalRect().Position
+                        + new Vector2((entry.X + .5f) * grid.Cell, (entry.Y + .5f) * grid.Cell);
+                }
+                else
+                {
+                    var classicGrid = classic.Inventory.Grid;
+                    // Classic grid rows are flipped. With Rows 5, Y 1 and H 2, the row is 5 - 1 - 2 + .5 =
+                    // 2.5, the centre of the item's top cell.
+                    source = classicGrid.GetGlobalRect().Position
+                        + new Vector2((entry.X + .5f) * classicGrid.Cell.X,
+                            (classicGrid.Rows - (entry.Y % classicGrid.Rows) - entry.H + .5f) * classicGrid.Cell.Y);
+                }
+                // The pointer moves to the source with the button up, presses, and then moves in 10 steps
+                // so the drag starts before the release.
+                await MovePushed(destination, source, false, 3);
+                await Wait(.1);
+                Button(source, MouseButton.Left, true);
+                await MovePushed(source, destination, true, 10);
+                Expect("inventory to quickbar drag", GetViewport().GuiIsDragging());
+                Button(destination, MouseButton.Left, false);
+                await Wait(.7);
+                GD.Print($"[quickbar-pair] bound {item.Id}: {System.Text.Json.JsonSerializer.Serialize(ActionBar.Get(0, 11))}; " +
+                    $"main mask {ActionBar.Book.EquipableSlots(createdMain!.Id)}, off mask {ActionBar.Book.EquipableSlots(createdOff!.Id)}");
+            }
+            Task CaptureEquipment(string phase, bool on) => VerifyWeaponHoldTransitions(dir, pc, main, off, Expect, phase, on);
+            async Task CaptureInventoryEquipment(string phase, bool on, Item? item = null, int slot = 4)
+            {
+                // A null item means the created main item.
+                item ??= createdMain;
+                var bit = EquipSlot.Bit(slot);
+                await Wait(.12);
+                var player = (CreatureView)_session!.Controlled!;
+                Expect($"{phase} authoritative hand", on
+                    ? pc.Equipment.GetValueOrDefault(bit) == item
+                    : !pc.Equipment.ContainsKey(bit));
+                Expect($"{phase} shared draw animation", player.Animator?.CaptureAction()?.Clip == (slot == 4 ? "drwright" : "drwleft"));
+                for (var frame = 0; frame < 30 && player.Animator?.CaptureAction() is { Position: < .36f }; frame++)
+                    await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+                await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+                Expect($"{phase} held model at draw event", on
+                    ? player.CurrentAppearance.Equipment.Any(e => e.Slot == bit && e.BaseItem == item.BaseItem)
+                    : !player.CurrentAppearance.Equipment.Any(e => e.Slot == bit));
+                await Shot(dir, phase);
+                await Wait(.65);
+                // After another 0.65 s no action should remain.
+                Expect($"{phase} draw completes", player.Animator?.CaptureAction() is null);
+            }
+            Vector2 Paper(Item item) => CarriedItemCentre(classic, grid, item);
+            Vector2 PaperSlot(int slot) => EquipCentre(classic, slot);
+            async Task Click(Vector2 at)
+            {
+                await MovePushed(at, at, false, 3);
+                GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = true, Position = at, GlobalPosition = at });
+                Button(at, MouseButton.Left, false);
+            }
             await CaptureItem(createdMain);
             BarSlot slot = ActionBar.Get(0, 11);
             Expect("main shortcut created", slot != null && !slot.Paired && slot.Item == createdMain.Id);
@@ -99,11 +160,11 @@ public partial class Main
             await Wait(.3);
             // The first press equips the created pair and the second unequips it, per the checks
             // at 91 and 95.
-            Key(Godot.Key.F12);
+            PushKey(Godot.Key.F12);
             await Wait(1);
             Expect("created pair activates", pc.Equipment.GetValueOrDefault(16) == createdMain && pc.Equipment.GetValueOrDefault(32) == createdOff);
             await Shot(dir, "a_created_pair_equipped");
-            Key(Godot.Key.F12);
+            PushKey(Godot.Key.F12);
             await Wait(1);
             Expect("created pair toggles off", !pc.Equipment.ContainsKey(16) && !pc.Equipment.ContainsKey(32));
             // Put the fixture pair back on, so the pair in slot 4 can be shown and then taken off
@@ -200,6 +261,9 @@ public partial class Main
             await Wait(4);
             var world = _server.World;
             var master = world.Get<global::WelleDex.Game.Objects.Creature>(_session.ControlledId);
+            // The current quickbar as its JSON snapshot, and the disk cache as read back.
+            string RawQuickbarSlots() => JsonSerializer.Serialize(Enumerable.Range(0, 36).Select(i => ActionBar.Get(i / 12, i % 12)));
+            string RawCharacterCache() => JsonSerializer.Serialize(ActionBar.ReadCacheForReloadCapture());
             Expect("original bar loaded", ActionBar.Book.LoadedFor == master.Id && ActionBar.Get(0, 4) is { Paired: true });
             // The edits span all three bars and include a clear at 0,0, so the comparison at 214
             // also covers cleared slots.
@@ -217,6 +281,20 @@ public partial class Main
             // A duplicate display name proves identity is the runtime id,
             // not a name lookup.
             var familiar = world.Creatures.FromBlueprint("nw_fm_bat01");
+            async Task WaitForPossession(Func<bool> ready)
+            {
+                // This polls every 0.1 s for at most 60 tries, about 6 s. The condition is then checked
+                // once more, so a timeout fails here.
+                for (var attempt = 0; attempt < 60 && !ready(); attempt++)
+                    await Wait(.1);
+                Expect("control and abilities settled", ready());
+                await Wait(.3);
+            }
+            bool FamiliarControlled() => _session.ControlledId == familiar.Id
+                && ActionBar.Book.LoadedFor == familiar.Id && ActionBar.Book.SpellbookLoadedFor == familiar.Id;
+            bool MasterControlled() => _session.ControlledId == master.Id
+                && ActionBar.Book.LoadedFor == master.Id && ActionBar.Book.SpellbookLoadedFor == master.Id;
+            bool PossessedByMaster(ItemAbility ability) => world.Get<Item>(ability.Item)?.Possessor == master.Id;
             familiar.Scripts.Clear(); familiar.Name = master.Name;
             world.AddToArea(familiar, master.Area, master.Position + new Vec3(1, 0, 0));
             AssociateService.Add(world, master, familiar, 3);
@@ -224,7 +302,7 @@ public partial class Main
             // the run fails.
             ActionBar.User.Aim(2, null, "old owner target", (_, _) => throw new InvalidOperationException("stale target used"));
             _session.Request("possess-familiar", new { by = familiar.Id });
-            await WaitForPossession(() => _session.ControlledId == familiar.Id && ActionBar.Book.LoadedFor == familiar.Id);
+            await WaitForPossession(FamiliarControlled);
             // 36 slots means 3 bars of 12. For example, i = 25 checks bar 2, slot 1.
             Expect("native empty familiar bar", Enumerable.Range(0, 36).All(i => ActionBar.Get(i / 12, i % 12) == null));
             Expect("old pending target cancelled", ActionBar.User.TargetingFor == null);
@@ -245,10 +323,10 @@ public partial class Main
             await Shot(dir, "c_familiar_mode");
 
             _session.Request("unpossess-familiar");
-            await WaitForPossession(() => _session.ControlledId == master.Id && ActionBar.Book.LoadedFor == master.Id);
+            await WaitForPossession(MasterControlled);
             Expect("all original slots restored including pair and clear", RawQuickbarSlots() == layout);
             Expect("original character cache restored intact", RawCharacterCache() == cache);
-            Expect("owner abilities rebound", ActionBar.Book.Items.All(id => id.Source == master));
+            Expect("owner abilities rebound", ActionBar.Book.Items.All(PossessedByMaster));
             await Shot(dir, "d_owner_restored");
             passed = true;
             GD.Print("[quickbar-possession] PASS"); GD.Print("VISUAL|done|1");
@@ -298,10 +376,22 @@ public partial class Main
             var expected = QuickbarRequests.Read(next, restored, _ => { })[4];
             Expect("both item IDs changed on BIC load", expected.Item != before.Item && expected.SecondaryItem != before.SecondaryItem);
             bool received = false, authoritative = false;
-            observe = n => { received = true; authoritative = Serializer.Deserialize<HelloMessage>(n.Json)?.Authoritative == true; };
+            void OnQuickbarNotify(NotifyMessage message)
+            {
+                // Notices of other kinds or for other subjects are ignored.
+                if (message.Kind != "quickbar" || message.Subject != restored.Id)
+                    return;
+                using var document = JsonDocument.Parse(message.Json);
+                received = true;
+                authoritative = document.RootElement.GetProperty("authoritative").GetBoolean();
+            }
+            Creature RestoredFor(PlayerSession session) => restored;
+            Task CaptureEquipment(string phase, bool on) => VerifyWeaponHoldTransitions(dir, restored,
+                next.Get<Item>(expected.Item), next.Get<Item>(expected.SecondaryItem), Expect, phase, on);
+            observe = OnQuickbarNotify;
             _session.NotifyReceived += observe;
             // The restored creature becomes the controlled object in the swapped-in world.
-            server.SwapWorld(next, _ => restored);
+            server.SwapWorld(next, RestoredFor);
             // Poll for up to 60 × 0.1 s, stopping once the reply has arrived and the session
             // controls the restored creature.
             for (int i = 0; i < 60 && !(received && _session.ControlledId == restored.Id); i++) await Wait(.1);

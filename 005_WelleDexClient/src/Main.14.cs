@@ -14,59 +14,12 @@ namespace WelleDex.Client;
 
 public partial class Main : Node3D
 {
-    readonly Dictionary<string, string> _args = new();
     readonly System.Collections.Concurrent.ConcurrentQueue<string[]> _visualKeys = new();
     readonly System.Collections.Concurrent.ConcurrentQueue<object[]> _visualAudioNotes = new();
     readonly Queue<(string Slug, string Label)> _visualShots = new();
 
     void QueueInterfaceStyle(GameSettings settings)
         => Callable.From(ApplyInterfaceStyle).CallDeferred();
-
-    internal static void Expect(bool ok, string label)
-    {
-        // The result is printed before the throw, so a failing label still shows in the log.
-        GD.Print($"[ground-radial] {label}={ok}");
-        if (!ok) throw new InvalidOperationException(label);
-    }
-
-    async Task Drag(Vector2 at, MouseButton button)
-    {
-        _interaction!.PointerOverride = at;
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
-        await Wait(.1);
-        MouseButtonMask mask = button == MouseButton.Left ? MouseButtonMask.Left : MouseButtonMask.Right;
-        Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, ButtonMask = mask, Pressed = true }); await Wait(.1);
-        // This release leaves Pressed and ButtonMask at their defaults, so no button reads as
-        // held.
-        Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button }); await Wait(.3);
-    }
-
-    void SendPointer(InputEventMouse e)
-    {
-        _interaction!.PointerOverride = e.Position;
-        Input.ParseInputEvent(e);
-    }
-
-    void PressLeft(Vector2 at, bool down)
-    {
-        // The motion is sent before the button change, so its mask shows the state just before it.
-        // A press moves with no button held, and a release moves with Left still held.
-        SendPointer(new InputEventMouseMotion { Position = at, GlobalPosition = at, ButtonMask = down ? MouseButtonMask.None : MouseButtonMask.Left });
-        SendPointer(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at, ButtonMask = down ? MouseButtonMask.Left : MouseButtonMask.None });
-    }
-
-    async Task Drag(Vector2 from, Vector2 to)
-    {
-        // The steps start at 1, so the first motion is already one step past from and the last
-        // lands exactly on to. Relative stays a fixed 1/15 of the path, and the Left mask assumes
-        // the button is already down.
-        for (int i = 1; i <= 15; i++)
-        {
-            Vector2 at = from.Lerp(to, i / 15f);
-            SendPointer(new InputEventMouseMotion { Position = at, GlobalPosition = at, Relative = (to - from) / 15f, ButtonMask = MouseButtonMask.Left });
-            await Wait(.03);
-        }
-    }
 
     /// <summary>
     /// The grid's Y runs from the bottom and wraps every Rows rows, so the item's top row is Rows -
@@ -75,12 +28,6 @@ public partial class Main : Node3D
     /// </summary>
     internal static Vector2 SlotCenter(WelleDex.Client.UI.Classic.ClassicItemGrid grid, ItemEntry item)
         => grid.GetGlobalRect().Position + new Vector2((item.X + .5f) * grid.Cell.X, (grid.Rows - (item.Y % grid.Rows) - item.H + .5f) * grid.Cell.Y);
-
-    internal static void Require(bool condition, string label)
-    {
-        GD.Print($"[inventory-live] {label}={condition}");
-        if (!condition) throw new InvalidOperationException(label);
-    }
 
     static float Number(string key, float fallback, IReadOnlyDictionary<string, string> kv)
     {
@@ -135,50 +82,18 @@ public partial class Main : Node3D
         await Wait(.25);
     }
 
-    Vector2 PileScreen(Item item)
-        => _camera.UnprojectPosition(_session.Objects[item.Id].GlobalPosition + Vector3.Up * .1f);
-
     async Task ReleaseAt(Vector2 at)
     {
         Button(at, MouseButton.Left, false);
         await Wait(.55);
     }
 
-    void MouseClick(Vector2 point, bool doubleClick)
-    {
-        Mouse(new InputEventMouseButton
-        {
-            Position = point, GlobalPosition = point, ButtonIndex = MouseButton.Left,
-            Pressed = true, ButtonMask = MouseButtonMask.Left, DoubleClick = doubleClick,
-        });
-    }
-
-    static void Read(string name, bool result, List<object> readings, ref bool passed)
-    {
-        readings.Add(new { name, result });
-        // Once one reading fails, passed stays false, but later readings are still logged and
-        // recorded.
-        passed &= result;
-        GD.Print($"[options-switch] {name}={result}");
-    }
     /// <summary>
     /// Throws when no button has the tooltip "Next".
     /// </summary>
     static Button Next(Node view) => view.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.TooltipText == "Next");
 
-    internal static void PressButton(Vector2 at, MouseButton button, bool down)
-    {
-        var e = new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, Pressed = down };
-        Godot.Input.ParseInputEvent(e);
-    }
-
-    void Motion(Vector2 at)
-    {
-        _interaction.PointerOverride = at;
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
-    }
-
-    void MouseAt(Vector2 at, MouseButtonMask held = MouseButtonMask.None)
+    void MouseAt(Vector2 at, MouseButtonMask held = default)
     {
         _interaction.PointerOverride = at;
         Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at, ButtonMask = held });
@@ -186,7 +101,7 @@ public partial class Main : Node3D
 
     internal static void RightButton(Vector2 at, bool down)
     {
-        var e = new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = down, Position = at, GlobalPosition = at, ButtonMask = down ? MouseButtonMask.Right : MouseButtonMask.None };
+        var e = new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = down, Position = at, GlobalPosition = at, ButtonMask = down ? MouseButtonMask.Right : default };
         Godot.Input.ParseInputEvent(e);
     }
 
@@ -205,20 +120,6 @@ public partial class Main : Node3D
     internal static Vector2 SlotCenterItem(WelleDex.Client.UI.Classic.ClassicItemGrid g, ItemEntry i)
         => SlotCenterAt(g, i.X, g.Rows - (i.Y % g.Rows) - i.H);
 
-    internal static void Assert(bool value, string name)
-    {
-        GD.Print($"[action-queue] {name}={value}");
-        if (!value) throw new InvalidOperationException(name);
-    }
-
-    async Task ActionKey(Key key)
-    {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-        await Wait(.05);
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key });
-        await Wait(.08);
-    }
-
     async Task Click(Vector2 point)
     {
         _interaction.PointerOverride = point;
@@ -229,8 +130,4 @@ public partial class Main : Node3D
         await Wait(.12);
     }
 
-    /// <summary>Render the current quickbar as its JSON snapshot.</summary>
-    string BarSnapshot() => JsonSerializer.Serialize(Enumerable.Range(0, 36).Select(i => ActionBar.Get(i / 12, i % 12)));
-
-    string QuickbarStoreSnapshot() => JsonSerializer.Serialize(ActionBar.ReadCacheForReloadCapture());
 }

@@ -126,17 +126,10 @@ public partial class Main : Node3D
         return item;
     }
 
-    void Key(Key key)
+    void PushKey(Key key)
     {
         GetViewport().PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
         GetViewport().PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
-    }
-
-    async Task DoubleLeft(Vector2 at)
-    {
-        await MovePushed(at, at, false, 3);
-        GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = true, Position = at, GlobalPosition = at });
-        Button(at, MouseButton.Left, false);
     }
 
     void Check(List<object> checks, string name, bool ok)

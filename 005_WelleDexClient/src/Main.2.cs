@@ -34,28 +34,6 @@ namespace WelleDex.Client;
 
 public partial class Main : Node3D
 {
-    ClientSession? _session;
-    OrbitCamera _camera = null!;
-    PlayerInput _input = null!;
-    public InventoryPanel Inventory = null!;
-    public StorePanel Store = null!;
-    public CharacterPanel Character = null!;
-    public NuiManager Nui = null!;
-    public JournalPanel Journal = null!;
-    public MapPanel Map = null!;
-    public ExaminePanel Examine = null!;
-    Interaction _interaction = null!;
-    public SpellbookPanel Spellbook = null!;
-    public ActionBar ActionBar = null!;
-    DmUi _dm = null!;
-    HudState _hudState = null!;
-    bool _attached;
-    /// <summary>
-    /// This stays uint.MaxValue until a controlled object first appears. It is compared with
-    /// ControlledId to notice changes of control.
-    /// </summary>
-    uint _cameraControlledId = uint.MaxValue;
-    readonly Dictionary<string, string> _args;
 
     public override void _Process(double delta)
     {
@@ -421,7 +399,7 @@ public partial class Main : Node3D
         {
             // Opens a conversation with the nearest other creature. The long wait gives the dialog
             // time to arrive before the panel is looked up.
-            _session.Send(new ActionRequestMessage { Action = ActionKind.Converse, Target = goblin.ObjectId }.Write());
+            _session.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = goblin.ObjectId }.Write());
             await Wait(6.0);
             var dialog = GetTree().Root.FindChildren("*", "Control").OfType<DialogPanel>().FirstOrDefault();
             // A synthetic motion event at the first reply gives the screenshot a hover state.

@@ -46,12 +46,42 @@ public partial class Main : Node3D
 				:new Godot.Vector2(1050,370);
 			var point=_interaction.PickGround(terrain)!.Value;
 
+			// Clicks the gold button, confirms the drop through whichever UI is active, then carries
+			// the picked-up gold out over the terrain.
+			async Task ConfirmGoldDrop()
+			{
+				Click(goldButton,Godot.MouseButton.Left,false);
+				await Wait(.2);
+				// The classic UI confirms through its split panel, and the other UI through a confirm
+				// overlay.
+				if (classic!=null)
+				{
+					Click(classic.Split.Panel.Get<WelleDex.Client.UI.Classic.GuiButton>("AllButton"),Godot.MouseButton.Left,false);
+					await Wait(.1);
+					Click(classic.Split.Panel.Get<WelleDex.Client.UI.Classic.GuiButton>("OkButton"),Godot.MouseButton.Left,false);
+				}
+				else
+				{
+					// Single throws unless exactly one overlay is open, so a missing or duplicated
+					// prompt fails the step.
+					var overlay=Descendants<WelleDex.Client.UI.Kit.ConfirmOverlay>(Inventory).Single();
+					Click(Descendants<Godot.Button>(overlay).First(b=>b.Text=="Drop"),Godot.MouseButton.Left,false);
+				}
+				await Wait(.2);
+				// Confirming must start a drag while the gold still equals its expected amount, so
+				// nothing is deducted before the drop.
+				expect("confirmed gold follows pointer without spending",
+					GetViewport().GuiIsDragging()&&player.Gold==198);
+				await MovePushed(Center(goldButton),terrain,false,3);
+			}
+
 			expect(
 				"terrain point outside inventory and beyond reach",
 				Vector3.Distance(point,player.Position)>2
 			);
 
 			await Shot(dir,"a_ready");
+			await ConfirmGoldDrop();
 			VisualKey(27,true);
 			VisualKey(27,false);
 			await Wait(.2);
@@ -65,6 +95,7 @@ public partial class Main : Node3D
 			);
 			await Shot(dir,"a_cancelled");
 
+			await ConfirmGoldDrop();
 			await Shot(dir,"b_carrying");
 			Button(terrain,Godot.MouseButton.Left,true);
 			await Wait(.05);

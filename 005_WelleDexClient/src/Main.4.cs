@@ -20,6 +20,23 @@ public partial class Main : Node3D
 {
     async Task CaptureGroundRadial(string dir)
     {
+        static void assert(bool ok, string label)
+        {
+            // The result is printed before the throw, so a failing label still shows in the log.
+            GD.Print($"[ground-radial] {label}={ok}");
+            if (!ok) throw new InvalidOperationException(label);
+        }
+        async Task Click(Vector2 at, MouseButton button)
+        {
+            _interaction!.PointerOverride = at;
+            Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
+            await Wait(.1);
+            MouseButtonMask mask = button == MouseButton.Left ? MouseButtonMask.Left : MouseButtonMask.Right;
+            Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, ButtonMask = mask, Pressed = true }); await Wait(.1);
+            // This release leaves Pressed and ButtonMask at their defaults, so no button reads as
+            // held.
+            Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button }); await Wait(.3);
+        }
         // Any exception thrown by the steps exits with status 1. Each finished path exits with 0.
         try
         {
@@ -128,8 +145,46 @@ public partial class Main : Node3D
             await Wait(1);
             var data = classic?.Data ?? Inventory;
             var container = Descendants<ContainerPanel>(GetTree().Root).First();
+            static void check(bool condition, string label)
+            {
+                GD.Print($"[inventory-live] {label}={condition}");
+                if (!condition) throw new InvalidOperationException(label);
+            }
+            void SendPointer(InputEventMouse e)
+            {
+                _interaction!.PointerOverride = e.Position;
+                Input.ParseInputEvent(e);
+            }
+            void Probe(Vector2 at, bool down)
+            {
+                // The motion is sent before the button change, so its mask shows the state just before it.
+                // A press moves with no button held, and a release moves with Left still held.
+                SendPointer(new InputEventMouseMotion { Position = at, GlobalPosition = at, ButtonMask = down ? default : MouseButtonMask.Left });
+                SendPointer(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at, ButtonMask = down ? MouseButtonMask.Left : default });
+            }
+            async Task DragTo(Vector2 from, Vector2 to)
+            {
+                // The steps start at 1, so the first motion is already one step past from and the last
+                // lands exactly on to. Relative stays a fixed 1/15 of the path, and the Left mask assumes
+                // the button is already down.
+                for (int i = 1; i <= 15; i++)
+                {
+                    Vector2 at = from.Lerp(to, i / 15f);
+                    SendPointer(new InputEventMouseMotion { Position = at, GlobalPosition = at, Relative = (to - from) / 15f, ButtonMask = MouseButtonMask.Left });
+                    await Wait(.03);
+                }
+            }
+            // The container's entry of that name, in whichever layout is showing.
+            ItemEntry Live(string name) => classic != null
+                ? classic.Inventory.ContainerGrid.Items.First(i => i.Name == name)
+                : Descendants<ItemSlot>(container).First(s => s.Item?.Name == name).Item!;
+            Vector2 Screen(ItemEntry item) => classic != null
+                ? SlotCenter(classic.Inventory.ContainerGrid, item)
+                : Descendants<ItemSlot>(container).First(s => s.Item?.Id == item.Id).GetGlobalRect().GetCenter();
             await Shot(dir, "a_container");
             var potion = Live("Live potion");
+            // Looting gives the potion a carried entry of its own, so it is recognised by name.
+            bool Is(ItemEntry n) => n.Name == potion.Name;
             var at = Screen(potion);
             // Press and release are sent separately, so the checks can tell that the press alone
             // loots nothing and only the release moves the potion.

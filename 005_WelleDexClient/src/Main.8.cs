@@ -51,6 +51,56 @@ public partial class Main : Node3D
             await Wait(1.0);
             var pack = classic == null ? Descendants<ItemGrid>(Inventory).Single(g => g.DragSource == "pack") : null;
             var container = classic == null ? Descendants<ItemGrid>(this).Single(g => g.DragSource == "container" && g.IsVisibleInTree()) : null;
+            // grabX and grabY pick a cell inside the item, counted in screen cells from its top-left.
+            // Both layouts add grabY downward.
+            Vector2 Cell(Item item, int grabX = 0, int grabY = 0)
+            {
+                ItemEntry entry = Inventory.Carried.Single(i => i.Id == item.Id);
+                if (classic == null)
+                    return pack.GetGlobalRect().Position +
+                        new Vector2((entry.X + grabX + .5f) * pack.Cell, (entry.Y + grabY + .5f) * pack.Cell);
+                return classic.Inventory.Grid.GetGlobalRect().Position +
+                    new Vector2(
+                        (entry.X + grabX + .5f) * classic.Inventory.Grid.Cell.X,
+                        (classic.Inventory.Grid.Rows - entry.Y % classic.Inventory.Grid.Rows -
+                            entry.H + grabY + .5f) * classic.Inventory.Grid.Cell.Y);
+            }
+            // Aims a quarter cell into the target cell rather than at its centre.
+            Vector2 ContainerCell(int x, int top)
+            {
+                if (classic == null)
+                    return container.GetGlobalRect().Position +
+                        new Vector2((x + .25f) * container.Cell, (top + .25f) * container.Cell);
+                return classic.Inventory.ContainerGrid.GetGlobalRect().Position +
+                    new Vector2(
+                        (x + .25f) * classic.Inventory.ContainerGrid.Cell.X,
+                        (top + .25f) * classic.Inventory.ContainerGrid.Cell.Y);
+            }
+            async Task DragInventoryCell(Item item, Vector2 to, int grabX = 0, int grabY = 0)
+            {
+                Vector2 from = Cell(item, grabX, grabY);
+                // Presses at the item and moves in 10 steps with the button held. The pause lets the
+                // GUI start its drag before the check.
+                Button(from, MouseButton.Left, true);
+                await MovePushed(from, to, true, 10);
+                await Wait(.12);
+                Check("actual drag active", GetViewport().GuiIsDragging());
+            }
+            // Releases the carried item and gives the server's answer time to arrive.
+            async Task DropCarried(Vector2 at)
+            {
+                Button(at, MouseButton.Left, false);
+                await Wait(.4);
+            }
+            // The left press alone, flagged as a double click or not.
+            void Press(Vector2 point, bool doubleClick)
+            {
+                Mouse(new InputEventMouseButton
+                {
+                    Position = point, GlobalPosition = point, ButtonIndex = MouseButton.Left,
+                    Pressed = true, ButtonMask = MouseButtonMask.Left, DoubleClick = doubleClick,
+                });
+            }
 
             if (classic != null)
             {
@@ -161,6 +211,15 @@ public partial class Main : Node3D
                     await Wait(.35);
 
                     int clicked = 0, dropped = 0;
+                    void ClassicTrace(string phase) =>
+                        clickTrace.Add(new {
+                            Variant = variant, Phase = phase, Clicked = clicked,
+                            Dropped = dropped, Dragging = GetViewport().GuiIsDragging(),
+                            ShieldHolder = world.Inventory.Holder(shield)?.Id,
+                            ClubHolder = world.Inventory.Holder(club)?.Id,
+                            Shield = new[] { shield.InvX, shield.InvY },
+                            Club = new[] { club.InvX, club.InvY }
+                        });
                     var controller = classic.Inventory.ContainerGrid;
                     var onClick = controller.Clicked;
                     var onDrop = controller.Dropped;
@@ -230,7 +289,7 @@ public partial class Main : Node3D
             if (classic != null)
             {
                 Check("classic container exposes second page", classic.Inventory.ContainerGrid.PageCount == 2);
-                Click((classic.Inventory.ContainerGrid.GetParent() as GuiPanel)!.Get<GuiButton>("RightButton"));
+                Click((classic.Inventory.ContainerGrid.GetParent() as GuiPanel)!.Get<GuiButton>("RightButton"), MouseButton.Left);
             }
             else
                 for (int i = 0; i < 8; i++) { Button(edge, MouseButton.WheelDown, true); Button(edge, MouseButton.WheelDown, false); }
@@ -278,7 +337,7 @@ public partial class Main : Node3D
                 pc.Gold = 198;
                 _session.Request("inventory", null);
                 await Wait(.2);
-                Click(classic.Inventory.Panel.Get<GuiButton>("GoldButton"));
+                Click(classic.Inventory.Panel.Get<GuiButton>("GoldButton"), MouseButton.Left);
                 await Wait(.1);
                 Check("gold amount starts empty", classic.Split.Visible && classic.Split.Count == 0);
                 // The caret is reset so the screenshot shows it in a fixed position.
@@ -372,6 +431,33 @@ public partial class Main : Node3D
         };
         Directory.CreateDirectory(dir);
         bool done = false;
+        async Task ShotAfter(string name, double after)
+        {
+            await Wait(after);
+            // Yaw and pitch are shifted by 90 degrees before logging.
+            var yaw = Mathf.RadToDeg(_camera.Yaw) + 90;
+            var pitch = 90 + Mathf.RadToDeg(_camera.Pitch);
+            // The double modulo keeps negative yaw in 0..360: -30 becomes 330.
+            GD.Print($"[nwn-camera] {name}: direction {(yaw % 360 + 360) % 360:0.0} pitch {pitch:0.0} distance {_camera.Distance:0.00} " +
+                $"height {_camera.HeightOffset:0.00} target {(_camera.Target as ObjectView)?.ObjectId}");
+            await Shot(dir, name);
+            if (name == "p_custom1_3") done = true;
+        }
+        void OnChat(ChatMessage m)
+        {
+            // Only the first plan entry whose text prefixes the message fires.
+            foreach (var (text, name, steps) in plan)
+                if (m.Text.StartsWith(text, System.StringComparison.Ordinal))
+                {
+                    GD.Print($"[nwn-camera] step \"{m.Text}\"");
+                    // The shots are not awaited, so every delay counts from the chat cue and the
+                    // shots run side by side. The index is added to the name only when there is
+                    // more than one step.
+                    for (var i = 0; i < steps.Length; ++i)
+                        ShotAfter(steps.Length > 1 ? $"{name}_{i}" : name, steps[i]);
+                    return;
+                }
+        }
         _session.ChatReceived += OnChat;
         // This polls for at most 2400 x 0.1 s, about 240 s, and exits with 1 if done was never
         // set.

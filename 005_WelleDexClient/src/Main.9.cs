@@ -72,18 +72,18 @@ public partial class Main : Node3D
             .FirstOrDefault();
         if (door != null)
         {
-            bool open = (door.Flags & WorldFlags.DoorOpen) != 0;
-            _session.Send(new ActionRequestMessage { Action = ActionKind.Default, Target = door.ObjectId }.Write());
+            bool open = (door.Flags & ObjectFlags.Open) != 0;
+            _session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = door.ObjectId }.Write());
             // The door state is read before the request and polled up to 100 × 0.1 s = 10 s until
             // it flips. If it never flips, the shot is still taken and the log shows the unchanged
             // state.
-            for (int i = 0; i < 100 && ((door.Flags & WorldFlags.DoorOpen) != 0) == open; i++)
+            for (int i = 0; i < 100 && ((door.Flags & ObjectFlags.Open) != 0) == open; i++)
             {
                 await Wait(0.1);
             }
             await Wait(1.5);
             await Shot(dir, "05_door");
-            GD.Print($"[nwn] door {door.ObjectId} was {(open ? "open" : "closed")}, now {((door.Flags & WorldFlags.DoorOpen) != 0 ? "open" : "closed")}");
+            GD.Print($"[nwn] door {door.ObjectId} was {(open ? "open" : "closed")}, now {((door.Flags & ObjectFlags.Open) != 0 ? "open" : "closed")}");
         }
         GetTree().Quit(0);
     }
@@ -178,9 +178,31 @@ public partial class Main : Node3D
     {
         Directory.CreateDirectory(dir);
         var marks = new List<string>();
+        void OnChat(ChatMessage chat)
+        {
+            // The list is locked for every read and write. The "BC " prefix is stripped before
+            // storing.
+            if (chat.Text.StartsWith("BC ", System.StringComparison.Ordinal))
+                lock (marks)
+                    marks.Add(chat.Text[3..]);
+        }
+        async Task<bool> WaitFor(string step, double seconds)
+        {
+            // Polls ten times per second, so 5 seconds gives 50 checks. It returns false after
+            // logging when no matching mark arrives.
+            for (int i = 0; i < seconds * 10; ++i)
+            {
+                lock (marks)
+                    if (marks.Any(m => m.StartsWith(step, System.StringComparison.Ordinal)))
+                        return true;
+                await Wait(.1);
+            }
+            GD.PrintErr($"[nwn-combat] no \"BC {step}\" after {seconds} s");
+            return false;
+        }
         // Subscribed before the wait loop, so chat lines that arrive while the area loads are
         // recorded too.
-        _session.ChatReceived += m => marks.Add($"{m.ChatType}:{Client.Display.ChatLine(m)}");
+        _session.ChatReceived += OnChat;
         for (int i = 0; i < 600 && (_session.Area == null || _session.Controlled == null); i++)
         {
             await Wait(0.1);
@@ -246,11 +268,11 @@ public partial class Main : Node3D
         {
             await Wait(3.5);
             await Shot(dir, "07_death_panel");
-            GD.Print($"[nwn-combat] dead: {(_session.Controlled.Flags & WorldFlags.Dead) != 0}");
+            GD.Print($"[nwn-combat] dead: {(_session.Controlled.Flags & ObjectFlags.Dead) != 0}");
             _session.Request("respawn");
             await Wait(2.5);
             await Shot(dir, "08_respawned");
-            GD.Print($"[nwn-combat] dead after respawn: {(_session.Controlled.Flags & WorldFlags.Dead) != 0}");
+            GD.Print($"[nwn-combat] dead after respawn: {(_session.Controlled.Flags & ObjectFlags.Dead) != 0}");
         }
         GetTree().Quit(0);
     }

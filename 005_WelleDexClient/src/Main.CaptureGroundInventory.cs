@@ -30,7 +30,7 @@ public partial class Main
         var passed = false;
         var oldView = InventorySettings.ModernView;
         // Only these two notice names are kept. Later checks compare their counts.
-        void Notice(NotifyMessage n) { if (n.Name is "item-placed" or "item-acquired") notices.Add((n.Name, n.Id)); }
+        void Notice(NotifyMessage n) { if (n.Kind is "item-placed" or "item-acquired") notices.Add((n.Kind, n.Subject)); }
         _session.NotifyReceived += Notice;
         void Check(string name, bool ok)
         {
@@ -57,6 +57,30 @@ public partial class Main
             InventorySettings.ModernView = false;
             await Wait(0.8);
             var grid = classic == null ? Descendants<ItemGrid>(Inventory).First(g => g.DragSource == "pack") : null;
+            async Task WaitUntil(Func<bool> predicate, string label)
+            {
+                // Polls every 0.1 s for at most 150 rounds, about 15 s. The predicate is read once
+                // more for the check, so a late success still passes.
+                for (int i = 0; i < 150 && !predicate(); ++i)
+                    await Wait(.1);
+                Check(label, predicate());
+            }
+            // Returns the screen point at the centre of the item's top cell. The classic grid counts
+            // rows from the bottom, so y is flipped: with Rows 6, y 0 and h 2 the row is 6 - 0 - 2 +
+            // .5 = 4.5 cells down.
+            Vector2 PointForRow(int x, int y, int h = 1)
+            {
+                if (classic == null)
+                    return grid.GetGlobalRect().Position +
+                        new Vector2((x + .5f) * grid.Cell, (y + .5f) * grid.Cell);
+                return classic.Inventory.Grid.GetGlobalRect().Position +
+                    new Vector2(
+                        (x + .5f) * classic.Inventory.Grid.Cell.X,
+                        (classic.Inventory.Grid.Rows - y - h + .5f) *
+                            classic.Inventory.Grid.Cell.Y);
+            }
+            Vector2 PointForObject(Item item)
+                => _camera.UnprojectPosition(_session.Objects[item.Id].GlobalPosition + Godot.Vector3.Up * .1f);
             var terrain = classic != null ? new Vector2(1030, 365) : new Vector2(150, 250);
             // Taken before the drag so the final item position can be compared against it. .Value
             // throws if nothing is picked at that point.
@@ -65,7 +89,7 @@ public partial class Main
             // Single below throws unless the new item appears exactly once.
             _session.Request("inventory", null);
             await Wait(0.5);
-            var entry = Inventory.Carried.Single(i => i.Target == owned.Id);
+            var entry = Inventory.Carried.Single(i => i.Id == owned.Id);
             var skeleton = ((CreatureView)_session.Controlled).Skeleton;
             var rootBone = skeleton.FindBone("rootdummy");
             // This is the standing baseline. The bend checks require the root to be at least 0.25
@@ -77,7 +101,11 @@ public partial class Main
             Button(terrain, MouseButton.Left, false);
             await Wait(0.15);
             // Releasing over terrain must queue a put-down action, not transfer the item at once.
-            Check("world drag keeps selected terrain", pc.Actions.OfType<PutDownItemAction>().Any(a => a.Item == owned));
+            // Positions count as equal within 0.03 units.
+            bool PutsAtDestination(PutDownItemAction a) =>
+                a.Destination is Location location &&
+                    System.Numerics.Vector3.Distance(location.Position, destination) < .03f;
+            Check("world drag keeps selected terrain", pc.Actions.OfType<PutDownItemAction>().Any(PutsAtDestination));
             Check("world drag retains item while approaching", world.Inventory.Owner(owned) == pc);
             await Shot(dir, "a_drop_approach");
             await WaitUntil(() => ((CreatureView)_session.Controlled).Animator?.CaptureAction()?.Clip == "getlow", "drop bend begins after approach");

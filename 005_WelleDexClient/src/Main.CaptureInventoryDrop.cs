@@ -40,6 +40,36 @@ public partial class Main
             : Descendants<GridPageTabs>(Inventory).First().GetGlobalRect().GetCenter();
         var rows = new List<object>();
         var passed = false;
+        int CurrentPage(ClassicItems? classic, ItemGrid? grid) => classic?.Inventory.Grid.Page ?? grid!.Page;
+        // Same flip as the classic grid's rows. Y is taken modulo Rows so items on later pages map
+        // onto the visible page: Rows 6, Y 8, H 1 gives 6 - 2 - 1 + .5 = 3.5.
+        Vector2 PointForEntry(ItemEntry item)
+        {
+            if (classic != null)
+            {
+                ClassicItemGrid grid = classic.Inventory.Grid;
+                return grid.GetGlobalRect().Position +
+                    new Vector2(
+                        (item.X + .5f) * grid.Cell.X,
+                        (grid.Rows - item.Y % grid.Rows - item.H + .5f) *
+                            grid.Cell.Y);
+            }
+            // First throws if no slot shows the item.
+            return Descendants<ItemSlot>(grid).First(s => s.Item?.Id == item.Id)
+                .GetGlobalRect().Position + Vector2.One * grid.Cell / 2;
+        }
+        bool IsCarried(ItemEntry entry) =>
+            (classic?.Data.Carried ?? Inventory.Carried).Any(i => i.Id == entry.Id);
+        async Task Record(string dir, List<object> rows, string name)
+        {
+            RecordVisualAudioNote($"VISUAL|note|{name}");
+            rows.Add(new {
+                Name = name, ItemId = item.Id, Open = IsCarried(item), Page = CurrentPage(classic, grid),
+                Dragging = GetViewport().GuiIsDragging(),
+                ObjectPosition = _session.Objects.TryGetValue(item.Id, out WelleDex.Client.Views.ObjectView view) ? view.Position.ToString() : null
+            });
+            await Shot(dir, name);
+        }
         // There is no catch, so an exception still reaches finally and quits with code 1.
         try
         {

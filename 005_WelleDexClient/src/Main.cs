@@ -17,16 +17,12 @@ using WelleDex.Client.UI.HudParts;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.UI.Nui;
 using WelleDex.Client.Rendering;
-using WelleDex.Client.Rendering.Displaceable;
 using WelleDex.Client.Views;
 using WelleDex.Client.Views.WorldFx;
 using WelleDex.Content;
 using WelleDex.Game;
 using Godot;
 using WelleDex.Net.Nwn;
-using WelleDex.Net.Nwn.Protocol;
-using WelleDex.Net.Nwn.Server;
-using TextureFilterMode = WelleDex.Aurora.Textures.TextureFilterMode;
 using Task = System.Threading.Tasks.Task;
 
 /// The whole client: a <see cref="GameServer"/> simulating in-process plus a
@@ -63,7 +59,11 @@ public partial class Main : Node3D {
     private bool _attached;
     private LocalConfig _cfg;
     private GamePaths _paths;
-    private uint _cameraControlledId;
+    /// <summary>
+    /// This stays uint.MaxValue until a controlled object first appears. It is compared with
+    /// ControlledId to notice changes of control.
+    /// </summary>
+    private uint _cameraControlledId = uint.MaxValue;
     private static bool _returnToMenu;
     private LoadingScreen _loading;
     private CanvasLayer _frontLayer;
@@ -78,7 +78,7 @@ public partial class Main : Node3D {
     /// `--connect <host[:port]|socket>`: one-way join handoffs. Foreign
     /// sockets are JSON lines that wholly replace the module; sockets on this
     /// game's own port are login-shaped, and identical coordinates are seamless.
-    private static readonly Dictionary<string, string> _portalJoin = new();
+    private static Dictionary<string, string>? _portalJoin;
     private UI.PortalPrompt _portal;
 
     /// Godot emits child _Ready before parent _Ready: every panel's
@@ -89,8 +89,12 @@ public partial class Main : Node3D {
     private int _visualInventoryDenials;
     private double _visualAudioStarted;
     private AudioEffectRecord _visualMasterRecording;
-    private int _visualMasterBus;
-    private int _visualMasterEffect;
+    /// <summary>
+    /// -1 means no bus or effect has been chosen yet. Godot bus and effect indices start at 0, so
+    /// -1 never matches a real one.
+    /// </summary>
+    private int _visualMasterBus = -1;
+    private int _visualMasterEffect = -1;
     private readonly Dictionary<string, string> _args = new();
     public override void _Ready() {
         // Only user arguments reach here; Godot's own switches are consumed by the engine before

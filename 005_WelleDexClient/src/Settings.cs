@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using WelleDex.Client.Preferences;
 
 namespace WelleDex.Client;

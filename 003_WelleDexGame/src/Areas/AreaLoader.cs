@@ -35,9 +35,9 @@ public sealed class AreaLoader(World world)
     {
         // The .are is required. A missing .git yields an empty struct, so the area loads with no
         // objects and default properties.
-        GffStruct are = _rm.ReadGff(resref, ResourceType.ARE)
+        GffStruct are = _rm.ReadGff(resref, ResType.Are)
             ?? throw new FileNotFoundException($"Area {resref}.are not found");
-        GffStruct git = _rm.ReadGff(resref, ResourceType.GIT) ?? new GffStruct();
+        GffStruct git = _rm.ReadGff(resref, ResType.Git) ?? new GffStruct();
         return Load(resref, are, git);
     }
 
@@ -93,7 +93,7 @@ public sealed class AreaLoader(World world)
     {
         // A missing .set parses as an empty INI: every tile is still recorded but gets no model or
         // walkmesh, and the height step stays 5.
-        Ini set = Ini.Parse(_rm.Read(area.Tileset, ResourceType.SET) ?? []);
+        Ini set = Ini.Parse(_rm.Read(area.Tileset, ResType.Set) ?? []);
         area.TileHeightStep = set.GetFloat("GENERAL", "Transition", 5f);
 
         List<GffStruct> tiles = area.Are.GetList("Tile_List");
@@ -221,7 +221,7 @@ public sealed class AreaLoader(World world)
         Place(area, p, s);
         string modelName = _rm.TwoDA("placeables").Get(p.Appearance, "ModelName");
         // Placeables with no area or no PWK add no walkmesh.
-        if (area != null && _models.GetWalkmesh(modelName, ResourceType.PWK) is { } plcWm)
+        if (area != null && _models.GetWalkmesh(modelName, ResType.Pwk) is { } plcWm)
         {
             area.Walkmesh.SetPlaceableOwner((int)p.Id);
             AddWalkmesh(area.Walkmesh, plcWm, Placement(position, bearing), onlyWalkmeshNodes: false, (int)p.Id);
@@ -256,7 +256,7 @@ public sealed class AreaLoader(World world)
         // Set after Place so the owner is this door's id.
         d.WalkmeshOwner = (int)d.Id;
         string modelName = DoorModel(d);
-        if (area != null && _models.GetWalkmesh(modelName, ResourceType.DWK) is { } dwk)
+        if (area != null && _models.GetWalkmesh(modelName, ResType.Dwk) is { } dwk)
             AddDoorWalkmesh(area.Walkmesh, d, dwk, Placement(d.Position, d.Facing), this.AddWalkmesh);
 
         return d;
@@ -374,7 +374,7 @@ public sealed class AreaLoader(World world)
 
     void AddCreature(Area area, GffStruct s)
     {
-        Creature c = _world.Creatures.FromTemplate(s, spawning: true);
+        Creature c = _world.Creatures.FromTemplate(s);
         // The GIT position is only a starting point; FindSpot may move the creature elsewhere.
         c.Position = PersonalSpace.FindSpot(_world, area, c, new(s.GetFloat("XPosition"), s.GetFloat("YPosition"), s.GetFloat("ZPosition")));
         c.Facing = MathF.Atan2(s.GetFloat("YOrientation"), s.GetFloat("XOrientation"));

@@ -38,16 +38,16 @@ public sealed class RoomVisibility
 	/// <summary>Whether the tile at <paramref name="b"/> lies in the area and is visible from the tile at <paramref name="a"/>.</summary>
 	public bool AllowsPerception(Area area, Vector3 a, Vector3 b)
 	{
-		int tile = (int)MathF.Floor(b.X / Area.Cell);
-		int tileY = (int)MathF.Floor(b.Y / Area.Cell);
+		int tile = (int)MathF.Floor(b.X / Area.TileSize);
+		int tileY = (int)MathF.Floor(b.Y / Area.TileSize);
 		return tile >= 0 && tileY >= 0 && tile < area.Width && tileY < area.Height && VisibleTiles(area, a)[tileY * area.Width + tile];
 	}
 
 	/// <summary>For each tile, whether it is visible from the tile at this point, through at most <see cref="PortalDepth"/> openings.</summary>
 	public IReadOnlyList<bool> VisibleTiles(Area area, Vector3 point)
 	{
-		int x = (int)MathF.Floor(point.X / Area.Cell);
-		int y = (int)MathF.Floor(point.Y / Area.Cell);
+		int x = (int)MathF.Floor(point.X / Area.TileSize);
+		int y = (int)MathF.Floor(point.Y / Area.TileSize);
 		// Any point outside the grid shares key -1, whose cached mask is all false.
 		int key = x < 0 || y < 0 || x >= area.Width || y >= area.Height ? -1 : y * area.Width + x;
 		if (!_visible.TryGetValue(key, out bool[] result))
@@ -174,9 +174,9 @@ public sealed class RoomVisibility
 				if (nx >= area.Width || ny >= area.Height) continue;
 				int a = y * area.Width + x;
 				int b = ny * area.Width + nx;
-				for (float at = 0.125f; at < Area.Cell; at += 0.25f)
+				for (float at = 0.125f; at < Area.TileSize; at += 0.25f)
 				{
-					Vector3 midpoint = side == 0 ? new Vector3((x + 1) * Area.Cell, y * Area.Cell + at, 0) : new Vector3(x * Area.Cell + at, (y + 1) * Area.Cell, 0);
+					Vector3 midpoint = side == 0 ? new Vector3((x + 1) * Area.TileSize, y * Area.TileSize + at, 0) : new Vector3(x * Area.TileSize + at, (y + 1) * Area.TileSize, 0);
 					Vector3 offset = side == 0 ? new Vector3(0.4f, 0, 0) : new Vector3(0, 0.4f, 0);
 					Vector3 frontA = midpoint - offset;
 					Vector3 frontB = midpoint + offset;

@@ -23,9 +23,9 @@ public sealed class CombatSystem : IWorldSystem
     /// <summary>Per-creature combat state.</summary>
     public sealed class CombatState
     {
-        public uint Target = GameObject.Invalid;
+        public uint Target = GameObject.InvalidId;
         /// <summary>The target the latest strike was swung at; the animation turns to face that.</summary>
-        public uint SwingTarget = GameObject.Invalid;
+        public uint SwingTarget = GameObject.InvalidId;
         /// <summary>The extra half second a player's melee round gets when no counter-attack can land.</summary>
         public float PlayerMeleeExtra;
         /// <summary>The clock an in-round spell cast holds the creature to.</summary>
@@ -48,8 +48,8 @@ public sealed class CombatSystem : IWorldSystem
         public int OpportunitySwings;
         public List<PlannedAttack> Plan = [];
         public AttackOutcome LastAttack;
-        public uint LastAttacker = GameObject.Invalid;
-        public uint LastWeapon = GameObject.Invalid;
+        public uint LastAttacker = GameObject.InvalidId;
+        public uint LastWeapon = GameObject.InvalidId;
         public int LastAttackType;
         public int LastAttackMode;
         /// <summary>
@@ -77,7 +77,7 @@ public sealed class CombatSystem : IWorldSystem
         public HashSet<uint> Threatened = [];
         /// <summary>The provoker an opportunity fell to while the creature had no target; the
         /// next round opens with an attack on it.</summary>
-        public uint OpportunityNextRound = GameObject.Invalid;
+        public uint OpportunityNextRound = GameObject.InvalidId;
         /// <summary>Additional Opportunities provoked while the creature is fighting, with the
         /// time each may swing.</summary>
         public readonly List<(double At, uint Provoker)> ExtraOpportunities = [];
@@ -162,7 +162,7 @@ public sealed class CombatSystem : IWorldSystem
         // already swung. That gives mainHands 3, melee 4 + 1 = 5 and extra 1. M3 is then number 4
         // + 1 = 5, and it counts as extra because 5 > 3. E1 is 5 + 1 = 6 and O1 is 5 + 1 + 1 = 7.
         int number(Func<PlannedAttack, bool> group) => plan.Where(group).ToList().IndexOf(planned) + 1;
-        int mainHands = plan.Count(p => !p.Extra && !p.OffHand && p.OpportunityTarget == GameObject.Invalid);
+        int mainHands = plan.Count(p => !p.Extra && !p.OffHand && p.OpportunityTarget == GameObject.InvalidId);
         int melee = plan.Count(p => !p.Extra && !p.OffHand) + opportunities,
             extra = plan.Count(p => p.Extra && !p.OffHand);
         if (planned.OffHand) return (melee + extra + number(p => p.OffHand), false);
@@ -308,7 +308,7 @@ public sealed class CombatSystem : IWorldSystem
     public CombatState TryState(GameObject o) => _states.GetValueOrDefault(o.Id);
 
     public uint TargetOf(GameObject o)
-        => _states.TryGetValue(o.Id, out var s) && _world.Get(s.Target) != null ? s.Target : GameObject.Invalid;
+        => _states.TryGetValue(o.Id, out var s) && _world.Get(s.Target) != null ? s.Target : GameObject.InvalidId;
 
     public bool IsInCombat(Creature c)
         => _states.TryGetValue(c.Id, out var s) && _world.Get(s.Target) != null;
@@ -398,7 +398,7 @@ public sealed class CombatSystem : IWorldSystem
         if (c.IsPC) _world.Output?.SendMessage(c, "You have run out of ammunition.");
         _world.Output?.Notify("combat-feedback", c, new { Creature = c.Id, Kind = "out-of-ammo" });
         var s = State(c);
-        s.Target = GameObject.Invalid;
+        s.Target = GameObject.InvalidId;
         // Moving NextAttack to the plan's end ends the rest of the round's attacks.
         s.NextAttack = s.Plan.Count;
     }
@@ -521,8 +521,8 @@ public sealed class CombatSystem : IWorldSystem
     {
         if (_states.TryGetValue(attacker.Id, out var s))
         {
-            s.Target = GameObject.Invalid;
-            s.SwingTarget = GameObject.Invalid;
+            s.Target = GameObject.InvalidId;
+            s.SwingTarget = GameObject.InvalidId;
             s.PendingFeat = -1;
             if (s.Approach != null)
             {
@@ -537,11 +537,11 @@ public sealed class CombatSystem : IWorldSystem
     {
         var s = TryState(o);
         // While approaching, no attempted target is reported.
-        if (s?.Approach != null) return GameObject.Invalid;
+        if (s?.Approach != null) return GameObject.InvalidId;
         // A queued attack at the head of the actions wins over the stored target.
         if (o.Actions.Count > 0 && o.Actions[0] is AttackAction stored && _world.Get(stored.Target) != null)
             return stored.Target;
-        return s != null && _world.Get(s.Target) != null ? s.Target : GameObject.Invalid;
+        return s != null && _world.Get(s.Target) != null ? s.Target : GameObject.InvalidId;
     }
 
     public uint SwingTargetOf(GameObject o)
@@ -549,8 +549,8 @@ public sealed class CombatSystem : IWorldSystem
         // The swing target is hidden when it is the current target but the creature does not
         // report it, as when it cannot move and the target is out of reach.
         return TryState(o) is { } s && _world.Get(s.SwingTarget) != null
-            && !(o is Creature c && s.SwingTarget == s.Target && ReportedTarget(c) == GameObject.Invalid)
-                ? s.SwingTarget : GameObject.Invalid;
+            && !(o is Creature c && s.SwingTarget == s.Target && ReportedTarget(c) == GameObject.InvalidId)
+                ? s.SwingTarget : GameObject.InvalidId;
     }
 
     private void StartRound(Creature c, CombatState s)
@@ -571,7 +571,7 @@ public sealed class CombatSystem : IWorldSystem
         if (_world.Get(s.OpportunityNextRound) is Creature provoker && provoker.Area == c.Area && !provoker.IsDead)
             s.Plan.Insert(0, new PlannedAttack { Weapon = Creature?.Weapons(c).Primary, OpportunityTarget = provoker.Id });
         // Cleared even when the provoker is gone, so a stale provoker never opens a later round.
-        s.OpportunityNextRound = GameObject.Invalid;
+        s.OpportunityNextRound = GameObject.InvalidId;
         s.NextAttack = 0;
         s.OpportunitySwings = 0;
         s.StepsPlanned = false;
@@ -721,8 +721,8 @@ public sealed class CombatSystem : IWorldSystem
             }
             if (c.IsDead)
             {
-                s.Target = GameObject.Invalid;
-                s.SwingTarget = GameObject.Invalid;
+                s.Target = GameObject.InvalidId;
+                s.SwingTarget = GameObject.InvalidId;
                 if (c.InCombat) LeaveCombat(c);
                 continue;
             }
@@ -730,11 +730,11 @@ public sealed class CombatSystem : IWorldSystem
             if (target == null || target.Area != c.Area || target.IsDestroyed || HitPoints.IsDead(target))
             {
                 if (s.Approach != null) { s.Approach.Cancel(_world, c); s.Approach = null; }
-                s.Target = GameObject.Invalid;
+                s.Target = GameObject.InvalidId;
                 // A target that only left the area keeps the swing target; one that is gone or
                 // dead clears it.
                 if (target == null || target.IsDestroyed || HitPoints.IsDead(target))
-                    s.SwingTarget = GameObject.Invalid;
+                    s.SwingTarget = GameObject.InvalidId;
                 // The creature leaves combat only once both eight seconds without hostility and
                 // any scripted hostility have passed.
                 if (c.InCombat && now - s.LastHostile >= ScriptHostilitySeconds && now >= s.ScriptHostilityUntil)
@@ -933,14 +933,14 @@ public sealed class CombatSystem : IWorldSystem
     {
         var s = State(c);
         var target = _world.Get(s.Target);
-        if (target == null) return GameObject.Invalid;
+        if (target == null) return GameObject.InvalidId;
         // A creature that cannot move reports its target only while it is within reach.
         if (CreatureRules.MovementSpeedFactor(_world, c) > 0f)
             return s.Target;
         var weapon = Creature?.Weapons(c).Primary;
         bool ranged = weapon != null && Creature?.Stats(weapon).Ranged == true;
         return Distance2(c, target) <= (ranged ? RangedReachOf(weapon) : MeleeReach(c, target))
-            ? s.Target : GameObject.Invalid;
+            ? s.Target : GameObject.InvalidId;
     }
 
     private void EndRound(Creature c) => _world.RunEvent(c, "ScriptEndRound", new EventContext());
@@ -974,7 +974,7 @@ public sealed class CombatSystem : IWorldSystem
             if (planned.OffHand && weapon == null) return;
         }
         // A held Opportunity strikes its provoker only while it is still within reach.
-        if (planned.OpportunityTarget != GameObject.Invalid)
+        if (planned.OpportunityTarget != GameObject.InvalidId)
         {
             // A provoker out of reach forfeits the Opportunity, but the planned slot is still
             // spent.
@@ -988,7 +988,7 @@ public sealed class CombatSystem : IWorldSystem
         // Attack numbers are only worked out when an attack event handler is registered.
         if (DamagePlugin.HasAttackEvent(_world, c.Id))
             (attack.AttackNumber, attack.ExtraAttack) = AttackNumber(s.Plan, planned, s.OpportunitySwings);
-        if (planned.OpportunityTarget != GameObject.Invalid) attack.Kind = AttackKind.Opportunity;
+        if (planned.OpportunityTarget != GameObject.InvalidId) attack.Kind = AttackKind.Opportunity;
         // A pending feat rides only on a main-hand attack and is used up there.
         if (s.PendingFeat >= 0 && !planned.OffHand)
         {
@@ -1216,7 +1216,7 @@ public sealed class CombatSystem : IWorldSystem
             provokerState.AttacksOfOpportunity++;
             // A creature without a target opens its next round on the provoker, with an attack
             // queued unless one is already first.
-            if (TargetOf(c) == GameObject.Invalid)
+            if (TargetOf(c) == GameObject.InvalidId)
             {
                 provokerState.OpportunityNextRound = provoker.Id;
                 if (c.Actions.Count == 0 || c.Actions[0] is not AttackAction)
@@ -1264,7 +1264,7 @@ public sealed class CombatSystem : IWorldSystem
             if (other is not Creature c || c == shooter || c.IsDead || c.Plot || !c.InCombat
                 || !CanAttack(c)) continue;
             // A non-player shooter provokes only creatures without a target of their own.
-            if (!shooter.IsPC && TargetOf(c) != GameObject.Invalid) continue;
+            if (!shooter.IsPC && TargetOf(c) != GameObject.InvalidId) continue;
             if (Creature is { } rules && rules.Weapons(c).Primary is { } wielded && rules.Stats(wielded).Ranged)
                 continue;
             // The creature must have seen the shooter before and see it now.
@@ -1323,7 +1323,7 @@ public sealed class CombatSystem : IWorldSystem
         var attack = Rules.Context(c, target, rules.Weapons(c).Primary, false, Dice);
         attack.Kind = AttackKind.Opportunity;
         // Read before resolving, because the attack may change the creature's target or actions.
-        bool direct = TargetOf(c) == GameObject.Invalid && (c.Actions.Count == 0 || c.Actions[0] is not AttackAction);
+        bool direct = TargetOf(c) == GameObject.InvalidId && (c.Actions.Count == 0 || c.Actions[0] is not AttackAction);
         // Resolved at once, with no impact delay.
         var outcome = Resolve(attack, impactDelay: 0);
         if (direct && !c.IsDead && !target.IsDead && !HitPoints.IsDead(target))
@@ -1510,7 +1510,7 @@ public sealed class CombatSystem : IWorldSystem
 
         double now = _world.Time;
         attackerState.LastAttack = o;
-        attackerState.LastWeapon = a.Weapon?.Id ?? GameObject.Invalid;
+        attackerState.LastWeapon = a.Weapon?.Id ?? GameObject.InvalidId;
         attackerState.LastAttackType = a.SpecialAttack != 0 ? a.SpecialAttack : ModeAttackType(attacker);
         attackerState.LastAttackMode = CombatMode(attacker);
         attackerState.LastHostile = now;
@@ -1638,7 +1638,7 @@ public sealed class CombatSystem : IWorldSystem
         o.Feedback.Add(CoupDeGraceText);
         double now = _world.Time;
         attackerState.LastAttack = o;
-        attackerState.LastWeapon = a.Weapon?.Id ?? GameObject.Invalid;
+        attackerState.LastWeapon = a.Weapon?.Id ?? GameObject.InvalidId;
         attackerState.LastAttackType = a.SpecialAttack != 0 ? a.SpecialAttack : ModeAttackType(attacker);
         attackerState.LastAttackMode = CombatMode(attacker);
         attackerState.LastHostile = now;
@@ -2053,7 +2053,7 @@ public sealed class CombatSystem : IWorldSystem
                 Killed = o.Killed,
                 CoupDeGrace = o.CoupDeGrace,
                 OffHand = a.OffHand,
-                Weapon = a.Weapon?.Id ?? GameObject.Invalid,
+                Weapon = a.Weapon?.Id ?? GameObject.InvalidId,
                 Kind = a.Kind.ToString().ToLowerInvariant(),
                 SpecialAttack = a.SpecialAttack,
                 Swing = o.Swing,
@@ -2126,7 +2126,7 @@ public sealed class CombatSystem : IWorldSystem
         return attack.Flanked;
     }
 
-    public bool IsFlatFooted(Creature c) => TargetOf(c) == GameObject.Invalid;
+    public bool IsFlatFooted(Creature c) => TargetOf(c) == GameObject.InvalidId;
 
     /// <summary>A cleave after a kill made outside an attack.</summary>
     public bool QueueCleave(Creature attacker, GameObject killed)

@@ -152,7 +152,7 @@ public sealed class CreatureCombatRules : ICombatRules
     /// What a creature carries as weapons: the main hand, the off hand (a double weapon counts
     /// for both) and, with nothing in hand, its creature weapons.
     /// </summary>
-    public (Item? Main, Item? Off, List<Item> Rest) Weapons(Creature c)
+    public (Item? Primary, Item? Off, List<Item> Others) Weapons(Creature c)
     {
         var hand = c.Equipment.GetValueOrDefault((int)EquipSlot.RightHand);
         var off = c.Equipment.GetValueOrDefault((int)EquipSlot.LeftHand);
@@ -169,7 +169,7 @@ public sealed class CreatureCombatRules : ICombatRules
         var rest = new List<Item>();
         // Creature weapons are used only when no hand weapon is found.
         if (main == null)
-            foreach (int i in new[] { (int)EquipSlot.CreatureWeaponRight, (int)EquipSlot.CreatureWeaponLeft, (int)EquipSlot.CreatureWeaponBite })
+            foreach (int i in new[] { (int)EquipSlot.CreatureRight, (int)EquipSlot.CreatureLeft, (int)EquipSlot.CreatureBite })
                 if (c.Equipment.TryGetValue(i, out var w)) rest.Add(w);
         return (main, offHand, rest);
     }
@@ -667,7 +667,7 @@ public sealed class CreatureCombatRules : ICombatRules
         {
             if (t.Race == 14 && Has(c, 231) ||
                 t.Race == 12 && Has(c, 232) ||
-                t.Race == 15 && Has(c, (int)FeatId.ChoppingVersusHalfOrc))
+                t.Race == 15 && Has(c, CombatK.FeatBattleTrainingReptilians))
                 bonus += RI("OFFENSIVE_TRAINING_MODIFIER", 1);
             if (Has(c, 855) && FavoredEnemy(c, t))
                 bonus += RI("EPIC_BANE_OF_ENEMIES_ATTACK_BONUS", 2);
@@ -756,7 +756,7 @@ public sealed class CreatureCombatRules : ICombatRules
             if (a.Ranged && t.MoveDirection != Vector3.Zero)
                 bonus -= Math.Abs(RI("MOVING_TARGET_PENALTY", 2));
         }
-        if (a.Kind == AttackKind.Opportunity && Has(c, (int)FeatId.Opportunist))
+        if (a.Kind == AttackKind.Opportunity && Has(c, CombatK.FeatOpportunist))
             bonus += RI("OPPORTUNIST_TO_HIT_MODIFIER", 4);
         return bonus;
     }
@@ -781,7 +781,7 @@ public sealed class CreatureCombatRules : ICombatRules
                     : RI("DISARM_TO_HIT_MODIFIER", -6);
                 if (a.Target is Creature t)
                 {
-                    var m = Weapons(t).Main;
+                    var m = Weapons(t).Primary;
                     // Each size step of difference is worth the size modifier. For example, sizes
                     // 3 against 2 give +4.
                     if (m != null) modifier += (Stats(a.Weapon).Size - Stats(m).Size) * RI("DISARM_WEAPON_SIZE_MODIFIER", 4);
@@ -807,8 +807,8 @@ public sealed class CreatureCombatRules : ICombatRules
     public bool SmiteApplies(AttackContext a)
     {
         if (a.Target is not Creature t) return false;
-        return a.SpecialFeat == (int)FeatId.SmiteEvil && WelleDex.Game.Rules.CreatureRules.GoodEvil(t.GoodEvil) == GoodEvilScale.Evil ||
-            a.SpecialFeat == (int)FeatId.SmiteGood && WelleDex.Game.Rules.CreatureRules.GoodEvil(t.GoodEvil) == GoodEvilScale.Good;
+        return a.SpecialFeat == CombatK.FeatSmiteEvil && WelleDex.Game.Rules.CreatureRules.GoodEvil(t.GoodEvil) == GoodEvilScale.Evil ||
+            a.SpecialFeat == CombatK.FeatSmiteGood && WelleDex.Game.Rules.CreatureRules.GoodEvil(t.GoodEvil) == GoodEvilScale.Good;
     }
 
     // ----- EffectAttackModifier --------------------------------------------
@@ -915,7 +915,7 @@ public sealed class CreatureCombatRules : ICombatRules
         int total = parts.Total;
         if (InMode(t, 9) && Has(t, 390)) total += RI("IMPROVED_EXPERTISE_AC_BONUS", 10);
         else if (InMode(t, 8) && Has(t, 389)) total += RI("EXPERTISE_AC_BONUS", 5);
-        if (a.Attacker.Race == 18 && Has(t, (int)FeatId.DefensiveTrainingVersusRakshasa))
+        if (a.Attacker.Race == 18 && Has(t, CombatK.FeatBattleTrainingGiants))
             total += RI("DEFENSIVE_TRAINING_MODIFIER", 4);
         return total;
     }
@@ -1333,7 +1333,7 @@ public sealed class CreatureCombatRules : ICombatRules
     {
         if (!SmiteApplies(a)) return 0;
         var c = a.Attacker;
-        int level = Math.Max(1, CreatureRules.ClassLevel(c, a.SpecialFeat == (int)FeatId.SmiteEvil ? 6 : 31));
+        int level = Math.Max(1, CreatureRules.ClassLevel(c, a.SpecialFeat == CombatK.FeatSmiteEvil ? 6 : 31));
         // The highest great smiting feat held sets the multiplier, which defaults to (feat - 824 +
         // 2). Feat 824 gives x2 and 833 gives x11. The class level is clamped to at least 1.
         for (int feat = 833; feat >= 824; feat--)

@@ -13,7 +13,7 @@ public interface ICombatRules
     int AttackBonus(AttackContext a);
     int ArmorClass(AttackContext a);
     int Concealment(AttackContext a);
-    (int, int) Critical(AttackContext a);
+    (int Threat, int Multiplier) Critical(AttackContext a);
     bool IsCriticalImmune(AttackContext a);
     DamageRoll Damage(AttackContext a, bool critical);
 }

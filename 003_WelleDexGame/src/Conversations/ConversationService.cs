@@ -8,7 +8,6 @@ using WelleDex.Game.Players;
 using WelleDex.Game.Requests;
 using WelleDex.Game.Society;
 using WelleDex.Aurora.Formats;
-using WelleDex.Aurora.Types;
 
 namespace WelleDex.Game.Conversations;
 
@@ -508,7 +507,7 @@ public sealed class ConversationService : IWorldSystem
     private Dialog? Load(string resref)
     {
         if (_dialogs.TryGetValue(resref, out var cached)) return cached;
-        var gff = _world.Resources.ReadGff(resref, ResourceTypes.Dlg);
+        var gff = _world.Resources.ReadGff(resref, ResType.Dlg);
         var dlg = gff == null ? null : Dialog.Load(gff);
         // Failed loads are cached too, so a missing resref is not read again. Lookups ignore case.
         _dialogs[resref] = dlg;

@@ -28,7 +28,7 @@ public sealed class ConversationSession
     /// item - a session override, never the file.
     public readonly Dictionary<(int Node, int Radio), string> TextOverrides = [];
     /// State the node scripts share.
-    public (int Mode, int Radio, int Liveness) Node = (-1, -1, 0);
+    public (int type, int idx, int Position) Node = (-1, -1, 0);
     public bool InReply;              // the homed turn runs a player reply (dialog_end transition)
     public bool InEntryAction;       // inside a node's EntryAction
     public bool CloseWhenShown;       // dlg CloseWhenShown: close once the line is up

@@ -37,7 +37,7 @@ namespace WelleDex.Game.Conversations
             // one; otherwise a plain conversation starts.
             if (Talk && target is (Door or Placeable))
             {
-                if (!talking.RunObjectDialog(target, who)) talking.Start(target, who);
+                if (!talking.RunObjectDialog(target, who)) talking.Start(target, who, "");
                 return ActionStatus.Done;
             }
 

@@ -37,7 +37,7 @@ public sealed class ContentServer
         {
             string? package = ModuleClientResources.Package(world.Resources,
                 Path.Combine(world.System<WelleDex.Game.Persistence.PersistenceSystem>().UserRoot, "cache", "content"));
-            if (package != null) Add(files, WelleDex.Net.ContentKind.ClientResources, "module_resources", package);
+            if (package != null) Add(files, WelleDex.Net.ContentKind.ModuleResources, "module_resources", package);
         }
         catch (Exception ex) { Console.WriteLine("[server] module presentation package not served: " + ex.Message); }
         Files = files;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Numerics;
-using WelleDex.Game.Actions;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Inventory;
 using WelleDex.Game.Nwnx;
@@ -249,7 +248,7 @@ public static class DMActions
         if (dm == null || !w.Inventory.HasInventory(target) || resref.Length == 0) return null;
         var data = new Dictionary<string, string> { ["TARGET"] = DungeonMasterSystem.Hex(target.Id), ["RESREF"] = resref };
         if (DM(w).Before(dm, "GIVE_ITEM", data)) return null;
-        Item item = w.Inventory.CreateOn(resref, target);
+        Item item = w.Inventory.CreateOn(resref, target, 1, "");
         if (item != null) data["ITEM"] = DungeonMasterSystem.Hex(item.Id);
         DM(w).After(dm, "GIVE_ITEM", data);
         return item;

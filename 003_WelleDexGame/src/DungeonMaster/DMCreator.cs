@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Numerics;
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Scripting.Functions;
@@ -112,7 +113,7 @@ public static class DMCreator
 
     private static Trigger Trigger(World w, string resref, Area area, Vector3 pos)
     {
-        GffStruct template = w.Resources.ReadGff(resref, ResourceType.Utt);
+        GffStruct template = w.Resources.ReadGff(resref, ResType.Utt);
         if (template == null) return null;
         var t = new Trigger
         {
@@ -136,7 +137,7 @@ public static class DMCreator
     /// <summary>Places a sound object built from its template.</summary>
     private static Sound Sound(World w, string resref, Area area, Vector3 pos)
     {
-        GffStruct template = w.Resources.ReadGff(resref, ResourceType.Uts);
+        GffStruct template = w.Resources.ReadGff(resref, ResType.Uts);
         if (template == null) return null;
         var s = new Sound
         {

@@ -166,7 +166,7 @@ public sealed partial class DungeonMasterSystem
     public void MessageDMs(string text)
     {
         // The message is serialized once and the same bytes go to every DM.
-        var msg = new ChatMessage { Channel = ChatChannel.DMTalk, Text = text }.Write();
+        var msg = new ChatMessage { Channel = ChatChannel.Dm, Text = text }.Write();
         foreach (var s in DMSessions) s.Send(msg, reliable: true);
     }
     #endregion

@@ -1,4 +1,6 @@
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
+using OT = WelleDex.Game.Objects.ObjectType;
 
 namespace WelleDex.Game.DungeonMaster;
 
@@ -34,14 +36,14 @@ public sealed class Palettes
 {
     public static readonly PaletteKind[] Kinds =
     {
-        new("creature",  "creaturepal",  OT.Creature,  ResType.UTC, "Creatures"),
-        new("item",      "itempal",      OT.Item,      ResType.UTI, "Items"),
-        new("placeable", "placeablepal", OT.Placeable, ResType.UTP, "Placeables"),
-        new("encounter", "encounterpal", OT.Encounter, ResType.UTE, "Encounters"),
-        new("waypoint",  "waypointpal",  OT.Waypoint,  ResType.UTW, "Waypoints"),
-        new("trigger",   "triggerpal",   OT.Trigger,   ResType.UTT, "Triggers"),
-        new("sound",     "soundpal",     16384,        ResType.UTS, "Sounds"),
-        new("store",     "storepal",     OT.Store,     ResType.UTM, "Stores"),
+        new("creature",  "creaturepal",  (int)OT.Creature,  ResType.Utc, "Creatures"),
+        new("item",      "itempal",      (int)OT.Item,      ResType.Uti, "Items"),
+        new("placeable", "placeablepal", (int)OT.Placeable, ResType.Utp, "Placeables"),
+        new("encounter", "encounterpal", (int)OT.Encounter, ResType.Ute, "Encounters"),
+        new("waypoint",  "waypointpal",  (int)OT.Waypoint,  ResType.Utw, "Waypoints"),
+        new("trigger",   "triggerpal",   (int)OT.Trigger,   ResType.Utt, "Triggers"),
+        new("sound",     "soundpal",     16384,        ResType.Uts, "Sounds"),
+        new("store",     "storepal",     (int)OT.Store,     ResType.Utm, "Stores"),
     };
 
     public static PaletteKind? Kind(string key) => Kinds.FirstOrDefault(k => k.Key.Equals(key, StringComparison.OrdinalIgnoreCase));

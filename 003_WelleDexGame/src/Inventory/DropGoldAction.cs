@@ -64,17 +64,17 @@ public sealed class DropGoldAction : GameAction, IGroundReach
             }
 
             _approach?.Cancel(world, creature);
-            var at = new Vector2(target.Position.X - creature.Position.X,
+            var facing = new Vector2(target.Position.X - creature.Position.X,
                                  target.Position.Y - creature.Position.Y);
             // Facing changes only when more than 0.001 units separate the two points, since Atan2
             // of a zero vector gives no direction.
-            if (at.LengthSquared() > 1e-6f) { creature.Facing = MathF.Atan2(at.Y, at.X); }
+            if (facing.LengthSquared() > 1e-6f) { creature.Facing = MathF.Atan2(facing.Y, facing.X); }
             world.MarkChanged(creature);
             _inRange = true;
         }
 
         // Called on every step; the notice itself decides whether anything is sent.
-        _notice.Update(world, creature, NwnxBuiltins.Invalid, Duration - _elapsed);
+        _notice.Update(world, creature, GameObject.InvalidId, Duration - _elapsed);
         // The add happens before the compare. With dt 0.5, the first two steps wait and the third
         // finishes.
         if ((_elapsed += dt) < Duration)

@@ -64,12 +64,12 @@ public sealed class EncumbranceSystem : IWorldSystem
         // sends the Encumbered line.
         if (state == 1 || before == 0)
         {
-            _world.Output?.SendFeedback(c, table.TlkString(EncumberedLine), ColorCategory.System, SubColor.System);
+            _world.Output?.SendFeedback(c, table.TlkString(EncumberedLine), FeedbackKind.Message);
         }
 
         if (state == 2)
         {
-            _world.Output?.SendFeedback(c, table.TlkString(OverloadedLine), ColorCategory.System, SubColor.Warning);
+            _world.Output?.SendFeedback(c, table.TlkString(OverloadedLine), FeedbackKind.Message);
         }
     }
 

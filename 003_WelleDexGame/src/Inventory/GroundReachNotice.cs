@@ -44,7 +44,7 @@ public sealed class GroundReachNotice
         _sent = false;
         world.Output?.Notify("object-use",
             creature,
-            new { Target = NwnxBuiltins.Invalid, Animation = "getlow", Duration = 0f, Chained = false, Cancelled = true });
+            new { Target = GameObject.InvalidId, Animation = "getlow", Duration = 0f, Chained = false, Cancelled = true });
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using WelleDex.Game.Nwnx.Plugins;
 using WelleDex.Game.Objects;
-using WelleDex.Game.Scheduling;
 
 namespace WelleDex.Game.Nwnx;
 

@@ -1,4 +1,5 @@
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
 using WelleDex.Game.Persistence;
 using WelleDex.Game.Rules;
 
@@ -110,7 +111,7 @@ public sealed class CreatureFactory
 
     public Creature FromBlueprint(string resref)
     {
-        var s = _world.Resources.ReadGff(resref, ResType.UTC);
+        var s = _world.Resources.ReadGff(resref, ResType.Utc);
         if (s == null) return null;
         // Only blueprints get starting equipment validated.
         var c = FromTemplate(s, true);

@@ -69,7 +69,7 @@ public sealed class ItemFactory
     /// <summary>Instantiate a UTI blueprint by resref (UTC Equip_ItemList entries and placed items).</summary>
     public Item? FromBlueprint(string resref)
     {
-        GffStruct? s = _world.Resources.ReadGff(resref, ResourceType.UTI);
+        GffStruct? s = _world.Resources.ReadGff(resref, ResType.Uti);
         if (s == null) return null;
         Item it = FromTemplate(s);
         // A blueprint whose "TemplateResRef" is empty takes the resref it was loaded under.

@@ -61,7 +61,7 @@ public static class Portraits
         ResMan res = world.Resources;
         // A texture at any one of the four size suffixes, in TGA or DDS, is enough.
         foreach (string t in new[] { "m", "l", "h", "s" })
-            if (res.Contains(baseRef + t, ResourceType.TGA) || res.Contains(baseRef + t, ResourceType.DDS)) return true;
+            if (res.Contains(baseRef + t, ResType.Tga) || res.Contains(baseRef + t, ResType.Dds)) return true;
         return false;
     }
 }

@@ -2,7 +2,6 @@ using System.Numerics;
 using WelleDex.Aurora.Formats;
 using WelleDex.Aurora.Resources;
 using WelleDex.Game.Inventory;
-using WelleDex.Game.Pathfinding;
 using WelleDex.Game.Scripting;
 
 namespace WelleDex.Game.Objects;

@@ -16,9 +16,9 @@ public static class GffJson
     private static readonly Dictionary<GffType, string> Names = new()
     {
         [GffType.Byte] = "byte", [GffType.Char] = "char", [GffType.Word] = "word", [GffType.Short] = "short",
-        [GffType.Dword] = "dword", [GffType.Int] = "int", [GffType.Dword64] = "dword64", [GffType.Int64] = "int64",
-        [GffType.Float] = "float", [GffType.Double] = "double", [GffType.CExoString] = "cexostring",
-        [GffType.ResRef] = "resref", [GffType.CExoLocString] = "cexolocstring", [GffType.Void] = "void",
+        [GffType.DWord] = "dword", [GffType.Int] = "int", [GffType.DWord64] = "dword64", [GffType.Int64] = "int64",
+        [GffType.Float] = "float", [GffType.Double] = "double", [GffType.ExoString] = "cexostring",
+        [GffType.ResRef] = "resref", [GffType.LocString] = "cexolocstring", [GffType.Void] = "void",
         [GffType.Struct] = "struct", [GffType.List] = "list", [GffType.Orientation] = "orientation",
         [GffType.Vector] = "vector",
     };
@@ -71,14 +71,14 @@ public static class GffJson
     /// </summary>
     private static JsonNode? Value(GffField f) => f.Type switch
     {
-        GffType.Byte or GffType.Char or GffType.Word or GffType.Short or GffType.Dword or GffType.Int =>
+        GffType.Byte or GffType.Char or GffType.Word or GffType.Short or GffType.DWord or GffType.Int =>
             JsonValue.Create(Convert.ToInt64(f.Value, CultureInfo.InvariantCulture)),
-        GffType.Dword64 => JsonValue.Create(Convert.ToUInt64(f.Value, CultureInfo.InvariantCulture)),
+        GffType.DWord64 => JsonValue.Create(Convert.ToUInt64(f.Value, CultureInfo.InvariantCulture)),
         GffType.Int64 => JsonValue.Create(Convert.ToInt64(f.Value, CultureInfo.InvariantCulture)),
         GffType.Float => JsonValue.Create((double)Convert.ToSingle(f.Value, CultureInfo.InvariantCulture)),
         GffType.Double => JsonValue.Create(Convert.ToDouble(f.Value, CultureInfo.InvariantCulture)),
-        GffType.CExoString or GffType.ResRef => JsonValue.Create(f.Value as string ?? ""),
-        GffType.CExoLocString => Loc(f.Value as LocString ?? new LocString()),
+        GffType.ExoString or GffType.ResRef => JsonValue.Create(f.Value as string ?? ""),
+        GffType.LocString => Loc(f.Value as LocString ?? new LocString()),
         GffType.Struct => StructToJson(f.Value as GffStruct ?? new GffStruct(0)),
         GffType.List => new JsonArray((f.Value as List<GffStruct> ?? []).Select(x => (JsonNode?)StructToJson(x)).ToArray()),
         GffType.Vector => f.Value is Vector3 v ? new JsonArray(v.X, v.Y, v.Z) : null,
@@ -139,14 +139,14 @@ public static class GffJson
                 GffType.Char => (sbyte)Num(f["value"]),
                 GffType.Word => (ushort)Num(f["value"]),
                 GffType.Short => (short)Num(f["value"]),
-                GffType.Dword => (uint)Num(f["value"]),
+                GffType.DWord => (uint)Num(f["value"]),
                 GffType.Int => (int)Num(f["value"]),
-                GffType.Dword64 => (ulong)Num(f["value"]),
+                GffType.DWord64 => (ulong)Num(f["value"]),
                 GffType.Int64 => Num(f["value"]),
                 GffType.Float => (float)Real(f["value"]),
                 GffType.Double => Real(f["value"]),
-                GffType.CExoString or GffType.ResRef => Str(f["value"]),
-                GffType.CExoLocString => LocFromJson(f["value"]),
+                GffType.ExoString or GffType.ResRef => Str(f["value"]),
+                GffType.LocString => LocFromJson(f["value"]),
                 GffType.Void => Convert.FromBase64String(f["value64"] is not null ? Str(f["value64"]) : Str(f["value"])),
                 GffType.Struct => StructFromJson(f["value"]!, f["__struct_id"]),
                 GffType.List => (f["value"] as JsonArray ?? []).Select(x => StructFromJson(x!)).ToList(),

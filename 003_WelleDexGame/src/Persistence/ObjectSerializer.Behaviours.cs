@@ -264,7 +264,7 @@ public static partial class ObjectSerializer
         // plain-string LocString.
         if (f.Value is LocString known) { if (known.FirstString != value) f.Value = new LocString(value); return; }
         // Only non-string field types are changed to the requested type.
-        if (f.Type is not (GffType.CExoString or GffType.CResRef))
+        if (f.Type is not (GffType.ExoString or GffType.ResRef))
             f.Type = type;
         f.Value = value;
     }
@@ -302,7 +302,7 @@ public static partial class ObjectSerializer
 
     private static void Scripts(GffStruct s, GameObject o)
     {
-        foreach ((string label, string value) in o.Scripts) Str(s, label, GffType.CResRef, value);
+        foreach ((string label, string value) in o.Scripts) Str(s, label, GffType.ResRef, value);
     }
 
     /// <summary>A copy of a template as an instance's root struct, without its object id.</summary>
@@ -340,8 +340,8 @@ public static partial class ObjectSerializer
         // The template's own values are read from d.Template below; s is the editable copy.
         GffStruct s = FromTemplate(d.Template);
         GffStruct t = d.Template;
-        Str(s, "Tag", GffType.CExoString, d.Tag);
-        Str(s, "TemplateResRef", GffType.CResRef, d.ResRef);
+        Str(s, "Tag", GffType.ExoString, d.Tag);
+        Str(s, "TemplateResRef", GffType.ResRef, d.ResRef);
         if (!SameLoc(d.Name, t.GetLocString("LocName"))) s.SetLocString("LocName", d.Name.Clone());
         if (d.Description != t.GetLocString("Description").FirstString) s.SetLocString("Description", new LocString(d.Description));
         Sync(s, "Appearance", GffType.DWord, d.Appearance, 0);
@@ -352,14 +352,14 @@ public static partial class ObjectSerializer
         Sync(s, "Lockable", GffType.Byte, d.Lock.Lockable ? 1 : 0, 0);
         Sync(s, "AutoRemoveKey", GffType.Byte, d.Lock.AutoRemoveKey ? 1 : 0, 0);
         Sync(s, "KeyRequired", GffType.Byte, d.KeyRequired, 0);
-        Str(s, "KeyName", GffType.CExoString, d.KeyName);
+        Str(s, "KeyName", GffType.ExoString, d.KeyName);
         Sync(s, "OpenLockDC", GffType.Byte, d.OpenLockDC, 0);
         Sync(s, "CloseLockDC", GffType.Byte, d.CloseLockDC, 0);
         Sync(s, "Hardness", GffType.Byte, d.Hardness, 0);
         Sync(s, "HP", GffType.Short, d.HitPoints, 0);
         Sync(s, "CurrentHP", GffType.Short, d.CurrentHitPoints, 0);
         Sync(s, "Plot", GffType.Byte, d.Plot ? 1 : 0, 0);
-        Str(s, "LinkedTo", GffType.CExoString, d.LinkedTo);
+        Str(s, "LinkedTo", GffType.ExoString, d.LinkedTo);
         if (d.LinkedToFlags != 0 || s.Has("LinkedToFlags")) Sync(s, "LinkedToFlags", GffType.Byte, d.LinkedToFlags, 0);
         WriteTrap(s, d, flag: true); // doors always carry the flag
         Scripts(s, d);
@@ -472,7 +472,7 @@ public static partial class ObjectSerializer
         GffStruct s = FromTemplate(snd.Template);
         // Sounds are written without TemplateResRef and without orientation.
         s.Remove("TemplateResRef");
-        Str(s, "Tag", GffType.CExoString, snd.Tag);
+        Str(s, "Tag", GffType.ExoString, snd.Tag);
         Sync(s, "Active", GffType.Byte, snd.Active ? 1 : 0, 0);
         Sync(s, "Continuous", GffType.Byte, snd.Continuous ? 1 : 0, 0);
         Sync(s, "Looping", GffType.Byte, snd.Looping ? 1 : 0, 0);
@@ -496,7 +496,7 @@ public static partial class ObjectSerializer
         // TemplateResRef is dropped from encounter instances as well.
         s.Remove("TemplateResRef");
         EncounterState m = e.State;
-        Str(s, "Tag", GffType.CExoString, e.Tag);
+        Str(s, "Tag", GffType.ExoString, e.Tag);
         if (!SameLoc(e.Name, e.Template.GetLocString("LocalizedName"))) s.SetLocString("LocalizedName", e.Name.Clone());
         Sync(s, "Active", GffType.Byte, e.Active ? 1 : 0, 0);
         Sync(s, "DifficultyIndex", GffType.Int, m.DifficultyIndex, 2);

@@ -28,8 +28,8 @@ public static partial class ObjectSerializer
         s.StructType = structType;
         s.Remove("EquippedRes");
         s.Remove("InventoryRes");
-        Str(s, "Tag", GffType.CExoString, it.Tag);
-        Str(s, "TemplateResRef", GffType.CResRef, it.ResRef);
+        Str(s, "Tag", GffType.ExoString, it.Tag);
+        Str(s, "TemplateResRef", GffType.ResRef, it.ResRef);
         // Compared by content, so a name still resolving from the template's strref stays a strref
         // instead of becoming a literal.
         if (!SameLoc(it.Name, t.GetLocString("LocalizedName"))) s.SetLocString("LocalizedName", it.Name.Clone());
@@ -79,9 +79,9 @@ public static partial class ObjectSerializer
                 Sync(ps, "UsesPerDay", GffType.Byte, p.UsesPerDay, long.MinValue);
                 // The tag goes into Tag when the entry already has one, otherwise into CustomTag,
                 // creating it when needed.
-                if (ps.Has("Tag")) Str(ps, "Tag", GffType.CExoString, p.Tag);
-                else if (!ps.Has("CustomTag")) ps.Fields.Add(new GffField("CustomTag", GffType.CExoString, p.Tag));
-                else Str(ps, "CustomTag", GffType.CExoString, p.Tag);
+                if (ps.Has("Tag")) Str(ps, "Tag", GffType.ExoString, p.Tag);
+                else if (!ps.Has("CustomTag")) ps.Fields.Add(new GffField("CustomTag", GffType.ExoString, p.Tag));
+                else Str(ps, "CustomTag", GffType.ExoString, p.Tag);
                 props.Add(ps);
             }
             s.SetList("PropertiesList", props);
@@ -141,8 +141,8 @@ public static partial class ObjectSerializer
         GffStruct s = t.DeepClone();
         s.StructType = structType;
         TalkTable tlk = world.Resources.Talk;
-        Str(s, "Tag", GffType.CExoString, c.Tag);
-        Str(s, "TemplateResRef", GffType.CResRef, c.ResRef);
+        Str(s, "Tag", GffType.ExoString, c.Tag);
+        Str(s, "TemplateResRef", GffType.ResRef, c.ResRef);
         // The template's full name is its first and last names joined, with blank parts dropped:
         // "Old" and "" give "Old".
         string nameOld = string.Join(" ", new[] { t.GetLocString("FirstName").Resolve(tlk), t.GetLocString("LastName").Resolve(tlk) }
@@ -163,9 +163,9 @@ public static partial class ObjectSerializer
         Sync(s, "Gender", GffType.Byte, c.Gender, 0);
         Sync(s, "Phenotype", GffType.Int, c.Phenotype, 0);
         Sync(s, "Race", GffType.Byte, poly != null ? poly.OldRace : c.Race, 0);
-        Str(s, "Portrait", GffType.CResRef, poly?.OldPortrait ?? c.Portrait);
+        Str(s, "Portrait", GffType.ResRef, poly?.OldPortrait ?? c.Portrait);
         Sync(s, "PortraitId", GffType.Word, poly != null ? poly.OldPortraitId : c.PortraitId, 0);
-        Str(s, "Conversation", GffType.CResRef, c.Conversation);
+        Str(s, "Conversation", GffType.ResRef, c.Conversation);
         Sync(s, "FactionID", GffType.Word, c.Faction, 0);
         (int cur, int baseHp, int equip) = EffectSystem.OwnHitPoints(world, c, asCharacter);
         if (asCharacter)
@@ -205,7 +205,7 @@ public static partial class ObjectSerializer
         // Bounded by both arrays, so a short Colors array leaves the remaining template colours
         // untouched.
         for (int i = 0 ; i < colors.Length && i < c.Colors.Length ; i++) Sync(s, colors[i], GffType.Byte, c.Colors[i], 0);
-        foreach ((string label, string value) in c.Scripts) Str(s, label, GffType.CResRef, value);
+        foreach ((string label, string value) in c.Scripts) Str(s, label, GffType.ResRef, value);
         WriteStats(s, t, c);
         QuickbarPersistence.Write(world, c, s);
         // Each equipped item's struct type is its equip slot key.
@@ -312,8 +312,8 @@ public static partial class ObjectSerializer
         Sync(s, "refbonus", GffType.Short, c.RefBonus, 0);
         Sync(s, "willbonus", GffType.Short, c.WillBonus, 0);
         Sync(s, "Age", GffType.Int, c.Age, 0);
-        Str(s, "Subrace", GffType.CExoString, c.Subrace);
-        Str(s, "Deity", GffType.CExoString, c.Deity);
+        Str(s, "Subrace", GffType.ExoString, c.Subrace);
+        Str(s, "Deity", GffType.ExoString, c.Deity);
         Sync(s, "SoundSetFile", GffType.Word, EffectSystem.Polymorph(c)?.OldSoundSet ?? c.SoundSet, 0);
         Sync(s, "CreatureSize", GffType.Int, EffectSystem.Polymorph(c)?.OldSize ?? c.Size, 3);
         SyncFloat(s, "ChallengeRating", c.ChallengeRating, 0);
@@ -345,8 +345,8 @@ public static partial class ObjectSerializer
         GffStruct s = t.DeepClone();
         // Unlike FromTemplate, ObjectId is not removed here.
         s.StructType = RootStruct;
-        Str(s, "Tag", GffType.CExoString, p.Tag);
-        Str(s, "TemplateResRef", GffType.CResRef, p.ResRef);
+        Str(s, "Tag", GffType.ExoString, p.Tag);
+        Str(s, "TemplateResRef", GffType.ResRef, p.ResRef);
         if (!SameLoc(p.Name, t.GetLocString("LocName"))) s.SetLocString("LocName", p.Name.Clone());
         if (p.Description != t.GetLocString("Description").FirstString) s.SetLocString("Description", new LocString(p.Description));
         Sync(s, "Appearance", GffType.DWord, p.Appearance, 0);
@@ -359,7 +359,7 @@ public static partial class ObjectSerializer
         // the runtime value differs from the template's read.
         Sync(s, "OpenLockDC", GffType.Byte, p.OpenLockDC, t.GetInt("OpenLockDC"));
         Sync(s, "CloseLockDC", GffType.Byte, p.CloseLockDC, t.GetInt("CloseLockDC"));
-        Str(s, "KeyName", GffType.CExoString, p.KeyName);
+        Str(s, "KeyName", GffType.ExoString, p.KeyName);
         Sync(s, "KeyRequired", GffType.Byte, p.KeyRequired, t.GetInt("KeyRequired"));
         Sync(s, "TrapFlag", GffType.Byte, p.TrapFlag, t.GetInt("TrapFlag"));
         Sync(s, "TrapType", GffType.Byte, p.TrapType, t.GetInt("TrapType"));
@@ -371,7 +371,7 @@ public static partial class ObjectSerializer
         // Open writes 1. Closed writes 2 when the template said 1, and otherwise the template's
         // own value. The reader treats only 1 as open.
         Sync(s, "AnimationState", GffType.Byte, p.IsOpen ? 1 : animCeil == 1 ? 2 : animCeil, animCeil);
-        foreach ((string label, string value) in p.Scripts) Str(s, label, GffType.CResRef, value);
+        foreach ((string label, string value) in p.Scripts) Str(s, label, GffType.ResRef, value);
         if (p.Inventory.Count > 0 || t.Has("ItemList")) s.SetList("ItemList", InventoryList(world, p.Inventory, newestFirst));
         // Placement is written when in an area, or when the template already carried it, so stale
         // coordinates are overwritten.

@@ -88,7 +88,7 @@ public sealed class FamiliarPossession : IWorldSystem
         Creature? familiar = session.Creature;
         session.FamiliarMaster = null;
         master.FamiliarController = null;
-        // This is the same value hud-target treats as OBJECT_INVALID (2130706432).
+        // This is the same value hud-target treats as GameObject.InvalidId (2130706432).
         master.PossessedFamiliar = 0x7F000000u;
         // The body may be null or the master itself; in that case only the master is reset.
         if (familiar is not null && !ReferenceEquals(familiar, master))

@@ -217,7 +217,7 @@ public sealed class HudFeed : IWorldSystem
         // Targets are keyed by the requesting creature's id, so a possessed familiar keeps its own
         // target apart from its master's.
         uint id = r.Id("id");
-        //OBJECT_INVALID (2130706432) or 0 clears the target
+        //GameObject.InvalidId (2130706432) or 0 clears the target
         if (id == 2130706432u || id == 0u) feed._targets.Remove(r.Player!.Id);
         else feed._targets[r.Player!.Id] = id;
         feed._timer = 0; //Echo the choice back so the portrait confirms it

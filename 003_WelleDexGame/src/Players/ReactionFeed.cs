@@ -1,5 +1,3 @@
-using WelleDex.Game.Core;
-using WelleDex.Game.Net;
 using WelleDex.Game.Objects;
 
 namespace WelleDex.Game.Players

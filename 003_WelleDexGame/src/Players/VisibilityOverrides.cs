@@ -1,4 +1,3 @@
-using WelleDex.Game.Core;
 using WelleDex.Game.Objects;
 
 namespace WelleDex.Game.Players

@@ -1,4 +1,5 @@
 using WelleDex.Aurora.Formats;
+using WelleDex.Game.Rules;
 
 namespace WelleDex.Game.Progression;
 

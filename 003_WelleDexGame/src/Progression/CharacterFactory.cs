@@ -1,4 +1,5 @@
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Persistence;
 using WelleDex.Game.Rules;
@@ -10,6 +11,8 @@ public static class CharacterFactory
 {
     public const string StartingClothes = "nw_cloth001";
     private const int ChestSlot = 2;
+    /// <summary>The longest resref a resource name may have.</summary>
+    private const int MaxResRefLength = 16;
 
     public static List<RuleError> IdentityErrors(World w, NewCharacter n)
     {
@@ -83,7 +86,7 @@ public static class CharacterFactory
         }
         string custom = n.Portrait.ToLowerInvariant();
         // An empty result is what IdentityErrors reports as a missing portrait.
-        return custom.Length > 0 && custom.Length <= ResourceTypes.MaxResRefLength &&
+        return custom.Length > 0 && custom.Length <= MaxResRefLength &&
             custom.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '_') &&
             Ruleset.Int(w, "CHARGEN_ALLOW_CUSTOM_PORTRAITS", 1) != 0
                 ? custom
@@ -115,11 +118,11 @@ public static class CharacterFactory
         var ac = CreatureRules.ArmorClass(w, draft, naturalOnly: true);
         root.SetShort("ArmorClass", ac.Total);
         root.SetByte("BaseAttackBonus", CreatureRules.BaseAttackBonus(w, draft));
-        root.Set("RefSaveThrow", GffType.CHAR, (sbyte)CreatureRules.BaseSave(w, draft, 2));
-        root.Set("WillSaveThrow", GffType.CHAR, (sbyte)CreatureRules.BaseSave(w, draft, 3));
-        root.Set("FortSaveThrow", GffType.CHAR, (sbyte)CreatureRules.BaseSave(w, draft, 1));
+        root.Set("RefSaveThrow", GffType.Char, (sbyte)CreatureRules.BaseSave(w, draft, 2));
+        root.Set("WillSaveThrow", GffType.Char, (sbyte)CreatureRules.BaseSave(w, draft, 3));
+        root.Set("FortSaveThrow", GffType.Char, (sbyte)CreatureRules.BaseSave(w, draft, 1));
         PrepareSpells(w, draft);
-        var bic = ObjectSerializer.CreatureGff(w, draft, uint.MaxValue, playerCharacter: true, full: false);
+        var bic = ObjectSerializer.CreatureGff(w, draft, uint.MaxValue, true, false);
         // This overrides the value serialised from the draft. The full total goes into
         // PregameCurrent.
         bic.SetShort("CurrentHitPoints", draft.BaseHitPoints);
@@ -129,7 +132,7 @@ public static class CharacterFactory
         bic.SetDWord("Gold", (uint)Math.Max(0, packages.GetInt(draft.StartingPackage, "Gold", 0)));
         var equipped = new List<GffStruct>();
         // The clothes are equipped only if the item resource exists.
-        if (w.Resources.Read(StartingClothes, ResourceTypes.Uti) != null) equipped.Add(new GffStruct(ChestSlot).SetResRef("EquippedRes", StartingClothes));
+        if (w.Resources.Read(StartingClothes, ResType.Uti) != null) equipped.Add(new GffStruct(ChestSlot).SetResRef("EquippedRes", StartingClothes));
         bic.SetList("Equip_ItemList", equipped);
         var inventory = new List<GffStruct>();
         // Rows with an empty label, or with no matching item resource, are skipped.
@@ -137,7 +140,7 @@ public static class CharacterFactory
         for (int row = 0; row < equip2da.RowCount; row++)
         {
             var item = equip2da.Get(row, "Label");
-            if (item is { Length: > 0 } && w.Resources.Read(item.ToLowerInvariant(), ResourceTypes.Uti) != null)
+            if (item is { Length: > 0 } && w.Resources.Read(item.ToLowerInvariant(), ResType.Uti) != null)
                 inventory.Add(new GffStruct().SetResRef("InventoryRes", item.ToLowerInvariant()));
         }
         bic.SetList("ItemList", inventory);
@@ -190,9 +193,9 @@ public static class CharacterFactory
         root.SetString("Deity", n.Deity);
         root.SetShort("ArmorClass", 10);
         root.SetByte("BaseAttackBonus", 0);
-        root.Set("RefSaveThrow", GffType.CHAR, (sbyte)0);
-        root.Set("WillSaveThrow", GffType.CHAR, (sbyte)0);
-        root.Set("FortSaveThrow", GffType.CHAR, (sbyte)0);
+        root.Set("RefSaveThrow", GffType.Char, (sbyte)0);
+        root.Set("WillSaveThrow", GffType.Char, (sbyte)0);
+        root.Set("FortSaveThrow", GffType.Char, (sbyte)0);
         root.SetByte("MClassLevUpIn", 0);
         root.SetWord("SoundSetFile", n.SoundSet >= 0 ? n.SoundSet : DefaultSoundSet(w, n.Gender));
         root.SetList("ClassList", []);
@@ -285,14 +288,14 @@ public static class CharacterFactory
         string full = bic.GetLocString("FirstName").Resolve(talk) + bic.GetLocString("LastName").Resolve(talk);
         // Only ASCII letters and digits are kept. A name with none of them becomes "character".
         var clean = new string(full.Where(char.IsAsciiLetterOrDigit).ToArray()).ToLowerInvariant();
-        if (clean.Length > ResourceTypes.MaxResRefLength) clean = clean[..ResourceTypes.MaxResRefLength];
+        if (clean.Length > MaxResRefLength) clean = clean[..MaxResRefLength];
         if (clean.Length == 0) clean = "character";
         string resref = clean;
         // On a clash, a number is appended and the base is shortened so the result stays within
         // the resref limit: if the limit is 16, a 16-letter name becomes its first 15 letters plus
         // "1", and its first 14 plus "10" from the tenth try.
         for (int i = 1; File.Exists(Path.Combine(dir, resref + ".bic")) && i < 1000; i++)
-            resref = clean[..Math.Min(clean.Length, ResourceTypes.MaxResRefLength - i.ToString().Length)] + i;
+            resref = clean[..Math.Min(clean.Length, MaxResRefLength - i.ToString().Length)] + i;
         string path = Path.Combine(dir, resref + ".bic");
         // Writing to a temporary file and then moving it over the target means a failed write
         // never leaves a half-written .bic under the final name.

@@ -177,11 +177,11 @@ public static class LevelApplier
         GffField? f = s.Field(label);
         // An existing field keeps its stored type; a missing field or any other type is written
         // with SetShort.
-        if (f?.Type is GffType.UInt16 or GffType.UInt32 or GffType.Int32)
+        if (f?.Type is GffType.Word or GffType.DWord or GffType.Int)
             f.Value = f.Type switch
             {
-                GffType.UInt16 => (object)(ushort)v,
-                GffType.UInt32 => (object)(uint)v,
+                GffType.Word => (object)(ushort)v,
+                GffType.DWord => (object)(uint)v,
                 _ => (object)v,
             };
         else s.SetShort(label, v);
@@ -192,10 +192,10 @@ public static class LevelApplier
     {
         GffField? f = s.Field(label);
         // Byte fields cap high values, e.g. 300 is stored as 255.
-        if (f?.Type is GffType.Byte or GffType.Int16 or GffType.Int32)
+        if (f?.Type is GffType.Byte or GffType.Short or GffType.Int)
             f.Value = f.Type switch
             {
-                GffType.Int16 => (object)(short)v,
+                GffType.Short => (object)(short)v,
                 GffType.Byte => (object)(byte)Math.Min(255, v),
                 _ => (object)v,
             };

@@ -1,4 +1,5 @@
 using WelleDex.Game.Objects;
+using WelleDex.Game.Rules;
 
 namespace WelleDex.Game.Progression;
 

@@ -5,10 +5,6 @@ using WelleDex.Game.Rules;
 using WelleDex.Game.Scripting;
 using WelleDex.Aurora.Formats;
 using WelleDex.Game.Nwnx;
-using WelleDex.Game.Resources;
-using WelleDex.Game.Spatial;
-using WelleDex.Game.Systems;
-using WelleDex.Game.Networking;
 
 namespace WelleDex.Game.Progression;
 

@@ -206,7 +206,7 @@ internal static class BuiltinRequests
     static void GuiEvent(Request r)
         => PlayerEvents.GuiEvent(r.World, r.Player, r.Int("type"), r.Int("integer"), r.Id("object"), r.Vec("vector"));
 
-    /// <summary>A targeted click: the named object here, else ground (<c>OBJECT_INVALID</c> with the point).</summary>
+    /// <summary>A targeted click: the named object here, else ground (<c>GameObject.InvalidId</c> with the point).</summary>
     [ClientRequest("target")]
     static void Target(Request r)
     {

@@ -41,10 +41,10 @@ public sealed class Request
     public JsonElement? Element(string name) =>
         Data.ValueKind == JsonValueKind.Object && Data.TryGetProperty(name, out var v) ? v : null;
     /// <summary>
-    /// A missing, negative or out-of-range id becomes ObjectId.Invalid.
+    /// A missing, negative or out-of-range id becomes GameObject.InvalidId.
     /// </summary>
     public uint Id(string name) =>
-        Data.ValueKind == JsonValueKind.Object && Data.TryGetProperty(name, out var v) && v.TryGetUInt32(out var n) ? n : ObjectId.Invalid;
+        Data.ValueKind == JsonValueKind.Object && Data.TryGetProperty(name, out var v) && v.TryGetUInt32(out var n) ? n : GameObject.InvalidId;
     public T? Obj<T>(string name) where T : GameObject => World.Get(Id(name)) as T;
     /// <summary>
     /// Fewer than three elements give Vector3.Zero; elements beyond the third are ignored.

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using WelleDex.Content;
-using WelleDex.Game.Hak;
-using WelleDex.Game.Magic;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Scripting;
 namespace WelleDex.Game.Requests;

@@ -1,6 +1,5 @@
 using WelleDex.Aurora.Formats;
 using WelleDex.Content;
-using WelleDex.Content.Strings;
 using WelleDex.Game.Inventory;
 using WelleDex.Game.Nwnx;
 using WelleDex.Game.Objects;

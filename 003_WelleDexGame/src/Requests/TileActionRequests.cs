@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Text.Json;
 using WelleDex.Aurora.Formats;
 using WelleDex.Game;
-using WelleDex.Game.Areas.Walkmesh;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Scripting;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using WelleDex.Aurora.Formats;
-using WelleDex.Game.Data;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Society;
 
@@ -52,7 +51,7 @@ public sealed class KillRewards : IWorldSystem
         {
             // Players who earn 0 still get the log line below.
             if (amount > 0) CreatureRules.GiveXP(_world, pc, amount, quest: true);
-            _world.Output?.SendFeedback(pc, award.Line, FeedbackOutput.Combat);
+            _world.Output?.SendFeedback(pc, award.Line, FeedbackKind.Message);
         }
     }
 

@@ -1,6 +1,6 @@
-using Ow = WelleDex.Aurora.Binary;
 using WelleDex.Aurora;
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Persistence;
 
@@ -26,7 +26,7 @@ internal static class AuroraSaveResources
         // database, and the player list last.
         var res = new List<ErfEntry>
         {
-            new("module", (ushort)Ow.ResourceType.Ifo, Gff.Write(ModuleIfo(world), "IFO "))
+            new("module", (ushort)ResType.Ifo, Gff.Write(ModuleIfo(world), "IFO "))
         };
 
         foreach (var area in world.Areas)
@@ -35,9 +35,9 @@ internal static class AuroraSaveResources
             // reaches here. The next area is still written.
             try
             {
-                res.Add(new ErfEntry(area.ResRef, (ushort)Ow.ResourceType.Are,
+                res.Add(new ErfEntry(area.ResRef, (ushort)ResType.Are,
                     Gff.Write(Are(area), "ARE ")));
-                res.Add(new ErfEntry(area.ResRef, (ushort)Ow.ResourceType.Git,
+                res.Add(new ErfEntry(area.ResRef, (ushort)ResType.Git,
                     Gff.Write(Git(world, area, warn), "GIT ")));
             }
             catch (Exception e) when (e is InvalidOperationException or ArgumentException
@@ -48,15 +48,15 @@ internal static class AuroraSaveResources
         }
 
         // the module's journal, passed through as it is
-        if (world.Resources.Read("module", (ushort)Ow.ResourceType.Jrl) is byte[] journal)
-            res.Add(new ErfEntry("module", (ushort)Ow.ResourceType.Jrl, journal));
+        if (world.Resources.Read("module", (ushort)ResType.Jrl) is byte[] journal)
+            res.Add(new ErfEntry("module", (ushort)ResType.Jrl, journal));
 
         // the module's database, when one is open
         if (world.Module.Database is { IsOpen: true } database)
-            res.Add(new ErfEntry("module", (ushort)Ow.ResourceType.Sq3,
+            res.Add(new ErfEntry("module", (ushort)ResType.Sq3,
                 CompressedBuffer.Wrap("SQL3", database.Serialize(), 2)));
 
-        res.Add(new ErfEntry("playerlist", (ushort)Ow.ResourceType.Ifo,
+        res.Add(new ErfEntry("playerlist", (ushort)ResType.Ifo,
             Gff.Write(PlayerList(world, warn), "IFO ")));
 
         return res;

@@ -1,7 +1,5 @@
 using System.Text.Json.Nodes;
 using WelleDex.Game.Areas;
-using WelleDex.Game.GameFlow;
-using WelleDex.Game.Items;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Persistence;
 using WelleDex.Game.Players;

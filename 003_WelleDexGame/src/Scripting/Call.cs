@@ -29,13 +29,13 @@ public sealed class Call
 
      // ------------------------------------------------------- arguments
 
-     public int I(int i, int fallback = 0) => i < Args.Length && Args[i] is int v ? v : fallback;
+     public int I(int i = 0, int fallback = 0) => i < Args.Length && Args[i] is int v ? v : fallback;
      /// <summary>
      /// A boxed int is not a float, so an int in this slot yields the fallback rather than being
      /// widened.
      /// </summary>
-     public float F(int i, float fallback = 0) => i < Args.Length && Args[i] is float v ? v : fallback;
-     public string S(int i) => i < Args.Length && Args[i] is string v ? v : "";
+     public float F(int i = 0, float fallback = 0) => i < Args.Length && Args[i] is float v ? v : fallback;
+     public string S(int i = 0) => i < Args.Length && Args[i] is string v ? v : "";
      public uint O(int i) => i < Args.Length && Args[i] is uint v ? v : GameObject.InvalidId;
      public GameObject? Obj(int i) => World.Get(O(i));
      public T? Obj<T>(int i) where T : GameObject => World.Get(O(i)) as T;
@@ -44,7 +44,7 @@ public sealed class Call
      /// <summary>
      /// A missing or mistyped effect comes back with Type -1, not 0; the same holds for a talent.
      /// </summary>
-     public Effect E(int i) => i < Args.Length && Args[i] is Effect v ? v : new Effect { Type = -1 };
+     public Effect E(int i = 0) => i < Args.Length && Args[i] is Effect v ? v : new Effect { Type = -1 };
      public ItemProperty IP(int i) => i < Args.Length && Args[i] is ItemProperty v ? v : new ItemProperty();
      public Talent T(int i) => i < Args.Length && Args[i] is Talent v ? v : new Talent { Type = -1 };
      public ScriptEvent Ev(int i) => i < Args.Length && Args[i] is ScriptEvent v ? v : new ScriptEvent();

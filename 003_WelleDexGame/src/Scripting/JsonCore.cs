@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 
 namespace WelleDex.Game.Scripting;
 
@@ -100,8 +100,8 @@ public static class JsonCore
     /// </summary>
     public static string Str(JsonNode? n) => Raw(n) is string s ? s : Raw(n) is char c ? c.ToString() : "";
 
-    public static JsonNode Int(long v) => JsonValue.Create(v)!;
-    public static JsonNode Float(double v) => JsonValue.Create(v)!;
+    public static JsonNode Int(long v) => System.Text.Json.Nodes.JsonValue.Create(v)!;
+    public static JsonNode Float(double v) => System.Text.Json.Nodes.JsonValue.Create(v)!;
 
     /// <summary>
     /// Turns text into a script byte string: every char stands for one Windows-1252 byte.
@@ -673,7 +673,7 @@ public static class JsonCore
                 {
                     // Every Number token gets a fresh node. This matters because a JsonNode can
                     // belong to only one parent.
-                    _number = u > long.MaxValue ? JsonValue.Create(u)! : Int((long)u);
+                    _number = u > long.MaxValue ? System.Text.Json.Nodes.JsonValue.Create(u)! : Int((long)u);
                     return Tok.Number;
                 }
 
@@ -764,11 +764,11 @@ public static class JsonCore
                         else throw Error("array", Tok.EndArray);
                     }
                 }
-                case Tok.True: return JsonValue.Create(true);
-                case Tok.False: return JsonValue.Create(false);
+                case Tok.True: return System.Text.Json.Nodes.JsonValue.Create(true);
+                case Tok.False: return System.Text.Json.Nodes.JsonValue.Create(false);
                 // The null literal becomes a C# null node, which Kind reads as Null.
                 case Tok.Null: return null;
-                case Tok.String: return JsonValue.Create(_buffer.ToString());
+                case Tok.String: return System.Text.Json.Nodes.JsonValue.Create(_buffer.ToString());
                 case Tok.Number:
                     // Overflow is reported only when the number is taken as a value, not when it
                     // is scanned.

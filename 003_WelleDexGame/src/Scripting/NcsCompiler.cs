@@ -58,7 +58,7 @@ public static class NcsCompiler {
 		if (code.Length > 0) wave[0] = true;
 		for (int i = 0; i < code.Length; i++) {
 			NcsInstruction ins = code[i];
-			switch (ins.Op) {
+			switch ((NcsOp)ins.Op) {
 				case NcsOp.Jmp:
 				case NcsOp.Jz:
 				case NcsOp.Jnz:
@@ -125,7 +125,7 @@ public static class NcsCompiler {
 				while (i + n < code.Length && !wave[i + n]) n++;
 				Call(il, "Tick", n);
 			}
-			switch (ins.Op) {
+			switch ((NcsOp)ins.Op) {
 				// stack
 
 				case NcsOp.CpDownSp:
@@ -138,7 +138,7 @@ public static class NcsCompiler {
 					Call(il, "CpTopSp", ins.A, ins.B);
 					break;
 				case NcsOp.Const:
-					switch (ins.Type) {
+					switch ((NcsType)ins.Type) {
 						case NcsType.Int:
 							Call(il, "ConstInt", ins.A);
 							break;
@@ -188,7 +188,7 @@ public static class NcsCompiler {
 					il.Emit(OpCodes.Ldc_I4, (int)ins.Type);
 					il.Emit(OpCodes.Ldc_I4, ins.A);
 					// the last argument is 1 for NEqual and 0 for Equal.
-					il.Emit(ins.Op == NcsOp.NEqualTT
+					il.Emit((NcsOp)ins.Op == NcsOp.NEqualTT
 						? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
 					il.Emit(OpCodes.Call, M("Equal"));
 					break;
@@ -217,10 +217,10 @@ public static class NcsCompiler {
 				// relies on AddII through DivII being consecutive enum values; ins.Op - AddII is 0
 				// for AddII.
 				case var o when o is >= NcsOp.AddII and <= NcsOp.DivII:
-					if (ins.Type == NcsType.IntInt)
-						Call(il, "ArithII", ins.Op - NcsOp.AddII);
+					if ((NcsType)ins.Type == NcsType.IntInt)
+						Call(il, "ArithII", (NcsOp)ins.Op - NcsOp.AddII);
 					else
-						Call(il, "Arith", (int)ins.Type, ins.Op - NcsOp.AddII);
+						Call(il, "Arith", (int)ins.Type, (NcsOp)ins.Op - NcsOp.AddII);
 					break;
 				case NcsOp.ModII:
 					Call(il, "Mod");

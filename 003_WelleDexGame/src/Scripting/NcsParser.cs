@@ -2,12 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace WelleDex.Game.Scripting;
 
-/// <summary>nss types</summary>
-public enum NssType {
-	Void, Int, Float, String, Object, Vector, Action, Effect,
-	Event, Location, Talent, ItemProperty, SqlQuery, Cassowary, Json,
-}
-
 /// <summary>one parameter of an engine function</summary>
 public sealed record NssParam(NssType Type, string Name, string? Default);
 

@@ -3,7 +3,7 @@ namespace WelleDex.Game.Scripting;
 using System.Numerics;
 using System.Reflection;
 using WelleDex.Aurora.Resources;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 using WelleDex.Game.Objects;
 
 /// <summary>

@@ -299,8 +299,8 @@ public sealed class ScriptThread
                4 => Cell.Float(0f),
                5 => Cell.Ref(""),
                6 => Cell.Obj(GameObject.InvalidId),
-               // engine structure types, counted from the vector
-               >= 0x10 => Cell.Ref(_vm.Engine.DefaultEngineValue((NssType)(byte)(NssType.Vector + type - 0x10))),
+               // engine structure types, counted from the effect (ENGINE_STRUCTURE_0)
+               >= 0x10 => Cell.Ref(_vm.Engine.DefaultEngineValue((NssType)((int)NssType.Effect + type - 0x10))),
                _ => throw new ScriptException($"bad RSADD type {type}"),
           };
           Push(c);
@@ -417,7 +417,7 @@ public sealed class ScriptThread
                     0x20 or 0x22 => lhs.I == rhs.I,
                     0x21 => lhs.F == rhs.F,
                     0x23 => string.Equals((string?)lhs.R ?? "", (string?)rhs.R ?? "", StringComparison.Ordinal),
-                    >= 0x30 and <= 0x39 => _vm.Engine.EngineEquals((NssType)(byte)(NssType.Vector + type - 0x30), lhs.R, rhs.R),
+                    >= 0x30 and <= 0x39 => _vm.Engine.EngineEquals((NssType)((int)NssType.Effect + type - 0x30), lhs.R, rhs.R),
                     _ => throw new ScriptException($"bad EQUAL type {type:X2}"),
                };
           }

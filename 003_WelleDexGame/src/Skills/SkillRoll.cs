@@ -1,5 +1,3 @@
-using WelleDex.Content.Gff;
-using WelleDex.Game.Net.Generated;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
 

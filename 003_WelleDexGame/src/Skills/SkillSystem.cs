@@ -189,13 +189,13 @@ public sealed class SkillSystem : IWorldSystem
         var report = (c.Id, r.Skill, r.Take20 ? 20 : r.Roll, r.Take20, r.Bonus, r.Total, r.Dc, r.Success, versus?.Id ?? 0x7F000000u, text);
         if (c.IsPC)
         {
-            output.SendFeedback(c, text, MessageColor.White, FeedbackType.Skill);
+            output.SendFeedback(c, text, FeedbackKind.UseSkill);
             output.Notify("skill-check", c, report, c);
         }
         // An opposing PC gets the report too, but not a second time when it is the roller.
         if (versus is Creature vs && vs.IsPC && vs != c)
         {
-            output.SendFeedback(vs, text, MessageColor.White, FeedbackType.Skill);
+            output.SendFeedback(vs, text, FeedbackKind.UseSkill);
             output.Notify("skill-check", c, report, vs);
         }
     }

@@ -78,7 +78,7 @@ public static class AssociateService
         //  A possessed associate body is released when it leaves the association.
         world.System<FamiliarPossession>().Unpossess(associate);
         master.Society.Associates.Remove(associate.Id);
-        associate.Master = ObjectId.Invalid;
+        associate.Master = GameObject.InvalidId;
         associate.AssociateType = AssociateService.None;
         // An associate with no remembered faction lands in the standard Commoner faction.
         int faction = associate.Society.OriginalFaction
@@ -199,7 +199,7 @@ public static class AssociateService
     /// instead of the master.
     /// </summary>
     public static bool CommandableBy(World world, Creature player, Creature associate) =>
-        world.PlayerPartyControl && associate.CommandingPlayer != ObjectId.Invalid
+        world.PlayerPartyControl && associate.CommandingPlayer != GameObject.InvalidId
             ? ReferenceEquals(world.CommandingPlayer(associate), player)
             : associate.Master == player.Id;
 

@@ -1,3 +1,5 @@
+using WelleDex.Game.Objects;
+
 namespace WelleDex.Game.Society;
 
 /// <summary>Per-creature social state: perception, listening, associates and the faction to
@@ -32,8 +34,8 @@ public sealed class CreatureSociety
     /// <summary>Engine time of a deferred first perception pass; -1 when none.</summary>
     public double PerceptionFrom = -1d;
     /// <summary>The players the last pass swept for: a changed player set re-certifies.</summary>
-    public uint PlayersAtPass = ObjectId.Invalid;
-    public uint PerceptionArea = ObjectId.Invalid;
+    public uint PlayersAtPass = GameObject.InvalidId;
+    public uint PerceptionArea = GameObject.InvalidId;
     /// <summary>Creatures electing the full recheck next pass.</summary>
     public readonly HashSet<uint> MustRecheck = new();
     /// <summary>Cached perception ranges; NaN until read.</summary>
@@ -41,9 +43,9 @@ public sealed class CreatureSociety
     /// <summary>The perception range row the cached ranges came from; -1 when none.</summary>
     public int RangesRow = -1;
     /// <summary>
-    /// ObjectId.Invalid until a hostile actor is recorded.
+    /// GameObject.InvalidId until a hostile actor is recorded.
     /// </summary>
-    public uint LastHostileActor = ObjectId.Invalid;
+    public uint LastHostileActor = GameObject.InvalidId;
 }
 
 public sealed record ListenPattern(int Number, string Pattern);

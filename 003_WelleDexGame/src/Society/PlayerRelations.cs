@@ -1,4 +1,3 @@
-using WelleDex.Game.Net.Generated;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Scripting.Functions;
 

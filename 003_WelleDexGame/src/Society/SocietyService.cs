@@ -1,8 +1,6 @@
 using System.Numerics;
 using System.Reflection;
-using WelleDex.Content.Gff;
 using WelleDex.Game.Areas;
-using WelleDex.Game.Net.Generated;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
 using WelleDex.Game.Scripting;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-using WelleDex.Game.Content.Generated;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
 

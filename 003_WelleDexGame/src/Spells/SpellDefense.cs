@@ -273,9 +273,9 @@ public static class SpellDefense
         // do not get the line twice.
         if (w.Output == null) return;
         if (target is Creature pc && pc.IsPC)
-            w.Output.SendFeedback(pc, text);
+            w.Output.SendFeedback(pc, text, FeedbackKind.SpellResistance);
         // Same check for the OTHER party: the line goes to both.
         if (other is Creature pc2 && pc2.IsPC && pc2 != target)
-            w.Output.SendFeedback(pc2, text);
+            w.Output.SendFeedback(pc2, text, FeedbackKind.SpellResistance);
     }
 }

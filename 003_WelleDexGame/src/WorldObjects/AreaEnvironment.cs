@@ -59,7 +59,7 @@ public sealed class AreaEnvironment
         // An instance's nw_ resref has no resource of its own, so the .git is read through its
         // source.
         var git = rm.ReadGff(area.SourceResRef.Length > 0 ? area.SourceResRef : area.ResRef,
-            Aurora.Resources.ResourceType.GIT);
+            Aurora.Resources.ResType.Git);
         // A missing .git or AreaProperties struct gives the defaults below, including full volume
         // 127.
         var props = git?.GetStruct("AreaProperties") ?? new Aurora.Formats.GffStruct(0u);

@@ -31,7 +31,7 @@ public static class AreaInstancing
     {
         // A missing source returns null before any reading is attempted.
         if (string.IsNullOrEmpty(sourceResRef) || !world.Resources.Contains(sourceResRef,
-            Aurora.Resources.ResourceType.ARE)) return null;
+            Aurora.Resources.ResType.Are)) return null;
         Areas.Area area;
         // Only a missing or malformed file yields null; any other exception propagates to the
         // caller.
@@ -39,10 +39,10 @@ public static class AreaInstancing
         {
             // The .are is required, and a failed read becomes the FileNotFoundException caught
             // below.
-            var are = world.Resources.ReadGff(sourceResRef, Aurora.Resources.ResourceType.ARE)
+            var are = world.Resources.ReadGff(sourceResRef, Aurora.Resources.ResType.Are)
                 ?? throw new FileNotFoundException(sourceResRef);
             // The .git is optional; an empty struct loads the area with no placed objects.
-            var git = world.Resources.ReadGff(sourceResRef, Aurora.Resources.ResourceType.GIT)
+            var git = world.Resources.ReadGff(sourceResRef, Aurora.Resources.ResType.Git)
                 ?? new Aurora.Formats.GffStruct(0u);
             // Overrides are applied to the .are struct before Load, so the loader builds from the
             // patched tiles.
@@ -205,7 +205,7 @@ public static class WalkmeshBuilder
         wm.Clear();
 
         // A missing .set parses as empty, and every tile then looks up an empty model name.
-        var set = Aurora.Formats.Ini.Parse(res.Read(area.Tileset, Aurora.Resources.ResourceType.SET) ?? []);
+        var set = Aurora.Formats.Ini.Parse(res.Read(area.Tileset, Aurora.Resources.ResType.Set) ?? []);
         for (int i = 0; i < area.Tiles.Length; i++)
         {
             var m = world.Models.Get(set.Get($"TILE{area.Tiles[i].Id}", "Model", ""));
@@ -223,7 +223,7 @@ public static class WalkmeshBuilder
                     // Placeables without a PWK add nothing; the continue moves on to the next
                     // object.
                     var pm = world.Models.GetWalkmesh(prms.Get(p.Appearance, "ModelName"),
-                        Aurora.Resources.ResourceType.PWK);
+                        Aurora.Resources.ResType.Pwk);
                     if (pm == null) continue;
                     wm.SetPlaceableOwner((int)p.Id);
                     // Every mesh part of a PWK counts, since the whole file is walkmesh.
@@ -232,7 +232,7 @@ public static class WalkmeshBuilder
                 }
                 case Door d:
                 {
-                    var dm = world.Models.GetWalkmesh(DoorModel(world, d), Aurora.Resources.ResourceType.DWK);
+                    var dm = world.Models.GetWalkmesh(DoorModel(world, d), Aurora.Resources.ResType.Dwk);
                     // The loader decides which door parts go in and under which owner; this
                     // builder only supplies the face writer.
                     if (dm != null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Nwnx;
+using WelleDex.Game.Objects;
 using WelleDex.Game.Requests;
 
 namespace WelleDex.Game.WorldObjects;

@@ -48,7 +48,7 @@ public static class SoundService
     /// </summary>
     public static float WavDuration(ResMan rm, string resref)
     {
-        if (resref.Length == 0 || rm.Read(resref, ResType.WAV) is not { } raw) return 0f;
+        if (resref.Length == 0 || rm.Read(resref, ResType.Wav) is not { } raw) return 0f;
         // Prefix detection only needs RIFF at 470. The check below then needs 482 bytes for RIFF
         // plus WAVE.
         int at = raw.Length > 478 && raw.AsSpan(470, 4).SequenceEqual("RIFF"u8) ? 470 : 0;

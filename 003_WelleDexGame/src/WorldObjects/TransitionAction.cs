@@ -1,6 +1,5 @@
 using System.Numerics;
 
-using WelleDex.Game.Content;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
 

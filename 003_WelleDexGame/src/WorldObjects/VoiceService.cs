@@ -30,7 +30,7 @@ public static class VoiceService
                 // either resolves to nothing rather than throwing out of the game loop.
                 try
                 {
-                    byte[]? raw = resources.Read(resref, (ushort)ResType.SSF);
+                    byte[]? raw = resources.Read(resref, (ushort)ResType.Ssf);
                     set = raw is null ? null : SoundSet.Read(raw);
                 }
                 catch (InvalidDataException) { set = null; }

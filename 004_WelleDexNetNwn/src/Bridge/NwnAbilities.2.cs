@@ -1,16 +1,16 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAnimationMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAnimationMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
 using WelleDex.Net.Nwn.Bridge;
-using WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
-using WelleDex.Net.Nwn.Messages.InputMessages;
-using WelleDex.Net.Nwn.Messages.ClientSideMessageMiscMessages;
-using WelleDex.Net.Nwn.Messages.ItemPropertyMessages;
-using WelleDex.Net.Nwn.Messages.GuiTimingEventMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
+using static WelleDex.Net.Nwn.Messages.InputMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageMiscMessages;
+using static WelleDex.Net.Nwn.Messages.ItemPropertyMessages;
+using static WelleDex.Net.Nwn.Messages.GuiTimingEventMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;
@@ -31,7 +31,7 @@ public sealed partial class NwnAbilities
         if (u.RunRate is { } rr && rr > 0) _runRate = rr / 1000f;
         if (u.PortraitId is { } port)
         {
-            _portrait = NwnWorldMirror.PortraitResRef(jh, port, u.CustomPortrait);
+            _portrait = NwnWorldMirror.PortraitResRef(data, port, u.CustomPortrait);
             changed = true;
         }
         if (u.PrimaryAttributes is { } a)
@@ -129,7 +129,7 @@ public sealed partial class NwnAbilities
             {
                 ["id"] = QueueId((action, group)), ["action"] = action,
                 ["spell"] = spell,
-                ["icon"] = spell >= 0 ? Lower(jh.TwoDA("spells", spell, "IconResRef")) : "",
+                ["icon"] = spell >= 0 ? Lower(data.TwoDA("spells", spell, "IconResRef")) : "",
                 ["name"] = spell >= 0 ? Tlk("spells", spell, "Name") : ""
             });
         // The whole queue is resent after each batch of changes.
@@ -240,10 +240,10 @@ public sealed partial class NwnAbilities
 
     // Notifications name the object they concern.
     private void NotifyFor(uint subject, string kind, JsonNode payload) =>
-        ji(new NotifyMessage { Kind = kind, Subject = subject,
+        emit(new NotifyMessage { Kind = kind, Subject = subject,
             Json = payload.ToJsonString() }.Write());
     private void Notify(string kind, JsonNode payload) =>
-        ji(new NotifyMessage { Kind = kind, Subject = _player,
+        emit(new NotifyMessage { Kind = kind, Subject = _player,
             Json = payload.ToJsonString() }.Write());
 
     /// <summary>True when the kind was the bridge's to serve (used or not).</summary>
@@ -309,20 +309,20 @@ public sealed partial class NwnAbilities
                 // Id returns 0x7F000000 for a missing or non-positive target, so no input is sent
                 // then.
                 if (target != 0x7F000000u)
-                    jj(new InputToggleMode
+                    send(new InputToggleMode
                     {
                         Mode = Messages.InputMessages.ToggleMode.Counterspell,
                         Target = target
                     });
                 return true;
             case "rest":
-                jj(new Messages.InputMessages.InputRest());
+                send(new Messages.InputMessages.InputRest());
                 return true;
             case "clear-actions":
                 ClearActions(d);
                 return true;
             case "cancel-polymorph":
-                jj(new Messages.InputMessages.InputCancelPolymorph { Creature = _player });
+                send(new Messages.InputMessages.InputCancelPolymorph { Creature = _player });
                 return true;
             case "spell-memorize":
                 Memorize(d);
@@ -346,7 +346,7 @@ public sealed partial class NwnAbilities
         else picked = _queue.Where(q => QueueId((q.Action, q.Group)) == Id(d, "id"));
         // The picked entries are fixed with ToArray before any cancel is sent.
         foreach (var (action, group, _) in picked.ToArray())
-            jj(new Messages.InputMessages.InputCancelAction
+            send(new Messages.InputMessages.InputCancelAction
                 { ActionId = action, GroupId = group });
     }
 
@@ -389,8 +389,8 @@ public sealed partial class NwnAbilities
     /// fallback is returned.
     /// </summary>
     private string Tlk(string table, int row, string column, string fallback = "") =>
-        uint.TryParse(jh.TwoDA(table, row, column), out uint r) &&
-        jh.Text(r) is { Length: > 0 } t ? t : fallback;
+        uint.TryParse(data.TwoDA(table, row, column), out uint r) &&
+        data.Text(r) is { Length: > 0 } t ? t : fallback;
 
     /// <summary>Hex cells, with or without a 0x prefix.</summary>
     private static int Hex(string raw) => int.TryParse(
@@ -401,7 +401,7 @@ public sealed partial class NwnAbilities
     /// Empty or non-numeric cells give the fallback, -1 by default.
     /// </summary>
     private int Cell(string table, int row, string column, int fallback = -1) =>
-        int.TryParse(jh.TwoDA(table, row, column), out int v) ? v : fallback;
+        int.TryParse(data.TwoDA(table, row, column), out int v) ? v : fallback;
 
     // Resource names are case-insensitive; the client reads them lowercase.
     private static string Lower(string s) => s.ToLowerInvariant();
@@ -409,9 +409,9 @@ public sealed partial class NwnAbilities
     /// <summary>
     /// A string reference is looked up with the given gender. Otherwise the literal text is used.
     /// </summary>
-    private string Text(NwnLocString l) => l.IsStrRef ? jh.Text(l.StrRef, l.Gender) : l.Text;
+    private string Text(NwnLocString l) => l.IsStrRef ? data.Text(l.StrRef, l.Gender) : l.Text;
 
-    private string ItemName(ItemAppearanceAndProps item) => NwnItems.Name(jh, item);
+    private string ItemName(ItemAppearanceAndProps item) => NwnItems.Name(data, item);
 
     /// <summary>The carried items when there are any, else every item seen
     /// worn.</summary>

@@ -2,10 +2,10 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using WelleDex.Content;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
-using WelleDex.Net.Nwn.Messages.GuiCharacterSheetMessages;
-using WelleDex.Net.Nwn.Messages.GuiQuickbarMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
+using static WelleDex.Net.Nwn.Messages.GuiCharacterSheetMessages;
+using static WelleDex.Net.Nwn.Messages.GuiQuickbarMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;
@@ -151,7 +151,7 @@ public sealed partial class NwnAbilities
         _quickbar[index] = now;
         // Item buttons go out by object id and property, with no item data. Everything else is
         // sent as the whole button.
-        jj?.Invoke(now.Value switch
+        send?.Invoke(now.Value switch
         {
             // orange: rebuilt from the equipped set and the spellbook, which aurora keeps
             ButtonItem { Primary: { } p } => new GuiQuickbarSetItemButton
@@ -264,7 +264,7 @@ public sealed partial class NwnAbilities
         // Skip a status message for the panel already shown.
         if (panel == _panel) return;
         _panel = panel; _panelSince = now;
-        jj!(new GuiCharacterSheetStatus { ActivePanel = panel, Creature = _player });
+        send!(new GuiCharacterSheetStatus { ActivePanel = panel, Creature = _player });
     }
 
     /// <summary>Merge a sheet update into the snapshot, taking only the fields its flags say it carries.</summary>

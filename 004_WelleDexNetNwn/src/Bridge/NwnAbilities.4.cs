@@ -43,10 +43,10 @@ public sealed partial class NwnAbilities
     var classes = new JsonArray();
     foreach (var c in _classes)
       classes.Add(new JsonObject { ["id"] = c.Class, ["name"] = Tlk("classes", c.Class, "Name"), ["level"] = c.Level,
-        ["icon"] = Lower(jh.TwoDA("classes", c.Class, "Icon")) });
+        ["icon"] = Lower(data.TwoDA("classes", c.Class, "Icon")) });
 
     var skills = new JsonArray();
-    int skillRows = jh.TwoDARowCount("skills");
+    int skillRows = data.TwoDARowCount("skills");
     for (int i = 0; i < skillRows; i++)
     {
       string name = Tlk("skills", i, "Name");
@@ -57,8 +57,8 @@ public sealed partial class NwnAbilities
       // Missing skills count as 0 ranks; total is the ranks alone.
       int ranks = _skillRanks.GetValueOrDefault(i).Item1;
       skills.Add(new JsonObject { ["id"] = i, ["name"] = name, ["ranks"] = ranks, ["total"] = ranks,
-        ["icon"] = Lower(jh.TwoDA("skills", i, "Icon")),
-        ["ability"] = jh.TwoDA("skills", i, "KeyAbility").ToUpperInvariant(),
+        ["icon"] = Lower(data.TwoDA("skills", i, "Icon")),
+        ["ability"] = data.TwoDA("skills", i, "KeyAbility").ToUpperInvariant(),
         ["armourCheck"] = Cell("skills", i, "ArmorCheckPenalty") != 0,
         ["untrained"] = Cell("skills", i, "Untrained", 1) != 0,
         ["description"] = Tlk("skills", i, "Description") });
@@ -69,7 +69,7 @@ public sealed partial class NwnAbilities
     {
       string name = Tlk("feat", id, "FEAT");
       if (name.Length == 0) continue;
-      feats.Add(new JsonObject { ["id"] = id, ["name"] = name, ["icon"] = Lower(jh.TwoDA("feat", id, "ICON")),
+      feats.Add(new JsonObject { ["id"] = id, ["name"] = name, ["icon"] = Lower(data.TwoDA("feat", id, "ICON")),
         ["category"] = Cell("feat", id, "TOOLSCATEGORIES", 6),
         ["description"] = Tlk("feat", id, "DESCRIPTION") });
     }
@@ -77,7 +77,7 @@ public sealed partial class NwnAbilities
     var ci = s?.CombatInfo;
     // The strength score picks the encumbrance row, clamped to the table; an empty table gives row
     // 0.
-    int row = Math.Clamp(score[0], 0, Math.Max(0, jh.TwoDARowCount("encumbrance") - 1));
+    int row = Math.Clamp(score[0], 0, Math.Max(0, data.TwoDARowCount("encumbrance") - 1));
     string race = Tlk("racialtypes", _race, "Name");
 
     // At level 40 and up, xpNext equals the current xp. The skills and feats are deep-cloned after
@@ -228,9 +228,9 @@ public sealed partial class NwnAbilities
   // SpellTableColumn, else its Label.
   private string SpellColumn(int cls)
   {
-    var col = jh.TwoDA("classes", cls, "SpellTableColumn");
+    var col = data.TwoDA("classes", cls, "SpellTableColumn");
     // Null and empty both fall through to Label.
-    return col is { Length: > 0 } ? col : jh.TwoDA("classes", cls, "Label");
+    return col is { Length: > 0 } ? col : data.TwoDA("classes", cls, "Label");
   }
 
   private bool IsCaster(int cls) => Cell("classes", cls, "SpellCaster") == 1;
@@ -243,7 +243,7 @@ public sealed partial class NwnAbilities
   private int SpellLevel(int cls, int spell) => Cell("spells", spell, SpellColumn(cls), -1);
 
   private bool SpellExists(int spell) =>
-      spell >= 0 && jh.TwoDA("spells", spell, "Label").Length > 0;
+      spell >= 0 && data.TwoDA("spells", spell, "Label").Length > 0;
 
   // Class slots 0..7 whose 2da row says it casts, in class order.
   private IEnumerable<(int Index, ClassEntry Entry)> CasterClasses() =>

@@ -1,7 +1,7 @@
 using System.Numerics;
 using System.Text.Json.Nodes;
 using WelleDex.Net.Nwn.Messages;
-using WelleDex.Net.Nwn.Messages.InputMessages;
+using static WelleDex.Net.Nwn.Messages.InputMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;
@@ -12,7 +12,7 @@ namespace WelleDex.Net.Nwn.Bridge;
 /// changes. The HUD's memorise window reads nothing else. <c>Player1</c> is the controlled creature.
 /// UseAbility itself validates the request — hp, POSITIVE/NEGATIVE_SPELLS_BLOCKED, charm, AOE_PERSIST
 /// — so refusals are explained by the server; the bridge only has to know what to stop sending.</summary>
-public sealed partial class NwnAbilities(INwnBridgeData data, Action<NwnMessage> sendServer)
+public sealed partial class NwnAbilities
 {
     // ---------------------------------------------------------------------------------- spellbook
     // One request, no reply. The server already sends everything this needs — SetKnownSpell,
@@ -228,7 +228,7 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<NwnMessage>
     var (flags, target, position) = Aim(d);
     // The aim flags are ORed in, so the spontaneous flag is kept.
     msg.Flags |= flags; msg.Target = target; msg.Position = position;
-    sendServer(msg);
+    send(msg);
   }
 
   /// <summary>The prepared slot this spell can be cast from — the spell, the metamagic the request
@@ -259,7 +259,7 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<NwnMessage>
     // A ready use is preferred over a spent one.
     var a = _spellAbilities.Where(x => x.Item2 == spell).OrderByDescending(x => x.Item4).FirstOrDefault();
     var (flags, target, position) = Aim(d);
-    sendServer(new InputCastSpellLikeAbility { SpellId = (uint)spell, CasterLevel = (byte)a.Item3, Flags = flags, Target = target, Position = position });
+    send(new InputCastSpellLikeAbility { SpellId = (uint)spell, CasterLevel = (byte)a.Item3, Flags = flags, Target = target, Position = position });
   }
 
   /// <summary>Casts one of the current shape's spells; class 255, so the server does not look
@@ -268,6 +268,6 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<NwnMessage>
   {
     if (!_formSpells.Contains(spell)) return;
     var (flags, target, position) = Aim(d);
-    sendServer(new InputCastSpell { SpellId = (uint)spell, MultiClass = 255, Flags = flags, Target = target, Position = position, SpellTargetType = (ushort)SpellTargetType(spell) });
+    send(new InputCastSpell { SpellId = (uint)spell, MultiClass = 255, Flags = flags, Target = target, Position = position, SpellTargetType = (ushort)SpellTargetType(spell) });
   }
 }

@@ -24,11 +24,11 @@ public sealed partial class NwnAbilities
         // to 9. Anything else is dropped without a message.
         if (multi < 0 || multi >= 8 || lvl is < 0 or >= 10 || slot < 0) return;
         // A missing or negative spell clears the slot instead of preparing one.
-        if (spell < 0) { Fire(new InputMessages.InputUnMemorizeSpell { MultiClass = (byte)multi, SpellLevel = (byte)lvl, SpellSlot = (byte)slot}); return; }
+        if (spell < 0) { send(new InputMessages.InputUnMemorizeSpell { MultiClass = (byte)multi, SpellLevel = (byte)lvl, SpellSlot = (byte)slot}); return; }
         bool domain = _domainSlots.Contains((multi, lvl, slot));
         // The spell level is sent only for domain slots, through DomainLevel. Other slots send 0
         // there.
-        Fire(new InputMessages.InputMemorizeSpell { MultiClass = (byte)multi, SpellId = (uint)spell, SpellSlot = (byte)slot, DomainLevel = (byte)(domain ? lvl : 0), MetaType = (byte)Int(d, "meta", 0) });
+        send(new InputMessages.InputMemorizeSpell { MultiClass = (byte)multi, SpellId = (uint)spell, SpellSlot = (byte)slot, DomainLevel = (byte)(domain ? lvl : 0), MetaType = (byte)Int(d, "meta", 0) });
     }
 
     private bool ModeOn(int mode) => _modesOn.Contains(mode);
@@ -52,7 +52,7 @@ public sealed partial class NwnAbilities
     /// <summary>
     /// Modes above ModeDefensiveStance, and mode 5, are never sent as toggles.
     /// </summary>
-    private void ToggleMode(int mode) { if (mode > ModeDefensiveStance || mode == 5) return; Fire(new InputMessages.InputToggleMode { Mode = (InputMessages.ToggleMode)mode }); }
+    private void ToggleMode(int mode) { if (mode > ModeDefensiveStance || mode == 5) return; send(new InputMessages.InputToggleMode { Mode = (InputMessages.ToggleMode)mode }); }
 
     /// <summary>Mode names: the feat's name where the row has a feat, otherwise the row's own name.</summary>
     private string ModeName(int mode)
@@ -74,7 +74,7 @@ public sealed partial class NwnAbilities
         Notify("abilities", new JsonObject { ["feats"] = FeatList(), ["modes"] = ModeList(), ["skills"] = SkillList(), ["items"] = ItemList(), ["target"] = target == 0x7F000000 ? null : new JsonObject { ["id"] = target, ["self"] = target == _player, ["injured"] = target == _player && _hp < _maxHp, ["canCancelPolymorph"] = target == _player && (_polymorphed || _formSpells.Length != 0), ["party"] = PartyFacts?.Invoke(target) } });
     }
 
-    private string FeatName(int feat) => Tlk("feat", feat, "FEAT", gameData.TwoDA("feat", feat, "LABEL"));
+    private string FeatName(int feat) => Tlk("feat", feat, "FEAT", data.TwoDA("feat", feat, "LABEL"));
 
     private bool IsActiveFeat(int feat) => AttackFeats.Contains(feat) || Cell("feat", feat, "SPELLID", -1) >= 0;
 
@@ -98,11 +98,11 @@ public sealed partial class NwnAbilities
                 subs.Add(new JsonObject { ["id"] = 1, ["name"] = "Leg", ["icon"] = "", ["targetType"] = 2 });
                 subs.Add(new JsonObject { ["id"] = 2, ["name"] = "Arm", ["icon"] = "", ["targetType"] = 2 });
             }
-            else if (spell >= 0) for (int i = 1; i <= 5; i++) { int sub = Cell("spells", spell, $"SubRadSpell{i}", -1); if (sub > 0 && SpellExists(sub)) subs.Add(new JsonObject { ["id"] = sub, ["name"] = Tlk("spells", sub, "Name", gameData.TwoDA("spells", sub, "Label")), ["icon"] = Lower(gameData.TwoDA("spells", sub, "IconResRef")), ["targetType"] = SpellTargetType(sub) }); }
+            else if (spell >= 0) for (int i = 1; i <= 5; i++) { int sub = Cell("spells", spell, $"SubRadSpell{i}", -1); if (sub > 0 && SpellExists(sub)) subs.Add(new JsonObject { ["id"] = sub, ["name"] = Tlk("spells", sub, "Name", data.TwoDA("spells", sub, "Label")), ["icon"] = Lower(data.TwoDA("spells", sub, "IconResRef")), ["targetType"] = SpellTargetType(sub) }); }
             // A null use count means the feat is not limited by uses, and it is sent as -1 for
             // both uses and max. Attack feats always need a target, and TARGETSELF overrides the
             // spell's own target type.
-            arr.Add(new JsonObject { ["feat"] = feat, ["name"] = FeatName(feat), ["icon"] = Lower(gameData.TwoDA("feat", feat, "ICON")), ["uses"] = baseUses ?? -1, ["max"] = baseUses is null ? -1 : _featMax.GetValueOrDefault(feat), ["targetType"] = AttackFeats.Contains(feat) ? 2 : Cell("feat", feat, "TARGETSELF", 0) == 1 ? 1 : spell >= 0 ? SpellTargetType(spell) : 1, ["hostile"] = Cell("feat", feat, "HostileFeat", 0) == 1 || (spell >= 0 && Cell("spells", spell, "HostileSetting", 0) == 1), ["spell"] = spell, ["master"] = master, ["masterName"] = master >= 0 ? Tlk("masterfeats", master, "STRREF", "") : "", ["masterIcon"] = master >= 0 ? Lower(gameData.TwoDA("masterfeats", master, "ICON")) : "", ["subs"] = subs });
+            arr.Add(new JsonObject { ["feat"] = feat, ["name"] = FeatName(feat), ["icon"] = Lower(data.TwoDA("feat", feat, "ICON")), ["uses"] = baseUses ?? -1, ["max"] = baseUses is null ? -1 : _featMax.GetValueOrDefault(feat), ["targetType"] = AttackFeats.Contains(feat) ? 2 : Cell("feat", feat, "TARGETSELF", 0) == 1 ? 1 : spell >= 0 ? SpellTargetType(spell) : 1, ["hostile"] = Cell("feat", feat, "HostileFeat", 0) == 1 || (spell >= 0 && Cell("spells", spell, "HostileSetting", 0) == 1), ["spell"] = spell, ["master"] = master, ["masterName"] = master >= 0 ? Tlk("masterfeats", master, "STRREF", "") : "", ["masterIcon"] = master >= 0 ? Lower(data.TwoDA("masterfeats", master, "ICON")) : "", ["subs"] = subs });
         }
         return arr;
     }
@@ -114,7 +114,7 @@ public sealed partial class NwnAbilities
         foreach (var m in Modes.Where(Qualifies))
         {
             // the feat's own icon, else the skill icon for the first three modes
-            string icon = m.Feat >= 0 ? Lower(gameData.TwoDA("feat", m.Feat, "ICON")) : m.Mode is >= 0 and <= 2 ? Lower(gameData.TwoDA("skills", m.Mode == 2 ? 10 : m.Mode == 1 ? 8 : SkillSearch, "Icon")) : "";
+            string icon = m.Feat >= 0 ? Lower(data.TwoDA("feat", m.Feat, "ICON")) : m.Mode is >= 0 and <= 2 ? Lower(data.TwoDA("skills", m.Mode == 2 ? 10 : m.Mode == 1 ? 8 : SkillSearch, "Icon")) : "";
             arr.Add(new JsonObject { ["mode"] = m.Mode, ["name"] = ModeName(m.Mode), ["icon"] = icon, ["on"] = ModeOn(m.Mode), ["feat"] = m.Feat, ["combat"] = CombatModes.Contains(m.Mode) });
         }
         return arr;
@@ -134,7 +134,7 @@ public sealed partial class NwnAbilities
                 subs.Add(new JsonObject { ["id"] = 100, ["name"] = "Flag Trap", ["icon"] = "ir_flag_trap" });
                 subs.Add(new JsonObject { ["id"] = 101, ["name"] = "Recover Trap", ["icon"] = "ir_rec_trap" });
             }
-            arr.Add(new JsonObject { ["skill"] = skill, ["name"] = Tlk("skills", skill, "Name", gameData.TwoDA("skills", skill, "Label")), ["icon"] = Lower(gameData.TwoDA("skills", skill, "Icon")), ["rank"] = _skillRanks.TryGetValue(skill, out var s) ? s.Rank : 0, ["targetType"] = ttype, ["hostile"] = hostile, ["subs"] = subs });
+            arr.Add(new JsonObject { ["skill"] = skill, ["name"] = Tlk("skills", skill, "Name", data.TwoDA("skills", skill, "Label")), ["icon"] = Lower(data.TwoDA("skills", skill, "Icon")), ["rank"] = _skillRanks.TryGetValue(skill, out var s) ? s.Rank : 0, ["targetType"] = ttype, ["hostile"] = hostile, ["subs"] = subs });
         }
         return arr;
     }
@@ -159,11 +159,11 @@ public sealed partial class NwnAbilities
                 charge++;
                 int spell = p.Name == 15 ? Cell("iprp_spells", p.Subtype, "SpellIndex", -1) : -1;
                 string name = p.Name switch { 15 => add.Identified ? Tlk("iprp_spells", p.Subtype, "Name", "Use") : "Use", 80 => "Heal", 55 => "Open Lock", _ => "Set Trap" };
-                props.Add(new JsonObject { ["index"] = i, ["key"] = $"{p.Name}:{p.Subtype}:{p.CostTableValue}:{p.Param1}", ["name"] = name, ["spell"] = spell, ["icon"] = spell >= 0 ? Lower(gameData.TwoDA("iprp_spells", p.Subtype, "Icon")) : "", ["targetType"] = p.Name switch { 15 => IsPotion(add.BaseItemId) || spell < 0 ? 1 : SpellTargetType(spell), 80 => ActiveSkills[4].Item1, 55 => ActiveSkills[9].Item1, _ => ActiveSkills[15].Item1 },
+                props.Add(new JsonObject { ["index"] = i, ["key"] = $"{p.Name}:{p.Subtype}:{p.CostTableValue}:{p.Param1}", ["name"] = name, ["spell"] = spell, ["icon"] = spell >= 0 ? Lower(data.TwoDA("iprp_spells", p.Subtype, "Icon")) : "", ["targetType"] = p.Name switch { 15 => IsPotion(add.BaseItemId) || spell < 0 ? 1 : SpellTargetType(spell), 80 => ActiveSkills[4].Item1, 55 => ActiveSkills[9].Item1, _ => ActiveSkills[15].Item1 },
                     ["hostile"] = spell >= 0 && Cell("spells", spell, "HostileSetting", 0) == 1, ["uses"] = uses, ["ready"] = uses != 0 });
             }
             if (props.Count == 0) continue; // nothing activatable is nothing to list
-            arr.Add(new JsonObject { ["item"] = id, ["name"] = ItemName(add), ["icon"] = new JsonArray(NwnItems.Icon(gameData, add, _gender == 1).Select(i => (JsonNode)i).ToArray()), ["key"] = $"{add.BaseItemId}:{ItemName(add)}", ["stack"] = add.StackSize, ["charges"] = 0, ["identified"] = add.Identified, ["equipped"] = _equipped.ContainsKey(id), ["slot"] = _equipped.TryGetValue(id, out int s) ? s : -1, ["usable"] = add.Useable, ["props"] = props });
+            arr.Add(new JsonObject { ["item"] = id, ["name"] = ItemName(add), ["icon"] = new JsonArray(NwnItems.Icon(data, add, _gender == 1).Select(i => (JsonNode)i).ToArray()), ["key"] = $"{add.BaseItemId}:{ItemName(add)}", ["stack"] = add.StackSize, ["charges"] = 0, ["identified"] = add.Identified, ["equipped"] = _equipped.ContainsKey(id), ["slot"] = _equipped.TryGetValue(id, out int s) ? s : -1, ["usable"] = add.Useable, ["props"] = props });
         }
         return arr;
     }
@@ -176,7 +176,7 @@ public sealed partial class NwnAbilities
         // A feat with neither an object nor a place is used on the player. A position is sent only
         // when there is no object target.
         uint target = Id(d, "target"); (float X, float Y, float Z)? place = Pos(d); if (target == 0x7F000000 && place is null) target = _player;
-        Fire(new InputMessages.InputUseFeat { Feat = (ushort)feat, SubFeat = (ushort)Int(d, "sub", 0), Target = target, Position = target != 0x7F000000 ? null : place });
+        send(new InputMessages.InputUseFeat { Feat = (ushort)feat, SubFeat = (ushort)Int(d, "sub", 0), Target = target, Position = target != 0x7F000000 ? null : place });
     }
 
     private void UseSkill(JsonObject d)
@@ -191,7 +191,7 @@ public sealed partial class NwnAbilities
         uint item = Id(d, "item"); if (item != 0x7F000000 && Look(item) is not null) { UseItem(new JsonObject { ["item"] = item, ["target"] = d["target"]?.DeepClone() }, true); return; }
         uint target = Id(d, "target"); if (target == 0x7F000000) target = _player;
         // Without a position the origin is sent.
-        Fire(new InputMessages.InputUseSkill { Skill = (byte)skill, SubSkill = (byte)Int(d, "sub", 0), Target = target, Position = Pos(d) ?? (0, 0, 0) });
+        send(new InputMessages.InputUseSkill { Skill = (byte)skill, SubSkill = (byte)Int(d, "sub", 0), Target = target, Position = Pos(d) ?? (0, 0, 0) });
     }
 
     /// <summary>Uses the first activatable property of an item, or the one asked for. Potions, and uses without a target or place, go to the player.</summary>
@@ -210,7 +210,7 @@ public sealed partial class NwnAbilities
         uint target = Id(d, "target"); (float X, float Y, float Z)? place = Pos(d);
         // Potions always go to the player, whatever target or place was asked for.
         if (IsPotion(add.BaseItemId) || (target == 0x7F000000 && place is null)) (target, place) = (_player, null);
-        Fire(new InputMessages.InputUseItem { Item = id, ActivePropertyIndex = (byte)charge, Target = target != 0x7F000000 ? target : null, Position = target != 0x7F000000 ? null : place });
+        send(new InputMessages.InputUseItem { Item = id, ActivePropertyIndex = (byte)charge, Target = target != 0x7F000000 ? target : null, Position = target != 0x7F000000 ? null : place });
         return true;
     }
 }

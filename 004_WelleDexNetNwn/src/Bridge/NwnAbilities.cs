@@ -3,12 +3,12 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using NwnId = System.UInt32;
 using WelleDex.Net.Nwn.Messages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAnimationMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAnimationMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
 using WelleDex.Net.Nwn.Wire;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages.UpdatePlayerCreatureFlags;
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 using WelleDex.Aurora.Formats;
 using WelleDex.Game;
 using WelleDex.Game.Progression;
-using WelleDex.Net.Nwn.Messages.LoginMessages;
+using static WelleDex.Net.Nwn.Messages.LoginMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

@@ -1,4 +1,4 @@
-using WelleDex.Net.Nwn.Messages.ChatMessages;
+using static WelleDex.Net.Nwn.Messages.ChatMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

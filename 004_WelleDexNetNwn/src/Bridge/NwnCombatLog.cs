@@ -1,6 +1,6 @@
 using WelleDex.Net.Nwn.Messages;
-using WelleDex.Net.Nwn.Messages.ClientSideMessageCombatMessages;
-using WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageCombatMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WelleDex.Net.Nwn.Messages.GuiInfoPopupMessages;
-using WelleDex.Net.Nwn.Messages.InputMessages;
+using static WelleDex.Net.Nwn.Messages.GuiInfoPopupMessages;
+using static WelleDex.Net.Nwn.Messages.InputMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

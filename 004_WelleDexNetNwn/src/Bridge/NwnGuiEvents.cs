@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
-using WelleDex.Net.Nwn.Messages.GuiEventMessages;
-using WelleDex.Net.Nwn.Messages.PopupGuiPanelMessages;
+using static WelleDex.Net.Nwn.Messages.GuiEventMessages;
+using static WelleDex.Net.Nwn.Messages.PopupGuiPanelMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

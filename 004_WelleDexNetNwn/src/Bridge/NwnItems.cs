@@ -3,8 +3,7 @@ using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using WelleDex.Net.Nwn.Messages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
-using WelleDex.Net.Nwn.Types;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

@@ -1,15 +1,15 @@
 using System.Numerics;
-using WelleDex.Net.Nwn.Messages.AreaMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAddMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateDeleteMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
-using WelleDex.Net.Nwn.Messages.InputMessages;
-using WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
-using WelleDex.Net.Nwn.Messages.MapPinMessages;
-using WelleDex.Net.Nwn.Messages.ModuleMessages;
-using WelleDex.Net.Nwn.Messages.NwnExternalTypes;
+using static WelleDex.Net.Nwn.Messages.AreaMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAddMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateDeleteMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.InputMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdatePlayerinfoMessages;
+using static WelleDex.Net.Nwn.Messages.MapPinMessages;
+using static WelleDex.Net.Nwn.Messages.ModuleMessages;
+using static WelleDex.Net.Nwn.Messages.NwnExternalTypes;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Bridge;

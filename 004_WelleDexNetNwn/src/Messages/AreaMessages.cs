@@ -219,16 +219,16 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.SunFogColor = r.ReadDword(default(uint));
-                this.MoonFogColor = r.ReadDword(default(uint));
+                this.SunFogColor = r.ReadDword(default(int));
+                this.MoonFogColor = r.ReadDword(default(int));
                 this.ObjectId = r.ReadObjectId();
                 this.FadeTime = r.ReadFloat(default(NwnFloatEncoding));
             }
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.SunFogColor, default(uint));
-                w.WriteDword(this.MoonFogColor, default(uint));
+                w.WriteDword(this.SunFogColor, default(int));
+                w.WriteDword(this.MoonFogColor, default(int));
                 w.WriteObjectId(this.ObjectId);
                 w.WriteFloat(this.FadeTime, default(NwnFloatEncoding));
             }
@@ -567,10 +567,10 @@ namespace WelleDex.Net.Nwn.Messages
                 this.VolumeVariation = r.ReadByte(default(byte));
                 this.TimeOfDay = r.ReadByte(default(byte));
                 this.PitchVariation = r.ReadFloat(default(NwnFloatEncoding));
-                this.Hours = r.ReadDword(default(uint));
+                this.Hours = r.ReadDword(default(int));
                 this.Priority = r.ReadByte(default(byte));
-                this.Interval = r.ReadDword(default(uint));
-                this.IntervalVariance = r.ReadDword(default(uint));
+                this.Interval = r.ReadDword(default(int));
+                this.IntervalVariance = r.ReadDword(default(int));
                 this.MinDistance = r.ReadFloat(default(NwnFloatEncoding));
                 this.MaxDistance = r.ReadFloat(default(NwnFloatEncoding));
                 this.Continuous = r.ReadBool();
@@ -599,10 +599,10 @@ namespace WelleDex.Net.Nwn.Messages
                 w.WriteByte(this.VolumeVariation, default(byte));
                 w.WriteByte(this.TimeOfDay, default(byte));
                 w.WriteFloat(this.PitchVariation, default(NwnFloatEncoding));
-                w.WriteDword(this.Hours, default(uint));
+                w.WriteDword(this.Hours, default(int));
                 w.WriteByte(this.Priority, default(byte));
-                w.WriteDword(this.Interval, default(uint));
-                w.WriteDword(this.IntervalVariance, default(uint));
+                w.WriteDword(this.Interval, default(int));
+                w.WriteDword(this.IntervalVariance, default(int));
                 w.WriteFloat(this.MinDistance, default(NwnFloatEncoding));
                 w.WriteFloat(this.MaxDistance, default(NwnFloatEncoding));
                 w.WriteBool(this.Continuous);
@@ -1079,22 +1079,22 @@ namespace WelleDex.Net.Nwn.Messages
                 var __d_module_entry_info_start_2 = r.ReadInt(default(int));
                 this.ModuleEntryInfoStart = (__d_module_entry_info_start, __d_module_entry_info_start_1, __d_module_entry_info_start_2);
                 this.Flags = (AreaFlag)(r.ReadInteger(NwnWireType.Dword, default(int)));
-                this.MoonAmbientColor = r.ReadDword(default(uint));
-                this.MoonDiffuseColor = r.ReadDword(default(uint));
+                this.MoonAmbientColor = r.ReadDword(default(int));
+                this.MoonDiffuseColor = r.ReadDword(default(int));
                 var __d_moon_direction = r.ReadFloat(default(NwnFloatEncoding));
                 var __d_moon_direction_1 = r.ReadFloat(default(NwnFloatEncoding));
                 var __d_moon_direction_2 = r.ReadFloat(default(NwnFloatEncoding));
                 this.MoonDirection = (__d_moon_direction, __d_moon_direction_1, __d_moon_direction_2);
-                this.MoonFogColor = r.ReadDword(default(uint));
+                this.MoonFogColor = r.ReadDword(default(int));
                 this.MoonFogAmount = r.ReadByte(default(byte));
                 this.MoonShadows = r.ReadBool();
-                this.SunAmbientColor = r.ReadDword(default(uint));
-                this.SunDiffuseColor = r.ReadDword(default(uint));
+                this.SunAmbientColor = r.ReadDword(default(int));
+                this.SunDiffuseColor = r.ReadDword(default(int));
                 var __d_sun_direction = r.ReadFloat(default(NwnFloatEncoding));
                 var __d_sun_direction_1 = r.ReadFloat(default(NwnFloatEncoding));
                 var __d_sun_direction_2 = r.ReadFloat(default(NwnFloatEncoding));
                 this.SunDirection = (__d_sun_direction, __d_sun_direction_1, __d_sun_direction_2);
-                this.SunFogColor = r.ReadDword(default(uint));
+                this.SunFogColor = r.ReadDword(default(int));
                 this.SunFogAmount = r.ReadByte(default(byte));
                 this.SunShadows = r.ReadBool();
                 this.UseDaynightCycle = r.ReadBool();
@@ -1106,11 +1106,11 @@ namespace WelleDex.Net.Nwn.Messages
                 this.EnvironmentalAudio = r.ReadInt(default(int));
                 this.AmbientSound = r.ReadStruct<AmbientSound>();
                 this.TimeOfDayState = r.ReadByte(default(byte));
-                this.TimeIntoTransition = r.ReadDword(default(uint));
+                this.TimeIntoTransition = r.ReadDword(default(int));
                 this.Hour = r.ReadByte(default(byte));
                 this.Day = r.ReadByte(default(byte));
                 this.Month = r.ReadByte(default(byte));
-                this.Year = r.ReadDword(default(uint));
+                this.Year = r.ReadDword(default(int));
                 this.Dawn = r.ReadByte(default(byte));
                 this.Dusk = r.ReadByte(default(byte));
                 this.Skybox = r.ReadByte(default(byte));
@@ -1176,22 +1176,22 @@ namespace WelleDex.Net.Nwn.Messages
                 w.WriteInt(__enc_module_entry_info_start.Y, default(int));
                 w.WriteInt(__enc_module_entry_info_start.Z, default(int));
                 w.WriteInteger(NwnWireType.Dword, (long)this.Flags, default(int));
-                w.WriteDword(this.MoonAmbientColor, default(uint));
-                w.WriteDword(this.MoonDiffuseColor, default(uint));
+                w.WriteDword(this.MoonAmbientColor, default(int));
+                w.WriteDword(this.MoonDiffuseColor, default(int));
                 var __enc_moon_direction = this.MoonDirection;
                 w.WriteFloat(__enc_moon_direction.X, default(NwnFloatEncoding));
                 w.WriteFloat(__enc_moon_direction.Y, default(NwnFloatEncoding));
                 w.WriteFloat(__enc_moon_direction.Z, default(NwnFloatEncoding));
-                w.WriteDword(this.MoonFogColor, default(uint));
+                w.WriteDword(this.MoonFogColor, default(int));
                 w.WriteByte(this.MoonFogAmount, default(byte));
                 w.WriteBool(this.MoonShadows);
-                w.WriteDword(this.SunAmbientColor, default(uint));
-                w.WriteDword(this.SunDiffuseColor, default(uint));
+                w.WriteDword(this.SunAmbientColor, default(int));
+                w.WriteDword(this.SunDiffuseColor, default(int));
                 var __enc_sun_direction = this.SunDirection;
                 w.WriteFloat(__enc_sun_direction.X, default(NwnFloatEncoding));
                 w.WriteFloat(__enc_sun_direction.Y, default(NwnFloatEncoding));
                 w.WriteFloat(__enc_sun_direction.Z, default(NwnFloatEncoding));
-                w.WriteDword(this.SunFogColor, default(uint));
+                w.WriteDword(this.SunFogColor, default(int));
                 w.WriteByte(this.SunFogAmount, default(byte));
                 w.WriteBool(this.SunShadows);
                 w.WriteBool(this.UseDaynightCycle);
@@ -1203,11 +1203,11 @@ namespace WelleDex.Net.Nwn.Messages
                 w.WriteInt(this.EnvironmentalAudio, default(int));
                 w.WriteStruct(this.AmbientSound);
                 w.WriteByte(this.TimeOfDayState, default(byte));
-                w.WriteDword(this.TimeIntoTransition, default(uint));
+                w.WriteDword(this.TimeIntoTransition, default(int));
                 w.WriteByte(this.Hour, default(byte));
                 w.WriteByte(this.Day, default(byte));
                 w.WriteByte(this.Month, default(byte));
-                w.WriteDword(this.Year, default(uint));
+                w.WriteDword(this.Year, default(int));
                 w.WriteByte(this.Dawn, default(byte));
                 w.WriteByte(this.Dusk, default(byte));
                 w.WriteByte(this.Skybox, default(byte));
@@ -1409,14 +1409,14 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.Color = r.ReadDword(default(uint));
+                this.Color = r.ReadDword(default(int));
                 this.ObjectId = r.ReadObjectId();
                 this.FadeTime = r.ReadFloat(default(NwnFloatEncoding));
             }
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.Color, default(uint));
+                w.WriteDword(this.Color, default(int));
                 w.WriteObjectId(this.ObjectId);
                 w.WriteFloat(this.FadeTime, default(NwnFloatEncoding));
             }
@@ -1442,14 +1442,14 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.Color = r.ReadDword(default(uint));
+                this.Color = r.ReadDword(default(int));
                 this.ObjectId = r.ReadObjectId();
                 this.FadeTime = r.ReadFloat(default(NwnFloatEncoding));
             }
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.Color, default(uint));
+                w.WriteDword(this.Color, default(int));
                 w.WriteObjectId(this.ObjectId);
                 w.WriteFloat(this.FadeTime, default(NwnFloatEncoding));
             }
@@ -1514,14 +1514,14 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.Color = r.ReadDword(default(uint));
+                this.Color = r.ReadDword(default(int));
                 this.ObjectId = r.ReadObjectId();
                 this.FadeTime = r.ReadFloat(default(NwnFloatEncoding));
             }
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.Color, default(uint));
+                w.WriteDword(this.Color, default(int));
                 w.WriteObjectId(this.ObjectId);
                 w.WriteFloat(this.FadeTime, default(NwnFloatEncoding));
             }
@@ -1547,14 +1547,14 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.Color = r.ReadDword(default(uint));
+                this.Color = r.ReadDword(default(int));
                 this.ObjectId = r.ReadObjectId();
                 this.FadeTime = r.ReadFloat(default(NwnFloatEncoding));
             }
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.Color, default(uint));
+                w.WriteDword(this.Color, default(int));
                 w.WriteObjectId(this.ObjectId);
                 w.WriteFloat(this.FadeTime, default(NwnFloatEncoding));
             }
@@ -1666,7 +1666,7 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Read(NwnReader r)
             {
-                this.Flags = r.ReadDword(default(uint));
+                this.Flags = r.ReadDword(default(int));
                 this.Tileset = r.ReadResRef();
                 int __len_Tiles = (int)r.ReadInteger(NwnWireType.Word, default(int));
                 int __n_Tiles = __len_Tiles;
@@ -1677,7 +1677,7 @@ namespace WelleDex.Net.Nwn.Messages
 
             public override void Write(NwnWriter w)
             {
-                w.WriteDword(this.Flags, default(uint));
+                w.WriteDword(this.Flags, default(int));
                 w.WriteResRef(this.Tileset);
                 w.WriteInteger(NwnWireType.Word, this.Tiles.Count, default(int));
                 foreach (var __e in this.Tiles) { w.WriteStruct(__e); }

@@ -994,31 +994,31 @@ public static class GameObjUpdateUpdateMessages
             }
             else Waypoints = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 AiState = r.ReadWord();
             }
             else AiState = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 AiAction = r.ReadByte();
             }
             else AiAction = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 AiActivities = r.ReadWord();
             }
             else AiActivities = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 AiReaction = r.ReadByte();
             }
             else AiReaction = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 InCombat = r.ReadBool();
             }
@@ -1027,25 +1027,25 @@ public static class GameObjUpdateUpdateMessages
             // The target id is present only when the combat flag is set and the AiAction byte read
             // just above equals 2. AiAction must therefore be read before this test.
             if (NwnCond.L(AiAction) == 2 &&
-                NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+                NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 CombatTargetId = r.ReadObjectId();
             }
             else CombatTargetId = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMoveRateFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMoveRateFlag))
             {
                 WalkRate = r.ReadFloat();
             }
             else WalkRate = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMoveRateFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMoveRateFlag))
             {
                 RunRate = r.ReadFloat();
             }
             else RunRate = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAreaFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberAreaFlag))
             {
                 AreaId = r.ReadObjectId();
             }
@@ -1053,74 +1053,74 @@ public static class GameObjUpdateUpdateMessages
 
             // PartyX and PartyY are read with the argument 10 and written with the same. The two
             // must agree.
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberPositionFlag))
                 PartyX = r.ReadInt(10);
             else PartyX = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberPositionFlag))
                 PartyY = r.ReadInt(10);
             else PartyY = null;
 
             // Four shorts in this order: current, base, temp, max.
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 HpCurrent = r.ReadShort();
             else HpCurrent = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 HpBase = r.ReadShort();
             else HpBase = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 HpTemp = r.ReadShort();
             else HpTemp = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 HpMax = r.ReadShort();
             else HpMax = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyMemberNameFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureNewpartymemberFlag))
             {
                 PartyMemberName = r.ReadStruct<NewPartyMemberName>();
             }
             else PartyMemberName = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPCPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePcPartyStatusFlag))
             {
                 PcPartyStatus = r.ReadStruct<PCPartyStatus>();
             }
             else PcPartyStatus = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 Heard = r.ReadBool();
             else Heard = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 Seen = r.ReadBool();
             else Seen = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 Invisible = r.ReadBool();
             else Invisible = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssociateStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAssociateStateFlag))
             {
                 AssociateState = r.ReadWord();
             }
             else AssociateState = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectDamageFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureDamageLevelFlag))
             {
                 DamageLevel = r.ReadByte();
             }
             else DamageLevel = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPrimaryAttributesFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePrimaryAttributesFlag))
             {
                 PrimaryAttributes = r.ReadStruct<Messages.GameObjUpdateUpdateMessages.PrimaryAttributes>();
             }
             else PrimaryAttributes = null;
 
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMasterAndAssociatesFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMasterAndAssociatesFlag))
             {
                 MasterAndAssoc = r.ReadStruct<MasterAndAssociates>();
             }
@@ -1209,64 +1209,64 @@ public static class GameObjUpdateUpdateMessages
                 w.WriteByte(ClientPathNumber.GetValueOrDefault());
             if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAnimationFlag))
                 w.WriteStruct(Waypoints);
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
                 w.WriteWord(AiState.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
                 w.WriteByte(AiAction.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
                 w.WriteWord(AiActivities.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
                 w.WriteByte(AiReaction.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
                 w.WriteBool(InCombat.GetValueOrDefault());
             // The writer applies the same test to the AiAction property. CombatTargetId is dropped
             // for any other action value, and a null target is written as 0 when the action is 2.
             if (NwnCond.L(AiAction) == 2 &&
-                NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAICombatFlag))
+                NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAistateFlag))
             {
                 w.WriteObjectId(CombatTargetId.GetValueOrDefault());
             }
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMoveRateFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMoveRateFlag))
                 w.WriteFloat(WalkRate.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMoveRateFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMoveRateFlag))
                 w.WriteFloat(RunRate.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAreaFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberAreaFlag))
                 w.WriteObjectId(AreaId.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberPositionFlag))
                 w.WriteInt(PartyX.GetValueOrDefault(), 10);
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePartymemberPositionFlag))
                 w.WriteInt(PartyY.GetValueOrDefault(), 10);
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 w.WriteShort(HpCurrent.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 w.WriteShort(HpBase.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 w.WriteShort(HpTemp.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectHitPointsFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureHitPointsFlag))
                 w.WriteShort(HpMax.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPartyMemberNameFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureNewpartymemberFlag))
             {
                 w.WriteStruct(PartyMemberName);
             }
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPCPartyStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePcPartyStatusFlag))
             {
                 w.WriteStruct(PcPartyStatus);
             }
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 w.WriteBool(Heard.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 w.WriteBool(Seen.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssessibilityFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePerceptionToPlayerFlag))
                 w.WriteBool(Invisible.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectAssociateStatusFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureAssociateStateFlag))
                 w.WriteWord(AssociateState.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectDamageFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureDamageLevelFlag))
                 w.WriteByte(DamageLevel.GetValueOrDefault());
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectPrimaryAttributesFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreaturePrimaryAttributesFlag))
             {
                 w.WriteStruct(PrimaryAttributes);
             }
-            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.ObjectMasterAndAssociatesFlag))
+            if (NwnCond.Flag(Flags, (long)GameObjUpdateSharedMessages.GameObjUpdateType.CreatureMasterAndAssociatesFlag))
             {
                 w.WriteStruct(MasterAndAssoc);
             }

@@ -1,13 +1,7 @@
 using System.Collections.Frozen;
 using WelleDex.Content;
-using WelleDex.Content.ModuleFormats.Bif;
-using WelleDex.Content.ModuleFormats.Key;
-using WelleDex.Game.Common;
-using WelleDex.Game.Common.Contracts;
 using WelleDex.Net.Nwn.Wire;
 using static WelleDex.Net.Nwn.Wire.NwnCond;
-using static WelleDex.Net.Nwn.Wire.NwnEnc;
-using static WelleDex.Net.Nwn.Wire.NwnTerms;
 namespace WelleDex.Net.Nwn.Messages;
 
 public static class GuiContainerMessages

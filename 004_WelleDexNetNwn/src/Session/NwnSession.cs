@@ -1,8 +1,8 @@
 using System.Security.Cryptography;
 using System.Text;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 using WelleDex.Net.Nwn.Messages;
-using WelleDex.Net.Nwn.Messages.DeviceMessages;
+using static WelleDex.Net.Nwn.Messages.DeviceMessages;
 using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Session;

@@ -33,6 +33,9 @@ public abstract class NwnReader
     /// may ignore it.
     /// </summary>
     public abstract long ReadInteger(NwnWireType type, int bits = 0);
+    /// <summary>An integer whose field names no wire type: a 32-bit <see cref="NwnWireType.Int"/>,
+    /// as <see cref="NwnWriter.WriteInteger(long)"/> writes it.</summary>
+    public long ReadInteger() => ReadInteger(NwnWireType.Int);
     public abstract float ReadFloat(NwnFloatEncoding encoding = default);
     public abstract double ReadDouble();
     public abstract string ReadResRef();

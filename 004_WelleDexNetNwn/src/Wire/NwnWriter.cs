@@ -26,6 +26,8 @@ public abstract class NwnWriter
     /// Values arrive as long, and the writer narrows them to the width of the type.
     /// </summary>
     public abstract void WriteInteger(NwnWireType type, long value, int bits = 0);
+    /// <summary>See <see cref="NwnReader.ReadInteger()"/>.</summary>
+    public void WriteInteger(long value) => WriteInteger(NwnWireType.Int, value);
     public abstract void WriteFloat(float value, NwnFloatEncoding encoding = default);
     public abstract void WriteDouble(double value);
     public abstract void WriteResRef(string value);

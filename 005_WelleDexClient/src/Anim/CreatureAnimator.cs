@@ -843,9 +843,9 @@ public partial class CreatureAnimator : AnimationTree
     {
         var move = new AnimationNodeBlendSpace1D
         { MinSpace = 0f, MaxSpace = _profile.RunSpeed * 1.6f, Sync = true };
-        move.AddBlendPoint(new AnimationNodeAnimation { Animation = idle }, 0f, -1, "idle");
-        move.AddBlendPoint(new AnimationNodeAnimation { Animation = walk }, _profile.WalkSpeed, -1, "walk");
-        move.AddBlendPoint(new AnimationNodeAnimation { Animation = run }, _profile.RunSpeed, -1, "run");
+        move.AddBlendPoint(new AnimationNodeAnimation { Animation = idle }, 0f, -1);
+        move.AddBlendPoint(new AnimationNodeAnimation { Animation = walk }, _profile.WalkSpeed, -1);
+        move.AddBlendPoint(new AnimationNodeAnimation { Animation = run }, _profile.RunSpeed, -1);
         var tree = new AnimationNodeBlendTree();
         tree.AddNode("move", move, new Vector2(0, 0));
         tree.AddNode("rate", new AnimationNodeTimeScale(), new Vector2(200, 0));

@@ -4,10 +4,9 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using WelleDex.Aurora.Resources;
-using WelleDex.Aurora.Script;
 using WelleDex.Client.Gameplay;
-using WelleDex.Client.Net;
 using WelleDex.Client.Views;
+using WorldFx = WelleDex.Client.Views.WorldFx;
 using WelleDex.Net;
 
 namespace WelleDex.Client.Audio;

@@ -1,4 +1,3 @@
-using WelleDex.Client.Game;
 using WelleDex.Client.Preferences;
 using WelleDex.Client.Rendering;
 using WelleDex.Client.UI;

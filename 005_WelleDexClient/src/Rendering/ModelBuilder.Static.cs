@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using Godot;
 using WelleDex.Content;
 using WelleDex.Client.Rendering.Emitters;
-using Convert = WelleDex.Client.Rendering.Scene.Convert;
+using Convert = WelleDex.Client.Rendering.Convert;
 
 namespace WelleDex.Client.Rendering;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using Godot;
 using WelleDex.Content;
 using WelleDex.Client.Rendering.Emitters;
-using Convert = WelleDex.Client.Rendering.Scene.Convert;
+using Convert = WelleDex.Client.Rendering.Convert;
 
 namespace WelleDex.Client.Rendering;
 

@@ -121,7 +121,7 @@ public sealed class SellarenlFactory(TextureFactory textures)
 			// textures with the "arturo" procedure.
 			if (Shaders?.PostProcessReadsDepth == true && tex?.Info.Procedure != "arturo")
 			{
-				sellarenl.DepthDrawMode = BaseSellarenl3D.DepthDrawModeEnum.Opaque;
+				sellarenl.DepthDrawMode = BaseSellarenl3D.DepthDrawModeEnum.OpaqueOnly;
 			}
 		}
 		// Concurrent callers may build the same key twice, and the last write wins.

@@ -24,7 +24,7 @@ public static class CharacterSheetRefresh
     public static void Attach(Control window, ClientSession session)
     {
         var refresh = Sessions.GetValue(session, s => new Refresh(s));
-        var timer = new Timer { WaitTime = 0.5f, Autostart = true };
+        var timer = new Godot.Timer { WaitTime = 0.5f, Autostart = true };
         timer.Timeout += () =>
         {
             // The timer keeps firing while the window is hidden, but it only polls while the

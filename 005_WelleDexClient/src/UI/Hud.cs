@@ -1,8 +1,8 @@
 using Godot;
+using static Godot.Control;
 using System;
 using System.Collections.Generic;
 using WelleDex.Aurora;
-using WelleDex.Client.Content;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI.FrontEnd;
 using WelleDex.Client.UI.HudParts;
@@ -95,7 +95,7 @@ public partial class Hud : CanvasLayer
         TopRight.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(TopRight);
         var locPanel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
-        locPanel.Glass(Styles.Hud(radius: 8, pad: 10), opacity: 0.84f);
+        Ui.Glass(locPanel, Styles.Hud(radius: 8, pad: 10), opacity: 0.84f);
         TopRight.AddChild(locPanel);
         var locInner = Ui.VBox(2);
         locPanel.AddChild(locInner);

@@ -2,7 +2,6 @@ namespace WelleDex.Client.UI;
 
 using Godot;
 using WelleDex.Aurora.Resources;
-using WelleDex.Client.Config;
 using WelleDex.Client.UI.FrontEnd;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Content;

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Godot;
+using static Godot.Control;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Rendering;
 using WelleDex.Client.Rendering.Shaders;

@@ -8,7 +8,6 @@ using WelleDex.Client.UI.Classic;
 using WelleDex.Client.UI.Classic.Sheets;
 using WelleDex.Content;
 using WelleDex.Net;
-using UiTheme;
 
 namespace WelleDex.Client.UI;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using WelleDex.Client.Content;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.Views;

@@ -3,16 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using WelleDex.Client.Gameplay;
-using WelleDex.Client.UI.Editor;
 using WelleDex.Client.Views;
 using WelleDex.Content;
-using WelleDex.Content.Appearance.Compositing;
-using WelleDex.Content.Magic;
-using WelleDex.Content.NWScript;
-using WelleDex.Game.Actions;
-using WelleDex.Game.Targeting;
 using WelleDex.Net.Nwn;
-using WelleDex.Net.Nwn.GameObjectUpdate;
 
 namespace WelleDex.Client.UI;
 

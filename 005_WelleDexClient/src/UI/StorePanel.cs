@@ -5,7 +5,6 @@ namespace WelleDex.Client.UI;
 
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Views;
-using WelleDex.Game.Serde;
 using WelleDex.Net;
 using System.Linq;
 using System.Text.Json;

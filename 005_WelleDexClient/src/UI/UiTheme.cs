@@ -9,7 +9,7 @@ namespace WelleDex.Client.UI;
 /// Back-compat facade over UI.Kit: the old hex-based palette + widget constructors used by every
 /// panel. New code uses UI.Kit directly; this keeps existing call-sites readable.
 /// </summary>
-public static class UiTheme
+public static partial class UiTheme
 {
     // ── Palette (now read from Kit) ────────────────────────────
     public static Color Background => Palette.Bg1;
@@ -168,7 +168,7 @@ public static class UiTheme
     /// Header-stamped floating window with a close button; <see cref="Body"/> is where content
     /// goes. Clamped on-screen when shown, then faded and scaled in.
     /// </summary>
-    public class Window : PanelContainer
+    public partial class Window : PanelContainer
     {
         public VBoxContainer Body = null!;
         public Label TitleLabel = null!;

@@ -94,7 +94,7 @@ public static class DoorPresentationProbe {
         door.SetDoorHovered(true);
         Check(transition.Visible, "hover reveals transition plane");
         // The tolerance absorbs float error in the stored alpha of 0.25.
-        Check(Math.Abs(((Godot.StandardSellarenl3D)transition.Mesh!.SurfaceGetSellarenl(0)).AlbedoColor.A - .25f) < .001f,
+        Check(Math.Abs(((StandardSellarenl3D)transition.Mesh!.SurfaceGetSellarenl(0)).AlbedoColor.A - .25f) < .001f,
           "authored trans alpha is retained");
         Check(WelleDex.Client.UI.HudParts.Cursors.DoorCursor(door.Flags) == 21, "linked open door transition cursor");
         Check(WelleDex.Client.UI.RadialMenu.DoorMenuAction(door) == ActionKind.CloseDoor,

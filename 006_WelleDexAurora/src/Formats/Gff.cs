@@ -152,6 +152,9 @@ public sealed class GffStruct(uint structType = 0)
 /// the shared structs/fields/lists tables expand exponentially in memory.</summary>
 public static class Gff
 {
+    /// <summary>The file type of a character file (.bic).</summary>
+    public const string BicType = "BIC ";
+
     public static GffStruct Read(byte[] buf) => Read(buf, out _);
 
     public static GffStruct Read(byte[] buf, out string fileType)

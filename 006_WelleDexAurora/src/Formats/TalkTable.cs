@@ -17,7 +17,7 @@ public sealed class TalkTable
     private readonly byte[]? _custom;
     private ConcurrentDictionary<uint, string>? _overrides;
 
-    public TalkTable(byte[]? baseTable, byte[]? customTable)
+    public TalkTable(byte[]? baseTable, byte[]? customTable = null)
     {
         _base = Valid(baseTable) ? baseTable : null;
         _custom = Valid(customTable) ? customTable : null;

@@ -69,22 +69,22 @@ public sealed class MdlBinaryReader
     /// <summary>Particle-system controller ids shared by node and animation controller arrays.</summary>
     internal static readonly Dictionary<int, EmitterParam> EmitterParams = new()
     {
-        [CtrlLightRadius] = EmitterParam.Radius, [80] = EmitterParam.AlphaEnd, [84] = EmitterParam.AlphaStart,
-        [92] = EmitterParam.Bounce, [96] = EmitterParam.ColorEnd, [108] = EmitterParam.ColorStart,
+        [CtrlLightRadius] = EmitterParam.BirthRate, [80] = EmitterParam.AlphaEnd, [84] = EmitterParam.AlphaStart,
+        [92] = EmitterParam.BounceCo, [96] = EmitterParam.ColorEnd, [108] = EmitterParam.ColorStart,
         [120] = EmitterParam.CombineTime, [124] = EmitterParam.Drag, [128] = EmitterParam.Fps,
-        [132] = EmitterParam.FrameEnd, [136] = EmitterParam.FrameStart, [140] = EmitterParam.Gravity,
+        [132] = EmitterParam.FrameEnd, [136] = EmitterParam.FrameStart, [140] = EmitterParam.Grav,
         [144] = EmitterParam.LifeExp, [148] = EmitterParam.Mass, [152] = EmitterParam.P2PBezier2,
-        [156] = EmitterParam.P2PBezier3, [160] = EmitterParam.RotationSpeed,
-        [164] = EmitterParam.RandomVelocity, [168] = EmitterParam.SizeStart,
+        [156] = EmitterParam.P2PBezier3, [160] = EmitterParam.ParticleRot,
+        [164] = EmitterParam.RandVel, [168] = EmitterParam.SizeStart,
         [172] = EmitterParam.SizeEnd, [176] = EmitterParam.SizeStartY, [180] = EmitterParam.SizeEndY,
         [184] = EmitterParam.Spread, [188] = EmitterParam.Threshold, [192] = EmitterParam.Velocity,
         [196] = EmitterParam.XSize, [200] = EmitterParam.YSize,
         [204] = EmitterParam.BlurLength, [208] = EmitterParam.LightningDelay, [212] = EmitterParam.LightningRadius,
-        [216] = EmitterParam.LightningScale, [220] = EmitterParam.Lightning2, [224] = EmitterParam.Detonate,
-        [228] = EmitterParam.Controller228,
+        [216] = EmitterParam.LightningScale, [220] = EmitterParam.LightningSubDiv, [224] = EmitterParam.Detonate,
+        [228] = EmitterParam.LightningZigZag,
         [464] = EmitterParam.AlphaMid, [468] = EmitterParam.ColorMid,
         [480] = EmitterParam.PercentStart,
-        [481] = EmitterParam.PercentMid, [482] = EmitterParam.PercentEnd, [484] = EmitterParam.SizeMidX,
+        [481] = EmitterParam.PercentMid, [482] = EmitterParam.PercentEnd, [484] = EmitterParam.SizeMid,
         [488] = EmitterParam.SizeMidY,
     };
 

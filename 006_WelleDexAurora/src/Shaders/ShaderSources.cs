@@ -34,7 +34,7 @@ public static class ShaderSources
     private static Func<string, string?> Reader(ResMan resources, List<IResourceSource> sources) =>
         name =>
         {
-            var key = ResKey.Of(name, ResType.GLSL);
+            var key = ResKey.Of(name, ResType.Shd);
             // Sources are searched in list order, so the first one holding the key shadows later
             // ones.
             foreach (var s in sources)

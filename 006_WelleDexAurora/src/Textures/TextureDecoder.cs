@@ -129,7 +129,7 @@ public static class TextureDecoder
         {
             Width = width,
             Height = height,
-            Format = TextureFormat.Rgba8888,
+            Format = TextureFormat.Rgba8,
             Data = output,
             HasAlpha = emitter.hasAlpha
         };
@@ -245,7 +245,7 @@ public static class TextureDecoder
         {
             Width = width,
             Height = height,
-            Format = TextureFormat.Rgba8888,
+            Format = TextureFormat.Rgba8,
             Data = output,
             HasAlpha = hasAlpha,
             FlipV = true
@@ -327,7 +327,7 @@ public static class TextureDecoder
         {
             Width = w,
             Height = h,
-            Format = TextureFormat.Rgba8888,
+            Format = TextureFormat.Rgba8,
             Data = output,
             FlipV = true
         };

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using WelleDex.Game.Objects;
-using WelleDex.Game.Resources;
 using OverrideKey = System.ValueTuple<uint, uint>;
 
 namespace WelleDex.Game.Nwnx.Plugins;

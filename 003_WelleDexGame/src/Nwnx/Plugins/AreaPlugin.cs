@@ -55,12 +55,12 @@ internal static class AreaPlugin
 
     // The engine's last-entered / last-left bookkeeping — a destroyed creature
     // pushes OBJECT_INVALID.
-    static uint Live(NwnxCall n, uint id) => n.World.Get(id) != null ? id : Nwn.ObjectInvalid;
+    static uint Live(NwnxCall n, uint id) => n.World.Get(id) != null ? id : GameObject.InvalidId;
 
     [NwnxFunc(Plugin, "GetLastEntered")]
-    static void LastEntered(NwnxCall n) { var a = PopArea(n); n.PushObject(a == null ? Nwn.ObjectInvalid : Live(n, a.LastEntered)); }
+    static void LastEntered(NwnxCall n) { var a = PopArea(n); n.PushObject(a == null ? GameObject.InvalidId : Live(n, a.LastEntered)); }
     [NwnxFunc(Plugin, "GetLastLeft")]
-    static void LastLeft(NwnxCall n) { var a = PopArea(n); n.PushObject(a == null ? Nwn.ObjectInvalid : Live(n, a.LastLeft)); }
+    static void LastLeft(NwnxCall n) { var a = PopArea(n); n.PushObject(a == null ? GameObject.InvalidId : Live(n, a.LastLeft)); }
 
     [NwnxFunc(Plugin, "GetPVPSetting")]
     static void GetPvp(NwnxCall n) { var a = PopArea(n); n.Push(a != null ? (int)a.Are.GetInt("PlayerVsPlayer", 3) : 0); }
@@ -422,7 +422,7 @@ internal static class AreaPlugin
         // The geometry is an absolute square at z 0, listed counter-clockwise. A size of 2 gives a
         // 4×4 square.
         var trigger = new Trigger { Position = position, TriggerType = type, Tag = tag, Geometry = Square(position.X, position.Y, size) };
-        n.World.AddToArea(trigger, a, position);
+        n.World.AddToArea(trigger, a, position, trigger.Facing);
         return trigger;
     }
 
@@ -432,7 +432,7 @@ internal static class AreaPlugin
         var a = PopArea(n); var target = n.PopObject();
         float x = n.PopFloat(), y = n.PopFloat(), z = n.PopFloat(), size = n.PopFloat();
         string tag = n.PopString();
-        if (a == null || target is not (Door or Waypoint)) { n.PushObject(Nwn.ObjectInvalid); return; }
+        if (a == null || target is not (Door or Waypoint)) { n.PushObject(GameObject.InvalidId); return; }
         var trigger = PlaceTrigger(n, a, new Vector3(x, y, z), size, tag.Length > 0 ? tag : "AreaTransition", 1);
         trigger.LinkedTo = target.Tag;
         // The flag is 1 when the target is a door and 2 when it is a waypoint.
@@ -447,7 +447,7 @@ internal static class AreaPlugin
     {
         var a = PopArea(n);
         float x = n.PopFloat(), y = n.PopFloat(), z = n.PopFloat(); string tag = n.PopString(); float size = n.PopFloat();
-        if (a == null) { n.PushObject(Nwn.ObjectInvalid); return; }
+        if (a == null) { n.PushObject(GameObject.InvalidId); return; }
         n.PushObject(PlaceTrigger(n, a, new Vector3(x, y, z), size, tag.Length > 0 ? tag : "GenericTrigger", 0).Id);
     }
 
@@ -456,10 +456,10 @@ internal static class AreaPlugin
     {
         var a = PopArea(n); var position = n.PopVector(); string resref = n.PopString();
         var template = resref.Length > 0 ? n.World.Resources.ReadGff(resref, 2035) : null; // .uts
-        if (a == null || template == null || n.World.Loader == null) { n.PushObject(Nwn.ObjectInvalid); return; }
+        if (a == null || template == null || n.World.Loader == null) { n.PushObject(GameObject.InvalidId); return; }
         var sound = n.World.Loader.CreateSound(a, template, position);
         sound.ResRef = "";
-        n.World.AddToArea(sound, a, position);
+        n.World.AddToArea(sound, a, position, sound.Facing);
         n.PushObject(sound.Id);
     }
 
@@ -468,7 +468,7 @@ internal static class AreaPlugin
     {
         uint areaId = n.PopObjectId(); int type = n.PopInt(); int mask = n.PopInt(); bool preserveExisting = n.PopInt() != 0;
         // OBJECT_INVALID passes through. Any other id must be an area, or the call does nothing.
-        if (areaId != Nwn.ObjectInvalid && n.World.Get(areaId) is not Area) return;
+        if (areaId != GameObject.InvalidId && n.World.Get(areaId) is not Area) return;
         n.World.System<UiDiscoveryDefaults>().Set(areaId, type, mask, preserveExisting);
     }
 
@@ -477,7 +477,7 @@ internal static class AreaPlugin
     {
         // The list is kept in the OBJECT_INVALID state, so one list serves every area. It is
         // created on first use.
-        var state = n.State(Nwn.ObjectInvalid);
+        var state = n.State(GameObject.InvalidId);
         // A value of any other type under this key is replaced by a new empty set.
         if (state.TryGetValue(KeyExcluded, out var v) && v.Value is HashSet<uint> h) return h;
         h = new HashSet<uint>();

@@ -242,7 +242,7 @@ internal static partial class CreaturePlugin
         // A live creature uses its own table. OBJECT_INVALID uses the server table. Any other id
         // leaves map null and the call does nothing.
         var map = n.World.Get(id) is Creature c ? O(c).AttackRollOverride
-            : id == GameObject.Invalid ? n.World.System<CreatureOverrideSystem>().AttackRollOverride : null;
+            : id == GameObject.InvalidId ? n.World.System<CreatureOverrideSystem>().AttackRollOverride : null;
         // Only die faces 1..20 are accepted; other rolls are ignored.
         if (map is not null && roll >= 1 && roll <= 20) map[roll] = value;
     }
@@ -253,7 +253,7 @@ internal static partial class CreaturePlugin
         uint id = n.PopObjectId();
         bool value = n.PopInt() != 0;
         if (n.World.Get(id) is Creature c) O(c).ParryAllAttacks = value;
-        else if (id == GameObject.Invalid) n.World.System<CreatureOverrideSystem>().ParryAllAttacks = value;
+        else if (id == GameObject.InvalidId) n.World.System<CreatureOverrideSystem>().ParryAllAttacks = value;
     }
 
     [NwnxFunc("Creature", "DoCleaveAttack")]

@@ -973,7 +973,7 @@ internal static partial class CreaturePlugin
     private static void GetEncounter(NwnxCall n)
     {
         var c = n.PopObject<Creature>();
-        n.PushObject(c is not null && n.World.Get(c.SpawnedByEncounter) is Encounter e ? e.Id : GameObject.Invalid);
+        n.PushObject(c is not null && n.World.Get(c.SpawnedByEncounter) is Encounter e ? e.Id : GameObject.InvalidId);
     }
 
     [NwnxFunc(P, "SetEncounter")]
@@ -982,7 +982,7 @@ internal static partial class CreaturePlugin
         var c = n.PopObject<Creature>();
         var spawner = n.PopObject();
         // Anything that is not an encounter, including a missing object, stores OBJECT_INVALID.
-        if (c is not null) c.SpawnedByEncounter = spawner is Encounter ? spawner.Id : GameObject.Invalid;
+        if (c is not null) c.SpawnedByEncounter = spawner is Encounter ? spawner.Id : GameObject.InvalidId;
     }
 
     // OBJECT_INVALID unless the recorded loot bag is a live placeable.
@@ -990,8 +990,8 @@ internal static partial class CreaturePlugin
     private static void GetBodyBag(NwnxCall n)
     {
         var c = n.PopObject<Creature>();
-        uint bag = c is not null ? c.Locals.Objects.GetValueOrDefault("ELY_CORPSE_LOOT", GameObject.Invalid) : GameObject.Invalid;
-        n.PushObject(n.World.Get(bag) is Placeable ? bag : GameObject.Invalid);
+        uint bag = c is not null ? c.Locals.Objects.GetValueOrDefault("ELY_CORPSE_LOOT", GameObject.InvalidId) : GameObject.InvalidId;
+        n.PushObject(n.World.Get(bag) is Placeable ? bag : GameObject.InvalidId);
     }
 
     // --- bartering --------------------------------------------------------------------------------
@@ -1017,9 +1017,9 @@ internal static partial class CreaturePlugin
     private static void GetLockOrientation(NwnxCall n)
     {
         var obj = n.PopObject<Creature>();
-        uint obj_id = obj?.Overrides?.LockOrientationTo ?? GameObject.Invalid;
+        uint obj_id = obj?.Overrides?.LockOrientationTo ?? GameObject.InvalidId;
         // A locked target that no longer resolves reads as OBJECT_INVALID.
-        n.PushObject(n.World.Get(obj_id) is not null ? obj_id : GameObject.Invalid);
+        n.PushObject(n.World.Get(obj_id) is not null ? obj_id : GameObject.InvalidId);
     }
 
     [NwnxFunc(P, "SetLockOrientationToObject")]
@@ -1030,7 +1030,7 @@ internal static partial class CreaturePlugin
         if (obj is null) return;
         // An id that resolves to nothing clears the lock. A creature with no overrides is left
         // alone rather than given a record.
-        if (n.World.Get(obj_id) is null) obj.Overrides?.LockOrientationTo = GameObject.Invalid;
+        if (n.World.Get(obj_id) is null) obj.Overrides?.LockOrientationTo = GameObject.InvalidId;
         else O(obj).LockOrientationTo = obj_id;
     }
 
@@ -1201,10 +1201,10 @@ internal static partial class CreaturePlugin
         // creature or any other mode reports 0.
         n.Push(c?.Mode switch
         {
-            MovementMode.Walk or MovementMode.WalkForwardLeft or MovementMode.WalkForwardRight or MovementMode.StealthWalk => 1,
-            MovementMode.Run or MovementMode.RunForwardLeft or MovementMode.RunForwardRight or MovementMode.ForcedRun => 2,
-            MovementMode.SidestepLeft or MovementMode.SidestepRight => 3,
-            MovementMode.WalkBackward => 4,
+            MovementMode.Walk or MovementMode.WalkForwardLeft or MovementMode.WalkForwardRight or MovementMode.MouseWalk => 1,
+            MovementMode.Run or MovementMode.RunForwardLeft or MovementMode.RunForwardRight or MovementMode.MouseRun => 2,
+            MovementMode.StrafeLeft or MovementMode.StrafeRight => 3,
+            MovementMode.Backward => 4,
             _ => 0,
         });
     }
@@ -1488,7 +1488,7 @@ internal static partial class CreaturePlugin
         int level = n.PopInt();
         if (c is null) return;
         c.LastItemCasterLevel = level;
-        if (c.LastSpell is { CastItem: not GameObject.Invalid } last) last.CasterLevel = level;
+        if (c.LastSpell is { CastItem: not GameObject.InvalidId } last) last.CasterLevel = level;
     }
 
     [NwnxFunc(P, "GetLastItemCasterLevel")]
@@ -1533,7 +1533,7 @@ internal static partial class CreaturePlugin
         {
             SpellId = spell, CasterLevel = casterLevel, MetaMagic = 255, ClassType = 255,
             SaveDC = 10 + innateLevel + innateLevel / 2, SpellLevel = innateLevel,
-            CastItem = item?.Id ?? GameObject.Invalid, Target = obj?.Id ?? GameObject.Invalid,
+            CastItem = item?.Id ?? GameObject.InvalidId, Target = obj?.Id ?? GameObject.InvalidId,
             TargetLocation = obj is not null ? spells.TargetLocationOf(obj) : loc,
         };
 

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using WelleDex.Game.Scripting;
+using WelleDex.Game.Objects;
 
 namespace WelleDex.Game.Nwnx.Plugins;
 
@@ -53,7 +54,7 @@ public sealed class NwnxDamageData
 /// </summary>
 public sealed class NwnxAttackEventData
 {
-    public uint Target = NWObject.INVALID;
+    public uint Target = GameObject.InvalidId;
     public NwnxDamageData Damage = new();
     public int AttackNumber;
     public int AttackResult;
@@ -119,7 +120,7 @@ public static class DamagePlugin
     /// one. The Count check skips both lookups when the map is empty.
     /// </summary>
     private static string ScriptFor(Dictionary<uint, string> map, uint owner)
-        => map.Count > 0 && (map.TryGetValue(owner, out var s) || map.TryGetValue(NWObject.INVALID, out s)) ? s : "";
+        => map.Count > 0 && (map.TryGetValue(owner, out var s) || map.TryGetValue(GameObject.InvalidId, out s)) ? s : "";
 
     private static NwnxRegistry? Registry(World world) => world.Systems.OfType<NwnxRegistry>().FirstOrDefault();
 
@@ -179,7 +180,7 @@ public static class DamagePlugin
         // Push order is spell id (-1 when absent), then 32 damage values, then the damager.
         n.Push(n.Host?.CurrentEvent.Values.GetValueOrDefault(SpellKey) is int spell ? spell : -1);
         PushDamage(n, data);
-        n.PushObject((uint)(n.Host?.CurrentEvent.Obj(DamagerKey) ?? NWObject.INVALID));
+        n.PushObject((uint)(n.Host?.CurrentEvent.Obj(DamagerKey) ?? GameObject.InvalidId));
     }
 
     [NwnxFunc(P, "SetDamageEventData")]

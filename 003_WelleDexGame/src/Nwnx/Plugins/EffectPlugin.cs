@@ -91,14 +91,14 @@ internal static class EffectPlugin
             return u;
         }
 
-        var s = NativeEffects.Write(w, e, full: true);
+        var s = NativeEffects.Write(w, e, unpacked: true);
         u.Id = IdOf(w, e).ToString(CultureInfo.InvariantCulture);
         u.Type = (int)s.GetInt("Type", 0);
         u.SubType = (int)s.GetInt("SubType", 0);
         u.Duration = e.Duration;
         u.Day = (int)s.GetInt("ExpireDay", 0);
         u.Time = (int)s.GetInt("ExpireTime", 0);
-        u.Creator = (uint)s.GetInt("CreatorId", ObjectIdConstants.Invalid);
+        u.Creator = (uint)s.GetInt("CreatorId", GameObject.InvalidId);
         // Casting through uint first makes the uint.MaxValue default read back as -1.
         u.SpellId = (int)(uint)s.GetInt("SpellId", uint.MaxValue);
         u.CasterLevel = (int)(uint)s.GetInt("CasterLevel", uint.MaxValue);
@@ -110,17 +110,17 @@ internal static class EffectPlugin
         var ints = s.GetList("IntList");
         for (var i = 0; i < 8 && i < ints.Count; i++) u.Ints[i] = (int)ints[i].GetInt("Value", 0);
         // For an unapplied run-script or regenerate effect, ints 2 and 3 are reported as zero.
-        if (e.Target == ObjectIdConstants.Invalid && (e.Type == k.RunScript || e.Type == k.Regenerate)) { u.Ints[2] = u.Ints[3] = 0; }
+        if (e.Target == GameObject.InvalidId && (e.Type == k.RunScript || e.Type == k.Regenerate)) { u.Ints[2] = u.Ints[3] = 0; }
         // An innate effect is reported as innate in the duration bits, exposed and without icon;
         // a hidden applied effect is reported with no duration bits, exposed and with icon.
         if (e.Innate) { u.SubType = (u.SubType & ~7) | 4; u.Expose = 1; u.ShowIcon = 0; }
-        else if (e.Hidden && !(e.Target == ObjectIdConstants.Invalid)) { u.SubType &= ~7; u.ShowIcon = u.Expose = 1; }
+        else if (e.Hidden && !(e.Target == GameObject.InvalidId)) { u.SubType &= ~7; u.ShowIcon = u.Expose = 1; }
         var floats = s.GetList("FloatList");
         for (var i = 0; i < 4 && i < floats.Count; i++) u.Floats[i] = floats[i].GetFloat("Value", 0);
         var strs = s.GetList("StringList");
         for (var i = 0; i < 6 && i < strs.Count; i++) u.Strings[i] = strs[i].GetString("Value", "");
         var objs = s.GetList("ObjectList");
-        for (var i = 0; i < 4 && i < objs.Count; i++) u.Objects[i] = (uint)objs[i].GetInt("Value", ObjectIdConstants.Invalid);
+        for (var i = 0; i < 4 && i < objs.Count; i++) u.Objects[i] = (uint)objs[i].GetInt("Value", GameObject.InvalidId);
         var vecs = s.GetList("VectorList");
         for (var i = 0; i < 2 && i < vecs.Count; i++)
             u.Vectors[i] = new(vecs[i].GetFloat("ValueX", 0), vecs[i].GetFloat("ValueY", 0), vecs[i].GetFloat("ValueZ", 0));
@@ -141,7 +141,7 @@ internal static class EffectPlugin
         data.Ints = [icon, 0, 0, 0, 0, 0, 0, 0];
         data.Floats = [0, 0, 0, 0];
         data.Strings = ["", "", "", "", "", ""];
-        data.Objects = [ObjectIdConstants.Invalid, ObjectIdConstants.Invalid, ObjectIdConstants.Invalid, ObjectIdConstants.Invalid];
+        data.Objects = [GameObject.InvalidId, GameObject.InvalidId, GameObject.InvalidId, GameObject.InvalidId];
         data.Vectors = new Vector3[2];
         return data;
     }
@@ -228,7 +228,7 @@ internal static class EffectPlugin
     {
         // An Id that does not parse as an unsigned integer is stored as 0.
         var s = new GffStruct(2)
-            .Set("Id", GffType.QWord, ulong.TryParse(u.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var q) ? (ulong)q : 0)
+            .Set("Id", GffType.DWord64, ulong.TryParse(u.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var q) ? (ulong)q : 0)
             .SetWord("Type", native)
             .SetWord("SubType", u.SubType)
             .SetFloat("Duration", u.Duration)
@@ -247,7 +247,7 @@ internal static class EffectPlugin
         if (e is null) return null;
         // The read effect is detached from any target, so it counts as unapplied and IdOf falls
         // back to its script id.
-        e.Target = ObjectIdConstants.Invalid;
+        e.Target = GameObject.InvalidId;
         return e;
     }
 
@@ -338,7 +338,7 @@ internal static class EffectPlugin
         return raw.OrderBy(x => x.Order).ThenBy(x => x.Uid).Select(x => x.E).ToList();
     }
 
-    private static int NativeOf(EffectConstants k, Effect e) => NativeEffects.NativeType(k, e, full: true).Item1;
+    private static int NativeOf(EffectConstants k, Effect e) => NativeEffects.NativeType(k, e, unpacked: true).Item1;
 
     private static int BirthRace(World w, Creature c)
     {
@@ -581,7 +581,7 @@ internal static class EffectPlugin
         public float Duration;
         public int Day;
         public int Time;
-        public uint Creator = ObjectIdConstants.Invalid;
+        public uint Creator = GameObject.InvalidId;
         public int SpellId = -1;
         public int CasterLevel = -1;
         public int Expose = 1;
@@ -590,7 +590,7 @@ internal static class EffectPlugin
         public int[] Ints = new int[8];
         public float[] Floats = new float[4];
         public string[] Strings = ["", "", "", "", "", ""];
-        public uint[] Objects = [ObjectIdConstants.Invalid, ObjectIdConstants.Invalid, ObjectIdConstants.Invalid, ObjectIdConstants.Invalid];
+        public uint[] Objects = [GameObject.InvalidId, GameObject.InvalidId, GameObject.InvalidId, GameObject.InvalidId];
         public Vector3[] Vectors = new Vector3[2];
         public string Tag = "";
         public string ItemProp = "0";

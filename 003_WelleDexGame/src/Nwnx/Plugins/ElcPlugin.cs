@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using WelleDex.Aurora.Gff;
-using WelleDex.Game.Core;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Progression;
 using WelleDex.Game.Rules;

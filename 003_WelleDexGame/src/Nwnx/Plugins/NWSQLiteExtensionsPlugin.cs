@@ -154,7 +154,7 @@ public static class NWSQLiteExtensionsPlugin
                     {
                         // Clearing bindings makes unbound cells NULL instead of keeping the
                         // previous row's value.
-                        stmt.Reset(clearBindings: true);
+                        stmt.Reset(clearBinds: true);
                         stmt.BindInt(1, r);
                         for (var col = 0; col < two.Columns.Length; col++)
                         {

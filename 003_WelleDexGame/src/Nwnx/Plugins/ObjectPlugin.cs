@@ -555,7 +555,7 @@ internal static class ObjectPlugin
         { n.Push(playing); return; }
 
         if (c.Speed > 0)
-            n.Push(c.Mode is MovementMode.Run or MovementMode.ForceRun ? AnimationRun : AnimationWalk);
+            n.Push(c.Mode is MovementMode.Run or MovementMode.MouseRun ? AnimationRun : AnimationWalk);
         else
             n.Push(n.World.EffectiveAILevel(c) > 0 ? AnimationPause : AnimationReady);
     }
@@ -794,8 +794,8 @@ internal static class ObjectPlugin
     internal static byte[]? Bytes(World world, GameObject o)
     {
         if (!ObjectSerializer.CanStore(o)) return null;
-        if (ObjectSerializer.Serialize(world, o, withState: true) is not { } s) return null;
-        NwnxPersistence.WriteField(o, s, includeInventory: true);
+        if (ObjectSerializer.Serialize(world, o, saveObjectState: true) is not { } s) return null;
+        NwnxPersistence.WriteField(o, s, always: true);
         // A creature is always written with the padded type "BIC ", whatever its own file type is.
         return Gff.Write(s, o is Creature ? "BIC " : ObjectSerializer.FileType(o));
     }

@@ -509,7 +509,7 @@ public static class ObrizaPlugin
                     .Distinct().Count();
         // Example: two effects sharing LinkId "L" and one unlinked effect count as 2; unlinked
         // effects are keyed by "#" and their unique id.
-        n.World.System<EffectSystem>().RemoveWhere(target, mine.Contains, sendUpdate: true);
+        n.World.System<EffectSystem>().RemoveWhere(target, mine.Contains);
         n.Push(n_);
     }
 
@@ -554,7 +554,7 @@ public static class ObrizaPlugin
             || !inv.CanUseItemProperty(item, prop)
             || !n.World.System<Skills.SkillSystem>().CanUseItem(user, item, out _)) { n.Push(0); return; }
 
-        n.Push(inv.UseItemProperty(user, item, prop!, target.Id, target.Location, instant: true));
+        n.Push(inv.UseItemProperty(user, item, prop!, target.Id, target.Location, decrement: true));
     }
 
     /// <summary>Sets a store's markup</summary>
@@ -668,7 +668,7 @@ public static class ObrizaPlugin
         var orig = n.PopObject<Creature>();
         var st = Get(n);
         st.Snapshot = orig is null
-            ? null : Persistence.ObjectSerializer.ToBytes(n.World, orig, removeFromWorld: true);
+            ? null : Persistence.ObjectSerializer.ToBytes(n.World, orig);
         // With no copy the id is reset as well, so CreateAfterimage cannot match a stale entry.
         st.SnapshotOf = st.Snapshot is null ? GameObject.InvalidId : orig!.Id;
 
@@ -701,9 +701,9 @@ public static class ObrizaPlugin
 
         // ...or one taken now.
         var bytes = st.SnapshotOf == orig.Id && st.Snapshot is { } cached
-            ? cached : Persistence.ObjectSerializer.ToBytes(w, orig, removeFromWorld: true);
+            ? cached : Persistence.ObjectSerializer.ToBytes(w, orig);
         var loc = new Location(area.Id, new(x, y, z), orient);
-        if (bytes is null || Persistence.ObjectSerializer.FromBytes(w, bytes, loc, ownerResRef: null) is not Creature c)
+        if (bytes is null || Persistence.ObjectSerializer.FromBytes(w, bytes, loc, owner: null) is not Creature c)
         { n.PushObject(GameObject.InvalidId); return; }
 
         // The copy carries no items and no locals of its own.
@@ -725,7 +725,7 @@ public static class ObrizaPlugin
 
         // The location keeps the orientation in degrees, while AddToArea takes radians: 90 becomes
         // π/2, about 1.571.
-        w.AddToArea(c, area, loc.Position, orient * MathF.PI / 180, envelopeCheck: true, concealed: false);
+        w.AddToArea(c, area, loc.Position, orient * MathF.PI / 180);
 
         // Invisible, always missed and passable.
         var ec = EffectConstants.Of(w);
@@ -733,11 +733,11 @@ public static class ObrizaPlugin
         var inv = new Effect { Type = ec.VisualEffect, SubType = ec.Magical, Creator = c.Id };
         inv.Ints[0] = ec["VFX_DUR_INVISIBILITY"];
         inv.Floats[0] = 1;
-        fx.Apply(inv, ec.Permanent, c);
+        fx.Apply(inv, ec.Permanent, c, 0f);
         var miss = new Effect { Type = ec["EFFECT_TYPE_MISS_CHANCE"], SubType = ec.Extraordinary, Creator = c.Id };
         miss.Ints[0] = 100;
-        fx.Apply(miss, ec.Permanent, c);
-        fx.Apply(new Effect { Type = ec["EFFECT_TYPE_CUTSCENEGHOST"], SubType = ec.Extraordinary, Creator = c.Id }, ec.Permanent, c);
+        fx.Apply(miss, ec.Permanent, c, 0f);
+        fx.Apply(new Effect { Type = ec["EFFECT_TYPE_CUTSCENEGHOST"], SubType = ec.Extraordinary, Creator = c.Id }, ec.Permanent, c, 0f);
 
         // A speed of 1 leaves the copy's animations as they are and sends nothing.
         if (animSpeed != 1)
@@ -908,7 +908,7 @@ public static class ObrizaPlugin
             int hp = Int(l, "hitdie");
             // A hit die of 0 or less, as written for creatures without a stat list, leaves the
             // roll to the applier.
-            Progression.LevelApplier.Apply(w, c, choice, plan, fixedHp: hp <= 0 ? null : hp);
+            Progression.LevelApplier.Apply(w, c, choice, plan, hitDie: hp <= 0 ? null : hp);
             restored++;
         }
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using WelleDex.Aurora.Formats;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Conversations;
-using WelleDex.Game.Configuration;
 using WelleDex.Game.DungeonMaster;
 using WelleDex.Game.Inventory;
 using WelleDex.Game.Objects;

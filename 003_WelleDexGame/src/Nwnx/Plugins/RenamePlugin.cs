@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using WelleDex.Game.Objects;
-using WelleDex.Net.Protocols.Game.GameObject;
 
 namespace WelleDex.Game.Nwnx.Plugins;
 

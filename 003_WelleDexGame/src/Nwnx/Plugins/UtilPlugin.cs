@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 using WelleDex.Aurora.Formats;
 using WelleDex.Aurora.Resources;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Conversations;
 using WelleDex.Game.Objects;
@@ -290,7 +290,7 @@ internal static class UtilPlugin
         var found = new SortedSet<string>(StringComparer.Ordinal);
         foreach (var source in resources.Sources)
         {
-            if (omitCore && MiscFunctions.Classify(source, resources.Paths).Core) continue;
+            if (omitCore && MiscFunctions.Classify(source, resources.Paths).App) continue;
             foreach (var key in source.Keys)
                 if (key.Type == type && (regex == null || regex.IsMatch(key.ResRef))) found.Add(key.ResRef);
         }
@@ -348,13 +348,13 @@ internal static class UtilPlugin
         var index = n.PopInt();
         // The index is 1-based, so 1 is the newest match. An index past the last match also gives
         // an invalid id.
-        if (index < 1) { n.PushObject(ObjectId.Invalid); return; }
+        if (index < 1) { n.PushObject(GameObject.InvalidId); return; }
 
         var created = n.World.AllObjects                                   // creation order, newest first
             .Where(o => !o.IsDestroyed && OfType(o, type))
             .OrderByDescending(o => CreationOrder(n.World, o))
             .Skip(index - 1).FirstOrDefault();
-        n.PushObject(created?.Id ?? ObjectId.Invalid);
+        n.PushObject(created?.Id ?? GameObject.InvalidId);
     }
 
     [NwnxFunc(P, "CreateDoor")]
@@ -370,7 +370,7 @@ internal static class UtilPlugin
         // nothing.
         if (world.Get(location.Area) is not Area area || world.Loader == null
             || world.Resources.ReadGff(blueprint, ResType.Utd) is not { } gff)
-        { n.PushObject(ObjectId.Invalid); return; }
+        { n.PushObject(GameObject.InvalidId); return; }
 
         // A negative appearance keeps the blueprint's value.
         if (appearance >= 0) gff.SetDWord("Appearance", (uint)appearance);
@@ -485,7 +485,7 @@ internal static class UtilPlugin
         // Trailing colons are dropped and case is ignored, so "nwnx:" names the package.
         if (alias.Equals("NWNX", StringComparison.OrdinalIgnoreCase)) return NwnxSource(w);
         return w.Resources.Sources.OfType<DirectorySource>().FirstOrDefault(
-            s => MiscFunctions.Classify(s, w.Resources.Paths).Alias.TrimEnd(':').Equals(alias, StringComparison.OrdinalIgnoreCase));
+            s => MiscFunctions.Classify(s, w.Resources.Paths).Name.TrimEnd(':').Equals(alias, StringComparison.OrdinalIgnoreCase));
     }
 
     // Only the NWNX package is writable; a non-empty alias must name it.

@@ -121,7 +121,7 @@ public static class WeaponPlugin
 
         var data = new DevastatingCriticalData
         {
-            Weapon = weapon?.Id ?? NwnxBuiltins.Invalid,
+            Weapon = weapon?.Id ?? GameObject.InvalidId,
             Target = target.Id,
             Damage = damage
         };
@@ -141,7 +141,7 @@ public static class WeaponPlugin
 
     sealed class DevastatingCriticalData
     {
-        public uint Weapon = NwnxBuiltins.Invalid, Target = NwnxBuiltins.Invalid;
+        public uint Weapon = GameObject.InvalidId, Target = GameObject.InvalidId;
         public int Damage;
         public bool Bypass;
     }

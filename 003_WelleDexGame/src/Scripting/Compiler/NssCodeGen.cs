@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using WelleDex.Aurora;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 
 namespace WelleDex.Game.Scripting.Compiler;
 

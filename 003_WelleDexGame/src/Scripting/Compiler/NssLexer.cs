@@ -1,6 +1,6 @@
 namespace WelleDex.Game.Scripting.Compiler;
 
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 
 public readonly record struct Token(TokenKind Kind, string Text, int Line, string File)
 {

@@ -10,6 +10,8 @@ using WelleDex.Net;
 
 namespace WelleDex.Game.Scripting.Functions;
 
+using JsonValue = System.Text.Json.Nodes.JsonValue;
+
 // Area script functions: instancing, transitions, encounters, weather, fog, skybox,
 // lighting, wind, tiles, grass, map pins/exploration, day/night, the camera, per-object
 // transforms/visibility/replacements, sellarenl uniforms, shader uniforms.
@@ -745,7 +747,7 @@ internal static class AreaFunctions
 
     [NwFunc("SetSellarenlShaderUniformVec4")]
     private static object SellarenlUniformVec4(Call c) =>
-        SellarenlUniform(c, new SellarenlUniform("vec4", [c.F(3, 0f), c.F(4, 0f), c.F(5, 0f), c.F(6, 0f)]));
+        SellarenlUniform(c, new SellarenlUniform("vec4", [c.F(3, 0f), c.F(4, 0f), c.F(5, 0f), c.F(6, 0f)], null));
 
     private static object? SellarenlUniform(Call c, SellarenlUniform u)
     {

@@ -108,7 +108,7 @@ internal static class CombatFunctions
         // Without last-attack state, the right-hand item is returned, or the invalid id if that
         // slot is empty.
         if (state?.LastAttack == null)
-            return creature.Equipment.GetValueOrDefault((int)EquipmentSlot.RightHand)?.Id ?? ObjectInvalid;
+            return creature.Equipment.GetValueOrDefault(EquipSlot.RightHand)?.Id ?? ObjectInvalid;
         return Valid(c, state.LastWeapon);
     }
 
@@ -149,10 +149,10 @@ internal static class CombatFunctions
             // A faction member who targets another member passes both tests, so Stop is called
             // twice for it.
             if (c.World.Get(state.Target) is Creature cr && cr.Faction == self.Faction)
-                Combat(c).Stop(o, ready: true);
+                Combat(c).Stop(o, leaveCombat: true);
             // stop everyone in my faction
             if (o.Faction == self.Faction)
-                Combat(c).Stop(o, ready: true);
+                Combat(c).Stop(o, leaveCombat: true);
         }
         return null;
     }

@@ -95,7 +95,7 @@ internal static class CommandFunctions
         // The wrap flag defaults to 1, so "x = 1;" is compiled as "void main() {x = 1;}".
         var source = c.I(2, 1) != 0 ? "void main() {" + body + "}" : body;
         var image = Compiler.NssCompiler.Compile(source, "Chunk", c.Host.Definitions,
-            c.Host.ScriptSource, out var errors, keepVoidMain: true);
+            c.Host.ScriptSource, out var errors, mainOnly: true);
         // On a compile failure this returns before the parameters are handed over, so they stay
         // pending for the next execute call. The message ends with a newline.
         if (image == null) return "ERROR: FILE NOT COMPILED SUCCESSFULLY: " + errors + "\n";
@@ -510,7 +510,7 @@ internal static class CommandFunctions
                 // events.
                 if (harmfulSpell)
                     c.World.System<CombatSystem>().RecordScriptHostility(caster, target, requestedAt, false);
-            }, delayed: true);
+            });
         }
         return null;
     }
@@ -686,9 +686,9 @@ internal static class CommandFunctions
                 { TargetObject = Leader, Range = Distance, MinRange = minDistance, Timeout = float.MaxValue };
             }
             // A moving leader sets whether the follower runs.
-            if (l is Creature leader && leader.Mode != MovementMode.Stationary)
-                _move.Run = leader.Mode is MovementMode.DoubleSpeed
-                    or MovementMode.Running or MovementMode.Fast or MovementMode.GreaterRunning;
+            if (l is Creature leader && leader.Mode != MovementMode.Stand)
+                _move.Run = leader.Mode is MovementMode.Run
+                    or MovementMode.RunForwardLeft or MovementMode.RunForwardRight or MovementMode.MouseRun;
             // Whether the inner move succeeds or fails, the follow goes on. The distance check is
             // redone on the next step with the caught-up margin.
             if (_move.Step(world, owner, dt) != ActionStatus.InProgress) { _move = null; _caughtUp = true; }

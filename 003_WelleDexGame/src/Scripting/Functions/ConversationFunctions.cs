@@ -1,6 +1,5 @@
 using System.Numerics;
 using WelleDex.Game.Conversations;
-using WelleDex.Game.Data.Models;
 using WelleDex.Game.Objects;
 
 namespace WelleDex.Game.Scripting.Functions;

@@ -1,6 +1,4 @@
 using System.Numerics;
-using WelleDex.Game.Content;
-using WelleDex.Game.Data.Models;
 using WelleDex.Game.Nwnx.Plugins;
 namespace WelleDex.Game.Scripting.Functions;
 

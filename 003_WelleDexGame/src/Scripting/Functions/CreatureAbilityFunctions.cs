@@ -173,7 +173,7 @@ internal static class CreatureAbilityFunctions
         {
             var lst = cr.Classes[ci].Memorized[l];
             for (int i = 0; i < lst.Count; i++)
-                if (lst[i].spell == c.I(2, 0)) { lst[i] = (-1, 0, false); cr.DomainSlots.Remove((ci, l, i)); }
+                if (lst[i].Item1 == c.I(2, 0)) { lst[i] = (-1, 0, false); cr.DomainSlots.Remove((ci, l, i)); }
         }
         return null;
     }

@@ -99,7 +99,7 @@ internal static class CreatureStatFunctions
 
     [NwFunc("GetLastDamager")]
     private static object LastDamager(Call c)
-        => unchecked((uint)(c.Obj(0)?.LastDamager ?? ObjectManager.InvalidId));
+        => unchecked((uint)(c.Obj(0)?.LastDamager ?? GameObject.InvalidId));
 
     [NwFunc("GetDamageDealtByType")]
     private static object DamageByType(Call c)
@@ -221,16 +221,17 @@ internal static class CreatureStatFunctions
         Creature? cr = Cr(c, 0);
         if (cr == null) return 0;
         int hd = 0;
+        var k = EffectConstants.Of(c.Host.Definitions);
         // Turn resistance effects (+N) and negative levels (-N).
         foreach (Effect e in CreatureRules.Effects(cr))
         {
             // Negative levels subtract, so the result can go below zero.
-            if (e.Type == EffectType.TurnResistanceIncrease) hd += e.Ints[0];
-            else if (e.Type == EffectType.NegativeLevel) hd -= e.Ints[0];
+            if (e.Type == k["EFFECT_TYPE_TURN_RESISTANCE_INCREASE"]) hd += e.Ints[0];
+            else if (e.Type == k["EFFECT_TYPE_NEGATIVELEVEL"]) hd -= e.Ints[0];
         }
         // Turn resistance from equipped item properties adds to the effect total.
         foreach ((_, _, ItemProperty ip) in CreatureRules.EquippedProperties(cr))
-            if (ip.Type == (int)PropertyType.TurnResistance)
+            if (ip.Type == k["ITEM_PROPERTY_TURN_RESISTANCE"])
                 hd += CreatureRules.PropertyValue(c.World, ip);
         return hd;
     }

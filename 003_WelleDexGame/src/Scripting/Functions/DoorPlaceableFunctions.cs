@@ -174,12 +174,12 @@ internal static class DoorPlaceableFunctions
     [NwFunc("GetBlockingDoor")]
     private static object BlockingDoor(Call c)
     {
-        if (c.Self is not Creature cr) return OBJECT_INVALID;
+        if (c.Self is not Creature cr) return GameObject.InvalidId;
         // Prefer the blocker named by the current event, then fall back to the creature's last
         // blocking door; both may be creatures as well as doors.
         var id = c.Event.Obj("BlockingDoor");
         if (c.World.Get(id) is Door or Creature) return id;
-        return c.World.Get(cr.LastBlockingDoor) is Door or Creature ? cr.LastBlockingDoor : OBJECT_INVALID;
+        return c.World.Get(cr.LastBlockingDoor) is Door or Creature ? cr.LastBlockingDoor : GameObject.InvalidId;
     }
 
     [NwFunc("GetIsDoorActionPossible")]

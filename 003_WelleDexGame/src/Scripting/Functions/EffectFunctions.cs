@@ -547,7 +547,7 @@ internal static class EffectFunctions
     /// </summary>
     [NwFunc("GetEffectCreator")]
     static object? Creator(Call c) => c.E() is { IsValid: true } or { Type: 0 } && c.World.Get(c.E().Creator) != null
-        ? (object)c.E().Creator : ObjectId.Invalid;
+        ? (object)c.E().Creator : GameObject.InvalidId;
 
     [NwFunc("GetEffectType")]
     static object? Type(Call c)
@@ -577,7 +577,7 @@ internal static class EffectFunctions
     {
         var e = c.E();
         if (!e.IsValid || e.DurationType != K(c).Temporary) return 0;
-        if (e.Target == ObjectId.Invalid && e.ExpiresAt == 0) return (int)e.Duration;   // not yet applied: full duration
+        if (e.Target == GameObject.InvalidId && e.ExpiresAt == 0) return (int)e.Duration;   // not yet applied: full duration
         // Clamped so that an overdue effect reports 0 rather than a negative number.
         return (int)Math.Max(0, e.ExpiresAt - c.World.Time);
     }
@@ -595,7 +595,7 @@ internal static class EffectFunctions
     static object? String(Call c) => c.I(1) < 0 || c.I(1) >= c.E().Strings.Length ? "" : c.E().Strings[c.I(1)];
 
     [NwFunc("GetEffectObject")]
-    static object? Object(Call c) => c.I(1) < 0 || c.I(1) >= c.E().Objects.Length ? ObjectId.Invalid : c.E().Objects[c.I(1)];
+    static object? Object(Call c) => c.I(1) < 0 || c.I(1) >= c.E().Objects.Length ? GameObject.InvalidId : c.E().Objects[c.I(1)];
 
     [NwFunc("GetEffectVector")]
     static object? Vector(Call c) => c.I(1) < 0 || c.I(1) >= c.E().Vectors.Length ? Vector3.Zero : c.E().Vectors[c.I(1)];
@@ -622,7 +622,7 @@ internal static class EffectFunctions
         // Good/evil is decoded from its slot (1, 2 or 3) back to an alignment constant. Law/chaos
         // is reported as the raw slot number.
         int good = e.VersusGoodEvil switch { 1 => k["ALIGNMENT_NEUTRAL"], 2 => k["ALIGNMENT_GOOD"], 3 => k["ALIGNMENT_EVIL"], _ => 0 };
-        bool singleTarget = e.Target != ObjectId.Invalid;
+        bool singleTarget = e.Target != GameObject.InvalidId;
         // The cases that list race, law and good must stay the same set as in TakesVersus.
         // Otherwise versus fields are stored but never reported, or reported without ever being
         // set.

@@ -584,7 +584,7 @@ internal static class ItemFunctions
     {
         // Only a player running the script sends the request.
         if (c.Self is Creature cr && cr.IsPC)
-            c.World.Output?.Notify("camera-store", cr, new dg(), cr);
+            c.World.Output?.Notify("camera-store", cr, new { }, cr);
         return null;
     }
 }

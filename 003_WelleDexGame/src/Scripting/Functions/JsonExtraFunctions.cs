@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WelleDex.Net.Nwscript;
 
 namespace WelleDex.Game.Scripting.Functions;
 

@@ -275,7 +275,7 @@ public static class MiscFunctions
         // With the wrap flag, the source is treated as the body of a main function.
         string source = c.I(2) != 0 ? "void main() {" + c.S(1) + "}" : c.S(1);
         byte[]? ncs = Scripting.Compiler.NssCompiler.Compile(source, resref, c.Host.Definitions, c.Host.ScriptSource,
-            out string errors, includeDebug: false);
+            out string errors, mainOnly: false);
         // On failure nothing is registered, and the message ends with a newline.
         if (ncs is null) return "ERROR: FILE NOT COMPILED SUCCESSFULLY: " + errors + "\n";
         c.Host.Register(resref, new NcsProgram(resref, ncs));

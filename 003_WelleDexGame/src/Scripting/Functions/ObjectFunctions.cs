@@ -1,4 +1,5 @@
 using System.Numerics;
+using WelleDex.Aurora.Resources;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Objects;
 using WelleDex.Game.WorldObjects;
@@ -225,7 +226,7 @@ internal static class ObjectFunctions
     // Exact-tag matches, the module excluded, newest id first.
     private static IEnumerable<GameObject> TagLookup(Call c, string tag) =>
         c.World.ByTag(tag)
-            .Where(o => o.Tag == tag && o is not Module)
+            .Where(o => o.Tag == tag && o is not Objects.Module)
             .OrderByDescending(o => o.Id);
 
     [NwFunc("GetObjectByTag")] static object ByTag(Call c)
@@ -558,7 +559,7 @@ internal static class ObjectFunctions
                 world.QueueSpawn(cre);
                 return cre;
             case 64:   // OBJECT_TYPE_PLACEABLE
-                var pos_gff = world.Resources.ReadGff(resref, ResourceTypes.Utp);
+                var pos_gff = world.Resources.ReadGff(resref, ResType.Utp);
                 if (pos_gff == null || world.Loader == null) return null;
                 var placeable = world.Loader.CreatePlaceable(area, pos_gff, pos, GameObject.BearingFor(facing));
                 placeable.ResRef = resref;
@@ -572,7 +573,7 @@ internal static class ObjectFunctions
                 return item;
 
             case 32:   // OBJECT_TYPE_WAYPOINT
-                var wp_gff = world.Resources.ReadGff(resref, ResourceTypes.Utw);
+                var wp_gff = world.Resources.ReadGff(resref, ResType.Utw);
                 // A missing blueprint still yields a waypoint, tagged with the resref and with an
                 // empty name.
                 o = new Waypoint
@@ -583,7 +584,7 @@ internal static class ObjectFunctions
                 };
                 break;
             case 128:   // OBJECT_TYPE_STORE
-                var store = world.Resources.ReadGff(resref, ResourceTypes.Utm);
+                var store = world.Resources.ReadGff(resref, ResType.Utm);
                 if (store == null) return null;
                 o = new Store
                 {

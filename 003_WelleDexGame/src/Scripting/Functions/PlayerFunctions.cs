@@ -120,7 +120,7 @@ internal static class PlayerFunctions
         if (Pc(c, 0) is not { } pc) return null;
         var target = c.Obj(1);
         // Only creatures and placeables can be attached; anything else, or nothing, detaches.
-        pc.CameraAttachedTo = target is Creature or Placeable ? target.Id : GameObjectRegistry.InvalidId;
+        pc.CameraAttachedTo = target is Creature or Placeable ? target.Id : GameObject.InvalidId;
         // Subject is InvalidId when the target was rejected, so the client detaches rather than
         // keeping an old subject.
         Tell(c, pc, "camera", new { Action = "attach", Subject = pc.CameraAttachedTo, Orientation = c.I(2) != 0 });
@@ -262,7 +262,7 @@ internal static class PlayerFunctions
 
     // GetLastGuiEvent{Player,Type,Integer,Object,Vector} read the last GUI event the world recorded.
     [NwFunc("GetLastGuiEventPlayer")]
-    static object? GuiPlayer(Call c) => c.World.LastGuiEvent?.Player ?? GameObjectRegistry.InvalidId;
+    static object? GuiPlayer(Call c) => c.World.LastGuiEvent?.Player ?? GameObject.InvalidId;
     [NwFunc("GetLastGuiEventType")]
     static object? GuiType(Call c) => c.World.LastGuiEvent?.Type ?? 0;
     [NwFunc("GetLastGuiEventInteger")]
@@ -271,7 +271,7 @@ internal static class PlayerFunctions
     // An object no longer in the world reads back INVALID_OBJECT_ID rather than the id the event kept.
     [NwFunc("GetLastGuiEventObject")]
     static object? GuiObject(Call c) => c.World.LastGuiEvent is { } e && c.World.Get(e.Object) != null
-        ? e.Object : GameObjectRegistry.InvalidId;
+        ? e.Object : GameObject.InvalidId;
     [NwFunc("GetLastGuiEventVector")]
     static object? GuiVector(Call c) => c.World.LastGuiEvent?.Vector ?? Vector3.Zero;
 
@@ -328,10 +328,10 @@ internal static class PlayerFunctions
     }
 
     [NwFunc("GetLastPlayerToSelectTarget")]
-    static object? TargetPlayer(Call c) => c.World.LastTarget?.Player ?? GameObjectRegistry.InvalidId;
+    static object? TargetPlayer(Call c) => c.World.LastTarget?.Player ?? GameObject.InvalidId;
     [NwFunc("GetTargetingModeSelectedObject")]
     static object? TargetObject(Call c) => c.World.LastTarget is { } t && c.World.Get(t.Target) != null
-        ? t.Target : GameObjectRegistry.InvalidId;
+        ? t.Target : GameObject.InvalidId;
     [NwFunc("GetTargetingModeSelectedPosition")]
     static object? TargetPosition(Call c) => c.World.LastTarget?.Position ?? Vector3.Zero;
 
@@ -467,7 +467,7 @@ internal static class PlayerFunctions
     {
         // Only an object still in the world can command the creature; anything else clears it.
         if (c.Obj<Creature>(0) is { } cre)
-            cre.CommandingPlayer = c.World.Get(c.O(1)) != null ? c.O(1) : GameObjectRegistry.InvalidId;
+            cre.CommandingPlayer = c.World.Get(c.O(1)) != null ? c.O(1) : GameObject.InvalidId;
         return null;
     }
 

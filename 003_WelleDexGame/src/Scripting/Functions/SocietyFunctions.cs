@@ -14,7 +14,7 @@ namespace WelleDex.Game.Scripting.Functions;
 /// listening patterns, and line of sight.
 static class SocietyFunctions
 {
-    static uint Id(GameObject o) => o?.Id ?? Common.ObjectInvalid;
+    static uint Id(GameObject o) => o?.Id ?? GameObject.InvalidId;
     static FactionTable Factions(Call c) => c.World.Factions;
     static SocietyService Service(Call c) => SocietyService.Of(c.World);
 
@@ -86,14 +86,14 @@ static class SocietyFunctions
         if (o is not Creature
             || Factions(c).FactionOf(o) is not { } faction)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         var members = Service(c).FactionMembers(faction, c.I(1) != 0)
             .Select(m => m.Id).ToList();
         // Takes a snapshot of member ids, one cursor per faction. Each First call restarts it, and
         // any script iterating the same faction shares and advances the same cursor.
         Service(c).FactionCursors[faction] = (members, 0);
-        return members.Count > 0 ? members[0] : Common.ObjectInvalid;
+        return members.Count > 0 ? members[0] : GameObject.InvalidId;
     }
 
     [NwFunc("GetNextFactionMember")]
@@ -104,7 +104,7 @@ static class SocietyFunctions
             || Factions(c).FactionOf(o) is not { } faction
             || !Service(c).FactionCursors.TryGetValue(faction, out var cursor))
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         var next = cursor.Item2 + 1;
         // Skips ids that no longer resolve, because members destroyed after the snapshot stay in
@@ -116,7 +116,7 @@ static class SocietyFunctions
         // Past the end the position keeps growing, which is harmless because every read compares
         // it against Count.
         Service(c).FactionCursors[faction] = (cursor.Item1, next);
-        return next < cursor.Item1.Count ? cursor.Item1[next] : Common.ObjectInvalid;
+        return next < cursor.Item1.Count ? cursor.Item1[next] : GameObject.InvalidId;
     }
 
     [NwFunc("GetFactionLeader")]
@@ -126,7 +126,7 @@ static class SocietyFunctions
             || Factions(c).FactionOf(m) is not { } faction
             || !FactionTable.IsPartyFaction(faction))
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         return Id(PartyService.Of(c.World).Leader(faction));
     }
@@ -162,7 +162,7 @@ static class SocietyFunctions
             && FactionTable.IsPartyFaction(pc.Faction));
         if (members == null)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         // The perception flag defaults to TRUE when the argument is omitted.
         var mustBeVisible = c.I(1, 1) != 0;
@@ -232,14 +232,14 @@ static class SocietyFunctions
         var members = Members(c, o);
         if (members == null)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         var line = c.I(1, 1) != 0;
         // With line-of-sight checking on, the asked-about object must be in an area, or nothing is
         // returned.
         if (line && o.Area == null)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         Creature best = null;
         var bestAc = highest ? 0 : 999;
@@ -480,11 +480,11 @@ static class SocietyFunctions
     {
         if (c.ObjOrSelf(0) is not Creature subject)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         var actor = c.World.Get<Creature>(subject.Society.LastHostileActor);
         // A dead last attacker is reported as invalid rather than returned.
-        return actor is { } && !SocietyService.IsDead(actor) ? actor.Id : Common.ObjectInvalid;
+        return actor is { } && !SocietyService.IsDead(actor) ? actor.Id : GameObject.InvalidId;
     }
 
     [NwFunc("AddToParty")]
@@ -513,7 +513,7 @@ static class SocietyFunctions
     static object Master(Call c) =>
         c.ObjOrSelf(0) is Creature m && c.World.Get<Creature>(m.Master) is { } master
             ? master.Id
-            : Common.ObjectInvalid;
+            : GameObject.InvalidId;
 
     [NwFunc("GetAssociateType")]
     static object AssociateType(Call c)
@@ -545,13 +545,13 @@ static class SocietyFunctions
     static object Henchman(Call c) =>
         c.ObjOrSelf(0) is Creature owner
             ? Id(AssociateService.Get(c.World, owner, AssociateService.Henchman, c.I(1, 1)))
-            : Common.ObjectInvalid;
+            : GameObject.InvalidId;
 
     [NwFunc("GetAssociate")]
     static object Associate(Call c) =>
         c.ObjOrSelf(1) is Creature owner
             ? Id(AssociateService.Get(c.World, owner, c.I(0), c.I(2, 1)))
-            : Common.ObjectInvalid;
+            : GameObject.InvalidId;
 
     [NwFunc("AddHenchman")]
     static object AddHenchman(Call c)
@@ -617,7 +617,7 @@ static class SocietyFunctions
     [NwFunc("LevelUpHenchman")]
     static object LevelUp(Call c) =>
         c.Obj(0) is Creature m
-            ? HenchmanLevels.LevelUp(
+            ? Progression.HenchmanLevels.LevelUp(
                 c.World,
                 m,
                 c.I(1, 255),
@@ -632,7 +632,7 @@ static class SocietyFunctions
         c.Self is Creature
         && c.Event.Values.TryGetValue("Perceived", out var v) && v is uint seen
             ? seen
-            : Common.ObjectInvalid;
+            : GameObject.InvalidId;
 
     [NwFunc("GetLastPerceptionHeard")]
     static object PerceptionHeard(Call c) => c.Event.Int("PerceptionHeard");
@@ -681,7 +681,7 @@ static class SocietyFunctions
     {
         if (c.ObjOrSelf(2) is not { } from)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         // The origin may itself be an area, in which case it is searched directly.
         var area = from is Area a ? a : from.Area;
@@ -804,20 +804,20 @@ static class SocietyFunctions
 
     [NwFunc("GetSittingCreature")]
     static object Sitting(Call c) =>
-        c.Obj(0) is Placeable chair ? Id(Service(c).SittingOn(chair)) : Common.ObjectInvalid;
+        c.Obj(0) is Placeable chair ? Id(Service(c).SittingOn(chair)) : GameObject.InvalidId;
 
     [NwFunc("GetFirstInPersistentObject")]
     static object FirstInPersistent(Call c)
     {
         if (c.ObjOrSelf(0) is not { } container)
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         // The object-type mask defaults to 1. The snapshot is kept per container id and restarted
         // by each First call.
         var residents = Service(c).PersistentResidents(container, c.I(1, 1));
         Service(c).PersistentCursors[container.Id] = (residents, 0);
-        return residents.Count > 0 ? residents[0] : Common.ObjectInvalid;
+        return residents.Count > 0 ? residents[0] : GameObject.InvalidId;
     }
 
     [NwFunc("GetNextInPersistentObject")]
@@ -826,7 +826,7 @@ static class SocietyFunctions
         if (c.ObjOrSelf(0) is not { } container
             || !Service(c).PersistentCursors.TryGetValue(container.Id, out var cursor))
         {
-            return Common.ObjectInvalid;
+            return GameObject.InvalidId;
         }
         // The mask is read again on each Next call and applied to every later entry. It need not
         // match the one given to First.
@@ -839,10 +839,10 @@ static class SocietyFunctions
             next++;
         }
         Service(c).PersistentCursors[container.Id] = (cursor.Item1, next);
-        return next < cursor.Item1.Count ? cursor.Item1[next] : Common.ObjectInvalid;
+        return next < cursor.Item1.Count ? cursor.Item1[next] : GameObject.InvalidId;
     }
 
     [NwFunc("GetAreaOfEffectCreator")]
     static object AoeCreator(Call c) =>
-        c.ObjOrSelf(0) is { } o ? SocietyService.AreaOfEffectCreator(o) : Common.ObjectInvalid;
+        c.ObjOrSelf(0) is { } o ? SocietyService.AreaOfEffectCreator(o) : GameObject.InvalidId;
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Numerics;
 using WelleDex.Game.Areas;
-using WelleDex.Game.GameRules;
-using WelleDex.Game.GameRules.TwoDA;
 using WelleDex.Game.Inventory;
 using WelleDex.Game.Objects;
-using WelleDex.Game.Scripting.Ncs;
 using WelleDex.Game.Skills;
 using WelleDex.Game.Spells;
 using WelleDex.Game.WorldObjects;
@@ -92,7 +89,7 @@ internal static class SpellFunctions
         {
             Spell = c.I(0),
             Target = c.O(1),
-            MetaMagic = c.I(2, (int)MetaMagic.Any),
+            MetaMagic = c.I(2, c.Host.Definitions.Int("METAMAGIC_ANY")),
             Cheat = c.I(3) != 0,
             DomainLevel = c.I(4),
             ProjectilePathType = c.I(5),
@@ -115,7 +112,7 @@ internal static class SpellFunctions
         {
             Spell = c.I(0),
             TargetLocation = area,
-            MetaMagic = c.I(2, (int)MetaMagic.Any),
+            MetaMagic = c.I(2, c.Host.Definitions.Int("METAMAGIC_ANY")),
             Cheat = c.I(3) != 0,
             ProjectilePathType = c.I(4),
             Instant = c.I(5) != 0,
@@ -194,7 +191,7 @@ internal static class SpellFunctions
                 // with an inferred domain level. Otherwise it becomes an item use.
                 if (t.Item == GameObject.InvalidId || t.Property is null)
                     Enqueue(c, new CastSpellAction
-                        { Spell = t.Id, Target = target, TargetLocation = loc, DomainLevel = SpellSlots.InferDomainLevel(c.World, self, t.Id, (int)MetaMagic.Any, -1) });
+                        { Spell = t.Id, Target = target, TargetLocation = loc, DomainLevel = SpellSlots.InferDomainLevel(c.World, self, t.Id, c.Host.Definitions.Int("METAMAGIC_ANY"), -1) });
                 else
                     Enqueue(c, new UseItemAction { ItemId = t.Item, Property = t.Property, Target = target, TargetLocation = loc });
                 break;

@@ -226,10 +226,10 @@ static class SqlFunctions
     static object GetObject(Call c)
     {
         SqlStatement st = Row(c);
-        if (st == null) return ObjectId.Invalid;
+        if (st == null) return GameObject.InvalidId;
         var o = ObjectSerializer.FromBytes(c.World, st.Blob(c.I(1)), c.L(2), c.Obj(3), c.I(4) != 0);
         // Unlike the other getters, an unreadable object is reported as a query error.
-        if (o == null) { Fail(c, c.Q(0), "SqlGetObject: column does not hold a valid object for that location"); return ObjectId.Invalid; }
+        if (o == null) { Fail(c, c.Q(0), "SqlGetObject: column does not hold a valid object for that location"); return GameObject.InvalidId; }
         return o.Id;
     }
 
@@ -241,7 +241,7 @@ static class SqlFunctions
         SqlQuery q = c.Q(0);
         SqlStatement st = Usable(c, q);
         if (st != null)
-        { st.Reset(clearBindings: c.I(1) != 0); q.Executed = q.Done = false; }
+        { st.Reset(clearBinds: c.I(1) != 0); q.Executed = q.Done = false; }
         return null;
     }
 

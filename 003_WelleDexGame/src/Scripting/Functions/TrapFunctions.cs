@@ -75,7 +75,7 @@ static class TrapFunctions
         ITrappable t = Trap(c, 0);
         // The creator is reported only while it still exists in the world. Otherwise the result is
         // the invalid id.
-        uint id = t != null && c.World.Get(t.Trap.Creator) != null ? t.Trap.Creator : ObjectId.Invalid;
+        uint id = t != null && c.World.Get(t.Trap.Creator) != null ? t.Trap.Creator : GameObject.InvalidId;
         return (uint)id;
     }
 
@@ -131,7 +131,7 @@ static class TrapFunctions
     {
         Creature cr = c.ObjOrSelf(0) as Creature;
         // The last trap detected is reported only while that object still exists.
-        return (uint)(cr != null && c.World.Get(cr.LastTrapDetected) != null ? cr.LastTrapDetected : ObjectId.Invalid);
+        return (uint)(cr != null && c.World.Get(cr.LastTrapDetected) != null ? cr.LastTrapDetected : GameObject.InvalidId);
     }
 
     // ---- disarming and recovery ----
@@ -178,7 +178,7 @@ static class TrapFunctions
             float d = Vector3.DistanceSquared(g.Position, o.Position);
             if (d < bestD) { bestD = d; best = g; }
         }
-        return (uint)(best?.Id ?? ObjectId.Invalid);
+        return (uint)(best?.Id ?? GameObject.InvalidId);
     }
 
     // ---- creation ----
@@ -198,8 +198,8 @@ static class TrapFunctions
         LocString tag = uint.TryParse(c.World.Resources.TwoDA("traps").Get(type, "TrapName"), out uint nameRef)
                         ? new LocString { StrRef = (int)nameRef } : null;
         Trigger t = TrapSystem.CreateAt(c.World, type, c.L(1), size, c.S(3),
-                           StandardFaction(c, c.I(4)), c.S(5), c.S(6), ObjectId.Invalid, tag, 0);
-        return (uint)(t?.Id ?? ObjectId.Invalid);
+                           StandardFaction(c, c.I(4)), c.S(5), c.S(6), GameObject.InvalidId, tag, 0);
+        return (uint)(t?.Id ?? GameObject.InvalidId);
     }
 
     [NwFunc("CreateTrapOnObject")]
@@ -209,7 +209,7 @@ static class TrapFunctions
         // Only doors and placeables that are not already trapped can be armed here. Trap triggers
         // are made by CreateTrapAtLocation.
         if ((o is Door || o is Placeable) && o is ITrappable t && !t.IsTrapped && TrapSystem.IsTrapType(c.World, c.I(0)))
-            TrapSystem.Arm(c.World, c.Obj(1), c.I(0), StandardFaction(c, c.I(2)), c.S(3), c.S(4), ObjectId.Invalid, 0);
+            TrapSystem.Arm(c.World, c.Obj(1), c.I(0), StandardFaction(c, c.I(2)), c.S(3), c.S(4), GameObject.InvalidId, 0);
         return null;
     }
 }

@@ -18,7 +18,7 @@ public partial class LightningBolt : MeshInstance3D
     {
         _e = e;
         Mesh = _mesh;
-        SellarenlOverride = StripSellarenls.Get(e, textures);
+        this.SellarenlOverride = StripSellarenls.Get(e, textures);
         CastShadow = ShadowCastingSetting.Off;
         TopLevel = true;
     }

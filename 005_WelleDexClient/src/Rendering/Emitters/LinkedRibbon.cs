@@ -31,7 +31,7 @@ public partial class LinkedRibbon : MeshInstance3D
     {
         _e = e;
         Mesh = _mesh;
-        SellarenlOverride = StripSellarenls.Get(e, textures);
+        this.SellarenlOverride = StripSellarenls.Get(e, textures);
         CastShadow = ShadowCastingSetting.Off;
         // Vertices are written in world space. This node is pinned to identity each frame so the
         // existing trail stays put when the emitter moves.

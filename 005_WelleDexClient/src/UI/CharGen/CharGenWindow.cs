@@ -8,7 +8,6 @@ using WelleDex.Client.Views;
 using WelleDex.Game.Progression;
 using WelleDex.Net;
 using WelleDex.Net.Nwn;
-using UiTheme;
 using WelleDex.Client.UI.Kit;
 
 namespace WelleDex.Client.UI.CharGen;
@@ -23,7 +22,7 @@ namespace WelleDex.Client.UI.CharGen;
 /// class, alignment, ability scores, package, then the per-level options
 /// (class skills, class feats, spells).
 /// </summary>
-public partial class CharGenWindow : Window
+public partial class CharGenWindow : UiTheme.Window
 {
 	public ClientSession Session;
 	public System.Action Cancelled;

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using Godot;
-using WelleDex.Client.Game;
 using WelleDex.Client.Preferences;
-using WelleDex.Client.UI.Classic.Drawn;
-using WelleDex.Client.UI.Classic.Kit;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.Views;
 using WelleDex.Game;
-using WelleDex.Game.Data;
 using WelleDex.Net;
 using WelleDex.Net.Nwn;
 

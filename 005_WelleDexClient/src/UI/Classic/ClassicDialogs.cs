@@ -1,7 +1,5 @@
 using System.Linq;
 using Godot;
-using WelleDex.Client.Net;
-using WelleDex.Client.TLK;
 using WelleDex.Game;
 using WelleDex.Net;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Godot;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI.Kit;
-using WelleDex.Content.Items;
 
 namespace WelleDex.Client.UI.Classic;
 

@@ -5,7 +5,6 @@ using WelleDex.Client.UI.CharGen;
 using WelleDex.Client.UI.Classic.Creation;
 using WelleDex.Client.UI.FrontEnd;
 using Godot;
-using static WelleDex.Client.UI.ClientContentImporter;
 
 namespace WelleDex.Client.UI.Classic;
 

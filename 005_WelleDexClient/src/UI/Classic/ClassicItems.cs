@@ -3,7 +3,6 @@ using System.Linq;
 using Godot;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI.Kit;
-using WelleDex.Content.Items;
 
 namespace WelleDex.Client.UI.Classic;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using WelleDex.Client.UI.Dear;
 
 namespace WelleDex.Client.UI.Classic;
 

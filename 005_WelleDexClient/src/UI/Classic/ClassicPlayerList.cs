@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Godot;
 using WelleDex.Client.UI.Classic;
-using WelleDex.Game.Data;
 
 namespace WelleDex.Client.UI.Classic;
 

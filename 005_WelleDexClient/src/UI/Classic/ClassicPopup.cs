@@ -197,7 +197,7 @@ public partial class ClassicPopup : Control
     {
         // Key repeats are ignored, so holding Enter answers only once.
         if (e is not InputEventKey { Pressed: true, Echo: false } k ||
-            k.Keycode is not (Key.Escape or Key.Enter or Key.Kpenter) || !IsVisibleInTree())
+            k.Keycode is not (Key.Escape or Key.Enter or Key.KpEnter) || !IsVisibleInTree())
         {
             return;
         }

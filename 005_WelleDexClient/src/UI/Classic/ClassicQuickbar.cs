@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using WelleDex.Client.UI.Classic;
-using WelleDex.Game.Data;
 
 namespace WelleDex.Client.UI.Classic;
 

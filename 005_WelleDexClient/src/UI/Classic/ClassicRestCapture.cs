@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
 using WelleDex.Client.Anim;
-using WelleDex.Client.Input;
-using WelleDex.Client.World;
 
 namespace WelleDex.Client.UI.Classic;
 

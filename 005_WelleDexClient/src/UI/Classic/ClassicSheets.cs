@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using WelleDex.Client.TLK;
 using WelleDex.Client.UI.Classic.Sheets;
 using WelleDex.Net.Nwn;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using WelleDex.Client.UI.Kit;
-using NwnInput = WelleDex.Client.UI.Play.NwnInput;
 
 namespace WelleDex.Client.UI.Classic;
 

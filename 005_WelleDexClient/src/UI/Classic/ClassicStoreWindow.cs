@@ -5,7 +5,7 @@ using System.Text.Json;
 using Godot;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Content;
-using WelleDex.Game.World;
+using static WelleDex.Game.World;
 using WelleDex.Net;
 
 namespace WelleDex.Client.UI.Classic;

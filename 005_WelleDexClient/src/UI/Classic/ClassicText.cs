@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Godot;
 using WelleDex.Aurora.Formats;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 using WelleDex.Aurora.Textures;
 using WelleDex.Aurora.Resources;
 using WelleDex.Client;

@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using static Godot.Control;
 using WelleDex.Net;
 using static WelleDex.Client.UI.Kit.Palette;
 using static WelleDex.Client.UI.Kit.Ui;

@@ -50,10 +50,10 @@ public partial class GlowTitle : Control
 		// Widest and faintest outline first, so narrower rings layer on top.
 		foreach (var (outline, alpha) in halo)
 			DrawLetters(x, baseline, (pos, s) => DrawStringOutline(Font, pos, s, fontSize: FontSize,
-				outlineSize: outline, modulate: GlowColor with { A = alpha * breathe }));
+				size: outline, modulate: GlowColor with { A = alpha * breathe }));
 		// dark anti-halo grounds it against the sky
 		DrawLetters(x, baseline, (pos, s) => DrawStringOutline(Font, pos, s, fontSize: FontSize,
-			outlineSize: 3, modulate: new Color(0.08f, 0.05f, 0.02f, 0.6f)));
+			size: 3, modulate: new Color(0.08f, 0.05f, 0.02f, 0.6f)));
 		DrawLetters(x, baseline, (pos, s) => DrawString(Font, pos, s, fontSize: FontSize, modulate: Color));
 	}
 

@@ -77,7 +77,7 @@ public partial class MultiplayerScreen : VBoxContainer
         joinBox.AddChild(Ui.Text("Player name", Ui.TextStyle.Caption, Palette.TextSecondary));
         _name = new LineEdit
         {
-            Text = profile.PlayerName.Length > 0 ? profile.PlayerName : Environment.UserName,
+            Text = profile.PlayerName.Length > 0 ? profile.PlayerName : System.Environment.UserName,
             MaxLength = 32,
             CustomMinimumSize = new Vector2(0f, 40f),
         };

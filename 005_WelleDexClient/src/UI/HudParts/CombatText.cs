@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using WelleDex.Client.Gameplay;
-using WelleDex.Client.Support;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.Views;
 using WelleDex.Net;

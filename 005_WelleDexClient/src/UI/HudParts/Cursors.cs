@@ -1,8 +1,8 @@
 using System.Text.Json;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Rendering;
-using WelleDex.Client.Services;
 using WelleDex.Client.UI.FrontEnd;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.Views;

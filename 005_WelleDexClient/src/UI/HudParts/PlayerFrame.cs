@@ -153,7 +153,7 @@ public partial class PartyFrames : VBoxContainer
     private (Bar Hp, TextureRect Face, Label Name, PanelContainer Row) Build(Vitals p)
     {
         var row = new PanelContainer { MouseFilter = MouseFilterEnum.Stop, CustomMinimumSize = new Vector2(214, 0) };
-        row.Glass(Styles.Hud(margin: 8));
+        Ui.Glass(row, Styles.Hud(pad: 8));
         // The id is copied so the handler keeps this member's id.
         uint id = p.Id;
         row.GuiInput += e =>

@@ -84,7 +84,7 @@ public partial class SpeechText : Control
 		// The width cap is 340 px at size 16 and scales with the size. The measured width gets 4
 		// px of slack.
 		float width = Math.Min(Column * overheadSize / 16f,
-			font.GetStringSize(display, size: overheadSize, justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound).X + 4);
+			font.GetStringSize(display, fontSize: overheadSize, justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound).X + 4);
 		var label = new RichTextLabel
 		{
 			BbcodeEnabled = true, Text = "[center]" + UI.Kit.NwnText.ToBbcode(text) + "[/center]", FitContent = true,

@@ -1,4 +1,5 @@
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace WelleDex.Client.UI.Kit;
 

@@ -1,5 +1,5 @@
 using System.Text;
-using WelleDex.Aurora.Text;
+using static WelleDex.Aurora.Text;
 
 namespace WelleDex.Client.UI.Kit;
 

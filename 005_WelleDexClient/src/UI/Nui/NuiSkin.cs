@@ -46,7 +46,7 @@ public sealed class NuiSkin
         try
         {
             // Any failure building the font is caught and becomes null.
-            return new FontFile { Data = data, Antialiasing = TextServer.FontAntialiasing.Grayscale, Hinting = TextServer.Hinting.Light };
+            return new FontFile { Data = data, Antialiasing = TextServer.FontAntialiasing.Gray, Hinting = TextServer.Hinting.Light };
         }
         catch (Exception)
         {

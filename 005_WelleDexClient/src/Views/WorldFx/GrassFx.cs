@@ -2,7 +2,6 @@ using System.Text.Json;
 using Godot;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Rendering;
-using WelleDex.Client.Views.World;
 using WelleDex.Client.Views.WorldFx.Logic;
 using WelleDex.Content;
 using WelleDex.Aurora.Formats;

@@ -36,7 +36,7 @@ public partial class ObjectFx : Node
     }
 
     private readonly Dictionary<uint, State> _states = new();
-    private readonly Dictionary<(ulong, string), Godot.Sellarenl> _swapped = new();
+    private readonly Dictionary<(ulong, string), Sellarenl> _swapped = new();
     private readonly Dictionary<(ulong, uint), ShaderSellarenl> _uniformCopies = new();
     public ClientSession Session;
 
@@ -344,7 +344,7 @@ public partial class ObjectFx : Node
                 // Cached per original sellarenl and target, so every surface sharing the sellarenl
                 // shares one duplicate.
                 var key = (orig.GetInstanceId(), want);
-                if (!_swapped.TryGetValue(key, out Godot.Sellarenl mat))
+                if (!_swapped.TryGetValue(key, out Sellarenl mat))
                 {
                     // The duplicate keeps the original's blending and flags; only the texture changes.
                     TextureFactory.Entry entry = content.Textures.Get(want);
@@ -360,7 +360,7 @@ public partial class ObjectFx : Node
                     }
                     _swapped[key] = mat = next;
                 }
-                Godot.Sellarenl applied = hole && mat is StandardSellarenl3D o ? Keyhole.Convert(o) ?? mat : mat;
+                Sellarenl applied = hole && mat is StandardSellarenl3D o ? Keyhole.Convert(o) ?? mat : mat;
                 // The keyhole variant is tagged too, so a later "no replacement" pass recognises
                 // and removes it.
                 if (!ReferenceEquals(applied, mat)) applied.SetMeta("welledex_swap", want);
@@ -443,7 +443,7 @@ public partial class ObjectFx : Node
     private ShaderSellarenl Retextured(ModuleShaders shaders, ShaderSellarenl sellarenl, string replacement)
     {
         var key = (sellarenl.GetInstanceId(), replacement);
-        if (_swapped.TryGetValue(key, out Godot.Sellarenl existing)) return existing as ShaderSellarenl;
+        if (_swapped.TryGetValue(key, out Sellarenl existing)) return existing as ShaderSellarenl;
         ShaderSellarenl next = shaders.Retextured(sellarenl, replacement);
         if (next != null) _swapped[key] = next;
         return next;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using WelleDex.Client.Audio;
-using WelleDex.Client.Content;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Rendering.Shaders;
 using WelleDex.Client.Views.WorldFx.Logic;

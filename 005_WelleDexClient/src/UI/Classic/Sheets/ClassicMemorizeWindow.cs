@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using WelleDex.Client.UI.Widgets;
 
 namespace WelleDex.Client.UI.Classic.Sheets;
 

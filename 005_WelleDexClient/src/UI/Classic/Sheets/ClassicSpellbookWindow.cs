@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using WelleDex.Client.Cache;
 using WelleDex.Client.UI.Kit;
-using WelleDex.Net.Protocol.Generated;
 
 namespace WelleDex.Client.UI.Classic.Sheets;
 

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using WelleDex.Client.UI.Widgets;
 
 namespace WelleDex.Client.UI.Classic.Sheets;
 

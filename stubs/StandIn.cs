@@ -1,0 +1,174 @@
+using System.Numerics;
+using System.Text.Json;
+using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
+using WelleDex.Game.Scripting;
+using WelleDex.Game.Scripting.Compiler;
+
+namespace WelleDex.Stubs;
+
+/// <summary>
+/// Writes the stand-in for the game's install, for running the server and its tests where the game can't be had:
+/// <c>game/ovr</c> (the checked-in base tables, script declarations, tileset and tile model), the module
+/// <c>user/modules/standin.mod</c> built here with the project's own writers, and <c>config/local.json</c>
+/// pointing at both.
+/// </summary>
+/// <remarks>
+/// The module: the area <c>square</c> (2 × 2 floor tiles) with the player's start, a guard who talks (dialog
+/// <c>guard</c>, which opens the journal quest <c>q_cellar</c>), a door, a torch on the ground, a store and a
+/// transition trigger to the waypoint in the area <c>cellar</c> (1 tile); its chat script lets a Dungeon
+/// Master stop the server by saying <c>!shutdown</c>.
+/// </remarks>
+public static class StandIn
+{
+    public const string Module = "standin";
+
+    /// <summary>Writes the stand-in under <paramref name="root"/> and returns the path of its config file.</summary>
+    public static string Write(string root)
+    {
+        root = Path.GetFullPath(root);
+        string game = Path.Combine(root, "game"), user = Path.Combine(root, "user");
+        var assembly = typeof(StandIn).Assembly;
+        var files = assembly.GetManifestResourceNames().ToDictionary(n => n.Replace('\\', '/'), n => n);
+        foreach (var (name, resource) in files.Where(f => f.Key.StartsWith("game/")))
+        {
+            string path = Path.Combine(root, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            using var stream = assembly.GetManifestResourceStream(resource)!;
+            using var file = File.Create(path);
+            stream.CopyTo(file);
+        }
+
+        var entries = new List<ErfEntry>();
+        void Add(string resref, ushort type, byte[] data) => entries.Add(new ErfEntry(resref, type, data));
+        void Gff(string resref, ushort type, GffStruct root) =>
+            Add(resref, type, WelleDex.Aurora.Formats.Gff.Write(root, ResType.Extension(type).ToUpperInvariant().PadRight(4)));
+
+        Gff("module", ResType.Ifo, Ifo());
+        Gff("square", ResType.Are, Are("square", "Square", 2, 2));
+        Gff("square", ResType.Git, SquareGit());
+        Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1));
+        Gff("cellar", ResType.Git, new GffStruct(uint.MaxValue)
+            .SetList("WaypointList", [Waypoint("wp_cellar", new(5, 5, 0))]));
+        Gff("guard", ResType.Dlg, Dialog());
+        Gff("module", ResType.Jrl, Journal());
+        Gff("it_torch", ResType.Uti, Torch());
+
+        // Scripts are compiled against the stand-in's own declarations.
+        var definitions = NssDefinitions.Parse(File.ReadAllText(Path.Combine(game, "ovr", "nwscript.nss")));
+        foreach (var (name, resource) in files.Where(f => f.Key.StartsWith("module/") && f.Key.EndsWith(".nss")))
+        {
+            using var reader = new StreamReader(assembly.GetManifestResourceStream(resource)!);
+            string resref = Path.GetFileNameWithoutExtension(name);
+            Add(resref, ResType.Ncs, NssCompiler.Compile(reader.ReadToEnd(), resref + ".nss", definitions, null, out var error)
+                ?? throw new InvalidDataException(error));
+        }
+
+        string modules = Path.Combine(user, "modules");
+        Directory.CreateDirectory(modules);
+        File.WriteAllBytes(Path.Combine(modules, Module + ".mod"), Erf.Write(entries, "MOD "));
+
+        string config = Path.Combine(root, "config", "local.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, JsonSerializer.Serialize(new
+        {
+            gameRoot = game, userRoot = user, module = Module, language = "en", liveUserData = true,
+        }));
+        return config;
+    }
+
+    static LocString Text(string text) => new(text);
+
+    static GffStruct Ifo() => new GffStruct(uint.MaxValue)
+        .SetLocString("Mod_Name", Text("Stand-in"))
+        .SetString("Mod_Tag", Module)
+        .SetResRef("Mod_Entry_Area", "square")
+        .SetFloat("Mod_Entry_X", 5).SetFloat("Mod_Entry_Y", 5).SetFloat("Mod_Entry_Z", 0)
+        .SetFloat("Mod_Entry_Dir_X", 1).SetFloat("Mod_Entry_Dir_Y", 0)
+        .SetResRef("Mod_OnPlrChat", "sc_chat")
+        .SetList("Mod_HakList", [])
+        .SetList("Mod_Area_list", [new GffStruct(6).SetResRef("Area_Name", "square"), new GffStruct(6).SetResRef("Area_Name", "cellar")]);
+
+    /// <summary>An area of <paramref name="width"/> × <paramref name="height"/> floor tiles.</summary>
+    static GffStruct Are(string resref, string name, int width, int height) => new GffStruct(uint.MaxValue)
+        .SetString("Tag", resref)
+        .SetLocString("Name", Text(name))
+        .SetResRef("Tileset", "tst01")
+        .SetInt("Width", width).SetInt("Height", height)
+        .SetList("Tile_List", Enumerable.Range(0, width * height)
+            .Select(_ => new GffStruct(1).SetInt("Tile_ID", 0).SetInt("Tile_Orientation", 0).SetInt("Tile_Height", 0))
+            .ToList());
+
+    static GffStruct SquareGit() => new GffStruct(uint.MaxValue)
+        .SetList("Creature List", [Guard()])
+        .SetList("Door List", [new GffStruct(8)
+            .SetString("Tag", "door_shed").SetLocString("LocName", Text("Shed door")).SetResRef("TemplateResRef", "door_shed")
+            .SetDWord("GenericType_New", 0).SetByte("Appearance", 0)
+            .SetFloat("X", 15).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)])
+        .SetList("WaypointList", [Waypoint("wp_square", new(16, 16, 0))])
+        .SetList("TriggerList", [new GffStruct(1)
+            .SetString("Tag", "to_cellar").SetLocString("LocalizedName", Text("To the cellar")).SetResRef("TemplateResRef", "to_cellar")
+            .SetInt("Type", 1).SetString("LinkedTo", "wp_cellar").SetByte("LinkedToFlags", 2)
+            .SetFloat("XPosition", 18).SetFloat("YPosition", 2).SetFloat("ZPosition", 0)
+            .SetList("Geometry", Square(2).Select(p => new GffStruct(3)
+                .SetFloat("PointX", p.X).SetFloat("PointY", p.Y).SetFloat("PointZ", 0)).ToList())])
+        .SetList("StoreList", [new GffStruct(11)
+            .SetString("Tag", "shop").SetLocString("LocName", Text("Shop")).SetResRef("TemplateResRef", "shop")
+            .SetInt("MarkUp", 100).SetInt("MarkDown", 50).SetInt("StoreGold", -1)
+            .SetFloat("XPosition", 4).SetFloat("YPosition", 16).SetFloat("ZPosition", 0)
+            .SetList("StoreList", [new GffStruct(0).SetList("ItemList",
+                [new GffStruct(0).SetResRef("InventoryRes", "it_torch").SetByte("Infinite", 1)])])])
+        .SetList("List", [Torch()
+            .SetFloat("XPosition", 8).SetFloat("YPosition", 14).SetFloat("ZPosition", 0)
+            .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0)]);
+
+    /// <summary>The corners of a square of side <paramref name="side"/> from the origin.</summary>
+    static Vector2[] Square(float side) => [new(0, 0), new(side, 0), new(side, side), new(0, side)];
+
+    static GffStruct Waypoint(string tag, Vector3 at) => new GffStruct(5)
+        .SetString("Tag", tag).SetLocString("LocalizedName", Text(tag)).SetResRef("TemplateResRef", tag)
+        .SetFloat("XPosition", at.X).SetFloat("YPosition", at.Y).SetFloat("ZPosition", at.Z)
+        .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0);
+
+    static GffStruct Guard() => new GffStruct(4)
+        .SetString("Tag", "guard").SetResRef("TemplateResRef", "guard")
+        .SetLocString("FirstName", Text("Guard")).SetLocString("LastName", Text(""))
+        .SetWord("Appearance_Type", 0).SetByte("Race", 0).SetByte("Gender", 0)
+        .SetResRef("Conversation", "guard").SetWord("FactionID", 4)
+        .SetShort("CurrentHitPoints", 8).SetShort("MaxHitPoints", 8).SetShort("HitPoints", 8)
+        .SetByte("Str", 12).SetByte("Dex", 10).SetByte("Con", 12).SetByte("Int", 10).SetByte("Wis", 10).SetByte("Cha", 10)
+        .SetInt("WalkRate", 4)
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetFloat("XPosition", 12).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
+        .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
+
+    static GffStruct Torch() => new GffStruct(0)
+        .SetString("Tag", "torch").SetResRef("TemplateResRef", "it_torch")
+        .SetLocString("LocalizedName", Text("Torch")).SetLocString("DescIdentified", Text("A torch."))
+        .SetInt("BaseItem", 0).SetWord("StackSize", 1).SetDWord("Cost", 2).SetByte("Identified", 1)
+        .SetByte("Dropable", 1);
+
+    /// <summary>The guard greets the player; asking for work opens the cellar quest.</summary>
+    static GffStruct Dialog()
+    {
+        static GffStruct Link(int index) => new GffStruct(0).SetDWord("Index", (uint)index).SetResRef("Active", "");
+        return new GffStruct(uint.MaxValue)
+            .SetList("EntryList", [
+                new GffStruct(0).SetLocString("Text", Text("Welcome to the square.")).SetList("RepliesList", [Link(0)]),
+                new GffStruct(1).SetLocString("Text", Text("Have a look in the cellar."))
+                    .SetString("Quest", "q_cellar").SetDWord("QuestEntry", 1).SetList("RepliesList", []),
+            ])
+            .SetList("ReplyList", [
+                new GffStruct(0).SetLocString("Text", Text("Is there work?")).SetList("EntriesList", [Link(1)]),
+            ])
+            .SetList("StartingList", [Link(0)]);
+    }
+
+    static GffStruct Journal() => new GffStruct(uint.MaxValue)
+        .SetList("Categories", [new GffStruct(0)
+            .SetString("Tag", "q_cellar").SetLocString("Name", Text("The cellar")).SetDWord("XP", 0)
+            .SetList("EntryList", [
+                new GffStruct(0).SetDWord("ID", 1).SetLocString("Text", Text("The guard asked me to look in the cellar.")).SetWord("End", 0),
+                new GffStruct(1).SetDWord("ID", 2).SetLocString("Text", Text("I have seen the cellar.")).SetWord("End", 1),
+            ])]);
+}

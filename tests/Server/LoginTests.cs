@@ -1,0 +1,65 @@
+using WelleDex.Net;
+
+namespace WelleDex.Tests.Server;
+
+public class LoginTests
+{
+    [Fact]
+    public void APlayerWithThePasswordEntersTheAreaAndSeesWhatIsInIt()
+    {
+        using var server = new StandInServer("--password open-sesame --name Stand-in-Server");
+        using var player = server.Join("Tamsin", password: "open-sesame");
+
+        Assert.Equal("Stand-in", player.Next(MessageType.Welcome, WelcomeMessage.Read).ModuleName);
+        var area = player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
+        Assert.Equal(("square", 2, 2, 4), (area.ResRef, area.Width, area.Height, area.Tiles.Length));
+        var seen = new List<SpawnMessage>();
+        uint self = 0;
+        while (player.TryNext(MessageType.Spawn, SpawnMessage.Read) is { } spawn) seen.Add(spawn);
+        self = player.Next(MessageType.ControlObject, ControlObjectMessage.Read).ObjectId;
+        Assert.Contains(seen, s => s.ObjectId == self && s.Name == "Tamsin");
+        Assert.Contains(seen, s => s.Tag == "guard" && s.Name == "Guard");
+        Assert.Contains(seen, s => s.Tag == "door_shed");
+        Assert.Contains(seen, s => s.Tag == "torch");
+        Assert.Contains(seen, s => s.Tag == "to_cellar");
+    }
+
+    public static TheoryData<string, string, string> Refusals => new()
+    {
+        // switches, player name, what the refusal says
+        { "--password open-sesame", "Tamsin", "Invalid password." },
+        { "", "Mallory", "You have been banned from this server." },
+        { "", "Novice", "This server takes characters of level 3 to 40." },
+        { "--dm-password master", "Gamemaster", "Invalid DM password." },
+    };
+
+    [Theory]
+    [MemberData(nameof(Refusals))]
+    public void ALogInIsRefusedForAWrongPasswordABanOrALevelOutOfRange(string switches, string name, string reason)
+    {
+        using var server = new StandInServer(switches, game =>
+        {
+            game.Admin.BannedNames.Add("mallory");
+            if (name == "Novice") { game.Admin.MinLevel = 3; game.Admin.MaxLevel = 40; }
+        });
+        using var player = server.Join(name, password: "guess", dm: name == "Gamemaster", dmPassword: "guess");
+
+        string said = reason.StartsWith("This server")
+            ? player.Chat(c => c.Text.StartsWith("This server")).Text
+            : System.Text.Json.JsonDocument.Parse(player.Notice("login-refused").Json).RootElement.GetProperty("reason").GetString()!;
+        Assert.Equal(reason, said);
+        Assert.True(player.Dropped());
+        Assert.Null(player.TryNext(MessageType.LoadArea, LoadAreaMessage.Read, seconds: 0.2));
+    }
+
+    [Fact]
+    public void ADungeonMasterLogsInWithTheDMPasswordAndSkipsThePlayerPassword()
+    {
+        using var server = new StandInServer("--password open-sesame --dm-password master");
+        using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
+
+        uint avatar = dm.Enter();
+        Assert.NotEqual(0u, avatar);
+        Assert.Single(server.Game.Sessions, s => s.IsDM);
+    }
+}
