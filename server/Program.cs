@@ -65,16 +65,16 @@ public static class DedicatedServer
         return options;
     }
 
-    /// <summary>A module given by path (an archive or an unpacked folder), else by name in the user's modules
-    /// folder or the game's nwm and mod folders, as an archive or a folder.</summary>
+    /// <summary>A module by name in the user's modules folder or the game's nwm and mod folders (an archive or an
+    /// unpacked folder), else by path.</summary>
     public static string FindModule(GamePaths paths, string name)
     {
-        if (File.Exists(name) || Directory.Exists(name)) return Path.GetFullPath(name);
         foreach (var folder in new[] { Path.Combine(paths.UserRoot, "modules"),
                      Path.Combine(paths.GameRoot, "data", "nwm"), Path.Combine(paths.GameRoot, "data", "mod") })
             foreach (var file in new[] { name + ".mod", name + ".nwm", name })
                 if (Path.Combine(folder, file) is var path && (File.Exists(path) || Directory.Exists(path)))
                     return path;
+        if (File.Exists(name) || Directory.Exists(name)) return Path.GetFullPath(name);
         throw new FileNotFoundException($"Module '{name}' not found", name);
     }
 

@@ -98,6 +98,16 @@ public enum ActionKind : byte
     CloseDoor,
     /// <summary>Plays a movement animation on the performer.</summary>
     Locomote,
+    /// <summary>A plain left click on the target: whatever the target does when clicked.</summary>
+    Interact,
+    /// <summary>Examines the target.</summary>
+    Inspect,
+    /// <summary>No action: what the door menu offers for anything that is not a door.</summary>
+    None,
+    /// <summary>Unlocks a locked door.</summary>
+    UnlockDoor,
+    /// <summary>Locks a closed door.</summary>
+    LockDoor,
 }
 
 public enum ContentKind : byte
@@ -183,10 +193,12 @@ public enum ObjectKind : byte
     Sound,
     AreaOfEffect,
     Store,
-    Encounter
+    Encounter,
+    /// <summary>Any other kind of object.</summary>
+    Other,
 }
 
-public enum ChatChannel : byte { Talk, Shout, Whisper, Tell, Server, Party, Dm, Dialog }
+public enum ChatChannel : byte { Talk, Shout, Whisper, Tell, Server, Party, Dm, Dialog, Noughts, Combat }
 
 public sealed class MessageWriter
 {

@@ -5,12 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using WelleDex.Content;
 using WelleDex.Game;
-using WelleDex.Game.Content;
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
 using WelleDex.Game.Scripting;
 using WelleDex.Game.Spells;
-using WelleDex.Game.Systems;
 using WelleDex.Net;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Playtest;
@@ -18,7 +16,6 @@ using WelleDex.Client.UI;
 using WelleDex.Client.UI.FrontEnd;
 using Godot;
 using WelleDex.Client.UI.Classic;
-using WelleDex.Game.Character;
 using WelleDex.Net.Nwn;
 
 namespace WelleDex.Client;
@@ -148,7 +145,7 @@ public partial class Main : Node3D
             var world = _server!.World;
             var pc = world.Get<Creature>(_session.ControlledId);
             // Throws when the PC has no cleric class. The catch below turns that into exit code 1.
-            var cls = pc.Classes.First(c => c.Class == ClassId.Cleric);
+            var cls = pc.Classes.First(c => c.Class == NwRules.ClassCleric);
             // Three castable first-level slots. Queue completion must not
             // depend on having a fortunate, already-castable spell mix.
             cls.Memorized[1].Clear();
@@ -168,8 +165,8 @@ public partial class Main : Node3D
             await Wait(1);
             ActionBar.SetBasePage(0);
             // Slots 0, 1 and 2 are driven by F1, F2 and F3.
-            ActionBar.Set(0, 0, new BarSlot { Kind = "spell", Id = 50, Class = (int)ClassId.Cleric });
-            ActionBar.Set(0, 1, new BarSlot { Kind = "spell", Id = 6, Class = (int)ClassId.Cleric });
+            ActionBar.Set(0, 0, new BarSlot { Kind = "spell", Id = 50, Class = (int)NwRules.ClassCleric });
+            ActionBar.Set(0, 1, new BarSlot { Kind = "spell", Id = 6, Class = (int)NwRules.ClassCleric });
             ActionBar.Set(0, 2, new BarSlot { Kind = "item", Item = potion.Id });
 
             bool classic = ClassicGame.Current != null;
@@ -272,11 +269,11 @@ public partial class Main : Node3D
             var world = _server?.World
                 ?? throw new InvalidOperationException("Requires a local sandbox server.");
             var pc = world.Get<Creature>(_session.ControlledId);
-            if (!pc.IsPC || pc.Classes.All(c => c.Class != ClassId.Cleric))
+            if (!pc.IsPC || pc.Classes.All(c => c.Class != NwRules.ClassCleric))
                 throw new InvalidOperationException("Requires the stock cleric PC.");
             // Slot counts are unrelated to its prepared spells. Clear all of
             // them and make Bless the single castable proof case.
-            var cls = pc.Classes.First(c => c.Class == ClassId.Cleric);
+            var cls = pc.Classes.First(c => c.Class == NwRules.ClassCleric);
             // Clears levels 0–9, so after the restore below nothing is castable until Bless is
             // memorized.
             for (int lvl = 0; lvl < 10; lvl++) cls.Memorized[lvl].Clear();
@@ -297,9 +294,9 @@ public partial class Main : Node3D
             // Unrelated defaults and another capture's potion must not occupy
             // the named proof slots.
             for (int slot = 0; slot < 12; slot++) ActionBar.Set(0, slot, null);
-            ActionBar.Set(0, 0, new BarSlot { Kind = "spell", Id = 6, Class = (int)ClassId.Cleric });
+            ActionBar.Set(0, 0, new BarSlot { Kind = "spell", Id = 6, Class = (int)NwRules.ClassCleric });
             ActionBar.Set(0, 1, new BarSlot { Kind = "item", Item = potion.Id });
-            ActionBar.Set(0, 4, new BarSlot { Kind = "spell", Id = 46, Class = (int)ClassId.Cleric });
+            ActionBar.Set(0, 4, new BarSlot { Kind = "spell", Id = 46, Class = (int)NwRules.ClassCleric });
 
             // Starts a fresh record list, which is serialized into state.json at the end.
             var records = new List<object>();
@@ -311,7 +308,7 @@ public partial class Main : Node3D
 
             // Memorizing only marks the slot. It becomes castable after the RestoreSpells call
             // below.
-            _session.Request("spell-memorize", new { Class = (int)ClassId.Cleric, Level = 1, Slot = 0, Spell = 6, Meta = 0 });
+            _session.Request("spell-memorize", new { Class = (int)NwRules.ClassCleric, Level = 1, Slot = 0, Spell = 6, Meta = 0 });
             await Wait(1);
             await State("00_spell_prepared_pending_rest");
             CreatureRules.RestoreSpells(world, pc);
@@ -364,7 +361,7 @@ public partial class Main : Node3D
                     throw new InvalidOperationException("Second hotbar cast failed.");
                 await State("02_spell_spent_again");
                 // Spell -1 clears the prepared slot.
-                _session.Request("spell-memorize", new { Class = (int)ClassId.Cleric, Level = 1, Slot = 0, Spell = -1, Meta = 0 });
+                _session.Request("spell-memorize", new { Class = (int)NwRules.ClassCleric, Level = 1, Slot = 0, Spell = -1, Meta = 0 });
                 await Wait(1.2);
                 await State("02_spell_unprepared_again");
             }
@@ -395,7 +392,7 @@ public partial class Main : Node3D
             owned.Plot = !owned.Plot;
             // Inserting at index 0 moves the selected power to index 1. The slot must follow it to
             // Prop 1 instead of staying on index 0.
-            owned.Properties.Insert(0, new() { Type = ItemPropertyType.CastSpellMinusOne });
+            owned.Properties.Insert(0, new() { Type = WelleDex.Game.Combat.CombatK.IpCastSpell - 1 });
             ActionBar.Book.Refresh();
             await Wait(1.2);
             var selectedSlot = ActionBar.Get(0, 2);

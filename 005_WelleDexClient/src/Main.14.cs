@@ -55,22 +55,6 @@ public partial class Main : Node3D
         }
     }
 
-    /// <summary>
-    /// Counts armed-to-unarmed changes between neighbouring samples. True, false, true, false gives
-    /// 2, and fewer than two samples gives 0.
-    /// </summary>
-    internal static int Edges(List<(double Time, bool Armed)> samples)
-        => samples.Zip(samples.Skip(1)).Count(p => p.First.Armed && !p.Second.Armed);
-    /// <summary>
-    /// Gives NaN when no sample is armed.
-    /// </summary>
-    internal static double First(List<(double Time, bool Armed)> samples) => samples.Where(x => x.Armed).Select(x => x.Time).DefaultIfEmpty(double.NaN).First();
-    internal static double Last(List<(double Time, bool Armed)> samples) => samples.Where(x => x.Armed).Select(x => x.Time).DefaultIfEmpty(double.NaN).Last();
-    /// <summary>
-    /// Both bounds are inclusive. An empty window counts as true.
-    /// </summary>
-    internal static bool InRange(List<(double Time, bool Armed)> samples, double from, double to) => samples.Where(x => x.Time >= from && x.Time <= to).All(x => x.Armed);
-
     async Task Move(Vector2 point)
     {
         _interaction.PointerOverride = point;
@@ -110,15 +94,6 @@ public partial class Main : Node3D
         Godot.Input.ParseInputEvent(new InputEventKey { Keycode = Key.Enter, PhysicalKeycode = Key.Enter, Pressed = true });
         Godot.Input.ParseInputEvent(new InputEventKey { Keycode = Key.Enter, PhysicalKeycode = Key.Enter, Pressed = false });
     }
-
-    internal static Vector2 SlotCenterAt(WelleDex.Client.UI.Classic.ClassicItemGrid g, int x, int topRow)
-        => g.GetGlobalRect().Position + new Vector2((x + .5f) * g.Cell.X, (topRow + .5f) * g.Cell.Y);
-
-    /// <summary>
-    /// Uses the same bottom-up row mapping as SlotCenter.
-    /// </summary>
-    internal static Vector2 SlotCenterItem(WelleDex.Client.UI.Classic.ClassicItemGrid g, ItemEntry i)
-        => SlotCenterAt(g, i.X, g.Rows - (i.Y % g.Rows) - i.H);
 
     async Task Click(Vector2 point)
     {

@@ -40,40 +40,6 @@ public partial class Main : Node3D
         await Wait(0.3);
     }
 
-    sealed class ClassicTooltips
-    {
-        public UI.Classic.ClassicItemGrid g;
-        public Vector2 at;
-        public int n;
-        public Main main;
-        public string dir;
-
-        /// <summary>
-        /// Grid rows count up from the bottom and Y wraps per page. With Rows=4, Y=5, H=2 the row
-        /// term is 4-1-2+1=2, so the centre lies 2*Cell.Y below the top edge.
-        /// </summary>
-        public Vector2 Centre(ItemEntry item) => g.GetGlobalRect().Position + new Vector2((item.X + item.W / 2f) * g.Cell.X, (g.Rows - item.Y % g.Rows - item.H + item.H / 2f) * g.Cell.Y);
-
-        public bool Front(ItemEntry i) => i.Y < g.Rows;
-
-        public (string, Vector2) Named(ItemEntry i) => (i.Name, Centre(i));
-
-        public bool FrontSingle(ItemEntry i) => i.Y < g.Rows && i.W == 1 && i.H == 1;
-
-        public async Task Hover(string name, Vector2 to)
-        {
-            await main.MovePushed(at, to, false, 4);
-            at = to;
-            await main.Wait(0.05);
-            // The tooltip is sampled just after arriving and again after 0.6s, so the log shows
-            // both the immediate and the delayed text.
-            var now = string.Join(" | ", UI.Classic.ClassicHud.Current?.HoverShown ?? new[] { "(none)" });
-            await main.Wait(0.6);
-            GD.Print($"[classic-inv] tip {n} '{name}': at once '{now}', later '{string.Join(" | ", UI.Classic.ClassicHud.Current?.HoverShown ?? new[] { "(none)" })}' {UI.Classic.ClassicHud.Current?.HoverPlacement}");
-            await main.Shot(dir, $"tip_{n++:00}");
-        }
-    }
-
     /// <summary>
     /// The page is Y / Rows, so with Rows=4 an item at Y=5 is on page 1.
     /// </summary>

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Godot;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI;
-using WelleDex.Client.UI.ActionBar;
+using static WelleDex.Client.UI.ActionBar;
 using WelleDex.Client.UI.Classic;
 using WelleDex.Client.Views;
 using WelleDex.Content;
@@ -23,7 +23,17 @@ public partial class Main : Node3D
     /// </summary>
     private async Task ClassicInventoryScene(string dir)
     {
+        // The grid's Y runs from the bottom and wraps every Rows rows, so an item's top row is Rows -
+        // (Y % Rows) - H; both points are the centre of a single cell, not of the whole item.
+        static Vector2 CellCenter(ClassicItemGrid g, int x, int topRow)
+            => g.GetGlobalRect().Position + new Vector2((x + .5f) * g.Cell.X, (topRow + .5f) * g.Cell.Y);
+        static Vector2 ItemCenter(ClassicItemGrid g, ItemEntry i)
+            => CellCenter(g, i.X, g.Rows - (i.Y % g.Rows) - i.H);
         Directory.CreateDirectory(dir);
+        // The stock pieces the pass looks for, by base item: the gold pile (as the gold-placement
+        // capture finds it) and the potions (as the hotbar capture finds them).
+        const int GoldCoins = 76, Potions = 49;
+        static bool IsRing(ItemEntry x) => ((x.Info?.Slots ?? 0) & (WelleDex.Game.Objects.EquipSlot.LeftRing | WelleDex.Game.Objects.EquipSlot.RightRing)) != 0;
         await Wait(2);
 
         // dump textures on demand
@@ -81,7 +91,20 @@ public partial class Main : Node3D
         {
             var pack = inv.Grid;
             var at = new Vector2(900, 600);
-            var gold = pack.Items.Where(x => x.Id == ClassicContent.GoldCoinsId)
+            var n = 0;
+            async Task Tips(string name, Vector2 to)
+            {
+                await MovePushed(at, to, false, 4);
+                at = to;
+                await Wait(0.05);
+                // The tooltip is sampled just after arriving and again after 0.6s, so the log shows
+                // both the immediate and the delayed text.
+                var now = string.Join(" | ", ClassicHud.Current?.HoverShown ?? new[] { "(none)" });
+                await Wait(0.6);
+                GD.Print($"[classic-inv] tip {n} '{name}': at once '{now}', later '{string.Join(" | ", ClassicHud.Current?.HoverShown ?? new[] { "(none)" })}' {ClassicHud.Current?.HoverPlacement}");
+                await Shot(dir, $"tip_{n++:00}");
+            }
+            var gold = pack.Items.Where(x => x.BaseItem == GoldCoins)
                 .OrderBy(x => x.Y).ThenBy(x => x.X);
             var sources = gold.Select(x => (x.Name, ItemCenter(pack, x)))
                 .Concat(inv.Slots.Values.Where(s => s.Item is not null)
@@ -91,7 +114,7 @@ public partial class Main : Node3D
                 await Tips(name, from);
 
             // move a stack a few cells over and show its tooltip once more
-            if (pack.Items.FirstOrDefault(x => x.Id == ClassicContent.GoldCoinsId) is { } moved)
+            if (pack.Items.FirstOrDefault(x => x.BaseItem == GoldCoins) is { } moved)
             {
                 var start = ItemCenter(pack, moved);
                 // Aims at the centre of cell (9, 2): 9.5 and 2.5 cells from the grid's corner,
@@ -140,7 +163,7 @@ public partial class Main : Node3D
 
             // Prefers a stack of 100 or more for the carry shot. Otherwise it falls back to the
             // item just moved, and ItemCenter then reads its new place.
-            var pieces = grid.Items.FirstOrDefault(x => x.Count >= 100) ?? first;
+            var pieces = grid.Items.FirstOrDefault(x => x.Stack >= 100) ?? first;
             var p = ItemCenter(grid, pieces);
             Button(p, MouseButton.Left, true);
             Button(p, MouseButton.Left, false);    // pick up
@@ -165,7 +188,7 @@ public partial class Main : Node3D
         await Wait(0.2);
 
         // context menu and examine window
-        var food = grid.Items.FirstOrDefault(x => x.Id == ClassicContent.FoodId) ?? grid.Items.FirstOrDefault();
+        var food = grid.Items.FirstOrDefault();
         if (food is not null)
         {
             var fp = ItemCenter(grid, food);
@@ -182,7 +205,7 @@ public partial class Main : Node3D
         }
 
         // split dialog for a stack
-        var stack = grid.Items.FirstOrDefault(x => x.Stackable && x.Count >= 2);
+        var stack = grid.Items.FirstOrDefault(x => x.Stack >= 2);
         if (stack is not null)
         {
             client.Split.Show(stack);
@@ -192,7 +215,7 @@ public partial class Main : Node3D
         }
 
         // equip drag: a ring into the hand
-        var ring = grid.Items.FirstOrDefault(x => x.KindTag == "Ring");
+        var ring = grid.Items.FirstOrDefault(IsRing);
         if (ring is not null && inv.Slots.TryGetValue(4, out var hand))
         {
             var rp = ItemCenter(grid, ring);
@@ -207,7 +230,7 @@ public partial class Main : Node3D
         }
 
         // quick slot: drag a potion onto the first usable hotbar slot
-        var potion = grid.Items.FirstOrDefault(x => x.Id == ClassicContent.ScrollHealthPotionId);
+        var potion = grid.Items.FirstOrDefault(x => x.BaseItem == Potions);
         // Classic HUD quick slots are tried before action bar slots, and the first visible one
         // wins. With none visible the default tuple has a null control, so the quick slot step is
         // skipped.
@@ -246,7 +269,7 @@ public partial class Main : Node3D
         if (client.Store.IsOpen)
         {
             var grid2 = client.Store.Grid;
-            if (grid2.Items.FirstOrDefault(x => x.Shop && x.KindTag == "Weapon") is { } ware)
+            if (grid2.Items.FirstOrDefault(x => x.Info?.Category == "weapon") is { } ware)
             {
                 await MovePushed(new Vector2(640, 400), ItemCenter(client.Store.Grid, ware), false, 10);
                 await Wait(1.2);
@@ -284,7 +307,7 @@ public partial class Main : Node3D
         {
             await DropFriendly(inv.Grid, inv.Grid.Items, "inv_17_container_pack_ring", null);
             await DropFriendly(inv.ContainerGrid, inv.ContainerGrid.Items, "inv_18_container_item_ring", null);
-            await DropFriendly(inv.Grid, inv.Grid.Items.Where(x => x.KindTag == "Ring" && x.Id != 1008), "inv_19_bag_ring", null);
+            await DropFriendly(inv.Grid, inv.Grid.Items.Where(x => IsRing(x) && x.Id != 1008), "inv_19_bag_ring", null);
         }
         // Closed whether or not a container opened, so the run always quits with the window shut.
         inv.Close();
@@ -297,7 +320,7 @@ public partial class Main : Node3D
             Func<ItemEntry, string>? caption)
         {
             // Prefers a ring, else the first item. With no items it returns and no shot is saved.
-            var it = items.FirstOrDefault(x => x.KindTag == "Ring") ?? items.FirstOrDefault();
+            var it = items.FirstOrDefault(IsRing) ?? items.FirstOrDefault();
             if (it is null) return;
             var p = ItemCenter(from, it);
             Button(p, MouseButton.Left, true);

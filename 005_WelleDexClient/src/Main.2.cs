@@ -9,18 +9,13 @@ using System.IO;
 using System.Numerics;
 using WelleDex.Aurora;
 using WelleDex.Client.Gameplay;
-using WelleDex.Client.Net;
-using WelleDex.Client.Resources;
-using WelleDex.Client.Resources.Animations;
 using WelleDex.Client.UI;
 using WelleDex.Client.UI.DM;
 using WelleDex.Client.UI.HudParts;
 using WelleDex.Client.UI.Nui;
-using WelleDex.Client.UI.Nwn;
 using WelleDex.Client.Views;
 using WelleDex.Net;
 using WelleDex.Net.Nwn;
-using WelleDex.Net.Nwn.Quests;
 using Godot;
 using WelleDex.Client.UI.Classic;
 using WelleDex.Client.UI.Classic.Sheets;
@@ -37,6 +32,13 @@ public partial class Main : Node3D
 
     public override void _Process(double delta)
     {
+        // The embedded server steps at the game's clock rate, however fast frames come. While a
+        // menu holds the world paused no time passes, but requests (a save, say) are still served.
+        if (_server != null && WorldPaused)
+            _server.Tick(0);
+        else if (_server != null)
+            for (_accumulator += delta; _accumulator >= 1 / WelleDex.Game.GameServer.TickRate; _accumulator -= 1 / WelleDex.Game.GameServer.TickRate)
+                _server.Tick(1 / WelleDex.Game.GameServer.TickRate);
         if (_session == null)
             return;
         if (_attached && _session.Controlled is { } cam)
@@ -181,7 +183,7 @@ public partial class Main : Node3D
         else if (_args.TryGetValue("capture-classic-dialogs", out var classicDialogsDir))
             ClassicDialogsCapture.Run(classicDialogsDir, _session, Shot, Wait, () => GetTree().Quit());
         else if (_args.TryGetValue("capture-classic-inventory", out var classicInventoryDir))
-            CaptureClassicInventory(classicInventoryDir);
+            ClassicInventoryScene(classicInventoryDir);
     }
 
     string? ScriptDir()

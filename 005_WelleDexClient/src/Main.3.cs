@@ -475,8 +475,8 @@ public partial class Main : Node3D
         if (_styleHooked)
             return;
         _styleHooked = true;
-        Settings.Changed += OnSettingsChanged;
-        TreeExiting += () => Settings.Changed -= OnSettingsChanged;
+        Settings.Changed += QueueInterfaceStyle;
+        TreeExiting += () => Settings.Changed -= QueueInterfaceStyle;
     }
 
     private void ApplyInterfaceStyle()

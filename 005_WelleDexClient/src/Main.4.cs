@@ -224,14 +224,16 @@ public partial class Main : Node3D
             if (classic == null)
             {
                 var slots = Descendants<ItemSlot>(Inventory).Where(s => s.IsVisibleInTree()).ToList();
+                // The fixture's two arm pieces, named like its other live items.
+                const string Bracers = "Live bracers", Gloves = "Live gloves";
                 // Offset 8 pixels into each slot so the pointer lands inside it rather than on its
                 // edge.
-                var from2 = slots.First(s => s.AssignedTag == ItemList.Bracers).GetGlobalRect().Position + Vector2.One * 8;
-                var target = slots.First(s => s.AssignedTag == ItemList.Gloves).GetGlobalRect().Position + Vector2.One * 8;
+                var from2 = slots.First(s => s.Item?.Name == Bracers).GetGlobalRect().Position + Vector2.One * 8;
+                var target = slots.First(s => s.Item?.Name == Gloves).GetGlobalRect().Position + Vector2.One * 8;
                 Probe(from2, true);
                 await DragTo(from2, target);
                 Probe(target, false); await Wait(0.7);
-                check(data.Carried.Any(n => n.Name == ItemList.Bracers) && data.Carried.Any(n => n.Name == ItemList.Gloves), "child_tile_swap_coordinates");
+                check(data.Carried.Any(n => n.Name == Bracers) && data.Carried.Any(n => n.Name == Gloves), "child_tile_swap_coordinates");
                 await Shot(dir, "c2_child_tile_swap");
             }
             // Poll up to 100 times at 0.2, about 20 in total, until everything except the arrows

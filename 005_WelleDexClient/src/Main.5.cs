@@ -1,18 +1,13 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using Godot;
-using WelleDex.Client.Contracts;
 using WelleDex.Client.Gameplay;
-using WelleDex.Client.Gameplay.Camp;
-using WelleDex.Client.Gameplay.Downtime;
 using WelleDex.Client.Rendering.Shaders;
 using WelleDex.Client.UI;
 using WelleDex.Client.UI.Kit;
-using WelleDex.Client.ViewModels;
 using WelleDex.Client.Views;
 using WelleDex.Content;
 using WelleDex.Net;
-using Item = WelleDex.Client.Views.Item;
 
 namespace WelleDex.Client;
 
@@ -24,7 +19,7 @@ public partial class Main : Node3D
         // Each flag runs a single capture and returns. The first match in this order wins.
         if (_args.ContainsKey("inventory-placement-only")) { await CaptureInventoryPlacement(dir); return; }
         if (_args.ContainsKey("inventory-ground-only")) { await CaptureGroundInventory(dir); return; }
-        if (_args.ContainsKey("gold-placement-only")) { await CaptureGoldPlacement(dir); return; }
+        if (_args.ContainsKey("gold-placement-only")) { await Drop(dir); return; }
         if (_args.ContainsKey("quick-sell-only")) { await CaptureQuickSell(dir); return; }
         if (_args.ContainsKey("store-radial-only")) { await CaptureStoreRadial(dir); return; }
         if (_args.ContainsKey("inventory-drop-only")) { await CaptureInventoryDrop(dir); return; }

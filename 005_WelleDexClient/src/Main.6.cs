@@ -6,16 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
-using WelleDex.Client.Bridge;
 using WelleDex.Client.Diagnostics;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Preferences;
 using WelleDex.Client.Rendering;
-using WelleDex.Client.Tracing;
 using WelleDex.Client.UI;
 using WelleDex.Client.Views;
 using WelleDex.Content;
-using WelleDex.Game.Schema;
 using WelleDex.Net;
 
 namespace WelleDex.Client;
@@ -49,31 +46,31 @@ public partial class Main : Node3D
             _session.NotifyReceived += VisualNotify;
         if (float.TryParse(_args.GetValueOrDefault("visual-audio-bias"), NumberStyles.Float,
             CultureInfo.InvariantCulture, out var bias))
-            Settings.Update(s => s.Audio.AutomationBias = bias);
+            Settings.Update(s => s.Audio.SpatialBias = bias);
         if (_args.TryGetValue("visual-volumes", out var volumes))
             Settings.Update(settings =>
             {
                 var values = volumes.Split(',');
                 var weather = 0;
-                // Three values set music, effects and interface. A fourth also sets weather. Any
-                // unparsable value leaves all of them unchanged: "80,60,40,20" sets all four.
+                // Three percentages set music, effects and interface. A fourth also sets the ambient
+                // weather. Any unparsable value leaves all of them unchanged: "80,60,40,20" sets all four.
                 if (values.Length is 3 or 4 &&
                     int.TryParse(values[0], out var music) &&
                     int.TryParse(values[1], out var effects) &&
                     int.TryParse(values[2], out var interface_) &&
                     (values.Length == 3 || int.TryParse(values[3], out weather)))
                 {
-                    settings.Audio.MusicVolume = music;
-                    settings.Audio.EffectsVolume = effects;
-                    settings.Audio.InterfaceVolume = interface_;
-                    if (values.Length == 4) settings.Audio.WeatherVolume = weather;
+                    settings.Audio.Music = music / 100f;
+                    settings.Audio.Effects = effects / 100f;
+                    settings.Audio.Interface = interface_ / 100f;
+                    if (values.Length == 4) settings.Audio.Ambient = weather / 100f;
                 }
             });
         if (_args.TryGetValue("visual-graphics", out var overrides))
             Settings.Update(settings =>
             {
-                // Format is "[name=value]" repeated, for example "[textures=high][keyholing=1]".
-                // Unknown names are skipped, and a bad number or enum name throws.
+                // Format is "[name=value]" repeated, for example "[keyholing=1]". Unknown names are
+                // skipped.
                 foreach (var pair in overrides.Split(']'))
                 {
                     var parts = pair.Split('=', 2);
@@ -82,8 +79,6 @@ public partial class Main : Node3D
                     var value = parts[1].Trim();
                     switch (name)
                     {
-                        case "distance_slider": settings.Graphics.View.DistanceSlider = int.Parse(value); break;
-                        case "textures": settings.Graphics.Textures = (global::WelleDex.Client.Preferences.TextureQuality)Enum.Parse(typeof(global::WelleDex.Client.Preferences.TextureQuality), value, true); break;
                         case "keyholing": settings.Graphics.Keyholing = value is "1" or "yes" or "true"; break;
                     }
                 }
@@ -117,7 +112,7 @@ public partial class Main : Node3D
         var movementTrace = _args.ContainsKey("visual-movement-trace") ? TraceVisualMovement(dir) : Task.CompletedTask;
         void FootstepEvent(CreatureView view, string event_) =>
             File.AppendAllText(Path.Combine(dir, "terrain.txt"),
-                $"footstep|{view.Name}|{event_}|{( float)_transport.AcknowledgedPersistentSequence / ObjectSync.TickRate:0.0000}|{DateTimeOffset.UtcNow:O}\n");
+                $"footstep|{view.Name}|{event_}|{_server.World.Time:0.0000}|{DateTimeOffset.UtcNow:O}\n");
         if (_args.ContainsKey("visual-footsteps"))
             CreatureView.FootstepPlayed += FootstepEvent;
         var audioRecord = (AudioEffectRecord)null;
@@ -327,7 +322,7 @@ public partial class Main : Node3D
                             .OfType<SubViewport>())
                             viewport.GetTexture().GetImage().SavePng(Path.Combine(dir, shot.Shot + "." + viewport.Name + ".png"));
                     if (_args.ContainsKey("visual-probe")) Probe(dir, shot.Shot);
-                    if (_args.ContainsKey("visual-fadeprobe")) await FadeProbe(dir, shot.Shot);
+                    if (_args.ContainsKey("visual-fadeprobe")) await FadeShots(dir, shot.Shot);
                     File.AppendAllText(Path.Combine(dir, "shots.txt"), shot.Line + "\n");
                 }
                 continue;

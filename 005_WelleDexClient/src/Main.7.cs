@@ -5,7 +5,6 @@ using WelleDex.Client.Gameplay;
 using WelleDex.Client.Preferences;
 using WelleDex.Client.UI;
 using WelleDex.Client.UI.HudParts;
-using WelleDex.Client.UI.Overlay;
 using WelleDex.Client.Views;
 using WelleDex.Client.Views.WorldFx;
 using WelleDex.Game;
@@ -406,8 +405,78 @@ namespace WelleDex.Client
 		private async Task CaptureDropChain(string dir, Action<string, bool> check,
 			Func<WelleDex.Client.Anim.CreatureAnimator?> animator, Func<Task> reset)
 		{
+			var pc = _server.World.Get<WelleDex.Game.Objects.Creature>(_session.ControlledId);
+			// The root bone's height: a bend lowers it, standing brings it back.
+			float Root() => ((CreatureView)_session.Controlled).Skeleton is { } skeleton
+				&& skeleton.FindBone("rootdummy") is var bone and >= 0 ? skeleton.GetBonePosePosition(bone).Z : 0f;
+			float Standing() => Root();
 			var standing = Standing();
 			int flickers = 0;
+			// Counts bent-to-standing changes between neighbouring samples. True, false, true, false
+			// gives 2, and fewer than two samples gives 0.
+			static int Stands(List<(double Time, bool Armed)> samples)
+				=> samples.Zip(samples.Skip(1)).Count(p => p.First.Armed && !p.Second.Armed);
+			// NaN when no sample is bent.
+			static double FirstBend(List<(double Time, bool Armed)> samples) => samples.Where(x => x.Armed).Select(x => x.Time).DefaultIfEmpty(double.NaN).First();
+			static double LastStand(List<(double Time, bool Armed)> samples) => samples.Where(x => x.Armed).Select(x => x.Time).DefaultIfEmpty(double.NaN).Last();
+			// Both bounds are inclusive. An empty window counts as true.
+			static bool BentThrough(List<(double Time, bool Armed)> samples, double from, double to) => samples.Where(x => x.Time >= from && x.Time <= to).All(x => x.Armed);
+			// Puts a fresh bottle down at each time in `at` (NaN: 0.25 s after the one before
+			// landed), presses W at `move` seconds when that is not negative, and samples the
+			// pose every frame, or with a screenshot per frame when `stall` is set. Returns the
+			// samples and when each bottle reached the ground (NaN for one that never did).
+			async Task<(List<(double Time, bool Armed)> observed, double[] arrived)> Sequence(
+				string label, double[] at, double move, string[]? shots, bool stall)
+			{
+				var world = _server.World;
+				var bottles = at.Select((_, i) => world.Inventory.CreateOn("nw_it_mpotion001", pc, 1, $"CAPTURE_CHAIN{i}")).ToArray();
+				await reset();
+				var observed = new List<(double Time, bool Armed)>();
+				var arrived = at.Select(_ => double.NaN).ToArray();
+				var sent = new bool[at.Length];
+				bool moved = false, lowInBend = false;
+				int shot = 0, frame = 0;
+				double end = double.PositiveInfinity;
+				var clock = System.Diagnostics.Stopwatch.StartNew();
+				while (clock.Elapsed.TotalSeconds < Math.Min(end, 15))
+				{
+					double now = clock.Elapsed.TotalSeconds;
+					for (int i = 0; i < at.Length; i++)
+					{
+						double due = double.IsNaN(at[i]) ? (i > 0 ? arrived[i - 1] + 0.25 : 0) : at[i];
+						if (sent[i] || double.IsNaN(due) || now < due) continue;
+						sent[i] = true;
+						_session.Request("drop", new { item = bottles[i].Id });
+					}
+					if (move >= 0 && !moved && now >= move)
+					{
+						moved = true;
+						VisualKey((int)Key.W, true);
+						await Wait(0.15);
+						VisualKey((int)Key.W, false);
+					}
+					for (int i = 0; i < at.Length; i++)
+						if (double.IsNaN(arrived[i]) && bottles[i].Area != null)
+						{
+							arrived[i] = now;
+							if (shots != null && shot < shots.Length) await Shot(dir, shots[shot++]);
+						}
+					// A bend is the low clip playing; the standing pose showing up again inside a
+					// bend that had already gone low is a flicker.
+					bool bent = animator()?.CaptureAction()?.Clip is "getlow" or "getlowlp";
+					float root = Root();
+					if (bent && lowInBend && root >= standing - 0.01f) flickers++;
+					lowInBend = bent && (lowInBend || root < standing - 0.25f);
+					observed.Add((now, bent));
+					// A move ends the run two seconds later; otherwise a second after the last landing.
+					if (double.IsPositiveInfinity(end) && (moved || arrived.All(double.IsFinite)))
+						end = now + (moved ? 2.0 : 1.0);
+					if (stall) await Shot(dir, $"stall_{frame++:000}");
+					else await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+				}
+				GD.Print($"[drop-chain] {label}: landed at {string.Join(", ", arrived.Select(a => a.ToString("0.00")))}, stands {Stands(observed)}");
+				return (observed, arrived);
+			}
 			var (observed, arrived) = await Sequence("three put-downs", new double[3], -1,
 				["c_chain_after_first", "c_chain_after_second", "c_chain_after_third"], false);
 			check("chain: all three land", arrived.All(double.IsFinite));

@@ -7,10 +7,8 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using Godot;
-using WelleDex.Client.Content;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Preferences;
-using WelleDex.Client.Render;
 using WelleDex.Client.UI;
 using WelleDex.Client.UI.Nui;
 using WelleDex.Client.Views;
@@ -513,9 +511,9 @@ public partial class Main : Node3D
         // The examine view, for a disabled resref and for another creature.
         Gui("dis 12 BG_NPC");
         await Wait(1.0);
-        Examine.Examine(Npc("Npc One"));
+        Examine.Examine(Npc("Npc One").ObjectId);
         await Frames("11_examine_disabled");
-        Examine.Examine(Npc("Npc Two"));
+        Examine.Examine(Npc("Npc Two").ObjectId);
         await Frames("12_examine_other");
 
         // Closed, then opened again by the module.

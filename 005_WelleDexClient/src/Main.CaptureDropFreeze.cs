@@ -41,7 +41,7 @@ public partial class Main
             await Wait(3.0);
             var world = _server.World;
             var pc = world.Get<Creature>(_session.ControlledId);
-            Item Armour() => pc.Equipped(WelleDex.Game.Data.Equipment.ArmourSlot) as Item;
+            Item Armour() => pc.Equipment.GetValueOrDefault(EquipSlot.Chest);
             async Task Settle()
             {
                 // Enumerating Drain consumes whatever the server has queued. The items themselves
@@ -52,6 +52,47 @@ public partial class Main
             // Armour() reads the slot again on each call, so this tags whatever is equipped at
             // that moment.
             Armour().Tag = "CAPTURE_ARMOUR";
+            // Waits for the controlled creature's queue to empty, then lets the last notices arrive.
+            async Task AwaitPending(string label)
+            {
+                for (int i = 0; i < 100 && pc.Actions.Count > 0; i++) await Wait(0.1);
+                GD.Print($"[drop-freeze] {label}: {(pc.Actions.Count == 0 ? "settled" : "still busy")}");
+                await Wait(0.3);
+            }
+            // Each group is held down together for a moment, then let go, one group after another.
+            async Task PressKeys(int[][] groups)
+            {
+                foreach (var group in groups)
+                {
+                    foreach (var key in group) VisualKey(key, true);
+                    await Wait(0.15);
+                    foreach (var key in group) VisualKey(key, false);
+                }
+            }
+            // Drops the equipped armour the way the inventory does; `interrupt` fires `at` seconds
+            // after the request, and `after` once the queue has settled. True when the armour
+            // reached the ground. The armour is put back on either way, so every run starts alike.
+            async Task<bool> QueuedAction(string label, double at, Action? interrupt, Action? after)
+            {
+                var armour = world.ByTag("CAPTURE_ARMOUR").OfType<Item>().First();
+                _session.Request("drop", new { item = armour.Id });
+                if (at >= 0)
+                {
+                    await Wait(at);
+                    interrupt?.Invoke();
+                }
+                await AwaitPending(label);
+                after?.Invoke();
+                bool landed = armour.Area != null;
+                GD.Print($"[drop-freeze] {label}: {(landed ? "dropped" : "kept")}");
+                if (!ReferenceEquals(Armour(), armour))
+                {
+                    world.Inventory.MoveTo(armour, pc);
+                    world.Inventory.Equip(pc, armour, EquipSlot.Index(EquipSlot.Chest));
+                }
+                await Settle();
+                return landed;
+            }
             await Wait(1.0);
             // The drop-chain-only flag skips every queued-action scenario.
             if (_args.ContainsKey("drop-chain-only"))
@@ -64,7 +105,7 @@ public partial class Main
             Check("equipped armour lands on the ground", queued);
             var pack = world.Inventory.CreateOn("nw_it_mpotion001", pc, 1, "CAPTURE_PACK");
             await Wait(0.4);
-            _session.Request("drop", new { id = pack.Id });
+            _session.Request("drop", new { item = pack.Id });
             await AwaitPending("backpack item");
             Check("backpack item lands on the ground", pack.Area != null);
             await Settle();
@@ -79,11 +120,11 @@ public partial class Main
             }
             // First throws if no item carries the tag.
             pack = world.ByTag("CAPTURE_PACK").OfType<Item>().First();
-            await QueuedAction("equipped armour, second drop at 0.7s", 0.7, () => _session.Request("drop", new { id = pack.Id }), null);
+            await QueuedAction("equipped armour, second drop at 0.7s", 0.7, () => _session.Request("drop", new { item = pack.Id }), null);
             await AwaitPending("second drop finishes");
             await Settle();
             var ring = world.Inventory.CreateOn("nw_it_mring001", pc, 1, "CAPTURE_PACK");
-            await QueuedAction("equipped armour, equip at 0.7s", 0.7, () => _session.Request("equip", world.Items.Equip(pc, ring, null)), null);
+            await QueuedAction("equipped armour, equip at 0.7s", 0.7, () => _session.Request("equip", new { item = ring.Id }), null);
             await CaptureDropChain(dir, Check, () => ((CreatureView)_session.Controlled).Animator, Settle);
             passed = true;
             GD.Print("VISUAL|done");

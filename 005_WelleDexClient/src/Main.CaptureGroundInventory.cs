@@ -154,13 +154,13 @@ public partial class Main
             await Wait(0.5);
             await Click(PointForObject(owned));
             Check("equipment carry exposes valid paperdoll target", GetViewport().GuiIsDragging());
-            // Slot 4 is used in both layouts and is the slot checked through pc.Equipped(4).
+            // Slot 4 is used in both layouts and is the slot checked through its bit in pc.Equipment.
             Control slot = classic == null ? Descendants<ItemSlot>(Inventory).Single(s => s.EquipSlot == 4) : classic.Inventory.Slots[4];
             await MovePushed(PointForObject(owned), slot.GetGlobalRect().GetCenter(), false, 10);
             await Shot(dir, "e_equip_carry");
             await Click(slot.GetGlobalRect().GetCenter());
             // An equipped item has neither a ground location nor a container inventory.
-            await WaitUntil(() => pc.Equipped(4) is Item i && i.Location == null && i.Inventory == null && world.Inventory.Owner(owned) == pc, "ground paperdoll choice acquires and equips");
+            await WaitUntil(() => pc.Equipment.GetValueOrDefault(EquipSlot.Bit(4)) is Item i && i.Location == null && i.Inventory == null && world.Inventory.Owner(owned) == pc, "ground paperdoll choice acquires and equips");
             await Wait(0.4);
             await Shot(dir, "f_equipped");
             if (classic != null) classic.Inventory.Close(); else Inventory.Close();

@@ -797,7 +797,7 @@ public sealed class CombatSystem : IWorldSystem
             if (here > reach || s.Approach != null && here > stopDistance + .05f)
             {
                 // Close in while no other action is ahead of the attack.
-                if (c.Actions.Count == 0 || c.Actions[0].ActionType == (int)ActionType.AttackObject)
+                if (c.Actions.Count == 0 || c.Actions[0].ActionType == 3 /* attacking */)
                 {
                     // Doors and placeables are approached by their origin. Ranged approaches allow
                     // 30 s, melee 6 s. Melee against a creature keeps both creatures' personal
@@ -2539,7 +2539,7 @@ public sealed class CombatSystem : IWorldSystem
         s.StepTimes.RemoveAt(0);
         // After the first step, one step in four turns the other way.
         if (s.StepsTaken++ > 0 && Random.Shared.Next(4) == 0) s.StepSign = -s.StepSign;
-        if (c.Actions.Count == 0 || c.Actions[0].ActionType == (int)ActionType.AttackObject)
+        if (c.Actions.Count == 0 || c.Actions[0].ActionType == 3 /* attacking */)
         {
             if (s.BackStep) BackStep(c, target);
             else SideStep(c, target, ref s.StepSign);

@@ -21,11 +21,11 @@ public abstract class EquipmentAction : ItemAction
 
         // Equipment is keyed by slot bit (1 << slot). Both hands are captured before Execute so a
         // change can be detected after it.
-        var mainItem = creature.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.RightHand);
-        var offItem = creature.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.LeftHand);
+        var mainItem = creature.Equipment.GetValueOrDefault(EquipSlot.RightHand);
+        var offItem = creature.Equipment.GetValueOrDefault(EquipSlot.LeftHand);
         var step = Execute(world, creature);
-        var mainChanged = mainItem != creature.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.RightHand);
-        var offChanged = offItem != creature.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.LeftHand);
+        var mainChanged = mainItem != creature.Equipment.GetValueOrDefault(EquipSlot.RightHand);
+        var offChanged = offItem != creature.Equipment.GetValueOrDefault(EquipSlot.LeftHand);
         if (mainChanged || offChanged)
         {
             // The right-hand draw when the right hand changed or both hands are used,
@@ -71,8 +71,8 @@ public sealed class EquipPairAction : EquipmentAction
         }
 
         var inventory = world.Inventory;
-        var wearingMain = pc.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.RightHand) == main;
-        var wearingOff = pc.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.LeftHand) == off;
+        var wearingMain = pc.Equipment.GetValueOrDefault(EquipSlot.RightHand) == main;
+        var wearingOff = pc.Equipment.GetValueOrDefault(EquipSlot.LeftHand) == off;
         // Both already in place acts as a toggle: the left item is removed first, then the right
         // one.
         if (wearingMain && wearingOff)
@@ -92,14 +92,14 @@ public sealed class EquipPairAction : EquipmentAction
                    inventory.Rules.FitsWielder(item.BaseItem, pc.Size);
         }
 
-        if (!CanWield(world, inventory, pc, main, 1 << (int)EquipmentSlot.RightHand) ||
-            !CanWield(world, inventory, pc, off, 1 << (int)EquipmentSlot.LeftHand))
+        if (!CanWield(world, inventory, pc, main, EquipSlot.RightHand) ||
+            !CanWield(world, inventory, pc, off, EquipSlot.LeftHand))
         {
             return ActionStatus.Failed;
         }
 
         // Stow whatever else the left hand holds, the shield included.
-        if (pc.Equipment.GetValueOrDefault(1 << (int)EquipmentSlot.LeftHand) is { } bar && bar != off)
+        if (pc.Equipment.GetValueOrDefault(EquipSlot.LeftHand) is { } bar && bar != off)
         {
             inventory.Unequip(pc, bar, null, true);
         }
@@ -110,13 +110,13 @@ public sealed class EquipPairAction : EquipmentAction
             inventory.Unequip(pc, main, null, true);
         }
 
-        var mainDrawn = inventory.Equip(pc, main, (int)EquipmentSlot.RightHand);
+        var mainDrawn = inventory.Equip(pc, main, EquipSlot.Index(EquipSlot.RightHand));
         if (wearingOff)
         {
             inventory.Unequip(pc, off, null, true);
         }
 
-        var offDrawn = inventory.Equip(pc, off, (int)EquipmentSlot.LeftHand);
+        var offDrawn = inventory.Equip(pc, off, EquipSlot.Index(EquipSlot.LeftHand));
         // Done only when both equips succeed. A failed left-hand equip leaves the right-hand item
         // equipped.
         return mainDrawn && offDrawn

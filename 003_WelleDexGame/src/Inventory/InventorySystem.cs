@@ -2370,7 +2370,7 @@ namespace WelleDex.Game.Inventory
             if (s.WillOnlyBuy.Count > 0 && !s.WillOnlyBuy.Contains(item.BaseItem)) return -1;
             if (item.Stolen && !s.BlackMarket) return -1;
             // An unidentified item is valued by its unit value alone.
-            double value = item.Identified ? Rules.GoldValue(item) : Rules.UnitValue(item) * Math.Max(1, item.StackSize);
+            double value = item.Identified ? Rules.GoldValue(item) : Rules.UnitValue(item, false) * Math.Max(1, item.StackSize);
             int down = (item.Stolen ? s.BlackMarketMarkDown : s.MarkDown) + Bonus(s, pc).Down;
             // Worked example: value 200 at markdown 25 gives 50. Fractions are dropped. A negative
             // cap means no cap.

@@ -334,7 +334,7 @@ public sealed class ItemRules
 
     /// <summary>The strength score the encumbrance table is read with.</summary>
     public int CarryStrength(Objects.Creature c)
-        => Rules.CreatureRules.AbilityScore(_world, c, Objects.AbilityType.Strength,
+        => Rules.CreatureRules.AbilityScore(_world, c, Rules.NwRules.AbilityStr,
             false, true, true, true);
 
     /// <summary>

@@ -9,7 +9,7 @@ public sealed class CreatureClass {
     public readonly List<int>[] KnownSpells = Enumerable.Range(0, 10).Select(_ => new List<int>()).ToArray();
 
     /// <summary>The spell slots memorized per spell level (0 – 9).</summary>
-    public readonly List<(int SpellId, int MetaMagic, bool Spontaneous)>[] Memorized =
+    public readonly List<(int Spell, int Meta, bool Ready)>[] Memorized =
         Enumerable.Range(0, 10).Select(_ => new List<(int, int, bool)>()).ToArray();
 
     /// <summary>

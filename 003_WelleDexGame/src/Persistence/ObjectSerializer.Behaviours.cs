@@ -513,7 +513,7 @@ public static partial class ObjectSerializer
             .SetResRef("ResRef", c.ResRef).SetFloat("CR", c.CR).SetByte("SingleSpawn", c.SingleSpawn ? 1 : 0)).ToList());
         s.SetList("SpawnPointList", m.SpawnPoints.Select(p => new GffStruct(0)
             .SetFloat("X", p.Position.X).SetFloat("Y", p.Position.Y).SetFloat("Z", p.Position.Z)
-            .SetFloat("Orientation", p.Facing)).ToList());
+            .SetFloat("Orientation", p.Orientation)).ToList());
         Scripts(s, e);
         s.SetFloat("XPosition", e.Position.X);
         s.SetFloat("YPosition", e.Position.Y);
@@ -581,11 +581,11 @@ public static partial class ObjectSerializer
                 break;
             case "UTS":
                 o = loader.CreateSound(area, s, position);
-                if (area != null) world.AddToArea(o, area, position);
+                if (area != null) world.AddToArea(o, area, position, facing);
                 break;
             case "UTE":
                 o = loader.CreateEncounter(area, s, position);
-                if (area != null) world.AddToArea(o, area, position);
+                if (area != null) world.AddToArea(o, area, position, facing);
                 break;
             default:
                 return null;

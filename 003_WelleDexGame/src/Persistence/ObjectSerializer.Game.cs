@@ -271,7 +271,7 @@ public static partial class ObjectSerializer
                 {
                     if (cl.Memorized[lvl].Count == 0) e.Remove(ms);
                     else e.SetList(ms, cl.Memorized[lvl].Select(m =>
-                        new GffStruct(3).SetWord("Spell", m.Spell).SetByte("SpellFlags", 0x01).SetByte("SpellMetaMagic", m.MetaMagic)
+                        new GffStruct(3).SetWord("Spell", m.Spell).SetByte("SpellFlags", 0x01).SetByte("SpellMetaMagic", m.Meta)
                             .SetInt("Ready", m.Ready ? 1 : 0)).ToList());
                 }
             }

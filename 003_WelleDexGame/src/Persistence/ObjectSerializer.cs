@@ -101,4 +101,24 @@ public static partial class ObjectSerializer
         catch (Exception e) when (e is ArgumentException or IndexOutOfRangeException or InvalidDataException) { return null; }
         return Deserialize(world, head, type, at, owner, loadObjectState, false);
     }
+
+    /// <summary>
+    /// Builds the object a GFF body describes, by the file type it was stored under ("UTI ",
+    /// "UTC ", "BIC ", "UTP ", "UTD ", "UTW ", "UTT ", "UTM ", "UTE ", "UTS " or "CAF "): an item
+    /// goes to <paramref name="owner"/> when one takes it, anything else is placed at
+    /// <paramref name="at"/>. A <paramref name="limbo"/> load keeps an object that has no area.
+    /// The reverse of <see cref="Serialize"/>: an item always reads its object state back, other
+    /// objects only when <paramref name="loadObjectState"/> asks for it. Null for an unknown type
+    /// or an object that cannot be placed.
+    /// </summary>
+    public static GameObject? Deserialize(World world, GffStruct head, string type, Location at, GameObject? owner,
+        bool loadObjectState, bool limbo)
+    {
+        string kind = type.Trim().ToUpperInvariant();
+        // Areas carry their locals in the GIT and read their objects' state themselves.
+        if (kind == "CAF") return DeserializeArea(world, head);
+        GameObject? o = DeserializeObject(world, head, kind, at, owner, loadObjectState, limbo);
+        if (o != null && (o is Item || loadObjectState)) ObjectStateGff.Read(world, o, head);
+        return o;
+    }
 }

@@ -1,4 +1,5 @@
 using WelleDex.Game.Objects;
+using WelleDex.Game.Rules;
 using WelleDex.Game.Society;
 using WelleDex.Game.Requests;
 using WelleDex.Game.Nwnx;
@@ -41,8 +42,8 @@ public sealed class FamiliarPossession : IWorldSystem
         master.Player is { IsDM: false, FamiliarMaster: null } player && ReferenceEquals(player.Creature, master) &&
         !master.IsDead && !master.IsDestroyed && master.Commandable &&
         !familiar.IsDead && !familiar.IsDestroyed && familiar.Player is null && familiar.Area is not null && ReferenceEquals(familiar.Area, master.Area) &&
-        familiar.Master == master.Id && familiar.AssociateType == AssociateType.Familiar &&
-        AssociateService.Get(world, master, AssociateType.Familiar) == familiar;
+        familiar.Master == master.Id && familiar.AssociateType == NwRules.AssociateFamiliar &&
+        AssociateService.Get(world, master, NwRules.AssociateFamiliar, 1) == familiar;
 
     public bool Possess(PlayerSession session, Creature familiar)
     {

@@ -38,7 +38,7 @@ public sealed class HudFeed : IWorldSystem
 
     //Action-bar order - shared by the message and the request, so "index" means the same thing on both sides
     private static List<GameAction> Visible(Creature pc) => pc.Actions.Where(a => a.ActionType is not
-        (ActionType.Wait or ActionType.Invalid)).Take(QueueShown).ToList();
+        (0x24 or 0xFFFF)).Take(QueueShown).ToList();
 
     //Queue slots are per action, not per array position. Adding a later action or running its colocated-object continuation
     //must not retarget a client's clicked list slot at the action that has just moved to index 0.

@@ -58,7 +58,7 @@ namespace WelleDex.Game.Players
 		{
 			// Tags are compared ordinally, so "Quest" and "quest" are separate categories.
 			var list = new Dictionary<string, JournalCategory>(StringComparer.Ordinal);
-			var jrl = rm.ReadGff("module", (ushort)ResType.Journal);
+			var jrl = rm.ReadGff("module", (ushort)ResType.Jrl);
 			if (jrl == null)
 				return list;
 			foreach (var cat in jrl.GetList("Categories"))
@@ -218,7 +218,7 @@ namespace WelleDex.Game.Players
 			removed = false,
 		};
 		private bool UpdateLineHidden(Creature pc) =>
-			FeedbackPlugin.Hidden(_world, pc, 2);
+			FeedbackPlugin.Hidden(_world, pc, FeedbackPlugin.Journal, 0);
 
 		/// <summary>
 		/// Everything a (re)joining client needs: a reset, then every quest entry and custom entry,

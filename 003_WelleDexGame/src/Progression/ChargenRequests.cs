@@ -78,7 +78,7 @@ public static class ChargenRequests
         if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("auto", out JsonElement auto)
             && auto.ValueKind == JsonValueKind.True && n.Race >= 0 && ProgressionRules.ClassExists(w, n.Level.Class))
         {
-            suggested = PackageBuilder.Complete(w, Blank(w, n), n.Level, at1: true, atCharacterCreation: true, identity: true, budget: true);
+            suggested = PackageBuilder.Complete(w, Blank(w, n), n.Level, true, true, true, true);
             n.Level = suggested;
         }
         CharacterBuildResult r = CharacterFactory.Validate(w, n);
@@ -110,7 +110,7 @@ public static class ChargenRequests
             // applied.
             if (ProgressionRules.ClassExists(w, n.Level.Class))
             {
-                LevelPlan plan = ProgressionRules.Plan(w, pc, n.Level, at1: true, priorPoints: -1, identity: true);
+                LevelPlan plan = ProgressionRules.Plan(w, pc, n.Level, true, -1, true);
                 LevelApplier.Apply(w, pc, n.Level, plan, ProgressionRules.HitDie(w, n.Level.Class));
             }
             // Hit points are set after the level is applied so the maximum includes it.

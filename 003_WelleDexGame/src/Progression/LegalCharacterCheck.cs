@@ -94,7 +94,7 @@ public static class LegalCharacterCheck
             }
             // This first plan only finds what the level grants on its own, so the recorded feats
             // and spells can be reduced to the real choices.
-            LevelPlan probe = ProgressionRules.Plan(w, @base, choice, at1: true, priorPoints: pending, identity: false);
+            LevelPlan probe = ProgressionRules.Plan(w, @base, choice, true, pending, false);
             List<int> gainedFeats = entry.GetList("FeatList").Select(f => (int)f.GetInt("Feat", 0)).ToList();
             // Feats the level's grants already explain aren't chosen again; a
             // granted feat the level didn't record is a finding.
@@ -111,13 +111,9 @@ public static class LegalCharacterCheck
             }
             // The choice is planned again with those reductions. Alignment findings are dropped
             // here.
-            LevelPlan plan = ProgressionRules.Plan(w, @base, choice, at1: true, priorPoints: pending, identity: false);
+            LevelPlan plan = ProgressionRules.Plan(w, @base, choice, true, pending, false);
             foreach (RuleError e in plan.Errors.Where(x => x.Code != "alignment"))
-            {
-                e.Message = $"Level {i + 1} ({ProgressionRules.ClassName(w, cls)}): {e.Message}";
-                e.Level = i + 1;
-                errs.Add(e);
-            }
+                errs.Add(e with { Message = $"Level {i + 1} ({ProgressionRules.ClassName(w, cls)}): {e.Message}", Level = i + 1 });
             long gain = entry.GetInt("LvlStatHitDie", 0);
             if (gain > ProgressionRules.HitDie(w, cls))
                 errs.Add(new RuleError("hitpoints", $"Level {i + 1}: {gain} hit points from a d{ProgressionRules.HitDie(w, cls)}.", i + 1, -1, -1, -1));

@@ -130,9 +130,9 @@ public static class CharacterRequests
 
             saves = new
             {
-                fortitude = Rules.CreatureRules.SavingThrow(w, c, Saving.Fortitude), reflex = Rules.CreatureRules.SavingThrow(w, c, Saving.Reflex), will = Rules.CreatureRules.SavingThrow(w, c, Saving.Will),
+                fortitude = Rules.CreatureRules.SavingThrow(w, c, Rules.NwRules.SaveFort), reflex = Rules.CreatureRules.SavingThrow(w, c, Rules.NwRules.SaveReflex), will = Rules.CreatureRules.SavingThrow(w, c, Rules.NwRules.SaveWill),
             },
-            baseSaves = new { fortitude = Rules.CreatureRules.BaseSave(w, c, Saving.Fortitude), reflex = Rules.CreatureRules.BaseSave(w, c, Saving.Reflex), will = Rules.CreatureRules.BaseSave(w, c, Saving.Will) },
+            baseSaves = new { fortitude = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveFort), reflex = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveReflex), will = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveWill) },
 
             spellResistance = Rules.CreatureRules.SpellResistance(w, c),
             arcaneSpellFailure = Rules.CreatureRules.ArcaneSpellFailure(w, c),
@@ -197,7 +197,7 @@ public static class CharacterRequests
                 var low = new AttackContext { World = world, Attacker = creature, Target = creature, Dice = new FixedDice(false), Weapon = weapon, OffHand = offHand, Ranged = s.Ranged, Thrown = s.Thrown, CreatureWeapon = s.Creature };
                 var high = new AttackContext { World = world, Attacker = creature, Target = creature, Dice = new FixedDice(true), Weapon = weapon, OffHand = offHand, Ranged = s.Ranged, Thrown = s.Thrown, CreatureWeapon = s.Creature };
                 var (threatRange, critMultiplier) = rules.Critical(low);
-                var lowRoll = rules.Damage(low);
+                var lowRoll = rules.Damage(low, false);
                 int physical = rules.PhysicalType(low, s);
                 var source = rules.DamageSource(low);
                 int lowDice = rules.WeaponDice(low, s);
@@ -217,14 +217,14 @@ public static class CharacterRequests
                 // less, the lower of the figure so far and the strength damage is kept.
                 if (lowRoll.Total <= 1 && strength < 0)
                 {
-                    var highRoll = rules.Damage(high);
+                    var highRoll = rules.Damage(high, false);
                     base6 = highRoll.Total <= 1
                         ? Math.Min(base6, strength) : highRoll.ByType.GetValueOrDefault(physical) - rules.ItemDamageBonuses(source, high, physical).GetValueOrDefault(physical) - highDice - enhancement;
                 }
                 return new
                 {
                     name = weapon?.Name.Resolve(world.Resources.Talk) ?? "",
-                    attackBonus = rules.AttackBonus(low), lowRoll = lowRoll.Total, highRoll = rules.Damage(high).Total,
+                    attackBonus = rules.AttackBonus(low), lowRoll = lowRoll.Total, highRoll = rules.Damage(high, false).Total,
                     lowDice, highDice, strengthDamage = base6,
                     damageProperties = DamageProperties(world, source, enhancement, physical), threatRange, critMultiplier,
                 };

@@ -98,7 +98,7 @@ public static class CharacterSheetVersion
             h.Add(e.CurseBlockedAbilities);
             // For a disappearance effect, this flips to true once world time passes AppliedAt, so
             // the fingerprint changes while the effect record stays the same.
-            h.Add(e.Type == (int)EffectType.Disappearance && e.AppliedAt < w.Time);
+            h.Add(e.Type == EffectConstants.Of(w).Disappear && e.AppliedAt < w.Time);
             foreach (var v in e.Ints) h.Add(v);
             foreach (var v in e.Floats) h.Add(v);
             foreach (var v in e.Strings) h.Add(v);

@@ -171,7 +171,7 @@ public sealed class ContainerService : IWorldSystem
         // id must be a no-op, not a way to pocket it.
         if (r.World.Inventory.Holder(item) != container) return;
         if (Cell(r) is { } cell) r.World.Inventory.MoveToCell(item, r.Player, cell.X, cell.Y, r.Player);
-        else r.World.Inventory.MoveTo(item, r.Player, r.Player, forceContainer: container);
+        else r.World.Inventory.MoveTo(item, r.Player, r.Player, source: container);
     }
 
     [ClientRequest("container-take-all")]
@@ -181,7 +181,7 @@ public sealed class ContainerService : IWorldSystem
         if (service.OpenFor(r.Player) is not { } container) return;
         // Snapshot, because each move changes the container's item list.
         foreach (var item in r.World.Inventory.Items(container).ToList())
-            r.World.Inventory.MoveTo(item, r.Player, r.Player, forceContainer: container);
+            r.World.Inventory.MoveTo(item, r.Player, r.Player, source: container);
     }
 
     [ClientRequest("container-put")]
@@ -192,7 +192,7 @@ public sealed class ContainerService : IWorldSystem
         // Only the player's own, unequipped items may go in.
         if (!r.Owns(item) || r.Player.Equipment.ContainsValue(item)) return;
         if (Cell(r) is { } cell) r.World.Inventory.MoveToCell(item, container, cell.X, cell.Y, r.Player);
-        else r.World.Inventory.MoveTo(item, container, r.Player, forceContainer: r.Player);
+        else r.World.Inventory.MoveTo(item, container, r.Player, source: r.Player);
     }
 
     [ClientRequest("container-close")]

@@ -26,7 +26,7 @@ static class ItemDropDestination
                 || !position[i].TryGetSingle(out c[i]) || !float.IsFinite(c[i])) return false;
         var p = new Vector3(c[0], c[1], c[2]);
         if (area.Walkmesh.GroundHeight(p.X, p.Y, p.Z) is not { } z) return false;
-        destination = new WelleDex.Game.Objects.Location(area.Id, p with { Z = z });
+        destination = new WelleDex.Game.Objects.Location(area.Id, p with { Z = z }, 0);
         return true;
     }
 }

@@ -132,6 +132,6 @@ internal static class PlayerListRequests
 				PvpSetting.None => 8020,
 				_ => 8018,
 			}),
-		}, to: player);
+		}, player: player);
 	}
 }

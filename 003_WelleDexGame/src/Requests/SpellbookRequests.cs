@@ -186,13 +186,13 @@ namespace WelleDex.Game.Requests
                         total = CreatureRules.MemorizedSlotCount(w, c, cc.Class, level);
                         var slots = cc.Memorized[level];
                         // The same spell with different metamagic forms separate groups. "total"
-                        // counts slots still flagged Cast, and "slots" counts every slot.
+                        // counts slots still flagged Ready, and "slots" counts every slot.
                         foreach (var g in System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Where(slots, m => SpellTable.Exists(w, m.Spell)),
                                      m => (m.Spell, m.Meta)))
                         {
                             reachable.Add(g.Key.Spell);
                             casting.Add(new { spell = g.Key.Spell, meta = g.Key.Meta,
-                                              total = System.Linq.Enumerable.Count(g, m => m.Cast),
+                                              total = System.Linq.Enumerable.Count(g, m => m.Ready),
                                               slots = System.Linq.Enumerable.Count(g) });
                         }
                         left = 0;
@@ -200,13 +200,13 @@ namespace WelleDex.Game.Requests
                         // the list show as empty.
                         for (int s = 0; s < total; s++)
                         {
-                            var m = s < slots.Count ? slots[s] : (Spell: -1, Meta: 0, Cast: false);
+                            var m = s < slots.Count ? slots[s] : (Spell: -1, Meta: 0, Ready: false);
                             bool has = SpellTable.Exists(w, m.Spell);
-                            if (has && m.Cast) left++;
+                            if (has && m.Ready) left++;
                             // DomainSlots is keyed by class index, the same index Memorize uses.
                             bool domain = c.DomainSlots.Contains((ci, level, s));
                             memorized.Add(new { slot = s, spell = has ? m.Spell : -1,
-                                                meta = has ? m.Meta : 0, cast = has && m.Cast, domain });
+                                                meta = has ? m.Meta : 0, cast = has && m.Ready, domain });
                         }
                         // Preparable spells are listed only where the class has slots. Domain
                         // spells are appended without duplicates.

@@ -78,7 +78,7 @@ public static class HitPoints
     c.Commandable = true;
     var constants = EffectConstants.Of(world);
     world.System<EffectSystem>().RemoveWhere(c,
-      e => e.Type == constants.HitPointChangeWhenDying, apply: false);
+      e => e.Type == constants.HitPointChangeWhenDying, false);
   }
   static void StartDying(World world, Creature pc)
   {
@@ -207,7 +207,7 @@ public static class HitPoints
     if (amount > 0 && target is Creature && target.Effects
         .Any(e => e.Type == 30))
       effects.RemoveWhere(target,
-        e => e.Type == 30, apply: false);
+        e => e.Type == 30, false);
     weapon ??= resisted;
     CreatureRules.RecordDamage(target, world.Get(damager), weapon);
     // Outside combat, hostility is recorded only when hit points actually dropped, or when a plot
@@ -215,7 +215,7 @@ public static class HitPoints
     if (!combat && (Current(target) < before
       || (target.Plot && byType.Values.Any(v => v > 0))))
       world.System<WelleDex.Game.Combat.CombatSystem>()
-        .RecordScriptHostility(world.Get(damager), target, world.Time, hurt: true);
+        .RecordScriptHostility(world.Get(damager), target, world.Time, damage: true);
     world.Output?.Notify("hp-change", target,
       new { id = target.Id, damager, change = -amount, type = resisted.MaxBy(kv => kv.Value).Key,
         combat });

@@ -24,9 +24,11 @@ internal static class AuroraSaveResources
     {
         // module.ifo goes first, then each area's .are and .git, then the journal and the
         // database, and the player list last.
+        // The module.ifo carries the player list as well, where a load reads it back.
+        GffStruct players = PlayerList(world, warn);
         var res = new List<ErfEntry>
         {
-            new("module", (ushort)ResType.Ifo, Gff.Write(ModuleIfo(world), "IFO "))
+            new("module", (ushort)ResType.Ifo, Gff.Write(ModuleIfo(world).SetList("Mod_PlayerList", players.GetList("Mod_PlayerList")), "IFO "))
         };
 
         foreach (var area in world.Areas)
@@ -57,7 +59,7 @@ internal static class AuroraSaveResources
                 CompressedBuffer.Wrap("SQL3", database.Serialize(), 2)));
 
         res.Add(new ErfEntry("playerlist", (ushort)ResType.Ifo,
-            Gff.Write(PlayerList(world, warn), "IFO ")));
+            Gff.Write(players, "IFO ")));
 
         return res;
     }
@@ -304,7 +306,9 @@ internal static class AuroraSaveResources
             // and YOrientation 0; π/2 gives 0 and 1.
             Positioned(s, pc);
             // A character in no area gets no AreaResRef field.
-            if (pc.Area is { } area) s.SetResRef("AreaResRef", area.ResRef);
+            if (pc.Area is { } area) s.SetResRef("AreaResRef", area.ResRef).SetDWord("AreaId", area.Id);
+            // The account that plays the character, so a load hands it back to the same player.
+            s.SetString("Mod_CommntyName", (pc.Player ?? pc.FamiliarController)?.PlayerName ?? "");
             // Unlike in Git, the object ID is always written here.
             s.SetDWord("ObjectId", pc.Id);
             return s;

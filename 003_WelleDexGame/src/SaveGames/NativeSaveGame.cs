@@ -72,8 +72,8 @@ public static class NativeSaveGame
         // Hour and minute are zero-padded, so 7 and 5 show as "07:05".
         string date = $"Year {ifo.GetInt("Mod_StartYear", 0)}, month {ifo.GetInt("Mod_StartMonth", 0)}, day {ifo.GetInt("Mod_StartDay", 0)}, {ifo.GetInt("Mod_StartHour", 0):D2}:{ifo.GetInt("Mod_StartMinute", 0):D2}";
         return new SaveInfo(name, catalogue, kind, File.GetLastWriteTime(module),
-                            ifo.GetLocString("Mod_Name").FirstString, character, areaName, pcName, date, module, ScreenshotSeconds: 0,
-                            ScreenshotExists: File.Exists(Path.Combine(folder, "screen.tga")));
+                            ifo.GetLocString("Mod_Name").FirstString, character, areaName, pcName, date, module, PlayedSeconds: 0,
+                            HasScreen: File.Exists(Path.Combine(folder, "screen.tga")));
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public static class NativeSaveGame
             var position = new Vector3(creature.GetFloat("XPosition"), creature.GetFloat("YPosition"), creature.GetFloat("ZPosition"));
             // Atan2 of the saved orientation vector yields the facing in radians.
             world.AddToArea(player, area, position, MathF.Atan2(creature.GetFloat("YOrientation"),
-                                                 creature.GetFloat("XOrientation")), isEntry: true);
+                                                 creature.GetFloat("XOrientation")), enterEvent: true);
             // The saved state overwrites what the fresh template assigned.
             structs[player] = creature;
             string commnty = creature.GetString("Mod_CommntyName", "");

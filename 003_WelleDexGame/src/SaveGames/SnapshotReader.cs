@@ -5,6 +5,7 @@ using System.Numerics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
+using JsonValue = System.Text.Json.Nodes.JsonValue;
 using WelleDex.Aurora.Formats;
 using WelleDex.Game.Scripting;
 using WelleDex.Game.Objects;

@@ -59,7 +59,7 @@ public static class WorldSnapshot
         {
             if (World.SnapshotExcludedFields.Contains(name) || typeof(Delegate).IsAssignableFrom(field.FieldType) || SnapshotTypes.IsSkipped(field.FieldType))
                 continue;
-            var value = writer.Write(field.GetValue(world), field.FieldType, allInstances: false);
+            var value = writer.Write(field.GetValue(world), field.FieldType, allowDelegates: false);
             // An omitted value writes no key at all, rather than a null.
             if (!SnapshotWriter.IsOmitted(value)) root[name] = value;
         }
@@ -69,7 +69,7 @@ public static class WorldSnapshot
             systems.Add(new JsonObject
             {
                 ["type"] = system.GetType().FullName,
-                ["fields"] = writer.Fields(system, system.GetType(), allInstances: false),
+                ["fields"] = writer.Fields(system, system.GetType(), closure: false),
             });
 
         var host = new JsonObject();

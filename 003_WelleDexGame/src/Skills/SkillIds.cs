@@ -37,6 +37,8 @@ public static class SkillIds
     public const int SubSkillRecoverTrap = 101;
     /// <summary>Sub-skill marker meaning "examine trap".</summary>
     public const int SubSkillExamineTrap = 102;
+    /// <summary>Sub-skill of a plain disarm: none of the markers above.</summary>
+    public const int SubSkillDisableTrap = 0;
 
     // Skill-use action codes.
     public const int ActionDisableTrap = 8;

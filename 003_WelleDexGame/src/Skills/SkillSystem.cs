@@ -154,7 +154,7 @@ public sealed class SkillSystem : IWorldSystem
 
     /// <summary>Take 20: with the feat, or out of combat when that is allowed.</summary>
     public bool TakesTwenty(Creature c) =>
-        CreatureRules.HasFeat(_world, c, (int)Feat.TakeTwenty, true) || (TakeTwentyOutOfCombat && !InCombat(c));
+        CreatureRules.HasFeat(_world, c, SkillIds.FeatSkillMastery, true) || (TakeTwentyOutOfCombat && !InCombat(c));
 
     /// <summary>The check: <c>1d20 + ranks + modifier</c> against a DC, optionally opposed.</summary>
     public SkillRoll Check(Creature c, int skill, int dc, int bonus = 0, bool take20 = false,
@@ -255,14 +255,14 @@ public sealed class SkillSystem : IWorldSystem
     /// <summary>Open Lock against the DC the lock carries, with the bonus of the lockpick in use.</summary>
     public bool OpenLockCheck(Creature c, GameObject target, int dc)
     {
-        if (!CanUse(c, Skill.OpenLock)) return false;
+        if (!CanUse(c, SkillIds.OpenLock)) return false;
         var tool = 0;
         if (_tools.user == c.Id)
         {
             tool = _tools.bonus;
             _tools.used = true;
         }
-        return Check(c, Skill.OpenLock, dc, tool, take20: TakesTwenty(c), versus: target).Success;
+        return Check(c, SkillIds.OpenLock, dc, tool, take20: TakesTwenty(c), versus: target).Success;
     }
 
     /// <summary>Unlocks a target with optional thieves' tools; the tools are used up when the lock check used them.</summary>
@@ -271,7 +271,7 @@ public sealed class SkillSystem : IWorldSystem
         if (target is not ILockable l || target.IsDestroyed) return false;
         // An unlocked target counts as opened without a check and without using up the tools.
         if (!l.IsLocked) return true;
-        var bonus = tools is { IsDestroyed: false } ? ToolBonus(tools, Item.PropertyType.ThievesTools) : 0;
+        var bonus = tools is { IsDestroyed: false } ? ToolBonus(tools, SkillIds.IpThievesTools) : 0;
         // The lockpick bonus is parked in _tools for the length of the unlock. If the unlock
         // reaches OpenLockCheck for this same creature, the bonus is applied and marked used, and
         // only then are the tools consumed.
@@ -310,10 +310,10 @@ public sealed class SkillSystem : IWorldSystem
         var obj = _world.Get(target);
         switch (prop.Type)
         {
-            case Item.PropertyType.HealersKit: return obj is Creature patient && Heal(c, patient, item);
-            case Item.PropertyType.ThievesTools: return obj is not null && OpenLock(c, obj, item);
+            case SkillIds.IpHealersKit: return obj is Creature patient && Heal(c, patient, item);
+            case SkillIds.IpThievesTools: return obj is not null && OpenLock(c, obj, item);
             // The trap goes at the target's location when there is a target, and at loc otherwise.
-            case Item.PropertyType.Trap: return SetTrap(c, item, obj, obj?.Location ?? loc);
+            case SkillIds.IpTrap: return SetTrap(c, item, obj, obj?.Location ?? loc);
             default: return false;
         }
     }
@@ -356,7 +356,7 @@ public sealed class SkillSystem : IWorldSystem
         if (chart.RowCount == 0) return 0;
         // Lore is clamped into the table: negative lore uses row 0, and lore beyond the last row
         // uses the last one. A blank row 0 is still read and yields 0.
-        var lore = Math.Clamp(Bonus(c, Skill.Lore), 0, chart.RowCount - 1);
+        var lore = Math.Clamp(Bonus(c, SkillIds.Lore), 0, chart.RowCount - 1);
         while (lore > 0 && chart.IsEmpty(lore, "DeviceCostMax")) lore--;
         return chart.GetInt(lore, "DeviceCostMax", 0);
     }
@@ -424,10 +424,10 @@ public sealed class SkillSystem : IWorldSystem
             {
                 // Several restrictions of one kind pass when any one matches. A class counts only
                 // with a level above 0.
-                case Item.PropertyType.UseLimitationClass: hasClass = true; classOk |= c.Classes.Any(x => x.Class == p.SubType && x.Level > 0); break;
-                case Item.PropertyType.UseLimitationRace: hasRace = true; raceOk |= c.Race == p.SubType; break;
-                case Item.PropertyType.AlignmentGroupRestriction: hasGround = true; groundOk |= InAlignmentGroup(c, p.SubType); break;
-                case Item.PropertyType.AlignmentRestriction: hasGround = true; groundOk |= SpecificAlignment(c) == p.SubType; break;
+                case SkillIds.IpUseLimitationClass: hasClass = true; classOk |= c.Classes.Any(x => x.Class == p.SubType && x.Level > 0); break;
+                case SkillIds.IpUseLimitationRacialType: hasRace = true; raceOk |= c.Race == p.SubType; break;
+                case SkillIds.IpUseLimitationAlignmentGroup: hasGround = true; groundOk |= InAlignmentGroup(c, p.SubType); break;
+                case SkillIds.IpUseLimitationSpecificAlignment: hasGround = true; groundOk |= SpecificAlignment(c) == p.SubType; break;
             }
         }
         foreach (var (has, ok, kind) in new[] { (hasClass, classOk, Emulation.Class), (hasRace, raceOk, Emulation.Race), (hasGround, groundOk, Emulation.Alignment) })
@@ -441,7 +441,7 @@ public sealed class SkillSystem : IWorldSystem
         }
         // A requirement of 0 passes without Use Magic Device, including when an unmet kind's table
         // value is 0.
-        return required == 0 || (CanUse(c, Skill.UseMagicDevice) && Bonus(c, Skill.UseMagicDevice) >= required);
+        return required == 0 || (CanUse(c, SkillIds.UseMagicDevice) && Bonus(c, SkillIds.UseMagicDevice) >= required);
     }
 
     /// <summary>Whether a creature's alignment falls in an alignment group.</summary>
@@ -478,7 +478,7 @@ public sealed class SkillSystem : IWorldSystem
     /// </summary>
     public (bool blocked, bool riposte) TryParry(Creature defender, Creature attacker, int attackRoll)
     {
-        if (!defender.ActionModes.Contains((int)ActionMode.Parry) || defender.IsDead) return (false, false);
+        if (!defender.ActionModes.Contains(SkillIds.ModeParry) || defender.IsDead) return (false, false);
         var now = _world.Time;
         // The round window opens at the first parry and resets once RoundSeconds have passed since
         // that start, not since the last parry. Parries at 0, 4 and 7 seconds fall into two
@@ -489,7 +489,7 @@ public sealed class SkillSystem : IWorldSystem
         // The slot is spent before the check, so a failed parry still counts against the round.
         _parries[defender.Id] = (bout.time, bout.used + 1);
         // The attack roll is the DC, so a Parry total equal to it blocks.
-        var r = Check(defender, Skill.Parry, attackRoll, versus: attacker);
+        var r = Check(defender, SkillIds.Parry, attackRoll, versus: attacker);
         // A riposte also needs the roll's Margin to reach PARRY_RIPOSTE_DIFFERENCE, 10 by default.
         return (r.Success, r.Success && r.Margin >= Rule("PARRY_RIPOSTE_DIFFERENCE", 10));
     }
@@ -565,7 +565,7 @@ public sealed class SkillSystem : IWorldSystem
     /// </summary>
     public bool PickPocket(Creature thief, Creature victim)
     {
-        if (ReferenceEquals(victim, thief) || victim.IsDestroyed || !CanUse(thief, Skill.PickPocket)) return false;
+        if (ReferenceEquals(victim, thief) || victim.IsDestroyed || !CanUse(thief, SkillIds.PickPocket)) return false;
         var belongings = victim.Inventory.Where(i => !i.IsDestroyed && i.Pickpocketable && !i.Plot).ToList();
         // With nothing stealable there is no roll at all. Plot items and items that are not
         // pickpocketable were already left out above.
@@ -577,7 +577,7 @@ public sealed class SkillSystem : IWorldSystem
         // for hostile victims and 20 for neutral ones.
         var dc = dead ? Rule("PICKPOCKET_CREATURE_DEAD", 0)
             : hostile ? Rule("PICKPOCKET_HOSTILE_CREATURE_DC", 30) : Rule("PICKPOCKET_NEUTRAL_CREATURE_DC", 20);
-        var roll = Check(thief, Skill.PickPocket, dc);
+        var roll = Check(thief, SkillIds.PickPocket, dc);
 
         var caught = false;
         if (!dead)
@@ -585,7 +585,7 @@ public sealed class SkillSystem : IWorldSystem
             // The victim's Spot must strictly beat the thief's total. It is rolled whether or not
             // the theft succeeds, so a failed attempt can be noticed too. Hostile victims add
             // SKILL_PICKPOCKET_HOSTILE_SPOT_BONUS, 10 by default.
-            var spot = Dice(20) + Bonus(victim, Skill.Spot) + (hostile ? Rule("SKILL_PICKPOCKET_HOSTILE_SPOT_BONUS", 10) : 0);
+            var spot = Dice(20) + Bonus(victim, SkillIds.Spot) + (hostile ? Rule("SKILL_PICKPOCKET_HOSTILE_SPOT_BONUS", 10) : 0);
             caught = spot > roll.Total;
         }
 
@@ -652,7 +652,7 @@ public sealed class SkillSystem : IWorldSystem
         if (npc.IsPC || npc.IsDead) return;
         npc.Society.LastHostileActor = offender.Id;
         if (!_world.Factions.IsEnemyOf(npc, offender))
-            _world.Factions.SetTemporary(npc, offender, Reputation.Hostile, false, 0);
+            _world.Factions.SetTemporary(npc, offender, FactionTable.Hostile, false, 0);
     }
 
     /// <summary>
@@ -664,11 +664,11 @@ public sealed class SkillSystem : IWorldSystem
         if (ReferenceEquals(target, taunter) || target.IsDead || target.IsDestroyed) return false;
 
         // only intelligent creatures can be taunted
-        if (CreatureRules.AbilityScore(_world, target, (int)Ability.Intelligence, false, true, true, true) < 3) { Tell(taunter, Tlk(7942, "Invalid Target. Only intelligent creatures are valid targets for Taunt.")); return false; }
+        if (CreatureRules.AbilityScore(_world, target, NwRules.AbilityInt, false, true, true, true) < 3) { Tell(taunter, Tlk(7942, "Invalid Target. Only intelligent creatures are valid targets for Taunt.")); return false; }
 
         // The victim's Concentration roll gives no feedback. Bullheaded adds 2 by default.
-        var victimRoll = Roll(target, Skill.Concentration, HasFeat(target, (int)Feat.Bullheaded) ? Rule("BULLHEADED_BONUS_VS_TAUNT", 2) : 0);
-        var taunt = Check(taunter, Skill.Taunt, victimRoll.Total, feedback: false);
+        var victimRoll = Roll(target, SkillIds.Concentration, HasFeat(target, SkillIds.FeatBullheaded) ? Rule("BULLHEADED_BONUS_VS_TAUNT", 2) : 0);
+        var taunt = Check(taunter, SkillIds.Taunt, victimRoll.Total, feedback: false);
 
         // Check above counts a tie as success, so the result is recomputed with a strict
         // comparison: a taunt total of 17 against a Concentration total of 17 fails.
@@ -735,7 +735,7 @@ public sealed class SkillSystem : IWorldSystem
             if (kit is not null) UseUp(kit);
             return true;
         }
-        var afflictions = target.Effects.Where(e => e.Type is EffectType.Disease or EffectType.Poison).ToList();
+        var afflictions = target.Effects.Where(e => e.Type is SkillIds.EffectDisease or SkillIds.EffectPoison).ToList();
         // A target at full health with no affliction is refused, and the kit is kept.
         if (HitPoints.Current(target) >= HitPoints.Maximum(target) && afflictions.Count == 0)
         {
@@ -743,10 +743,10 @@ public sealed class SkillSystem : IWorldSystem
             return false;
         }
 
-        var bonus = kit is { IsDestroyed: false } ? ToolBonus(kit, Item.PropertyType.HealersKit) : 0;
+        var bonus = kit is { IsDestroyed: false } ? ToolBonus(kit, SkillIds.IpHealersKit) : 0;
         // The DC is the hardest affliction's; with none it is 0.
         var dc = afflictions.Count == 0 ? 0 : afflictions.Max(AfflictionDc);
-        var roll = Check(healer, Skill.Healing, dc, bonus, versus: target);
+        var roll = Check(healer, SkillIds.Heal, dc, bonus, versus: target);
         // Healing follows the total whether or not the check succeeded.
         HitPoints.Heal(_world, target, Math.Max(0, roll.Total)); // negative totals heal nothing
 
@@ -762,9 +762,9 @@ public sealed class SkillSystem : IWorldSystem
     }
 
     /// <summary>An affliction's DC (poison.2da Save_DC / disease.2da First_Save).</summary>
-    int AfflictionDc(Effect e) => e.Type == EffectType.Poison
-        ? _world.Resources.TwoDA(TwoDaFile.Poison).GetInt(e.Ints[0], "Save_DC", 10)
-        : _world.Resources.TwoDA(TwoDaFile.Disease).GetInt(e.Ints[0], "First_Save", 10);
+    int AfflictionDc(Effect e) => e.Type == SkillIds.EffectPoison
+        ? _world.Resources.TwoDA("poison").GetInt(e.Ints[0], "Save_DC", 10)
+        : _world.Resources.TwoDA("disease").GetInt(e.Ints[0], "First_Save", 10);
 
     /// <summary>
     /// Animal Empathy against an animal, beast or magical beast that is no PC and has no master: the DC plus the
@@ -773,11 +773,11 @@ public sealed class SkillSystem : IWorldSystem
     /// </summary>
     public bool AnimalEmpathy(Creature user, Creature target)
     {
-        if (ReferenceEquals(target, user) || target.IsDead || target.IsDestroyed || !CanUse(user, Skill.HandleAnimal)) return false;
+        if (ReferenceEquals(target, user) || target.IsDead || target.IsDestroyed || !CanUse(user, SkillIds.AnimalEmpathy)) return false;
         var dc = target.Race switch
         {
-            Race.Animal => Rule("ANIMAL_EMPATHY_ANIMAL_DC", 15),
-            Race.Beast or Race.MagicalBeast => Rule("ANIMAL_EMPATHY_BEAST_DC", 19),
+            SkillIds.RaceAnimal => Rule("ANIMAL_EMPATHY_ANIMAL_DC", 15),
+            SkillIds.RaceBeast or SkillIds.RaceMagicalBeast => Rule("ANIMAL_EMPATHY_BEAST_DC", 19),
             _ => -1
         };
         // PCs and creatures with a master are refused, along with races that have no DC.
@@ -785,7 +785,7 @@ public sealed class SkillSystem : IWorldSystem
         { Tell(user, "Invalid Target. Only animals, beasts and magical beasts can be calmed with Animal Empathy."); return false; }
 
         // A beast's DC of 19 at level 6 makes 25.
-        var roll = Check(user, Skill.HandleAnimal, dc + target.TotalLevel, versus: target);
+        var roll = Check(user, SkillIds.AnimalEmpathy, dc + target.TotalLevel, versus: target);
         if (!roll.Success)
         {
             // Failing by 1 to 4 has no consequence.
@@ -798,12 +798,12 @@ public sealed class SkillSystem : IWorldSystem
         // Domination lasts 60 seconds per user level, counting at least one level, so level 5
         // gives 300 seconds.
         _world.System<EffectSystem>().Apply(effect, k.Temporary, target, 60f * Math.Max(1, user.TotalLevel));
-        var applied = target.Effects.LastOrDefault(e => e.Type == EffectType.Dominated && e.Creator == user.Id);
+        var applied = target.Effects.LastOrDefault(e => e.Type == SkillIds.EffectDominated && e.Creator == user.Id);
         if (applied is null) return false;       // resisted or immune
 
         ActionQueues.Clear(_world, target);
         _world.System<CombatSystem>().Stop(target, true);
-        Society.AssociateService.Add(_world, user, target, (int)AssociateType.Dominated);
+        Society.AssociateService.Add(_world, user, target, Society.AssociateService.Dominated);
         // The applied effect's unique id is remembered so StepDomination can end the association
         // once the effect is gone.
         _dominated[target.Id] = (user.Id, applied.UniqueId);
@@ -840,9 +840,9 @@ public sealed class SkillSystem : IWorldSystem
     {
         // EnsureInit runs before the mode flags are read.
         CreatureRules.EnsureInit(_world, c);
-        switch ((ActionMode)mode)
+        switch (mode)
         {
-            case ActionMode.StealthMode:
+            case SkillIds.ModeStealth:
                 // When the creature is already in the requested state, no event is raised, but
                 // ActionModes is still synced and the call returns true.
                 if (on == c.StealthMode) break;
@@ -855,13 +855,13 @@ public sealed class SkillSystem : IWorldSystem
                 // area or neither see nor hear the creature.
                 if (on) EndRevealsOutOfSight(c);
                 // a handler's result decides Hide in Plain Sight, else the feat does
-                if (on && (e?.HasResult == true ? e.Result == "1" : HasFeat(c, (int)Feat.HideInPlainSight))) HideInPlainSight(c);
+                if (on && (e?.HasResult == true ? e.Result == "1" : HasFeat(c, SkillIds.FeatHideInPlainSight))) HideInPlainSight(c);
                 ModeChanged(c, mode, on);
                 e?.After();
                 break;
-            case ActionMode.DetectMode:
+            case SkillIds.ModeDetect:
                 // With True Seeing every detect-mode change fails, even switching off.
-                if (HasFeat(c, (int)Feat.TrueSeeing)) return false;                  // detection is permanent with the feat
+                if (HasFeat(c, SkillIds.FeatKeenSense)) return false;                  // detection is permanent with the feat
                 if (on == c.DetectMode) break;
                 { var pre = Nwnx.NwnxEvent.Begin(_world, on ? "NWNX_ON_DETECT_ENTER" : "NWNX_ON_DETECT_EXIT", c); if (pre?.Before() == true) { pre.After(); return false; } c.DetectMode = on; ModeChanged(c, mode, on); pre?.After(); }
                 break;
@@ -877,8 +877,8 @@ public sealed class SkillSystem : IWorldSystem
     public void BreakStealth(Creature c)
     {
         // Each mode is dropped only if set, so exit events fire only for active modes.
-        if (c.StealthMode) SetActionMode(c, (int)ActionMode.StealthMode, false);
-        if (c.DetectMode) SetActionMode(c, (int)ActionMode.DetectMode, false);
+        if (c.StealthMode) SetActionMode(c, SkillIds.ModeStealth, false);
+        if (c.DetectMode) SetActionMode(c, SkillIds.ModeDetect, false);
     }
 
     /// <summary>Marks the creature changed and notifies the mode change.</summary>
@@ -901,11 +901,11 @@ public sealed class SkillSystem : IWorldSystem
 
     /// <summary>The number of slowing modes: stealth, and detect mode unless True Seeing makes detection free.</summary>
     public static int ModeStages(World world, Creature c) =>
-        (c.StealthMode ? 1 : 0) + (c.DetectMode && !CreatureRules.HasFeat(world, c, (int)Feat.TrueSeeing, true) ? 1 : 0);
+        (c.StealthMode ? 1 : 0) + (c.DetectMode && !CreatureRules.HasFeat(world, c, SkillIds.FeatKeenSense, true) ? 1 : 0);
 
     /// <summary>Whether a creature actively detects: detect mode or True Seeing.</summary>
     public static bool ActiveDetect(World world, Creature c) =>
-        c.DetectMode || CreatureRules.HasFeat(world, c, (int)Feat.TrueSeeing, true);
+        c.DetectMode || CreatureRules.HasFeat(world, c, SkillIds.FeatKeenSense, true);
 
     /// <summary>Actively detecting, or idle, out of combat and standing still.</summary>
     public static bool ActiveObserver(World world, Creature c) =>
@@ -977,12 +977,12 @@ public sealed class SkillSystem : IWorldSystem
     /// area modifier, situation, size difference and night.</summary>
     public int SpotTotal(Creature observer, Creature hider)
     {
-        var observerRanks = Rank(observer, Skill.Spot);
+        var observerRanks = Rank(observer, SkillIds.Spot);
         // Observers that are not active halve their ranks with integer division, so 7 ranks count
         // as 3. The result is a margin: a positive total spots the hider, and 0 does not.
         var value = (ActiveObserver(_world, observer) ? observerRanks : observerRanks / 2)
             + DiceOf(observer).Spot + (int)(observer.Area?.Are.GetInt("ModSpotCheck", 0) ?? 0)
-            - DiceOf(hider).Hide - Rank(hider, Skill.Hide);
+            - DiceOf(hider).Hide - Rank(hider, SkillIds.Hide);
         value += Situation(observer, hider);
         // The difference is hider minus observer. A hider two sizes larger gives +8, two smaller
         // gives -8, and differences outside -2 to 2 give 0.
@@ -993,10 +993,10 @@ public sealed class SkillSystem : IWorldSystem
     /// <summary>The observer's Listen margin over the hider's Move Silently, less a point per 3 m of distance.</summary>
     public int ListenTotal(Creature observer, Creature hider, float distance)
     {
-        var observerRanks = Rank(observer, Skill.Listen);
+        var observerRanks = Rank(observer, SkillIds.Listen);
         var value = (ActiveObserver(_world, observer) ? observerRanks : observerRanks / 2)
             + DiceOf(observer).Listen + (int)(observer.Area?.Are.GetInt("ModListenCheck", 0) ?? 0)
-            - DiceOf(hider).MoveSilently - Rank(hider, Skill.MoveSilently) - (int)(distance / 3f);
+            - DiceOf(hider).MoveSilently - Rank(hider, SkillIds.MoveSilently) - (int)(distance / 3f);
         value += Situation(observer, hider);
         // Listen uses the hider's size alone: size 1 gives -8, size 5 gives +8, and size 3 gives
         // 0.
@@ -1148,10 +1148,10 @@ public sealed class SkillSystem : IWorldSystem
             // A reputation of 90 or more counts as friendly.
             if (_world.Factions.FactionReputation(who, side) >= 90) continue;                  // friendly traps are not searched for
             if (DistanceTo(t, c.Position) > range) continue;
-            if (((ITrappable)t).TrapDetectDCValue > Rule("MAX_NON_ROGUE_DETECT_LEVEL", 35) && CreatureRules.ClassLevel(c, ClassType.Rogue) == 0) continue;
+            if (((ITrappable)t).TrapDetectDCValue > Rule("MAX_NON_ROGUE_DETECT_LEVEL", 35) && CreatureRules.ClassLevel(c, SkillIds.ClassRogue) == 0) continue;
             // NPCs roll a d20 when active and a d10 when passive, with the full Search bonus.
             // SearchCheck instead rolls a d20 with halved ranks.
-            if (Dice(active ? 20 : 10) + Bonus(c, Skill.Search) < ((ITrappable)t).TrapDetectDCValue) continue;
+            if (Dice(active ? 20 : 10) + Bonus(c, SkillIds.Search) < ((ITrappable)t).TrapDetectDCValue) continue;
 
             TrapSystem.SetDetected(_world, t, c, true, false);
             if (_world.Get<Creature>(c.Master) is { IsDead: false } owner && owner.Area == t.Area)
@@ -1169,12 +1169,12 @@ public sealed class SkillSystem : IWorldSystem
         var dc = t.TrapDetectDCValue;
         // Past MAX_NON_ROGUE_DETECT_LEVEL (35 by default), a creature without rogue levels never
         // finds the trap.
-        if (dc > Rule("MAX_NON_ROGUE_DETECT_LEVEL", 35) && CreatureRules.ClassLevel(c, ClassType.Rogue) == 0) return false;
+        if (dc > Rule("MAX_NON_ROGUE_DETECT_LEVEL", 35) && CreatureRules.ClassLevel(c, SkillIds.ClassRogue) == 0) return false;
 
-        var ranks = Bonus(c, Skill.Search);
+        var ranks = Bonus(c, SkillIds.Search);
         // Without detect mode or True Seeing, ranks halve with integer division, so Search 9
         // counts as 4.
-        if (!c.DetectMode && !HasFeat(c, (int)Feat.TrueSeeing)) ranks /= 2;
+        if (!c.DetectMode && !HasFeat(c, SkillIds.FeatKeenSense)) ranks /= 2;
         return Dice(20) + ranks >= dc;
     }
 
@@ -1226,8 +1226,8 @@ public sealed class SkillSystem : IWorldSystem
     // ----------------------------------------------------------------------------------------- trap disable
 
     /// <summary>The duration of a trap skill use, from the ruleset.</summary>
-    public float TrapSkillDuration(int skill, int subSkill) => skill == Skill.SetTrap ? RuleF("SKILL_SET_TRAP_DURATION", 4.5f)
-        : RuleF(subSkill switch { TrapSystem.SubSkillFlag => "SKILL_FLAG_TRAP_DURATION", TrapSystem.SubSkillRecover => "SKILL_RECOVER_TRAP_DURATION", TrapSystem.SubSkillExamine => "SKILL_EXAMINE_TRAP_DURATION", _ => "SKILL_DISABLE_TRAP_DURATION" }, 4.5f);
+    public float TrapSkillDuration(int skill, int subSkill) => skill == SkillIds.SetTrap ? RuleF("SKILL_SET_TRAP_DURATION", 4.5f)
+        : RuleF(subSkill switch { SkillIds.SubSkillFlagTrap => "SKILL_FLAG_TRAP_DURATION", SkillIds.SubSkillRecoverTrap => "SKILL_RECOVER_TRAP_DURATION", SkillIds.SubSkillExamineTrap => "SKILL_EXAMINE_TRAP_DURATION", _ => "SKILL_DISABLE_TRAP_DURATION" }, 4.5f);
 
     /// <summary>
     /// Whether the creature may use Disable Trap on a trapped object; disarming and recovering also need a disarmable trap.
@@ -1235,9 +1235,9 @@ public sealed class SkillSystem : IWorldSystem
     public bool CanDisableTrap(Creature c, GameObject trapObject, int subSkill)
     {
         if (trapObject is not ITrappable { IsTrapped: true } t || trapObject.IsDestroyed) return false;
-        if (!CanUse(c, Skill.DisableTrap)) return false;
+        if (!CanUse(c, SkillIds.DisableTrap)) return false;
         // Examine and flag also work on traps that are not disarmable.
-        return subSkill is not (TrapSystem.SubSkillDisable or TrapSystem.SubSkillRecover) || t.Trap.Disarmable;
+        return subSkill is not (SkillIds.SubSkillDisableTrap or SkillIds.SubSkillRecoverTrap) || t.Trap.Disarmable;
     }
 
     /// <summary>
@@ -1249,36 +1249,36 @@ public sealed class SkillSystem : IWorldSystem
     {
         if (!CanDisableTrap(c, trapObject, subSkill)) return false;
         var t = (ITrappable)trapObject;
-        var disarm = subSkill is TrapSystem.SubSkillDisable or TrapSystem.SubSkillRecover;
+        var disarm = subSkill is SkillIds.SubSkillDisableTrap or SkillIds.SubSkillRecoverTrap;
 
         // The adjusted DC never drops below 1. With a Disarm DC of 20, examine is 13, flag is 15
         // and recover is 30. With a DC of 5, examine would be -2 and becomes 1.
         var dc = Math.Max(1, t.TrapDisarmDCValue + subSkill switch
         {
-            TrapSystem.SubSkillExamine => ExamineDcModifier,
-            TrapSystem.SubSkillFlag => FlagDcModifier,
-            TrapSystem.SubSkillRecover => RecoverDcModifier,
+            SkillIds.SubSkillExamineTrap => ExamineDcModifier,
+            SkillIds.SubSkillFlagTrap => FlagDcModifier,
+            SkillIds.SubSkillRecoverTrap => RecoverDcModifier,
             _ => 0
         });
         // The cap is tested on the unadjusted Disarm DC, whatever the sub-skill.
-        var epicDisarm = t.TrapDisarmDCValue > Rule("MAX_NON_ROGUE_DISARM_LEVEL", 35) && CreatureRules.ClassLevel(c, ClassType.Rogue) == 0;
+        var epicDisarm = t.TrapDisarmDCValue > Rule("MAX_NON_ROGUE_DISARM_LEVEL", 35) && CreatureRules.ClassLevel(c, SkillIds.ClassRogue) == 0;
         // Synergy counts spent Set Trap ranks only, not modifiers; 5 or more ranks give +2 by
         // default.
-        var synergy = Ranks(c, Skill.SetTrap) >= Rule("SKILL_DISABLETRAP_SYNERGY_LEVEL", 5) ? Rule("SKILL_DISABLE_TRAP_SYNERGY_BONUS", 2) : 0;
+        var synergy = Ranks(c, SkillIds.SetTrap) >= Rule("SKILL_DISABLETRAP_SYNERGY_LEVEL", 5) ? Rule("SKILL_DISABLE_TRAP_SYNERGY_BONUS", 2) : 0;
         var take20 = TakesTwenty(c);
-        var roll = Check(c, Skill.DisableTrap, dc, synergy, take20, trapObject, feedback: false);
+        var roll = Check(c, SkillIds.DisableTrap, dc, synergy, take20, trapObject, feedback: false);
         // The forced failure past the rogue-only cap applies to SubSkillDisable only.
-        if (subSkill == TrapSystem.SubSkillDisable && epicDisarm) roll = roll with { Success = false };
+        if (subSkill == SkillIds.SubSkillDisableTrap && epicDisarm) roll = roll with { Success = false };
         // This runs after the cap override, so a trap's creator always disarms its own trap, even
         // past the cap.
-        if (subSkill == TrapSystem.SubSkillDisable && t.Trap.Creator == c.Id) roll = roll with { Success = true };
+        if (subSkill == SkillIds.SubSkillDisableTrap && t.Trap.Creator == c.Id) roll = roll with { Success = true };
 
         var report = subSkill switch
         {
-            TrapSystem.SubSkillExamine => Tlk(1604, "Examine Trap"),
-            TrapSystem.SubSkillFlag => Tlk(1589, "Flag Trap"),
-            TrapSystem.SubSkillRecover => Tlk(1473, "Recover Trap"),
-            _ => SkillName(Skill.DisableTrap)
+            SkillIds.SubSkillExamineTrap => Tlk(1604, "Examine Trap"),
+            SkillIds.SubSkillFlagTrap => Tlk(1589, "Flag Trap"),
+            SkillIds.SubSkillRecoverTrap => Tlk(1473, "Recover Trap"),
+            _ => SkillName(SkillIds.DisableTrap)
         };
         // Only disarm and recover can fail critically. It never happens under take 20, and only
         // with a Margin of -11 or lower.
@@ -1288,12 +1288,12 @@ public sealed class SkillSystem : IWorldSystem
         {
             // Examine reports the roll and, on success, shows a PC the difficulty; it never
             // disarms.
-            case TrapSystem.SubSkillExamine:
+            case SkillIds.SubSkillExamineTrap:
                 Report(c, roll, trapObject, report);
                 if (roll.Success && c.IsPC) _world.Output?.Notify("examine", trapObject, (trapObject.Id, "trap", TrapSystem.TrapName(_world, t.TrapBaseType),
-                    TrapExamineText, "", new[] { _world.Resources.TwoDA(TwoDaFile.Traps).Get(t.TrapBaseType, "IconResRef") }, Array.Empty<string>(), $"Difficulty Level: {Difficulty(c, t, synergy, take20, epicDisarm)}", null, true), c);
+                    TrapExamineText, "", new[] { _world.Resources.TwoDA("traps").Get(t.TrapBaseType, "IconResRef") }, Array.Empty<string>(), $"Difficulty Level: {Difficulty(c, t, synergy, take20, epicDisarm)}", (string?)null, true), c);
                 return roll.Success;
-            case TrapSystem.SubSkillFlag:
+            case SkillIds.SubSkillFlagTrap:
                 Report(c, roll, trapObject, report);
                 if (!roll.Success) return false;
                 // Once flagged and published, the trap is skipped by StepSearch from then on.
@@ -1315,9 +1315,9 @@ public sealed class SkillSystem : IWorldSystem
 
         // recovering gives the trap's kit to the disarmer
         var baseType = t.TrapBaseType;
-        if (subSkill == TrapSystem.SubSkillRecover)
+        if (subSkill == SkillIds.SubSkillRecoverTrap)
         {
-            var loot = _world.Resources.TwoDA(TwoDaFile.Traps).Get(baseType, "ResRef");
+            var loot = _world.Resources.TwoDA("traps").Get(baseType, "ResRef");
             // The kit is the traps table's ResRef, lowercased, created on the disarmer before the
             // trap is disarmed. An empty ResRef gives nothing.
             if (loot.Length > 0) _world.Inventory.CreateOn(loot.ToLowerInvariant(), c, 1, "");
@@ -1336,7 +1336,7 @@ public sealed class SkillSystem : IWorldSystem
         // The assessment uses the unadjusted Disarm DC and a fixed 10 (or 20) in place of the die.
         // Disable Trap 12, synergy 2 and DC 20 give 10 + 14 - 20 = 4, which is under the
         // Challenging default of 5 and so reads Very Difficult.
-        var margin = (take20 ? 20 : 10) + Bonus(c, Skill.DisableTrap) + synergy - t.TrapDisarmDCValue;
+        var margin = (take20 ? 20 : 10) + Bonus(c, SkillIds.DisableTrap) + synergy - t.TrapDisarmDCValue;
         // With the defaults, a margin below -10 is Impossible, so margins from -10 through 4 read
         // Very Difficult.
         if (rogueOnly || margin < Rule("ASSESSTRAP_DIFFICULT_MODIFIER", 0) - 10) return Tlk(6422, "Impossible");
@@ -1351,18 +1351,18 @@ public sealed class SkillSystem : IWorldSystem
     /// <summary>The trap type of a trap kit, from its trap property's strength and cost table value; -1 if none.</summary>
     public int TrapKitType(Item kit)
     {
-        var prop = kit.Properties.FirstOrDefault(x => x.Valid && x.Type == Item.PropertyType.Trap);
+        var prop = kit.Properties.FirstOrDefault(x => x.Valid && x.Type == SkillIds.IpTrap);
         if (prop is null) return -1;
         string[] levels = { "Minor", "Average", "Strong", "Deadly", "Epic" };
         if (prop.SubType is < 0 or >= 5) return -1;
         // The property's SubType picks the strength column and its cost table value picks the row.
         // A SubType outside 0 to 4, or a missing cell, gives -1.
-        return _world.Resources.TwoDA(TwoDaFile.IprpTrapCost).GetInt(prop.CostTableValue, levels[prop.SubType], -1);
+        return _world.Resources.TwoDA("iprp_trapcost").GetInt(prop.CostTableValue, levels[prop.SubType], -1);
     }
 
     /// <summary>Whether the creature can set this kit, on an object that is not already trapped.</summary>
     public bool CanSetTrap(Creature c, Item kit, GameObject? onObject) =>
-        TrapKitType(kit) >= 0 && CanUse(c, Skill.SetTrap) && onObject is not ITrappable { IsTrapped: true };
+        TrapKitType(kit) >= 0 && CanUse(c, SkillIds.SetTrap) && onObject is not ITrappable { IsTrapped: true };
 
     /// <summary>Set Trap with a trap kit, on a door or placeable or else on the ground: a check against the trap's
     /// set DC with a bonus for Disable Trap ranks. The kit is used up; a critical failure in combat sets the trap off.</summary>
@@ -1374,9 +1374,9 @@ public sealed class SkillSystem : IWorldSystem
         var type = TrapKitType(kit);
         // A ground trap needs the location's area to resolve to an Area.
         if (!CanSetTrap(c, kit, onObject) || onObject is null && _world.Get(at.Area) is not Areas.Area) return false;
-        var trapTable = _world.Resources.TwoDA(TwoDaFile.Traps);
-        var synergy = Ranks(c, Skill.DisableTrap) >= Rule("SKILL_SETTRAP_SYNERGY_LEVEL", 5) ? Rule("SKILL_SETTRAP_SYNERGY_BONUS", 2) : 0;
-        var roll = Check(c, Skill.SetTrap, trapTable.GetInt(type, "SetDC", 0), synergy, TakesTwenty(c), onObject, feedback: false);
+        var trapTable = _world.Resources.TwoDA("traps");
+        var synergy = Ranks(c, SkillIds.DisableTrap) >= Rule("SKILL_SETTRAP_SYNERGY_LEVEL", 5) ? Rule("SKILL_SETTRAP_SYNERGY_BONUS", 2) : 0;
+        var roll = Check(c, SkillIds.SetTrap, trapTable.GetInt(type, "SetDC", 0), synergy, TakesTwenty(c), onObject, feedback: false);
         // A critical failure needs a Margin of -10 or lower, a real die roll and combat. The trap
         // is still armed below and then set off.
         var critical = !roll.Success && !roll.Take20 && roll.Margin <= -10 && InCombat(c);
@@ -1399,7 +1399,7 @@ public sealed class SkillSystem : IWorldSystem
         {
             var spot = at;
             // Ground traps are created facing 0 degrees with a size of 2.
-            spot.FacingDegrees = 0f;
+            spot = spot with { FacingDegrees = 0f };
             trap = TrapSystem.CreateAt(_world, type, spot, 2f, "", faction, "", "", c.Id, null, bonus);
         }
         // The kit is used up on both success and critical failure, before the trappable test

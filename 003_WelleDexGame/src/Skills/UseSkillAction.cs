@@ -235,7 +235,7 @@ public sealed class UseSkillAction : ApproachAction
             ev?.Add("ACTION_RESULT", ok).After();
             TrapAfter(ok);
             NwnxTimingBar.Ended(world, c, cancelled: false);
-            return ok ? ActionStatus.Succeeded : ActionStatus.Failed;
+            return ok ? ActionStatus.Done : ActionStatus.Failed;
         }
         var before = SkillEvent(world, c, target, item);
         if (before?.Before() is true)
@@ -256,14 +256,14 @@ public sealed class UseSkillAction : ApproachAction
             4 => healDone,
             0 => target is Creature a && skills.AnimalEmpathy(c, a),
             // A mode skill turns its mode on, or off when it is already on.
-            5 or 8 => skills.SetActionMode(c, CreatureMode.Stealth, modeOn: !c.StealthMode),
+            5 or 8 => skills.SetActionMode(c, SkillIds.ModeStealth, on: !c.StealthMode),
             6 or 14 or 17 => skills.SetActionMode(c,
-                    CreatureMode.Detect, modeOn: !c.DetectMode),
+                    SkillIds.ModeDetect, on: !c.DetectMode),
             7 => target is Item it && skills.TryIdentify(c, it),
             _ => false,
         };
         before?.Add("ACTION_RESULT", performed).After();
-        return performed ? ActionStatus.Succeeded : ActionStatus.Failed;
+        return performed ? ActionStatus.Done : ActionStatus.Failed;
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public static class AssociateService
         associate.AssociateType = AssociateService.None;
         // An associate with no remembered faction lands in the standard Commoner faction.
         int faction = associate.Society.OriginalFaction
-            ?? world.Factions.StandardFaction(Scripting.NwScript.StandardFactionCommoner);
+            ?? world.Factions.StandardFaction(FactionTable.Commoner);
         // Cleared so that a later Add remembers the faction again.
         associate.Society.OriginalFaction = null;
         MoveFaction(world, associate, faction);

@@ -500,7 +500,7 @@ public sealed class PartyService : IWorldSystem
     // NWNX_ON_PARTY_*: veto before the change, report after.
 
     private bool Before(string evt, Creature self, params (string Key, Creature Value)[] data) =>
-        EventsPlugin.Signal(_world, "NWNX_ON_PARTY_" + evt + "_BEFORE", self, EventData(data)).Cancelled;
+        EventsPlugin.Signal(_world, "NWNX_ON_PARTY_" + evt + "_BEFORE", self, EventData(data)).Skipped;
 
     private void After(string evt, Creature self, params (string Key, Creature Value)[] data) =>
         EventsPlugin.Signal(_world, "NWNX_ON_PARTY_" + evt + "_AFTER", self, EventData(data));

@@ -39,8 +39,8 @@ public static class PlayerRelations
         }
 
         world.Output?.Notify("pc-like", a,
-            (b.Id, like), nearby: a);
+            (b.Id, like), player: a);
         world.Output?.Notify("pc-like", b,
-            (a.Id, like), nearby: b);
+            (a.Id, like), player: b);
     }
 }

@@ -344,7 +344,7 @@ public sealed class SocietyService : IWorldSystem
         }
 
         return type.GetProperty(name,
-            BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase) is { GetIndexParameters.Length: 0 } p
+            BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase) is { } p && p.GetIndexParameters().Length == 0
             ? p.GetValue(o) : null;
     }
 

@@ -451,7 +451,7 @@ public sealed class CastSpellAction : GameAction
         _timedSpell = UsesCadence(owner);
         // Only timed casts get a presentation id. Release sends its notice only when the id is
         // nonzero.
-        if (_timedSpell) _presentationId = world.NextEventSequence();
+        if (_timedSpell) _presentationId = world.NextEventSequence(0);
 
         // Instant casts and untimed quickened casts have zero timings.
         bool instant = Instant || (!_timedSpell && meta == MetaMagicQuicken);

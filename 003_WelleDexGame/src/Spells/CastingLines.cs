@@ -5,6 +5,7 @@ using System.Numerics;
 
 using WelleDex.Game.Objects;
 using WelleDex.Game.Rules;
+using WelleDex.Game.Skills;
 
 
 namespace WelleDex.Game.Spells;
@@ -136,10 +137,10 @@ public static class CastingLines
     {
         // The caster identifies his own spell with no roll.
         if (ReferenceEquals(pc, caster)) return true;
-        int rank = CreatureRules.SkillRank(w, pc, Skill.Spellcraft);
+        int rank = CreatureRules.SkillRank(w, pc, SkillIds.Spellcraft);
         // Without Spellcraft, or with a negative rank, there is no roll and the spell is never
         // identified.
-        if (rank < 0 || !CreatureRules.HasSkill(w, pc, Skill.Spellcraft)) return false;
+        if (rank < 0 || !CreatureRules.HasSkill(w, pc, SkillIds.Spellcraft)) return false;
         // random gets 20 and must return 0 to 19; the +1 gives a d20 of 1 to 20. Example: a roll
         // of 12 with rank 4 and bonus 2 gives 18, which meets 15 plus an innate level of 3.
         int roll = (random ?? Random.Shared.Next)(20) + 1;

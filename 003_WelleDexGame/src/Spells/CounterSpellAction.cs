@@ -12,7 +12,7 @@ public sealed class CounterSpellAction : GameAction
 
     public uint Target = 0x7F000000u;
 
-    public override int ActionType => ActionTypeId.CounterSpell;
+    public override int ActionType => 31; // the counterspell action
 
     /// <summary>
     /// The owner dying fails the stance. A countered spell or a lost target completes it.

@@ -45,7 +45,7 @@ public sealed class RestAction : GameAction
     private float _nextCheck;
     private int _hp;
 
-    public override int ActionType => _ended ? ActionTypeId.Invalid : ActionTypeId.Rest;
+    public override int ActionType => _ended ? 0xFFFF : 17; // no action once ended, else the rest action
 
     /// <summary>
     /// The first call checks and starts the rest; later calls count it down, and once it has ended

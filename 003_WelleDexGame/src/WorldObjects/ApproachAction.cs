@@ -1,6 +1,7 @@
 using System.Numerics;
 using WelleDex.Game.Areas;
 using WelleDex.Game.Objects;
+using WelleDex.Game.Scripting;
 
 namespace WelleDex.Game.WorldObjects;
 

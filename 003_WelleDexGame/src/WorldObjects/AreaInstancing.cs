@@ -1,4 +1,5 @@
 using WelleDex.Game.Objects;
+using WelleDex.Game.Scripting;
 
 namespace WelleDex.Game.WorldObjects;
 
@@ -65,7 +66,7 @@ public static class AreaInstancing
         world.After(0, () =>
         {
             // A snapshot, because spawn scripts can add or remove objects while this loop runs.
-            foreach (var c in area.Objects.OfType<Creature>().ToList()) world.RunEvent(c, "ScriptSpawn");
+            foreach (var c in area.Objects.OfType<Creature>().ToList()) world.RunEvent(c, "ScriptSpawn", new EventContext());
         }, true);
         return area;
     }
@@ -144,7 +145,7 @@ public static class AreaInstancing
         // Fires the copied creatures' ScriptSpawn next frame.
         world.After(0, () =>
         {
-            foreach (var c in a.Objects.OfType<Creature>().ToList()) world.RunEvent(c, "ScriptSpawn");
+            foreach (var c in a.Objects.OfType<Creature>().ToList()) world.RunEvent(c, "ScriptSpawn", new EventContext());
         }, true);
         return a;
     }

@@ -57,7 +57,7 @@ public static class DoorService
     /// <summary>Floating feedback text over <paramref name="by"/>; shown only for a player creature.</summary>
     static void Feedback(World world, GameObject by, string text)
     {
-        if (by is Creature pc && pc.IsPC) world.Output?.FloatingText(pc, text);
+        if (by is Creature pc && pc.IsPC) world.Output?.FloatingText(pc, text, false);
     }
 
     /// <summary>The side a door opens to for <paramref name="by"/>: 1 when a creature stands in front of
@@ -119,12 +119,12 @@ public static class DoorService
                 // door opens to side 2.
                 d.OpenedSide = OpenSide(d, by);
                 if (d.Area != null) SyncWalkmesh(d.Area.Walkmesh, d);
-                if (!d.Broken) world.Output?.PlayAnimation(d, d.OpenedSide == 1 ? 205 : 206, 1f);
+                if (!d.Broken) world.Output?.PlayAnimation(d, d.OpenedSide == 1 ? 205 : 206, 1f, 0f);
                 ObjectSound(world, d, "Opened");
                 break;
             case Placeable p:
                 p.IsOpen = true;
-                world.Output?.PlayAnimation(p, 202, 1f);
+                world.Output?.PlayAnimation(p, 202, 1f, 0f);
                 ContainerSound(world, p, "Opened");
                 break;
         }
@@ -149,12 +149,12 @@ public static class DoorService
             case Door d:
                 d.IsOpen = false;
                 if (d.Area != null) SyncWalkmesh(d.Area.Walkmesh, d);
-                if (!d.Broken) world.Output?.PlayAnimation(d, 204, 1f);
+                if (!d.Broken) world.Output?.PlayAnimation(d, 204, 1f, 0f);
                 ObjectSound(world, d, "Closed");
                 break;
             case Placeable p:
                 p.IsOpen = false;
-                world.Output?.PlayAnimation(p, 203, 1f);
+                world.Output?.PlayAnimation(p, 203, 1f, 0f);
                 ContainerSound(world, p, "Closed");
                 break;
         }
@@ -180,7 +180,7 @@ public static class DoorService
         // facing; on close it keeps its old side.
         if (linked.IsOpen) linked.OpenedSide = source.OpenedSide;
         if (linked.Area != null) SyncWalkmesh(linked.Area.Walkmesh, linked);
-        if (!linked.Broken) world.Output?.PlayAnimation(linked, linked.IsOpen ? linked.OpenedSide == 1 ? 205 : 206 : 204, 1f);
+        if (!linked.Broken) world.Output?.PlayAnimation(linked, linked.IsOpen ? linked.OpenedSide == 1 ? 205 : 206 : 204, 1f, 0f);
         ObjectSound(world, linked, linked.IsOpen ? "Opened" : "Closed");
         world.MarkChanged(linked);
     }
@@ -246,7 +246,7 @@ public static class DoorService
             // Always opens to side 1, whatever the door's facing.
             d.OpenedSide = 1;
             if (d.Area != null) SyncWalkmesh(d.Area.Walkmesh, d);
-            if (!d.Broken) world.Output?.PlayAnimation(d, 205, 1f);
+            if (!d.Broken) world.Output?.PlayAnimation(d, 205, 1f, 0f);
             world.MarkChanged(d);
         }
         return true;
@@ -516,7 +516,7 @@ public static class DoorService
             c.Position += new Vector3(0f, 0.6f, 0f);
             world.MarkChanged(c);
         }
-        world.Output?.PlayAnimation(c, 0, 1f);
+        world.Output?.PlayAnimation(c, 0, 1f, 0f);
     }
 
     public static void ReportBlocked(World world, Creature c, Door door)

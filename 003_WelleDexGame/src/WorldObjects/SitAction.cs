@@ -37,7 +37,7 @@ public sealed class SitAction : ApproachAction
             DoorService.StandUp(world, pc);
         // Running while on this seat keeps the action alive for the whole sit; it is Done once the
         // seat is left.
-        return pc.SittingOn == seat.Id ? ActionStatus.Running : ActionStatus.Done;
+        return pc.SittingOn == seat.Id ? ActionStatus.InProgress : ActionStatus.Done;
     }
 
     public override void Cancel(World world, GameObject owner)

@@ -56,7 +56,7 @@ public static class VoiceService
                 world.Output?.Notify("voice-chat", creature, new { Slot = slot, SoundSet = creature.SoundSet, Sound = entry.Sound });
 
             string text = world.Resources.Talk.Get(entry.StringRef);
-            if (caption && text.Length != 0) world.Output?.Speak(creature, text);
+            if (caption && text.Length != 0) world.Output?.Speak(creature, text, 0);
         }
     }
 }

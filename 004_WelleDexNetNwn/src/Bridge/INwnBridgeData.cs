@@ -9,7 +9,7 @@ public interface INwnBridgeData
 {
     int TwoDARowCount(string table);
     string TwoDA(string table, int row, string column);
-    string Text(uint strRef, byte gender);
+    string Text(uint strRef, byte gender = 0);
     void UseContent(IReadOnlyList<string> haks, string customTlk);
 
     /// <summary>

@@ -102,7 +102,7 @@ public sealed partial class NwnAbilities
             while (item.UsesLeft.Uses.Count <= b.PropertyIndex) item.UsesLeft.Uses.Add(null);
             // Pad with nulls so the property index exists. The count is clamped because it is
             // stored as a byte.
-            item.UsesLeft.Uses[(int)b.PropertyIndex] = (byte)Math.Min(255, b.Uses);
+            item.UsesLeft.Uses[(int)b.PropertyIndex] = (byte)Math.Min(255, (int)b.Uses);
         }
         // True whenever buttons arrived, even if none matched a known item.
         return q.Buttons.Count > 0;
@@ -120,7 +120,7 @@ public sealed partial class NwnAbilities
                     break;
                 case ActionQueueDelete d:
                     // Removes every entry with this action and group pair.
-                    _queue.RemoveAll(q => (q.Action, q.Group) == (d.ActionId, d.GroupId));
+                    _queue.RemoveAll(q => (q.Action, q.Group) == (d.Id, d.GroupId));
                     break;
             }
         var json = new JsonArray();
@@ -236,6 +236,10 @@ public sealed partial class NwnAbilities
             ["groundVfx"] = Column("CastGrndVisual"), ["sound"] = Column("CastSound"),
             ["item"] = castWith, ["fake"] = false
         });
+
+        // Cells of the spell's own spells 2DA row; its times are in milliseconds.
+        string Column(string col) => data.TwoDA("spells", sp, col);
+        float Seconds(string col) => int.TryParse(Column(col), out var ms) ? ms / 1000f : 0f;
     }
 
     // Notifications name the object they concern.
@@ -383,6 +387,9 @@ public sealed partial class NwnAbilities
         // If any one coordinate fails, the whole position is null.
         return xyz is ({ } x, { } y, { } z) ? (x, y, z) : null;
     }
+
+    /// <summary>One coordinate; anything but a number reads as none.</summary>
+    private static float? Coord(JsonNode? n) => n is JsonValue v && v.TryGetValue<double>(out var c) ? (float)c : null;
 
     /// <summary>
     /// The cell must parse as an unsigned string reference and give non-empty text. Otherwise the

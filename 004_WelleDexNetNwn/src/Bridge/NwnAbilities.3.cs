@@ -14,8 +14,8 @@ public sealed partial class NwnAbilities
 {
     /// <summary>An item object the player has seen — carried, equipped, or on the ground — for a quickbar
     /// button to follow.</summary>
-    private ItemAppearanceAndProps? Look(uint id) => Carried?.Invoke().Where(i => i.id == id)
-        .Select(i => i.item).FirstOrDefault()
+    private ItemAppearanceAndProps? Look(uint id) => Carried?.Invoke().Where(i => i.ItemId == id)
+        .Select(i => i.Item).FirstOrDefault()
         ?? _items.GetValueOrDefault(id);
 
     /// <summary>The full set, on zone-in. xp26 carries no version, so a repeat is the whole set again.</summary>
@@ -205,7 +205,7 @@ public sealed partial class NwnAbilities
             case "spell":
                 // An unset class picks the first caster class, or index 0 if there is none. A
                 // class the character lacks gives -1 and is refused.
-                var multiClass = s.Class < 0 ? CasterClasses().Select(c => c.index).DefaultIfEmpty(0).First()
+                var multiClass = s.Class < 0 ? CasterClasses().Select(c => c.Index).DefaultIfEmpty(0).First()
                     : _classes.FindIndex(c => c.Class == s.Class);
                 if (multiClass < 0) return null;
                 return Btn(ButtonObjectType.Spell, new ButtonSpell
@@ -229,6 +229,9 @@ public sealed partial class NwnAbilities
                 return null;
         }
     }
+
+    /// <summary>A quickbar button: its object type as the tag, its payload as the value.</summary>
+    private static NwnTagged Btn(ButtonObjectType type, INwnStruct button) => new((long)type, button);
 
     /// <summary>Drop the snapshot — zone-in, or the wire went away.</summary>
     private void ResetSheet()

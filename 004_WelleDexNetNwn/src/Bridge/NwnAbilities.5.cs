@@ -222,7 +222,7 @@ public sealed partial class NwnAbilities
     {
       SpellId = (uint)spell, MultiClass = (byte)cast.Item1,
       DomainLevel = (byte)cast.Item3, MetaType = (byte)cast.Item2,
-      Flags = spontaneous ? CastSpellFlags.Spontaneously : CastSpellFlags.Default,
+      Flags = spontaneous ? CastSpellFlags.Spontaneous : 0,
       SpellTargetType = (ushort)SpellTargetType(spell),
     };
     var (flags, target, position) = Aim(d);

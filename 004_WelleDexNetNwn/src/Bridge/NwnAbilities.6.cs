@@ -12,7 +12,7 @@ public sealed partial class NwnAbilities
     /// 0x7F000000 is this class's no-target id. Aim prefers an object, then a position, and
     /// otherwise aims at the player.
     /// </summary>
-    private (InputMessages.CastSpellFlags, uint?, (float X, float Y, float Z)?) Aim(JsonObject d) { uint target = Id(d, "target"); return target != 0x7F000000 ? (InputMessages.CastSpellFlags.HasObject, target, null) : Pos(d) is { } place ? (InputMessages.CastSpellFlags.HasPosition, null, place) : (InputMessages.CastSpellFlags.HasObject, _player, null); }
+    private (InputMessages.CastSpellFlags, uint?, (float X, float Y, float Z)?) Aim(JsonObject d) { uint target = Id(d, "target"); return target != 0x7F000000 ? (InputMessages.CastSpellFlags.HasTarget, target, null) : Pos(d) is { } place ? (InputMessages.CastSpellFlags.HasPosition, null, place) : (InputMessages.CastSpellFlags.HasTarget, _player, null); }
 
     /// <summary>Prepare or clear a spell slot. Domain slots carry their spell level in the domain-level byte.</summary>
     private void Memorize(JsonObject d)

@@ -32,7 +32,7 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<byte[]> emi
     private readonly SortedDictionary<int, int?> _feats = [];
     private readonly HashSet<int> _bonusFeats = [];
     private readonly Dictionary<int, int> _featMax = [];
-    private readonly Dictionary<(int, int, int), Prepared> _prepared = [];
+    private readonly Dictionary<(int Class, int Level, int Slot), Prepared> _prepared = [];
     private readonly HashSet<(int, int, int)> _domainSlots = [];
     /// <summary>
     /// Both spell-slot tables are indexed [class, spell level], so 8 x 10. Class indexes of 8 or
@@ -65,8 +65,8 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<byte[]> emi
     private string _deity = "";
     private string _portrait = "";
     private GuiCharacterSheet? _sheet;
-    private readonly Dictionary<int, (int, bool)> _skillRanks = [];
-    private readonly List<(ushort, ushort, int)> _queue = [];
+    private readonly Dictionary<int, (int Rank, bool)> _skillRanks = [];
+    private readonly List<(ushort Action, ushort Group, int Spell)> _queue = [];
     private readonly Dictionary<uint, ItemAppearanceAndProps> _items = [];
     private readonly Dictionary<uint, int> _equipped = [];
     private string _name = "";
@@ -321,11 +321,11 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<byte[]> emi
                 // filled.
                 foreach (var gone in memorized[c].SpellsToDelete)
                     _prepared.Remove((c, (int)gone.SpellLevel, (int)gone.SpellSlot));
-                foreach (var now in memorized[c].SpellsToAdd)
+                foreach (var added in memorized[c].SpellsToAdd)
                 {
-                    _prepared[(c, (int)now.SpellLevel, (int)now.SpellSlot)] =
-                        new Prepared((int)now.SpellId, now.MetaType, now.Readied, now.DomainSpell);
-                    if (now.DomainSpell) _domainSlots.Add((c, (int)now.SpellLevel, (int)now.SpellSlot));
+                    _prepared[(c, (int)added.SpellLevel, (int)added.SpellSlot)] =
+                        new Prepared((int)added.SpellId, added.MetaType, added.Readied, added.DomainSpell);
+                    if (added.DomainSpell) _domainSlots.Add((c, (int)added.SpellLevel, (int)added.SpellSlot));
                 }
                 spells |= memorized[c].SpellsToDelete.Count + memorized[c].SpellsToAdd.Count > 0;
             }
@@ -371,7 +371,7 @@ public sealed partial class NwnAbilities(INwnBridgeData data, Action<byte[]> emi
                     case SpellLikeAbilityResize resize:
                         // Shrinking drops every ability at or past the new count. Growing adds
                         // nothing until entries arrive.
-                        _spellAbilities.RemoveAll(v => v.Index >= resize.NumSlots);
+                        _spellAbilities.RemoveAll(v => v.Index >= resize.NewSize);
                         break;
                     case SpellLikeAbilityEntryUpdate update:
                         // An update replaces whatever sat at that index. The list isn't kept in

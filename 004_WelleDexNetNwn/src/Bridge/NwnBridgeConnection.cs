@@ -230,7 +230,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
     {
         switch (action.Action)
         {
-            case ActionKind.Move:
+            case ActionKind.MoveTo:
                 ToServer(new InputWalkToWayPoint {
                     Area = _world.AreaId,
                     Position = (action.Position.X, action.Position.Y, action.Position.Z),
@@ -238,7 +238,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
                     Run = action.Run, ClickedOn = 0x7F000000 });
                 break;
             /* An item on the ground is picked up; a pickup of anything else does nothing. */
-            case ActionKind.Pickup when _world.KindOf(action.Target) == ObjectKind.Item:
+            case ActionKind.PickUp when _world.KindOf(action.Target) == ObjectKind.Item:
             case ActionKind.Interact when _world.KindOf(action.Target) == ObjectKind.Item:
                 _inventory.FromClient("pickup", $"{{\"item\":{action.Target}}}");
                 break;
@@ -246,11 +246,11 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
             case ActionKind.Interact:
             case ActionKind.Use:
             case ActionKind.Inspect:
-            case ActionKind.Open:
+            case ActionKind.OpenDoor:
                 // The door request and the combat click are both computed for every one of these
                 // actions, whichever of them UseOrTalk ends up returning.
                 ToServer(UseOrTalk(action, _world.KindOf(action.Target),
-                                   _world.DoorRequest(action.Target, leftClick: action.Action == ActionKind.Interact),
+                                   _world.DoorRequest(action.Target, use: action.Action == ActionKind.Interact),
                                    _combat.Click(action.Target)));
                 break;
             case ActionKind.Emote:
@@ -274,7 +274,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
                says something new. */
             if (Vector3.Distance(mouse.Direction, _mouseTarget) > 0.5f) {
                 _mouseTarget = mouse.Direction;
-                Action(new ActionRequestMessage { Action = ActionKind.Move, Position = mouse.Direction, Run = !mouse.Walk });
+                Action(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = mouse.Direction, Run = !mouse.Walk });
             }
             return;
         }
@@ -310,7 +310,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
         planar *= (walking ? walkSpeed : runSpeed) * dt;
         var landed = at + new Vector3(planar, 0);
         _world.Predict(_world.Controlled, landed, facing,
-                       planar == default ? MovementMode.Static : walking ? MovementMode.Walking : MovementMode.Running);
+                       planar == default ? MovementMode.Stand : walking ? MovementMode.Walk : MovementMode.Run);
         float forward = Math.Clamp(_drive.Direction.Y, -1f, 1f), right = Math.Clamp(_drive.Direction.X, -1f, 1f);
         // Each update repeats the latest pathfind event number rather than taking a new one; a
         // standstill sends flags 0.
@@ -322,7 +322,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
     /** <summary>Talking to a creature opens a dialog; a hostile target under an interaction or use is
         attacked; anything else falls through to doors and plain use.</summary> */
     public static NwnMessage UseOrTalk(ActionRequestMessage action, ObjectKind? kind, NwnMessage doorRequest, NwnMessage hostileAttack = null) =>
-        action.Action == ActionKind.Use && action.Argument == "talk" && kind == ObjectKind.NPC
+        action.Action == ActionKind.Use && action.Argument == "talk" && kind == ObjectKind.Creature
             ? new InputDialog { Target = action.Target }
             : action.Action is ActionKind.Interact or ActionKind.Use && hostileAttack is not null
                 ? hostileAttack : doorRequest ?? new InputUseObject { Target = action.Target, LeftClick = true };
@@ -575,7 +575,7 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
             return;
         }
         _toClient.Enqueue(new CharacterListMessage {
-            Mode = VaultMode.ServerVault,
+            Mode = VaultMode.Server,
             AllowNew = true,
             Characters = list.Characters.Select(c => new CharacterEntry {
                 File = c.Resref,
@@ -598,5 +598,5 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
 
     private string Text(NwnLocString s) => s.IsStrRef ? _data.Text(s.StrRef, s.Gender) : s.Text;
 
-    private void Tell(string text) => _toClient.Enqueue(new ChatMessage { Channel = ChatChannel.Game, Text = text }.Write());
+    private void Tell(string text) => _toClient.Enqueue(new ChatMessage { Channel = ChatChannel.Server, Text = text }.Write());
 }

@@ -4,7 +4,7 @@ using WelleDex.Net.Nwn.Session;
 namespace WelleDex.Net.Nwn.Bridge;
 
 /// <summary>
-/// Everything <see cref="NwnBridge"/> needs to play on a server: where it is,
+/// Everything <see cref="NwnBridgeConnection"/> needs to play on a server: where it is,
 /// who you are, and a few optional hooks.
 ///
 /// <para>The server address is a WebSocket URL.</para>

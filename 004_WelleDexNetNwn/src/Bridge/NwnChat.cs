@@ -34,7 +34,7 @@ internal static class NwnChat
             ChatDMSilentShout dmS => Said(ChatChannel.Server, dmS.Speaker),
 
             ChatServerTell tell => new ChatMessage
-            { Channel = ChatChannel.Game, Text = tell.Message },
+            { Channel = ChatChannel.Server, Text = tell.Message },
 
             ChatTalkRef talk => new ChatMessage
             { Channel = ChatChannel.Talk, Speaker = talk.SpeakerId, Text = Text(talk.Strref) },
@@ -46,7 +46,7 @@ internal static class NwnChat
             { Channel = ChatChannel.Whisper, Speaker = whisper.SpeakerId, Text = Text(whisper.Strref) },
 
             ChatServerTellRef tell => new ChatMessage
-            { Channel = ChatChannel.Game, Speaker = tell.SpeakerId, Text = Text(tell.Strref) },
+            { Channel = ChatChannel.Server, Speaker = tell.SpeakerId, Text = Text(tell.Strref) },
 
             // The words are a string or a string reference.
             ChatTokenTalk tt => new ChatMessage

@@ -65,7 +65,7 @@ public static class NwnCombatLog
     /// Sums the damage per damage type group, skipping types that dealt none, and returns the
     /// total together with the groups' texts in group order.
     /// </summary>
-    public static (int, string) DamageParts(IReadOnlyList<DamageEntry> damages, INwnBridgeData data)
+    public static (int Amount, string Text) DamageParts(IReadOnlyList<DamageEntry> damages, INwnBridgeData data)
     {
         // Sorted by group number so the breakdown text always comes out in ascending group order.
         var byGroup = new SortedDictionary<int, int>();

@@ -68,7 +68,7 @@ public sealed class NwnDialog
             case DialogEntry e:
                 // A line of the conversation, held back until its replies come up (§22).
                 owner = e.Owner; speaker = e.Speaker;
-                line = Tokens.Resolve(Text(e.Entry), e.TokenTarget, ofTalk: true, e.Entry.Gender);
+                line = Tokens.Resolve(Text(e.Entry), e.TokenTarget, markup: true, e.Entry.Gender);
                 // Sound is reset per line, so a line with no voice does not replay the previous
                 // one.
                 sound = ""; pending = true;
@@ -90,11 +90,11 @@ public sealed class NwnDialog
                 // The sound is taken only between a DialogEntry and its replies, and only from the
                 // line's own speaker.
                 if (pending && chat.SpeakerId == speaker) sound = chat.Sound;   // the voice of this line
-                Chat(ChatChannel.Talk, chat.SpeakerId, Tokens.Resolve(Text(chat.Message), chat.TargetId, ofTalk: false, chat.Message.Gender));
+                Chat(ChatChannel.Talk, chat.SpeakerId, Tokens.Resolve(Text(chat.Message), chat.TargetId, markup: false, chat.Message.Gender));
                 return true;
 
             case ChatTokenTalk server:
-                Chat(ChatChannel.Local, server.SpeakerId, Tokens.Resolve(Text(server.Message), server.TargetId, ofTalk: false, server.Message.Gender));
+                Chat(ChatChannel.Talk, server.SpeakerId, Tokens.Resolve(Text(server.Message), server.TargetId, markup: false, server.Message.Gender));
                 return true;
 
             case CustomTokenSingle token: Tokens.SetCustom(token.TokenNumber, token.TokenValue); return true;
@@ -209,7 +209,7 @@ public sealed class NwnDialog
         // negative.
         foreach (var reply in m.Replies.Take((int)Math.Min(m.RepliesCount, int.MaxValue)))
         {
-            var text = Tokens.Resolve(Text(reply.Text), m.TokenTarget, ofTalk: true, reply.Text.Gender);
+            var text = Tokens.Resolve(Text(reply.Text), m.TokenTarget, markup: true, reply.Text.Gender);
             if (reply.ReplyIndex == NoReply && text.Length == 0)
             {
                 // The close that says nothing of its own — the client's word for it.

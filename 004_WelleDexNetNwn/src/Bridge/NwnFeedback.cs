@@ -30,7 +30,7 @@ public static class NwnFeedback
         // Unknown payloads, an empty literal message or a StrRef that resolves to empty text send
         // nothing.
         if (!string.IsNullOrEmpty(text))
-            emit(new ChatMessage { Channel = ChatChannel.ServerMessage, Text = text }.Write());
+            emit(new ChatMessage { Channel = ChatChannel.Server, Text = text }.Write());
 
         // Every notice is read with gender 0. Notices without a value pass an empty string, so a
         // stray placeholder is removed.

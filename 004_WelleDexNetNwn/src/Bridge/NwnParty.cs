@@ -506,7 +506,7 @@ public sealed class NwnParty
 		};
 	}
 
-	private void Say(string text) => emit(new ChatMessage { Channel = ChatChannel.Info, Text = text }.Write());
+	private void Say(string text) => emit(new ChatMessage { Channel = ChatChannel.Server, Text = text }.Write());
 
 	private void Notify(string kind, JsonObject json) =>
 		emit(new NotifyMessage { Kind = kind, Subject = world.Controlled, Json = json.ToJsonString() }.Write());

@@ -88,7 +88,7 @@ public sealed class NwnPresentation(INwnBridgeData data, NwnWorldMirror world, A
             case ChatPlaySound sound:
                 PlaySound(sound.SpeakerId, sound.Sound);
                 return true;
-            case QuickChat chat:
+            case Messages.QuickChatMessages.QuickChat chat:
                 Voice(chat.Speaker, (int)chat.SoundSetSoundId, caption: true);
                 return true;
             case VoiceChatPlay voice:
@@ -167,7 +167,7 @@ public sealed class NwnPresentation(INwnBridgeData data, NwnWorldMirror world, A
         swaps.Area(world.Controlled);
 
         // The area's listed sounds are the static emitters spawned with it.
-        foreach (Sound sound in area.Sounds)
+        foreach (Messages.AreaMessages.Sound sound in area.Sounds)
             SpawnSound(sound.ObjectId, sound.Position, sound.IsActive, sound.Positional, sound.Looping,
                 sound.Continuous, sound.Random, sound.RandomPosition, sound.RandomXRange, sound.RandomYRange,
                 sound.Interval, sound.IntervalVariance, sound.PitchVariation, sound.Volume, sound.VolumeVariation,
@@ -343,7 +343,7 @@ public sealed class NwnPresentation(INwnBridgeData data, NwnWorldMirror world, A
             case 8:
                 // A creature already flagged unconscious or dead gets no fall clip, and Holding
                 // stays false.
-                if ((world.FlagsOf(id) & (ObjectFlags.Unconscious | ObjectFlags.Dead)) != 0) return;
+                if ((world.FlagsOf(id) & (ObjectFlags.Dying | ObjectFlags.Dead)) != 0) return;
                 creature.Holding = true;
                 Play(id, code == 6 ? "deadfnt" : "deadbck",
                     speed, UntilReplaced, false);
@@ -761,7 +761,7 @@ public sealed class NwnPresentation(INwnBridgeData data, NwnWorldMirror world, A
         emit(new SpawnMessage
         {
             ObjectId = id,
-            Kind = ObjectKind.SoundEmitter,
+            Kind = ObjectKind.Sound,
             Position = V(at),
             Extra = new JsonObject
             {

@@ -81,7 +81,7 @@ public sealed class NwnWorldMirror
     private readonly Action<byte[]> _emit;
 
     public void ModuleInfo(ModuleInfo info)
-      => _minutesPerHour = Math.Max(1, info.MinutesPerHour);
+      => _minutesPerHour = Math.Max(1, (int)info.MinutesPerHour);
 
     public void Area(AreaClientArea a)
     {
@@ -142,12 +142,12 @@ public sealed class NwnWorldMirror
         }.Write());
         foreach (var p in a.StaticPlaceables)
         {
-            // Static placeables take only a type, pose and the Location flag, with no name.
+            // Static placeables take only a type, pose and the Static flag, with no name.
             Mirror m = Get(p.ObjectId, ObjectKind.Placeable);
             m.Appearance = new Appearance { Type = p.Appearance };
             m.Position = V(p.Position);
             m.Facing = Facing(p.Orientation);
-            m.Flags = ObjectFlags.Location;
+            m.Flags = ObjectFlags.Static;
             m.HasAppearance = true;
         }
         // Flushing here makes the static placeable spawns go out after the load and time messages
@@ -179,7 +179,7 @@ public sealed class NwnWorldMirror
                 Mirror m = Get(c.ObjectId, ObjectKind.Creature);
                 m.Position = V(c.Position);
                 m.Facing = Facing(c.Orientation);
-                m.Mode = MovementMode.Stopped;
+                m.Mode = MovementMode.Stand;
                 m.StateChanged = true;
                 break;
             }
@@ -190,7 +190,7 @@ public sealed class NwnWorldMirror
                 m.Appearance = new Appearance { Type = p.Appearance };
                 m.Flags = (p.Useable ? ObjectFlags.Useable | ObjectFlags.Selectable : 0)
                     | (p.Locked ? ObjectFlags.Locked : 0) | (p.Plot ? ObjectFlags.Plot : 0)
-                    | (p.LightIsOn ? ObjectFlags.LightOn : 0);
+                    | (p.LightIsOn ? ObjectFlags.Activated : 0);
                 PlaceableAnim(m, p.Animation);
                 m.HasAppearance = true;
                 break;
@@ -206,7 +206,7 @@ public sealed class NwnWorldMirror
                 };
                 // Doors are always selectable, whatever the lock and click flags say.
                 m.Flags = ObjectFlags.Selectable | (d.Locked ? ObjectFlags.Locked : 0)
-                    | (d.Plot ? ObjectFlags.Plot : 0) | (d.Clickable ? ObjectFlags.Clickable : 0);
+                    | (d.Plot ? ObjectFlags.Plot : 0) | (d.Clickable ? ObjectFlags.Transition : 0);
                 DoorAnim(m, d.Anim);
                 m.HasAppearance = true;
                 break;
@@ -342,16 +342,16 @@ public sealed class NwnWorldMirror
         {
             // Animation 2 means walking and 4 means running. Anything else stops the creature and,
             // below, drops its path.
-            m.Mode = anim.AnimType switch { AnimWalk => MovementMode.Walking, AnimRun => MovementMode.Running, _ => MovementMode.Stopped };
+            m.Mode = anim.AnimType switch { AnimWalk => MovementMode.Walk, AnimRun => MovementMode.Run, _ => MovementMode.Stand };
             // A Mover needs both a moving animation and at least one waypoint. Walking or running
             // without waypoints keeps whatever Mover survived above.
-            if (u.Waypoints is { NumWaypoints: > 0 } w && m.Mode != MovementMode.Stopped)
+            if (u.Waypoints is { NumWaypoints: > 0 } w && m.Mode != MovementMode.Stand)
             {
-                float speed = m.Mode == MovementMode.Running ? m.RunRate : m.WalkRate;
+                float speed = m.Mode == MovementMode.Run ? m.RunRate : m.WalkRate;
                 m.Mover = new NwnMover(m.Position,
                     [.. w.Waypoints.Select(wp => new Vector2(wp.Item1, wp.Item2))], speed);
             }
-            else if (m.Mode == MovementMode.Stopped) m.Mover = null;
+            else if (m.Mode == MovementMode.Stand) m.Mover = null;
         }
         if (u.InCombat is { } combat2) m.InCombat = combat2;
         if (u.PortraitId is { } pid) SetPortrait(m, PortraitResRef(pid, u.CustomPortrait));
@@ -390,20 +390,20 @@ public sealed class NwnWorldMirror
       => m.Flags = anim switch
       {
           DoorClosed => m.Flags & ~ObjectFlags.Open,
-          72 => m.Flags | ObjectFlags.Corpse,
+          72 => m.Flags | ObjectFlags.Destroyed,
           _ => m.Flags | ObjectFlags.Open,
       };
 
     /// <summary>Placeable animations flip bits on the object: 73/74 set/clear
-    /// LightOn, 75/76 open/closed, 72 the destroyed flag.</summary>
+    /// Activated (the light), 75/76 open/closed, 72 the destroyed flag.</summary>
     private static void PlaceableAnim(Mirror m, ushort anim)
       => m.Flags = anim switch
       {
-          73 => m.Flags | ObjectFlags.LightOn,
-          74 => m.Flags & ~ObjectFlags.LightOn,
+          73 => m.Flags | ObjectFlags.Activated,
+          74 => m.Flags & ~ObjectFlags.Activated,
           75 => m.Flags | ObjectFlags.Open,
           76 => m.Flags & ~ObjectFlags.Open,
-          72 => m.Flags | ObjectFlags.Corpse,
+          72 => m.Flags | ObjectFlags.Destroyed,
           _ => m.Flags,
       };
 
@@ -412,7 +412,7 @@ public sealed class NwnWorldMirror
     /// seen, and for a plain use of an open clickable door.</summary>
     public InputChangeDoorState? DoorRequest(uint id, bool use = false)
         => _objects.TryGetValue(id, out Mirror? m) && m.Kind == ObjectKind.Door
-            && !(use && (m.Flags & (ObjectFlags.Clickable | ObjectFlags.Open)) == (ObjectFlags.Clickable | ObjectFlags.Open))
+            && !(use && (m.Flags & (ObjectFlags.Transition | ObjectFlags.Open)) == (ObjectFlags.Transition | ObjectFlags.Open))
             ? new() { Door = id, Animation = (m.Flags & ObjectFlags.Open) != 0 ? DoorClosed : DoorOpen }
             : null;
 
@@ -481,7 +481,7 @@ public sealed class NwnWorldMirror
         if (!_objects.Remove(id, out Mirror? m)) return;
         _touched.Remove(m);
         if (m.Spawned)
-            _emit(new DespawnMessage { ObjectId = id, DecayingCorpse = (m.Flags & ObjectFlags.Corpse) != 0 }.Write());
+            _emit(new DespawnMessage { ObjectId = id, DecayingCorpse = (m.Flags & ObjectFlags.Destroyed) != 0 }.Write());
     }
 
     /// <summary>Rewire the embodiment: emit if it's already here, else
@@ -593,7 +593,7 @@ public sealed class NwnWorldMirror
                 mv.Advance(seconds);
                 m.Position = mv.Position;
                 if (mv.Facing is { } f) m.Facing = f;
-                if (mv.Done) { m.Mover = null; m.Mode = MovementMode.Stopped; }
+                if (mv.Done) { m.Mover = null; m.Mode = MovementMode.Stand; }
                 _emit(UpdateFor(m).Write());
             }
     }
@@ -639,7 +639,7 @@ public sealed class NwnWorldMirror
     private UpdateMessage UpdateFor(Mirror m) => new()
     {
         ObjectId = m.Id, Position = m.Position, Facing = m.Facing,
-        Speed = m.Mode == MovementMode.Running ? m.RunRate : m.Mode == MovementMode.Walking ? m.WalkRate : 0,
+        Speed = m.Mode == MovementMode.Run ? m.RunRate : m.Mode == MovementMode.Walk ? m.WalkRate : 0,
         Mode = m.Mode,
         Flags = m.Flags | (m.Kind == ObjectKind.Creature ? ObjectFlags.Selectable : 0),
         InCombat = m.InCombat,

@@ -74,7 +74,7 @@ public static class CharListMessages
             /// <summary>
             /// Each pair travels as an int followed by a byte.
             /// </summary>
-            [NwnField("classes")] public List<(int, byte)> Classes { get; set; } = new();
+            [NwnField("classes")] public List<(int ClassId, byte Level)> Classes { get; set; } = new();
 
             public void Read(NwnReader r)
             {

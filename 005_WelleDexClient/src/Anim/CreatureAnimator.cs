@@ -76,13 +76,13 @@ public partial class CreatureAnimator : AnimationTree
         MovementMode.TurnLeft or MovementMode.TurnRight => "pauseturn",
         MovementMode.StrafeLeft => "pausewalkl",
         MovementMode.StrafeRight => "pausewalkr",
-        MovementMode.Walk or MovementMode.Backward or MovementMode.WalkTurn =>
+        MovementMode.Walk or MovementMode.Backward or MovementMode.MouseWalk =>
             _profile.Walk,
-        MovementMode.Run or MovementMode.RunTurn => _profile.Run,
-        MovementMode.BackwardLeft => "pausewalkfl",
-        MovementMode.BackwardRight => "pausewalkfr",
-        MovementMode.RunLeft => "runfl",
-        MovementMode.RunRight => "runfr",
+        MovementMode.Run or MovementMode.MouseRun => _profile.Run,
+        MovementMode.WalkForwardLeft => "pausewalkfl",
+        MovementMode.WalkForwardRight => "pausewalkfr",
+        MovementMode.RunForwardLeft => "runfl",
+        MovementMode.RunForwardRight => "runfr",
         _ => _profile.Idle
     };
 
@@ -109,7 +109,7 @@ public partial class CreatureAnimator : AnimationTree
         var requested = _requestedDrive;
         // A turn step already shown plays out its clip length even after the server asks to stop,
         // so a short turn is not cut off mid-step.
-        if (requested == MovementMode.Stop && turningStep && _turnStepRemaining > 0)
+        if (requested == MovementMode.Stand && turningStep && _turnStepRemaining > 0)
             requested = _shownDrive;
         // Any motion below walk speed uses the idle clip's slower playback.
         if (requested is MovementMode.Walk or MovementMode.Run)
@@ -119,17 +119,17 @@ public partial class CreatureAnimator : AnimationTree
             // walk starts at 1.998 and holds down to 1.98.
             float threshold = (requested == MovementMode.Run ? _profile.RunSpeed : _profile.WalkSpeed)
                 * (_shownDrive == requested ? 0.99f : 0.999f);
-            if (GroundSpeed < threshold) requested = MovementMode.Stop;
+            if (GroundSpeed < threshold) requested = MovementMode.Stand;
         }
         if (requested != _shownDrive)
         {
             // Stopping fades over the clip being left; every other change fades over the clip
             // being entered.
-            string outgoing = requested == MovementMode.Stop
+            string outgoing = requested == MovementMode.Stand
                 ? _driveClips[_shownDrive] : _driveClips[requested];
             // Only a stop the server actually asked for counts here. A walk or run demoted for low
             // speed crossfades normally.
-            bool turnIn = requested == MovementMode.Stop && _requestedDrive == MovementMode.Stop;
+            bool turnIn = requested == MovementMode.Stand && _requestedDrive == MovementMode.Stand;
             // Settling to a stop freezes the outgoing clip and the base
             // locomotion speed, so the body fades out in place.
             if (turnIn)
@@ -146,21 +146,21 @@ public partial class CreatureAnimator : AnimationTree
             _turnStepRemaining = requested is MovementMode.TurnLeft or MovementMode.TurnRight
                 ? (float)_library.GetAnimation(outgoing).Length : 0;
         }
-        else if (turningStep && _requestedDrive != MovementMode.Stop
+        else if (turningStep && _requestedDrive != MovementMode.Stand
             && _turnStepRemaining <= 0)
             _turnStepRemaining = (float)
                 _library.GetAnimation(_driveClips[_shownDrive]).Length;
         // The stop mode feeds the stance machine, which has no drive rate to set.
-        if (_shownDrive == MovementMode.Stop) return;
+        if (_shownDrive == MovementMode.Stand) return;
         // Backward plays the walk clip at a negative rate, so it runs in reverse. Example:
         // GroundSpeed 1 with WalkSpeed 2 gives -0.5. The 0.01 floor keeps a zero profile speed
         // from dividing by zero. Strafes and turns keep rate 1.
         float speedScale = _shownDrive switch
         {
             MovementMode.Backward => -GroundSpeed / Math.Max(0.01f, _profile.WalkSpeed),
-            MovementMode.Walk or MovementMode.WalkTurn =>
+            MovementMode.Walk or MovementMode.MouseWalk =>
                 GroundSpeed / Math.Max(0.01f, _profile.WalkSpeed),
-            MovementMode.Run or MovementMode.RunTurn =>
+            MovementMode.Run or MovementMode.MouseRun =>
                 GroundSpeed / Math.Max(0.01f, _profile.RunSpeed),
             _ => 1f
         };

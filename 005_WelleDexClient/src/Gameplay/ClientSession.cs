@@ -270,16 +270,16 @@ public partial class ClientSession : Node3D
 				else { _pendingArea = msg; _pendingFrames = AreaBuildDelayFrames; }
 				break;
 			}
-			case MessageType.SpawnObject:
+			case MessageType.Spawn:
 				Spawn(SpawnMessage.Read(r));
 				break;
-			case MessageType.UpdateObject:
+			case MessageType.Update:
 			{
 				var update = UpdateMessage.Read(r);
 				if (Objects.TryGetValue(update.ObjectId, out var view)) view.ApplyUpdate(update);
 				break;
 			}
-			case MessageType.DespawnObject:
+			case MessageType.Despawn:
 			{
 				var despawn = DespawnMessage.Read(r);
 				if (Objects.Remove(despawn.ObjectId, out var view))
@@ -288,7 +288,7 @@ public partial class ClientSession : Node3D
 					// once.
 					if (view is CreatureView creature && despawn.DecayingCorpse && !_presentationLoading)
 					{
-						view.Flags = (ObjectFlags)(((uint)view.Flags | (uint)ObjectFlags.Lootable) & ~(uint)ObjectFlags.Live);
+						view.Flags = (ObjectFlags)(((uint)view.Flags | (uint)ObjectFlags.Lootable) | (uint)ObjectFlags.Dead);
 						creature.Animator?.SetDead(true, false);
 						// The view is already out of Objects, so a new spawn with the same id gets
 						// its own view. The set lets an area change or a module clear free the
@@ -333,7 +333,7 @@ public partial class ClientSession : Node3D
 				ChatReceived?.Invoke(chat);
 				// These channels show no speech bubble. The one exception is an unnamed shout
 				// whose speaker is a known object.
-				var suppressed = chat.Channel is ChatChannel.PartyChat or ChatChannel.Shout or ChatChannel.ServerMessage or ChatChannel.ServerMessage2;
+				var suppressed = chat.Channel is ChatChannel.Party or ChatChannel.Shout or ChatChannel.Server or ChatChannel.Combat;
 				if (!suppressed && Objects.ContainsKey(chat.Speaker))
 					SpeechReceived?.Invoke(chat.Speaker, chat.Text);
 				else if (chat.Channel == ChatChannel.Shout && chat.SpeakerName.Length == 0 && Objects.ContainsKey(chat.Speaker))
@@ -350,7 +350,7 @@ public partial class ClientSession : Node3D
 					creature.Rebuild(message.Appearance, Content);
 				break;
 			}
-			case MessageType.ServerTime:
+			case MessageType.Time:
 				Area?.SetTime(TimeMessage.Read(r));
 				break;
 			case MessageType.Notify:

@@ -88,10 +88,10 @@ public partial class CommandReticle : Node3D
     public override void _Process(double delta)
     {
         if (_shown is null) return;
-        if (Session!.ControlledId != _owner || Session.Controlled is null || (Session.Controlled.Flags & 0x20U) != 0) { Clear(); return; }
+        if (Session!.ControlledId != _owner || Session.Controlled is null || ((uint)Session.Controlled.Flags & 0x20U) != 0) { Clear(); return; }
         // A move marker stays where it was placed; only an attack marker follows its target.
         if (_target == GameObjectInvalid) return;
-        if (!Session.Objects.TryGetValue(_target, out var target) || !target.Visible || (target.Flags & 0x20U) != 0) { Clear(); return; }
+        if (!Session.Objects.TryGetValue(_target, out var target) || !target.Visible || ((uint)target.Flags & 0x20U) != 0) { Clear(); return; }
         Position = target.Position;
     }
 }

@@ -53,7 +53,7 @@ public partial class Interaction : Node
 		{
 			var v = Hovered;
 			// Both bits of 0x404 must be set; either alone is not a transition.
-			return v is { Kind: ObjectKind.Door } && (v.Flags & 0x404) == 0x404;
+			return v is { Kind: ObjectKind.Door } && ((uint)v.Flags & 0x404) == 0x404;
 		}
 	}
 
@@ -449,7 +449,7 @@ public partial class Interaction : Node
 				return;
 			Session.Send(new ActionRequestMessage
 			{
-				Action = target.Kind == ObjectKind.Creature ? ActionKind.Examine : ActionKind.Use,
+				Action = target.Kind == ObjectKind.Creature ? ActionKind.Inspect : ActionKind.Use,
 				Target = target.ObjectId
 			}.Write(), reliable: true);
 		}
@@ -460,7 +460,7 @@ public partial class Interaction : Node
 				return;
 			Session.Send(new ActionRequestMessage
 			{
-				Action = ActionKind.MoveToPoint,
+				Action = ActionKind.MoveTo,
 				Position = Convert.N(point),
 				Run = !PlayerInput.WalkAtPointer(b)
 			}.Write(), reliable: true);
@@ -471,7 +471,7 @@ public partial class Interaction : Node
 				return;
 			Session.Send(new ActionRequestMessage
 			{
-				Action = ActionKind.MoveToPoint,
+				Action = ActionKind.MoveTo,
 				Position = Convert.N(fb),
 				Run = !PlayerInput.WalkAtPointer(b)
 			}.Write(), reliable: true);
@@ -800,7 +800,7 @@ public partial class Interaction : Node
 		}
 		if (!_pressed || Suspended || PlayerInput.Blocked ||
 			ChatInput.Typing ||
-			Session.Controlled is not { } me || (me.Flags & 0x100020) != 0)
+			Session.Controlled is not { } me || ((uint)me.Flags & 0x100020) != 0)
 		{
 			_pressed = _mouseDriving = false;
 			return;

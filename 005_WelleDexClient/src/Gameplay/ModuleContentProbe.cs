@@ -141,7 +141,7 @@ public static class ModuleContentProbe
 		// Drains everything the server received. Closing the window during the switch must not
 		// have produced a request.
 		while (server.TryReceive(out var received))
-			Check(new MessageReader(received).Type != MessageType.RequestMessage,
+			Check(new MessageReader(received).Type != MessageType.ClientRequest,
 				"old close callback sends no request into replacement module");
 		// The window hangs under parent rather than space, so the finally block does not free it.
 		window.Free();

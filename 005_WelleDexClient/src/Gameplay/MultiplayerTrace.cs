@@ -160,9 +160,9 @@ public partial class MultiplayerTrace : Node
     static object Animation(ObjectView v) => v is CreatureView { Animator: { } animator }
         ? new { DriveMode = animator.DriveMode.ToString(), animator.Stance,
             Clip = animator.CaptureAction()?.Clip ?? "",
-            Running = (v.Flags & ObjectFlags.Running) != 0 }
+            Running = animator.DriveMode is MovementMode.Run or MovementMode.RunForwardLeft or MovementMode.RunForwardRight or MovementMode.MouseRun }
         : new { DriveMode = "", Stance = "", Clip = "",
-            Running = (v.Flags & ObjectFlags.Running) != 0 };
+            Running = false };
 
     void Checkpoint(string name)
     {
@@ -181,7 +181,7 @@ public partial class MultiplayerTrace : Node
                 name = v.DisplayName,
                 net = V(v.NetPosition), rendered = V(v.Position), facing = Deg(v.NetFacing),
                 flags = v.Flags.ToString(), open = (v.Flags & ObjectFlags.Open) != 0,
-                running = (v.Flags & ObjectFlags.Running) != 0,
+                running = v is CreatureView { Animator.DriveMode: MovementMode.Run or MovementMode.RunForwardLeft or MovementMode.RunForwardRight or MovementMode.MouseRun },
                 animation = v.Kind == ObjectKind.Creature ? Animation(v) : null,
                 damage = v.Kind == ObjectKind.Creature ? Interaction.LabelDamage(v.ObjectId) : -1,
                 hostility = v.Kind == ObjectKind.Creature ? Interaction.Reaction(v) : 0,
@@ -259,7 +259,7 @@ public partial class MultiplayerTrace : Node
                 // followed by use, which is what the engine does when you click a door or NPC.
                 if (Session.Objects.Values.FirstOrDefault(v => v.Tag.Equals(Arg(0), StringComparison.OrdinalIgnoreCase)) is { } target)
                 {
-                    Session.Send(new ActionRequestMessage { Action = ActionKind.UseObject, Target = target.ObjectId }.Write());
+                    Session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = target.ObjectId }.Write());
                     return;
                 }
                 break;

@@ -17,5 +17,5 @@ public static class PickRules
     /// <summary>Whether the cursor should *look* interactive over it.</summary>
     public static bool Highlightable(ObjectKind kind, ObjectFlags flags)
         => Selectable(kind, flags)
-        || (kind == ObjectKind.Placeable && flags.HasFlag(ObjectFlags.Interactive));
+        || (kind == ObjectKind.Placeable && flags.HasFlag(ObjectFlags.Useable));
 }

@@ -6,6 +6,7 @@ using WelleDex.Client.UI.HudParts;
 using WelleDex.Client.Views;
 using WelleDex.Net;
 using Godot;
+using Convert = WelleDex.Client.Rendering.Convert;
 
 namespace WelleDex.Client.Gameplay;
 
@@ -119,12 +120,12 @@ public partial class PlayerInput : Node
     public static bool WalkAtPointer(InputEventWithModifiers pointer) =>
         InputBindings.HeldAtPointer("walk", pointer) != Settings.Current.Gameplay.AlwaysWalk;
 
-    public void ToggleStance() => Session.Send(new ActionRequestMessage { Action = ActionKind.Stance }.Write());
+    public void ToggleStance() => Session.Send(new ActionRequestMessage { Action = ActionKind.ToggleStance }.Write());
 
     /// <summary>
     /// Presses cycle through the list and wrap after the fifth.
     /// </summary>
-    public void Gesture() => Session.Send(new ActionRequestMessage { Action = ActionKind.Gesture, Argument = Gestures[_gesture++ % Gestures.Length] }.Write());
+    public void Gesture() => Session.Send(new ActionRequestMessage { Action = ActionKind.Emote, Argument = Gestures[_gesture++ % Gestures.Length] }.Write());
 
     private void Pause() => Session.Request("pause");
 

@@ -633,7 +633,7 @@ public partial class Autopilot : Node
             case GoalKind.PickUp: Host.Session.Request("pickup", new { item = target.Id }); break;
             case GoalKind.Talk:
                 if (!await Click(target))
-                    Host.Session.Send(new ActionRequestMessage { Action = ActionKind.Open, Target = target.Id }.Write(), true);
+                    Host.Session.Send(new ActionRequestMessage { Action = ActionKind.OpenDoor, Target = target.Id }.Write(), true);
                 break;
             default:
                 if (!await Click(target))
@@ -783,7 +783,7 @@ public partial class Autopilot : Node
     }
 
     void Stop()
-        => Host.Session.Send(new ActionRequestMessage { Action = ActionKind.Move, Position = Me?.Position ?? Vector3.Zero, Run = true }.Write(), true);
+        => Host.Session.Send(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = Me?.Position ?? Vector3.Zero, Run = true }.Write(), true);
 
     async Task FightGoal(Creature enemy)
     {
@@ -859,7 +859,7 @@ public partial class Autopilot : Node
             if (path != null && path.Count > 0 && Vector3.Distance(path[^1], centre) < 1f) spot = centre;
         }
         if (spot is not { } to) { await Wait(2); return; }
-        Host.Session.Send(new ActionRequestMessage { Action = ActionKind.Move, Position = to, Run = true }.Write(), true);
+        Host.Session.Send(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = to, Run = true }.Write(), true);
         int areaSeq = _areaSeq, dialogSeq = _dialogSeq;
         // The goal targets the player itself, so Follow ends it as done once idle.
         await Follow(new Goal(GoalKind.Use, me, 0, "wander"), areaSeq, dialogSeq);
@@ -1328,7 +1328,7 @@ public partial class Autopilot : Node
             var spot = target.Position + Vector3.Normalize(away) * 16;
             if (me.Area?.Walkmesh.HighestGround(spot.X, spot.Y) is { } ground) spot.Z = ground;
             else spot = teacher.Position;
-            Host.Session.Send(new ActionRequestMessage { Action = ActionKind.Move, Position = spot, Run = true }.Write(), true);
+            Host.Session.Send(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = spot, Run = true }.Write(), true);
             for (int i = 0; i < 60 && Vector3.Distance(me.Position, spot) > 1.5f; i++) await Wait(0.25);
         }
         _log.Add("bot", $"attacking {Name(target)} for the {(ranged ? "ranged" : "melee")} trial from {Vector3.Distance(me.Position, target.Position):0.0} m");

@@ -38,7 +38,7 @@ public sealed class PltTinter
 	/// <summary>An opaque tint; the key carries the resref and the layer colors.</summary>
 	public string? Tint(string resref, byte[] layerColors)
 	{
-		var key = $"plt:{resref}:{Convert.ToHexString(layerColors)}";
+		var key = $"plt:{resref}:{System.Convert.ToHexString(layerColors)}";
 		// A failed paint caches nothing, so the next call tries again.
 		return _textures.Cached(key) is not null || Paint(resref, layerColors, key, alpha: false) ? key : null;
 	}
@@ -57,7 +57,7 @@ public sealed class PltTinter
 			// The hex digits start after "plt:", the resref and its colon, so for resref "abc"
 			// they begin at index 8. Digits that are not valid hex give null rather than an
 			// exception.
-			return Paint(resref, Convert.FromHexString(key[(5 + resref.Length)..]), to, alpha: true) ? to : null;
+			return Paint(resref, System.Convert.FromHexString(key[(5 + resref.Length)..]), to, alpha: true) ? to : null;
 		}
 		catch (FormatException)
 		{

@@ -34,7 +34,7 @@ public sealed class TextureFactory
 				|| digits.Any(c => !Uri.IsHexDigit(c)))
 				return null;
 			// a failed entry sticks
-			return (_iconTinter ??= new PltTinter(this)).Icon(resref, mask, Convert.FromHexString(digits))
+			return (_iconTinter ??= new PltTinter(this)).Icon(resref, mask, System.Convert.FromHexString(digits))
 				?? (_cache[resref] = null);
 		}
 
@@ -59,9 +59,9 @@ public sealed class TextureFactory
 		// Any format not listed is treated as DXT5.
 		var format = d.Format switch
 		{
-			TextureFormat.Bgra => Image.Format.Rgba8,
-			TextureFormat.Rgb => Image.Format.Rgb8,
-			TextureFormat.Grey => Image.Format.L8,
+			TextureFormat.Rgba8 => Image.Format.Rgba8,
+			TextureFormat.Rgb8 => Image.Format.Rgb8,
+			TextureFormat.L8 => Image.Format.L8,
 			TextureFormat.Dxt1 => Image.Format.Dxt1,
 			TextureFormat.Dxt3 => Image.Format.Dxt3,
 			_ => Image.Format.Dxt5,

@@ -123,7 +123,7 @@ public sealed class AbilityUser
 			break;
 		case "macro":
 		{
-			var (ch, body) = ChatInput.Parse(slot.Text, ChatChannel.Say);
+			var (ch, body) = ChatInput.Parse(slot.Text, ChatChannel.Talk);
 			// A macro with an empty body sends nothing, but still counts as used.
 			if (body.Length > 0)
 				Session.Send(new ChatSendMessage { Channel = ch, Text = body }.Write(), true);
@@ -153,7 +153,7 @@ public sealed class AbilityUser
 			Session.Request("rest", null);
 			break;
 		case "stance":
-			Session.Send(new ActionRequestMessage { Action = ActionKind.Combat }.Write(), true);
+			Session.Send(new ActionRequestMessage { Action = ActionKind.ToggleStance }.Write(), true);
 			break;
 		case "attack":
 			// Attack never defaults to self, and the pick drops the controlled creature's own id.
@@ -172,7 +172,7 @@ public sealed class AbilityUser
 			Aim(TargetCreature, target, "talking", (t, _) =>
 			{
 				if (t is uint id)
-					Session.Send(new ActionRequestMessage { Action = ActionKind.Converse, Target = id, Argument = "talk" }.Write(), true);
+					Session.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = id, Argument = "talk" }.Write(), true);
 			}, allowSelfDefault: false);
 			break;
 		case "barter":

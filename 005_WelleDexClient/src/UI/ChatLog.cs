@@ -143,13 +143,13 @@ public partial class ChatLog : PanelContainer
             ChatChannel.Whisper => Palette.ChatWhisper,
             ChatChannel.Server => Palette.ChatServer,
             ChatChannel.Party => Palette.ChatParty,
-            ChatChannel.DmTell => Palette.ChatDm,
+            ChatChannel.Dm => Palette.ChatDm,
             ChatChannel.Tell => Palette.ChatTell,
             _ => Palette.ChatTalk,
         };
         var tag = m.Channel switch
         {
-            ChatChannel.DmTell => Tag("DM", Palette.ChatDm),
+            ChatChannel.Dm => Tag("DM", Palette.ChatDm),
             ChatChannel.Party => Tag("Party", Palette.ChatParty),
             ChatChannel.Shout => Tag("Shout", Palette.ChatShout),
             ChatChannel.Whisper => Tag("Whisper", Palette.ChatWhisper),

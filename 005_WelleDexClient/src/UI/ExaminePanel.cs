@@ -110,7 +110,7 @@ public partial class ExaminePanel : UiTheme.Window
 		headText.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		headText.Alignment = BoxContainer.AlignmentMode.Center;
 		head.AddChild(headText);
-		RichTextLabel title = new() { BbcodeEnabled = true, FitContent = true, ScrollActive = false, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(item is not null ? 360 : 340, 0), Text = NwnText.ToBbcode(name, Palette.Hex(item is not null ? ItemUi.NameColor(item) : Palette.AccentBright)) };
+		RichTextLabel title = new() { BbcodeEnabled = true, FitContent = true, ScrollActive = false, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(item is not null ? 360 : 340, 0), Text = NwnText.ToBbcode(name, Palette.Hex(item is not null ? Classic.ClassicItemArt.NameColor(item) : Palette.AccentBright)) };
 		title.AddThemeFontOverride("normal_font", Fonts.Display);
 		title.AddThemeFontSizeOverride("normal_font_size", 22);
 		headText.AddChild(title);
@@ -223,7 +223,7 @@ public partial class ExaminePanel : UiTheme.Window
 		Label l = Ui.Text(label.ToUpperInvariant(), Ui.TextStyle.Caption, Palette.TextMuted, 10);
 		l.AddThemeFontOverride("font", Fonts.UiBold);
 		text.AddChild(l);
-		text.AddChild(Ui.Text(value, Ui.TextStyle.Ui, color ?? Palette.Text, 17));
+		text.AddChild(Ui.Text(value, Ui.TextStyle.Body, color ?? Palette.Text, 17));
 		if (detail is { Length: > 0 }) text.AddChild(Ui.Text(detail, Ui.TextStyle.Caption, Palette.TextSecondary));
 		chip.AddChild(text);
 		return chip;

@@ -275,7 +275,7 @@ public partial class GuiPanels : Node
     void CompassClicked() { if (!Blocked(Compass, Invalid)) Event(CompassClick); }
 
     void Chat(bool focused, ChatChannel channel)
-        => Event(focused ? ChatFocus : ChatUnfocus, channel switch { ChatChannel.Local => 0, ChatChannel.Shout => 1, ChatChannel.Tell => 3, ChatChannel.Party => 4, _ => 2 });
+        => Event(focused ? ChatFocus : ChatUnfocus, channel switch { ChatChannel.Talk => 0, ChatChannel.Shout => 1, ChatChannel.Tell => 3, ChatChannel.Party => 4, _ => 2 });
 
     void AreaLoaded()
     {

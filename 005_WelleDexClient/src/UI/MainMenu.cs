@@ -164,7 +164,7 @@ public partial class MainMenu : Control {
 		column.AddChild(_sceneCaption);
 		column.AddChild(
 			Ui.Text(
-				"WelleDex  ·  " + NetworkVersion.Current.Engine, Ui.TextStyle.Micro,
+				"WelleDex  ·  " + NetworkVersion.Current.Engine, Ui.TextStyle.Caption,
 				Palette.TextMuted with { A = 0.7f }));
 		column.AddChild(new Control { CustomMinimumSize = new Vector2(0, 30) });
 

@@ -49,13 +49,13 @@ public partial class QuickChatMenu : Control
         Layout();
         QueueRedraw();
         _text.QueueRedraw();
-        Session.Request("gui-event", new am<int>(18));
+        Session.Request("gui-event", new { type = 18 });
     }
 
     private void Cancel()
     {
         if (!Visible) return;
-        Session.Request("gui-event", new am<int>(20));
+        Session.Request("gui-event", new { type = 20 });
         Hide();
     }
 
@@ -125,15 +125,15 @@ public partial class QuickChatMenu : Control
         {
             var group = Groups.FirstOrDefault(g => g.Key == key);
             if (group is null) { CancelInvalidLetter(key); return; }
-            Session.Request("gui-event", new ff<int, int>(19, key));
+            Session.Request("gui-event", new { type = 19, integer = (int)key });
             _group = group;
             Layout();
             return;
         }
         var entry = _group.Entries.FirstOrDefault(e => e.Key == key);
         if (entry is null) { CancelInvalidLetter(key); return; }
-        Session.Request("gui-event", new ff<int, int>(19, key));
-        Session.Request("voice-chat", new cs<int>(entry.Slot));
+        Session.Request("gui-event", new { type = 19, integer = (int)key });
+        Session.Request("voice-chat", new { id = entry.Slot });
         Hide();
     }
 

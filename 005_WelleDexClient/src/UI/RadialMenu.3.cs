@@ -118,7 +118,7 @@ public partial class RadialMenu : Control
         return FixedRing(
             (2, Icon(new RadialEntry { Label = "Move To", Glyph = "move", Disabled = point is null,
                 Act = () => { if (point is { } p) Session.Send(new ActionRequestMessage
-                    { Action = ActionKind.MoveToPosition, Position = p, Run = false }.Write(), true); } }, "ir_moveto")),
+                    { Action = ActionKind.MoveTo, Position = p, Run = false }.Write(), true); } }, "ir_moveto")),
             (3, Icon(new RadialEntry { Label = Session.Content?.Resources.TlkString(66848) ?? "More Actions", Glyph = "cog",
                 Open = () => _tileActions }, "ir_tileaction")),
             (1, Category("Cast Spell", "magic", () => Spells(null, false))),
@@ -161,10 +161,10 @@ public partial class RadialMenu : Control
             switch (t.Kind)
             {
                 case ObjectKind.Creature:
-                    if (!dead && !hostile) Public("Talk", "talk", () => Session.Send(new TalkRequest
-                        { ObjectId = t.ObjectId, Bits = BarSlot.TargetCreature }.Write(), true));
+                    if (!dead && !hostile) Public("Talk", "talk", () => Session.Send(new ActionRequestMessage
+                        { Action = ActionKind.Talk, Target = t.ObjectId }.Write(), true));
                     if (!dead) Public("Attack", "attack", () => Session.Request("attack",
-                        new AttackRequest { Target = t.ObjectId }), hostile ? "Hostile" : "Not hostile");
+                        new { target = t.ObjectId }), hostile ? "Hostile" : "Not hostile");
                     // Heal is offered only on a living, injured target, and only when the book
                     // holds skill 4.
                     if (!dead && Fact("injured") && _book.Skill(4) is { } heal) list.Add(SkillEntry(heal, t, "heal"));
@@ -172,18 +172,18 @@ public partial class RadialMenu : Control
                 case ObjectKind.Door: case ObjectKind.Placeable:
                     // The door action is fixed when the ring is built, not when the entry is
                     // clicked.
-                    int doorAction = DoorMenuAction(t);
+                    ActionKind doorAction = DoorMenuAction(t);
                     void DoorCommand()
                     {
-                        if (t.Kind == ObjectKind.Door) Session.Send(new DoorRequest
-                        { Door = t.ObjectId, Action = doorAction, Bits = BarSlot.TargetDoor }.Write(), true);
+                        if (t.Kind == ObjectKind.Door) Session.Send(new ActionRequestMessage
+                        { Action = doorAction, Target = t.ObjectId }.Write(), true);
                         else
                         {
                             var response = Casting.Target(t.ObjectId, BarSlot.TargetPlaceable, null, null);
                             // Nothing is sent when targeting gives no response or a zero Primary.
                             if (response != null && response.Primary != 0)
-                                Session.Request("placeable", new PlaceableRequest
-                                { Id = t.ObjectId, Use = response.Primary, Hand = response.Flags });
+                                Session.Request("placeable", new
+                                { id = t.ObjectId, use = response.Primary, hand = response.Flags });
                         }
                     }
                     Public(t.Kind == ObjectKind.Door
@@ -201,9 +201,9 @@ public partial class RadialMenu : Control
                         var response = Casting.Target(t.ObjectId, t.Kind == ObjectKind.Door
                             ? BarSlot.TargetDoor : BarSlot.TargetPlaceable, null, null);
                         if (response != null && response.Primary != 0)
-                            Session.Request("placeable", new PlaceableRequest
-                            { Id = t.ObjectId, Use = response.Primary, Hand = response.Flags,
-                              Action = t.Kind == ObjectKind.Door ? 2 : 1 });
+                            Session.Request("placeable", new
+                            { id = t.ObjectId, use = response.Primary, hand = response.Flags,
+                              action = t.Kind == ObjectKind.Door ? 2 : 1 });
                     });
                     break;
                 case ObjectKind.Item:
@@ -252,7 +252,7 @@ public partial class RadialMenu : Control
                 list[4] = new RadialEntry { Label = "Open", Glyph = "chest", Act = () => OpenContainer(t.ObjectId) };
             // Slot 2 stays hidden on a dead creature.
             if (!dead) list[2] = new RadialEntry { Label = "Attack", Glyph = "attack",
-                Act = () => Session.Request("attack", new AttackRequest { Target = t.ObjectId }) };
+                Act = () => Session.Request("attack", new { target = t.ObjectId }) };
             // A living associate gets its own ring in place of everything above. The party entry
             // goes to slot 7 only when that slot is hidden, and Barter fills slot 5 only alongside
             // it and only when slot 5 is hidden.
@@ -269,17 +269,17 @@ public partial class RadialMenu : Control
             bool door = t.Kind == ObjectKind.Door;
             bool locked = t.Flags.HasFlag(ObjectFlags.Locked) || Fact("locked");
             bool open = t.Flags.HasFlag(ObjectFlags.Open);
-            int action = DoorMenuAction(t);
+            ActionKind action = DoorMenuAction(t);
             list = FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye", Act = () => Examine?.Invoke(t.ObjectId) }),
                 (1, Category("Cast Spell", "magic", () => Spells(t, false))),
                 (2, Icon(new RadialEntry { Label = door ? open ? "Close" : "Open" : "Use", Glyph = "use",
                     Act = () => { if (door)
-                        { Session.Send(new DoorRequest { Door = t.ObjectId, Action = action, Bits = BarSlot.TargetDoor }.Write(), true); }
+                        { Session.Send(new ActionRequestMessage { Action = action, Target = t.ObjectId }.Write(), true); }
                     else
                     {
                         var response = Casting.Target(t.ObjectId, BarSlot.TargetPlaceable, null, null);
                         if (response != null && response.Primary != 0) Session.Request("placeable",
-                            new PlaceableRequest { Id = t.ObjectId, Use = response.Primary, Hand = response.Flags });
+                            new { id = t.ObjectId, use = response.Primary, hand = response.Flags });
                     } } }, door ? open ? "ir_close" : "ir_open" : "ir_use")),
                 (3, new RadialEntry { Label = "Trap", Glyph = "trap",
                     Disabled = !Fact("trapped") || _book.Skill(2) == null,
@@ -287,16 +287,16 @@ public partial class RadialMenu : Control
                 (5, Icon(new RadialEntry { Label = "Bash", Glyph = "attack", Act = () => {
                     var response = Casting.Target(t.ObjectId, door ? BarSlot.TargetDoor : BarSlot.TargetPlaceable, null, null);
                     if (response != null && response.Primary != 0)
-                        Session.Request("placeable", new PlaceableRequest { Id = t.ObjectId, Use = response.Primary,
-                            Hand = response.Flags, Action = door ? 2 : 1 });
+                        Session.Request("placeable", new { id = t.ObjectId, use = response.Primary,
+                            hand = response.Flags, action = door ? 2 : 1 });
                 } }, "ir_bash")));
             // | binds tighter than ||, so placeables always get slot 6, while doors get it only
             // when locked or lockable. It is disabled unless the target is locked or lockable.
             if (!door | locked || Fact("lockable"))
                 list[6] = Icon(new RadialEntry { Label = locked ? "Unlock" : "Lock", Glyph = locked ? "unlock" : "lock",
                     Disabled = !locked && !Fact("lockable"),
-                    Act = () => Session.Send(new DoorRequest { Door = t.ObjectId,
-                        Action = locked ? DoorAction.Unlock : DoorAction.Lock, Bits = BarSlot.TargetDoor }.Write(), true) },
+                    Act = () => Session.Send(new ActionRequestMessage { Target = t.ObjectId,
+                        Action = locked ? ActionKind.UnlockDoor : ActionKind.LockDoor }.Write(), true) },
                     locked ? "ir_unlock" : "ir_lock");
         }
         if (Interaction.ExtendMenu != null && Dm(t) is { Count: > 0 } tools)
@@ -347,7 +347,7 @@ public partial class RadialMenu : Control
         // Unlike TrapCommands, this ring uses slots 0, 1 and 2 and sends its requests directly for
         // the trap id.
         OpenMenu(root, at, () => FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye",
-            Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.ExamineTrap, Object = trap.Id }.Write(), true) }),
+            Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.Inspect, Object = trap.Id }.Write(), true) }),
             (1, new RadialEntry { Label = "Disarm Trap", Glyph = "trap",
             Act = () => Session.Request("disarm-trap", new { target = trap.Id }) }),
             (2, new RadialEntry { Label = "Recover Trap", Glyph = "trap",

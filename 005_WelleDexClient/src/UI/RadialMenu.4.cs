@@ -5,6 +5,7 @@ using Godot;
 using WelleDex.Client.Gameplay;
 using WelleDex.Client.Views;
 using WelleDex.Content;
+using WelleDex.Net;
 using WelleDex.Net.Nwn;
 
 namespace WelleDex.Client.UI;

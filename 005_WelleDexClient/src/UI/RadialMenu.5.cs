@@ -117,9 +117,9 @@ public partial class RadialMenu : Control
             // at direction 6 and puts the polymorph action at direction 4.
             foreach (var (kind, self, full) in new (ObjectKind, bool, bool)[]
             {
-                (ObjectKind.Generic, true, false),
-                (ObjectKind.Generic, true, true),
-                (ObjectKind.Generic, false, false),
+                (ObjectKind.Other, true, false),
+                (ObjectKind.Other, true, true),
+                (ObjectKind.Other, false, false),
                 (ObjectKind.Placeable, false, false),
                 (ObjectKind.Creature, false, false),
                 (ObjectKind.Door, false, false)
@@ -282,7 +282,7 @@ public partial class RadialMenu : Control
         var casting = new SpellCasting { Session = session, Interaction = interaction };
         var book = new AbilityBook(session);
         var menu = new RadialMenu { Session = session, Casting = casting, _book = book, _user = new AbilityUser { Session = session, Casting = casting, Book = book } };
-        var target = new ObjectView { ObjectId = 99, Kind = ObjectKind.Generic };
+        var target = new ObjectView { ObjectId = 99, Kind = ObjectKind.Other };
         try
         {
             // The message is queued on the peer; _Process(0) pumps it so ControlledId is 7 before

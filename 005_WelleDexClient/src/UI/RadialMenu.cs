@@ -169,7 +169,7 @@ void fragment() {
             // Anything that is not a door gets ActionKind.None. A door with the DoorLocked flag
             // offers unlock rather than open.
             if (target.Kind != ObjectKind.Door) return ActionKind.None;
-            return (target.Flags & ObjectFlags.DoorLocked) == 0 ? ActionKind.OpenDoor : ActionKind.UnlockDoor;
+            return (target.Flags & ObjectFlags.Locked) == 0 ? ActionKind.OpenDoor : ActionKind.UnlockDoor;
         }
         private Interaction Interaction => Casting.Interaction;
 

@@ -248,7 +248,7 @@ public partial class StorePanel : UiTheme.Window
 				if (d.Source == "store")
 					BuyDrop(d, (x, y));
 				else
-					Session.Request("item-move", new ItemMove(d.Item.Id, x, y));
+					Session.Request("item-move", new { item = d.Item.Id, x, y });
 			};
 			p.Grid.Clicked = i => { _selSell = i.Id; FillMine(); };
 			p.Grid.DoubleClicked = TrySell;
@@ -552,7 +552,7 @@ public partial class StorePanel : UiTheme.Window
 			return;
 		}
 		bool affordable = item.Price <= Inventory.Gold;
-		var name = Ui.Text(item.Name, Ui.TextStyle.Small, ItemUi.NameColor(item));
+		var name = Ui.Text(item.Name, Ui.TextStyle.Small, Classic.ClassicItemArt.NameColor(item));
 		name.ClipText = true;
 		name.CustomMinimumSize = new Vector2(120, 0);
 		name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
@@ -580,7 +580,7 @@ public partial class StorePanel : UiTheme.Window
 			return;
 		}
 		int offer = Offer(item);
-		var name = Ui.Text(item.Name, Ui.TextStyle.Small, ItemUi.NameColor(item));
+		var name = Ui.Text(item.Name, Ui.TextStyle.Small, Classic.ClassicItemArt.NameColor(item));
 		name.ClipText = true;
 		name.CustomMinimumSize = new Vector2(120, 0);
 		name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
@@ -654,9 +654,9 @@ public partial class StorePanel : UiTheme.Window
 			// A drop onto a pack cell sends that cell; otherwise the request carries only the id
 			// and the server chooses the place.
 			if (cell is var (bx, by))
-				Session.Request("store-buy", new ItemMove(item.Id, bx, by));
+				Session.Request("store-buy", new { item = item.Id, x = bx, y = by });
 			else
-				Session.Request("store-buy", new IdMessage(item.Id));
+				Session.Request("store-buy", new { item = item.Id });
 		}
 		// A big sum, or more than half your purse once it's worth a second thought.
 		if (item.Price >= ConfirmAbove || (item.Price > Inventory.Gold / 2 && item.Price >= 100))
@@ -675,7 +675,7 @@ public partial class StorePanel : UiTheme.Window
 		if (price < 0 || (_storeGold >= 0 && price > _storeGold)) return; // the server refuses the same (StoreGold)
 		void Do()
 		{
-			Session.Request("store-sell", new IdMessage(item.Id));
+			Session.Request("store-sell", new { item = item.Id });
 			// The selection is cleared as soon as the request is sent, without waiting for the
 			// server's answer.
 			if (_selSell == item.Id) _selSell = 0;
@@ -693,7 +693,7 @@ public partial class StorePanel : UiTheme.Window
 		// Repeats the button's own conditions, since this can be reached while they no longer
 		// hold.
 		if (_identifyCost < 0 || Inventory.Gold < _identifyCost) return;
-		Session.Request("store-identify", new IdMessage(item.Id));
+		Session.Request("store-identify", new { item = item.Id });
 	}
 
 	private void OnViewChanged()

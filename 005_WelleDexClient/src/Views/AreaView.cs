@@ -6,6 +6,7 @@ using WelleDex.Content;
 using WelleDex.Client.Rendering;
 using WelleDex.Aurora.Formats;
 using WelleDex.Aurora.Models;
+using WelleDex.Aurora.Resources;
 using WelleDex.Client.Gameplay;
 using WelleDex.Net;
 using CM = WelleDex.Client.Rendering.ModelBuilder;
@@ -134,7 +135,7 @@ public partial class AreaView : Node3D
         // with the new generation.
         NextAreaShapes();
         var view = new AreaView { Name = "Area_" + msg.ResRef, Info = msg };
-        var set = Ini.Parse(content.Resources.Read(msg.Tileset, ResourceType.SET) ?? Array.Empty<byte>());
+        var set = Ini.Parse(content.Resources.Read(msg.Tileset, ResType.Set) ?? Array.Empty<byte>());
         var step = set.GetFloat("GENERAL", "Transition", 5f);
         var tiles = new Node3D { Name = "Tiles" };
         view.AddChild(tiles);
@@ -712,7 +713,7 @@ public partial class AreaView : Node3D
         if (tileset.Length > 0 && !string.Equals(tileset, Info.Tileset, StringComparison.OrdinalIgnoreCase))
         {
             Info.Tileset = tileset;
-            _tileSet = Ini.Parse(_tileContent.Resources.Read(tileset, ResourceType.SET) ?? Array.Empty<byte>());
+            _tileSet = Ini.Parse(_tileContent.Resources.Read(tileset, ResType.Set) ?? Array.Empty<byte>());
             _tileStep = _tileSet.GetFloat("GENERAL", "Transition", 5f);
             rebuild = Enumerable.Range(0, Info.Tiles.Length).ToList();
         }

@@ -94,8 +94,8 @@ public partial class CreatureView : ObjectView
         ObjectFlags down = (Flags & (ObjectFlags.Dead | ObjectFlags.Dying)) != 0
             ? 0
             : Flags
-                & (ObjectFlags.Stunned | ObjectFlags.Unconscious | ObjectFlags.Paralyzed
-                    | ObjectFlags.Petrified | ObjectFlags.Sleeping);
+                & (ObjectFlags.Stunned | ObjectFlags.KnockedDown | ObjectFlags.Held
+                    | ObjectFlags.Petrified | ObjectFlags.Asleep);
         // This first check is made before the sleeping bit is carried over; the second one catches
         // the case where only that bit changed.
         if (_conditionsShown && down == _shownConditions)
@@ -103,10 +103,10 @@ public partial class CreatureView : ObjectView
         // Staying unconscious keeps the pose it went down in.
         if (
             _conditionsShown
-            && (down & ObjectFlags.Unconscious) != 0
-            && (_shownConditions & ObjectFlags.Unconscious) != 0
+            && (down & ObjectFlags.KnockedDown) != 0
+            && (_shownConditions & ObjectFlags.KnockedDown) != 0
         )
-            down = (down & ~ObjectFlags.Sleeping) | (_shownConditions & ObjectFlags.Sleeping);
+            down = (down & ~ObjectFlags.Asleep) | (_shownConditions & ObjectFlags.Asleep);
         // Example: shown Unconscious|Sleeping, update brings Unconscious alone; down becomes
         // Unconscious|Sleeping again and nothing is reapplied.
         if (_conditionsShown && down == _shownConditions)
@@ -118,11 +118,11 @@ public partial class CreatureView : ObjectView
         // Stunned wins over unconscious. Paralysis and stone pick no down kind; they only freeze
         // the body through their looks.
         Animator?.SetDown(
-            (down & ObjectFlags.Stunned) != 0 ? CreatureAnimator.DownKind.Stunned
-            : (down & ObjectFlags.Unconscious) != 0
-                ? (down & ObjectFlags.Sleeping) != 0
-                    ? CreatureAnimator.DownKind.Sleeping
-                    : CreatureAnimator.DownKind.Unconscious
+            (down & ObjectFlags.Stunned) != 0 ? CreatureAnimator.DownKind.KnockedForward
+            : (down & ObjectFlags.KnockedDown) != 0
+                ? (down & ObjectFlags.Asleep) != 0
+                    ? CreatureAnimator.DownKind.Asleep
+                    : CreatureAnimator.DownKind.KnockedDown
             : CreatureAnimator.DownKind.None,
             immediate || first
         );
@@ -130,7 +130,7 @@ public partial class CreatureView : ObjectView
         // independently.
         SetEffectLook(
             HeldLook,
-            (down & ObjectFlags.Paralyzed) != 0 ? new EffectLook { FreezeAnimations = true } : null
+            (down & ObjectFlags.Held) != 0 ? new EffectLook { FreezeAnimations = true } : null
         );
 
         // Stone's surface: the texture progfx row 1050 names, else the default stone.
@@ -564,7 +564,7 @@ public partial class CreatureView : ObjectView
         // pending; a positive amount turns left. Lying or held creatures keep the network mode and
         // do not blend immediately.
         Animator?.SetDrive(
-            (MovementMode)NetMode == MovementMode.None
+            (MovementMode)NetMode == MovementMode.Stand
             && Math.Abs(pending) > 0.01f
             && (Flags & (ObjectFlags.Dead | ObjectFlags.KnockedDown | ObjectFlags.Dying)) == 0
             && !DownForCondition

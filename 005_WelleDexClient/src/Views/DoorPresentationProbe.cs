@@ -26,7 +26,7 @@ public static class DoorPresentationProbe {
       using var resources = ResMan.ForClient(new GamePaths(local.GameRoot, local.UserRoot, local.Language),
         Array.Empty<string>(), "");
       var content = new ClientContent(resources);
-      var flags = ObjectFlags.Notrans;
+      var flags = ObjectFlags.Selectable;
       var message = new SpawnMessage { ObjectId = 1, Kind = ObjectKind.Placeable, Flags = flags,
         Appearance = new() { GenericDoorType = 0 } };
       var door = StaticObjectView.Create(message, content);
@@ -64,7 +64,7 @@ public static class DoorPresentationProbe {
       Check(door.PickDoor(closedOrigin, closedDirection) != null, "closed door covers doorway");
       Check(!transition.Visible, "closed transition mesh hidden");
 
-      foreach (var side in new[] { ObjectFlags.None, ObjectFlags.AreaTransBack }) {
+      foreach (var side in new[] { ObjectFlags.None, ObjectFlags.OpenSide2 }) {
         await SetState(flags | ObjectFlags.Open | side);
         Check(door.PickDoor(closedOrigin, closedDirection) == null,
           $"open side {side}: empty doorway passes through");
@@ -86,7 +86,7 @@ public static class DoorPresentationProbe {
         Check(WelleDex.Client.UI.HudParts.Cursors.DoorCursor(door.Flags) == 23,
           "plain open door cursor");
 
-        await SetState(flags | ObjectFlags.Open | ObjectFlags.Linked | side);
+        await SetState(flags | ObjectFlags.Open | ObjectFlags.Transition | side);
         // The out flag must report that the hit came from the transition plane, not from the leaf.
         Check(door.PickDoor(closedOrigin, closedDirection, out bool throughPlane) != null && throughPlane,
           "linked opening picks authored plane");
@@ -103,12 +103,12 @@ public static class DoorPresentationProbe {
         Check(!transition.Visible, "leaving doorway hides plane");
       }
 
-      await SetState(flags | ObjectFlags.Linked);
+      await SetState(flags | ObjectFlags.Transition);
       Check(!transition.Visible && WelleDex.Client.UI.HudParts.Cursors.DoorCursor(door.Flags) == 23,
         "closing restores door cursor and hides transition");
       Check(WelleDex.Client.UI.RadialMenu.DoorMenuAction(door) == ActionKind.OpenDoor,
         "closed radial uses explicit OpenDoor");
-      await SetState(flags | ObjectFlags.Open | ObjectFlags.Linked | ObjectFlags.Killed);
+      await SetState(flags | ObjectFlags.Open | ObjectFlags.Transition | ObjectFlags.Dead);
       Check(animation.CurrentAnimation == "dead" || animation.AssignedAnimation == "dead",
         "killed door holds its dead pose");
       Check(door.PickDoor(closedOrigin, closedDirection, out bool killedThroughPlane) != null && killedThroughPlane,
@@ -118,7 +118,7 @@ public static class DoorPresentationProbe {
       Check(transition.Visible, "hovering a killed linked doorway reveals the transition plane");
       door.SetDoorHovered(false);
 
-      await SetState(flags | ObjectFlags.Linked);
+      await SetState(flags | ObjectFlags.Transition);
       Check(door.FindChildren("*", "MeshInstance3D", true, false).OfType<Godot.MeshInstance3D>()
         .All(m => !Rendering.Keyhole.IsKeyholed(m)), "doors have no keyhole sellarenl or mask cut");
       // Rotations of 0, 90 and 180 degrees about Z, each paired with closed, open and linked open
@@ -126,7 +126,7 @@ public static class DoorPresentationProbe {
       foreach (float lateral in new float[] { 0, MathF.PI / 2, MathF.PI }) {
         door.Rotation = new Godot.Vector3(0, 0, lateral);
         foreach (var state in new[] { flags, flags | ObjectFlags.Open,
-          flags | ObjectFlags.Open | ObjectFlags.Linked }) {
+          flags | ObjectFlags.Open | ObjectFlags.Transition }) {
           await SetState(state);
           // The eye sits at local (4, eye, 4) and the actor at (0, actor, 0), so only the signs of
           // the two heights decide the side.
@@ -206,7 +206,7 @@ public static class DoorPresentationProbe {
 
       // The reused message spawns the door already open on the back side, so it must land in
       // opened2 without playing the activation.
-      message.Flags = flags | ObjectFlags.Open | ObjectFlags.AreaTransBack;
+      message.Flags = flags | ObjectFlags.Open | ObjectFlags.OpenSide2;
       var lateDoor = StaticObjectView.Create(message, content);
       owner.AddChild(lateDoor);
       lateDoor.GetNode<Godot.AnimationPlayer>("AnimationPlayer").Advance(.1);

@@ -112,7 +112,7 @@ public partial class EffectPlayer : Node {
     private void UpdateSelfConditions() {
         ObjectView self = Session.Controlled;
         // 0 means no controlled object, or one that is not invisible.
-        uint translucent = self != null && (self.Flags & ConditionFlags.Invisible) != 0 ? self.ObjectId : 0;
+        uint translucent = self != null && (self.Flags & ObjectFlags.Invisible) != 0 ? self.ObjectId : 0;
         if (translucent != _translucentSelf) {
             // If the previous object has left Session.Objects, its look is not cleared.
             if (_translucentSelf != 0 && Session.Objects.TryGetValue(_translucentSelf, out ObjectView previous))
@@ -122,7 +122,7 @@ public partial class EffectPlayer : Node {
             _translucentSelf = translucent;
         }
         bool blind = self != null
-            && (self.Flags & (ConditionFlags.Blind | ConditionFlags.Petrified)) == ConditionFlags.Blind;
+            && (self.Flags & (ObjectFlags.Blinded | ObjectFlags.Petrified)) == ObjectFlags.Blinded;
         // The overlay is built once and afterwards only shown or hidden.
         if (blind && _blindLayer == null) {
             _blindLayer = new CanvasLayer { Name = "BlindView", Layer = -50 };
@@ -142,8 +142,8 @@ public partial class EffectPlayer : Node {
         // Iterates over a snapshot because entries are removed inside the loop.
         foreach ((uint id, long condEid) in _stunVisuals.ToList()) {
             if (!Session.Objects.TryGetValue(id, out ObjectView o)
-                || (o.Flags & (ConditionFlags.Stunned | ConditionFlags.Petrified))
-                != ConditionFlags.Stunned) {
+                || (o.Flags & (ObjectFlags.Stunned | ObjectFlags.Petrified))
+                != ObjectFlags.Stunned) {
                 _stunVisuals.Remove(id);
                 if (_byEffect.Remove(condEid, out List<Node3D> nodes))
                     foreach (Node3D n in nodes) End(n);
@@ -155,8 +155,8 @@ public partial class EffectPlayer : Node {
             ObjectView o = obj.Value;
             // Only creatures get a stun visual, and only one each.
             if (o is CreatureView &&
-                (o.Flags & (ConditionFlags.Stunned | ConditionFlags.Petrified))
-                == ConditionFlags.Stunned &&
+                (o.Flags & (ObjectFlags.Stunned | ObjectFlags.Petrified))
+                == ObjectFlags.Stunned &&
                 !_stunVisuals.ContainsKey(id)) {
                 long condEid = ++_nextConditionVisual;
                 _stunVisuals[id] = condEid;

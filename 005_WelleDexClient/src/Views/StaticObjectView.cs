@@ -29,7 +29,7 @@ public partial class StaticObjectView : ObjectView
     private Skeleton3D _doorSkeleton;
     private bool _doorHovered;
     const float DoorPlaneBand = 0.15f;
-    private const uint SwitchMask = (uint)(ObjectFlags.Open | ObjectFlags.Dead | ObjectFlags.PlaceableOn);
+    private const uint SwitchMask = (uint)(ObjectFlags.Open | ObjectFlags.Dead | ObjectFlags.Activated);
     /// <summary>
     /// Overlays count as active only when both Open and bit 1024 are set in Flags.
     /// </summary>
@@ -176,12 +176,12 @@ public partial class StaticObjectView : ObjectView
         if ((flags & ObjectFlags.Dead) != 0) { state = "dead"; transition = "die"; }
         else if ((flags & ObjectFlags.Open) != 0)
         {
-            state = isDoor ? (flags & ObjectFlags.OpenState2) != 0 ? "opened2" : "opened1"
+            state = isDoor ? (flags & ObjectFlags.OpenSide2) != 0 ? "opened2" : "opened1"
                 : Has("open") ? "open" : "opened1";
             transition = isDoor ? state == "opened2" ? "opening2" : "opening1"
                 : Has("close2open") ? "close2open" : "opening1";
         }
-        else if ((flags & ObjectFlags.PlaceableOn) != 0) { state = "on"; transition = "off2on"; }
+        else if ((flags & ObjectFlags.Activated) != 0) { state = "on"; transition = "off2on"; }
         else if (_state is "on" or "off") { state = "off"; transition = "on2off"; }
         else
         {

@@ -28,7 +28,7 @@ public struct EmitterRange
                 // are.
                 r.BirthRateKeyed = true;
             }
-            if (track.EmitterKeys.TryGetValue(EmitterParam.LifeExpectancy, out var life))
+            if (track.EmitterKeys.TryGetValue(EmitterParam.LifeExp, out var life))
                 r.MaxLife = Math.Max(r.MaxLife, life.Max(0));
         }
         return r;

@@ -47,7 +47,7 @@ public partial class ClassicActionQueue : Control
             b.IconSize = new Vector2(32, 32);
             b.Icon = entry.Icon.Length > 0 ? Ctx.Assets.Texture(entry.Icon) : Icon(entry.Action, entry.Spell);
             // entry is declared inside the loop, so each button clears its own entry's Id.
-            b.Pressed += () => Ctx.Session.Request("clear-actions", new Arg<uint>(entry.Id));
+            b.Pressed += () => Ctx.Session.Request("clear-actions", new { id = entry.Id });
             b.SetMeta("classic_hover", entry.Name.Length > 0
                 ? entry.Name + " — cancel this action" : "Cancel this action");
             AddChild(b);

@@ -68,7 +68,7 @@ public sealed class ClassicAssets
         GuiLayout? parsed = null;
         try
         {
-            var bytes = Content.Resources.Read(name, (ushort)ResourceType.Gui);
+            var bytes = Content.Resources.Read(name, (ushort)ResType.Gui);
             if (bytes is not null) parsed = GuiReader.Read(bytes, name);
         }
         catch (Exception ex)

@@ -34,7 +34,7 @@ public static class ClassicCapture
         // Neutral backdrop behind the captured panels.
         layer.AddChild(new ColorRect { Color = new Color(0.25f, 0.25f, 0.27f, 1f), AnchorRight = 1, AnchorBottom = 1 });
         // Distinct and ordered give one file per resref in a stable order.
-        foreach (var name in content.Resources.All((ushort)ResourceType.Gui).Select(k => k.ResRef).Distinct().OrderBy(n => n)
+        foreach (var name in content.Resources.All((ushort)ResType.Gui).Select(k => k.ResRef).Distinct().OrderBy(n => n)
                      .Where(n => wanted is null || wanted.Contains(n)).ToList())
         {
             if (GuiPanel.FromLayout(assets, name) is not { } panel) continue;

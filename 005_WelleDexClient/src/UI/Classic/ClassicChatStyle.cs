@@ -46,7 +46,7 @@ public static class ClassicChatStyle
     public static Color Of(ChatChannel c) => c switch
     {
         ChatChannel.Shout => Shout, ChatChannel.Whisper => Whisper, ChatChannel.Tell => Tell,
-        ChatChannel.Message => Message, ChatChannel.Party => Party, ChatChannel.Dm => Dm,
+        ChatChannel.Server => Message, ChatChannel.Party => Party, ChatChannel.Dm => Dm,
         _ => Talk
     };
 

@@ -46,12 +46,12 @@ public static class ClassicDialogsCapture
                 // The nearest NPC other than the controlled object. If there is none, only the
                 // wait below runs.
                 var npc = System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(
-                        session.Objects.Values, v => v.Kind == Net.ObjectKind.Npc && v != me),
+                        session.Objects.Values, v => v.Kind == Net.ObjectKind.Creature && v != me),
                     v => v.GlobalPosition.DistanceTo(me.GlobalPosition)).FirstOrDefault();
                 if (npc != null)
                 {
                     session.Send(new Net.ActionRequestMessage
-                        { Action = Net.ActionKind.Follow, Target = npc.ObjectId }.Write());
+                        { Action = Net.ActionKind.MoveTo, Target = npc.ObjectId }.Write());
                 }
                 // Another 10 s at most. If no conversation arrives, the shots still run on
                 // whatever is on screen.

@@ -170,7 +170,7 @@ public static class ClassicHudCapture
 				await wait(0.8);await shot(dir,"h10_queue");
 
 				// clear, and then level up: the level up line and banner
-				session.Request("clear-actions",new Ct<int>(-1));
+				session.Request("clear-actions",new { index = -1 });
 				await wait(0.5);
 				session.Send(new ChatSendMessage { Text="/xp 50000" }.Write(),true);
 				await wait(1);await shot(dir,"h9_levelup");

@@ -35,19 +35,19 @@ public sealed class ClassicItems
     public void Primary(ItemEntry item)
     {
         // An equipped item is always unequipped, whatever its verb would be.
-        if (item.Slot >= 0) { Session.Request("unequip", new BeginLine<uint>(item.Id)); return; }
+        if (item.Slot >= 0) { Session.Request("unequip", new { item = item.Id }); return; }
         switch (PrimaryVerb(item))
         {
             case "open": Inventory.OpenBag(item); break;
-            case "use": Session.Request("item-use", new BeginLine<uint>(item.Id)); break;
-            case "equip": Session.Request("equip", new BeginLine<uint>(item.Id)); break;
+            case "use": Session.Request("item-use", new { item = item.Id }); break;
+            case "equip": Session.Request("equip", new { item = item.Id }); break;
             default: ExamineItem(item.Id); break;
         }
     }
 
     public void ExamineItem(uint id) => Ctx.Examine.Examine(id);
 
-    public void Drop(ItemEntry item) => Drop(item, new BeginLine<uint>(item.Id));
+    public void Drop(ItemEntry item) => Drop(item, new { item = item.Id });
 
     /// <summary>Drops an item at the ground point under the pointer.</summary>
     public void DropOnWorld(ItemEntry item)
@@ -56,8 +56,8 @@ public sealed class ClassicItems
         // The pointer is read relative to the inventory window; without a ground hit nothing
         // drops.
         if (Ctx.Interaction.PickGround(ItemDragging.Pointer(Inventory)) is not { } at) return;
-        Drop(item, new BeginLine<uint, uint, float[]>(item.Id, area.Info.AreaId,
-            [at.X, at.Y, at.Z]));
+        Drop(item, new { item = item.Id, area = area.Info.AreaId,
+            position = new[] { at.X, at.Y, at.Z } });
     }
 
     private void Drop(ItemEntry item, object request)

@@ -56,7 +56,7 @@ public sealed class ClassicText
         resref ??= DefaultTextFont;
         if (size <= 0) size = resref == TextFont ? 13 : 11;
         // Without the high-resolution face, a request for it falls back to the default face.
-        if (resref == TextFont && !assets.Content.Resources.Contains(resref, ResType.TTF))
+        if (resref == TextFont && !assets.Content.Resources.Contains(resref, ResType.Ttf))
             resref = "fnt_default";
         // The cache is per asset set, and its entries go when the set is collected. It is keyed
         // after fallback, so both requests share one entry.
@@ -68,7 +68,7 @@ public sealed class ClassicText
         TrueTypeMetrics? fde = null;
         // A missing or empty blob keeps the UI face and leaves no metrics, so tracked drawing uses
         // the untracked path.
-        byte[]? blob = rm.Read(resref, ResType.TTF);
+        byte[]? blob = rm.Read(resref, ResType.Ttf);
         if (blob is { Length: > 0 })
         {
             // Codepoint advances are read from the face itself.
@@ -88,7 +88,7 @@ public sealed class ClassicText
         }
 
         // Without a TXI, the default settings apply.
-        TextureInfo ti = rm.Read(resref, ResType.TXI) is { } txi ? TextureDecoder.ParseTxi(txi) : new TextureInfo();
+        TextureInfo ti = rm.Read(resref, ResType.Txi) is { } txi ? TextureDecoder.ParseTxi(txi) : new TextureInfo();
 
         return cache[(resref, size)] = new(font, size, ti, fde);
     }

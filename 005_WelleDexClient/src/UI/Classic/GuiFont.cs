@@ -20,7 +20,7 @@ public sealed partial class GuiFont
             TrueType(res, name, tt.face, tt.size, SubstituteTracking) is { } truetype)
             return truetype;
         // A missing sheet reads as empty text and so falls through to the TrueType path.
-        var txi = res.Read(key, (ushort)ResourceType.TXI) is { } tb ? System.Text.Encoding.ASCII.GetString(tb) : "";
+        var txi = res.Read(key, (ushort)ResType.Txi) is { } tb ? System.Text.Encoding.ASCII.GetString(tb) : "";
         if (txi.Contains("upperleftcoords", StringComparison.OrdinalIgnoreCase) && assets.Texture(key) is { } tex)
             return Bitmap(name, tex, txi);
         // No bitmap sheet: the name as a TrueType face at 14.
@@ -31,7 +31,7 @@ public sealed partial class GuiFont
     /// glyph with that spacing.</summary>
     static GuiFont? TrueType(ResMan res, string name, string face, int size, float tracking = -1)
     {
-        if (res.Read(face, (ushort)ResourceType.TTF) is not { Length: > 0 } data)
+        if (res.Read(face, (ushort)ResType.Ttf) is not { Length: > 0 } data)
             return null;
         // A face Godot fails to load yields null rather than an exception.
         try

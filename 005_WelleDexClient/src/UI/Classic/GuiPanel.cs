@@ -128,14 +128,14 @@ public partial class GuiPanel : Control
                 };
                 break;
             case GuiKind.Button:
-            case GuiKind.Checkbox:
-            case GuiKind.PortraitButton:
+            case GuiKind.CheckBox:
+            case GuiKind.TextButton:
                 var button = GuiButton.Create(Assets, n.ResRef, text, n.Caption?.Font ?? "");
                 button.Name = n.Tag;
                 button.CaptionColor = Color(n.Caption);
                 // Buttons take 1 − AlignV, so 0.2 becomes 0.8, while labels use AlignV as given.
                 if (n.Caption != null) { button.AlignH = n.Caption.AlignH; button.AlignV = 1f - n.Caption.AlignV; }
-                if (n.Kind == GuiKind.Checkbox)
+                if (n.Kind == GuiKind.CheckBox)
                 {
                     button.ToggleMode = true;
                     // A checkbox with no Checked value starts unticked.
@@ -148,7 +148,7 @@ public partial class GuiPanel : Control
                 childModel = button.Model;
                 control = button;
                 break;
-            case GuiKind.Scroller:
+            case GuiKind.Slider:
                 var slider = GuiSlider.Create(Assets, n.ResRef);
                 slider.Name = n.Tag;
                 // Only a positive Length replaces the slider's maximum; null or zero keeps the
@@ -158,7 +158,7 @@ public partial class GuiPanel : Control
                 childModel = slider.Model;
                 control = slider;
                 break;
-            case GuiKind.List:
+            case GuiKind.ListBox:
                 var list = GuiList.Create(Assets, n.ResRef);
                 list.Name = n.Tag;
                 list.PlaceOrigin(pos);

@@ -34,7 +34,7 @@ public partial class ChatInput : HBoxContainer
         ("Shout", ChatChannel.Shout),
         ("Whisper", ChatChannel.Whisper),
         ("Party", ChatChannel.Party),
-        ("DM", ChatChannel.DmBroadcast),
+        ("DM", ChatChannel.Dm),
     ];
 
     public override void _Ready()
@@ -127,7 +127,7 @@ public partial class ChatInput : HBoxContainer
         text = text.Trim();
         (string Prefix, ChatChannel Channel)[] prefixes =
         [
-            ("/dm ", ChatChannel.DmBroadcast),
+            ("/dm ", ChatChannel.Dm),
             ("/s ", ChatChannel.Shout),
             ("/w ", ChatChannel.Whisper),
             ("/p ", ChatChannel.Party),

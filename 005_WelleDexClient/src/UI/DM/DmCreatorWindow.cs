@@ -247,7 +247,7 @@ public partial class DmCreatorWindow : UiTheme.Window
 			_status.Text = sel.Name + " (" + sel.Resref + ")";
 			// An item clicked onto a creature or player is handed to it. Anything else needs a
 			// ground point, and a click without one spawns nothing.
-			if (sel.Kind == "item" && target?.Kind is ObjectKind.Player or ObjectKind.Creature)
+			if (sel.Kind == "item" && target?.Kind is ObjectKind.Creature or ObjectKind.Creature)
 				// Items go to the clicked creature or player.
 				Session.Request("dm-spawn", new { kind = sel.Kind, resref = sel.Resref, target = target.ObjectId });
 			else if (g is { } ground)

@@ -153,7 +153,7 @@ public partial class DmUi : CanvasLayer
     {
         IsDM = true;
         _bar.Visible = true;
-        ChatInput.SetChannel(ChatChannel.DM);
+        ChatInput.SetChannel(ChatChannel.Dm);
         Interaction.ExtendMenu = ExtendMenu;
         Interaction.MenuChosen = MenuChosen;
         Interaction.GroundMenu = ShowGroundMenu;

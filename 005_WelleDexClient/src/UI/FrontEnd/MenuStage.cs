@@ -53,7 +53,7 @@ public partial class MenuStage : Node3D
     private static Plan? Prepare(GamePaths paths, string modulePath, string area, bool night)
     {
         var rm = ResMan.ForModule(paths, modulePath);
-        var ifo = rm.ReadGff("module", ResourceType.Ifo);
+        var ifo = rm.ReadGff("module", ResType.Ifo);
         if (ifo == null) return null;
         var resrefs = ifo.GetList("Mod_Area_list").Select(a => a.GetString("Area_Name", ""))
                          .Where(a => a.Length > 0).ToList();
@@ -65,7 +65,7 @@ public partial class MenuStage : Node3D
             var scored = new List<(string R, int S)>();
             foreach (var r in resrefs.Take(60))
             {
-                var a = rm.ReadGff(r, ResourceType.Are);
+                var a = rm.ReadGff(r, ResType.Are);
                 if (a == null) continue;
                 // Size counts up to 64 tiles, so anything 8x8 or larger ties on size. An exterior
                 // natural 10x10 area scores 64 + 40 + 20 = 124.
@@ -80,10 +80,10 @@ public partial class MenuStage : Node3D
             resref = scored.OrderByDescending(s => s.S).Select(s => (string?)s.R).FirstOrDefault()
                      ?? ifo.GetString("Mod_Entry_Area", "");
         }
-        var rawAre = rm.ReadGff(resref, ResourceType.Are);
+        var rawAre = rm.ReadGff(resref, ResType.Are);
         if (rawAre == null) return null;
         // A missing GIT yields an area with no placed objects.
-        var rawGit = rm.ReadGff(resref, ResourceType.Git) ?? new GffStruct(0);
+        var rawGit = rm.ReadGff(resref, ResType.Git) ?? new GffStruct(0);
         var la = Describe(resref, rawAre, rawGit, rm.Talk, night);
 
         // Placeables and doors only; the rest are not rendered here.
@@ -95,7 +95,7 @@ public partial class MenuStage : Node3D
                 // The placed animation state becomes the object's starting flags.
                 Flags = p.GetInt("AnimationState") switch
                 {
-                    1 => ObjectFlags.Opened,
+                    1 => ObjectFlags.Open,
                     3 => ObjectFlags.Destroyed,
                     4 => ObjectFlags.Locked,
                     _ => 0,

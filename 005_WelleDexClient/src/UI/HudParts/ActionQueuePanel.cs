@@ -70,7 +70,7 @@ public partial class ActionQueuePanel : HBoxContainer
             button.AddThemeConstantOverride("icon_max_width", 32);
             button.AddThemeStyleboxOverride("normal", WelleDex.Client.UI.Kit.Styles.Hud(4, 5));
             // Each button captures its own action, so a click cancels just that id.
-            button.Pressed += () => Session.Request("clear-actions", new cs<uint>(action.Id));
+            button.Pressed += () => Session.Request("clear-actions", new { id = action.Id });
             AddChild(button);
         }
     }

@@ -88,9 +88,9 @@ public partial class Cursors : Node
     private int _shown = -1;
     private TextureRect? _capturePointer;
     /// <summary>
-    /// Transition only when both Invalid and Static are set; any other door shows the door cursor.
+    /// Transition only when both Open and Transition are set; any other door shows the door cursor.
     /// </summary>
-    internal static int DoorCursor(ObjectFlags flags) => (flags & (ObjectFlags.Invalid | ObjectFlags.Static)) != (ObjectFlags.Invalid | ObjectFlags.Static) ? Original.Door : Original.Transition;
+    internal static int DoorCursor(ObjectFlags flags) => (flags & (ObjectFlags.Open | ObjectFlags.Transition)) != (ObjectFlags.Open | ObjectFlags.Transition) ? Original.Door : Original.Transition;
 
     public ClientSession Session = null!;
     public Interaction Interaction = null!;
@@ -155,7 +155,7 @@ public partial class Cursors : Node
             else if (hovered is not null)
                 hoveredId = hovered.Kind switch
                 {
-                    ObjectKind.Creature => (hovered.Flags & ObjectFlags.Interior) != 0 ? Original.Default
+                    ObjectKind.Creature => (hovered.Flags & ObjectFlags.Dead) != 0 ? Original.Default
                         : Interaction.Reaction(hovered) == 2 ? Original.Attack : Original.Talk,
                     ObjectKind.Door => DoorCursor(hovered.Flags),
                     ObjectKind.Trigger => Original.Transition,

@@ -15,7 +15,7 @@ public partial class ObjectLabel : Control
     public Vector2 AnchorOffset => new(_size.X / 2,
         _size.Y - (_mode == 2 ? 8f * _unit : 0f));
 
-    private ClassicTextFont? _font;
+    private ClassicText? _font;
     private string _fontName = "";
     private Control? _textLayer;
     private readonly List<(string text, Color color)> _lines = [];

@@ -183,7 +183,7 @@ public partial class PartyFrames : VBoxContainer
         col.AddChild(name);
         var hp = new Bar { CustomMinimumSize = new Vector2(0, 7), ShowText = false, Radius = 3 };
         col.AddChild(hp);
-        row.TooltipText = p.Associate switch
+        row.TooltipText = (Associate)p.Associate switch
         {
             Associate.Henchman => "Henchman",
             Associate.Companion => "Animal companion",

@@ -56,7 +56,7 @@ public partial class TargetFrame : PanelContainer {
 		_sub.Text = t.Dead ? HealthWords[0] : $"{(t.Level > 0 ? $"Lv {t.Level}  " : "")}{HealthWords[Math.Clamp(pct / 20, 1, 5)]}  ·  {t.Attitude}";
 		_hp.Fraction = Math.Clamp(t.Health, 0, 1);
 		// Below 25% is red and 25% to 49% is amber.
-		_hp.Fill = pct < 25 ? Palette.Red : pct < 50 ? Palette.Amber : Palette.Ember;
+		_hp.Fill = pct < 25 ? Palette.Danger : pct < 50 ? Palette.Warning : Palette.Health;
 	}
 }
 }

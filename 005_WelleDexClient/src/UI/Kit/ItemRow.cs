@@ -69,7 +69,7 @@ public partial class ItemRow : PanelContainer
         v.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         v.Alignment = BoxContainer.AlignmentMode.Center;
         v.MouseFilter = MouseFilterEnum.Ignore;
-        var name = Ui.Text(item.Name, Ui.TextStyle.Body, ItemUi.NameColor(item), 14);
+        var name = Ui.Text(item.Name, Ui.TextStyle.Body, Classic.ClassicItemArt.NameColor(item), 14);
         name.AddThemeFontOverride("font", Fonts.UiMedium);
         name.ClipText = true;
         name.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;

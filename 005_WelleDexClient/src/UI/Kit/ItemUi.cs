@@ -39,7 +39,7 @@ public static partial class ItemUi
 				: TextServer.AutowrapMode.Off,
 			CustomMinimumSize = new Vector2(width, 0),
 			Text = NwnText.ToBbcode(item.RawName.Length > 0 ? item.RawName : item.Name,
-				Palette.Hex(NameColor(item))),
+				Palette.Hex(Classic.ClassicItemArt.NameColor(item))),
 		};
 		label.AddThemeFontOverride("normal_font", font ?? Fonts.UiBold);
 		label.AddThemeFontSizeOverride("normal_font_size", size);
@@ -91,7 +91,7 @@ public static partial class ItemUi
 	{
 		var row = Ui.HBox(4);
 		row.MouseFilter = Control.MouseFilterEnum.Ignore;
-		if (prefix != null) row.AddChild(Ui.Text(prefix, Ui.TextStyle.Tiny));
+		if (prefix != null) row.AddChild(Ui.Text(prefix, Ui.TextStyle.Small));
 		// The coin is drawn one pixel larger than the figure's text size.
 		row.AddChild(Icons.Rect("gold", size + 1, Palette.Accent));
 		// A negative amount shows a dash. Otherwise N0 uses the current culture, e.g. 12345

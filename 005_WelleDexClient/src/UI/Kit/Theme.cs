@@ -153,6 +153,44 @@ public static class Tip
         if (cut < max / 2) cut = max;
         return text.Substring(0, cut).TrimEnd() + " …";
     }
+
+    /// The standard infobox: an optional icon beside the title and subtitle, then the body text,
+    /// a table of label/value rows (a row's colour tints its value) and a muted footer, wrapped at
+    /// `width` pixels in the tooltip card.
+    public static Control Card(string title, string subtitle, string? body = null, Texture2D? icon = null,
+        IEnumerable<(string Label, string Value, Color? Color)>? rows = null, string? footer = null, int width = 300)
+    {
+        var v = Ui.VBox(6);
+        v.CustomMinimumSize = new Vector2(width, 0);
+        var head = Ui.HBox(10);
+        if (icon != null)
+            head.AddChild(new TextureRect
+            {
+                Texture = icon, CustomMinimumSize = new Vector2(40, 40),
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            });
+        var titles = Ui.VBox(0);
+        titles.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        titles.AddChild(Ui.Text(title, Ui.TextStyle.Strong, Palette.AccentBright, 16));
+        if (subtitle.Length > 0) titles.AddChild(Ui.Text(subtitle, Ui.TextStyle.Caption));
+        head.AddChild(titles);
+        v.AddChild(head);
+        // Wrapping labels need a width of their own, or they collapse to one character a line.
+        Label Wrapped(string text, Ui.TextStyle style)
+        {
+            var l = Ui.Text(text, style);
+            l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+            l.CustomMinimumSize = new Vector2(width, 0);
+            return l;
+        }
+        if (!string.IsNullOrEmpty(body)) v.AddChild(Wrapped(body, Ui.TextStyle.Small));
+        if (rows != null)
+            foreach (var (label, value, color) in rows)
+                v.AddChild(Ui.Stat(label, value, color));
+        if (!string.IsNullOrEmpty(footer)) v.AddChild(Wrapped(footer, Ui.TextStyle.Caption));
+        return TooltipCard.Wrap(v);
+    }
 }
 
 /// A dependency-free tooltip panel. Godot's built-in tooltip route (`Control.
@@ -284,7 +322,7 @@ public static class Ui
 
     public static MarginContainer Pad(Control child, int all) => Pad(child, all, all, all, all);
 
-    public static MarginContainer Pad(Control child, int left, int top, int right, int bottom)
+    public static MarginContainer Pad(Control child, int left = 0, int top = 0, int right = 0, int bottom = 0)
     {
         var m = new MarginContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         m.AddThemeConstantOverride("margin_left", left);
@@ -293,6 +331,24 @@ public static class Ui
         m.AddThemeConstantOverride("margin_bottom", bottom);
         m.AddChild(child);
         return m;
+    }
+
+    /// A section heading: the title in small gold capitals with a rule running to the right. The
+    /// title Label is the first child.
+    public static HBoxContainer Section(string title)
+    {
+        var row = HBox(10);
+        var label = Text(title.ToUpperInvariant(), TextStyle.Caption, Palette.Accent);
+        label.AddThemeFontOverride("font", Fonts.UiBold);
+        row.AddChild(label);
+        row.AddChild(new Divider
+        {
+            Color = Palette.Line, Fade = Divider.FadeMode.End,
+            CustomMinimumSize = new Vector2(0, 1),
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
+        });
+        return row;
     }
 
     public static VBoxContainer VBox(int separation = 8)

@@ -271,7 +271,7 @@ void fragment() {
 
     /// <summary>The tuft mesh for a spec's texture: three quads crossed 60° apart about a vertical
     /// axis (local z up, pivot at the ground).</summary>
-    private ArrayMesh TuftMesh(Spec spec, WelleDex.Client.Gameplay.ClientContent content)
+    private ArrayMesh TuftMesh(Spec spec, WelleDex.Client.Views.ClientContent content)
     {
         if (content.Textures.Get(spec.Texture) is not { } entry) return null;
         // For example, height 1 gives a 0.55-tall, 0.77-wide tuft.

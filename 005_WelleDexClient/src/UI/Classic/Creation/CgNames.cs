@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using WelleDex.Aurora.Formats;
+using WelleDex.Aurora.Resources;
 using WelleDex.Client.Views;
 
 namespace WelleDex.Client.UI.Classic.Creation;
@@ -21,7 +22,7 @@ public static class CgNames
         var parsed = Cache.GetValue(content, _ => new Dictionary<string, Ltr>(StringComparer.OrdinalIgnoreCase));
         if (parsed.TryGetValue(resref, out var found)) return found;
         Ltr table = null;
-        var raw = content.Resources.Read(resref, (ushort)GameFileType.Ltr);
+        var raw = content.Resources.Read(resref, ResType.Ltr);
         if (raw != null)
         {
             try { table = Ltr.Parse(raw); }

@@ -99,7 +99,7 @@ public static class SheetsCapture
         var current = ClassicGame.Current;
         if (current != null)
         {
-            current.Session.Request("examine", new bu<uint>(current.Session.ControlledId));
+            current.Session.Request("examine", new { @object = current.Session.ControlledId });
             await wait(1.2);
             await shot(dir, "g_examine");
             // Examine may be null if the panel never opened.
