@@ -186,11 +186,13 @@ public partial class Main : Node3D
         // First throws if the panel is missing from the tree.
         var list = GetTree().Root.FindChildren("*", recursive: true, owned: false)
             .OfType<PlayerListPanel>().First();
-        // All is true on an empty object set, so this keeps waiting until some player other than
-        // the controlled one is present, up to 60 s.
-        for (var i = 0; i < 600 && (_session.Controlled == null ||
-            _session.Objects.Values.All(v => v.Kind != ObjectKind.Player || v.ObjectId == _session.ControlledId)); i++)
+        // All is true on an empty list, so this keeps waiting until the server lists some player
+        // other than the controlled one, up to 60 s, asking for the list once a second.
+        for (var i = 0; i < 600 && (_session.Controlled == null || list.State.Players.All(p => p.Self)); i++)
+        {
+            if (i % 10 == 0) list.Refresh();
             await Wait(0.1);
+        }
         await Wait(3.0);
         list.Toggle();
         for (var i = 0; i < 100 && list.State.Players.Count == 0; i++)

@@ -35,7 +35,7 @@ public partial class Main : Node3D
         gen.GoTo(WelleDex.Client.UI.CharGen.CharGenWindow.Step.Portrait);
         // This waits up to 5 s for portraits. If none arrive, the portrait shot has no selection.
         for (int i = 0; i < 50 && gen.Portraits.Count == 0; ++i) await Wait(0.1);
-        if (gen.Portraits.Count > 0) gen.SetPortrait(gen.Portraits[0].resref);
+        if (gen.Portraits.Count > 0) gen.SetPortrait(gen.Portraits[0].Id);
         await Wait(0.5); await Shot(dir, "02_portrait");
 
         gen.GoTo(WelleDex.Client.UI.CharGen.CharGenWindow.Step.Class);
@@ -331,9 +331,9 @@ public partial class Main : Node3D
             var store = new WelleDex.Game.Objects.Store { Template = world.Resources.ReadGff("nw_storgenral001", 2051) };
             world.Register(store);
             // The store is placed at the player's own position.
-            world.AddToArea(store, pc.Area!, pc.Position, 0, fade: false, transition: true);
-            world.Inventory.CreateOn("nw_it_mpotion001", pc, 3);
-            world.Inventory.CreateOn("nw_wswdg001", pc);
+            world.AddToArea(store, pc.Area!, pc.Position, 0, false, true);
+            world.Inventory.CreateOn("nw_it_mpotion001", pc, 3, "");
+            world.Inventory.CreateOn("nw_wswdg001", pc, 1, "");
             world.Inventory.OpenStore(store, pc, 0, 0);
             await Wait(1.5);
 
@@ -390,9 +390,9 @@ public partial class Main : Node3D
             var pc = world.Get<WelleDex.Game.Objects.Creature>(_session!.ControlledId)!;
             var store = new WelleDex.Game.Objects.Store { Template = world.Resources.ReadGff("nw_storgenral001", 2051) };
             world.Register(store);
-            world.AddToArea(store, pc.Area!, pc.Position, 0, fade: false, transition: true);
-            world.Inventory.CreateOn("nw_wswls001", pc);      // long sword
-            world.Inventory.CreateOn("nw_it_mpotion001", pc, 3);
+            world.AddToArea(store, pc.Area!, pc.Position, 0, false, true);
+            world.Inventory.CreateOn("nw_wswls001", pc, 1, "");      // long sword
+            world.Inventory.CreateOn("nw_it_mpotion001", pc, 3, "");
             // The gold is large enough that the purchase below is affordable.
             pc.Gold = 5000;
             world.Inventory.OpenStore(store, pc, 0, 0);

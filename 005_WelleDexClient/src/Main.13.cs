@@ -8,6 +8,7 @@ using WelleDex.Client.Gameplay;
 using WelleDex.Client.UI;
 using WelleDex.Client.UI.Kit;
 using WelleDex.Client.UI.Classic;
+using WelleDex.Client.Views;
 using WelleDex.Game;
 using WelleDex.Game.Combat;
 using WelleDex.Game.Inventory;
@@ -261,7 +262,7 @@ public partial class Main
             string layout = RawQuickbarSlots(), cache = RawCharacterCache();
             // The owner's saved quickbar must still match this after the familiar's edits, see
             // 209.
-            string savedLayout = JsonSerializer.Serialize(BicQuickbar.Read(ObjectSerializer.CreatureGff(world, master, persist: true)));
+            string savedLayout = JsonSerializer.Serialize(BicQuickbar.Read(ObjectSerializer.CreatureGff(world, master, uint.MaxValue, true)));
             await Shot(dir, "a_owner_bar");
 
             // A duplicate display name proves identity is the runtime id,
@@ -282,7 +283,7 @@ public partial class Main
                 && ActionBar.Book.LoadedFor == master.Id && ActionBar.Book.SpellbookLoadedFor == master.Id;
             bool PossessedByMaster(ItemAbility ability) => world.Get<Item>(ability.Item)?.Possessor == master.Id;
             familiar.Scripts.Clear(); familiar.Name = master.Name;
-            world.AddToArea(familiar, master.Area, master.Position + new Vec3(1, 0, 0));
+            world.AddToArea(familiar, master.Area, master.Position + new Vec3(1, 0, 0), master.Facing);
             AssociateService.Add(world, master, familiar, 3);
             // If this pending target ever fires after the possession swap, the callback throws and
             // the run fails.
@@ -305,7 +306,7 @@ public partial class Main
             Expect("F1 acts on familiar only", familiar.DetectMode && !master.DetectMode);
             Expect("familiar edit stored on familiar", familiar.QuickbarEdits.GetValueOrDefault(0)?.Kind == "mode");
             Expect("familiar edit does not rewrite cache", RawCharacterCache() == cache);
-            Expect("owner BIC unchanged during possession", savedLayout == JsonSerializer.Serialize(BicQuickbar.Read(ObjectSerializer.CreatureGff(world, master, persist: true))));
+            Expect("owner BIC unchanged during possession", savedLayout == JsonSerializer.Serialize(BicQuickbar.Read(ObjectSerializer.CreatureGff(world, master, uint.MaxValue, true))));
             await Shot(dir, "c_familiar_mode");
 
             _session.Request("unpossess-familiar");
@@ -338,7 +339,7 @@ public partial class Main
             ActionBar.Set(0, 4, before); ActionBar.Set(0, 0, null); await Wait(.5);
             // The creature is written and read back, so the checks see what a saved file would
             // contain.
-            var saved = Gff.Read(Gff.Write(ObjectSerializer.CreatureGff(world, pc, persist: true), "BIC "));
+            var saved = Gff.Read(Gff.Write(ObjectSerializer.CreatureGff(world, pc, uint.MaxValue, true), "BIC "));
             // A QBObjectType of 0 in the first entry is how the cleared slot 0,0 survives the
             // save.
             Expect("BIC retains intentional clear and saved marker", BicQuickbar.HasSavedEdits(saved) && saved.GetList("QBList")![0].GetInt("QBObjectType") == 0);

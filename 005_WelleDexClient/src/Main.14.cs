@@ -16,7 +16,7 @@ public partial class Main : Node3D
 {
     readonly System.Collections.Concurrent.ConcurrentQueue<string[]> _visualKeys = new();
     readonly System.Collections.Concurrent.ConcurrentQueue<object[]> _visualAudioNotes = new();
-    readonly Queue<(string Slug, string Label)> _visualShots = new();
+    readonly Queue<(string Shot, string Line)> _visualShots = new();
 
     void QueueInterfaceStyle(GameSettings settings)
         => Callable.From(ApplyInterfaceStyle).CallDeferred();

@@ -17,6 +17,7 @@ using WelleDex.Client.Views;
 using FrontEndContent = WelleDex.Client.UI.FrontEnd.FrontEndContent;
 using Directory = System.IO.Directory;
 using Path = System.IO.Path;
+using FileAccess = Godot.FileAccess;
 
 namespace WelleDex.Client;
 
@@ -512,7 +513,7 @@ public partial class Main : Node3D
             string server = choice.GetValueOrDefault("connect") ?? choice.GetValueOrDefault("connect-nwn");
             string subject = server ?? ModuleTitle(choice.GetValueOrDefault("module", ""));
             _loading.Present(server != null ? "Joining server" : choice.ContainsKey("load") ? "Loading saved game" : "Starting module",
-                subject, FrontEndContent.Base, mode: "", hint: server != null ? "Connecting…" : "Loading the module…");
+                subject, FrontEndContent.Base, status: server != null ? "Connecting…" : "Loading the module…");
             StartAfterFrames(menu);
         };
         AddChild(menu);

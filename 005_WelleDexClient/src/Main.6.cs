@@ -35,7 +35,7 @@ public partial class Main : Node3D
         // together.
         var chat = _args.ContainsKey("visual-chat") && _chatLog is not null;
         void ChatEvent(ChatMessage m) => File.AppendAllText(Path.Combine(dir, "chat.txt"),
-            $"chat|{m.Kind}|{m.Channel}|{m.Text}\n");
+            $"chat|{m.SpeakerName}|{m.Channel}|{m.Text}\n");
         void FeedbackEvent(string t, string c) => File.AppendAllText(Path.Combine(dir, "chat.txt"), $"feedback|{c}|{t}\n");
         if (chat)
         {

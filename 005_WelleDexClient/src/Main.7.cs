@@ -121,7 +121,7 @@ namespace WelleDex.Client
 					* _camera.HeightOffset;
 				// Invariant formatting keeps '.' as the decimal mark, so no culture can add commas
 				// inside the CSV columns.
-				trace.WriteLine(FormattableString.Invariant(
+				trace.WriteLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
 					$"{(Time.GetTicksMsec() - start) / 1000.0:F3},{_camera.Yaw:F6},{_camera.Pitch:F6}," +
 					$"{Mathf.Atan2(offset.X, offset.Z):F6},{-Mathf.Atan2(offset.Y, new Vector2(offset.X, offset.Z).Length()):F6}," +
 					$"{offset.Length():F6}"));
@@ -150,7 +150,7 @@ namespace WelleDex.Client
 				await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
 				if (_session.Controlled is not CreatureView controlled || controlled.Animator is not { } drive)
 					continue;
-				trace.WriteLine(FormattableString.Invariant(
+				trace.WriteLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
 					$"{(Time.GetTicksMsec() - start) / 1000.0:F3},{controlled.Position.X:F4},{controlled.Position.Y:F4}," +
 					$"{drive.GroundSpeed:F4},{drive.DriveMode},{drive.DriveTransitions},{(_interaction.MouseDriveTarget != null ? 1 : 0)}"));
 			}
@@ -218,7 +218,7 @@ namespace WelleDex.Client
 				clock = "UTC marker/record-enable timestamps; audio mixer startup latency is not corrected",
 				wav = new
 				{
-					processId = Environment.ProcessId, started = _visualAudioStarted,
+					processId = System.Environment.ProcessId, started = _visualAudioStarted,
 					path, frames = wav.Length / (2 * channels), sampleRate = recording.MixRate,
 					channels, peakSample = peak, format = recording.Format.ToString(), checks = new { finite = true }
 				},

@@ -360,7 +360,7 @@ public partial class Main : Node3D
         await Shot(dir, "90_after");
 
         // The journal: opened with its bound key, photographed, closed again.
-        KeyBind journal = Settings.Bindings.Get("journal");
+        KeyBind journal = Settings.Bindings.Get("journal", 0);
         if (journal != null && InputBindings.ToEvent(journal) is InputEventKey key)
         {
             // The physical keycode is preferred; the logical one is used when the binding has
@@ -463,7 +463,7 @@ public partial class Main : Node3D
         // session's receive path, so the command is handled as if the module had sent it.
         void Gui(string cmd)
         {
-            Client.Display.Describe($"{GuiWireMessage.Tag} {cmd}");
+            GD.Print($"[nwn-gui] {GuiWireMessage.Tag} {cmd}");
             _session.Receive(GuiWireMessage.Parse(GuiWireMessage.Tag + " " + cmd));
         }
         ObjectView Npc(string name)

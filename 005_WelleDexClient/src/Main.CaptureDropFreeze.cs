@@ -44,9 +44,8 @@ public partial class Main
             Item Armour() => pc.Equipment.GetValueOrDefault(EquipSlot.Chest);
             async Task Settle()
             {
-                // Enumerating Drain consumes whatever the server has queued. The items themselves
-                // are not needed.
-                foreach (var _ in _server.Drain()) { }
+                // A tick of no time serves whatever the server has queued without moving the world.
+                _server.Tick(0);
                 await Wait(1.2);
             }
             // Armour() reads the slot again on each call, so this tags whatever is equipped at
@@ -113,7 +112,7 @@ public partial class Main
             {
                 queued = await QueuedAction($"equipped armour, move order at {at:0.00}s", at, () => PressKeys(new[] { new[] { (int)Key.D } }), null);
                 var moved = queued;
-                queued = await QueuedAction($"equipped armour, WASD at {at:0.00}s", at, () => PressKeys(new[] { new[] { (int)Key.W }, new[] { (int)Key.A }, new[] { (int)Key.S }, new[] { (int)Key.D } }), () => { foreach (var _ in _server.Drain()) { } });
+                queued = await QueuedAction($"equipped armour, WASD at {at:0.00}s", at, () => PressKeys(new[] { new[] { (int)Key.W }, new[] { (int)Key.A }, new[] { (int)Key.S }, new[] { (int)Key.D } }), () => _server.Tick(0));
                 // Only timings below 1.4s must keep the armour. The 1.45s runs are performed but
                 // not checked.
                 if (at < 1.4) Check($"moving at {at:0.00}s keeps the armour", !moved && !queued);

@@ -489,7 +489,7 @@ public partial class Main
         string fade = "none";
         double clock = 0;
         _session.DialogReceived += d => dialog = d;
-        _session.NotifyReceived += n => { const int cutsceneNotify = 0x711; if (n.Type == cutsceneNotify) cutscene = n.State != 0; };
+        _session.NotifyReceived += n => { if (n.Kind == "cutscene") sawCutscene |= cutscene = System.Text.Json.JsonDocument.Parse(n.Json).RootElement.GetProperty("On").GetBoolean(); };
         // A new area clears the cutscene state.
         _session.AreaLoaded += () => { fade = "none"; cutscene = false; };
 
@@ -519,7 +519,7 @@ public partial class Main
             // none arrives, the loop ends.
             dialog = null;
 
-            _session.Send(new DialogReplyMessage { Choice = pick.Index }.Write(), true);
+            _session.Send(new DialogReplyMessage { Choice = pick.Id }.Write(), true);
             await Tick(1.5);
 
             if (_args.ContainsKey("line-shots") && dialog is { Ended: false })
@@ -552,7 +552,7 @@ public partial class Main
             var d = dialog;
             dialog = null;
             // When there are no replies, -1 is sent as the choice.
-            _session.Send(new DialogReplyMessage { Choice = d.Replies.Count > 0 ? d.Replies[0].Index : -1 }.Write(), true);
+            _session.Send(new DialogReplyMessage { Choice = d.Replies.Count > 0 ? d.Replies[0].Id : -1 }.Write(), true);
             await Tick(1.0);
         }
         await Tick(2.0); await Shot(dir, $"c{shot:00}_playing");

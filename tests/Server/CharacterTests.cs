@@ -12,7 +12,7 @@ public class CharacterTests
     [Fact]
     public void ANewCharacterIsSavedToTheVaultListedAtTheNextLogInAndChosen()
     {
-        using var server = new StandInServer("--vault ServerVault --character-selection");
+        using var server = new StandInServer("--vault Server --character-selection");
         using (var first = server.Join("Tamsin"))
         {
             var list = first.Next(MessageType.CharacterList, CharacterListMessage.Read);
@@ -44,7 +44,7 @@ public class CharacterTests
     [MemberData(nameof(Rejections))]
     public void AnIllegalCharacterIsRefusedWithTheFieldItBreaks(string character, string field)
     {
-        using var server = new StandInServer("--vault ServerVault --character-selection");
+        using var server = new StandInServer("--vault Server --character-selection");
         using var player = server.Join("Tamsin");
         player.Next(MessageType.CharacterList, CharacterListMessage.Read);
 

@@ -31,7 +31,7 @@ public class MovementTests
 
         // The guard stands at (12, 12), on the line from the start at (5, 5) to the click.
         var target = new Vector3(16, 16, 0);
-        player.Send(new ActionRequestMessage { Action = ActionKind.Move, Position = target }.Write());
+        player.Send(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = target }.Write());
         var route = new List<Vector3>();
         while (player.TryNext(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == self, 5) is { } update)
         {

@@ -64,7 +64,7 @@ sealed class Player(int port) : IDisposable
 
     /// <summary>The first message of <paramref name="type"/> that <paramref name="match"/> takes, waiting for it;
     /// it and every message before it are used up.</summary>
-    public T Next<T>(MessageType type, Func<MessageReader, T> read, Func<T, bool>? match = null)
+    public T Next<T>(MessageType type, Func<MessageReader, T> read, Func<T, bool>? match = null) where T : class
         => TryNext(type, read, match, 10) ?? throw new TimeoutException($"no {type} message came");
 
     /// <summary>As <see cref="Next{T}"/>, or null when none comes within <paramref name="seconds"/>.</summary>

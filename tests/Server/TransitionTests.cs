@@ -13,7 +13,7 @@ public class TransitionTests
         uint self = player.Enter();
         uint trigger = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "to_cellar").ObjectId;
 
-        player.Send(new ActionRequestMessage { Action = ActionKind.Interact, Target = trigger }.Write());
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = trigger }.Write());
 
         Assert.Equal("cellar", player.Next(MessageType.LoadArea, LoadAreaMessage.Read).ResRef);
         var arrived = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.ObjectId == self);
