@@ -14,7 +14,8 @@ namespace WelleDex.Stubs;
 /// pointing at both.
 /// </summary>
 /// <remarks>
-/// The module: the area <c>square</c> (2 × 2 floor tiles) with the player's start, a guard who talks (dialog
+/// The module: the area <c>square</c> (2 × 2 tiles, the one at the far corner with a block in its middle) with
+/// the player's start, a guard who talks (dialog
 /// <c>guard</c>, which opens the journal quest <c>q_cellar</c>), a door, a torch on the ground, a store and a
 /// transition trigger to the waypoint in the area <c>cellar</c> (1 tile); its chat script lets a Dungeon
 /// Master stop the server by saying <c>!shutdown</c>.
@@ -45,9 +46,9 @@ public static class StandIn
             Add(resref, type, WelleDex.Aurora.Formats.Gff.Write(root, ResType.Extension(type).ToUpperInvariant().PadRight(4)));
 
         Gff("module", ResType.Ifo, Ifo());
-        Gff("square", ResType.Are, Are("square", "Square", 2, 2));
+        Gff("square", ResType.Are, Are("square", "Square", 2, 2, 0, 0, 0, 1));
         Gff("square", ResType.Git, SquareGit());
-        Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1));
+        Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1, 0));
         Gff("cellar", ResType.Git, new GffStruct(uint.MaxValue)
             .SetList("WaypointList", [Waypoint("wp_cellar", new(5, 5, 0))]));
         Gff("guard", ResType.Dlg, Dialog());
@@ -89,14 +90,15 @@ public static class StandIn
         .SetList("Mod_HakList", [])
         .SetList("Mod_Area_list", [new GffStruct(6).SetResRef("Area_Name", "square"), new GffStruct(6).SetResRef("Area_Name", "cellar")]);
 
-    /// <summary>An area of <paramref name="width"/> × <paramref name="height"/> floor tiles.</summary>
-    static GffStruct Are(string resref, string name, int width, int height) => new GffStruct(uint.MaxValue)
+    /// <summary>An area of <paramref name="width"/> × <paramref name="height"/> tiles of the stand-in tileset, row by
+    /// row: 0 a floor, 1 a floor with a block in its middle.</summary>
+    static GffStruct Are(string resref, string name, int width, int height, params int[] tiles) => new GffStruct(uint.MaxValue)
         .SetString("Tag", resref)
         .SetLocString("Name", Text(name))
         .SetResRef("Tileset", "tst01")
         .SetInt("Width", width).SetInt("Height", height)
-        .SetList("Tile_List", Enumerable.Range(0, width * height)
-            .Select(_ => new GffStruct(1).SetInt("Tile_ID", 0).SetInt("Tile_Orientation", 0).SetInt("Tile_Height", 0))
+        .SetList("Tile_List", tiles
+            .Select(tile => new GffStruct(1).SetInt("Tile_ID", tile).SetInt("Tile_Orientation", 0).SetInt("Tile_Height", 0))
             .ToList());
 
     static GffStruct SquareGit() => new GffStruct(uint.MaxValue)
@@ -105,7 +107,7 @@ public static class StandIn
             .SetString("Tag", "door_shed").SetLocString("LocName", Text("Shed door")).SetResRef("TemplateResRef", "door_shed")
             .SetDWord("GenericType_New", 0).SetByte("Appearance", 0)
             .SetFloat("X", 15).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)])
-        .SetList("WaypointList", [Waypoint("wp_square", new(16, 16, 0))])
+        .SetList("WaypointList", [Waypoint("wp_square", new(3, 3, 0))])
         .SetList("TriggerList", [new GffStruct(1)
             .SetString("Tag", "to_cellar").SetLocString("LocalizedName", Text("To the cellar")).SetResRef("TemplateResRef", "to_cellar")
             .SetInt("Type", 1).SetString("LinkedTo", "wp_cellar").SetByte("LinkedToFlags", 2)
@@ -139,7 +141,7 @@ public static class StandIn
         .SetByte("Str", 12).SetByte("Dex", 10).SetByte("Con", 12).SetByte("Int", 10).SetByte("Wis", 10).SetByte("Cha", 10)
         .SetInt("WalkRate", 4)
         .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
-        .SetFloat("XPosition", 12).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
+        .SetFloat("XPosition", 4).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
     static GffStruct Torch() => new GffStruct(0)

@@ -5,7 +5,7 @@ void Check(bool condition,string label){if(!condition)throw new InvalidOperation
 public override void _Ready(){try{
  var skeleton=new Skeleton3D{Name="Skeleton"};skeleton.AddBone("torso_g");AddChild(skeleton);
  var library=new AnimationLibrary();foreach(var name in new[]{"pause1","walk","run","castself","castselflp",
-  "worship","ccastout","ccastoutlp"})library.AddAnimation(name,new Animation{Length=name=="castself"?0.5:1});
+  "worship","ccastout","ccastoutlp"})library.AddAnimation(name,new Animation{Length=name=="castself"?0.5f:1});
  var animator=new CreatureAnimator();
  // Processing is switched off after Setup, so only Step moves time: the process callback runs,
  // then the mixer advances by the same seconds.
@@ -40,7 +40,7 @@ public override void _Ready(){try{
  animator.RetimeAction(live2,2);Check(animator.CaptureAction()==null,"zero-ended action stays ended");
  // A creature's intro length may exceed the replacement's full hold. The
  // exact resolved hold and explicit release still bound finite recovery.
- foreach(var introLength in new[]{1.0,2.0}){
+ foreach(var introLength in new[]{1.0f,2.0f}){
   library.GetAnimation("ccastout").Length=introLength;
   // castout resolves to the ccastout clip; release at 0.5 s comes before either intro length ends.
   // At 0.55 s, recovery has 4 - 0.55 = 3.45 s left.
@@ -62,7 +62,7 @@ public override void _Ready(){try{
  Step(.5);Check(animator.CaptureAction().Clip=="worship",
   "cancelled creature intro cannot replace the next action with recovery");
  // Action loops must terminate as well.
- foreach(var cycling in new[]{"getlow","getlowlp"})library.AddAnimation(cycling,new(){Length=cycling=="getlow"?.5:1});
+ foreach(var cycling in new[]{"getlow","getlowlp"})library.AddAnimation(cycling,new(){Length=cycling=="getlow"?.5f:1});
  // 0.65 s is past the 0.5 s getlow intro, so the looping clip is held.
  animator.PlayAction("getlow",1.5f);Step(.05);Step(.6);
  var holding=animator.CaptureAction();

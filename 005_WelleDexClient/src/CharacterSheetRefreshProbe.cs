@@ -18,7 +18,7 @@ public partial class CharacterSheetRefreshProbe:Godot.Node{
     throw new InvalidOperationException("visible window did not poll within two seconds");}
   // Drains every pending message and drops those that are not character requests, so each call
   // empties the queue.
-  List<JsonElement>PollMessages(){var result=new List<JsonElement>();byte[]raw=default!;while(pair.Item2.TryReceive(ref raw)){
+  List<JsonElement>PollMessages(){var result=new List<JsonElement>();byte[]raw=default!;while(pair.Item2.TryReceive(out raw)){
     var reader=new MessageReader(raw);if(reader.Type!=MessageType.ClientRequest)continue;
     var request=ClientRequestMessage.Read(reader);if(request.Kind=="character")
      result.Add(JsonSerializer.Deserialize<JsonElement>(request.Json));}return result;}

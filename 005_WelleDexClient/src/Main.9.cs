@@ -71,7 +71,7 @@ public partial class Main : Node3D
         if (door != null)
         {
             bool open = (door.Flags & ObjectFlags.Open) != 0;
-            _session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = door.ObjectId }.Write());
+            _session.Send(new ActionRequestMessage { Action = ActionKind.Interact, Target = door.ObjectId }.Write());
             // The door state is read before the request and polled up to 100 × 0.1 s = 10 s until
             // it flips. If it never flips, the shot is still taken and the log shows the unchanged
             // state.
@@ -319,7 +319,7 @@ public partial class Main : Node3D
             steps++;
         };
         GD.Print($"[nwn-dialog] talking to {npc.ObjectId} {npc.DisplayName}");
-        _session.Send(new ActionRequestMessage { Action = ActionKind.Attack, Target = npc.ObjectId, Argument = "talk" }.Write());
+        _session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = npc.ObjectId, Argument = "talk" }.Write());
         Queue<string> picks = new(_args.GetValueOrDefault("nwn-replies", "").Split(',', StringSplitOptions.RemoveEmptyEntries));
         // At most 30 conversation steps are played; a closed conversation or a missing step ends
         // it sooner.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using WelleDex.Aurora.Resources;
@@ -38,14 +39,11 @@ public partial class Main
             connection = new NetClientConnection(server.Host, server.Port);
         }
         else if (_args.TryGetValue("connect-nwn", out var remote))
-            connection = new NwnBridgeConnection(
-                new NwnBridgeOptions(new Uri(remote),
-                    new NwnCdKey(_args.GetValueOrDefault("cd-key", ""), _args.GetValueOrDefault("cd-key-private", "")))
-                    { Log = line => GD.Print("[nwn] " + line) },
-                new NwnResManData(_paths));
+            connection = Bridge(remote, _args, _paths);
         else
         {
-            _server = LocalServer();
+            _server = LocalServer(_args, _paths, _args.GetValueOrDefault("module", _cfg.Module),
+                line => { Console.WriteLine(line); VisualLog(line); });
             var (client, host) = LoopbackConnection.CreatePair();
             _server.Accept(host);
             connection = client;
@@ -53,39 +51,50 @@ public partial class Main
 
         _session = new ClientSession { Name = "Session", Connection = connection, Paths = _paths };
         AddChild(_session);
-        _session.Send(new HelloMessage
-        {
-            PlayerName = _args.GetValueOrDefault("name", "Player"),
-            CharacterResRef = _args.GetValueOrDefault("character", ""),
-            PlayerKey = PlayerKey(),
-            DM = _args.ContainsKey("dm"),
-            DMPassword = _args.GetValueOrDefault("dm-password", ""),
-            AreaReadyHandshake = true,
-            PortalWaypoint = _args.GetValueOrDefault("portal-waypoint", ""),
-        }.Write());
+        _session.Send(Hello(_args, PlayerKey()).Write());
         BuildPlay();
     }
 
-    /// <summary>The world on the chosen module and a server for it, as a single-player host:
-    /// the local vault, saves, developer commands, and character selection unless
-    /// <c>--character</c> names one.</summary>
-    private GameServer LocalServer()
+    /// <summary>The Hello the session opens with, from the launch switches.</summary>
+    public static HelloMessage Hello(IReadOnlyDictionary<string, string> args, string playerKey) => new()
     {
-        var module = _args.GetValueOrDefault("module", _cfg.Module);
-        var world = new World(ResMan.ForModule(_paths, module));
+        PlayerName = args.GetValueOrDefault("name", "Player"),
+        CharacterResRef = args.GetValueOrDefault("character", ""),
+        PlayerKey = playerKey,
+        DM = args.ContainsKey("dm"),
+        DMPassword = args.GetValueOrDefault("dm-password", ""),
+        AreaReadyHandshake = true,
+        PortalWaypoint = args.GetValueOrDefault("portal-waypoint", ""),
+    };
+
+    /// <summary><c>--connect-nwn</c>: the bridge to a remote game server at a WebSocket address,
+    /// with the player's own CD key (<c>--cd-key</c>, <c>--cd-key-private</c>) and the local
+    /// install's data.</summary>
+    public static NwnBridgeConnection Bridge(string address, IReadOnlyDictionary<string, string> args, GamePaths paths) =>
+        new(new NwnBridgeOptions(new Uri(address),
+                new NwnCdKey(args.GetValueOrDefault("cd-key", ""), args.GetValueOrDefault("cd-key-private", "")))
+                { Log = line => Console.WriteLine("[nwn] " + line) },
+            new NwnResManData(paths));
+
+    /// <summary>The world on the module and a server for it, as a single-player host: the local
+    /// vault, saves, developer commands, and character selection unless <c>--character</c> names
+    /// one. <paramref name="log"/> receives the module scripts' log.</summary>
+    public static GameServer LocalServer(IReadOnlyDictionary<string, string> args, GamePaths paths, string module,
+        Action<string> log)
+    {
+        var world = new World(ResMan.ForModule(paths, module));
         world.EnableScripts();
-        // Module scripts mark the visual scenes on their log.
-        world.Scripts!.Log = line => { Console.WriteLine(line); VisualLog(line); };
+        world.Scripts!.Log = log;
         world.LoadModule();
         return new GameServer(world, new ServerOptions
         {
             ModulePath = module,
-            StartArea = _args.GetValueOrDefault("area"),
-            DefaultCharacter = _args.GetValueOrDefault("character"),
+            StartArea = args.GetValueOrDefault("area"),
+            DefaultCharacter = args.GetValueOrDefault("character"),
             CharacterSelection = true,
             Vault = VaultMode.Local,
             SaveGames = true,
-            LoadOnLogin = _args.GetValueOrDefault("load"),
+            LoadOnLogin = args.GetValueOrDefault("load"),
             DevCommands = true,
             AllowPlayerPausing = true,
         });

@@ -81,12 +81,12 @@ public class ScriptTests
         var program = Compile(world, """
             int nGlobal = 40;
             void Store(int n) { SetLocalInt(OBJECT_SELF, "late", nGlobal + n); }
-            void main() { int nLocal = 2; DelayCommand(1.0, Store(nLocal)); }
+            void main() { int nLocal = 2; DelayCommand(0.0, Store(nLocal)); }
             """);
 
         world.Scripts!.Run(program, "test", self.Id);
         Assert.False(self.Locals.Ints.ContainsKey("late"));
-        world.Step(1.5f);
+        world.RunEventsBeforeUpdate();
 
         Assert.Equal(42, self.Locals.Ints["late"]);
     }

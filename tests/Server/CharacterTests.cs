@@ -19,7 +19,8 @@ public class CharacterTests
             Assert.True(list.AllowNew);
             Assert.Empty(list.Characters);
             first.Request("chargen-create", Ada);
-            Assert.True(JsonDocument.Parse(first.Notice("chargen-result").Json).RootElement.GetProperty("success").GetBoolean());
+            var result = first.Notice("chargen-result").Json;
+            Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("success").GetBoolean(), result);
             first.Enter();
         }
         Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "user", "servervault", "Tamsin"), "*.bic"));
@@ -28,8 +29,7 @@ public class CharacterTests
         var entry = Assert.Single(again.Next(MessageType.CharacterList, CharacterListMessage.Read).Characters);
         Assert.Equal(("Ada Vale", 1), (entry.Name, entry.Level));
         again.Send(new CharacterChoiceMessage { File = entry.File }.Write());
-        uint self = again.Enter();
-        Assert.Equal("Ada Vale", again.Next(MessageType.Spawn, SpawnMessage.Read, s => s.ObjectId == self).Name);
+        Assert.Equal("Ada Vale", again.Seen[again.Enter()].Name);
     }
 
     public static TheoryData<string, string> Rejections => new()

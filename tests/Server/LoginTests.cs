@@ -13,10 +13,8 @@ public class LoginTests
         Assert.Equal("Stand-in", player.Next(MessageType.Welcome, WelcomeMessage.Read).ModuleName);
         var area = player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
         Assert.Equal(("square", 2, 2, 4), (area.ResRef, area.Width, area.Height, area.Tiles.Length));
-        var seen = new List<SpawnMessage>();
-        uint self = 0;
-        while (player.TryNext(MessageType.Spawn, SpawnMessage.Read) is { } spawn) seen.Add(spawn);
-        self = player.Next(MessageType.ControlObject, ControlObjectMessage.Read).ObjectId;
+        uint self = player.Next(MessageType.ControlObject, ControlObjectMessage.Read).ObjectId;
+        var seen = player.Seen.Values;
         Assert.Contains(seen, s => s.ObjectId == self && s.Name == "Tamsin");
         Assert.Contains(seen, s => s.Tag == "guard" && s.Name == "Guard");
         Assert.Contains(seen, s => s.Tag == "door_shed");

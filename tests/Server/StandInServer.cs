@@ -58,7 +58,8 @@ sealed class Player(int port) : IDisposable
     readonly NetClientConnection _connection = new("127.0.0.1", port);
     readonly List<byte[]> _inbox = [];
 
-    public bool Connected => _connection.IsConnected;
+    /// <summary>Every object the server has spawned for this client so far, among the messages used up.</summary>
+    public readonly Dictionary<uint, SpawnMessage> Seen = [];
     public void Send(byte[] message) => _connection.Send(message);
     public void Request(string kind, string json = "") => Send(new ClientRequestMessage { Kind = kind, Json = json }.Write());
 
@@ -79,6 +80,8 @@ sealed class Player(int port) : IDisposable
             {
                 var reader = new MessageReader(_inbox[i]);
                 if (reader.Type != type || read(reader) is not { } message || !(match?.Invoke(message) ?? true)) continue;
+                foreach (var used in _inbox.Take(i + 1).Select(m => new MessageReader(m)).Where(m => m.Type == MessageType.Spawn))
+                    Seen[SpawnMessage.Read(used) is var spawn ? spawn.ObjectId : 0] = spawn;
                 _inbox.RemoveRange(0, i + 1);
                 return message;
             }

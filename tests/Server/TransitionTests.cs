@@ -11,7 +11,7 @@ public class TransitionTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         uint self = player.Enter();
-        uint trigger = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "to_cellar").ObjectId;
+        uint trigger = player.Seen.Values.Single(s => s.Tag == "to_cellar").ObjectId;
 
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = trigger }.Write());
 

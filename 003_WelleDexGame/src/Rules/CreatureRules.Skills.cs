@@ -5,8 +5,6 @@ namespace WelleDex.Game.Rules;
 
 public static partial class CreatureRules
 {
-    private const int SkillSearch = 14, SkillSpot = 17;
-
     /// <summary>The ranks the creature put in a skill; 0 for a skill it has none in.</summary>
     public static int SkillRankBase(Creature c, int skill) => skill >= 0 && skill < c.Skills.Length ? c.Skills[skill] : 0;
 
@@ -55,7 +53,7 @@ public static partial class CreatureRules
 
         if (c.Area != null) total += table.AreaModifier(c.Area.Id, skill);
         if (!bypassArmour && skills.GetInt(skill, "ArmorCheckPenalty", 0) != 0) total -= ArmourCheckPenalty(w, c);
-        if (skill is SkillSearch or SkillSpot && EffectQueries.Has(c, NwRules.EffectBlindness)) total -= table.BlindnessPenalty;
+        if (skill is Skills.SkillIds.Search or Skills.SkillIds.Spot && EffectQueries.Has(c, NwRules.EffectBlindness)) total -= table.BlindnessPenalty;
         total += CombatRules(w).TotalEffectBonus(c, 5, null, false, false, 0, 0, skill, 0, false);
         return total;
     }

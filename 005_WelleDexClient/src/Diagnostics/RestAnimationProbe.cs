@@ -21,7 +21,7 @@ public partial class RestAnimationProbe : Node3D
             {
                 // sitcross lasts 1.5 s and every other clip lasts 2.0 s; the timing checks below
                 // depend on this.
-                var animation = new Animation { Length = clip == "sitcross" ? 1.5 : 2.0 };
+                var animation = new Animation { Length = clip == "sitcross" ? 1.5f : 2.0f };
                 var track = animation.AddTrack(Animation.TrackType.Position3D);
                 animation.TrackSetPath(track, "Skeleton:torso_g");
                 // Bone height marks the posture: sitcross rises from 0 to 1, sitcrossps holds 1,

@@ -108,7 +108,7 @@ public partial class ClientSession : Node3D
 		// in the connection for the next _Process.
 		var budget = 4000;
 		byte[] raw = null!;
-		while (budget-- > 0 && Connection.TryReceive(ref raw))
+		while (budget-- > 0 && Connection.TryReceive(out raw))
 		{
 			// An empty message is read as type 0.
 			var type = (MessageType)(raw.Length == 0 ? 0 : raw[0]);

@@ -115,7 +115,7 @@ public static class ModuleContentProbe
 		var oldSha = Convert.ToHexString(SHA1.HashData(oldGuid.ToByteArray())).ToLowerInvariant();
 		var oldFile = new ContentFile
 		{
-			Kind = ContentKind.ErF,
+			Kind = ContentKind.ModuleResources,
 			Name = "module_resources",
 			Sha1 = oldSha,
 			Size = 100,
@@ -157,7 +157,7 @@ public static class ModuleContentProbe
 		var replacementSha = Convert.ToHexString(SHA1.HashData(erf)).ToLowerInvariant();
 		var replacementFile = new ContentFile
 		{
-			Kind = ContentKind.ErF,
+			Kind = ContentKind.ModuleResources,
 			Name = "module_resources",
 			Sha1 = replacementSha,
 			Size = erf.Length,

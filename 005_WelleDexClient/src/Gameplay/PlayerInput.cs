@@ -215,7 +215,7 @@ public partial class PlayerInput : Node
             Vector3 sdir = input.LengthSquared() > 0.01f ? CameraRelative(input.Normalized()) : Vector3.Zero;
             // Sent every tick without urgency. The early return leaves the change-tracking fields
             // untouched.
-            Session.Send(new MoveInputMessage { Direction = Convert.N(sdir), Walk = walk }.Write(), urgent: false);
+            Session.Send(new MoveInputMessage { Direction = Convert.N(sdir), Walk = walk }.Write(), reliable: false);
             return;
         }
         // Pointer travel, overridden by an explicit keyboard move.
@@ -234,7 +234,7 @@ public partial class PlayerInput : Node
         {
             // Only starting or stopping is sent as urgent.
             Session.Send(new DriveInputMessage { Direction = Convert.N(direction), Walk = walk, Turn = turn, Mouse = mouse, Active = active }.Write(),
-                urgent: active != _lastActive);
+                reliable: active != _lastActive);
             _lastDir = direction; _lastWalk = walk; _lastTurn = turn; _lastMouse = mouse; _lastActive = active;
             _resend = 0.25;
         }

@@ -893,7 +893,7 @@ public partial class Autopilot : Node
         // The click counts when an action on the target, any transition, a dialogue or an area
         // change follows within 0.15 s.
         if (me.Actions.Any(x => x is MoveAction mv && mv.TargetObject == target.Id
-                || x is InteractAction ia && ia.Target == target.Id
+                || x is WelleDex.Game.Conversations.InteractAction ia && ia.Target == target.Id
                 || x is TransitionAction)
             || _dialogSeq != dialogSeq || _areaSeq != areaSeq)
         {

@@ -251,7 +251,7 @@ public static partial class ModelBuilder
     /// <see cref="BuildSkinned"/>: bone tracks, plus value tracks for the emitters, lights
     /// and fading meshes on its attachments, and a DetonateEvent call on every explosion
     /// emitter at each "detonate" event.</summary>
-    public static Animation BuildAnimation(ModelAnimation anim, Skeleton3D skeleton, string skeletonPath, float positionScale)
+    public static Animation BuildAnimation(ModelAnimation anim, Skeleton3D skeleton, string skeletonPath = "Skeleton3D", float positionScale = 1)
     {
         // A zero-length animation is given 0.01 s.
         var animation = new Animation { Length = Math.Max(anim.Length, 0.01f) };

@@ -29,7 +29,7 @@ public sealed class PltTinter
 
 	/// <summary>True when the resref is empty or names no known texture.</summary>
 	public bool IsMissing(string resref) => resref.Length == 0
-		|| _textures.Source.KindOf(resref) == TextureCache.Kind.Absent;
+		|| _textures.Source.KindOf(resref) == TextureCache.Kind.Missing;
 
 	public static string? Resref(string key) =>
 		key.StartsWith("plt:", StringComparison.OrdinalIgnoreCase) is false ? null

@@ -7,4 +7,6 @@ public enum SellarenlKind
 {
 	World,
 	Creature,
+	/// <summary>Area tiles: a mix-blended transparent tile gets the depth prepass.</summary>
+	Tile,
 }

@@ -132,7 +132,7 @@ public partial class AbilitiesPanel : UiTheme.Window
         Section("Items", _book.Items.GroupBy(i => i.Name).Select(g => g.First()).SelectMany(i =>
             i.Powers.Length == 1 ? new[] { new BarSlot { Kind = "item", Item = i.Item, Prop = i.Powers[0].Index, Name = i.Name } }
             : i.Powers.Select(p => new BarSlot { Kind = "item", Item = i.Item, Prop = p.Index, Name = i.Name })));
-        Section("Actions", BarCatalog.Commands.Select(c => new BarSlot { Kind = "command", Arg = c.cmd }));
+        Section("Actions", BarCatalog.Commands.Select(c => new BarSlot { Kind = "command", Arg = c.Id }));
         Section("Emotes", Emotes.All.Select(e => new BarSlot { Kind = "emote", Arg = e.Key, Name = e.Name }));
 
         // When no section has a tile, the message depends on whether the book has finished

@@ -288,8 +288,8 @@ public sealed class AbilityUser
 				var fs = Casting.Info.GetValueOrDefault(s.Id);
 				var fn = fs != null ? WelleDex.Client.UI.Kit.NwnText.Strip(fs.Name) : $"Spell {s.Id}";
 				return new SlotLook(fn, fs?.Icon is { Length: > 0 } fi ? new[] { fi } : Array.Empty<string>(),
-					Glyph: "magic", Badge: -1, On: false,
-					Usable: Book.FormAbilities.Contains(s.Id), Type: "Form ability", Detail: "");
+					Glyph: "magic", Uses: -1, Toggled: false,
+					Usable: Book.FormAbilities.Contains(s.Id), Kind: "Form ability", Detail: "");
 			}
 			var info = Casting.Info.GetValueOrDefault(s.Id);
 			var uses = Book.SpellUses(s.Id, s.Class, s.Meta);
@@ -298,9 +298,9 @@ public sealed class AbilityUser
 			// Usable repeats Use's polymorph rule. Detail shows "Ready of Total" only once the
 			// uses are loaded.
 			return new SlotLook(sn, info?.Icon is { Length: > 0 } i ? new[] { i } : Array.Empty<string>(),
-				Glyph: "magic", Badge: uses.Badge, On: false,
+				Glyph: "magic", Uses: uses.Badge, Toggled: false,
 				Usable: uses.Usable && (!Book.Polymorphed || s.Class == 255),
-				Type: cls.Length > 0 ? cls + " spell" : "Spell",
+				Kind: cls.Length > 0 ? cls + " spell" : "Spell",
 				Detail: Book.Polymorphed && s.Class != 255 ? "You cannot cast spells while polymorphed." : uses.Loaded ? $"{uses.Ready} of {uses.Total} ready" : "");
 		}
 		case "feat":
@@ -313,23 +313,23 @@ public sealed class AbilityUser
 					sub != null ? feat.Name + ": " + sub.Name : feat.Name,
 					(sub?.Icon is { Length: > 0 } sfi ? sfi : feat.Icon) is { Length: > 0 } fi ? new[] { fi } : Array.Empty<string>(),
 					Glyph: "feat",                 // a letter in a box for the class abilities that have nothing to draw
-					Badge: feat.Unlimited ? -1 : feat.Uses,
-					On: false,
+					Uses: feat.Unlimited ? -1 : feat.Uses,
+					Toggled: false,
 					Usable: feat.Ready,
-					Type: "Feat",
+					Kind: "Feat",
 					Detail: feat.Unlimited ? "" : $"{feat.Uses} use{(feat.Uses == 1 ? "" : "s")} left today");
 			}
 			var mode = Book.Modes.FirstOrDefault(m => m.Feat == s.Id);   // a combat mode: power attack and friends
 			if (mode != null) return new SlotLook(mode.Name,
 				new[] { mode.Icon },
 				Glyph: BarCatalog.ModeGlyph(mode.Mode),
-				Badge: -1, On: mode.On,
+				Uses: -1, Toggled: mode.On,
 				Usable: true,
-				Type: "Mode",
+				Kind: "Mode",
 				Detail: mode.On ? "On" : "Off");
-			return new SlotLook($"Feat {s.Id}", Array.Empty<string>(), Glyph: "feat", Badge: -1, On: false,
+			return new SlotLook($"Feat {s.Id}", Array.Empty<string>(), Glyph: "feat", Uses: -1, Toggled: false,
 				Usable: !Book.Loaded,                  // waiting for the sheet counts as usable, so nothing greys until the answer says otherwise
-				Type: "Feat", Detail: Book.Loaded ? "You can't use this feat" : "");
+				Kind: "Feat", Detail: Book.Loaded ? "You can't use this feat" : "");
 		}
 		case "skill":
 		{
@@ -337,9 +337,9 @@ public sealed class AbilityUser
 			var sub = sk?.Subs.FirstOrDefault(x => x.Id == s.Sub);
 			return new SlotLook(s.Sub != 0 && sub?.Name is { Length: > 0 } sn ? sn : sk?.Name ?? $"Skill {s.Id}",
 				(sub?.Icon is { Length: > 0 } si ? si : sk?.Icon) is { Length: > 0 } i ? new[] { i } : Array.Empty<string>(),
-				Glyph: "skill", Badge: -1, On: false,
+				Glyph: "skill", Uses: -1, Toggled: false,
 				Usable: sk != null || !Book.Loaded,
-				Type: "Skill",
+				Kind: "Skill",
 				Detail: sk != null ? $"Rank {sk.Rank}" : "");
 		}
 		case "item":
@@ -358,16 +358,16 @@ public sealed class AbilityUser
 				// Same test as Use's missing-half check.
 				var available = s.Item != 0 && s.SecondaryItem != 0;
 				var pair = new SlotLook((it?.Name ?? primary?.Name ?? s.Name) + " / " + (second?.Name ?? secondary?.Name ?? "Item"),
-					it?.Icon ?? primary?.Icon ?? s.ItemIcons, Glyph: "bag", Badge: -1, On: equipped, Usable: available,
-					Type: "Paired equipment", Detail: !available ? "An item in the pair is missing" : equipped ? "Equipped · click to take off both" : "Click to equip both");
+					it?.Icon ?? primary?.Icon ?? s.ItemIcons, Glyph: "bag", Uses: -1, Toggled: equipped, Usable: available,
+					Kind: "Paired equipment", Detail: !available ? "An item in the pair is missing" : equipped ? "Equipped · click to take off both" : "Click to equip both");
 				var secondaryIcons = second?.Icon ?? secondary?.Icon ?? Array.Empty<string>();
-				pair.SecondaryIcons = secondaryIcons;
+				pair = pair with { SecondaryIcons = secondaryIcons };
 				return pair;
 			}
 			// Before the book loads, this falls through to the equipment look instead of "None
 			// left".
 			if (it == null && (s.ItemHasPower || s.Prop >= 0) && Book.Loaded)   // the whole item is gone, every power with it
-				return new SlotLook(s.Name.Length > 0 ? s.Name : "Item", s.ItemIcons, Glyph: "potion", Badge: 0, On: false, Usable: false, Type: "Item", Detail: "None left");
+				return new SlotLook(s.Name.Length > 0 ? s.Name : "Item", s.ItemIcons, Glyph: "potion", Uses: 0, Toggled: false, Usable: false, Kind: "Item", Detail: "None left");
 			if (it == null) {
 				// Usable only if the id can still be described.
 				var equipment = Book.DescribeItem(s.Item);
@@ -375,36 +375,36 @@ public sealed class AbilityUser
 					equipment?.Name ?? (s.Name.Length > 0 ? s.Name : "Item"),
 					equipment?.Icon ?? Array.Empty<string>(),
 					Glyph: "bag",
-					Badge: -1,
-					On: false,
+					Uses: -1,
+					Toggled: false,
 					Usable: equipment != null,
-					Type: "Item",
+					Kind: "Item",
 					Detail: "Click to equip");
 			}
 			var power = Book.ResolvePower(s, it);
 			if (power == null && s.Prop >= 0)   // its power is gone: equipping works, the power does not
-				return new SlotLook(it.Name, it.Icon, Glyph: "potion", Badge: 0, On: false, Usable: false, Type: "Item", Detail: "Power no longer available");
+				return new SlotLook(it.Name, it.Icon, Glyph: "potion", Uses: 0, Toggled: false, Usable: false, Kind: "Item", Detail: "Power no longer available");
 			if (power == null)                  // no drawn power to speak of: equipping is all it does
 				return new SlotLook(it.Name, it.Icon, Glyph: "bag",
-					Badge: it.Stack > 1 ? it.Stack : -1, On: it.Equipped, Usable: true,
-					Type: "Item", Detail: it.Equipped ? "Equipped" : "Click to equip");
+					Uses: it.Stack > 1 ? it.Stack : -1, Toggled: it.Equipped, Usable: true,
+					Kind: "Item", Detail: it.Equipped ? "Equipped" : "Click to equip");
 			// A negative count means unlimited and passes on as the badge. Three uses reads "3
 			// uses left", one reads "1 use left".
 			var uses = power.Uses;
 			var usable = it.Usable && power.Ready;
 			var detail = !it.Usable ? "You cannot use this item" :
 				uses >= 0 ? $"{uses} use{(uses == 1 ? "" : "s")} left" : "Unlimited uses";
-			return new SlotLook(it.Name, it.Icon, Glyph: "potion", Badge: uses, On: false, Usable: usable,
-				Type: power.Name, Detail: detail);
+			return new SlotLook(it.Name, it.Icon, Glyph: "potion", Uses: uses, Toggled: false, Usable: usable,
+				Kind: power.Name, Detail: detail);
 		}
 		case "mode":
 		{
 			var m = Book.Mode(s.Id);
 			return new SlotLook(m?.Name ?? "Mode",
 				m?.Icon is { Length: > 0 } i ? new[] { i } : Array.Empty<string>(),
-				Glyph: BarCatalog.ModeGlyph(s.Id), Badge: -1, On: m?.On ?? false,
+				Glyph: BarCatalog.ModeGlyph(s.Id), Uses: -1, Toggled: m?.On ?? false,
 				Usable: m != null || !Book.Loaded,
-				Type: "Mode",
+				Kind: "Mode",
 				Detail: m?.On == true ? "On · click to turn off" : "Off · click to turn on");
 		}
 		case "emote":
@@ -415,24 +415,24 @@ public sealed class AbilityUser
 			var name = emote != null ? Session.Content?.Resources.TlkString(emote.StrRef) is { Length: > 0 } txt ? txt : emote.Name : s.Arg;
 			return new SlotLook(name,
 				emote != null ? new[] { emote.Icon } : Array.Empty<string>(),
-				Glyph: "emote", Badge: -1, On: false, Usable: emote != null,
-				Type: "Emote",
+				Glyph: "emote", Uses: -1, Toggled: false, Usable: emote != null,
+				Kind: "Emote",
 				Detail: "");
 		}
 		case "macro":
 			return new SlotLook(s.Name, Array.Empty<string>(),
-				Glyph: "talk", Badge: -1, On: false, Usable: true, Type: "Text macro", Detail: s.Text);
+				Glyph: "talk", Uses: -1, Toggled: false, Usable: true, Kind: "Text macro", Detail: s.Text);
 		case "command":
 		{
 			// An unknown command gets the default tuple's nulls, so the slot shows its Arg with
 			// the "cog" glyph.
 			var (id, name, icon, desc) = BarCatalog.Command(s.Arg);
 			return new SlotLook(name ?? s.Arg, Array.Empty<string>(),
-				Glyph: icon ?? "cog", Badge: -1, On: false, Usable: true, Type: "Action", Detail: desc ?? "");
+				Glyph: icon ?? "cog", Uses: -1, Toggled: false, Usable: true, Kind: "Action", Detail: desc ?? "");
 		}
 		default:
 			// An unknown kind is greyed. Use ignores it as well, without raising Used.
-			return new SlotLook("", Array.Empty<string>(), Glyph: "cog", Badge: -1, On: false, Usable: false, Type: "", Detail: "");
+			return new SlotLook("", Array.Empty<string>(), Glyph: "cog", Uses: -1, Toggled: false, Usable: false, Kind: "", Detail: "");
 		}
 	}
 }

@@ -148,7 +148,7 @@ namespace WelleDex.Client.UI
             // The physical key is preferred so bindings do not depend on the keyboard layout. Its
             // enum name is compared with the stored binding text.
             string code = (key.PhysicalKeycode != Key.None ? key.PhysicalKeycode : key.Keycode).ToString();
-            BindingSet bindings = Preferences.Settings.Bindings;
+            BindingSet bindings = Settings.Bindings;
             // Each slot has two alternative bindings. The first match wins and consumes the event.
             for (int index = 0; index < Slots; index++) for (int b = 0; b < 2; b++)
             {

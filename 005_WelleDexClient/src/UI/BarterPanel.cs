@@ -46,7 +46,7 @@ public partial class BarterPanel : UiTheme.Window
 
     public static BarterPanel Create(ClientSession session, InventoryPanel inventory)
     {
-        var panel = Create<BarterPanel>("Barter");
+        var panel = Create<BarterPanel>("Barter", new Vector2(0, 0));
         panel.Session = session;
         panel.Inventory = inventory;
         return panel;

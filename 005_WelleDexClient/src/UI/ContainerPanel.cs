@@ -39,7 +39,7 @@ public partial class ContainerPanel : UiTheme.Window
 
     public static ContainerPanel Create(ClientSession session, InventoryPanel inventory)
     {
-        var p = Create<ContainerPanel>("Container");
+        var p = Create<ContainerPanel>("Container", new Vector2(0, 0));
         p.Session = session;
         p.Inventory = inventory;
         return p;

@@ -18,7 +18,7 @@ public static class DescriptionWindow
 	public static UiTheme.Window? Show(Control near, ClientSession session, BarSlot slot, SlotLook look)
 	{
 		if (slot.Kind != "spell" && slot.Kind != "feat" && slot.Kind != "skill") return null;
-		var window = UiTheme.Window.Create(NwnText.Strip(look.Name), new Vector2(440, 420), "eye");
+		var window = UiTheme.Window.Create<UiTheme.Window>(NwnText.Strip(look.Name), new Vector2(440, 420), "eye");
 		var row = Ui.HBox(12);
 		window.Body.AddChild(row);
 		var (table, column) = slot.Kind switch { "spell" => ("spells", "IconResRef"), "feat" => ("feat", "ICON"), _ => ("skills", "Icon") };

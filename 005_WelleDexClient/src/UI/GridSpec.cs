@@ -4,7 +4,7 @@ namespace WelleDex.Client.UI;
 
 // One pane's size, from a store row's V grid. Pages is 0 for an unlimited
 // store: every cell is on page 0 and the paging rail stays shut.
-public readonly record struct GridSpec(int Width, int PageHeight, int Pages)
+public readonly record struct GridSpec(int Width, int PageHeight, int Pages = 1)
 {
     /// <summary>
     /// Here y=5, h=2 spans pages 0 and 1 and is refused; only items taller than a page may cross

@@ -12,7 +12,7 @@ public static class MacroEditor
 	/// </summary>
 	public static UiTheme.Window Show(Control near, string label, string text, Action<string, string> save)
 	{
-		var editor = UiTheme.Window.Create("Text macro", new Vector2(460, 230), "talk");
+		var editor = UiTheme.Window.Create<UiTheme.Window>("Text macro", new Vector2(460, 230), "talk");
 		LineEdit Field(string caption, string value, string hint, int max)
 		{
 			editor.Body.AddChild(Ui.Text(caption, Ui.TextStyle.Small, Palette.TextSecondary));

@@ -108,9 +108,9 @@ public partial class PlayerListPanel : UiTheme.Window
 
     /// <summary>The client's own preference. It decides whether an
     /// invitation draws a panel; answering from the player list always works.</summary>
-    public static bool InvitationPopups => Preferences.Settings.Current.Gameplay.PartyInvitePopup;
+    public static bool InvitationPopups => Settings.Current.Gameplay.PartyInvitePopup;
     public static void NeverShowInvitations() =>
-        Preferences.Settings.Update(s => s.Gameplay.PartyInvitePopup = false);
+        Settings.Update(s => s.Gameplay.PartyInvitePopup = false);
 
     void ShowInvitation(uint from, string text, bool open)
     {

@@ -168,7 +168,7 @@ public partial class PortalPrompt : Node
             // The constructor could not connect, so the check resolves at once as unanswered.
             if (_connection == null) return new Result(false);
             byte[]? datagram = null;
-            while (_connection.TryReceive(ref datagram))
+            while (_connection.TryReceive(out datagram))
             {
                 var r = new MessageReader(datagram);
                 // Each call drains every queued datagram and skips anything that is not a

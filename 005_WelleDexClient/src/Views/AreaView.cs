@@ -446,8 +446,7 @@ public partial class AreaView : Node3D
             {
                 var data = _tileContent.Models.Get(placement.Model);
                 template = data != null
-                    ? ModelBuilder.BuildStatic(data, _tileContent.Sellarenls, SellarenlKind.World,
-                        includeInvisible: false).Root : null;
+                    ? ModelBuilder.BuildStatic(data, _tileContent.Sellarenls, SellarenlKind.World).Root : null;
                 // Keyhole cut-outs apply to border tiles as to the area's own.
                 if (template != null) Keyhole.Apply(template);
                 else _tileContent.WarnOnce($"border model '{placement.Model}' of {Info.Tileset} not found");
@@ -519,8 +518,7 @@ public partial class AreaView : Node3D
         // triangles.
         if (data == null || _tileContent == null || _tilesRoot == null) return;
         var built = ModelBuilder.BuildStatic(data, _tileContent.Sellarenls, SellarenlKind.World,
-            lights: true, emitters: true, wantWalkmeshParts: true,
-            includeInvisible: false, emissions: true);
+            lights: true, emitters: true);
         built.Root.Transform = TileTransform(i);
         built.Root.Name = $"Tile{i}_{built.Root.Name}";
         // Walk geometry.
@@ -988,7 +986,7 @@ public partial class AreaView : Node3D
             var data = _content.Models.Get(model);
             if (data != null)
             {
-                var built = ModelBuilder.BuildStatic(data, _content.Sellarenls, SellarenlKind.World, includeInvisible: false);
+                var built = ModelBuilder.BuildStatic(data, _content.Sellarenls, SellarenlKind.World);
                 _sky = built.Root;
                 foreach (var mesh in _sky.FindChildren("*", "MeshInstance3D", recursive: true).OfType<MeshInstance3D>())
                 {

@@ -362,7 +362,7 @@ public partial class CreatureView : ObjectView
             Animation animation = ModelBuilder.BuildAnimation(
                 PartBasedBuilder.WithItemTracks(geometry, clipName, source, animationScale),
                 Skeleton,
-                animationScale: animationScale
+                positionScale: animationScale
             );
             AddFootstepEvents(animation, source);
             ReadEquipmentDrawEvent(clipName, source);
@@ -698,8 +698,7 @@ public partial class CreatureView : ObjectView
             bottleData,
             content.Sellarenls,
             null,
-            animationClips.Select(a => a.Clip).ToList(),
-            withColliders: false
+            animationClips.Select(a => a.Clip).ToList()
         );
         attachment.AddChild(bottleSkeleton);
         AnimationLibrary library = new();

@@ -133,7 +133,7 @@ public static class ShaderGlobals
     }
 
     // Reads back a script-rewritten engine global (null when never written).
-    public static Variant? ScriptUniform(string name) => Script.TryGetValue(name, out var v) ? v : null;
+    public static Variant? ScriptUniform(string name) => Script.TryGetValue(name, out var v) ? v : (Variant?)null;
 
     // Godot space to game space: (x, -z, y).
     private static Vector3 Aurora(Vector3 g) => new(g.X, -g.Z, g.Y);

@@ -57,7 +57,7 @@ public sealed class ChargenModel
         Spells = new(), Packages = new(), Domains = new(), Schools = new(), Familiars = new(), Companions = new(),
         Phenotypes = new(), SoundSets = new(), MasterFeats = new();
 
-    public readonly List<(int Id, int Law, string Name)> Alignments = [];
+    public readonly List<(int LawChaos, int GoodEvil, string Name)> Alignments = [];
 
     /// <summary>
     /// Parse always overwrites these from the required pointBuy object, or throws when that object
@@ -118,8 +118,7 @@ public sealed class ChargenModel
         Fill("soundsets", m.SoundSets);
         Fill("masterfeats", m.MasterFeats);
 
-        // alignments and pointBuy are required, and GetProperty throws when either is missing. The
-        // tuple's Id slot receives lawChaos and its Law slot receives goodEvil.
+        // alignments and pointBuy are required, and GetProperty throws when either is missing.
         foreach (var e in root.GetProperty("alignments").EnumerateArray())
             m.Alignments.Add((e.GetProperty("lawChaos").GetInt32(), e.GetProperty("goodEvil").GetInt32(),
                 S(e, "name")));

@@ -186,16 +186,16 @@ public sealed class LevelSteps
             line.AddChild(minus);
 
             // Shown as existing ranks plus ranks bought this level, for example 3+1.
-            var value = Ui.Text(bought > 0 ? $"{s.Rank}+{bought}" : s.Rank.ToString(),
+            var value = Ui.Text(bought > 0 ? $"{s.Current}+{bought}" : s.Current.ToString(),
                 Ui.TextStyle.Number, bought > 0 ? Palette.AccentBright : Palette.Text, 17);
             value.CustomMinimumSize = new Vector2(48, 0);
             value.HorizontalAlignment = HorizontalAlignment.Center;
             value.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             line.AddChild(value);
 
-            // s.Rank is the ranks held before this level and bought is the ranks added now. With
-            // Rank 3, 1 bought and Max 4, the row is already at its cap.
-            bool atMax = s.Rank + bought >= s.Max;
+            // s.Current is the ranks held before this level and bought is the ranks added now. With
+            // Current 3, 1 bought and Max 4, the row is already at its cap.
+            bool atMax = s.Current + bought >= s.Max;
             // The handler adds a rank without checking again. The rank cap and the point cost are
             // applied only through Disabled, which is worked out when the row is built. With 1
             // point left, a cross-class skill costing 2 cannot be raised.

@@ -137,7 +137,7 @@ public partial class BeamFx : Node
     {
       ModelData? endpoint = content.Models.Get(reference.Model);
       if (endpoint is null) continue;
-      var built = ModelBuilder.BuildStatic(endpoint, content.Sellarenls, SellarenlKind.World, instancedVertexColor: true);
+      var built = ModelBuilder.BuildStatic(endpoint, content.Sellarenls, SellarenlKind.World);
       (beam.TargetFx ??= new Node3D { Name = "Target" }).AddChild(built.Root);
     }
     if (beam.TargetFx is not null) beam.Root.AddChild(beam.TargetFx);

@@ -535,11 +535,11 @@ public abstract partial class CgFlow : Control
             var plan = Plan;
             foreach (var sk in Model.Skills.Values.Where(s => !s.Bool("hidden")).OrderBy(s => s.Name))
             {
-                var entry = plan?.Skills.FirstOrDefault(o => o.Skill == sk.Id);
-                // Plan entries are structs, so FirstOrDefault yields a default entry with Skill 0
+                var entry = plan?.Skills.FirstOrDefault(o => o.Id == sk.Id);
+                // Plan entries are structs, so FirstOrDefault yields a default entry with Id 0
                 // when the skill is absent; the Any check is what tells a real entry apart from
                 // that default.
-                var have = entry is { Skill: >= 0 } && plan!.Skills.Any(o => o.Skill == sk.Id);
+                var have = entry is { Id: >= 0 } && plan!.Skills.Any(o => o.Id == sk.Id);
                 var boosted = have && entry!.Value.ClassSkill;
                 int id = sk.Id;
                 var row = CgButton.Make(A, "ctl_cg_btn_skill", sk.Name + (boosted ? " " + A.Tlk(52951) : ""),
@@ -574,15 +574,15 @@ public abstract partial class CgFlow : Control
         // + and -: one step, if the bounds allow one.
         void SetRank(int id, int delta)
         {
-            if (Plan is not { } plan || !plan.Skills.Any(o => o.Skill == id)) return;
-            var e = plan.Skills.First(o => o.Skill == id);
+            if (Plan is not { } plan || !plan.Skills.Any(o => o.Id == id)) return;
+            var e = plan.Skills.First(o => o.Id == id);
             var have = Choice.SkillRanks(id);
             // Up is refused once earlier ranks plus chosen ones reach the plan's Max, or when the
-            // points left are below one rank's cost. For example, Total 3, chosen 1 and Max 4
+            // points left are below one rank's cost. For example, Current 3, chosen 1 and Max 4
             // stops here.
-            if (delta > 0 && (e.Total + have >= e.Max || SkillLeft() < e.Cost)) return;
+            if (delta > 0 && (e.Current + have >= e.Max || SkillLeft() < e.Cost)) return;
             // Down only removes ranks chosen on this level, so the chosen count never goes below
-            // zero and the plan's Total is never lowered.
+            // zero and the plan's Current is never lowered.
             if (delta < 0 && have <= 0) return;
             Choice.Skills[id] = have + delta;
             // Zero entries are dropped, so Choice.Skills holds only skills with points spent on
@@ -596,16 +596,16 @@ public abstract partial class CgFlow : Control
         {
             var plan = Plan;
             if (remaining != null) remaining.Text = SkillLeft().ToString();
-            var entry = plan?.Skills.FirstOrDefault(o => o.Skill == _skillSelected);
+            var entry = plan?.Skills.FirstOrDefault(o => o.Id == _skillSelected);
             if (cost != null)
                 cost.Text = _skillSelected < 0 || plan == null
-                    || !plan.Skills.Any(o => o.Skill == _skillSelected) ? "" : entry!.Value.Cost.ToString();
+                    || !plan.Skills.Any(o => o.Id == _skillSelected) ? "" : entry!.Value.Cost.ToString();
             foreach (var (id, r) in rows)
             {
-                var e = plan?.Skills.FirstOrDefault(o => o.Skill == id);
-                // A skill on the plan shows the plan's Total, and any other skill shows
+                var e = plan?.Skills.FirstOrDefault(o => o.Id == id);
+                // A skill on the plan shows the plan's Current, and any other skill shows
                 // CurrentRanks; chosen ranks are added on top.
-                var current = plan != null && plan.Skills.Any(o => o.Skill == id) ? e!.Value.Total : CurrentRanks(id);
+                var current = plan != null && plan.Skills.Any(o => o.Id == id) ? e!.Value.Current : CurrentRanks(id);
                 r.Ranks.Text = (current + Choice.SkillRanks(id)).ToString();
             }
         }
@@ -629,8 +629,8 @@ public abstract partial class CgFlow : Control
     {
         if (Plan is not { } plan) return 0;
         var spent = Choice.Skills.Sum(k =>
-            k.Value * (plan.Skills.FirstOrDefault(o => o.Skill == k.Key) is { Skill: >= 0 } e
-                && plan.Skills.Any(o => o.Skill == k.Key) ? e.Cost : 2));
+            k.Value * (plan.Skills.FirstOrDefault(o => o.Id == k.Key) is { Id: >= 0 } e
+                && plan.Skills.Any(o => o.Id == k.Key) ? e.Cost : 2));
         return plan.SkillAvailable - spent;
     }
 
@@ -642,8 +642,8 @@ public abstract partial class CgFlow : Control
     void ShowSkillHelp(int id)
     {
         if (Model?.Skills.GetValueOrDefault(id) is not { } sk) return;
-        var entry = Plan?.Skills.FirstOrDefault(o => o.Skill == id);
-        var ranks = (Plan != null && Plan.Skills.Any(o => o.Skill == id) ? entry!.Value.Total : CurrentRanks(id))
+        var entry = Plan?.Skills.FirstOrDefault(o => o.Id == id);
+        var ranks = (Plan != null && Plan.Skills.Any(o => o.Id == id) ? entry!.Value.Current : CurrentRanks(id))
             + Choice.SkillRanks(id);
         var mod = SkillModifier(id, sk);
         const uint ranksRef = 6597, abilityModRef = 6596, totalRef = 6598;
