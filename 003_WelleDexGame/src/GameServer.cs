@@ -840,7 +840,7 @@ public sealed class GameServer : IWorldOutput
         if (_options.MaxPlayers > 0 && _sessions.Count(x => x != s && x.Creature != null) >= _options.MaxPlayers)
         {
             s.Send(new ChatMessage { Channel = ChatChannel.Server, Text = "The server is full." }.Write(), reliable: true);
-            s.Connection.Disconnect(); return;
+            Drop(s); return;
         }
         s.PlayerName = hello.PlayerName; s.AreaReadyHandshake = hello.AreaReadyHandshake;
         s.PublicKey = hello.PlayerKey; s.PortalWaypoint = hello.PortalWaypoint;
@@ -853,9 +853,7 @@ public sealed class GameServer : IWorldOutput
         if (hello.DM && !DungeonMasterSystem.PasswordAccepted(_options.DMPassword,
                 hello.DMPassword))
         {
-            s.Send(new NotifyMessage { Kind = "login-refused",
-                Json = "{\"reason\":\"Invalid DM password.\"}" }.Write(), reliable: true);
-            s.Connection.Disconnect(); return;
+            Refuse(s, "Invalid DM password."); return;
         }
         // In server-vault selection mode a player name stays tied to the key it was first used
         // with.
@@ -866,7 +864,7 @@ public sealed class GameServer : IWorldOutput
         {
             s.Send(new ChatMessage { Channel = ChatChannel.Server,
                 Text = "That player name is in use with a different key." }.Write(), reliable: true);
-            s.Connection.Disconnect(); return;
+            Drop(s); return;
         }
         s.IsDM = hello.DM;
         // A character choice arrives over the network; a character name is not a place to escape the save folder from.

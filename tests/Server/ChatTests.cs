@@ -22,6 +22,8 @@ public class ChatTests
             speaker.Request("party-invite", JsonSerializer.Serialize(new { other = speaker.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Name == "Corin").ObjectId }));
             hearer.Notice("party-invitation");
             hearer.Request("party-answer", JsonSerializer.Serialize(new { from = self, answer = "accept" }));
+            speaker.Next(MessageType.Notify, NotifyMessage.Read,
+                n => n.Kind == "party" && JsonDocument.Parse(n.Json).RootElement.GetProperty("Members").GetArrayLength() == 2);
         }
 
         speaker.Send(new ChatSendMessage { Channel = channel, Text = "Well met" }.Write());

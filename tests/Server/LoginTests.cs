@@ -1,3 +1,5 @@
+using System.Text.Json;
+using WelleDex.Game.Persistence;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
@@ -29,22 +31,26 @@ public class LoginTests
         { "", "Mallory", "You have been banned from this server." },
         { "", "Novice", "This server takes characters of level 3 to 40." },
         { "--dm-password master", "Gamemaster", "Invalid DM password." },
+        { "--max-players 1", "Tamsin", "The server is full." },
+        { "--vault Server --character-selection", "Tamsin", "That player name is in use with a different key." },
     };
 
     [Theory]
     [MemberData(nameof(Refusals))]
-    public void ALogInIsRefusedForAWrongPasswordABanOrALevelOutOfRange(string switches, string name, string reason)
+    public void ALogInIsRefusedForAWrongPasswordABanALevelOutOfRangeAFullServerOrATakenName(string switches, string name, string reason)
     {
         using var server = new StandInServer(switches, game =>
         {
             game.Admin.BannedNames.Add("mallory");
             if (name == "Novice") { game.Admin.MinLevel = 3; game.Admin.MaxLevel = 40; }
+            ServerVault.ClaimFolder(game.World, "Tamsin", "someone-else");
         });
+        if (switches.Contains("max-players")) server.Join("Corin").Enter();
         using var player = server.Join(name, password: "guess", dm: name == "Gamemaster", dmPassword: "guess");
 
-        string said = reason.StartsWith("This server")
-            ? player.Chat(c => c.Text.StartsWith("This server")).Text
-            : System.Text.Json.JsonDocument.Parse(player.Notice("login-refused").Json).RootElement.GetProperty("reason").GetString()!;
+        string said = reason.StartsWith("Invalid") || reason.StartsWith("You have been banned")
+            ? JsonDocument.Parse(player.Notice("login-refused").Json).RootElement.GetProperty("reason").GetString()!
+            : player.Chat(c => c.Channel == ChatChannel.Server).Text;
         Assert.Equal(reason, said);
         Assert.True(player.Dropped());
         Assert.Null(player.TryNext(MessageType.LoadArea, LoadAreaMessage.Read, seconds: 0.2));

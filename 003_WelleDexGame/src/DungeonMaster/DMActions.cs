@@ -322,11 +322,11 @@ public static class DMActions
     /// <summary>Tells the player the reason and drops the connection.</summary>
     public static bool Boot(World w, PlayerSession s, Creature pc, string reason)
     {
-        // A DM cannot boot their own session. The notice goes out before the disconnect so the
-        // reason arrives first.
+        // A DM cannot boot their own session. The server sends the notice and disconnects only
+        // once it has had time to arrive.
         if (Dm(w, s) == null || pc.Player is not { } player || player == s) return false;
-        w.Output?.Notify("boot", pc, new { reason }, pc);
-        player.Connection.Disconnect();
+        if (w.Output is GameServer server) server.Boot(player, reason);
+        else { w.Output?.Notify("boot", pc, new { reason }, pc); player.Connection.Disconnect(); }
         return true;
     }
 

@@ -422,7 +422,7 @@ public sealed class NwnProgression(NwnRules rules, Action<Wire.NwnMessage> send)
         if (_attributes.GetValueOrDefault(Player) is { } a)
         {
             // Values outside the byte range are clamped: race to 255, gender above 1 to 0.
-            c.Race = (byte)Math.Min(a.Race, 255);
+            c.Race = (byte)Math.Min((int)a.Race, 255);
             c.Gender = (byte)(a.Gender <= 1 ? a.Gender : 0);
             c.Subrace = a.Subrace;
             c.Deity = a.Deity;

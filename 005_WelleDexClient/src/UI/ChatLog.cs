@@ -54,7 +54,7 @@ public partial class ChatLog : PanelContainer
         OffsetRight = 424;
         OffsetTop = -300;
         OffsetBottom = -56;
-        Ui.Glass(this, Styles.Hud(radius: 8, padding: 10), 0.80f);
+        Ui.Glass(this, Styles.Hud(radius: 8, pad: 10), 0.80f);
         // Clicks pass through to the world. Hover is therefore found by a rect test in _Process
         // rather than by mouse signals.
         MouseFilter = MouseFilterEnum.Ignore;

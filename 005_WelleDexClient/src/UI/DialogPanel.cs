@@ -498,7 +498,7 @@ public partial class DialogPanel : Control
             var (kind, tag, body) = ParseReply(_raw);
             _kind = kind;
             AddThemeStyleboxOverride("panel", Styles.Box(Colors.Transparent, 6,
-                padH: 12, padV: kind == ReplyKind.Normal ? 5 : 7));
+                padX: 12, padY: kind == ReplyKind.Normal ? 5 : 7));
             var row = Ui.HBox(12);
             row.MouseFilter = MouseFilterEnum.Ignore;
             AddChild(row);

@@ -264,11 +264,11 @@ public partial class InventoryPanel : UiTheme.Window
         _sort.ItemSelected += _ => Rebuild();
         _sort.AddThemeFontSizeOverride("font_size", 13);
         header.AddChild(_sort);
-        header.AddChild(IconButton.Create("arrange", "Arrange: repack the backpack, largest items first", onClick: () =>
+        header.AddChild(IconButton.Create("arrange", "Arrange: repack the backpack, largest items first", pressed: () =>
             Session.Request("inventory-arrange")));
         header.AddChild(new VSeparator());
-        _viewGrid = IconButton.Create("grid", "Classic view: the original grid", onClick: () => InventorySettings.ModernView = false);
-        _viewList = IconButton.Create("list", "Modern view: uniform slots, sorting", onClick: () => InventorySettings.ModernView = true);
+        _viewGrid = IconButton.Create("grid", "Classic view: the original grid", pressed: () => InventorySettings.ModernView = false);
+        _viewList = IconButton.Create("list", "Modern view: uniform slots, sorting", pressed: () => InventorySettings.ModernView = true);
         _viewGrid.ToggleMode = _viewList.ToggleMode = true;
         header.AddChild(_viewGrid);
         header.AddChild(_viewList);

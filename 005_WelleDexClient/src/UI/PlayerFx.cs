@@ -492,8 +492,8 @@ public partial class PlayerFx : CanvasLayer
             bool framed = GetParent().HasMeta("classic_effects");
             if (framed && Assets.Model("ctl_ig_plreffect") is { } panel)
             {
-                GuiDraw.Model(this, Assets, panel.Rest, -panel.Bounds.Position,
-                    exclude: m => m.Texture.Equals("gui_replace01", StringComparison.OrdinalIgnoreCase));
+                GuiDraw.Model(this, Assets, panel.Rest, -panel.Bounds.Position, Colors.White,
+                    skip: m => m.Texture.Equals("gui_replace01", StringComparison.OrdinalIgnoreCase));
             }
             var tex = Assets.Texture(Resref);
             if (tex is null) return;

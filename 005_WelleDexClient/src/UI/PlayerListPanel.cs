@@ -213,7 +213,7 @@ public partial class PlayerListPanel : UiTheme.Window
     {
         PanelContainer row = new() { MouseFilter = Control.MouseFilterEnum.Stop };
         row.AddThemeStyleboxOverride("panel", p.Id == _selected
-            ? Styles.Box(new Color(Palette.Accent, 0.16f), 4, borderWidth: 0, gloss: 0.45f) : new StyleBoxEmpty());
+            ? Styles.Box(new Color(Palette.Accent, 0.16f), 4, borderWidth: 0) : new StyleBoxEmpty());
         row.GuiInput += e =>
         {
             if (e is InputEventMouseButton b && b.Pressed && b.ButtonIndex == MouseButton.Left)

@@ -37,7 +37,7 @@ public partial class SlotPreview : Control
     public override void _Draw()
     {
         Rect2 r = new(Vector2.Zero, Size);
-        DrawStyleBox(Kit.Styles.Box(Palette.Bg0, 6, Palette.Accent, border: 1, shadow: 10, shadowAlpha: 0.45f), r);
+        DrawStyleBox(Kit.Styles.Box(Palette.Bg0, 6, Palette.Accent, borderWidth: 1, shadow: 10, shadowAlpha: 0.45f), r);
         // The icon is inset 3 px on each side inside the bordered box, so a 46x46 slot gets a
         // 40x40 icon.
         SlotArt.DrawIcon(this, Content, Look, r.Grow(-3), Colors.White, null);

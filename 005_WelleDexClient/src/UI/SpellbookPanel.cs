@@ -276,11 +276,11 @@ public partial class SpellbookPanel : UiTheme.Window
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered
         });
         _classInfo.AddChild(Ui.Text($"{NwnText.Strip(S(c0, "name"))} {I(c0, "level")}", Ui.TextStyle.Title));
-        _classInfo.AddChild(Chip.Create($"Caster level {I(c0, "casterLevel")}", Palette.Magic, padding: 12));
+        _classInfo.AddChild(Chip.Create($"Caster level {I(c0, "casterLevel")}", Palette.Magic, fontSize: 12));
         if (S(c0, "ability") is { Length: > 0 } ability)
-            _classInfo.AddChild(Chip.Create(ability, Palette.TextSecondary, padding: 12,
+            _classInfo.AddChild(Chip.Create(ability, Palette.TextSecondary, fontSize: 12,
                 tooltip: $"Spells of this class depend on {ability}"));
-        _classInfo.AddChild(Chip.Create(memorizes ? "Prepares spells" : "Spontaneous", Palette.TextSecondary, padding: 12,
+        _classInfo.AddChild(Chip.Create(memorizes ? "Prepares spells" : "Spontaneous", Palette.TextSecondary, fontSize: 12,
             tooltip: memorizes ? "Prepares spells in advance; each slot casts its spell once per rest."
                                : "Casts any known spell using a slot of its level."));
 
@@ -405,7 +405,7 @@ public partial class SpellbookPanel : UiTheme.Window
         iconBox.AddChild(art);
         if (badge.Length > 0)
         {
-            var b = Chip.Create(badge, ready ? Palette.Magic : Palette.TextMuted, filled: ready, padding: 10);
+            var b = Chip.Create(badge, ready ? Palette.Magic : Palette.TextMuted, solid: ready, fontSize: 10);
             b.AnchorLeft = b.AnchorRight = 1;
             b.AnchorTop = b.AnchorBottom = 1;
             b.GrowHorizontal = Control.GrowDirection.Begin;
@@ -419,7 +419,7 @@ public partial class SpellbookPanel : UiTheme.Window
             // The short codes of every set bit are joined. Meta 0x05 (Empowered | Maximized) shows
             // "EM".
             var m = Chip.Create(string.Join("", MetaNames.Where(x => (meta & x.Bit) != 0).Select(x => x.Short)),
-                Palette.Magic, filled: true, padding: 9);
+                Palette.Magic, solid: true, fontSize: 9);
             m.OffsetLeft = -4;
             m.OffsetTop = -4;
             iconBox.AddChild(m);
@@ -674,10 +674,10 @@ public partial class SpellbookPanel : UiTheme.Window
         name.CustomMinimumSize = new Vector2(190, 0);
         title.AddChild(name);
         var tags = Ui.HBox(6);
-        if (info.School.Length > 0) tags.AddChild(Chip.Create(info.School, Palette.Magic, padding: 12));
+        if (info.School.Length > 0) tags.AddChild(Chip.Create(info.School, Palette.Magic, fontSize: 12));
         if (info.Innate >= 0) tags.AddChild(Chip.Create(info.Innate == 0 ? "Cantrip" : $"Level {info.Innate}",
-            Palette.TextSecondary, padding: 12));
-        if (info.Hostile) tags.AddChild(Chip.Create("Hostile", Palette.Hostile, padding: 12));
+            Palette.TextSecondary, fontSize: 12));
+        if (info.Hostile) tags.AddChild(Chip.Create("Hostile", Palette.Hostile, fontSize: 12));
         title.AddChild(tags);
         row.AddChild(title);
         _detail.AddChild(new Divider { Color = Palette.AccentDim, CustomMinimumSize = new Vector2(0, 1) });

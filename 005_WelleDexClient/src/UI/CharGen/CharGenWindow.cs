@@ -121,7 +121,7 @@ public partial class CharGenWindow : UiTheme.Window
 		// shift the positions, so the index must be mapped through _shownSteps.
 		_f.Rail.StepClicked += i => { if (i < _shownSteps.Count) GoTo(_shownSteps[i]); };
 
-		_stage = PreviewStage.Create(Session.Content, standalone: false);
+		_stage = PreviewStage.Create(Session.Content);
 		_f.Stage.AddChild(_stage);
 
 		Session.NotifyReceived += OnNotify;
@@ -565,7 +565,7 @@ public partial class CharGenWindow : UiTheme.Window
 		_f.Content.AddChild(row);
 		foreach (var (id, name, pronoun) in new[] { (0, "Male", "He / him"), (1, "Female", "She / her") })
 		{
-			var card = SelectCard.Create(name, pronoun, Icons.Get("character", 128), 72, centered: true, titleSize: 20);
+			var card = SelectCard.Create(name, pronoun, Icons.Get("character", 128), 72, vertical: true, titleSize: 20);
 			card.CustomMinimumSize = new Vector2(200, 190);
 			card.Selected = _n.Gender == id;
 			card.Pressed += () => SetGender(id);
@@ -771,7 +771,7 @@ public partial class CharGenWindow : UiTheme.Window
 		for (var i = 0; i < m.Alignments.Count; ++i)
 		{
 			var (lc, ge, name) = m.Alignments[i];
-			var card = SelectCard.Create(name, AlignmentBlurbs.GetValueOrDefault(name, ""), centered: true, titleSize: 16);
+			var card = SelectCard.Create(name, AlignmentBlurbs.GetValueOrDefault(name, ""), vertical: true, titleSize: 16);
 			card.CustomMinimumSize = new Vector2(0, 96);
 			card.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 			card.Selected = _n.LawChaos == lc && _n.GoodEvil == ge;

@@ -137,7 +137,7 @@ public partial class ColourPicker : VBoxContainer
             body.MouseFilter = MouseFilterEnum.Ignore;
             body.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
             body.OffsetLeft = 8f; body.OffsetRight = -6f;
-            ColourSwatch well = ColourSwatch.Create(PaletteSheet.Get(_content, _palettes[i]), _values[i], 24f);
+            ColourSwatch well = ColourSwatch.Create(PaletteSheet.Get(_content, _palettes[i]), _values[i], 24f, "");
             well.MouseFilter = MouseFilterEnum.Ignore;
             well.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             body.AddChild(well);

@@ -173,7 +173,7 @@ public sealed class LevelSteps
 
             if (skill?.Str("ability") is { Length: > 0 } ability)
                 line.AddChild(Chip.Create(ability.ToUpperInvariant(), Palette.TextSecondary,
-                    letters: 10));
+                    fontSize: 10));
 
             var minus = Round("−", bought <= 0, () =>
             {

@@ -106,7 +106,7 @@ public partial class LevelUpWindow : UiTheme.Window
         };
 
         _f.SetDescription("Level up",
-            "Choose a class to advance. Select a class to read about it; classes you can't take yet show what they need.");
+            "Choose a class to advance. Select a class to read about it; classes you can't take yet show what they need.", null);
 
         Session.NotifyReceived += OnNotify;
     }
@@ -573,7 +573,7 @@ public partial class LevelUpWindow : UiTheme.Window
             // Example: a chosen score of 14 reads "14 → 15".
             bool chosen = _choice.Ability == ab;
             var card = SelectCard.Create(ChargenModel.AbilityNames[i],
-                chosen ? $"{abilities[i]}  →  {abilities[i] + 1}" : abilities[i].ToString(), null, 40, center: true, nameSize: 16);
+                chosen ? $"{abilities[i]}  →  {abilities[i] + 1}" : abilities[i].ToString(), null, 40, vertical: true, titleSize: 16);
             card.CustomMinimumSize = new Vector2(0, 92);
             card.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             card.Selected = chosen;

@@ -134,7 +134,7 @@ public partial class ClassicChat : Control
     }
 
     // The drag bar of one pane, in global coordinates.
-    public Rect2 BarRect(bool secondary)
+    public Rect2 BarRect(bool secondary = false)
     {
         var pane = secondary ? _secondary : _primary;
         return new(pane.GlobalPosition, new Vector2(pane.Size.X, DragHeight));

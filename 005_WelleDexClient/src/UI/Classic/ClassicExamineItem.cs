@@ -86,9 +86,7 @@ public partial class ClassicExamineItem : ClassicWindow
         _identified = !d.TryGetProperty("identified", out var idv)
                       || idv.GetBoolean();
         var entry = new ItemEntry(_item, NwnText.Strip(name), 0, 1, icon, -1, 0,
-                                  _identified);
-        entry.Info = info;
-        entry.RawName = name;
+                                  _identified) { Info = info, RawName = name };
         if (_name is not null) _name.Text = entry.Name;
         _icon.Item = entry;
         _icon.Size = ClassicItemArt.IconSize(Assets, entry);

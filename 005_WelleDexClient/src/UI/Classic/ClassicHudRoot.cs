@@ -134,22 +134,22 @@ public partial class ClassicHudRoot:Control
 				// owner that is hidden.
 				var hit=vp.GuiIsDragging()
 					?null:ClassicTooltip.LinesFor(vp.GuiGetHoveredControl());
-				if(hit==null||!hit.Value.owner.IsVisibleInTree())
+				if(hit==null||!hit.Value.source.IsVisibleInTree())
 					{
 						_hoverOwner=null;
 						_hover.Visible=false;
 						return;
 					}
 				// A new owner restarts the delay and hides the previous owner's tip straight away.
-				if(hit.Value.owner!=_hoverOwner)
+				if(hit.Value.source!=_hoverOwner)
 					{
-						_hoverOwner=hit.Value.owner;
+						_hoverOwner=hit.Value.source;
 						_hoverFor=0;
 						_hover.Visible=false;
 					}
 				_hoverFor+=delta;
 				// A tip waits for 0.4 s of steady hovering unless its lines are marked immediate.
-				if(!hit.Value.immediate&&_hoverFor<0.4)
+				if(!hit.Value.instant&&_hoverFor<0.4)
 					return;
 				_hover.SetLines(hit.Value.lines);
 				// An owner whose lines turn out empty shows no tip.

@@ -256,7 +256,7 @@ public partial class ClassicPartyBar : Control
             if (tex == null)
             {
                 if (Model != null)
-                    GuiDraw.Model(this, assets, Model.Rest, Origin);
+                    GuiDraw.Model(this, assets, Model.Rest, Origin, Colors.White);
                 return;
             }
             var mesh = plane ?? Model?.Rest.Meshes.FirstOrDefault();
@@ -319,7 +319,7 @@ public partial class ClassicPartyBar : Control
             // its bottom. With h = 100 and Fraction = 0.25, it is shifted by 75 and drawn at a
             // quarter height.
             DrawSetTransform(new Vector2(0, h * (1 - _fraction)), 0, new Vector2(1, _fraction));
-            GuiDraw.Model(this, Assets, _model.Rest, Origin);
+            GuiDraw.Model(this, Assets, _model.Rest, Origin, Colors.White);
             DrawSetTransform(Vector2.Zero, 0, Vector2.One);
         }
     }
@@ -433,7 +433,7 @@ public partial class ClassicPartyBar : Control
             if (_locator is null || _angle is not { } a) return;
             // The locator model rotates about the Pos point.
             _arrow!.DrawSetTransform(_pos, a);
-            GuiDraw.Model(_arrow, Bar.Ctx.Assets, _locator.Rest, Vector2.Zero);
+            GuiDraw.Model(_arrow, Bar.Ctx.Assets, _locator.Rest, Vector2.Zero, Colors.White);
             _arrow.DrawSetTransform(Vector2.Zero);
         }
 

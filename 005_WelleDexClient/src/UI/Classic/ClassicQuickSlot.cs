@@ -80,7 +80,7 @@ public partial class ClassicQuickSlot : Control, IClassicHover
         var p = _model.PoseOf(pose);
         // Every widget in the pose draws: the empty socket is as much part of the widget as the face.
         // The origin is the model's GUI origin.
-        GuiDraw.Model(this, a, p, Origin);
+        GuiDraw.Model(this, a, p, Origin, Colors.White);
 
         if (look == null)
         {

@@ -79,7 +79,7 @@ namespace WelleDex.Client.UI.Classic
                 // Item art is tested first, so an item on the pointer wins over the portrait.
                 var size = ClassicItemArt.IconSize(a, art);
                 var rect = new Rect2((centre - size / 2f).Round(), size);
-                ClassicItemArt.DrawIcon(canvas, a, art, rect);
+                ClassicItemArt.DrawIcon(canvas, a, art, rect, Colors.White);
                 ClassicItemArt.DrawCount(canvas, a, ClassicItemArt.CountOf(art), rect);
             }
             else if (menu.Path.Count == 1 && !menu.IsSelf
@@ -95,7 +95,7 @@ namespace WelleDex.Client.UI.Classic
                 canvas.DrawTextureRectRegion(portrait, rect, uv, menu.Hovered == -2 ? GuiDraw.Hilite : Colors.White);
             }
             if (menu.Path.Count == 1 && menu.ParentEntry is { Hidden: false } && _bigDisc != null)
-                GuiDraw.Model(canvas, a, _bigDisc.Rest, centre);
+                GuiDraw.Model(canvas, a, _bigDisc.Rest, centre, Colors.White);
             // The band goes down before the entries so the slots sit over it.
             DrawBand(canvas, centre, menu.Pointer);
 
@@ -167,7 +167,7 @@ namespace WelleDex.Client.UI.Classic
         private void DrawEntry(Control canvas, RadialEntry e, Vector2 at, float size, bool hover, bool disc = true)
         {
             var content = _ctx.Session.Content;
-            if (disc && _disc != null) GuiDraw.Model(canvas, _ctx.Assets, _disc.Rest, at);
+            if (disc && _disc != null) GuiDraw.Model(canvas, _ctx.Assets, _disc.Rest, at, Colors.White);
             // A macro row is a black square plate: no art of its own to ask for.
             if (e.Slot?.Kind == "macro")
             {

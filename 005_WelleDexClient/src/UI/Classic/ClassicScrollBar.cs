@@ -40,10 +40,10 @@ namespace WelleDex.Client.UI.Classic
         public override void _Draw()
         {
             if (_up != null)
-                GuiDraw.Model(this, Assets, _up.Rest, -_up.Bounds.Position + new Vector2(0, _pressed < 0 ? 1 : 0));
+                GuiDraw.Model(this, Assets, _up.Rest, -_up.Bounds.Position + new Vector2(0, _pressed < 0 ? 1 : 0), Colors.White);
             if (_down != null)
                 GuiDraw.Model(this, Assets, _down.Rest,
-                    -_down.Bounds.Position + new Vector2(0, Size.Y - Arrow + (_pressed > 0 ? 1 : 0)));
+                    -_down.Bounds.Position + new Vector2(0, Size.Y - Arrow + (_pressed > 0 ? 1 : 0)), Colors.White);
             if (Assets.Texture("gui_scrollbar") is not { } tex) return;
             // Only the thumb, centred in the track; the arrows are drawn above.
             float width = 12, x = Mathf.Round((Size.X - width) / 2f);

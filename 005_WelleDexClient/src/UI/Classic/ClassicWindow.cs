@@ -269,7 +269,7 @@ public abstract partial class ClassicWindow : Control
         Position = Array.IndexOf(PanelSlots, this) >= 0
             ? PanelPosition(this, this is Sheets.ClassicMiniMap ? 360 : panelSize.X)
                 + (this is Sheets.ClassicMiniMap ? Offset : Vector2.Zero)
-            : (new(x, y) + Offset).Floor();
+            : (new Vector2(x, y) + Offset).Floor();
         Size = panelSize;
     }
 

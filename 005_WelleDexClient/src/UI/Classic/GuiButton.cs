@@ -185,7 +185,7 @@ public partial class GuiButton : BaseButton
       // from it.
       GuiDraw.Model(this, Assets, _model.Rest, Origin,
         hover ? GuiDraw.Hilite : Colors.White,
-        disabled: Disabled ? DisabledUvShift : default);
+        uvShift: Disabled ? DisabledUvShift : default);
 
       foreach (var m in pose.Meshes)
       {
@@ -202,7 +202,7 @@ public partial class GuiButton : BaseButton
       GuiDraw.Model(this, Assets, pose, Origin,
         hover ? GuiDraw.Hilite : Colors.White,
         skip: Skip is null ? null : m => Skip(m, state),
-        disabled: Disabled ? DisabledUvShift : default);
+        uvShift: Disabled ? DisabledUvShift : default);
     }
 
     if (_icon != null)

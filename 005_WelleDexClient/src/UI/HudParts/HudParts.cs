@@ -47,7 +47,7 @@ public partial class Toasts : VBoxContainer
         Color ac = accent ?? Palette.Accent;
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsHorizontal = SizeFlags.ShrinkCenter };
         panel.SetMeta("key", title + body);
-        var style = Styles.Hud(border: 10, pad: 8);
+        var style = Styles.Hud(radius: 10, pad: 8);
         { var c = ac; c.A = 0.55f; style.BorderColor = c; }
         style.BorderWidthLeft = 3;
         Ui.Glass(panel, style, 0.84f);
@@ -149,7 +149,7 @@ public partial class HudMenu : PanelContainer
 
     public override void _Ready()
     {
-        Ui.Glass(this, Styles.Hud(border: 5, pad: 10), 0.84f);
+        Ui.Glass(this, Styles.Hud(radius: 5, pad: 10), 0.84f);
         var row = Ui.HBox(2);
         AddChild(row);
         foreach (var (icon, label, key, action) in Entries)

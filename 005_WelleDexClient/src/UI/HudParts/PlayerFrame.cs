@@ -89,14 +89,14 @@ public partial class PlayerFrame : PanelContainer
         {
             // This only runs when leaving the level-up state, so the static style is set once
             // rather than every frame.
-            if (_glow != null) { _glow = null; _badge!.AddThemeStyleboxOverride("panel", Styles.Box(new Color(0, 0, 0, .45f), 10, Palette.AccentDim, border: 1, margin: 8)); }
+            if (_glow != null) { _glow = null; _badge!.AddThemeStyleboxOverride("panel", Styles.Box(new Color(0, 0, 0, .45f), 10, Palette.AccentDim, borderWidth: 1, padX: 8)); }
             return;
         }
         _pulse += delta * 3;
         // v swings between 0.30 and 1.00, so the glow alpha runs from 0.31 to 0.45. The period is
         // 2π/3, about 2.1 s.
         float v = 0.65f + 0.35f * Mathf.Sin((float)_pulse);
-        _glow ??= Styles.Box(Palette.Accent, 10, Palette.AccentBright, border: 1, margin: 8);
+        _glow ??= Styles.Box(Palette.Accent, 10, Palette.AccentBright, borderWidth: 1, padX: 8);
         _glow.BgColor = Palette.Accent with { A = 0.25f + 0.2f * v };
         // The override is set only when it isn't already the glow box; later frames just change
         // its color.
@@ -143,7 +143,7 @@ public partial class PartyFrames : VBoxContainer
             if (!_rows.TryGetValue(p.Id, out var r)) continue;
             r.Hp.Set(System.Math.Max(0, p.Hp), p.MaxHp);
             r.Name.Text = (p.Id == State.Leader ? "★ " : "") + p.Name;
-            r.Row.AddThemeStyleboxOverride("panel", State.Selected == p.Id ? WithBorder(Styles.Hud(margin: 8)) : Styles.Hud(margin: 8));
+            r.Row.AddThemeStyleboxOverride("panel", State.Selected == p.Id ? WithBorder(Styles.Hud(pad: 8)) : Styles.Hud(pad: 8));
             Portraits.Show(r.Face, Session.Content, p.Portrait, p.Dead);
         }
     }

@@ -40,12 +40,12 @@ public partial class GridPageTabs : VBoxContainer
             button.AddThemeFontOverride("font", Fonts.Display);
             button.AddThemeFontSizeOverride("font_size", 13);
             button.AddThemeStyleboxOverride("normal", Styles.Box(
-                new Color(1, 1, 1, 0.03f), 6, Palette.Line, shadowSize: 0, shadowOffsetY: 2));
+                new Color(1, 1, 1, 0.03f), 6, Palette.Line, shadow: 0));
             button.AddThemeStyleboxOverride("hover", Styles.Box(
-                new Color(1, 1, 1, 0.07f), 6, Palette.LineStrong, shadowSize: 0, shadowOffsetY: 2));
+                new Color(1, 1, 1, 0.07f), 6, Palette.LineStrong, shadow: 0));
             var chosen = Styles.Box(new Color(
                 Palette.Accent.R, Palette.Accent.G, Palette.Accent.B, 0.16f), 6, Palette.Accent,
-                shadowSize: 0, shadowOffsetY: 2);
+                shadow: 0);
             button.AddThemeStyleboxOverride("pressed", chosen);
             button.AddThemeStyleboxOverride("hover_pressed", chosen);
             button.AddThemeColorOverride("font_color", Palette.TextSecondary);

@@ -339,7 +339,7 @@ public static class ItemTooltip
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
         };
         pill.AddThemeStyleboxOverride("panel",
-            Styles.Box(color with { A = 0.12f }, 4, color with { A = 0.45f }, marginX: 6, marginY: 1));
+            Styles.Box(color with { A = 0.12f }, 4, color with { A = 0.45f }, padX: 6, padY: 1));
         var label = Ui.Text(text, Ui.TextStyle.Caption, color, 10);
         label.AddThemeFontOverride("font", Fonts.UiBold);
         pill.AddChild(label);

@@ -43,7 +43,7 @@ public partial class SelectCard : TipPanel
     }
 
     public static SelectCard Create(string title, string? subtitle = null, Texture2D? icon = null,
-                                    int iconSize = 40, bool vertical = false, int pad = 12)
+                                    int iconSize = 40, bool vertical = false, int pad = 12, int titleSize = 16)
     {
         var c = new SelectCard { MouseFilter = MouseFilterEnum.Stop, MouseDefaultCursorShape = CursorShape.PointingHand };
         // Set before the first Restyle, which uses it as the content padding of every style box.
@@ -83,7 +83,7 @@ public partial class SelectCard : TipPanel
         v.MouseFilter = MouseFilterEnum.Ignore;
         v.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         v.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-        c.TitleLabel = Ui.Text(title, Ui.TextStyle.Strong, size: 16);
+        c.TitleLabel = Ui.Text(title, Ui.TextStyle.Strong, size: titleSize);
         if (vertical)
         {
             c.TitleLabel.HorizontalAlignment = HorizontalAlignment.Center;

@@ -136,7 +136,7 @@ public static class MapGlyphs
             ("pressed", round ? Palette.Accent with { A = 0.18f } : Palette.Bg2),
             ("hover_pressed", round ? Palette.Bg2 : Palette.Bg3)})
             b.AddThemeStyleboxOverride(state,
-                Styles.Box(bg, corner, round ? (state == "normal" ? Palette.AccentDim : Palette.Accent) : null, shadow: 4, shadowA: 0.45f));
+                Styles.Box(bg, corner, round ? (state == "normal" ? Palette.AccentDim : Palette.Accent) : null, shadow: 4, shadowAlpha: 0.45f));
         b.Pressed += pressed;
         b.Draw += () =>
         {

@@ -76,6 +76,11 @@ public partial class CgList : Control
         return list;
     }
 
+    /// <summary>Width the fallback data box leaves on its right for the scrollbar: the up-arrow's width
+    /// (as <see cref="CgHelp.BarRect"/> sizes the bar), the 4 px gap before the bar, and the 4 px insets
+    /// on the left and right.</summary>
+    private static float BarSide(ClassicAssets a) => (a.Model("pb_scrl_up")?.Bounds.Size.X ?? 16f) + 12f;
+
     public IReadOnlyList<Control> Rows => _rows;
 
     public void Clear()

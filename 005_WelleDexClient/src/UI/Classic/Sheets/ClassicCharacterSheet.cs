@@ -504,8 +504,8 @@ public partial class ClassicCharacterSheet : ClassicWindow
                 return;
             }
             var pose = Model.Rest;                                               // the rest stance's box
-            GuiDraw.Model(this, Assets, pose, Origin,
-                predicate: static m => m.Texture.Equals("gui_replace01", StringComparison.OrdinalIgnoreCase));
+            GuiDraw.Model(this, Assets, pose, Origin, Colors.White,
+                skip: static m => m.Texture.Equals("gui_replace01", StringComparison.OrdinalIgnoreCase));
             if (_portrait is null)
             {
                 return;

@@ -50,7 +50,7 @@ public partial class SheetScrollBar : Control
         if (m is null) return;
         float scale = Size.X / Mathf.Max(1, m.Bounds.Size.X);
         DrawSetTransform(new Vector2(0, y), 0, new Vector2(scale, scale));
-        GuiDraw.Model(this, Assets, m.Rest, -m.Bounds.Position);
+        GuiDraw.Model(this, Assets, m.Rest, -m.Bounds.Position, Colors.White);
         // Reset so later draws are not offset or scaled.
         DrawSetTransform(Vector2.Zero, 0, Vector2.One);
     }
