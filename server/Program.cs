@@ -69,7 +69,7 @@ public static class DedicatedServer
     /// unpacked folder), else by path.</summary>
     public static string FindModule(GamePaths paths, string name)
     {
-        foreach (var folder in new[] { Path.Combine(paths.UserRoot, "modules"),
+        foreach (var folder in name.Length == 0 ? [] : new[] { Path.Combine(paths.UserRoot, "modules"),
                      Path.Combine(paths.GameRoot, "data", "nwm"), Path.Combine(paths.GameRoot, "data", "mod") })
             foreach (var file in new[] { name + ".mod", name + ".nwm", name })
                 if (Path.Combine(folder, file) is var path && (File.Exists(path) || Directory.Exists(path)))

@@ -16,7 +16,7 @@ namespace WelleDex.Stubs;
 /// <remarks>
 /// The module: the area <c>square</c> (2 × 2 tiles, the one at the far corner with a block in its middle) with
 /// the player's start, a guard who talks (dialog
-/// <c>guard</c>, which opens the journal quest <c>q_cellar</c>), a door, a torch on the ground, a store and a
+/// <c>guard</c>, which opens the journal quest <c>q_cellar</c> and the store), a door, a torch on the ground, a store and a
 /// transition trigger to the waypoint in the area <c>cellar</c> (1 tile); its chat script lets a Dungeon
 /// Master stop the server by saying <c>!shutdown</c>.
 /// </remarks>
@@ -48,7 +48,7 @@ public static class StandIn
         Gff("module", ResType.Ifo, Ifo());
         Gff("square", ResType.Are, Are("square", "Square", 2, 2, 0, 0, 0, 1));
         Gff("square", ResType.Git, SquareGit());
-        Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1, 0));
+        Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1, 0).SetResRef("OnEnter", "sc_cellar"));
         Gff("cellar", ResType.Git, new GffStruct(uint.MaxValue)
             .SetList("WaypointList", [Waypoint("wp_cellar", new(5, 5, 0))]));
         Gff("guard", ResType.Dlg, Dialog());
@@ -102,7 +102,7 @@ public static class StandIn
             .ToList());
 
     static GffStruct SquareGit() => new GffStruct(uint.MaxValue)
-        .SetList("Creature List", [Guard()])
+        .SetList("Creature List", [Guard(), Rat()])
         .SetList("Door List", [new GffStruct(8)
             .SetString("Tag", "door_shed").SetLocString("LocName", Text("Shed door")).SetResRef("TemplateResRef", "door_shed")
             .SetDWord("GenericType_New", 0).SetByte("Appearance", 0)
@@ -144,31 +144,44 @@ public static class StandIn
         .SetFloat("XPosition", 4).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
+    /// <summary>A hostile rat, weak and worth a little experience, that does not fight back.</summary>
+    static GffStruct Rat() => new GffStruct(4)
+        .SetString("Tag", "rat").SetResRef("TemplateResRef", "rat")
+        .SetLocString("FirstName", Text("Rat")).SetLocString("LastName", Text(""))
+        .SetWord("Appearance_Type", 0).SetByte("Race", 0).SetWord("FactionID", 1).SetFloat("ChallengeRating", 1)
+        .SetShort("CurrentHitPoints", 2).SetShort("MaxHitPoints", 2).SetShort("HitPoints", 2)
+        .SetByte("Str", 3).SetByte("Dex", 10).SetByte("Con", 10).SetByte("Int", 2).SetByte("Wis", 10).SetByte("Cha", 2)
+        .SetInt("WalkRate", 4)
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetFloat("XPosition", 7).SetFloat("YPosition", 5).SetFloat("ZPosition", 0)
+        .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
+
     static GffStruct Torch() => new GffStruct(0)
         .SetString("Tag", "torch").SetResRef("TemplateResRef", "it_torch")
         .SetLocString("LocalizedName", Text("Torch")).SetLocString("DescIdentified", Text("A torch."))
         .SetInt("BaseItem", 0).SetWord("StackSize", 1).SetDWord("Cost", 2).SetByte("Identified", 1)
         .SetByte("Dropable", 1);
 
-    /// <summary>The guard greets the player; asking for work opens the cellar quest.</summary>
+    /// <summary>The guard greets the player; asking for work opens the cellar quest, asking for wares opens the store.</summary>
     static GffStruct Dialog()
     {
         static GffStruct Link(int index) => new GffStruct(0).SetDWord("Index", (uint)index).SetResRef("Active", "");
         return new GffStruct(uint.MaxValue)
             .SetList("EntryList", [
-                new GffStruct(0).SetLocString("Text", Text("Welcome to the square.")).SetList("RepliesList", [Link(0)]),
+                new GffStruct(0).SetLocString("Text", Text("Welcome to the square.")).SetList("RepliesList", [Link(0).SetResRef("Active", "sc_nowork"), Link(1)]),
                 new GffStruct(1).SetLocString("Text", Text("Have a look in the cellar."))
                     .SetString("Quest", "q_cellar").SetDWord("QuestEntry", 1).SetList("RepliesList", []),
             ])
             .SetList("ReplyList", [
                 new GffStruct(0).SetLocString("Text", Text("Is there work?")).SetList("EntriesList", [Link(1)]),
+                new GffStruct(1).SetLocString("Text", Text("Show me your wares.")).SetResRef("Script", "sc_shop").SetList("EntriesList", []),
             ])
             .SetList("StartingList", [Link(0)]);
     }
 
     static GffStruct Journal() => new GffStruct(uint.MaxValue)
         .SetList("Categories", [new GffStruct(0)
-            .SetString("Tag", "q_cellar").SetLocString("Name", Text("The cellar")).SetDWord("XP", 0)
+            .SetString("Tag", "q_cellar").SetLocString("Name", Text("The cellar")).SetDWord("XP", 1000)
             .SetList("EntryList", [
                 new GffStruct(0).SetDWord("ID", 1).SetLocString("Text", Text("The guard asked me to look in the cellar.")).SetWord("End", 0),
                 new GffStruct(1).SetDWord("ID", 2).SetLocString("Text", Text("I have seen the cellar.")).SetWord("End", 1),

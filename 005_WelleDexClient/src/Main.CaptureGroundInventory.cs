@@ -159,8 +159,8 @@ public partial class Main
             await MovePushed(PointForObject(owned), slot.GetGlobalRect().GetCenter(), false, 10);
             await Shot(dir, "e_equip_carry");
             await Click(slot.GetGlobalRect().GetCenter());
-            // An equipped item has neither a ground location nor a container inventory.
-            await WaitUntil(() => pc.Equipment.GetValueOrDefault(EquipSlot.Bit(4)) is Item i && i.Location == null && i.Inventory == null && world.Inventory.Owner(owned) == pc, "ground paperdoll choice acquires and equips");
+            // An equipped item is off the ground and owned by the player.
+            await WaitUntil(() => pc.Equipment.GetValueOrDefault(EquipSlot.Bit(4)) is Item i && i.Area == null && world.Inventory.Owner(owned) == pc, "ground paperdoll choice acquires and equips");
             await Wait(0.4);
             await Shot(dir, "f_equipped");
             if (classic != null) classic.Inventory.Close(); else Inventory.Close();

@@ -23,10 +23,10 @@ public class CharacterTests
             Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("success").GetBoolean(), result);
             first.Enter();
         }
-        Assert.Single(Directory.GetFiles(Path.Combine(server.Root, "user", "servervault", "Tamsin"), "*.bic"));
 
         using var again = server.Join("Tamsin");
         var entry = Assert.Single(again.Next(MessageType.CharacterList, CharacterListMessage.Read).Characters);
+        Assert.True(File.Exists(Path.Combine(server.Root, "user", "servervault", "Tamsin", entry.File + ".bic")));
         Assert.Equal(("Ada Vale", 1), (entry.Name, entry.Level));
         again.Send(new CharacterChoiceMessage { File = entry.File }.Write());
         Assert.Equal("Ada Vale", again.Seen[again.Enter()].Name);

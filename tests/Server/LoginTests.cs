@@ -63,7 +63,7 @@ public class LoginTests
         using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
 
         uint avatar = dm.Enter();
-        Assert.NotEqual(0u, avatar);
-        Assert.Single(server.Game.Sessions, s => s.IsDM);
+        var state = JsonDocument.Parse(dm.Notice("dm-state").Json).RootElement;
+        Assert.Equal(avatar, state.GetProperty("avatar").GetUInt32());
     }
 }

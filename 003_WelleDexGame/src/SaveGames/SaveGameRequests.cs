@@ -31,15 +31,15 @@ public static class SaveGameRequests
     [ClientRequest("save-game")]
     static void SaveGame(Request r)
     {
+        // The client's "folder" names the save of this name it overwrites; the service finds that
+        // save by its name, so the running world is what is written.
         string name = r.Str("name");
-        string importFolder = r.Str("folder"); // nonempty: copy this imported save into the library instead of taking the running world
         byte[]? screen = null;
         string shot = r.Str("screenshot");
         // Text that is not valid base64 is dropped, and the game is saved without a screen rather
         // than refused.
         if (shot is { Length: > 0 }) { try { screen = Convert.FromBase64String(shot); } catch (FormatException) { } }
-        // An empty folder text means a normal save of the running world.
-        RequestSave(r.World, r.Player, name, SaveSlotKind.Manual, screen, importFolder.Length > 0 ? importFolder : null);
+        RequestSave(r.World, r.Player, name, SaveSlotKind.Manual, screen);
     }
 
     [ClientRequest("quicksave")]
@@ -61,7 +61,7 @@ public static class SaveGameRequests
         string folder = r.Str("folder");
         byte[]? bytes = SaveGameService.ReadScreen(SaveGameService.SavesDir(r.World), folder);
         r.World.Output?.Notify("save-screenshot", r.Player,
-            new { Folder = folder, Screenshot = bytes is null ? "" : Convert.ToBase64String(bytes) }, r.Player);
+            new { folder, tga = bytes is null ? "" : Convert.ToBase64String(bytes) }, r.Player);
     }
 
     [ClientRequest("load-game")]
@@ -188,7 +188,7 @@ public static class SaveGameRequests
         old.System<WelleDex.Game.Persistence.PersistenceSystem>().Dispose();
 
         // The save's module is what the next start reads, when the save brought its own resources.
-        if (loaded.Info.ModulePath.Length > 0 && loaded.World.Resources != old.Resources)
+        if (loaded.Info.ModulePath.Length > 0 && loaded.World.Resources.ModuleSource?.Description == loaded.Info.ModulePath)
             server.Options.ModulePath = loaded.Info.ModulePath;
 
         // This runs after the swap, so each session's Creature is now the character from the save.
@@ -208,13 +208,13 @@ public static class SaveGameRequests
     /// <summary>One client's save list, re-sent after every save.</summary>
     static void SendList(World world, WelleDex.Game.Objects.Creature player) => world.Output?.Notify("saves-list", player, new
     {
-        Saves = SaveGameService.List(world).Select(s => new
+        saves = SaveGameService.List(world).Select(s => new
         {
-            s.Folder, s.Name, Kind = s.Kind.ToString().ToLowerInvariant(), SavedAt = s.SavedAt.ToString("yyyy-MM-dd HH:mm"),
-            s.Module, s.AreaName, s.PlayerName, s.GameTime, PlayedSeconds = (long)s.PlayedSeconds, s.HasScreen
+            folder = s.Folder, name = s.Name, kind = s.Kind.ToString().ToLowerInvariant(), savedAt = s.SavedAt.ToString("yyyy-MM-dd HH:mm"),
+            module = s.Module, area = s.AreaName, player = s.PlayerName, gameTime = s.GameTime, played = (long)s.PlayedSeconds, screenshot = s.HasScreen
         }).ToList()
     }, player);
 
     static void Result(World world, WelleDex.Game.Objects.Creature player, string action, bool ok, string message) =>
-        world.Output?.Notify("save-result", player, new { Action = action, Ok = ok, Message = message }, player);
+        world.Output?.Notify("save-result", player, new { action, ok, message }, player);
 }

@@ -15,8 +15,8 @@ public sealed class LoadedGame
     /// <summary>The save's world, which takes over the running server.</summary>
     public required World World;
     /// <summary>
-    /// The loaded ModulePath replaces the server's only when it is nonempty and the loaded world
-    /// uses different resources than the old one.
+    /// The loaded ModulePath replaces the server's only when it is nonempty and the save's archive
+    /// is the loaded world's module.
     /// </summary>
     public required SaveInfo Info;
     /// <summary>What its load produced, including its players.</summary>

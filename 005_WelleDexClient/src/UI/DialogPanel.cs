@@ -546,6 +546,15 @@ public partial class DialogPanel : Control
             MouseExited += () => { _hover = false; Recolor(); };
         }
 
+        /// <summary>The number and the text brighten under the pointer; Continue and End rest dimmer
+        /// than a spoken reply.</summary>
+        void Recolor()
+        {
+            _num.AddThemeColorOverride("font_color", _hover ? Palette.AccentBright : Palette.AccentDim);
+            _label.AddThemeColorOverride("default_color", _hover ? Palette.AccentBright
+                : _kind == ReplyKind.Normal ? Palette.Text : Palette.TextSecondary);
+        }
+
         public void Flash()
         {
             _glowTween?.Kill();

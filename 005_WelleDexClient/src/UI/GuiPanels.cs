@@ -81,13 +81,13 @@ public partial class GuiPanels : Node
 
     static int PanelOf(Node n) => n switch {
         InventoryPanel or ClassicInventoryWindow => Inventory,
-        CharacterPanel or Sheets.ClassicCharacterSheet => CharacterSheet,
-        JournalPanel or Sheets.ClassicJournal => Journal,
-        MapPanel or Sheets.ClassicMiniMap or Sheets.ClassicAreaMap => Minimap,
-        SpellbookPanel or Sheets.ClassicSpellbookWindow or Sheets.ClassicMemorizeWindow => Spellbook,
+        CharacterPanel or Classic.Sheets.ClassicCharacterSheet => CharacterSheet,
+        JournalPanel or Classic.Sheets.ClassicJournal => Journal,
+        MapPanel or Classic.Sheets.ClassicMiniMap or Classic.Sheets.ClassicAreaMap => Minimap,
+        SpellbookPanel or Classic.Sheets.ClassicSpellbookWindow or Classic.Sheets.ClassicMemorizeWindow => Spellbook,
         PlayerListPanel or ClassicPlayerList => PlayerList,
         FrontEnd.GameMenu or ClassicGameMenu => Options,
-        ExaminePanel or Sheets.ClassicExamine or ClassicExamineItem => Examine,
+        ExaminePanel or Classic.Sheets.ClassicExamine or ClassicExamineItem => Examine,
         _ => 0,
     };
 

@@ -117,6 +117,20 @@ public partial class Minimap : Control
 		// The plate's centre sits 4 pixels above y = 184, on the ring's lower rim.
 		_plate.Position = new((width - w) / 2, Diameter + 8 - want.Y / 2 - 4);
     }
+    /// <summary>The rim around the disc: a dark band 8 pixels wide between two accent edges, and a north
+    /// mark that turns with the map (at angle 0 it sits at the top). _Process redraws it every frame.</summary>
+    private void DrawRing()
+    {
+        Vector2 centre = _ring.Size / 2;
+        float r = Diameter / 2;
+        _ring.DrawArc(centre, r + 4, 0, Mathf.Tau, 96, new Color(0.05f, 0.055f, 0.07f, 0.94f), 8, true);
+        _ring.DrawArc(centre, r, 0, Mathf.Tau, 96, Palette.AccentDim, 1.5f, true);
+        _ring.DrawArc(centre, r + 8, 0, Mathf.Tau, 96, Palette.AccentDim, 1.5f, true);
+        Vector2 north = Vector2.Up.Rotated(_angle), side = new Vector2(-north.Y, north.X) * 4;
+        _ring.DrawColoredPolygon([centre + north * (r + 7), centre + north * (r + 1) + side, centre + north * (r + 1) - side],
+            Palette.AccentBright);
+    }
+
     /// <summary>
     /// Only the target level is stored; _Process eases the view's zoom towards it.
     /// </summary>

@@ -313,6 +313,35 @@ public partial class PlayerFx : CanvasLayer
     }
 
     // ============================ death overlay ============================
+    /// <summary>The built-in death overlay, hidden until ShowDeath: a dark wash over the screen, a title,
+    /// the help text, and Respawn (asks the server) and Wait for help (only closes the overlay).</summary>
+    void BuildDeath()
+    {
+        _death = new ColorRect { Color = Palette.Scrim, AnchorRight = 1, AnchorBottom = 1, Visible = false,
+            MouseFilter = MouseFilterEnum.Stop };
+        AddChild(_death);
+        var centre = new CenterContainer { AnchorRight = 1, AnchorBottom = 1, MouseFilter = MouseFilterEnum.Ignore };
+        _death.AddChild(centre);
+        var box = Ui.VBox(18);
+        box.Alignment = BoxContainer.AlignmentMode.Center;
+        centre.AddChild(box);
+        var title = Ui.Text("You have died", Ui.TextStyle.Display, Palette.Danger, 40);
+        title.HorizontalAlignment = HorizontalAlignment.Center;
+        box.AddChild(title);
+        _deathText = Ui.Text("", Ui.TextStyle.Reading, Palette.Text, 17);
+        _deathText.HorizontalAlignment = HorizontalAlignment.Center;
+        _deathText.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        _deathText.CustomMinimumSize = new Vector2(520, 0);
+        box.AddChild(_deathText);
+        var buttons = Ui.HBox(12);
+        buttons.Alignment = BoxContainer.AlignmentMode.Center;
+        box.AddChild(buttons);
+        _respawn = Ui.Primary("Respawn", () => { Session.Request("respawn"); _death.Visible = false; });
+        _wait = Ui.Ghost("Wait for help", () => _death.Visible = false);
+        buttons.AddChild(_respawn);
+        buttons.AddChild(_wait);
+    }
+
     void ShowDeath(bool respawn, bool wait, string help)
     {
         // When a routed panel is set, the built-in overlay is never shown, so the auto-close check

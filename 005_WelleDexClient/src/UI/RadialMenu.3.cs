@@ -136,7 +136,7 @@ public partial class RadialMenu : Control
         {
             list = FixedRing((0, new RadialEntry { Label = "Character Sheet", Glyph = "character", Act = () => Examine?.Invoke(t.ObjectId) }),
                 (1, Category("Cast Spell", "magic", () => Spells(t, true))),
-                (2, SlotEntry(new BarSlot { Kind = "command", Arg = "attack" })),
+                (2, SlotEntry(new BarSlot { Kind = "command", Arg = "attack" }, null)),
                 (3, Category("Special Attacks", "combat", () => CombatAbilities(t, true))), (5, Category("Issue Command", "command", Commands)),
                 (6, Category("Special Abilities", "feat", () => SpecialAbilities(t, true))), (7, Category("Emotes", "emote", Emotes)));
             // Unpossess wins over Cancel Polymorph when both facts are set. With neither, slot 4
@@ -151,11 +151,10 @@ public partial class RadialMenu : Control
             SkillAbility disarm;
             void Public(string label, string icon, Action act, string detail = "")
             {
-                // A null Environment counts as empty. Only an "N" in it marks the command
-                // unusable.
-                var look = Interaction.SlotLook("command", icon);
+                // The command's quickbar look, named and drawn as this entry.
+                var look = _user.Look(new BarSlot { Kind = "command", Arg = icon });
                 list.Add(new RadialEntry { Label = label, Glyph = icon, Detail = detail, Act = act,
-                    Look = look with { Name = label, Usable = !(look.Environment ?? "").Contains("N") } });
+                    Look = look with { Name = label, Glyph = icon } });
             }
             Public("Examine", "eye", () => Examine?.Invoke(t.ObjectId));
             switch (t.Kind)
@@ -177,14 +176,9 @@ public partial class RadialMenu : Control
                     {
                         if (t.Kind == ObjectKind.Door) Session.Send(new ActionRequestMessage
                         { Action = doorAction, Target = t.ObjectId }.Write(), true);
-                        else
-                        {
-                            var response = Casting.Target(t.ObjectId, BarSlot.TargetPlaceable, null, null);
-                            // Nothing is sent when targeting gives no response or a zero Primary.
-                            if (response != null && response.Primary != 0)
-                                Session.Request("placeable", new
-                                { id = t.ObjectId, use = response.Primary, hand = response.Flags });
-                        }
+                        // A placeable is used as a click uses it.
+                        else Session.Send(new ActionRequestMessage
+                        { Action = ActionKind.Use, Target = t.ObjectId }.Write(), true);
                     }
                     Public(t.Kind == ObjectKind.Door
                         ? (t.Flags.HasFlag(ObjectFlags.Open) ? "Close" : "Open")
@@ -196,15 +190,9 @@ public partial class RadialMenu : Control
                         if (_book.Skill(9) is { } open)
                             list.Add(SkillEntry(open, t, "lockpick"));
                     }
+                    // Bashing is an attack on the door or placeable.
                     Public(t.Kind == ObjectKind.Door ? "Bash" : "Attack", "attack", () =>
-                    {
-                        var response = Casting.Target(t.ObjectId, t.Kind == ObjectKind.Door
-                            ? BarSlot.TargetDoor : BarSlot.TargetPlaceable, null, null);
-                        if (response != null && response.Primary != 0)
-                            Session.Request("placeable", new
-                            { id = t.ObjectId, use = response.Primary, hand = response.Flags,
-                              action = t.Kind == ObjectKind.Door ? 2 : 1 });
-                    });
+                        Session.Request("attack", new { target = t.ObjectId }));
                     break;
                 case ObjectKind.Item:
                     Public("Pick up", "pickup", () => Session.Request("pickup", new { target = t.ObjectId }));
@@ -221,7 +209,7 @@ public partial class RadialMenu : Control
             {
                 list.Add(Category("Spells", "spellbook", () => Spells(t, false)));
                 if (t.Kind == ObjectKind.Creature) list.Add(Category("Feats", "feat", () => Feats(t, false, null)));
-                list.Add(Category("Skills", "skill", () => Skills(t, false, false)));
+                list.Add(Category("Skills", "skill", () => Skills(t, false)));
                 list.Add(Category("Items", "bag", () => Items(t, false)));
             }
         }
@@ -275,21 +263,13 @@ public partial class RadialMenu : Control
                 (2, Icon(new RadialEntry { Label = door ? open ? "Close" : "Open" : "Use", Glyph = "use",
                     Act = () => { if (door)
                         { Session.Send(new ActionRequestMessage { Action = action, Target = t.ObjectId }.Write(), true); }
-                    else
-                    {
-                        var response = Casting.Target(t.ObjectId, BarSlot.TargetPlaceable, null, null);
-                        if (response != null && response.Primary != 0) Session.Request("placeable",
-                            new { id = t.ObjectId, use = response.Primary, hand = response.Flags });
-                    } } }, door ? open ? "ir_close" : "ir_open" : "ir_use")),
+                    else Session.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = t.ObjectId }.Write(), true);
+                    } }, door ? open ? "ir_close" : "ir_open" : "ir_use")),
                 (3, new RadialEntry { Label = "Trap", Glyph = "trap",
                     Disabled = !Fact("trapped") || _book.Skill(2) == null,
                     Open = () => TrapCommands(t) }),
-                (5, Icon(new RadialEntry { Label = "Bash", Glyph = "attack", Act = () => {
-                    var response = Casting.Target(t.ObjectId, door ? BarSlot.TargetDoor : BarSlot.TargetPlaceable, null, null);
-                    if (response != null && response.Primary != 0)
-                        Session.Request("placeable", new { id = t.ObjectId, use = response.Primary,
-                            hand = response.Flags, action = door ? 2 : 1 });
-                } }, "ir_bash")));
+                (5, Icon(new RadialEntry { Label = "Bash", Glyph = "attack",
+                    Act = () => Session.Request("attack", new { target = t.ObjectId }) }, "ir_bash")));
             // | binds tighter than ||, so placeables always get slot 6, while doors get it only
             // when locked or lockable. It is disabled unless the target is locked or lockable.
             if (!door | locked || Fact("lockable"))
@@ -347,7 +327,7 @@ public partial class RadialMenu : Control
         // Unlike TrapCommands, this ring uses slots 0, 1 and 2 and sends its requests directly for
         // the trap id.
         OpenMenu(root, at, () => FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye",
-            Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.Inspect, Object = trap.Id }.Write(), true) }),
+            Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.Inspect, Target = trap.Id }.Write(), true) }),
             (1, new RadialEntry { Label = "Disarm Trap", Glyph = "trap",
             Act = () => Session.Request("disarm-trap", new { target = trap.Id }) }),
             (2, new RadialEntry { Label = "Recover Trap", Glyph = "trap",
@@ -465,6 +445,6 @@ public partial class RadialMenu : Control
     /// Combat modes other than 10 come first, in mode order, followed by the combat feats.
     /// </summary>
     private List<RadialEntry> CombatAbilities(ObjectView t, bool self) => _book.Modes.Where(m => m.Combat && m.Mode != 10)
-        .OrderBy(m => m.Mode).Select(m => SlotEntry(new BarSlot { Kind = "mode", Id = m.Mode }))
+        .OrderBy(m => m.Mode).Select(m => SlotEntry(new BarSlot { Kind = "mode", Id = m.Mode }, null))
         .Concat(Feats(t, self, f => CombatFeat(f.Feat))).ToList();
 }

@@ -139,7 +139,7 @@ public partial class SpellbookPanel : UiTheme.Window
     }
 
     /// <summary>Switches the panel to prepare mode, as if the player had picked it by hand.</summary>
-    public void CaptureOpenPicker() => _modeTabs.Select(1, echo: true);
+    public void CaptureOpenPicker() => _modeTabs.Select(1, notify: true);
 
     void OnNotify(NotifyMessage m)
     {
@@ -194,9 +194,9 @@ public partial class SpellbookPanel : UiTheme.Window
             // Math.Max keeps the range valid when there are no classes. Clamp(i, 0, -1) would
             // throw, while Clamp(i, 0, 0) gives 0.
             _classIndex = Math.Clamp(_classIndex, 0, Math.Max(0, classes.Count - 1));
-            // echo: false stops Changed from firing, which would reset the level filter and render
+            // notify: false stops Changed from firing, which would reset the level filter and render
             // a second time.
-            if (classes.Count > 0) _classTabs.Select(_classIndex, echo: false);
+            if (classes.Count > 0) _classTabs.Select(_classIndex, notify: false);
         }
         _classTabs.Visible = classes.Count > 1;
         Render();
@@ -226,6 +226,15 @@ public partial class SpellbookPanel : UiTheme.Window
     }
 
     static string LevelName(int level) => level == 0 ? "Cantrips" : $"Level {level}";
+
+    /// <summary>A level's section heading with its count after the rule, for example "3 / 4 slots left";
+    /// the count dims when it is zero.</summary>
+    static Control LevelHeader(int level, int count, int of, string caption)
+    {
+        var row = Ui.Section(LevelName(level));
+        row.AddChild(Ui.Text($"{count} / {of} {caption}", Ui.TextStyle.Caption, count > 0 ? Palette.Magic : Palette.TextMuted));
+        return row;
+    }
 
     void Render()
     {
@@ -265,9 +274,9 @@ public partial class SpellbookPanel : UiTheme.Window
         if (memorizes && !_modeChosen && c0.GetProperty("levels").EnumerateArray().All(l => l.GetProperty("spells").GetArrayLength() == 0))
             _prepare = true;     // nothing prepared yet (a fresh character): start in the spellbook
         _modeTabs.Visible = memorizes;
-        // echo: false keeps this programmatic choice from counting as a manual pick (see the
+        // notify: false keeps this programmatic choice from counting as a manual pick (see the
         // Changed handler above).
-        _modeTabs.Select(_prepare ? 1 : 0, echo: false);
+        _modeTabs.Select(_prepare ? 1 : 0, notify: false);
 
         var icon = GameIcon(S(c0, "icon"));
         if (icon != null) _classInfo.AddChild(new TextureRect
@@ -293,7 +302,7 @@ public partial class SpellbookPanel : UiTheme.Window
         // For example, filter 3 with levels [0, 1, 2] falls back to "All".
         var tab = _levelFilter < 0 ? 0 : levels.FindIndex(l => I(l, "level") == _levelFilter) + 1;
         if (tab <= 0) { _levelFilter = -1; tab = 0; }
-        _levelTabs.Select(tab, echo: false);
+        _levelTabs.Select(tab, notify: false);
         // Tab i > 0 stands for _levelIds[i - 1], because tab 0 is "All".
         _levelIds = levels.Select(l => I(l, "level")).ToList();
 

@@ -280,7 +280,7 @@ public partial class CreatureView : ObjectView
             model = PartBasedBuilder.Build(
                 spawn.Appearance,
                 content,
-                _drinkHidesWeapon ? ModelBuilder.SlotRightHand : 0
+                _drinkHidesWeapon ? PartBasedBuilder.SlotRight : 0
             );
         else
         {
@@ -295,7 +295,7 @@ public partial class CreatureView : ObjectView
                         ),
                         spawn.Appearance,
                         content,
-                        _drinkHidesWeapon ? ModelBuilder.SlotRightHand : 0
+                        _drinkHidesWeapon ? PartBasedBuilder.SlotRight : 0
                     );
         }
 
@@ -562,7 +562,7 @@ public partial class CreatureView : ObjectView
             Animator.GroundSpeed = Lying || DownForCondition ? 0f : NetSpeed;
         // A creature standing still turns in place when more than 0.01 rad of yaw is still
         // pending; a positive amount turns left. Lying or held creatures keep the network mode and
-        // do not blend immediately.
+        // drop the rest of a turn step.
         Animator?.SetDrive(
             (MovementMode)NetMode == MovementMode.Stand
             && Math.Abs(pending) > 0.01f
@@ -570,7 +570,7 @@ public partial class CreatureView : ObjectView
             && !DownForCondition
                 ? pending > 0 ? MovementMode.TurnLeft : MovementMode.TurnRight
                 : (MovementMode)NetMode,
-            immediate: (Flags & (ObjectFlags.Dead | ObjectFlags.KnockedDown | ObjectFlags.Dying)) == 0
+            finishTurn: (Flags & (ObjectFlags.Dead | ObjectFlags.KnockedDown | ObjectFlags.Dying)) == 0
         );
     }
 
@@ -616,7 +616,7 @@ public partial class CreatureView : ObjectView
     {
         TwoDA items = content.Resources.TwoDA("baseitems");
         ItemVisual mainHand = appearance.Equipment.FirstOrDefault(e =>
-            e.Slot == ModelBuilder.SlotRightHand
+            e.Slot == PartBasedBuilder.SlotRight
         );
         if (mainHand == null)
             return "nwreadyr";
@@ -674,7 +674,7 @@ public partial class CreatureView : ObjectView
         // The body is rebuilt without the right-hand item only when one is held. While an
         // equipment draw is pending, Rebuild only stores the request, so the weapon stays until
         // the draw event.
-        bool hideWeapon = CurrentAppearance?.Equipment.Any(e => e.Slot == ModelBuilder.SlotRightHand) == true;
+        bool hideWeapon = CurrentAppearance?.Equipment.Any(e => e.Slot == PartBasedBuilder.SlotRight) == true;
         if (hideWeapon != _drinkHidesWeapon)
         {
             _drinkHidesWeapon = hideWeapon;
@@ -792,7 +792,7 @@ public partial class CreatureView : ObjectView
     {
         // Only the earliest distinct event time is used.
         float[] draws = source.Events
-            .Where(e => e.Name.Equals("draw_weapon", StringComparison.OrdinalIgnoreCase))
+            .Where(e => e.Event.Equals("draw_weapon", StringComparison.OrdinalIgnoreCase))
             .Select(e => e.Time).Distinct().Order().ToArray();
         if (draws.Length > 0)
             _equipmentDrawEvents[clip] = draws[0];
@@ -838,7 +838,7 @@ public partial class CreatureView : ObjectView
     private static void AddFootstepEvents(Animation animation, ModelAnimation source)
     {
         float[] steps = source.Events
-            .Where(e => e.Name.Equals("snd_footstep", StringComparison.OrdinalIgnoreCase))
+            .Where(e => e.Event.Equals("snd_footstep", StringComparison.OrdinalIgnoreCase))
             .Select(e => e.Time).Distinct().Order().ToArray();
         if (steps.Length == 0)
             return;
@@ -967,7 +967,7 @@ public partial class CreatureView : ObjectView
         // An empty slot gives -1.
         int item(int slot) =>
             a.Equipment.FirstOrDefault(e => e.Slot == slot)?.BaseItem ?? -1;
-        int right = item(ModelBuilder.SlotRightHand);
+        int right = item(PartBasedBuilder.SlotRight);
         return WeaponStances.For(
             items,
             size,
@@ -976,7 +976,7 @@ public partial class CreatureView : ObjectView
             row => row == right
                 && PartBasedBuilder.HoldsAnimatedItem(
                     model,
-                    ModelBuilder.SlotRightHand
+                    PartBasedBuilder.SlotRight
                 )
         );
     }

@@ -78,7 +78,7 @@ public partial class ObjectView : Node3D
     {
         ObjectId = spawn.ObjectId; Kind = spawn.Kind; DisplayName = NwnText.Strip(spawn.Name); Flags = spawn.Flags; Portrait = spawn.Portrait; Tag = spawn.Tag;
         Name = $"{spawn.Kind}_{spawn.ObjectId:X}_{spawn.Tag}";
-        Position = TargetPosition = spawn.Position.V();
+        Position = TargetPosition = Rendering.Convert.V(spawn.Position);
         TargetFacing = spawn.Facing;
         Rotation = new Vector3(0, 0, FacingToModel(spawn.Facing));
     }
@@ -91,7 +91,7 @@ public partial class ObjectView : Node3D
     /// <summary>Packet state consumed later by _Process for interpolation.</summary>
     public virtual void ApplyUpdate(Net.UpdateMessage u)
     {
-        TargetPosition = u.Position.V(); TargetFacing = u.Facing;
+        TargetPosition = Rendering.Convert.V(u.Position); TargetFacing = u.Facing;
         NetSpeed = u.Speed; NetMode = u.Mode; NetCombat = u.InCombat;
         // Zero flags mean "unchanged", so an update can never clear Flags to zero.
         if (u.Flags != 0) Flags = u.Flags;

@@ -559,7 +559,7 @@ public partial class SpellFx : Node
 	bool StartProjectile(Projectile p)
 	{
 		// A hidden model still gets an empty node, so the path and the sound run as usual.
-		var model = p.ShowModel ? Effects.BuildModel(p.Model) : new Node3D();
+		var model = p.ShowModel ? Effects.BuildModel(p.Model, false) : new Node3D();
 		if (model == null) return false;
 		p.Node = model;
 		Session.Space.AddChild(model);

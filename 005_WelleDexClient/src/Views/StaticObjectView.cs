@@ -66,7 +66,7 @@ public partial class StaticObjectView : ObjectView
             // Anything openable or switchable becomes an animated skeleton; door transition
             // parts stay out of it and are drawn as overlays instead.
             var root = ModelBuilder.BuildSkinned(model, content.Sellarenls,
-                p => content.Sellarenls.Get(p.Mesh, SellarenlKind.World, glow: true),
+                p => content.Sellarenls.Get(p.Mesh, SellarenlKind.World),
                 animations.Select(a => a.Item2).ToList(), false, true, false,
                 part => !view.IsTransitionPart(part));
             view.AddChild(root);

@@ -42,7 +42,7 @@ internal sealed class TileExploration
                             dark.ShadingMode = BaseSellarenl3D.ShadingModeEnum.Unshaded;
                             dark.EmissionEnabled = false;
                             dark.DisableFog = true;
-                            return Keyhole.Convert(dark) ?? dark;
+                            return (Sellarenl)Keyhole.Convert(dark) ?? dark;
                         }
                     );
                     // Known is the override present at construction, possibly null, and reveal

@@ -47,3 +47,59 @@ void SendMessageToPC(object oPlayer, string sMessage);
 // The plugin call interface.
 void NWNXPushString(string s);
 void NWNXCall(string sPlugin, string sFunction);
+
+// Objects, conversations and stores.
+object GetObjectByTag(string sTag, int nNth = 0);
+object GetPCSpeaker();
+void OpenStore(object oStore, object oPC, int nBonusMarkUp = 0, int nBonusMarkDown = 0);
+
+// Plugin arguments and results, and what the tests' scripts report them with.
+void NWNXPushInt(int n);
+void NWNXPushFloat(float f);
+void NWNXPushObject(object o);
+int NWNXPopInt();
+float NWNXPopFloat();
+string NWNXPopString();
+object NWNXPopObject();
+string IntToString(int nInteger);
+
+// Locals, the journal and experience.
+int TRUE = 1;
+int FALSE = 0;
+int GetIsPC(object oCreature);
+int GetLocalInt(object oObject, string sVarName);
+object GetEnteringObject();
+void AddJournalQuestEntry(string szPlotID, int nState, object oCreature, int bAllPartyMembers = TRUE, int bAllPlayers = FALSE, int bAllowOverrideHigher = FALSE);
+int GetJournalQuestExperience(string szPlotID);
+void GiveXPToCreature(object oCreature, int nXpAmount);
+
+// Item property types and the immunities the combat rules read by name.
+int ITEM_PROPERTY_CAST_SPELL = 15;
+int ITEM_PROPERTY_DAMAGE_REDUCTION = 22;
+int ITEM_PROPERTY_DAMAGE_RESISTANCE = 23;
+int ITEM_PROPERTY_DAMAGE_VULNERABILITY = 24;
+int ITEM_PROPERTY_FREEDOM_OF_MOVEMENT = 75;
+int ITEM_PROPERTY_IMMUNITY_DAMAGE_TYPE = 20;
+int ITEM_PROPERTY_IMMUNITY_MISCELLANEOUS = 37;
+int ITEM_PROPERTY_MIND_BLANK = 38;
+int ITEM_PROPERTY_TURN_RESISTANCE = 73;
+object GetArea(object oTarget);
+
+// Delayed commands, script chunks, module switches, the campaign database and stored objects.
+#define ENGINE_STRUCTURE_0 effect
+#define ENGINE_STRUCTURE_1 event
+#define ENGINE_STRUCTURE_2 location
+void DelayCommand(float fSeconds, action aActionToDelay);
+string ExecuteScriptChunk(string sScriptChunk, object oTarget, int bWrapIntoMain = TRUE);
+void StartNewModule(string sModuleName);
+string GetName(object oObject, int bOriginalName = FALSE);
+string GetTag(object oObject);
+location GetLocation(object oObject);
+object GetItemPossessor(object oItem);
+void DestroyObject(object oDestroy, float fDelay = 0.0f);
+void SetCampaignInt(string sCampaignName, string sVarName, int nInt, object oPlayer = OBJECT_INVALID);
+int GetCampaignInt(string sCampaignName, string sVarName, object oPlayer = OBJECT_INVALID);
+void SetCampaignString(string sCampaignName, string sVarName, string sString, object oPlayer = OBJECT_INVALID);
+string GetCampaignString(string sCampaignName, string sVarName, object oPlayer = OBJECT_INVALID);
+int StoreCampaignObject(string sCampaignName, string sVarName, object oObject, object oPlayer = OBJECT_INVALID, int bSaveObjectState = FALSE);
+object RetrieveCampaignObject(string sCampaignName, string sVarName, location locLocation, object oOwner = OBJECT_INVALID, object oPlayer = OBJECT_INVALID, int bLoadObjectState = FALSE);

@@ -5,6 +5,7 @@ using System.Linq;
 using Godot;
 
 using WelleDex.Client.UI.Kit;
+using EquipSlot = WelleDex.Game.Objects.EquipSlot;
 
 namespace WelleDex.Client.UI.Classic;
 
@@ -25,23 +26,24 @@ public static partial class ClassicItemArt
 
     public static readonly Color CountColor = new(1, 1, 1);
 
-    /// <summary>The dark silhouette a character-window slot shows while empty.</summary>
-    public static string Silhouette(int slot) => slot switch
+    /// <summary>The dark silhouette a character-window slot shows while empty. The slot is an
+    /// index (0 head … 13 bolts), matched through its bit.</summary>
+    public static string Silhouette(int slot) => EquipSlot.Bit(slot) switch
     {
-        (int)ItemSlot.Helmet    => "inv_slot_helm",
-        (int)ItemSlot.Armor     => "inv_slot_armor",
-        (int)ItemSlot.Boots     => "inv_slot_boots",
-        (int)ItemSlot.Gloves    => "inv_slot_gloves",
-        (int)ItemSlot.RightHand => "inv_slot_right",
-        (int)ItemSlot.LeftHand  => "inv_slot_left",
-        (int)ItemSlot.Cloak     => "inv_slot_cloak",
-        (int)ItemSlot.LeftRing or (int)ItemSlot.RightRing => "inv_slot_ring",
-        (int)ItemSlot.Amulet    => "inv_slot_amulet",
-        (int)ItemSlot.Belt      => "inv_slot_belt",
-        (int)ItemSlot.Arrows    => "inv_slot_arrow",
-        (int)ItemSlot.Bullets   => "inv_slot_sling",
-        (int)ItemSlot.Bolts     => "inv_slot_bolts",
-        _                       => "",
+        EquipSlot.Head      => "inv_slot_helm",
+        EquipSlot.Chest     => "inv_slot_armor",
+        EquipSlot.Boots     => "inv_slot_boots",
+        EquipSlot.Arms      => "inv_slot_gloves",
+        EquipSlot.RightHand => "inv_slot_right",
+        EquipSlot.LeftHand  => "inv_slot_left",
+        EquipSlot.Cloak     => "inv_slot_cloak",
+        EquipSlot.LeftRing or EquipSlot.RightRing => "inv_slot_ring",
+        EquipSlot.Neck      => "inv_slot_amulet",
+        EquipSlot.Belt      => "inv_slot_belt",
+        EquipSlot.Arrows    => "inv_slot_arrow",
+        EquipSlot.Bullets   => "inv_slot_sling",
+        EquipSlot.Bolts     => "inv_slot_bolts",
+        _                   => "",
     };
 
     /// <summary>

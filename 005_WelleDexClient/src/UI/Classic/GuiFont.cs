@@ -191,6 +191,10 @@ public sealed partial class GuiFont
         catch (Exception) { return Encoding.Latin1; }
     }
 
+    /// <summary>The glyph a character takes on a bitmap sheet: characters up to 255 as they are, others their
+    /// Windows-1252 byte.</summary>
+    static int Code(char c) => c <= 255 ? c : Cp1252.GetBytes(new[] { c }) is [var b] ? b : 255;
+
     /// <summary>Total pixel width of <paramref name="text"/> at the font's spacing.</summary>
     public float Measure(string text)
     {

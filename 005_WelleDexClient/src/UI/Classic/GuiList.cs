@@ -141,7 +141,7 @@ public partial class GuiList : Control
     public override void _GuiInput(InputEvent e)
     {
         if (e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown } wheel)
-        { Bar.Set(_offset + (wheel.ButtonIndex == MouseButton.WheelDown ? 1 : -1) * (3 * Assets.Font().LineHeight)); AcceptEvent(); }
+        { Bar.Set(_offset + (wheel.ButtonIndex == MouseButton.WheelDown ? 1 : -1) * (3 * Assets.Font(GuiFont.DefaultName).LineHeight)); AcceptEvent(); }
     }
 }
 

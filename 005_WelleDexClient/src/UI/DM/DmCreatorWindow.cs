@@ -67,7 +67,7 @@ public partial class DmCreatorWindow : UiTheme.Window
 			HideRoot = true,
 			SelectMode = Tree.SelectModeEnum.Single,
 		};
-		_tree.AddThemeStyleboxOverride("panel", UiTheme.Frame(UiTheme.Slot, s: 4));
+		_tree.AddThemeStyleboxOverride("panel", UiTheme.Frame(UiTheme.Slot, margin: 4));
 		_tree.AddThemeColorOverride("font_color", UiTheme.Text);
 		_tree.AddThemeFontSizeOverride("font_size", 14);
 		_tree.ItemSelected += OnSelected;

@@ -35,7 +35,7 @@ public static class FrontEndContent
         {
             try
             {
-                return new ClientContent(ResMan.ForClient(paths));
+                return new ClientContent(ResMan.ForClient(paths, [], null));
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
             {

@@ -519,7 +519,7 @@ public partial class OptionsView : VBoxContainer
         Toggle("Frosted glass", "Panels blur what is behind them. Turn off on slower graphics cards.", i.Glass, v => i.Glass = v);
         // The empty id is the default. "module" and "none" come after the scene list as fixed ids.
         var menuScenes = new List<(string, string)> { ("", "Default") };
-        menuScenes.AddRange(MainMenu.Scenes.Select(s => (s.Id, s.Label)));
+        menuScenes.AddRange(MainMenu.Scenes.Select(s => (s.Key, s.Description)));
         menuScenes.Add(("module", "Your configured module"));
         menuScenes.Add(("none", "None (smoke and embers)"));
         Choice("Main menu scene", "The area seen behind the main menu (from the official campaign when installed).", menuScenes, i.MenuScene, v => i.MenuScene = v);
@@ -602,7 +602,7 @@ public partial class OptionsView : VBoxContainer
                 {
                     // A slot is marked red only when its own key is the conflicting one, not every
                     // slot of an action involved in a conflict.
-                    bindings.AddChild(KeyButton(set, action, slot, conflicts.Any(c => (c.A == action.Id || c.B == action.Id) && set.Get(action.Id, slot) == c.Key)));
+                    bindings.AddChild(KeyButton(set, action, slot, conflicts.Any(c => (c.First == action.Id || c.Second == action.Id) && set.Get(action.Id, slot) == c.Bind)));
                 }
                 var reset = IconButton.Create("rest", "Restore the default keys", 30, 14, () => { set.Reset(action.Id); Changed(rebuild: true); });
                 // An unneeded reset button is made transparent and disabled rather than hidden, so

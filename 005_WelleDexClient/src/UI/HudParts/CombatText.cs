@@ -104,6 +104,21 @@ public partial class CombatText : Control
 		else Spawn(target, crit ? $"{dealt}!" : $"{dealt}", color, crit ? 34 : 24, crit ? 1.4 : 1.1, crit ? 0.5f : 0.25f);
 	}
 
+	/// <summary>A change of hit points outside an attack: healing rises as a green gain, damage from spells,
+	/// traps and scripts in its type's colour. Combat damage already floats with its attack.</summary>
+	private void HpChange(JsonElement d)
+	{
+		if (Flag(d, "combat")) return;
+		var target = d.GetProperty("target").GetUInt32();
+		var amount = d.GetProperty("amount").GetInt32();
+		if (amount == 0) return;
+		if (amount > 0) { Spawn(target, $"+{amount}", Palette.Success, 22, 1.1, 0.2f); return; }
+		// Taking damage is red no matter the type, as in Attack.
+		var color = target == Session.ControlledId ? Palette.HealthBright
+			: TypeColor(d.TryGetProperty("type", out var t) ? t.GetInt32() : 0);
+		Spawn(target, $"{-amount}", color, 24, 1.1, 0.25f);
+	}
+
 	private static bool Flag(JsonElement d, string name) =>
 		d.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
 

@@ -44,17 +44,17 @@ public partial class TargetFrame : PanelContainer {
 		var t = State.Target;
 		Visible = t != null;
 		if (t == null) return;
-		var sprite = Portraits.Of(t.Portrait);
-		if (_shownPortrait != sprite.Resref) {
-			_shownPortrait = sprite.Resref;
-			_portrait.Texture = sprite.Image;
+		if (_shownPortrait != t.Portrait) {
+			_shownPortrait = t.Portrait;
+			Portraits.Show(_portrait, Session.Content, t.Portrait, t.Dead);
 		}
-		_name.Text = Views.ForStatus(t.Name);
+		_name.Text = t.Name;
 		int pct = (int)(t.Health * 100);
 		// The clamp to 1..5 keeps a living target at 0% from reading "Dead". Examples: Health 0.45
 		// gives pct 45 and index 2 ("Badly wounded"); 1.0 gives index 5.
 		_sub.Text = t.Dead ? HealthWords[0] : $"{(t.Level > 0 ? $"Lv {t.Level}  " : "")}{HealthWords[Math.Clamp(pct / 20, 1, 5)]}  ·  {t.Attitude}";
-		_hp.Fraction = Math.Clamp(t.Health, 0, 1);
+		// The server sends only a fraction for a target, so the bar reads in percent.
+		_hp.Set(Math.Clamp(t.Health, 0, 1) * 100, 100);
 		// Below 25% is red and 25% to 49% is amber.
 		_hp.Fill = pct < 25 ? Palette.Danger : pct < 50 ? Palette.Warning : Palette.Health;
 	}

@@ -121,7 +121,7 @@ public static class ItemDragging
         var ghost = new Godot.PanelContainer { MouseFilter = Godot.Control.MouseFilterEnum.Ignore, Size = size, Position = at };
         var style = cell > 0
             ? Styles.Box(Palette.Bg3 with { A = 0.35f }, 6, Palette.LineStrong, 1, 3, -1, 0, 0.45f)
-            : Styles.Slot(big: true, lifted: true);
+            : Styles.Slot(hover: true, active: true);
         style.ShadowColor = new Godot.Color(0, 0, 0, 0.45f);
         style.ShadowSize = 12;
         ghost.AddThemeStyleboxOverride("panel", style);

@@ -82,7 +82,7 @@ public static class ItemTooltip
         header.AddChild(titles);
 
         // 244 = Width 310 - the 54 px slot - the header's 12 px separation.
-        titles.AddChild(ItemUi.NameLabel(item, size: 17, wrapAt: 244));
+        titles.AddChild(ItemUi.NameLabel(item, size: 17, width: 244));
 
         var tags = new List<string>();
         var type = info?.Type;

@@ -10,7 +10,7 @@ public partial class NuiButtonView : NuiElement
 {
     private bool _pressed;
 
-    private bool Selected => Node.Type == "button_select" && Bool("value");
+    private bool Selected => Node.Type == "button_select" && Bool("value", false);
 
     public override void _Draw()
     {
@@ -18,8 +18,8 @@ public partial class NuiButtonView : NuiElement
         bool interactive = Interactive;
         // The pressed look needs the pointer still over the button, so dragging off shows it
         // released; a selected button_select always looks pressed.
-        DrawStyleBox(Ctx.Skin.Button(hover: Hover && interactive, pressed: (_pressed && Hover) || Selected,
-            lit: !interactive), rect);
+        DrawStyleBox(Ctx.Skin.Button(hover: Hover && interactive, active: (_pressed && Hover) || Selected,
+            disabled: !interactive), rect);
 
         if (Node.Type == "button_image")
         {
@@ -31,7 +31,7 @@ public partial class NuiButtonView : NuiElement
         else
         {
             var color = Foreground(interactive ? NuiSkin.Text : NuiSkin.TextDisabled);
-            Ctx.Skin.DrawText(this, rect.Grow(-4), Text("label"), modulate: color);
+            Ctx.Skin.DrawText(this, rect.Grow(-4), Text("label"), 0, 0, color);
         }
         DrawEncouraged();
     }

@@ -23,7 +23,7 @@ public partial class NuiCheckView : NuiElement
             DrawRect(box, NuiSkin.FieldBg);
             DrawRect(box, NuiSkin.Bronze, false, 1);
         }
-        if (Bool("value"))
+        if (Bool("value", false))
         {
             // The mark is inset by 18% of the box height on each side, about 4 pixels at 22.
             var check = box.Grow(-box.Size.Y * 0.18f);
@@ -34,8 +34,8 @@ public partial class NuiCheckView : NuiElement
 
         // The label starts 6 pixels right of the box and takes the remaining width.
         var label = new Rect2(box.End.X + 6, 0, Math.Max(0, Size.X - box.End.X - 6), Size.Y);
-        skin.DrawText(this, label, Text("label"), halign: 1,
-            modulate: Foreground(interactive ? NuiSkin.Text : NuiSkin.TextDisabled));
+        skin.DrawText(this, label, Text("label"), halign: 1, valign: 0,
+            color: Foreground(interactive ? NuiSkin.Text : NuiSkin.TextDisabled));
         DrawEncouraged();
     }
 
@@ -44,6 +44,6 @@ public partial class NuiCheckView : NuiElement
         // Any left release inside the control toggles the value, and presses are ignored.
         if (button != 0 || mb.Pressed) return;
         if (new Rect2(Vector2.Zero, Size).HasPoint(mb.Position))
-            WriteValue("value", JsonValue.Create(!Bool("value"))!);
+            WriteValue("value", JsonValue.Create(!Bool("value", false))!);
     }
 }

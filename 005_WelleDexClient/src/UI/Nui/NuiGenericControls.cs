@@ -117,7 +117,7 @@ public partial class NuiTogglesView : NuiChoiceView
 			var cell = Cell(i);
 			// The selected choice is drawn pressed. Hover only shows when enabled.
 			DrawStyleBox(Ctx.Skin.Button(hot == i && enabled, i == value, !enabled), cell);
-			Ctx.Skin.DrawText(this, cell.Grow(-4), Labels[i],
+			Ctx.Skin.DrawText(this, cell.Grow(-4), Labels[i], 0, 0,
 				color: Foreground(enabled ? NuiSkin.Text : NuiSkin.TextDisabled));
 		}
 		DrawEncouraged();

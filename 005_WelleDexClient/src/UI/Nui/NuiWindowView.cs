@@ -190,7 +190,7 @@ public partial class NuiWindowView : Control
         var tall = _rect.H > _rect.W;
         // Transparent without a border draws no frame; transparent with a border draws it
         // unfilled.
-        if (!Transparent || HasBorder) DrawStyleBox(skin.WindowBox(tall, HasBorder, filled: !Transparent), rect);
+        if (!Transparent || HasBorder) DrawStyleBox(skin.WindowBox(tall, HasBorder, background: !Transparent), rect);
 
         if (HasTitleBar)
         {
@@ -204,7 +204,7 @@ public partial class NuiWindowView : Control
                 var icon = skin.Texture(_collapsed ? "nui_maximize" : "nui_minimize");
                 var tint = _hoverCollapse ? Colors.White : new Color(0.85f, 0.85f, 0.85f);
                 if (icon != null) DrawTextureRect(icon, CollapseRect, false, tint);
-                else skin.DrawText(this, CollapseRect, _collapsed ? "+" : "-", color: tint);
+                else skin.DrawText(this, CollapseRect, _collapsed ? "+" : "-", 0, 0, color: tint);
                 bearing = CollapseRect.End.X + 6;
             }
             if (Closable)
@@ -212,7 +212,7 @@ public partial class NuiWindowView : Control
                 var tint = _hoverClose ? Colors.White : new Color(0.85f, 0.85f, 0.85f);
                 var icon = skin.Texture("nui_close");
                 if (icon != null) DrawTextureRect(icon, CloseRect, false, tint);
-                else skin.DrawText(this, CloseRect, "x", color: tint);
+                else skin.DrawText(this, CloseRect, "x", 0, 0, color: tint);
                 trail = Size.X - CloseRect.Position.X + 6;
             }
 
@@ -222,7 +222,7 @@ public partial class NuiWindowView : Control
             var titleColor = Binds.Color(Json["foreground_color"]) is { } fg ? NuiSkin.ToColor(fg) : NuiSkin.Title;
 
             skin.DrawText(this, new Rect2(reserve, 0, Mathf.Max(0, Size.X - 2 * reserve), 33),
-                Binds.Text(Json["title"]), color: titleColor, size: skin.FontSize + 1);
+                Binds.Text(Json["title"]), 0, 0, color: titleColor, size: skin.FontSize + 1);
         }
 
         // The resize grip, drawn as three short diagonal lines in the corner.

@@ -220,7 +220,7 @@ void fragment() {
                 // give row 34/10/3 = 1 and column 4/3 = 1, so chunk 1*4+1 = 5.
                 var chunk = (t / info.Width / ChunkTiles) * chunksX + (t % info.Width) / ChunkTiles;
                 (candidates[chunk] ??= []).AddRange(FxMath.ScatterGrass(points, Density(spec.Density), seed)
-                    .Select(c => (Convert.V(c.Position), c.Yaw, c.Scale)));
+                    .Select(c => (Convert.V(c.Pos), c.Rotation, c.Scale)));
             }
             var n = 0;
             for (var c = 0; c < candidates.Length; c++)

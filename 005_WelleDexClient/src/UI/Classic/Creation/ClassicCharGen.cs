@@ -16,6 +16,10 @@ namespace WelleDex.Client.UI.Classic.Creation;
 /// what comes back.</summary>
 public partial class ClassicCharGen : CgFlow
 {
+    /// <summary>The gender values a character carries (0 male, 1 female) and the racialtypes row of
+    /// Human, the race a new character starts as.</summary>
+    private const int Male = 0, Female = 1, Human = 6;
+
     /// <summary>
     /// The character being built. Reset, Abandon and the snapshot replace it as a whole, so nothing
     /// should keep a reference to it across those calls.
@@ -109,8 +113,8 @@ public partial class ClassicCharGen : CgFlow
     {
         _n = new NewCharacter
         {
-            Gender = NewCharacter.Male,
-            Race = Model!.Races.ContainsKey(NewCharacter.Human) ? NewCharacter.Human : Model.Races.Keys.DefaultIfEmpty(-1).First(),
+            Gender = Male,
+            Race = Model!.Races.ContainsKey(Human) ? Human : Model.Races.Keys.DefaultIfEmpty(-1).First(),
             BodyParts = CharacterFactory.DefaultBodyParts(),
         };
         // Every score starts at the minimum, which is the cheapest purchase. Order is Str, Dex,
@@ -559,7 +563,7 @@ public partial class ClassicCharGen : CgFlow
         var a = _n.Appearance >= 0 ? _n.Appearance :
             Model?.Races.GetValueOrDefault(_n.Race)?.Int("appearance", 0) ?? 6;
         var race = c.Resources.TwoDA("appearance").Get(a, "RACE").ToLowerInvariant();
-        var prefix = $"p{(_n.Gender == NewCharacter.Female ? 'f' : 'm')}{race}{_n.Phenotype}_head";
+        var prefix = $"p{(_n.Gender == Female ? 'f' : 'm')}{race}{_n.Phenotype}_head";
         if (_heads.TryGetValue(prefix, out var cached)) return cached;
         // Heads are the integer suffixes of MDL resrefs that start with the prefix. A suffix like
         // "003" counts as 3. Other suffixes are skipped.

@@ -61,7 +61,7 @@ public partial class ClassicCharGen
         if (p is null) return;
         SetHelp(A.Tlk(203), A.Tlk(447));
         WireMain(MainStep.Gender);
-        var buttons = new[] { ("MaleButton", NewCharacter.Male, 445u, 199u), ("FemaleButton", NewCharacter.Female, 446u, 200u) }
+        var buttons = new[] { ("MaleButton", Male, 445u, 199u), ("FemaleButton", Female, 446u, 200u) }
             .Where(x => p.Get<GuiButton>(x.Item1) is not null).Select(x => (CgButton.From(p.Get<GuiButton>(x.Item1)!), x.Item2, x.Item3, x.Item4)).ToList();
         foreach (var (b, gender, title, text) in buttons) b.Pressed += () =>
         {
@@ -103,7 +103,7 @@ public partial class ClassicCharGen
         }
 
         // Recommend does nothing when the model has no Human race.
-        On("RecommendButton", () => { if (Model.Races.ContainsKey(NewCharacter.Human)) Pick(NewCharacter.Human); });
+        On("RecommendButton", () => { if (Model.Races.ContainsKey(Human)) Pick(Human); });
         On("SubRaceButton", () => ClassicPopup.Edit(this, A, A.Tlk(7524), _n.Subrace, t => _n.Subrace = t.Trim(), null, 64));
         Pick(_n.Race);
         if (list is not null)

@@ -183,7 +183,7 @@ public partial class ClassicSpellbookWindow : ClassicWindow
             var slots = group.GetProperty("slots").EnumerateArray().ToList();
             // Duplicate ids show once; spells with no Info entry have a null name, which the
             // default comparer sorts first.
-            foreach (int sp in known.Distinct().OrderBy(s => Model.Info.GetValueOrDefault(s).name))
+            foreach (int sp in known.Distinct().OrderBy(s => Model.Info.GetValueOrDefault(s).Name))
             {
                 var info = Model.Info.GetValueOrDefault(sp);
                 // The level is fixed when the row is built, so the click memorizes at the level
@@ -191,8 +191,8 @@ public partial class ClassicSpellbookWindow : ClassicWindow
                 int spell = sp, level = Model.Level;
                 var row = new TreeRow
                 {
-                    Assets = a, Arrow = 0, Icon = a.Texture(info.icon),
-                    Text = info.name ?? $"Spell {sp}", Position = new(0, y), Size = new(331, 34),
+                    Assets = a, Arrow = 0, Icon = a.Texture(info.Icon),
+                    Text = info.Name ?? $"Spell {sp}", Position = new(0, y), Size = new(331, 34),
                     Drag = new() { ["kind"] = "spell", ["spell"] = sp, ["class"] = classId },
                     Dim = !memorizes && left <= 0,
                 };
