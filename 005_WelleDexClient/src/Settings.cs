@@ -19,6 +19,9 @@ public static class Settings
     public static GameSettings Current { get; private set; } = new();
     public static bool Locked { get; private set; }
 
+    /// <summary>The modern look draws coloured frames; the classic look draws dark ones.</summary>
+    public static bool ColoredInterface => !Current.Interface.Classic;
+
     /// <summary>
     /// Each read builds a new BindingSet from the current controls.
     /// </summary>

@@ -9,7 +9,7 @@ public class LoginTests
     [Fact]
     public void APlayerWithThePasswordEntersTheAreaAndSeesWhatIsInIt()
     {
-        using var server = new StandInServer("--password open-sesame --name Stand-in-Server");
+        using var server = new StandInServer("--password open-sesame");
         using var player = server.Join("Tamsin", password: "open-sesame");
 
         Assert.Equal("Stand-in", player.Next(MessageType.Welcome, WelcomeMessage.Read).ModuleName);

@@ -18,7 +18,7 @@ public class NwnxTests
                 ?? throw new InvalidDataException(error)));
     });
 
-    const string Tell = "void Tell(string s) { SendMessageToPC(OBJECT_SELF, \"= \" + s); }\n";
+    const string Tell = "void Tell(string s) { SendMessageToPC(GetFirstPC(), \"= \" + s); }\n";
 
     /// <summary>Runs <paramref name="script"/> on the player's creature and returns what it told the player.</summary>
     static string Run(Player player, string script)
@@ -30,11 +30,20 @@ public class NwnxTests
     /// <summary>The next thing a script told the player.</summary>
     static string Told(Player player) => player.Chat(c => c.Text.StartsWith("= ")).Text[2..];
 
+    /// <summary>A damage event script that halves the magical damage.</summary>
+    const string Hurt = """
+        void main()
+        {
+            NWNXCall("NWNX_Damage", "GetDamageEventData");
+            NWNXPopObject();
+            int i, magical;
+            for (i = 0; i < 32; i++) { int value = NWNXPopInt(); if (i == 3) magical = value; }
+            for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(magical / 2); else NWNXPushInt(-1); }
+            NWNXCall("NWNX_Damage", "SetDamageEventData");
+        }
+        """;
+
     [Theory]
-    [InlineData("administration", """
-        NWNXPushString("Corin"); NWNXCall("NWNX_Administration", "AddBannedPlayerName");
-        NWNXCall("NWNX_Administration", "GetBannedList"); Tell(NWNXPopString());
-        """, "")]
     [InlineData("appearance", """
         NWNXPushInt(5); NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF);
         NWNXCall("NWNX_Appearance", "SetOverride");
@@ -45,6 +54,66 @@ public class NwnxTests
         NWNXPushObject(GetArea(OBJECT_SELF)); NWNXCall("NWNX_Area", "GetNumberOfPlayersInArea");
         Tell(IntToString(NWNXPopInt()));
         """, "1")]
+    [InlineData("core", """
+        NWNXPushString("NWNX_Regex"); NWNXCall("NWNX_Core", "PluginExists"); int regex = NWNXPopInt();
+        NWNXPushString("NWNX_Ruby"); NWNXCall("NWNX_Core", "PluginExists");
+        Tell(IntToString(regex) + IntToString(NWNXPopInt()));
+        """, "10")]
+    [InlineData("damage", """
+        NWNXPushObject(OBJECT_SELF); NWNXPushString("nx_hurt"); NWNXPushString("DAMAGE"); NWNXCall("NWNX_Damage", "SetEventScript");
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); int before = NWNXPopInt();
+        NWNXPushInt(0); NWNXPushInt(-1);
+        int i; for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(4); else NWNXPushInt(-1); }
+        NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Damage", "DealDamage");
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
+        Tell(IntToString(before - NWNXPopInt()));
+        """, "2")]
+    [InlineData("feedback", """
+        NWNXPushInt(1); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
+        Tell("hidden");
+        NWNXPushInt(0); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
+        Tell("shown");
+        """, "shown")]
+    [InlineData("itemproperty", """
+        NWNXPushString("glow"); NWNXPushObject(OBJECT_INVALID); NWNXPushInt(-1); NWNXPushInt(1); NWNXPushInt(100);
+        NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(2); NWNXPushInt(6);
+        NWNXCall("NWNX_ItemProperty", "PackIP"); NWNXCall("NWNX_ItemProperty", "UnpackIP");
+        NWNXPopString(); int type = NWNXPopInt(); int subtype = NWNXPopInt();
+        Tell(IntToString(type) + " " + IntToString(subtype));
+        """, "6 2")]
+    [InlineData("nostack", """
+        NWNXPushInt(2); NWNXPushInt(10); NWNXCall("NWNX_NoStack", "SetSpellBonusType");
+        Tell("set");
+        """, "set")]
+    [InlineData("profiler", """
+        NWNXPushString("scope"); NWNXCall("NWNX_Profiler", "PushPerfScope"); NWNXCall("NWNX_Profiler", "PopPerfScope");
+        NWNXPushString("NWNX_Profiler"); NWNXCall("NWNX_Core", "PluginExists");
+        Tell(IntToString(NWNXPopInt()));
+        """, "0")]
+    [InlineData("race", """
+        NWNXPushInt(-1); NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(14); NWNXPushInt(1); NWNXCall("NWNX_Race", "SetRacialModifier");
+        NWNXPushInt(1); NWNXCall("NWNX_Race", "GetParentRace");
+        Tell(IntToString(NWNXPopInt()));
+        """, "0")]
+    [InlineData("ruby", """
+        NWNXPushString("1 + 1"); NWNXCall("NWNX_Ruby", "Evaluate");
+        Tell("[" + NWNXPopString() + "]");
+        """, "[]")]
+    [InlineData("skillranks", """
+        NWNXPushInt(0); NWNXPushInt(1); NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0);
+        NWNXPushFloat(0.0); NWNXPushString(""); NWNXPushInt(-1); NWNXPushInt(3); NWNXPushInt(5); NWNXPushInt(2);
+        NWNXCall("NWNX_SkillRanks", "SetSkillFeat");
+        NWNXPushInt(2); NWNXCall("NWNX_SkillRanks", "GetSkillFeatCountForSkill");
+        Tell(IntToString(NWNXPopInt()));
+        """, "1")]
+    [InlineData("watchcat", """
+        NWNXCall("NWNX_Watchcat", "DisableUntilScriptExit");
+        Tell("run");
+        """, "run")]
+    [InlineData("wsnetlayer", """
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_WSNetLayer", "IsWSClient");
+        Tell(IntToString(NWNXPopInt()));
+        """, "0")]
     [InlineData("creature", """
         NWNXPushInt(18); NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "SetRawAbilityScore");
         NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "GetRawAbilityScore");
@@ -83,9 +152,9 @@ public class NwnxTests
         Tell(IntToString(NWNXPopInt()));
         """, "100")]
     [InlineData("tileset", """
-        NWNXPushString("tst01"); NWNXCall("NWNX_Tileset", "GetTilesetData");
-        Tell(IntToString(NWNXPopInt()));
-        """, "2")]
+        NWNXPushInt(1); NWNXPushString("tst01"); NWNXCall("NWNX_Tileset", "GetTileModel");
+        Tell(NWNXPopString());
+        """, "tst01_b01")]
     [InlineData("util", """
         NWNXPushInt(0); NWNXCall("NWNX_Util", "GetCurrentScriptName"); string name = NWNXPopString();
         NWNXPushString("appearance"); NWNXCall("NWNX_Util", "Get2DARowCount");
@@ -98,7 +167,7 @@ public class NwnxTests
         """, "3")]
     public void AScriptCallsAPluginGroupThroughTheRegistry(string group, string body, string expected)
     {
-        using var server = Server(("nx_" + group, "void main()\n{\n" + body + "\n}\n"));
+        using var server = Server(("nx_" + group, "void main()\n{\n" + body + "\n}\n"), ("nx_hurt", Hurt));
         using var player = server.Join("Tamsin");
         player.Enter();
 

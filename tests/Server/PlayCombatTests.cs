@@ -6,6 +6,16 @@ namespace WelleDex.Tests.Server;
 public class PlayCombatTests
 {
     [Fact]
+    public void IdleProbe()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        uint self = player.Enter();
+        var a = player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind is "attack" or "attack-impact", 12);
+        Console.WriteLine("IDLE: " + (a?.Json ?? "none"));
+    }
+
+    [Fact]
     public void AttackingTheRatFightsRoundsUntilItDiesAndTheKillGivesExperience()
     {
         using var server = new StandInServer();

@@ -63,6 +63,6 @@ public class PlayProgressionTests
 
         var result = Json(player.Notice("levelup-result"));
         Assert.Equal((false, 1), (result.GetProperty("ok").GetBoolean(), result.GetProperty("level").GetInt32()));
-        Assert.Contains(result.GetProperty("errors").EnumerateArray(), e => e.GetProperty("code").GetString() == code);
+        Assert.True(result.GetProperty("errors").EnumerateArray().Any(e => e.GetProperty("code").GetString() == code), result.ToString());
     }
 }

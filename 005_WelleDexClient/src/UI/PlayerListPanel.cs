@@ -71,11 +71,11 @@ public partial class PlayerListPanel : UiTheme.Window
     }
 
     public void Refresh() => Session.Request("player-list", null);
-    public void Invite(uint id) => Session.Request("party-invite", new { id });
-    public void Kick(uint id) => Session.Request("party-kick", new { id });
-    public void Transfer(uint id) => Session.Request("party-leader", new { id });
+    public void Invite(uint id) => Session.Request("party-invite", new { other = id });
+    public void Kick(uint id) => Session.Request("party-kick", new { other = id });
+    public void Transfer(uint id) => Session.Request("party-leader", new { other = id });
     public void Leave() => Session.Request("party-leave", null);
-    public void SetLike(uint id, bool like) => Session.Request("pc-like", new { id, like });
+    public void SetLike(uint id, bool like) => Session.Request("pc-like", new { other = id, like });
     public void Answer(uint from, string answer) => Session.Request("party-answer", new { from, answer });
     public void GuiEvent(int type, uint id) => Session.Request("gui-event", new { type, id });
 

@@ -65,15 +65,15 @@ public partial class RadialMenu : Control
         {
             var entry = layout[i] switch
             {
-                ItemRingCommand.Examine => new RadialEntry { Label = "Examine", Glyph = "eye", Act = () => Session.ExamineItem(item.Id) },
-                ItemRingCommand.CastSpell => Category("Cast Spell", "magic", () => SpellCasting.ItemSpells(item, _book)
-                    .Select(power => new RadialEntry { Label = SpellCasting.DisplayName(power, Session.Facts("spells")), Act = () => Casting.CastItem(item, power) }).ToList()),
+                ItemRingCommand.Examine => new RadialEntry { Label = "Examine", Glyph = "eye", Act = () => Examine?.Invoke(item.Id) },
+                // With the item open, Spells lists the spells that take an item and casts them at it.
+                ItemRingCommand.CastSpell => Category("Cast Spell", "magic", () => Spells(null, false)),
                 ItemRingCommand.Drop => Icon(new RadialEntry { Label = "Drop", Glyph = "drop", Disabled = Skin == null && item.Info?.Plot == true, Act = () => drop?.Invoke(item) }, "ir_drop"),
                 ItemRingCommand.Open => Icon(new RadialEntry { Label = "Open", Glyph = "bag", Act = () => openBag?.Invoke(item) }, "ir_open"),
                 ItemRingCommand.Sell => Icon(new RadialEntry { Label = "Sell", Glyph = "bag", Disabled = Skin == null && _inventoryCanSell?.Invoke(item) == false, Act = () => sell?.Invoke(item) }, "ir_sell"),
-                ItemRingCommand.Equip => Icon(new RadialEntry { Label = "Equip", Glyph = "weapon", Act = () => Session.ClaimInventoryItem(item.Id) }, "ir_equip_r"),
-                ItemRingCommand.Unequip => Icon(new RadialEntry { Label = "Unequip", Glyph = "bag", Act = () => Session.BumpInventorySlot(item.Id) }, "ir_unequip"),
-                ItemRingCommand.EquipOffhand => Icon(new RadialEntry { Label = "Equip Offhand", Glyph = "offhand", Act = () => Session.ClaimInventoryItem(item.Id, 13) }, "ir_equip_l"),
+                ItemRingCommand.Equip => Icon(new RadialEntry { Label = "Equip", Glyph = "weapon", Act = () => Session.Request("equip", new { item = item.Id }) }, "ir_equip_r"),
+                ItemRingCommand.Unequip => Icon(new RadialEntry { Label = "Unequip", Glyph = "bag", Act = () => Session.Request("unequip", new { item = item.Id }) }, "ir_unequip"),
+                ItemRingCommand.EquipOffhand => Icon(new RadialEntry { Label = "Equip Offhand", Glyph = "offhand", Act = () => Session.Request("equip", new { item = item.Id, offhand = true }) }, "ir_equip_l"),
                 ItemRingCommand.Split => Icon(new RadialEntry { Label = "Split", Glyph = "bag", Act = () => split?.Invoke(item) }, "ir_split"),
                 _ => null
             };
@@ -245,19 +245,19 @@ public partial class RadialMenu : Control
         var ring = FixedRing();
         // The invite flag needs canInvite and no invitedThem fact.
         ring[0] = Ability(1067, "Invite Into Party", "ir_invite", PartyFact("canInvite") && !PartyFact("invitedThem"),
-            "party-invite", new { Target = target });
+            "party-invite", new { other = target });
         ring[1] = Ability(6386, "Accept Invitation from", "ir_accept", invited, "party-answer",
-            new { Subject = target, Answer = "accept" });
+            new { from = target, answer = "accept" });
         ring[2] = Ability(6385, "Reject Invitation from", "ir_reject", invited, "party-answer",
-            new { Subject = target, Answer = "reject" });
+            new { from = target, answer = "reject" });
         ring[3] = Ability(6384, "Ignore Invitations from", "ir_ignore", invited, "party-answer",
-            new { Subject = target, Answer = "ignore" });
+            new { from = target, answer = "ignore" });
         // The leave flag needs sameParty and no oneParty fact. Leave sends no target.
         ring[4] = Ability(1071, "Leave Party", "ir_leave", PartyFact("sameParty") && !PartyFact("oneParty"), "party-leave",
             new { });
-        ring[5] = Ability(1068, "Remove From Party", "ir_kick", PartyFact("canKick"), "party-kick", new { Target = target });
+        ring[5] = Ability(1068, "Remove From Party", "ir_kick", PartyFact("canKick"), "party-kick", new { other = target });
         ring[6] = Ability(6383, "Transfer Leadership", "ir_transleader", PartyFact("canTransfer"), "party-leader",
-            new { Target = target });
+            new { other = target });
         // Each open builds a new ring from the seven captured entries at directions 0 through 6.
         // Direction 7 keeps FixedRing's default.
         return Icon(new RadialEntry { Label = Tlk(6382, "Party"), Glyph = "party", Open = () => FixedRing(

@@ -103,3 +103,4 @@ void SetCampaignString(string sCampaignName, string sVarName, string sString, ob
 string GetCampaignString(string sCampaignName, string sVarName, object oPlayer = OBJECT_INVALID);
 int StoreCampaignObject(string sCampaignName, string sVarName, object oObject, object oPlayer = OBJECT_INVALID, int bSaveObjectState = FALSE);
 object RetrieveCampaignObject(string sCampaignName, string sVarName, location locLocation, object oOwner = OBJECT_INVALID, object oPlayer = OBJECT_INVALID, int bLoadObjectState = FALSE);
+object GetFirstPC();

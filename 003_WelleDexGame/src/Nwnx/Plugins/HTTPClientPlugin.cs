@@ -134,6 +134,37 @@ public static class HTTPClientPlugin
             ? "NWNX_ON_HTTPCLIENT_SUCCESS" : "NWNX_ON_HTTPCLIENT_FAILED", world.Module, headers);
     }
 
+    /// <summary>Queues the request the script pushed, in the order GetRequest answers it, and answers its id;
+    /// 0 when outbound HTTP is off or the request can't be built.</summary>
+    [NwnxFunc(P, "SendRequest")]
+    private static void SendRequest(NwnxCall n)
+    {
+        var r = new Request(n.PopString(), n.PopInt(), n.PopString(), n.PopString(), n.PopInt(), n.PopString(),
+            n.PopInt(), n.PopString(), n.PopString(), n.PopInt(), n.PopString(), n.PopString(), n.PopString(), n.PopString());
+        if (!n.Registry.OutsideEnabled("NWNX_HTTPCLIENT_ENABLE"))
+        {
+            n.ReportUnsupported("outbound HTTP is off: it needs a dedicated server with NWNX_HTTPCLIENT_ENABLE set");
+            n.Push(0);
+            return;
+        }
+        HttpRequestMessage request;
+        try { request = Build(r); }
+        catch (Exception e) when (e is UriFormatException or IndexOutOfRangeException)
+        {
+            n.Registry.Log($"[nwnx] HTTPClient: bad request {r.Host}{r.Path}: {e.Message}");
+            n.Push(0);
+            return;
+        }
+        var state = States.GetValue(n.Registry, _ => new State());
+        int id = ++state.NextId;
+        state.Requests[id] = r;
+        var world = n.World;
+        var digest = r.AuthType == 2 ? DigestClient(request.RequestUri!, r) : null;
+        NwnxHttp.Send(n.Registry, request, 10000, res => { digest?.Dispose(); Finish(world, id, res); },
+            digest ?? NwnxHttp.ClientFor(n.Registry));
+        n.Push(id);
+    }
+
     [NwnxFunc(P, "GetRequest")]
     private static void GetRequest(NwnxCall n)
     {

@@ -33,30 +33,39 @@ public partial class QuestTracker : PanelContainer
         var border = new Panel { MouseFilter = MouseFilterEnum.Ignore, ShowBehindParent = true };
         border.AddThemeStyleboxOverride("panel", new StyleBoxFlat
         {
-            BgColor = Colors.White, CornerDetail = 4, BorderWidthLeft = 2, BorderWidthTop = 2, BorderWidthRight = 2, BorderWidthBottom = 2, BorderColor = Classic.ClassicVisuals.SchemeColor("qsttracker1"),
+            BgColor = Colors.White, CornerDetail = 4, BorderWidthLeft = 2, BorderWidthTop = 2, BorderWidthRight = 2, BorderWidthBottom = 2, BorderColor = Palette.Accent,
         });
         // The body is 11% larger than 152 × 116 and moved back 5.5% on each axis, so it stays
         // centred: 168.7 wide at −8.4.
         var frameBody = new Panel { MouseFilter = MouseFilterEnum.Ignore, CustomMinimumSize = new Vector2(152 * 1.11f, 116 * 1.11f), Position = new Vector2(152 * -0.055f, 116 * -0.055f), ShowBehindParent = true };
-        frameBody.AddThemeStyleboxOverride("panel", new StyleBoxFlat { BgColor = Color.Color8(15, 15, 15), ShadowSize = 3, ShadowColor = Classic.ClassicVisuals.SchemeColor("qsttracker1") });
+        frameBody.AddThemeStyleboxOverride("panel", new StyleBoxFlat { BgColor = Color.Color8(15, 15, 15), ShadowSize = 3, ShadowColor = Palette.Accent });
         AddChild(border);
         AddChild(frameBody);
         var box = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
         _title = new Label { MouseFilter = MouseFilterEnum.Ignore };
-        Look.Style(_title, Look.Font("nwo"));
+        Ui.Style(_title, Ui.TextStyle.Strong);
         _text = new RichTextLabel { FitContent = true, ScrollActive = false, AutowrapMode = TextServer.AutowrapMode.WordSmart, MouseFilter = MouseFilterEnum.Ignore };
-        Look.Style(_text, Look.Font("nwo"));
+        Ui.Style(_text, Ui.TextStyle.Small);
         box.AddChild(_title);
         box.AddChild(_text);
         AddChild(box);
+        // Keeps the dark body centred on the card as the card grows with its text.
+        void Reposition() => frameBody.Position = (Size - frameBody.Size) / 2;
         ResetSize();
         Reposition();
         Resized += Reposition;
         // The border and the dark body are chosen once, when the card is ready.
         border.Visible = Settings.ColoredInterface;
         frameBody.Visible = !Settings.ColoredInterface;
-        // Redraw when the interface settings change.
-        GuiLoop.RedrawOn(this, () => SettingsBus.Visuals == null || SettingsBus.Visuals.Equals(Settings.Current.Interface));
+        // Redraw when the interface settings change; journal notices fill the card.
+        Action<Preferences.GameSettings> redraw = _ => QueueRedraw();
+        Settings.Changed += redraw;
+        if (Session != null) Session.NotifyReceived += OnNotify;
+        TreeExiting += () =>
+        {
+            Settings.Changed -= redraw;
+            if (Session != null) Session.NotifyReceived -= OnNotify;
+        };
     }
 
     /// <summary>

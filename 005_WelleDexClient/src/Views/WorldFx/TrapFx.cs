@@ -76,7 +76,12 @@ public partial class TrapFx : Godot.Node
         _objects.Clear();
     }
 
-    public sealed record Shown(uint Id, Vector2[] Polygon, float Z, string Name, bool Own, bool Disarmable, bool Recoverable);
+    public sealed record Shown(uint Id, Vector2[] Polygon, float Z, string Name, bool Own, bool Disarmable, bool Recoverable)
+    {
+        /// <summary>The trap's middle as requests carry a position: x and y the average of its corners, then z.</summary>
+        public float[] Position => Polygon.Length == 0 ? [0, 0, Z]
+            : [Polygon.Average(p => p.X), Polygon.Average(p => p.Y), Z];
+    }
 
     public Shown? At(System.Numerics.Vector3 point)
     {
