@@ -54,6 +54,7 @@ public static class StandIn
         Gff("guard", ResType.Dlg, Dialog());
         Gff("module", ResType.Jrl, Journal());
         Gff("it_torch", ResType.Uti, Torch());
+        Gff("nw_it_gold001", ResType.Uti, Loot("nw_it_gold001", "Gold", 76, 1));
 
         // Scripts are compiled against the stand-in's own declarations.
         var definitions = NssDefinitions.Parse(File.ReadAllText(Path.Combine(game, "ovr", "nwscript.nss")));
@@ -116,10 +117,15 @@ public static class StandIn
                 .SetFloat("PointX", p.X).SetFloat("PointY", p.Y).SetFloat("PointZ", 0)).ToList())])
         .SetList("StoreList", [new GffStruct(11)
             .SetString("Tag", "shop").SetLocString("LocName", Text("Shop")).SetResRef("TemplateResRef", "shop")
-            .SetInt("MarkUp", 100).SetInt("MarkDown", 50).SetInt("StoreGold", -1)
+            .SetInt("MarkUp", 100).SetInt("MarkDown", 50).SetInt("StoreGold", -1).SetInt("IdentifyPrice", 10)
             .SetFloat("XPosition", 4).SetFloat("YPosition", 16).SetFloat("ZPosition", 0)
             .SetList("StoreList", [new GffStruct(0).SetList("ItemList",
                 [new GffStruct(0).SetResRef("InventoryRes", "it_torch").SetByte("Infinite", 1)])])])
+        .SetList("Placeable List", [new GffStruct(9)
+            .SetString("Tag", "chest").SetLocString("LocName", Text("Chest")).SetResRef("TemplateResRef", "chest")
+            .SetDWord("Appearance", 0).SetByte("HasInventory", 1).SetByte("Useable", 1)
+            .SetFloat("X", 7).SetFloat("Y", 11).SetFloat("Z", 0).SetFloat("Bearing", 0)
+            .SetList("ItemList", [Ring(), Loot("it_gem", "Gem", 1, 5), Loot("nw_it_gold001", "Gold", 76, 20)])])
         .SetList("List", [Torch()
             .SetFloat("XPosition", 8).SetFloat("YPosition", 14).SetFloat("ZPosition", 0)
             .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0)]);
@@ -161,6 +167,16 @@ public static class StandIn
         .SetLocString("LocalizedName", Text("Torch")).SetLocString("DescIdentified", Text("A torch."))
         .SetInt("BaseItem", 0).SetWord("StackSize", 1).SetDWord("Cost", 2).SetByte("Identified", 1)
         .SetByte("Dropable", 1);
+
+    /// <summary>An identified item of <paramref name="baseItem"/>, a stack of <paramref name="stack"/>.</summary>
+    static GffStruct Loot(string resref, string name, int baseItem, int stack) => new GffStruct(0)
+        .SetString("Tag", resref).SetResRef("TemplateResRef", resref).SetLocString("LocalizedName", Text(name))
+        .SetInt("BaseItem", baseItem).SetWord("StackSize", (ushort)stack).SetByte("Identified", 1).SetByte("Dropable", 1);
+
+    /// <summary>A ring of protection, not yet identified.</summary>
+    static GffStruct Ring() => Loot("it_ring", "Ring of Protection", 2, 1).SetByte("Identified", 0)
+        .SetList("PropertiesList", [new GffStruct(0).SetWord("PropertyName", 1).SetWord("Subtype", 0)
+            .SetByte("CostTable", 2).SetWord("CostValue", 1).SetByte("Param1", 255).SetByte("Param1Value", 0)]);
 
     /// <summary>The guard greets the player; asking for work opens the cellar quest, asking for wares opens the store.</summary>
     static GffStruct Dialog()

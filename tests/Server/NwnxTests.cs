@@ -61,10 +61,14 @@ public class NwnxTests
         """, "10")]
     [InlineData("damage", """
         NWNXPushObject(OBJECT_SELF); NWNXPushString("nx_hurt"); NWNXPushString("DAMAGE"); NWNXCall("NWNX_Damage", "SetEventScript");
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); int before = NWNXPopInt();
-        NWNXPushInt(0); NWNXPushInt(-1);
-        int i; for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(4); else NWNXPushInt(-1); }
-        NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Damage", "DealDamage");
+        int before, n;
+        for (n = 0; n < 2; n++)
+        {
+            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
+            NWNXPushInt(0); NWNXPushInt(-1);
+            int i; for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(4); else NWNXPushInt(-1); }
+            NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Damage", "DealDamage");
+        }
         NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
         Tell(IntToString(before - NWNXPopInt()));
         """, "2")]
@@ -100,8 +104,8 @@ public class NwnxTests
         Tell("[" + NWNXPopString() + "]");
         """, "[]")]
     [InlineData("skillranks", """
-        NWNXPushInt(0); NWNXPushInt(1); NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0);
-        NWNXPushFloat(0.0); NWNXPushString(""); NWNXPushInt(-1); NWNXPushInt(3); NWNXPushInt(5); NWNXPushInt(2);
+        NWNXPushInt(1); NWNXPushInt(1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0);
+        NWNXPushFloat(0.0); NWNXPushString(""); NWNXPushInt(0); NWNXPushInt(3); NWNXPushInt(5); NWNXPushInt(2);
         NWNXCall("NWNX_SkillRanks", "SetSkillFeat");
         NWNXPushInt(2); NWNXCall("NWNX_SkillRanks", "GetSkillFeatCountForSkill");
         Tell(IntToString(NWNXPopInt()));
@@ -147,6 +151,19 @@ public class NwnxTests
         NWNXPushObject(OBJECT_INVALID); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Rename", "GetPCNameOverride");
         Tell(NWNXPopString());
         """, "Tam")]
+    [InlineData("sql", """
+        NWNXPushString("CREATE TABLE scores (name TEXT, score INTEGER)"); NWNXCall("NWNX_SQL", "PrepareQuery");
+        NWNXCall("NWNX_SQL", "ExecutePreparedQuery");
+        NWNXPushString("INSERT INTO scores VALUES (?, ?)"); NWNXCall("NWNX_SQL", "PrepareQuery");
+        NWNXPushString("Tamsin"); NWNXPushInt(0); NWNXCall("NWNX_SQL", "PreparedString");
+        NWNXPushInt(12); NWNXPushInt(1); NWNXCall("NWNX_SQL", "PreparedInt");
+        NWNXCall("NWNX_SQL", "ExecutePreparedQuery");
+        NWNXPushString("SELECT name, score FROM scores"); NWNXCall("NWNX_SQL", "PrepareQuery");
+        NWNXCall("NWNX_SQL", "ExecutePreparedQuery"); NWNXCall("NWNX_SQL", "ReadNextRow");
+        NWNXPushInt(0); NWNXCall("NWNX_SQL", "ReadDataInActiveRow"); string name = NWNXPopString();
+        NWNXPushInt(1); NWNXCall("NWNX_SQL", "ReadDataInActiveRow");
+        Tell(name + " " + NWNXPopString());
+        """, "Tamsin 12")]
     [InlineData("store", """
         NWNXPushObject(GetObjectByTag("shop")); NWNXCall("NWNX_Store", "GetMarkUp");
         Tell(IntToString(NWNXPopInt()));
@@ -172,5 +189,116 @@ public class NwnxTests
         player.Enter();
 
         Assert.Equal(expected, Run(player, "nx_" + group));
+    }
+
+    [Theory]
+    [InlineData("player", "play-sound", """
+        NWNXPushObject(OBJECT_INVALID); NWNXPushString("as_bell"); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Player", "PlaySound");
+        """)]
+    [InlineData("obriza", "examine", """
+        NWNXPushObject(GetObjectByTag("guard")); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Obriza", "ForceExamineWindow");
+        """)]
+    public void APluginCallReachesThePlayersClient(string group, string notice, string body)
+    {
+        using var server = Server(("nx_" + group, "void main()\n{\n" + body + "\n}\n"));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "/script nx_" + group }.Write());
+
+        player.Notice(notice);
+    }
+
+    [Fact]
+    public void ACreatureAScriptHidesFromAPlayerLeavesThatPlayersView()
+    {
+        using var server = Server(("nx_hide", """
+            void main()
+            {
+                NWNXPushInt(1); NWNXPushObject(GetObjectByTag("guard")); NWNXPushObject(OBJECT_SELF);
+                NWNXCall("NWNX_Visibility", "SetVisibilityOverride");
+            }
+            """));
+        using var player = server.Join("Tamsin");
+        using var other = server.Join("Corin");
+        player.Enter();
+        other.Enter();
+        uint guard = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId;
+
+        player.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "/script nx_hide" }.Write());
+
+        player.Next(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard);
+        Assert.Null(other.TryNext(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard));
+    }
+
+    [Fact]
+    public void ANameAScriptBansIsRefusedAtLogIn()
+    {
+        using var server = Server(("nx_ban", """
+            void main() { NWNXPushString("Corin"); NWNXCall("NWNX_Administration", "AddBannedPlayerName"); Tell("banned"); }
+            """));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        Assert.Equal("banned", Run(player, "nx_ban"));
+
+        using var banned = server.Join("Corin");
+
+        Assert.Contains("banned", banned.Notice("login-refused").Json);
+        Assert.True(banned.Dropped());
+    }
+
+    [Fact]
+    public void AChatScriptSeesALineAndCanKeepItFromBeingHeard()
+    {
+        using var server = Server(("nx_listen", """
+            void main() { NWNXPushString("nx_chat"); NWNXCall("NWNX_Chat", "RegisterChatScript"); Tell("listening"); }
+            """), ("nx_chat", """
+            void main()
+            {
+                NWNXCall("NWNX_Chat", "GetMessage"); string line = NWNXPopString();
+                NWNXCall("NWNX_Chat", "GetChannel"); int channel = NWNXPopInt();
+                if (line == "psst") { NWNXCall("NWNX_Chat", "SkipMessage"); Tell("kept " + line + " on " + IntToString(channel)); }
+            }
+            """));
+        using var speaker = server.Join("Tamsin");
+        using var hearer = server.Join("Corin");
+        speaker.Enter();
+        hearer.Enter();
+        Assert.Equal("listening", Run(speaker, "nx_listen"));
+
+        speaker.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "psst" }.Write());
+        speaker.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "hello" }.Write());
+
+        Assert.Equal("kept psst on 1", Told(speaker));
+        hearer.Chat(c => c.Text == "hello");
+        Assert.Null(hearer.TryNext(MessageType.Chat, ChatMessage.Read, c => c.Text == "psst", 0.2));
+    }
+
+    [Fact]
+    public void AnEventScriptSubscribedByAScriptSeesTheEventsDataAndCanSkipIt()
+    {
+        using var server = Server(("nx_subscribe", """
+            void main()
+            {
+                NWNXPushString("nx_examined"); NWNXPushString("NWNX_ON_EXAMINE_OBJECT_BEFORE"); NWNXCall("NWNX_Events", "SubscribeEvent");
+                Tell("subscribed");
+            }
+            """), ("nx_examined", """
+            void main()
+            {
+                NWNXPushString("EXAMINEE_OBJECT_ID"); NWNXCall("NWNX_Events", "GetEventData"); string examinee = NWNXPopString();
+                NWNXCall("NWNX_Events", "SkipEvent");
+                Tell(examinee == ObjectToString(GetObjectByTag("guard")) ? "the guard" : examinee);
+            }
+            """));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint guard = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId;
+        Assert.Equal("subscribed", Run(player, "nx_subscribe"));
+
+        player.Request("examine", $$"""{"object": {{guard}}}""");
+
+        Assert.Equal("the guard", Told(player));
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "examine", 0.2));
     }
 }

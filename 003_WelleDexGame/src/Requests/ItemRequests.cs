@@ -60,7 +60,7 @@ static class ItemRequests
         using var _ = new NwnxEvent.AfterScope(before);
         var host = inv.Holder(item);
         if (host == null || inv.Split(item, n) is not { } stack) return;
-        if (inv.MoveTo(stack, host) == null)
+        if (inv.MoveTo(stack, host, merge: false) == null)
         {
             // no free square: the split-off stack merges back rather than vanishing
             item.StackSize += stack.StackSize;

@@ -110,16 +110,16 @@ internal static class PlayerListRequests
 		// Possessed familiars, DM avatars and destroyed creatures are left out, so each player
 		// appears once.
 		var peers = world.ConnectedPCs.Where(p => p != me && !p.IsDMAvatar && !p.IsDestroyed && p.Player?.FamiliarMaster == null)
-			.Select(p => (
-				id: p.Id,
-				name: p.Name.Resolve(talk),
-				partied: party.SameParty(p, me),
-				leader: party.Leader(party.Ensure(p))?.Id == p.Id,
-				size: party.PartyOf(p).Count,
-				disliked: me.Dislikes.Contains(p.Id),
-				dislikesYou: p.Dislikes.Contains(me.Id),
-				wantsYou: invitedBy == p.Id,
-				waiting: mine.Contains(p.Id)))
+			.Select(p => new {
+				id = p.Id,
+				name = p.Name.Resolve(talk),
+				party = party.SameParty(p, me),
+				leader = party.Leader(party.Ensure(p))?.Id == p.Id,
+				partySize = party.PartyOf(p).Count,
+				dislike = me.Dislikes.Contains(p.Id),
+				dislikedBy = p.Dislikes.Contains(me.Id),
+				invitedMe = invitedBy == p.Id,
+				invitedThem = mine.Contains(p.Id)})
 			.OrderBy(p => p.name, StringComparer.OrdinalIgnoreCase).ToList();
 		var pvp = world.AreaPvp(me.Area);
 		world.Output?.Notify("player-list", player, new {

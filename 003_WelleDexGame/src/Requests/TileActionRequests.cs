@@ -44,10 +44,10 @@ internal static class TileActionRequests
     private static void Describe(Request r)
     {
         var allowed = Entries(r, r.Vec("position"));
-        var entries = allowed.Select(e => (e.Id, e.Name, e.Icon)).ToArray();
+        var entries = allowed.Select(e => new { id = e.Id, name = e.Name, icon = e.Icon }).ToArray();
         // The query value is echoed so the client can match the reply to its request.
         r.World.Output?.Notify("tile-actions", r.Player,
-                               (r.Int("query", 0), entries),
+                               new { query = r.Int("query", 0), entries },
                                r.Player);
     }
 

@@ -39,8 +39,8 @@ public static class PlayerRelations
         }
 
         world.Output?.Notify("pc-like", a,
-            (b.Id, like), player: a);
+            new { other = b.Id, like }, player: a);
         world.Output?.Notify("pc-like", b,
-            (a.Id, like), player: b);
+            new { other = a.Id, like }, player: b);
     }
 }

@@ -231,6 +231,36 @@ public partial class CharacterPanel : UiTheme.Window
         }).CallDeferred();
     }
 
+    /// <summary>The sheet's head: the level medallion (glowing while a level can be taken), the name,
+    /// race and classes, the experience bar from this level's threshold to the next, and the Level Up
+    /// button, shown only while the character can level up.</summary>
+    Control Header(JsonElement d)
+    {
+        var row = HBox(16);
+        row.AddChild(new LevelMedallion { Level = I(d, "level"), Glow = _canLevelUp, CustomMinimumSize = new Vector2(72, 72) });
+        var text = VBox(4);
+        text.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        text.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+        row.AddChild(text);
+        text.AddChild(Text(S(d, "name"), Ui.TextStyle.Heading));
+        // Example: "Half-elf  ·  Fighter 3 / Wizard 2".
+        var classes = d.TryGetProperty("classes", out var cl) && cl.ValueKind == JsonValueKind.Array
+            ? string.Join(" / ", cl.EnumerateArray().Select(c => $"{S(c, "name")} {I(c, "level")}"))
+            : "";
+        text.AddChild(Text(string.Join("  ·  ", new[] { S(d, "race"), classes }.Where(x => x.Length > 0)), Ui.TextStyle.Secondary));
+        // The bar runs from this level's threshold to the next one's.
+        int xp = I(d, "xp"), from = I(d, "xpLevel"), to = I(d, "xpNext");
+        var bar = new Bar { CustomMinimumSize = new Vector2(0, 14), FontSize = 10, ShowTrail = false,
+            Fill = Palette.Xp, FillTop = Palette.Xp.Lightened(0.3f), TextOverride = $"{xp} / {to} XP" };
+        bar.Set(xp - from, Math.Max(1, to - from));
+        text.AddChild(bar);
+        _levelUp = Ui.Primary("Level Up", () => LevelUpRequested?.Invoke());
+        _levelUp.Visible = _canLevelUp;
+        _levelUp.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+        row.AddChild(_levelUp);
+        return row;
+    }
+
     Control AbilityColumn(JsonElement d)
     {
         var col = VBox(10);

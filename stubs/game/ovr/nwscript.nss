@@ -104,3 +104,4 @@ string GetCampaignString(string sCampaignName, string sVarName, object oPlayer =
 int StoreCampaignObject(string sCampaignName, string sVarName, object oObject, object oPlayer = OBJECT_INVALID, int bSaveObjectState = FALSE);
 object RetrieveCampaignObject(string sCampaignName, string sVarName, location locLocation, object oOwner = OBJECT_INVALID, object oPlayer = OBJECT_INVALID, int bLoadObjectState = FALSE);
 object GetFirstPC();
+string ObjectToString(object oObject);

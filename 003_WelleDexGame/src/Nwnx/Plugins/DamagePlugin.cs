@@ -238,6 +238,6 @@ public static class DamagePlugin
         // No positive amount means no damage call at all.
         if (byType.Count == 0) return;
 
-        WelleDex.Game.Rules.HitPoints.Damage(n.World, target, damager, byType, spellId, false, showFeedback);
+        WelleDex.Game.Rules.HitPoints.Damage(n.World, target, damager, byType, spellId: spellId);
     }
 }

@@ -21,6 +21,100 @@ public sealed class WizardFrame
 	public Control DescIconFrame = null!;
 	public Button Cancel = null!, Back = null!, Next = null!, Recommend = null!;
 
+	/// <summary>Builds the chrome into <paramref name="body"/>: the caption, step rail and progress on the
+	/// left; the step title and hint, the well, the error band and the buttons in the middle; the summary
+	/// card, the stage well and the description card on the right. The stage well starts hidden until
+	/// <see cref="SetStage"/>; <paramref name="withoutStage"/> leaves it out of the side column, for a flow
+	/// with no creature preview (levelling up).</summary>
+	public static WizardFrame Build(VBoxContainer body, string caption, bool withoutStage = false)
+	{
+		var f = new WizardFrame();
+		var columns = Ui.HBox(18);
+		columns.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+		body.AddChild(columns);
+
+		// Left: caption, the rail, and the progress pinned to the bottom.
+		var left = Ui.VBox(10);
+		left.CustomMinimumSize = new Vector2(200, 0);
+		columns.AddChild(left);
+		f.Caption = Ui.Text(caption.ToUpperInvariant(), Ui.TextStyle.Caption, Palette.Accent);
+		f.Caption.AddThemeFontOverride("font", Fonts.UiBold);
+		left.AddChild(f.Caption);
+		f.Rail = new StepRail { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
+		left.AddChild(f.Rail);
+		f.Progress = Ui.Text("", Ui.TextStyle.Caption);
+		left.AddChild(f.Progress);
+		f.ProgressBar = new Bar { CustomMinimumSize = new Vector2(0, 6), ShowText = false, ShowTrail = false,
+			Fill = Palette.Accent, FillTop = Palette.AccentBright };
+		left.AddChild(f.ProgressBar);
+
+		// Middle: the step's title and hint, the well, the error band and the buttons.
+		var middle = Ui.VBox(10);
+		middle.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+		columns.AddChild(middle);
+		f.StepTitle = Ui.Text("", Ui.TextStyle.Heading);
+		middle.AddChild(f.StepTitle);
+		f.StepHint = Ui.Text("", Ui.TextStyle.Secondary);
+		f.StepHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+		middle.AddChild(f.StepHint);
+		f.Content = Ui.VBox(10);
+		f.Content.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+		middle.AddChild(f.Content);
+		f.ErrorPanel = new PanelContainer { Visible = false };
+		f.ErrorPanel.AddThemeStyleboxOverride("panel", Styles.Box(Palette.Danger with { A = 0.12f }, 6, Palette.Danger with { A = 0.5f }, 1, 10, 6));
+		f.ErrorText = Ui.Text("", Ui.TextStyle.Small, Palette.Danger);
+		f.ErrorText.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+		f.ErrorPanel.AddChild(f.ErrorText);
+		middle.AddChild(f.ErrorPanel);
+		var buttons = Ui.HBox(8);
+		middle.AddChild(buttons);
+		f.Cancel = Ui.Ghost("Cancel");
+		buttons.AddChild(f.Cancel);
+		buttons.AddChild(Ui.Spacer());
+		f.Recommend = Ui.Button("Recommend");
+		buttons.AddChild(f.Recommend);
+		f.Back = Ui.Button("Back");
+		buttons.AddChild(f.Back);
+		f.Next = Ui.Primary("Next");
+		buttons.AddChild(f.Next);
+
+		// Right: the summary card, the stage well and the description card.
+		f.Side = Ui.VBox(10);
+		f.Side.CustomMinimumSize = new Vector2(320, 0);
+		columns.AddChild(f.Side);
+		f.SummaryCard = new PanelContainer();
+		f.SummaryCard.AddThemeStyleboxOverride("panel", Styles.Card());
+		f.SummaryBox = Ui.VBox(6);
+		f.SummaryCard.AddChild(f.SummaryBox);
+		f.Side.AddChild(f.SummaryCard);
+		f.Stage = new PanelContainer { Visible = false, ClipContents = true };
+		f.Stage.AddThemeStyleboxOverride("panel", Styles.Inset(0));
+		if (!withoutStage) f.Side.AddChild(f.Stage);
+		f.DescCard = new PanelContainer { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
+		f.DescCard.AddThemeStyleboxOverride("panel", Styles.Card());
+		f.Side.AddChild(f.DescCard);
+		var desc = Ui.VBox(8);
+		f.DescCard.AddChild(desc);
+		var head = Ui.HBox(10);
+		desc.AddChild(head);
+		f.DescIconFrame = new PanelContainer { Visible = false, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
+		f.DescIconFrame.AddThemeStyleboxOverride("panel", Styles.Box(Palette.Bg0, 6, Palette.AccentDim, 1, 2));
+		f.DescIcon = new TextureRect { CustomMinimumSize = new Vector2(40, 40),
+			ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered };
+		f.DescIconFrame.AddChild(f.DescIcon);
+		head.AddChild(f.DescIconFrame);
+		f.DescTitle = Ui.Text("", Ui.TextStyle.Title);
+		f.DescTitle.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+		f.DescTitle.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+		f.DescTitle.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+		head.AddChild(f.DescTitle);
+		f.Desc = new RichTextLabel { BbcodeEnabled = true, ScrollActive = true, FitContent = false,
+			SizeFlagsVertical = Control.SizeFlags.ExpandFill };
+		Ui.Style(f.Desc, Ui.TextStyle.Small);
+		desc.AddChild(f.Desc);
+		return f;
+	}
+
 	/// <summary>The selected-row description: a title up top, the text scrolled back to its first line,
 	/// and an icon that shows only when there is one.</summary>
 	public void SetDescription(string title, string text, Texture2D? icon)

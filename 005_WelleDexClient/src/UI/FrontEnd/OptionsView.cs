@@ -34,6 +34,8 @@ public partial class OptionsView : VBoxContainer
     private Label _status;
     private Button _apply;
     private Button _reset;
+    /// <summary>The Interface page's button that previews the other style; null until that page is built.</summary>
+    public Button? PreviewButton { get; private set; }
     private Control _footer;
 
     private GameSettings _saved;
@@ -509,6 +511,14 @@ public partial class OptionsView : VBoxContainer
         Section("Layout");
         Choice("Interface style", "Classic is the original game's interface, drawn from its own art; Modern is WelleDex's redesigned one. Takes effect from the next menu or game.",
             new List<(string, string)> { ("classic", "Classic"), ("modern", "Modern") }, i.Style, v => i.Style = v);
+        // Swaps to the other style at once and leaves the options open, so both looks can be
+        // compared; Apply keeps the swap and Discard goes back.
+        PreviewButton = Ui.Button(i.Classic ? "Preview Modern" : "Preview Classic", () =>
+        {
+            i.Style = i.Classic ? "modern" : "classic";
+            Changed(rebuild: true);
+        });
+        Row("Preview the other style", "Shows the other interface now, without closing the options.", PreviewButton);
         // Computed from the window height when the page is built. The "Automatic (…)" label does
         // not follow a later resize until the page is rebuilt.
         int auto = (int)MathF.Round(InterfaceSettings.AutoScale(GetTree().Root.Size.Y) * 100);

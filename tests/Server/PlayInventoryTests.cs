@@ -1,0 +1,137 @@
+using System.Text.Json;
+using WelleDex.Net;
+
+namespace WelleDex.Tests.Server;
+
+public class PlayInventoryTests
+{
+    internal static JsonElement Json(NotifyMessage notice) => JsonDocument.Parse(notice.Json).RootElement;
+    internal static void Ask(Player player, string kind, object data) => player.Request(kind, JsonSerializer.Serialize(data));
+    internal static uint Tagged(Player player, string tag) => player.Seen.Values.First(s => s.Tag == tag).ObjectId;
+
+    /// <summary>The next inventory the server shows that <paramref name="match"/> takes.</summary>
+    internal static JsonElement Inventory(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
+        NotifyMessage.Read, n => n.Kind == "inventory-open" && match(Json(n))));
+
+    internal static JsonElement[] Items(JsonElement view, string list = "Items") => view.GetProperty(list).EnumerateArray().ToArray();
+    internal static JsonElement? Named(JsonElement view, string name, string list = "Items")
+        => Items(view, list).Cast<JsonElement?>().FirstOrDefault(i => i!.Value.GetProperty(list == "items" ? "name" : "Name").GetString() == name);
+
+    /// <summary>The next view of the open chest that <paramref name="match"/> takes.</summary>
+    internal static JsonElement Chest(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
+        NotifyMessage.Read, n => n.Kind == "container-open" && match(Json(n))));
+
+    /// <summary>Walks to the chest, opens it and takes everything in it: the ring, five gems and 20 gold.</summary>
+    internal static JsonElement EmptyTheChest(Player player)
+    {
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "chest") }.Write());
+        Chest(player, c => Items(c, "items").Length == 3);
+        player.Request("container-take-all", "{}");
+        Chest(player, c => Items(c, "items").Length == 0);
+        player.Request("inventory");
+        return Inventory(player, i => i.GetProperty("Gold").GetInt32() == 20 && Items(i).Length == 2);
+    }
+
+    [Fact]
+    public void TheTorchPickedUpIsEquippedInTheLeftHandUnequippedAndMovedInThePack()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint torch = Tagged(player, "torch");
+
+        Ask(player, "pickup", new { item = torch });
+        Inventory(player, i => Named(i, "Torch") is not null);
+        Ask(player, "equip", new { item = torch });
+        var worn = Inventory(player, i => Items(i, "Equipped").Length == 1);
+        Assert.Equal((5, torch), (Items(worn, "Equipped")[0].GetProperty("Slot").GetInt32(), Items(worn, "Equipped")[0].GetProperty("Id").GetUInt32()));
+        Assert.Empty(Items(worn));
+
+        Ask(player, "unequip", new { item = torch });
+        Inventory(player, i => Items(i, "Equipped").Length == 0 && Named(i, "Torch") is not null);
+        Ask(player, "item-move", new { item = torch, x = 3, y = 1 });
+        var moved = Named(Inventory(player, i => Named(i, "Torch")?.GetProperty("X").GetInt32() == 3), "Torch")!.Value;
+        Assert.Equal(1, moved.GetProperty("Y").GetInt32());
+    }
+
+    [Fact]
+    public void FromTheChestOneItemIsTakenThenAllAndTheRingPutBack()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "chest") }.Write());
+        var chest = Chest(player, c => Items(c, "items").Length == 3);
+        uint ring = Named(chest, "Ring of Protection", "items")!.Value.GetProperty("id").GetUInt32();
+
+        // Each change shows the chest again, and the pack when asked for.
+        Ask(player, "container-take", new { item = ring });
+        Chest(player, c => Items(c, "items").Length == 2);
+        player.Request("inventory");
+        Assert.Equal(ring, Items(Inventory(player, i => Items(i).Length == 1)).Single().GetProperty("Id").GetUInt32());
+
+        player.Request("container-take-all", "{}");
+        Chest(player, c => Items(c, "items").Length == 0);
+        player.Request("inventory");
+        var all = Inventory(player, i => Items(i).Length == 2 && i.GetProperty("Gold").GetInt32() == 20);
+        Assert.Equal(5, Named(all, "Gem")!.Value.GetProperty("Stack").GetInt32());
+
+        Ask(player, "container-put", new { item = ring });
+        Assert.Equal(ring, Items(Chest(player, c => Items(c, "items").Length == 1), "items")[0].GetProperty("id").GetUInt32());
+        player.Request("inventory");
+        Assert.Null(Named(Inventory(player, i => Items(i).Length == 1), "Ring of Protection"));
+    }
+
+    [Fact]
+    public void SplittingTheGemsLeavesTwoStacks()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint gems = Named(EmptyTheChest(player), "Gem")!.Value.GetProperty("Id").GetUInt32();
+
+        Ask(player, "item-split", new { item = gems, count = 2 });
+
+        var split = Inventory(player, i => Items(i).Count(x => x.GetProperty("Name").GetString() == "Gem") == 2);
+        Assert.Equal([2, 3], Items(split).Where(x => x.GetProperty("Name").GetString() == "Gem")
+            .Select(x => x.GetProperty("Stack").GetInt32()).Order());
+    }
+
+    [Fact]
+    public void ATorchDroppedLiesOnTheGroundAndIsPickedUpAgain()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint torch = Tagged(player, "torch");
+        Ask(player, "pickup", new { item = torch });
+        Inventory(player, i => Named(i, "Torch") is not null);
+
+        Ask(player, "drop", new { item = torch });
+        var lying = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.ObjectId == torch);
+        Assert.Equal(ObjectKind.Item, lying.Kind);
+        player.Request("inventory");
+        Inventory(player, i => Items(i).Length == 0);
+
+        Ask(player, "pickup", new { item = torch });
+        Inventory(player, i => Named(i, "Torch") is not null);
+    }
+
+    [Fact]
+    public void GoldDroppedLiesOnTheGroundAsAPileAndIsPickedUpAgain()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        EmptyTheChest(player);
+
+        Ask(player, "drop-gold", new { count = 5 });
+        var pile = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Kind == ObjectKind.Item && s.Name == "Gold");
+        player.Request("inventory");
+        Inventory(player, i => i.GetProperty("Gold").GetInt32() == 15);
+
+        Ask(player, "pickup", new { item = pile.ObjectId });
+        Assert.Equal(20, Json(player.Notice("gold-changed")).GetProperty("Gold").GetInt32());
+    }
+}
