@@ -88,6 +88,7 @@ public static class StandIn
         .SetFloat("Mod_Entry_X", 5).SetFloat("Mod_Entry_Y", 5).SetFloat("Mod_Entry_Z", 0)
         .SetFloat("Mod_Entry_Dir_X", 1).SetFloat("Mod_Entry_Dir_Y", 0)
         .SetResRef("Mod_OnPlrChat", "sc_chat")
+        .SetResRef("Mod_OnPlrDeath", "sc_death").SetResRef("Mod_OnSpawnBtnDn", "sc_respawn").SetResRef("Mod_OnPlrTileAct", "sc_tileact")
         .SetList("Mod_HakList", [])
         .SetList("Mod_Area_list", [new GffStruct(6).SetResRef("Area_Name", "square"), new GffStruct(6).SetResRef("Area_Name", "cellar")]);
 
@@ -107,8 +108,9 @@ public static class StandIn
         .SetList("Door List", [new GffStruct(8)
             .SetString("Tag", "door_shed").SetLocString("LocName", Text("Shed door")).SetResRef("TemplateResRef", "door_shed")
             .SetDWord("GenericType_New", 0).SetByte("Appearance", 0)
+            .SetByte("Lockable", 1).SetByte("KeyRequired", 1).SetString("KeyName", "key_shed")
             .SetFloat("X", 15).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)])
-        .SetList("WaypointList", [Waypoint("wp_square", new(3, 3, 0))])
+        .SetList("WaypointList", [Waypoint("wp_square", new(3, 3, 0)).SetByte("HasMapNote", 1).SetLocString("MapNote", Text("The square"))])
         .SetList("TriggerList", [new GffStruct(1)
             .SetString("Tag", "to_cellar").SetLocString("LocalizedName", Text("To the cellar")).SetResRef("TemplateResRef", "to_cellar")
             .SetInt("Type", 1).SetString("LinkedTo", "wp_cellar").SetByte("LinkedToFlags", 2)
@@ -125,9 +127,16 @@ public static class StandIn
             .SetString("Tag", "chest").SetLocString("LocName", Text("Chest")).SetResRef("TemplateResRef", "chest")
             .SetDWord("Appearance", 0).SetByte("HasInventory", 1).SetByte("Useable", 1)
             .SetFloat("X", 7).SetFloat("Y", 11).SetFloat("Z", 0).SetFloat("Bearing", 0)
-            .SetList("ItemList", [Ring(), Loot("it_gem", "Gem", 1, 5), Loot("nw_it_gold001", "Gold", 76, 20)])])
+            .SetList("ItemList", [Ring(), Loot("it_gem", "Gem", 1, 5), Loot("nw_it_gold001", "Gold", 76, 20)]),
+            new GffStruct(9)
+            .SetString("Tag", "board").SetLocString("LocName", Text("Notice board")).SetResRef("TemplateResRef", "board")
+            .SetDWord("Appearance", 0).SetByte("Useable", 1).SetResRef("OnUsed", "sc_board")
+            .SetFloat("X", 3).SetFloat("Y", 7).SetFloat("Z", 0).SetFloat("Bearing", 0)])
         .SetList("List", [Torch()
             .SetFloat("XPosition", 8).SetFloat("YPosition", 14).SetFloat("ZPosition", 0)
+            .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0),
+            Loot("key_shed", "Shed key", 1, 1)
+            .SetFloat("XPosition", 11).SetFloat("YPosition", 4).SetFloat("ZPosition", 0)
             .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0)]);
 
     /// <summary>The corners of a square of side <paramref name="side"/> from the origin.</summary>

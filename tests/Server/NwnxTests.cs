@@ -1,46 +1,19 @@
-using WelleDex.Game.Scripting;
-using WelleDex.Game.Scripting.Compiler;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
 
 public class NwnxTests
 {
-    /// <summary>The stand-in server with <paramref name="scripts"/> added to its module, compiled by the project's
-    /// compiler against the module's declarations, and the dev commands on so that a player runs one with
-    /// <c>/script name</c>. A script tells its results to the player with <c>Tell</c>.</summary>
-    static StandInServer Server(params (string Name, string Source)[] scripts) => new("", game =>
-    {
-        game.Options.DevCommands = true;
-        foreach (var (name, source) in scripts)
-            game.World.Scripts!.Register(name, new NcsProgram(name,
-                NssCompiler.Compile(Tell + source, name + ".nss", game.World.Scripts.Definitions, null, out var error)
-                ?? throw new InvalidDataException(error)));
-    });
-
-    const string Tell = "void Tell(string s) { SendMessageToPC(GetFirstPC(), \"= \" + s); }\n";
-
-    /// <summary>Runs <paramref name="script"/> on the player's creature and returns what it told the player.</summary>
-    static string Run(Player player, string script)
-    {
-        player.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "/script " + script }.Write());
-        return Told(player);
-    }
-
-    /// <summary>The next thing a script told the player.</summary>
-    static string Told(Player player) => player.Chat(c => c.Text.StartsWith("= ")).Text[2..];
+    static StandInServer Server(params (string Name, string Body)[] scripts) => Scripted.Server("", scripts);
 
     /// <summary>A damage event script that halves the magical damage.</summary>
     const string Hurt = """
-        void main()
-        {
-            NWNXCall("NWNX_Damage", "GetDamageEventData");
-            NWNXPopObject();
-            int i, magical;
-            for (i = 0; i < 32; i++) { int value = NWNXPopInt(); if (i == 3) magical = value; }
-            for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(magical / 2); else NWNXPushInt(-1); }
-            NWNXCall("NWNX_Damage", "SetDamageEventData");
-        }
+        NWNXCall("NWNX_Damage", "GetDamageEventData");
+        NWNXPopObject();
+        int i, magical;
+        for (i = 0; i < 32; i++) { int value = NWNXPopInt(); if (i == 3) magical = value; }
+        for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(magical / 2); else NWNXPushInt(-1); }
+        NWNXCall("NWNX_Damage", "SetDamageEventData");
         """;
 
     [Theory]
@@ -72,6 +45,11 @@ public class NwnxTests
         NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
         Tell(IntToString(before - NWNXPopInt()));
         """, "2")]
+    [InlineData("effect", """
+        ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectTemporaryHitpoints(5), OBJECT_SELF);
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Effect", "GetTrueEffectCount");
+        Tell(IntToString(NWNXPopInt()));
+        """, "1")]
     [InlineData("feedback", """
         NWNXPushInt(1); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
         Tell("hidden");
@@ -184,11 +162,11 @@ public class NwnxTests
         """, "3")]
     public void AScriptCallsAPluginGroupThroughTheRegistry(string group, string body, string expected)
     {
-        using var server = Server(("nx_" + group, "void main()\n{\n" + body + "\n}\n"), ("nx_hurt", Hurt));
+        using var server = Server(("nx_" + group, body), ("nx_hurt", Hurt));
         using var player = server.Join("Tamsin");
         player.Enter();
 
-        Assert.Equal(expected, Run(player, "nx_" + group));
+        Assert.Equal(expected, Scripted.Run(player, "nx_" + group));
     }
 
     [Theory]
@@ -200,11 +178,11 @@ public class NwnxTests
         """)]
     public void APluginCallReachesThePlayersClient(string group, string notice, string body)
     {
-        using var server = Server(("nx_" + group, "void main()\n{\n" + body + "\n}\n"));
+        using var server = Server(("nx_" + group, body));
         using var player = server.Join("Tamsin");
         player.Enter();
 
-        player.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "/script nx_" + group }.Write());
+        Scripted.Say(player, "/script nx_" + group);
 
         player.Notice(notice);
     }
@@ -213,11 +191,8 @@ public class NwnxTests
     public void ACreatureAScriptHidesFromAPlayerLeavesThatPlayersView()
     {
         using var server = Server(("nx_hide", """
-            void main()
-            {
-                NWNXPushInt(1); NWNXPushObject(GetObjectByTag("guard")); NWNXPushObject(OBJECT_SELF);
-                NWNXCall("NWNX_Visibility", "SetVisibilityOverride");
-            }
+            NWNXPushInt(1); NWNXPushObject(GetObjectByTag("guard")); NWNXPushObject(OBJECT_SELF);
+            NWNXCall("NWNX_Visibility", "SetVisibilityOverride");
             """));
         using var player = server.Join("Tamsin");
         using var other = server.Join("Corin");
@@ -225,7 +200,7 @@ public class NwnxTests
         other.Enter();
         uint guard = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId;
 
-        player.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "/script nx_hide" }.Write());
+        Scripted.Say(player, "/script nx_hide");
 
         player.Next(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard);
         Assert.Null(other.TryNext(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard));
@@ -235,11 +210,11 @@ public class NwnxTests
     public void ANameAScriptBansIsRefusedAtLogIn()
     {
         using var server = Server(("nx_ban", """
-            void main() { NWNXPushString("Corin"); NWNXCall("NWNX_Administration", "AddBannedPlayerName"); Tell("banned"); }
+            NWNXPushString("Corin"); NWNXCall("NWNX_Administration", "AddBannedPlayerName"); Tell("banned");
             """));
         using var player = server.Join("Tamsin");
         player.Enter();
-        Assert.Equal("banned", Run(player, "nx_ban"));
+        Assert.Equal("banned", Scripted.Run(player, "nx_ban"));
 
         using var banned = server.Join("Corin");
 
@@ -251,25 +226,22 @@ public class NwnxTests
     public void AChatScriptSeesALineAndCanKeepItFromBeingHeard()
     {
         using var server = Server(("nx_listen", """
-            void main() { NWNXPushString("nx_chat"); NWNXCall("NWNX_Chat", "RegisterChatScript"); Tell("listening"); }
+            NWNXPushString("nx_chat"); NWNXCall("NWNX_Chat", "RegisterChatScript"); Tell("listening");
             """), ("nx_chat", """
-            void main()
-            {
-                NWNXCall("NWNX_Chat", "GetMessage"); string line = NWNXPopString();
-                NWNXCall("NWNX_Chat", "GetChannel"); int channel = NWNXPopInt();
-                if (line == "psst") { NWNXCall("NWNX_Chat", "SkipMessage"); Tell("kept " + line + " on " + IntToString(channel)); }
-            }
+            NWNXCall("NWNX_Chat", "GetMessage"); string line = NWNXPopString();
+            NWNXCall("NWNX_Chat", "GetChannel"); int channel = NWNXPopInt();
+            if (line == "psst") { NWNXCall("NWNX_Chat", "SkipMessage"); Tell("kept " + line + " on " + IntToString(channel)); }
             """));
         using var speaker = server.Join("Tamsin");
         using var hearer = server.Join("Corin");
         speaker.Enter();
         hearer.Enter();
-        Assert.Equal("listening", Run(speaker, "nx_listen"));
+        Assert.Equal("listening", Scripted.Run(speaker, "nx_listen"));
 
-        speaker.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "psst" }.Write());
-        speaker.Send(new ChatSendMessage { Channel = ChatChannel.Talk, Text = "hello" }.Write());
+        Scripted.Say(speaker, "psst");
+        Scripted.Say(speaker, "hello");
 
-        Assert.Equal("kept psst on 1", Told(speaker));
+        Assert.Equal("kept psst on 1", Scripted.Told(speaker));
         hearer.Chat(c => c.Text == "hello");
         Assert.Null(hearer.TryNext(MessageType.Chat, ChatMessage.Read, c => c.Text == "psst", 0.2));
     }
@@ -278,27 +250,40 @@ public class NwnxTests
     public void AnEventScriptSubscribedByAScriptSeesTheEventsDataAndCanSkipIt()
     {
         using var server = Server(("nx_subscribe", """
-            void main()
-            {
-                NWNXPushString("nx_examined"); NWNXPushString("NWNX_ON_EXAMINE_OBJECT_BEFORE"); NWNXCall("NWNX_Events", "SubscribeEvent");
-                Tell("subscribed");
-            }
+            NWNXPushString("nx_examined"); NWNXPushString("NWNX_ON_EXAMINE_OBJECT_BEFORE"); NWNXCall("NWNX_Events", "SubscribeEvent");
+            Tell("subscribed");
             """), ("nx_examined", """
-            void main()
-            {
-                NWNXPushString("EXAMINEE_OBJECT_ID"); NWNXCall("NWNX_Events", "GetEventData"); string examinee = NWNXPopString();
-                NWNXCall("NWNX_Events", "SkipEvent");
-                Tell(examinee == ObjectToString(GetObjectByTag("guard")) ? "the guard" : examinee);
-            }
+            NWNXPushString("EXAMINEE_OBJECT_ID"); NWNXCall("NWNX_Events", "GetEventData"); string examinee = NWNXPopString();
+            NWNXCall("NWNX_Events", "SkipEvent");
+            Tell(examinee == ObjectToString(GetObjectByTag("guard")) ? "the guard" : examinee);
             """));
         using var player = server.Join("Tamsin");
         player.Enter();
         uint guard = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId;
-        Assert.Equal("subscribed", Run(player, "nx_subscribe"));
+        Assert.Equal("subscribed", Scripted.Run(player, "nx_subscribe"));
 
         player.Request("examine", $$"""{"object": {{guard}}}""");
 
-        Assert.Equal("the guard", Told(player));
+        Assert.Equal("the guard", Scripted.Told(player));
         Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "examine", 0.2));
+    }
+
+    [Fact]
+    public void AConversationScriptReadsTheNodeItRunsOn()
+    {
+        // The guard's "Show me your wares." runs the module's sc_shop; here sc_shop is a script of the test's own.
+        using var server = Server(("sc_shop", """
+            NWNXCall("NWNX_Dialog", "GetCurrentNodeType"); int type = NWNXPopInt();
+            NWNXPushInt(0); NWNXPushInt(0); NWNXCall("NWNX_Dialog", "GetCurrentNodeText");
+            Tell(NWNXPopString() + " " + IntToString(type));
+            """));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId }.Write());
+        var line = player.Next(MessageType.Dialog, DialogMessage.Read);
+        player.Send(new DialogReplyMessage { Choice = line.Replies.Single(r => r.Text == "Show me your wares.").Id }.Write());
+
+        Assert.Equal("Show me your wares. 3", Scripted.Told(player));
     }
 }

@@ -1,19 +1,14 @@
 using System.Text.Json;
 using WelleDex.Net;
+using static WelleDex.Tests.Server.PlayInventoryTests;
 
 namespace WelleDex.Tests.Server;
 
 public class PlayCombatTests
 {
-    [Fact]
-    public void IdleProbe()
-    {
-        using var server = new StandInServer();
-        using var player = server.Join("Tamsin");
-        uint self = player.Enter();
-        var a = player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind is "attack" or "attack-impact", 12);
-        Console.WriteLine("IDLE: " + (a?.Json ?? "none"));
-    }
+    /// <summary>The next HUD of the player's own creature that <paramref name="match"/> takes.</summary>
+    static JsonElement Hud(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
+        NotifyMessage.Read, n => n.Kind == "hud" && match(Json(n))));
 
     [Fact]
     public void AttackingTheRatFightsRoundsUntilItDiesAndTheKillGivesExperience()
@@ -33,5 +28,24 @@ public class PlayCombatTests
             if (n.Kind == "xp-changed") break;
         }
         while (player.TryNext(MessageType.Chat, ChatMessage.Read, c => true, 1) is { } c) Console.WriteLine($"chat {c.Channel} {c.Text}");
+    }
+
+    [Fact]
+    public void APlayerKilledIsOfferedTheDeathPanelAndRespawnsWithOneHitPoint()
+    {
+        using var server = new StandInServer("--dm-password master");
+        using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
+        using var player = server.Join("Tamsin");
+        dm.Enter();
+        uint self = player.Enter();
+
+        Ask(dm, "dm-action", new { action = "kill", target = self });
+
+        var panel = Json(player.Notice("gui-death"));
+        Console.WriteLine(panel);
+        Hud(player, h => h.GetProperty("dead").GetBoolean());
+        player.Request("respawn");
+        var alive = Hud(player, h => !h.GetProperty("dead").GetBoolean());
+        Console.WriteLine(alive);
     }
 }

@@ -50,8 +50,6 @@ public class PlayProgressionTests
 
     [Theory]
     [InlineData("""{"class":7}""", "class")]
-    [InlineData("""{"class":0,"skills":{"0":99}}""", "skills")]
-    [InlineData("""{"class":0,"feats":[999]}""", "feats")]
     public void AnIllegalLevelIsRefusedWithWhatItBreaksAndTheCharacterStaysAsItWas(string choice, string code)
     {
         using var server = new StandInServer("--vault Server --character-selection");

@@ -38,11 +38,11 @@ public class SaveGameTests
         return player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == self && u.Speed == 0).Position;
     }
 
-    /// <summary>The player's creature after a load has put the player back in: where it stands.</summary>
-    static Vector3 Reentered(Player player)
+    /// <summary>The player's creature after a load has put the player back in.</summary>
+    static SpawnMessage Reentered(Player player)
     {
         player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
-        return player.Seen[player.Next(MessageType.ControlObject, ControlObjectMessage.Read).ObjectId].Position;
+        return player.Seen[player.Next(MessageType.ControlObject, ControlObjectMessage.Read).ObjectId];
     }
 
     [Fact]
@@ -63,8 +63,28 @@ public class SaveGameTests
 
         player.Request("load-game", JsonSerializer.Serialize(new { folder = "000002 - First" }));
 
-        Assert.Equal(start, Reentered(player));
+        Assert.Equal(start, Reentered(player).Position);
         Assert.Equal("Loaded: First", Done(player, "load"));
+    }
+
+    [Fact]
+    public void ACharacterSavedOnItsWaySomewhereWalksOnThereAfterTheLoad()
+    {
+        using var server = Server();
+        using var player = server.Join("Tamsin");
+        uint self = player.Enter();
+        var target = new Vector3(5, 17, 0);
+        player.Send(new ActionRequestMessage { Action = ActionKind.MoveTo, Position = target }.Write());
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == self && u.Position.Y > 7);
+        player.Request("save-game", JsonSerializer.Serialize(new { name = "Under way" }));
+        Done(player, "save");
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == self && Vector3.Distance(u.Position, target) < 0.5f);
+
+        player.Request("load-game", JsonSerializer.Serialize(new { folder = "000002 - Under way" }));
+
+        var back = Reentered(player);
+        Assert.InRange(back.Position.Y, 7, 12);
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == back.ObjectId && Vector3.Distance(u.Position, target) < 0.5f);
     }
 
     [Fact]
@@ -83,7 +103,7 @@ public class SaveGameTests
         Assert.Equal("000002 - First", Assert.Single(Saves(player)).GetProperty("folder").GetString());
         player.Request("load-game", JsonSerializer.Serialize(new { folder = "000002 - First" }));
 
-        Assert.Equal(walked, Reentered(player));
+        Assert.Equal(walked, Reentered(player).Position);
     }
 
     [Fact]
@@ -125,7 +145,7 @@ public class SaveGameTests
 
         player.Request("quickload");
 
-        Assert.Equal(start, Reentered(player));
+        Assert.Equal(start, Reentered(player).Position);
         Assert.Equal("Loaded: Quick Save", Done(player, "load"));
     }
 

@@ -384,7 +384,7 @@ public sealed class BarterService : IWorldSystem
     private static void WithdrawRequest(Request r) => r.World.System<BarterService>().Withdraw(r.Player, r.Id("item"));
 
     [ClientRequest("barter-gold")]
-    private static void GoldRequest(Request r) => r.World.System<BarterService>().SetGold(r.Player, r.Int("gold", 0));
+    private static void GoldRequest(Request r) => r.World.System<BarterService>().SetGold(r.Player, r.Int("amount", 0));
 
     [ClientRequest("barter-lock")]
     private static void LockRequest(Request r) => r.World.System<BarterService>().Lock(r.Player);

@@ -86,14 +86,14 @@ public static class CharacterRequests
 
             // Identity: the race shows the subrace when there is one, else the race's name.
             race = c.Subrace.Length > 0 ? c.Subrace : Strref("racialtypes", c.Race, "Name"),
-            racialType = Strref("racialtypes", c.Race, "Name"),
-            subRace = c.Subrace,
+            baseRace = Strref("racialtypes", c.Race, "Name"),
+            subrace = c.Subrace,
             gender = c.Gender == 1 ? "Female" : "Male",
             deity = c.Deity,
             age = c.Age,
-            biography = c.Description,
+            description = c.Description,
             alignment = Alignment(c),
-            lawfulChaotic = c.LawfulChaotic,
+            lawChaos = c.LawfulChaotic,
             goodEvil = c.GoodEvil,
 
             // The level and experience block: the current level, its threshold and the next one's (the current
@@ -115,18 +115,18 @@ public static class CharacterRequests
 
             hp = c.CurrentHitPoints,
             maxHp = Rules.CreatureRules.MaxHitPoints(w, c),
-            temporaryHp = Rules.CreatureRules.TemporaryHitPoints(c),
+            tempHp = Rules.CreatureRules.TemporaryHitPoints(c),
 
             ac = ac.Total,
             acParts = new
             {
-                armourClass = ac.Armour + ac.ArmourEnchant, shieldClass = ac.Shield + ac.ShieldEnchant,
-                dexterity = ac.Dex, size = ac.Size, natural = ac.Natural, deflection = ac.Deflection,
+                armour = ac.Armour + ac.ArmourEnchant, shield = ac.Shield + ac.ShieldEnchant,
+                dex = ac.Dex, size = ac.Size, natural = ac.Natural, deflection = ac.Deflection,
                 dodge = ac.Dodge, penalty = ac.Penalty,
             },
 
-            baseAttackBonus = Rules.CreatureRules.BaseAttackBonus(w, c),
-            attacksPerRound = Rules.CreatureRules.AttacksPerRound(w, c, useMainHand: true),
+            bab = Rules.CreatureRules.BaseAttackBonus(w, c),
+            attacks = Rules.CreatureRules.AttacksPerRound(w, c, useMainHand: true),
 
             saves = new
             {
@@ -135,17 +135,17 @@ public static class CharacterRequests
             baseSaves = new { fortitude = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveFort), reflex = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveReflex), will = Rules.CreatureRules.BaseSave(w, c, Rules.NwRules.SaveWill) },
 
             spellResistance = Rules.CreatureRules.SpellResistance(w, c),
-            arcaneSpellFailure = Rules.CreatureRules.ArcaneSpellFailure(w, c),
+            arcaneFailure = Rules.CreatureRules.ArcaneSpellFailure(w, c),
             armourCheckPenalty = Rules.CreatureRules.ArmourCheckPenalty(w, c),
 
-            carriedWeight = Rules.CreatureRules.CarriedWeight(w, c),
-            lightLoad = encumbrance.GetInt(band, "Normal"),
-            mediumLoad = encumbrance.GetInt(band, "Heavy"),
+            weight = Rules.CreatureRules.CarriedWeight(w, c),
+            carryNormal = encumbrance.GetInt(band, "Normal"),
+            carryHeavy = encumbrance.GetInt(band, "Heavy"),
 
             weapons = Weapons(w, c),
 
-            speedWalk = c.WalkRate,
-            speedRun = c.RunRate,
+            walkSpeed = c.WalkRate,
+            runSpeed = c.RunRate,
 
             // Skills follow skills.2da; a row with no label, a "****" name, or a skill the creature does not have is
             // left out, and so is one whose name is empty or starts with '{'.
@@ -156,7 +156,7 @@ public static class CharacterRequests
                 .Select(s => new { id = s, name = Strref("skills", s, "Name"), ranks = c.Skills.Length > s ? c.Skills[s] : 0,
                     total = Rules.CreatureRules.SkillRank(w, c, s), icon = skillTable.Get(s, "Icon").ToLowerInvariant(),
                     ability = skillTable.Get(s, "KeyAbility").ToUpperInvariant(),
-                    armorCheckPenalty = skillTable.GetInt(s, "ArmorCheckPenalty") != 0,
+                    armourCheck = skillTable.GetInt(s, "ArmorCheckPenalty") != 0,
                     untrained = skillTable.GetInt(s, "Untrained", 1) != 0, description = Strref("skills", s, "Description") })
                 .Where(s => s.name.Length > 0 && !s.name.StartsWith('{'))
                 .OrderBy(s => s.name).ToArray(),
@@ -186,7 +186,7 @@ public static class CharacterRequests
             return new
             {
                 main = Weapon(mainHand, false),
-                offhand = offHand is { } off ? Weapon(off, true) : null,
+                off = offHand is { } off ? Weapon(off, true) : null,
             };
 
             object Weapon(Item weapon, bool offHand)
@@ -224,9 +224,10 @@ public static class CharacterRequests
                 return new
                 {
                     name = weapon?.Name.Resolve(world.Resources.Talk) ?? "",
-                    attackBonus = rules.AttackBonus(low), lowRoll = lowRoll.Total, highRoll = rules.Damage(high, false).Total,
-                    lowDice, highDice, strengthDamage = base6,
-                    damageProperties = DamageProperties(world, source, enhancement, physical), threatRange, critMultiplier,
+                    attack = rules.AttackBonus(low), min = lowRoll.Total, max = rules.Damage(high, false).Total,
+                    diceMin = lowDice, diceMax = highDice, flat = base6,
+                    bonuses = DamageProperties(world, source, enhancement, physical),
+                    threat = 21 - Math.Max(1, threatRange), mult = critMultiplier,
                 };
             }
         }
@@ -271,7 +272,7 @@ public static class CharacterRequests
             // "ff8000". A type with no group gets an empty colour.
             string color = groupRow < 0 ? ""
                 : $"{groups.GetInt(groupRow, "ColorR", 255):x2}{groups.GetInt(groupRow, "ColorG", 255):x2}{groups.GetInt(groupRow, "ColorB", 255):x2}";
-            lines.Add(new { value, label, color });
+            lines.Add(new { amount = value, type = label, color });
         }
         return lines.ToArray();
     }

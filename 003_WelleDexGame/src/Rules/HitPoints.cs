@@ -66,7 +66,7 @@ public static class HitPoints
     Set(target, after);
     world.MarkChanged(target);
     world.Output?.Notify("hp-change", target,
-      new { id = target.Id, change = after - before, type = 0, combat = false });
+      new { target = target.Id, amount = after - before, type = 0, combat = false });
     // A player character going from 0 or below to positive stops dying; at -3, a heal of 5 gives 2
     // and ends dying.
     if (before <= 0 && after > 0 && target is Creature { IsPC: true } c)
@@ -217,7 +217,7 @@ public static class HitPoints
       world.System<WelleDex.Game.Combat.CombatSystem>()
         .RecordScriptHostility(world.Get(damager), target, world.Time, damage: true);
     world.Output?.Notify("hp-change", target,
-      new { id = target.Id, damager, change = -amount, type = resisted.MaxBy(kv => kv.Value).Key,
+      new { target = target.Id, source = damager, amount = -amount, type = resisted.MaxBy(kv => kv.Value).Key,
         combat });
     var ctx = new EventContext()
       .Set("Damager", damager)

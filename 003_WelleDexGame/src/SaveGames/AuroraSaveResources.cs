@@ -302,6 +302,8 @@ internal static class AuroraSaveResources
         try
         {
             var s = ObjectSerializer.CreatureGff(world, pc, uint.MaxValue, true, false);
+            // The character's own live state, which a load reads back: its effects and queued actions.
+            ObjectStateGff.Write(world, pc, s);
             // Facing (in radians) goes out as a unit vector. A facing of 0 gives XOrientation 1
             // and YOrientation 0; π/2 gives 0 and 1.
             Positioned(s, pc);

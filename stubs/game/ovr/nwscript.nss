@@ -105,3 +105,30 @@ int StoreCampaignObject(string sCampaignName, string sVarName, object oObject, o
 object RetrieveCampaignObject(string sCampaignName, string sVarName, location locLocation, object oOwner = OBJECT_INVALID, object oPlayer = OBJECT_INVALID, int bLoadObjectState = FALSE);
 object GetFirstPC();
 string ObjectToString(object oObject);
+
+// Placeables, windows opened by scripts and tile actions.
+#define ENGINE_STRUCTURE_3 talent
+#define ENGINE_STRUCTURE_4 itemproperty
+#define ENGINE_STRUCTURE_5 sqlquery
+#define ENGINE_STRUCTURE_6 cassowary
+#define ENGINE_STRUCTURE_7 json
+object GetLastUsedBy();
+json JsonParse(string sJson);
+json JsonString(string sString);
+int NuiCreate(object oPlayer, json jNui, string sWindowId = "", string sEventScript = "");
+void NuiDestroy(object oPlayer, int nUiToken);
+void NuiSetBind(object oPlayer, int nUiToken, string sBindName, json jValue);
+object NuiGetEventPlayer();
+int NuiGetEventWindow();
+string NuiGetEventType();
+string NuiGetEventElement();
+object GetLastPlayerToDoTileAction();
+
+// Death and respawn.
+object GetLastPlayerDied();
+object GetLastRespawnButtonPresser();
+void PopUpDeathGUIPanel(object oPC, int bRespawnButtonEnabled = TRUE, int bWaitForHelpButtonEnabled = TRUE, int nHelpStringReference = 0, string sHelpString = "");
+void ApplyEffectToObject(int nDurationType, effect eEffect, object oTarget, float fDuration = 0.0f);
+effect EffectResurrection();
+effect EffectTemporaryHitpoints(int nHitPoints);
+void ApplyEffectToObject(int nDurationType, effect eEffect, object oTarget, float fDuration = 0.0f);

@@ -1,0 +1,158 @@
+using System.Text.Json;
+using WelleDex.Net;
+
+namespace WelleDex.Tests.Server;
+
+public class PlayPanelsTests
+{
+    static JsonElement Json(NotifyMessage notice) => JsonDocument.Parse(notice.Json).RootElement;
+    static string J(object o) => JsonSerializer.Serialize(o);
+    static uint Tagged(Player player, string tag) => player.Seen.Values.Single(s => s.Tag == tag).ObjectId;
+
+    /// <summary>The area the player stands in, as the map notices name it.</summary>
+    static uint Area(Player player) => player.Notice("area-map").Subject;
+
+    /// <summary>The notes on the area map that <paramref name="match"/> takes: the module's and the player's own.</summary>
+    static string[] Pins(Player player, Func<JsonElement, bool>? match = null)
+    {
+        var map = Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "area-map" && (match?.Invoke(Json(n)) ?? true)));
+        return map.GetProperty("pins").EnumerateArray().Select(p => p.GetProperty("note").GetString()!).ToArray();
+    }
+
+    [Fact]
+    public void EnteringExploresTheTilesAroundAndThePlayersPinsAreAddedEditedAndRemovedOnTheMap()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
+        var explored = new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.Select(_ => Json(player.Notice("tile-explored")))
+            .Select(t => (t.GetProperty("x").GetInt32(), t.GetProperty("y").GetInt32())).Order();
+        Assert.Equal([(0, 0), (0, 1), (1, 0), (1, 1)], explored);
+        player.Next(MessageType.ControlObject, ControlObjectMessage.Read);
+
+        player.Request("area-map");
+        var map = player.Notice("area-map");
+        Assert.Equal("1111", Json(map).GetProperty("explored").GetString());
+        Assert.Equal(["The square"], Json(map).GetProperty("pins").EnumerateArray().Select(p => p.GetProperty("note").GetString()));
+        uint area = map.Subject;
+
+        player.Request("map-pin-add", J(new { area, x = 6.5, y = 7.5, note = "Rats" }));
+        var pin = Json(player.Notice("area-map")).GetProperty("pins").EnumerateArray().Single(p => p.GetProperty("personal").GetBoolean());
+        Assert.Equal(("Rats", 6.5f, 7.5f), (pin.GetProperty("note").GetString(), pin.GetProperty("x").GetSingle(), pin.GetProperty("y").GetSingle()));
+        string id = pin.GetProperty("id").GetString()!;
+        player.Request("map-pin-edit", J(new { area, id, note = "More rats" }));
+        Assert.Equal(["The square", "More rats"], Pins(player));
+        player.Request("map-pin-remove", J(new { area, id }));
+        Assert.Equal(["The square"], Pins(player));
+    }
+
+    [Theory]
+    [InlineData(25f, 5f, 0)]   // past the area's east edge
+    [InlineData(5f, -1f, 0)]   // south of it
+    [InlineData(5f, 5f, 1)]    // in an area the player is not in
+    public void APinOffTheAreaOrInAnotherAreaIsNotAdded(float x, float y, int otherArea)
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        player.Request("area-map");
+        uint area = Area(player);
+
+        player.Request("map-pin-add", J(new { area = area + (uint)otherArea, x, y, note = "Lost" }));
+        player.Request("area-map");
+
+        Assert.Equal(["The square"], Pins(player));
+    }
+
+    public static TheoryData<string, string, string, string> Examined => new()
+    {
+        // tag, type, name, description
+        { "guard", "creature", "Guard", "" },
+        { "door_shed", "door", "Shed door", "" },
+        { "torch", "item", "Torch", "A torch." },
+    };
+
+    [Theory]
+    [MemberData(nameof(Examined))]
+    public void ExaminingAnObjectDescribesIt(string tag, string type, string name, string description)
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Request("examine", J(new { @object = Tagged(player, tag) }));
+
+        var shown = Json(player.Notice("examine"));
+        Assert.Equal((type, name, description),
+            (shown.GetProperty("type").GetString(), shown.GetProperty("name").GetString(), shown.GetProperty("description").GetString()));
+    }
+
+    [Fact]
+    public void TheRadialsPadlockLocksTheShedDoorOnlyWithItsKeyAndUnlocksIt()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint door = Tagged(player, "door_shed");
+
+        player.Request("lock-object", J(new { target = door, locked = true }));
+        player.Chat(c => c.Text == "A specific key is required to lock this.");
+
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "key_shed") }.Write());
+        player.Notice("item-acquired");
+        player.Request("lock-object", J(new { target = door, locked = true }));
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == door && u.Flags.HasFlag(ObjectFlags.Locked));
+        player.Request("lock-object", J(new { target = door, locked = false }));
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == door && !u.Flags.HasFlag(ObjectFlags.Locked));
+    }
+
+    [Theory]
+    [InlineData(5f, 5f, new[] { 1 })]   // the square's dirt
+    [InlineData(15f, 15f, new int[0])]  // the block, which is no ground to act on
+    public void TheGroundOffersItsSurfacesTileActions(float x, float y, int[] offered)
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        player.Request("area-map");
+        uint area = Area(player);
+
+        player.Request("tile-actions", J(new { area, position = new[] { x, y, 0f }, query = 7 }));
+
+        var actions = Json(player.Notice("tile-actions"));
+        Assert.Equal(7, actions.GetProperty("query").GetInt32());
+        Assert.Equal(offered, actions.GetProperty("entries").EnumerateArray().Select(e => e.GetProperty("id").GetInt32()));
+    }
+
+    [Fact]
+    public void ATileActionRunsTheModulesTileActionScript()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        player.Request("area-map");
+
+        player.Request("tile-action", J(new { area = Area(player), position = new[] { 5f, 5f, 0f }, id = 1 }));
+
+        player.Chat(c => c.Text == "You kneel on the dirt.");
+    }
+
+    [Fact]
+    public void TheNoticeBoardsScriptOpensAWindowWhoseButtonIsHandledByItsEventScript()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "board") }.Write());
+        var window = Json(player.Notice("nui-open"));
+        Assert.Equal(("board", "Notice"), (window.GetProperty("id").GetString(), window.GetProperty("definition").GetProperty("title").GetString()));
+        int token = window.GetProperty("token").GetInt32();
+        Assert.Equal("Rats in the cellar.", Json(player.Notice("nui-bind")).GetProperty("value").GetString());
+
+        player.Request("nui-event", J(new { token, type = "click", element = "ok", index = -1 }));
+
+        Assert.Equal(token, Json(player.Notice("nui-close")).GetProperty("token").GetInt32());
+        player.Chat(c => c.Text == "You leave the notice be.");
+    }
+}
