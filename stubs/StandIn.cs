@@ -54,6 +54,9 @@ public static class StandIn
         Gff("guard", ResType.Dlg, Dialog());
         Gff("module", ResType.Jrl, Journal());
         Gff("it_torch", ResType.Uti, Torch());
+        Gff("rat", ResType.Utc, Rat());
+        Gff("creaturepalcus", ResType.Itp, Palette("Vermin", "rat", "Rat"));
+        Gff("itempalcus", ResType.Itp, Palette("Lights", "it_torch", "Torch"));
         Gff("nw_it_gold001", ResType.Uti, Loot("nw_it_gold001", "Gold", 76, 1));
 
         // Scripts are compiled against the stand-in's own declarations.
@@ -104,13 +107,18 @@ public static class StandIn
             .ToList());
 
     static GffStruct SquareGit() => new GffStruct(uint.MaxValue)
-        .SetList("Creature List", [Guard(), Rat()])
+        .SetList("Creature List", [Guard(), Rat(), Squire()])
         .SetList("Door List", [new GffStruct(8)
             .SetString("Tag", "door_shed").SetLocString("LocName", Text("Shed door")).SetResRef("TemplateResRef", "door_shed")
             .SetDWord("GenericType_New", 0).SetByte("Appearance", 0)
             .SetByte("Lockable", 1).SetByte("KeyRequired", 1).SetString("KeyName", "key_shed")
             .SetFloat("X", 15).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)])
         .SetList("WaypointList", [Waypoint("wp_square", new(3, 3, 0)).SetByte("HasMapNote", 1).SetLocString("MapNote", Text("The square"))])
+        .SetList("Encounter List", [new GffStruct(7)
+            .SetString("Tag", "enc_rats").SetLocString("LocalizedName", Text("Rats")).SetResRef("TemplateResRef", "enc_rats")
+            .SetByte("Active", 0).SetFloat("XPosition", 10).SetFloat("YPosition", 2).SetFloat("ZPosition", 0)
+            .SetList("Geometry", Square(2).Select(p => new GffStruct(1).SetFloat("X", p.X).SetFloat("Y", p.Y).SetFloat("Z", 0)).ToList())
+            .SetList("CreatureList", [new GffStruct(0).SetResRef("ResRef", "rat").SetFloat("CR", 1)])])
         .SetList("TriggerList", [new GffStruct(1)
             .SetString("Tag", "to_cellar").SetLocString("LocalizedName", Text("To the cellar")).SetResRef("TemplateResRef", "to_cellar")
             .SetInt("Type", 1).SetString("LinkedTo", "wp_cellar").SetByte("LinkedToFlags", 2)
@@ -159,17 +167,35 @@ public static class StandIn
         .SetFloat("XPosition", 4).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
-    /// <summary>A hostile rat, weak and worth a little experience, that does not fight back.</summary>
+    /// <summary>A squire who joins a player who talks to him as a henchman and answers his master's commands.</summary>
+    static GffStruct Squire() => new GffStruct(4)
+        .SetString("Tag", "squire").SetResRef("TemplateResRef", "squire")
+        .SetLocString("FirstName", Text("Squire")).SetLocString("LastName", Text(""))
+        .SetWord("Appearance_Type", 0).SetByte("Race", 0).SetByte("Gender", 0)
+        .SetResRef("ScriptDialogue", "sc_squire").SetWord("FactionID", 2)
+        .SetShort("CurrentHitPoints", 6).SetShort("MaxHitPoints", 6).SetShort("HitPoints", 6)
+        .SetByte("Str", 10).SetByte("Dex", 10).SetByte("Con", 10).SetByte("Int", 10).SetByte("Wis", 10).SetByte("Cha", 10)
+        .SetInt("WalkRate", 4)
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetFloat("XPosition", 11).SetFloat("YPosition", 9).SetFloat("ZPosition", 0)
+        .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
+
+    /// <summary>A hostile rat, weak, easy to hit and worth a little experience.</summary>
     static GffStruct Rat() => new GffStruct(4)
         .SetString("Tag", "rat").SetResRef("TemplateResRef", "rat")
         .SetLocString("FirstName", Text("Rat")).SetLocString("LastName", Text(""))
         .SetWord("Appearance_Type", 0).SetByte("Race", 0).SetWord("FactionID", 1).SetFloat("ChallengeRating", 1)
-        .SetShort("CurrentHitPoints", 2).SetShort("MaxHitPoints", 2).SetShort("HitPoints", 2)
-        .SetByte("Str", 3).SetByte("Dex", 10).SetByte("Con", 10).SetByte("Int", 2).SetByte("Wis", 10).SetByte("Cha", 2)
+        .SetShort("CurrentHitPoints", 1).SetShort("MaxHitPoints", 1).SetShort("HitPoints", 1)
+        .SetByte("Str", 3).SetByte("Dex", 3).SetByte("Con", 10).SetByte("Int", 2).SetByte("Wis", 10).SetByte("Cha", 2)
         .SetInt("WalkRate", 4)
         .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
         .SetFloat("XPosition", 7).SetFloat("YPosition", 5).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
+
+    /// <summary>A Dungeon Master's palette: one folder holding one blueprint.</summary>
+    static GffStruct Palette(string folder, string resref, string name) => new GffStruct(uint.MaxValue)
+        .SetList("MAIN", [new GffStruct(0).SetString("NAME", folder)
+            .SetList("LIST", [new GffStruct(0).SetString("NAME", name).SetResRef("RESREF", resref)])]);
 
     static GffStruct Torch() => new GffStruct(0)
         .SetString("Tag", "torch").SetResRef("TemplateResRef", "it_torch")

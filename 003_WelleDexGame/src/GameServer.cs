@@ -1263,9 +1263,9 @@ public sealed class GameServer : IWorldOutput
         if (disguised != null) { spawn.Appearance = disguised; spawn.Portrait = name; }
         s.Send(spawn.Write(), reliable: true);
         if (o.MouseCursor >= 0) s.Send(new NotifyMessage { Kind = "mouse-cursor", Subject = o.Id,
-            Json = System.Text.Json.JsonSerializer.Serialize(new { Cursor = o.MouseCursor }) }.Write(), reliable: true);
+            Json = System.Text.Json.JsonSerializer.Serialize(new { Cursor = o.MouseCursor }, System.Text.Json.JsonSerializerOptions.Web) }.Write(), reliable: true);
         if (o is PcObject { HiliteColor: >= 0 } hiliting) s.Send(new NotifyMessage { Kind = "hilite-color", Subject = o.Id,
-            Json = System.Text.Json.JsonSerializer.Serialize(new { Color = hiliting.HiliteColor }) }.Write(), reliable: true);
+            Json = System.Text.Json.JsonSerializer.Serialize(new { Color = hiliting.HiliteColor }, System.Text.Json.JsonSerializerOptions.Web) }.Write(), reliable: true);
         if (o.Effects.Count > 0)
             // Replay the visuals of lasting effects, so a client that arrives later still sees them; a visual that is
             // about to be sent on its own is skipped.
@@ -1273,9 +1273,9 @@ public sealed class GameServer : IWorldOutput
             {
                 // The visual a notice is about to send on its own is matched by its "id" and left
                 // out, so the client does not get it twice.
-                if (skipVisualId != 0 && System.Text.Json.JsonSerializer.SerializeToElement(body).GetProperty("id").GetInt64() == skipVisualId) continue;
+                if (skipVisualId != 0 && System.Text.Json.JsonSerializer.SerializeToElement(body, System.Text.Json.JsonSerializerOptions.Web).GetProperty("id").GetInt64() == skipVisualId) continue;
                 s.Send(new NotifyMessage { Kind = kind, Subject = o.Id,
-                    Json = System.Text.Json.JsonSerializer.Serialize(body) }.Write(), reliable: true);
+                    Json = System.Text.Json.JsonSerializer.Serialize(body, System.Text.Json.JsonSerializerOptions.Web) }.Write(), reliable: true);
             }
     }
 
@@ -1604,7 +1604,7 @@ public sealed class GameServer : IWorldOutput
             _nextLookCheck.Remove(drawn.Id);
             _pendingLooks.Add(drawn.Id);
         }
-        string json = System.Text.Json.JsonSerializer.Serialize(data);
+        string json = System.Text.Json.JsonSerializer.Serialize(data, System.Text.Json.JsonSerializerOptions.Web);
         var msg = new NotifyMessage { Kind = kind, Subject = subject?.Id ?? GameObject.InvalidId, Json = json }.Write();
         // A notice about a player's own creature addressed to that player goes to it alone.
         if (player != null && subject == player) { player.Player?.Send(msg, reliable: true); return; }

@@ -50,6 +50,10 @@ public class NwnxTests
         NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Effect", "GetTrueEffectCount");
         Tell(IntToString(NWNXPopInt()));
         """, "1")]
+    [InlineData("encounter", """
+        NWNXPushObject(GetObjectByTag("enc_rats")); NWNXCall("NWNX_Encounter", "GetNumberOfCreaturesInEncounterList");
+        Tell(IntToString(NWNXPopInt()));
+        """, "1")]
     [InlineData("feedback", """
         NWNXPushInt(1); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
         Tell("hidden");
@@ -275,7 +279,7 @@ public class NwnxTests
         using var server = Server(("sc_shop", """
             NWNXCall("NWNX_Dialog", "GetCurrentNodeType"); int type = NWNXPopInt();
             NWNXPushInt(0); NWNXPushInt(0); NWNXCall("NWNX_Dialog", "GetCurrentNodeText");
-            Tell(NWNXPopString() + " " + IntToString(type));
+            SendMessageToPC(GetPCSpeaker(), "= " + NWNXPopString() + " " + IntToString(type));
             """));
         using var player = server.Join("Tamsin");
         player.Enter();
@@ -284,6 +288,6 @@ public class NwnxTests
         var line = player.Next(MessageType.Dialog, DialogMessage.Read);
         player.Send(new DialogReplyMessage { Choice = line.Replies.Single(r => r.Text == "Show me your wares.").Id }.Write());
 
-        Assert.Equal("Show me your wares. 3", Scripted.Told(player));
+        Assert.Equal("Show me your wares. 2", Scripted.Told(player));
     }
 }

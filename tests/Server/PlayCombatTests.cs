@@ -1,4 +1,8 @@
 using System.Text.Json;
+using WelleDex.Game;
+using WelleDex.Game.Objects;
+using WelleDex.Game.Rules;
+using WelleDex.Game.Scripting;
 using WelleDex.Net;
 using static WelleDex.Tests.Server.PlayInventoryTests;
 
@@ -8,7 +12,7 @@ public class PlayCombatTests
 {
     /// <summary>The next HUD of the player's own creature that <paramref name="match"/> takes.</summary>
     static JsonElement Hud(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
-        NotifyMessage.Read, n => n.Kind == "hud" && match(Json(n))));
+        NotifyMessage.Read, n => n.Kind == "hud" && match(Json(n).GetProperty("self")))).GetProperty("self");
 
     [Fact]
     public void AttackingTheRatFightsRoundsUntilItDiesAndTheKillGivesExperience()
@@ -16,18 +20,82 @@ public class PlayCombatTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         uint self = player.Enter();
-        uint rat = player.Seen.Values.First(s => s.Tag == "rat").ObjectId;
+        uint rat = Tagged(player, "rat");
 
-        player.Request("attack", JsonSerializer.Serialize(new { target = rat }));
+        Ask(player, "attack", new { target = rat });
 
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (player.TryNext(MessageType.Notify, NotifyMessage.Read, n => true, 30) is { } n)
+        // Swings land round after round until one kills the rat.
+        var blows = new List<JsonElement>();
+        while (blows.LastOrDefault() is not { } last || !last.Field("Killed").GetBoolean())
+            blows.Add(Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind is "attack" or "attack-impact"
+                && Json(n) is var a && a.Field("Attacker").GetUInt32() == self && !a.Field("Pending").GetBoolean())));
+        Assert.All(blows, b => Assert.Equal(rat, b.Field("Target").GetUInt32()));
+        Assert.True(blows[^1].Field("Hit").GetBoolean() && blows[^1].Field("Damage").GetInt32() > 0);
+        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == rat && u.Flags.HasFlag(ObjectFlags.Dead));
+        Assert.Equal(300, Json(player.Notice("xp-changed")).Field("xp").GetInt32());
+        player.Chat(c => c.Text == "Tamsin killed Rat");
+    }
+
+    /// <summary>Runs <paramref name="check"/> on the stand-in's world as loaded, before any player joins.</summary>
+    static void OnTheStandIn(Action<World, Creature> check)
+    {
+        using var server = new StandInServer(setUp: game => check(game.World,
+            game.World.AllObjects.OfType<Creature>().Single(c => c.Tag == "guard")));
+    }
+
+    static Effect NewEffect(World world, string type, params int[] ints)
+    {
+        var effect = new Effect { Type = EffectConstants.Of(world)["EFFECT_TYPE_" + type], SubType = EffectConstants.Of(world).Magical };
+        ints.CopyTo(effect.Ints, 0);
+        return effect;
+    }
+
+    const int Bludgeoning = 1;
+
+    [Theory]
+    [InlineData("", 0, 0, 0, 8)]
+    [InlineData("DAMAGE_IMMUNITY_INCREASE", Bludgeoning, 50, 0, 4)]
+    [InlineData("DAMAGE_RESISTANCE", Bludgeoning, 3, 0, 5)]
+    [InlineData("DAMAGE_REDUCTION", 5, 1, 0, 3)]
+    [InlineData("DAMAGE_REDUCTION", 5, 1, 1, 8)]
+    public void AnEffectOnTheGuardTakesItsShareOfABlow(string type, int first, int second, int power, int dealt)
+    {
+        OnTheStandIn((world, guard) =>
         {
-            if (n.Kind is "attack" or "attack-impact" or "xp-changed" or "hud") Console.WriteLine($"{clock.Elapsed.TotalSeconds:F1} {n.Kind} {n.Subject} {n.Json}");
-            else Console.WriteLine($"{clock.Elapsed.TotalSeconds:F1} {n.Kind}");
-            if (n.Kind == "xp-changed") break;
-        }
-        while (player.TryNext(MessageType.Chat, ChatMessage.Read, c => true, 1) is { } c) Console.WriteLine($"chat {c.Channel} {c.Text}");
+            if (type.Length > 0)
+                world.System<EffectSystem>().Apply(NewEffect(world, type, first, second), EffectConstants.Of(world).Permanent, guard, 0);
+            var taken = HitPoints.Defend(world, guard, GameObject.InvalidId, new Dictionary<int, int> { [Bludgeoning] = 8 }, power,
+                ignoreReductions: false, ranged: false, unresisted: null, breakdown: null, consume: false);
+            Assert.Equal(dealt, taken.Values.Sum());
+        });
+    }
+
+    [Theory]
+    [InlineData("ENTANGLE", "ENTANGLE", false)]
+    [InlineData("MIND_SPELLS", "SLEEP", false)]
+    [InlineData("POISON", "ENTANGLE", true)]
+    public void AnImmunityOnTheGuardRefusesTheEffectsItCovers(string immunity, string effect, bool lands)
+    {
+        OnTheStandIn((world, guard) =>
+        {
+            var k = EffectConstants.Of(world);
+            var effects = world.System<EffectSystem>();
+            effects.Apply(NewEffect(world, "IMMUNITY", k["IMMUNITY_TYPE_" + immunity]), k.Permanent, guard, 0);
+
+            effects.Apply(NewEffect(world, effect), k.Temporary, guard, 30);
+
+            Assert.Equal(lands, guard.Effects.Any(e => e.Type == k["EFFECT_TYPE_" + effect]));
+        });
+    }
+
+    /// <summary>A Dungeon Master kills the player, who respawns from the death panel with 1 hit point.</summary>
+    static void DieAndRespawn(Player dm, Player player, uint self)
+    {
+        Ask(dm, "dm-action", new { action = "kill", target = self });
+        Assert.True(Json(player.Notice("gui-death")).GetProperty("respawn").GetBoolean());
+        Hud(player, h => h.GetProperty("dead").GetBoolean());
+        player.Request("respawn");
+        Assert.Equal(1, Hud(player, h => !h.GetProperty("dead").GetBoolean()).GetProperty("hp").GetInt32());
     }
 
     [Fact]
@@ -39,13 +107,31 @@ public class PlayCombatTests
         dm.Enter();
         uint self = player.Enter();
 
-        Ask(dm, "dm-action", new { action = "kill", target = self });
+        DieAndRespawn(dm, player, self);
 
-        var panel = Json(player.Notice("gui-death"));
-        Console.WriteLine(panel);
-        Hud(player, h => h.GetProperty("dead").GetBoolean());
+        // The panel is gone, and with it the respawn: a second one changes nothing.
         player.Request("respawn");
-        var alive = Hud(player, h => !h.GetProperty("dead").GetBoolean());
-        Console.WriteLine(alive);
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && Json(n).GetProperty("self").GetProperty("hp").GetInt32() != 1));
+    }
+
+    [Fact]
+    public void RestIsRefusedWithTheRatNearAndOnceItIsDeadRestoresTheHitPoints()
+    {
+        using var server = new StandInServer("--dm-password master");
+        using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
+        using var player = server.Join("Tamsin");
+        dm.Enter();
+        uint self = player.Enter();
+        DieAndRespawn(dm, player, self);
+
+        player.Request("rest");
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest"));
+
+        Ask(dm, "dm-action", new { action = "kill", target = Tagged(player, "rat") });
+        player.Request("rest");
+        Assert.Equal("started", Json(player.Notice("rest")).GetProperty("state").GetString());
+        Assert.Equal("finished", Json(player.Notice("rest")).GetProperty("state").GetString());
+        var rested = Hud(player, h => h.GetProperty("hp").GetInt32() > 1);
+        Assert.Equal(rested.GetProperty("maxHp").GetInt32(), rested.GetProperty("hp").GetInt32());
     }
 }

@@ -135,3 +135,10 @@ public class PlayInventoryTests
         Assert.Equal(20, Json(player.Notice("gold-changed")).GetProperty("Gold").GetInt32());
     }
 }
+
+static class NoticeFields
+{
+    /// <summary>The field of a notice named <paramref name="name"/>, whatever the case of its first letters.</summary>
+    public static JsonElement Field(this JsonElement notice, string name)
+        => notice.EnumerateObject().First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value;
+}

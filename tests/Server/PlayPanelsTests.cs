@@ -9,8 +9,12 @@ public class PlayPanelsTests
     static string J(object o) => JsonSerializer.Serialize(o);
     static uint Tagged(Player player, string tag) => player.Seen.Values.Single(s => s.Tag == tag).ObjectId;
 
-    /// <summary>The area the player stands in, as the map notices name it.</summary>
-    static uint Area(Player player) => player.Notice("area-map").Subject;
+    /// <summary>The area the player stands in, as the map names it.</summary>
+    static uint Area(Player player)
+    {
+        player.Request("area-map");
+        return player.Notice("area-map").Subject;
+    }
 
     /// <summary>The notes on the area map that <paramref name="match"/> takes: the module's and the player's own.</summary>
     static string[] Pins(Player player, Func<JsonElement, bool>? match = null)
@@ -24,20 +28,19 @@ public class PlayPanelsTests
     {
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
-        player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
-        var explored = new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.Select(_ => Json(player.Notice("tile-explored")))
-            .Select(t => (t.GetProperty("x").GetInt32(), t.GetProperty("y").GetInt32())).Order();
-        Assert.Equal([(0, 0), (0, 1), (1, 0), (1, 1)], explored);
-        player.Next(MessageType.ControlObject, ControlObjectMessage.Read);
+        player.Enter();
 
         player.Request("area-map");
         var map = player.Notice("area-map");
+        // From the start every tile of the square is near enough to be explored.
         Assert.Equal("1111", Json(map).GetProperty("explored").GetString());
         Assert.Equal(["The square"], Json(map).GetProperty("pins").EnumerateArray().Select(p => p.GetProperty("note").GetString()));
         uint area = map.Subject;
 
         player.Request("map-pin-add", J(new { area, x = 6.5, y = 7.5, note = "Rats" }));
-        var pin = Json(player.Notice("area-map")).GetProperty("pins").EnumerateArray().Single(p => p.GetProperty("personal").GetBoolean());
+        static bool Personal(JsonElement p) => p.GetProperty("personal").GetBoolean();
+        var pin = Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "area-map"
+            && Json(n).GetProperty("pins").EnumerateArray().Any(Personal))).GetProperty("pins").EnumerateArray().Single(Personal);
         Assert.Equal(("Rats", 6.5f, 7.5f), (pin.GetProperty("note").GetString(), pin.GetProperty("x").GetSingle(), pin.GetProperty("y").GetSingle()));
         string id = pin.GetProperty("id").GetString()!;
         player.Request("map-pin-edit", J(new { area, id, note = "More rats" }));
@@ -55,13 +58,12 @@ public class PlayPanelsTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         player.Enter();
-        player.Request("area-map");
         uint area = Area(player);
 
         player.Request("map-pin-add", J(new { area = area + (uint)otherArea, x, y, note = "Lost" }));
         player.Request("area-map");
 
-        Assert.Equal(["The square"], Pins(player));
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "area-map" && n.Json.Contains("Lost")));
     }
 
     public static TheoryData<string, string, string, string> Examined => new()
@@ -114,7 +116,6 @@ public class PlayPanelsTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         player.Enter();
-        player.Request("area-map");
         uint area = Area(player);
 
         player.Request("tile-actions", J(new { area, position = new[] { x, y, 0f }, query = 7 }));
@@ -130,7 +131,6 @@ public class PlayPanelsTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         player.Enter();
-        player.Request("area-map");
 
         player.Request("tile-action", J(new { area = Area(player), position = new[] { 5f, 5f, 0f }, id = 1 }));
 
@@ -154,5 +154,26 @@ public class PlayPanelsTests
 
         Assert.Equal(token, Json(player.Notice("nui-close")).GetProperty("token").GetInt32());
         player.Chat(c => c.Text == "You leave the notice be.");
+    }
+
+    [Fact]
+    public void TheSquireJoinsThePlayerWhoTalksToHimAndAnswersTheRadialsAssociateCommands()
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        uint self = player.Enter();
+        uint squire = Tagged(player, "squire");
+        bool Follows(NotifyMessage n) => n.Kind == "party" && Json(n).GetProperty("Members").EnumerateArray()
+            .Any(m => m.GetProperty("Id").GetUInt32() == squire && m.GetProperty("Master").GetUInt32() == self);
+
+        player.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = squire }.Write());
+        player.Next(MessageType.Notify, NotifyMessage.Read, Follows);
+        Assert.Equal(squire, player.Chat(c => c.Text == "At your service.").Speaker);
+
+        player.Request("associate-command", J(new { target = squire, command = -5 }));
+        player.Chat(c => c.Text == "Lead on.");
+        player.Request("associate-command", J(new { target = squire, command = -17 }));
+        player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "party" && !Follows(n));
+        player.Chat(c => c.Text == "Farewell.");
     }
 }

@@ -90,6 +90,7 @@ public class ScriptingTests
         ["/store shop"] = p => p.Notice("store-open").Json.Contains("\"Name\":\"Shop\""),
         ["/journal q_cellar 1"] = p => p.Notice("journal").Json.Contains("\"tag\":\"q_cellar\""),
         ["/attack"] = p => p.Chat(c => c.Text.StartsWith("Tamsin attacks Rat")) is not null,
+        ["/spawn rat"] = p => p.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "rat" && s.Position.X > 7.5f) is not null,
         ["/kill"] = p => p.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && n.Json.Contains("\"dead\":true")) is not null,
     };
 

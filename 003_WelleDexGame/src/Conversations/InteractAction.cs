@@ -72,7 +72,7 @@ namespace WelleDex.Game.Conversations
                         // same spot leaves it unchanged.
                         if (to.X * to.X + to.Y * to.Y > 1e-6f) who.Facing = MathF.Atan2(to.Y, to.X);
                         world.MarkChanged(who);
-                        world.Output?.Notify("object-use", who, (pl.Id, "getmid"));
+                        world.Output?.Notify("object-use", who, new { Target = pl.Id, Animation = "getmid" });
                         _useRemaining = 0.5f;
                         return ActionStatus.InProgress;
                     }

@@ -96,13 +96,14 @@ public sealed class HudFeed : IWorldSystem
         //experience at the highest level
         return new
         {
+            self = new {
             id = pc.Id, name = pc.DisplayName(_world.Resources.Talk), portrait = PortraitOf(pc), area = AreaName(pc),
-            hp = pc.CurrentHitPoints, maxHp = pc.MaxHitPoints, temporaryHp = CreatureRules.TemporaryHitPoints(pc), dead = pc.IsDead,
-            level, experience = pc.Experience, xpLevel = CreatureRules.XPForLevel(_world, level),
+            hp = pc.CurrentHitPoints, maxHp = pc.MaxHitPoints, tempHp = CreatureRules.TemporaryHitPoints(pc), dead = pc.IsDead,
+            level, xp = pc.Experience, xpLevel = CreatureRules.XPForLevel(_world, level),
             xpNext = level < CreatureRules.MaxLevel ? CreatureRules.XPForLevel(_world, level + 1) : pc.Experience,
             //True when the PC can level up - drives the Level Up indicator beside the XP bar
             canLevelUp = CreatureRules.CanLevelUp(_world, pc),
-            gold = pc.Gold, queue = Queue(pc), icons = _world.System<Rules.EffectSystem>().PortraitIcons(pc),
+            gold = pc.Gold, queue = Queue(pc), effects = _world.System<Rules.EffectSystem>().PortraitIcons(pc) },
             party, target = Target(pc)
         };
     }
@@ -113,7 +114,7 @@ public sealed class HudFeed : IWorldSystem
     private object Member(Creature c) => new
     {
         id = c.Id, name = c.DisplayName(_world.Resources.Talk), portrait = PortraitOf(c), area = AreaName(c),
-        hp = c.CurrentHitPoints, maxHp = c.MaxHitPoints, dead = c.IsDead, pc = c.IsPC, associateType = c.AssociateType,
+        hp = c.CurrentHitPoints, maxHp = c.MaxHitPoints, dead = c.IsDead, pc = c.IsPC, associate = c.AssociateType,
         //So the client can tell whose associate this is
         master = c.Master
     };
@@ -178,7 +179,7 @@ public sealed class HudFeed : IWorldSystem
         return new
         {
             id = QueueId(a),
-            type = (int)a.ActionType, spell, icon = spell >= 0 ? spells.Get(spell, "IconResRef").ToLowerInvariant() : "",
+            action = (int)a.ActionType, spell, icon = spell >= 0 ? spells.Get(spell, "IconResRef").ToLowerInvariant() : "",
             //The spell's name from the talk table - empty where there is none
             name = name >= 0 ? _world.Resources.TlkString((uint)name) : ""
         };

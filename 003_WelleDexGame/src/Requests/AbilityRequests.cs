@@ -63,7 +63,7 @@ public static class AbilityRequests
 
     /// <summary>The skills clicked from the abilities panel: the target types each accepts, and whether
     /// the panel shows it as self-targeted.</summary>
-    static readonly Dictionary<int, (int Skill, bool Self)> ActiveSkills = new()
+    static readonly Dictionary<int, (int Skill, bool Hostile)> ActiveSkills = new()
     {
         [0] = (2, false),
         [2] = (112, false),
@@ -380,7 +380,7 @@ public static class AbilityRequests
             _ => -1,
         };
         // A negative sid, as for Counterspell and any unknown mode, sends an empty message.
-        w.Output?.Notify("action-mode", c, new { owner = c.Id, mode, on, name = ModeName(w, mode), message = sid < 0 ? "" : w.Resources.TlkString((uint)sid) });
+        w.Output?.Notify("action-mode", c, new { creature = c.Id, mode, on, name = ModeName(w, mode), feedback = sid < 0 ? "" : w.Resources.TlkString((uint)sid) });
     }
 
     /// <summary>A mode's name: its feat's name, Parry's skill name, else the table's own.</summary>
@@ -411,7 +411,7 @@ public static class AbilityRequests
         return new
         {
             feats,
-            quickbar,
+            modes = quickbar,
             skills,
             items,
             target = target == null || !GameServer.Perceives(w, c, target)
@@ -439,9 +439,9 @@ public static class AbilityRequests
             var masterfeats = w.Resources.TwoDA("masterfeats");
             list.Add(new
             {
-                id = f, name = FeatName(w, f), icon = Lower(feats.Get(f, "ICON")),
+                feat = f, name = FeatName(w, f), icon = Lower(feats.Get(f, "ICON")),
                 // -1 = unlimited
-                uses = uses < 0 ? -1 : left, usesPerDay = uses,
+                uses = uses < 0 ? -1 : left, max = uses,
                 targetType = FeatTargetType(w, f), hostile = feats.GetInt(f, "HostileFeat", 0) == 1 || spell >= 0 && Spells.SpellTable.Hostile(w, spell),
                 spell, master, masterName = master >= 0 ? Tlk(w, masterfeats.GetInt(master, "STRREF", -1)) : "",
                 masterIcon = master >= 0 ? Lower(masterfeats.Get(master, "ICON")) : "",
@@ -467,7 +467,7 @@ public static class AbilityRequests
             else if (m.Type <= 2) icon = Lower(skills.Get(m.Type == 2 ? 10 : m.Type == 1 ? 8 : 14, "Icon")); // modes without a feat take a skill's icon
             // Stealth and detect read the creature's own flags; the combat modes read ActionModes.
             var on = m.Type switch { 1 => c.StealthMode, 0 => c.DetectMode, _ => c.ActionModes.Contains(m.Type) };
-            list.Add(new { type = m.Type, name, icon, on, feat = m.Feat, exclusive = CombatModes.Contains(m.Type) });
+            list.Add(new { mode = m.Type, name, icon, on, feat = m.Feat, combat = CombatModes.Contains(m.Type) });
         }
         return list;
     }
@@ -484,12 +484,12 @@ public static class AbilityRequests
             if (skill >= skills.RowCount || !CreatureRules.HasSkill(w, c, skill)) continue;
             list.Add(new
             {
-                id = skill,
+                skill,
                 name = Tlk(w, skills.GetInt(skill, "Name", -1), skills.Get(skill, "Label")),
                 icon = Lower(skills.Get(skill, "Icon")),
-                ranks = CreatureRules.SkillRank(w, c, skill),
+                rank = CreatureRules.SkillRank(w, c, skill),
                 targetType = active.Skill,
-                self = active.Self,
+                hostile = active.Hostile,
                 subs = skill == 2 ? new[]
                 {
                     new { id = 0, name = "Disarm Trap", icon = "ir_dis_trap" },
@@ -537,7 +537,7 @@ public static class AbilityRequests
                 // thieves' tools 48, trap kit 49.
                 powers.Add(new
                 {
-                    prop = i,
+                    index = i,
                     key = QuickbarItemState.PowerKey(p),
                     name,
                     spell,
@@ -552,17 +552,17 @@ public static class AbilityRequests
                             _ => ActiveSkills[15].Skill,
                         },
                     hostile = spell >= 0 && Spells.SpellTable.Hostile(w, spell),
-                    charges = UsesLeft(item, p),
-                    usable = p.Type != 15 || inv.CanUseItemProperty(item, p),
+                    uses = UsesLeft(item, p),
+                    ready = p.Type != 15 || inv.CanUseItemProperty(item, p),
                 });
             }
             if (powers == null) continue;
             list.Add(new
             {
-                id = item.Id, name = item.Name.Resolve(talk), icon = inv.Icon(item, c), key = QuickbarItemState.Key(item),
+                item = item.Id, name = item.Name.Resolve(talk), icon = inv.Icon(item, c), key = QuickbarItemState.Key(item),
                 stack = item.StackSize, charges = item.Charges,
                 identified = item.Identified, equipped = c.Equipment.ContainsValue(item), slot = InventorySystem.SlotOf(c, item),
-                usable = CanActivateFromUi(skillSystem, c, item), powers,
+                usable = CanActivateFromUi(skillSystem, c, item), props = powers,
             });
         }
         return list;
@@ -585,25 +585,25 @@ public static class AbilityRequests
         return new
         {
             id = o.Id, self = o == pc,
-            resref = Portraits.ResRef(w, o),
-            portrait = item == null ? Array.Empty<string>() : w.Inventory.Icon(item, pc), baseItem = item?.BaseItem ?? -1, stack = item?.StackSize ?? 0,
-            width = item == null ? 0 : w.Inventory.Footprint(item).Width, height = item == null ? 0 : w.Inventory.Footprint(item).Height,
-            equippable = item != null && slots != 0, twoHanded = item != null && (slots & 48) == 48 && !w.Inventory.Rules.IsTwoHanded(item.BaseItem, pc.Size),
+            portrait = Portraits.ResRef(w, o),
+            itemIcon = item == null ? Array.Empty<string>() : w.Inventory.Icon(item, pc), itemBase = item?.BaseItem ?? -1, itemStack = item?.StackSize ?? 0,
+            itemWidth = item == null ? 0 : w.Inventory.Footprint(item).Width, itemHeight = item == null ? 0 : w.Inventory.Footprint(item).Height,
+            equipGround = item != null && slots != 0, equipOffhand = item != null && (slots & 48) == 48 && !w.Inventory.Rules.IsTwoHanded(item.BaseItem, pc.Size),
             locked = lock_?.IsLocked ?? false, lockable = lock_?.Lock.Lockable ?? false, keyRequired = lock_?.KeyRequiredFlag ?? false,
-            trapped = trapKnown, recoverable = trapKnown && t!.Trap.Recoverable, disarmable = trapKnown && t!.Trap.Disarmable,
-            inventory = o is Placeable { HasInventory: true },
+            trapped = trapKnown, trapRecoverable = trapKnown && t!.Trap.Recoverable, trapDisarmable = trapKnown && t!.Trap.Disarmable,
+            hasInventory = o is Placeable { HasInventory: true },
             dead = creature?.IsDead ?? false, hostile = creature != null && reaction <= 10,
             injured = creature != null && creature.CurrentHitPoints < creature.MaxHitPoints,
             diseased = creature is { Race: 8 or 9 or 19 },
             pc = creature?.IsPC ?? false,
-            commandable = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature),
+            associate = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature),
             canPossess = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature) ? creature.AssociateType : 0,
-            faction = creature is { IsPC: true } && creature != pc ? PartyService.Of(w).Facts(pc, creature) : null,
+            party = creature is { IsPC: true } && creature != pc ? PartyService.Of(w).Facts(pc, creature) : null,
             plot = o.Plot,
-            hasFamiliar = familiar != null && (o == pc || o == familiar) && FamiliarPossession.CanPossess(w, pc, familiar),
+            canPossessFamiliar = familiar != null && (o == pc || o == familiar) && FamiliarPossession.CanPossess(w, pc, familiar),
             mount = AssociateService.Get(w, pc, 3, 1)?.Id ?? 0x7F000000u,
-            familiarRider = o == pc && pc.Player?.FamiliarMaster != null,
-            unpolymorph = o == pc && CancellablePolymorph(w, pc) != null,
+            canUnpossessFamiliar = o == pc && pc.Player?.FamiliarMaster != null,
+            canCancelPolymorph = o == pc && CancellablePolymorph(w, pc) != null,
         };
     }
 

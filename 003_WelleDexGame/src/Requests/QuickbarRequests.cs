@@ -81,8 +81,9 @@ public static class QuickbarRequests
 		hasChangedSinceLoginAndCanSave |= !canSave;
 		r.World.Output?.Notify("quickbar", r.Player, new
 		{
-			hasList = list != null,
-			slots = list,
+			present = list != null,
+			//The slots keep their own property names, as the client's QuickbarSlot reads them
+			slots = JsonSerializer.SerializeToElement(list),
 			hasChangedSinceLoginAndCanSave,
 			canSave
 		}, r.Player);

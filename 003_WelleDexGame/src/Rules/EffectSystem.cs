@@ -1935,12 +1935,12 @@ public sealed class EffectSystem : IWorldSystem
         Notify("aoe-created", area, new
         {
             Id = aoe.Id,
-            Row = row,
+            Aoe = row,
             Shape = aoe.Shape.ToString(),
             Radius = aoe.Radius,
             Width = aoe.Width,
             Length = aoe.Length,
-            Position = Vec(position),
+            Pos = Vec(position),
             Facing = aoe.FacingDegrees,
             AttachedTo = aoe.AttachedTo,
         });

@@ -525,12 +525,12 @@ public sealed class PartyService : IWorldSystem
 
         return new
         {
-            Considering = considering,
+            player = considering,
             SameParty = same,
             IsLeader = leader,
             OtherIsLeader = considering && IsLeader(other),
-            InvitedByOther = considering && InvitedBy(viewer) == other.Id,
-            InvitedOther = considering && InvitedBy(other) == viewer.Id,
+            invitedMe = considering && InvitedBy(viewer) == other.Id,
+            invitedThem = considering && InvitedBy(other) == viewer.Id,
             CanInvite = considering && !same && leader && !_world.OneParty,
             CanKick = same && leader && !_world.OneParty,
             CanTransfer = same && leader,

@@ -118,7 +118,7 @@ public sealed class RestAction : GameAction
             int animation = camp.TryGetValue("restAnimation", out var pose) && pose.Value is int p ? p : -1;
             if (animation < 0) world.Output?.PlayAnimation(c, AnimationSitCross, 1f, _remaining);
 
-            world.System<SpellSystem>().Notify("rest", c, ("started", _remaining, animation));
+            world.System<SpellSystem>().Notify("rest", c, new { state = "started", duration = _remaining, animation });
             return ActionStatus.InProgress;
         }
 
@@ -172,7 +172,7 @@ public sealed class RestAction : GameAction
         c.IsResting = false;
         world.Output?.PlayAnimation(c, AnimationPause, 1f, 0f);
         world.System<SpellSystem>().Notify("rest", c,
-            (cancelled ? "cancelled" : "finished", 0f));
+            new { state = cancelled ? "cancelled" : "finished", duration = 0f });
 
         if (c.IsPC)
             world.Output?.SendMessage(c, world.TlkStringOverridden(cancelled ? StrCancelled : StrDone));

@@ -235,7 +235,7 @@ internal static class PlayerFunctions
         if (Pc(c, 0)?.Player is { } sess)
             sess.DeathPanelRespawn = c.I(1, 1) != 0;
 
-        Tell(c, Pc(c, 0), "gui-death", new { Respawn = c.I(1, 1) != 0, Wait = c.I(2, 1) != 0, Injured = injured });
+        Tell(c, Pc(c, 0), "gui-death", new { respawn = c.I(1, 1) != 0, waitForHelp = c.I(2, 1) != 0, help = injured });
         return null;
     }
 
