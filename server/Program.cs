@@ -13,7 +13,8 @@ namespace WelleDex.Server;
 /// <c>WELLEDEX_CONFIG</c> names) points at, and hosts it for players who join over UDP, with no window.
 /// Switches: <c>--module name|path</c> (else the config's module), <c>--port n</c>, <c>--password p</c>,
 /// <c>--dm-password p</c>, <c>--max-players n</c>, <c>--name text</c>, <c>--vault mode</c> (a
-/// <see cref="VaultMode"/> name) and <c>--character-selection</c>.
+/// <see cref="VaultMode"/> name), <c>--character-selection</c>, <c>--export-interval seconds</c> and
+/// <c>--serve-content</c> (joining clients download the module's haks, talk table and client package).
 /// </summary>
 public static class DedicatedServer
 {
@@ -60,6 +61,8 @@ public static class DedicatedServer
             MaxPlayers = int.Parse(switches.GetValueOrDefault("max-players", "0")),
             ServerName = switches.GetValueOrDefault("name", ""),
             CharacterSelection = switches.ContainsKey("character-selection"),
+            ServeContent = switches.ContainsKey("serve-content"),
+            ExportInterval = float.Parse(switches.GetValueOrDefault("export-interval", "0"), System.Globalization.CultureInfo.InvariantCulture),
         };
         if (switches.TryGetValue("vault", out var vault)) options.Vault = Enum.Parse<VaultMode>(vault, ignoreCase: true);
         return options;

@@ -50,13 +50,20 @@ public static class StandIn
         Gff("square", ResType.Git, SquareGit());
         Gff("cellar", ResType.Are, Are("cellar", "Cellar", 1, 1, 0).SetResRef("OnEnter", "sc_cellar"));
         Gff("cellar", ResType.Git, new GffStruct(uint.MaxValue)
-            .SetList("WaypointList", [Waypoint("wp_cellar", new(5, 5, 0))]));
+            .SetList("WaypointList", [Waypoint("wp_cellar", new(5, 5, 0))])
+            .SetList("Placeable List", [new GffStruct(9)
+                .SetString("Tag", "barrel").SetLocString("LocName", Text("Barrel")).SetResRef("TemplateResRef", "barrel")
+                .SetDWord("Appearance", 0).SetByte("Static", 0).SetByte("Plot", 0).SetShort("HP", 5).SetShort("CurrentHP", 5)
+                .SetFloat("X", 8).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)]));
         Gff("guard", ResType.Dlg, Dialog());
         Gff("module", ResType.Jrl, Journal());
         Gff("it_torch", ResType.Uti, Torch());
         Gff("rat", ResType.Utc, Rat());
         Gff("creaturepalcus", ResType.Itp, Palette("Vermin", "rat", "Rat"));
         Gff("itempalcus", ResType.Itp, Palette("Lights", "it_torch", "Torch"));
+        // A table only clients read: the module's loading screens.
+        Add("loadscreens", ResType.TwoDA, System.Text.Encoding.ASCII.GetBytes(
+            "2DA V2.0\n\n   Label   BMPResRef\n0  ****    ****\n1  ****    ****\n2  Square  ls_square\n"));
         Gff("nw_it_gold001", ResType.Uti, Loot("nw_it_gold001", "Gold", 76, 1));
 
         // Scripts are compiled against the stand-in's own declarations.
@@ -72,6 +79,9 @@ public static class StandIn
         string modules = Path.Combine(user, "modules");
         Directory.CreateDirectory(modules);
         File.WriteAllBytes(Path.Combine(modules, Module + ".mod"), Erf.Write(entries, "MOD "));
+        // The module's own talk table, which a server that serves content hands to joining clients.
+        Directory.CreateDirectory(Path.Combine(user, "tlk"));
+        File.WriteAllBytes(Path.Combine(user, "tlk", Module + ".tlk"), TalkTable("Welcome to the stand-in."));
 
         string config = Path.Combine(root, "config", "local.json");
         Directory.CreateDirectory(Path.GetDirectoryName(config)!);
@@ -92,6 +102,7 @@ public static class StandIn
         .SetFloat("Mod_Entry_Dir_X", 1).SetFloat("Mod_Entry_Dir_Y", 0)
         .SetResRef("Mod_OnPlrChat", "sc_chat")
         .SetResRef("Mod_OnPlrDeath", "sc_death").SetResRef("Mod_OnSpawnBtnDn", "sc_respawn").SetResRef("Mod_OnPlrTileAct", "sc_tileact")
+        .SetString("Mod_CustomTlk", Module)
         .SetList("Mod_HakList", [])
         .SetList("Mod_Area_list", [new GffStruct(6).SetResRef("Area_Name", "square"), new GffStruct(6).SetResRef("Area_Name", "cellar")]);
 
@@ -145,6 +156,9 @@ public static class StandIn
             .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0),
             Loot("key_shed", "Shed key", 1, 1)
             .SetFloat("XPosition", 11).SetFloat("YPosition", 4).SetFloat("ZPosition", 0)
+            .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0),
+            SparkStone()
+            .SetFloat("XPosition", 6).SetFloat("YPosition", 3).SetFloat("ZPosition", 0)
             .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0)]);
 
     /// <summary>The corners of a square of side <paramref name="side"/> from the origin.</summary>
@@ -192,6 +206,27 @@ public static class StandIn
         .SetFloat("XPosition", 7).SetFloat("YPosition", 5).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
+    /// <summary>A talk table (TLK V3.0) holding <paramref name="texts"/> as its entries 0, 1, ….</summary>
+    static byte[] TalkTable(params string[] texts)
+    {
+        using var stream = new MemoryStream();
+        using var writer = new BinaryWriter(stream);
+        writer.Write("TLK V3.0"u8);
+        writer.Write(0u);
+        writer.Write((uint)texts.Length);
+        writer.Write((uint)(20 + 40 * texts.Length));
+        uint offset = 0;
+        foreach (var text in texts)
+        {
+            // Text present, no sound; where the text starts in the string data and how long it is.
+            writer.Write(1u); writer.Write(new byte[24]);
+            writer.Write(offset); writer.Write((uint)text.Length); writer.Write(0f);
+            offset += (uint)text.Length;
+        }
+        foreach (var text in texts) writer.Write(System.Text.Encoding.ASCII.GetBytes(text));
+        return stream.ToArray();
+    }
+
     /// <summary>A Dungeon Master's palette: one folder holding one blueprint.</summary>
     static GffStruct Palette(string folder, string resref, string name) => new GffStruct(uint.MaxValue)
         .SetList("MAIN", [new GffStruct(0).SetString("NAME", folder)
@@ -207,6 +242,12 @@ public static class StandIn
     static GffStruct Loot(string resref, string name, int baseItem, int stack) => new GffStruct(0)
         .SetString("Tag", resref).SetResRef("TemplateResRef", resref).SetLocString("LocalizedName", Text(name))
         .SetInt("BaseItem", baseItem).SetWord("StackSize", (ushort)stack).SetByte("Identified", 1).SetByte("Dropable", 1);
+
+    /// <summary>A gem that casts the spell Spark (spells.2da row 0) as often as it is used.</summary>
+    static GffStruct SparkStone() => Loot("it_spark", "Spark stone", 1, 1)
+        .SetList("PropertiesList", [new GffStruct(0).SetWord("PropertyName", 15).SetWord("Subtype", 0)
+            .SetByte("CostTable", 3).SetWord("CostValue", 13).SetByte("Param1", 255).SetByte("Param1Value", 0)
+            .SetByte("ChanceAppear", 100).SetByte("Useable", 1)]);
 
     /// <summary>A ring of protection, not yet identified.</summary>
     static GffStruct Ring() => Loot("it_ring", "Ring of Protection", 2, 1).SetByte("Identified", 0)

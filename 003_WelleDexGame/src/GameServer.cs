@@ -1018,7 +1018,7 @@ public sealed class GameServer : IWorldOutput
         World.Register(creature);
         // Every custom TLK entry set so far is sent to the joining player.
         foreach (var (id, text) in World.TlkOverrides)
-            World.Output?.Notify("tlk-override", creature, new { Id = id, Text = text }, creature);
+            World.Output?.Notify("tlk-override", creature, new { Strref = id, Text = text }, creature);
         World.RunEvent(World.Module, "Mod_OnClientEntr",
             new EventContext().Set("Entering", creature.Id));
         // A plugin's spawn place overrides everything chosen above, including the portal.
@@ -1405,7 +1405,7 @@ public sealed class GameServer : IWorldOutput
                 spawn.Flags = TransitionService.ResolveTarget(World, t) != null
                     ? ObjectFlags.Selectable | ObjectFlags.Transition : 0;
                 spawn.Extra = System.Text.Json.JsonSerializer.Serialize(new
-                { Geometry = t.Geometry.Select(v => new[] { v.X - o.Position.X, v.Y - o.Position.Y, v.Z - o.Position.Z }) });
+                { Points = t.Geometry.Select(v => new[] { v.X - o.Position.X, v.Y - o.Position.Y, v.Z - o.Position.Z }) }, System.Text.Json.JsonSerializerOptions.Web);
                 break;
             case Sound s:
                 spawn.Kind = ObjectKind.Sound;
@@ -1414,13 +1414,13 @@ public sealed class GameServer : IWorldOutput
                 {
                     Sounds = s.Sounds, s.Active, s.Continuous, s.Looping, s.Positional,
                     Random = sound.GetInt("Random") != 0, RandomPosition = sound.GetInt("RandomPosition") != 0,
-                    RandomRangeX = sound.GetFloat("RandomRangeX"), RandomRangeY = sound.GetFloat("RandomRangeY"),
+                    RangeX = sound.GetFloat("RandomRangeX"), RangeY = sound.GetFloat("RandomRangeY"),
                     Elevation = sound.GetFloat("Elevation"),
-                    Interval = (int)sound.GetInt("Interval"), IntervalVrtn = (int)sound.GetInt("IntervalVrtn"),
+                    Interval = (int)sound.GetInt("Interval"), IntervalVariation = (int)sound.GetInt("IntervalVrtn"),
                     PitchVariation = sound.GetFloat("PitchVariation"),
-                    s.Volume, VolumeVrtn = (int)sound.GetInt("VolumeVrtn"),
+                    s.Volume, VolumeVariation = (int)sound.GetInt("VolumeVrtn"),
                     s.MinDistance, s.MaxDistance, Times = (int)sound.GetInt("Times", 3), Hours = (uint)sound.GetInt("Hours"),
-                });
+                }, System.Text.Json.JsonSerializerOptions.Web);
                 break;
         }
         return spawn;
@@ -1740,8 +1740,8 @@ public sealed class GameServer : IWorldOutput
                 foreach (var window in old.System<NuiService>().Windows(player).ToList())
                     old.Output?.Notify("nui-close", player, new { Token = window.Token }, player);
                 client.Send(new DialogMessage { Ended = true }.Write(), reliable: true);
-                old.Output?.Notify("pause", player, new { Paused = 0 }, player);
-                old.Output?.Notify("cutscene", player, new { Invisible = false, Freeze = false }, player);
+                old.Output?.Notify("pause", player, new { State = 0 }, player);
+                old.Output?.Notify("cutscene", player, new { Enabled = false, LeftClick = false }, player);
             }
             // Ownership of the new module's resources changes here; until then the catch below disposes them.
             var staleProperty = _ownedModuleResources;

@@ -308,8 +308,8 @@ public static class PersonalSpace
             area.CreatureGrid.Update(other);
             world.Output?.Notify("creature-bump", other, new
             {
-                before = new[] { old.X, old.Y, old.Z },
-                after = new[] { other.Position.X, other.Position.Y, other.Position.Z },
+                from = new[] { old.X, old.Y, old.Z },
+                to = new[] { other.Position.X, other.Position.Y, other.Position.Z },
                 facing = other.Facing,
             }, null);
             // Marked changed so the new position is sent; the bump notification goes out only when

@@ -464,7 +464,8 @@ public partial class Main : Node3D
         void Gui(string cmd)
         {
             GD.Print($"[nwn-gui] {GuiWireMessage.Tag} {cmd}");
-            _session.Receive(GuiWireMessage.Parse(GuiWireMessage.Tag + " " + cmd));
+            if (GuiWireMessage.Parse(GuiWireMessage.Tag + " " + cmd, _session.ControlledId) is { } notice)
+                _session.Receive(notice);
         }
         ObjectView Npc(string name)
         {

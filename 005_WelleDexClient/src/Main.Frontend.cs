@@ -33,7 +33,7 @@ public partial class Main
         bool originalCampaign = module.Contains("/data/nwm/", StringComparison.OrdinalIgnoreCase);
 
         _loading.Attach(_session, () => _windowLayer.GetChildCount() > 0);
-        _loading.AreaHint += name => hud.Prologue(name, null, null);
+        _loading.AreaHint += hint => hud.Toasts.Show(hint);
 
         // Abort hands back to the title: kill the connection and the server.
         _loading.Abort = ExitToMainMenu;

@@ -1,10 +1,16 @@
+using WelleDex.Aurora.Formats;
+using WelleDex.Game.Nwnx;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
 
 public class NwnxTests
 {
-    static StandInServer Server(params (string Name, string Body)[] scripts) => Scripted.Server("", scripts);
+    /// <summary>The stand-in server with the scripts added and the 2DA tables of the SQLite extensions turned on, as the
+    /// setting would.</summary>
+    static StandInServer Server(params (string Name, string Body)[] scripts) => Scripted.Server("", scripts, game =>
+        game.World.System<NwnxRegistry>().EnvironmentVariable = name =>
+            name == "NWNX_NWSQLITEEXTENSIONS_ENABLE_2DA_VIRTUAL_TABLE_MODULE" ? "1" : null);
 
     /// <summary>A damage event script that halves the magical damage.</summary>
     const string Hurt = """
@@ -46,10 +52,15 @@ public class NwnxTests
         Tell(IntToString(before - NWNXPopInt()));
         """, "2")]
     [InlineData("effect", """
-        ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectTemporaryHitpoints(5), OBJECT_SELF);
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Effect", "GetTrueEffectCount");
-        Tell(IntToString(NWNXPopInt()));
-        """, "1")]
+        int before, n;
+        for (n = 0; n < 2; n++)
+        {
+            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
+            NWNXPushObject(OBJECT_SELF); NWNXPushEffect(EffectDamage(3)); NWNXCall("NWNX_Effect", "Apply");
+        }
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
+        Tell(IntToString(before - NWNXPopInt()));
+        """, "3")]
     [InlineData("encounter", """
         NWNXPushObject(GetObjectByTag("enc_rats")); NWNXCall("NWNX_Encounter", "GetNumberOfCreaturesInEncounterList");
         Tell(IntToString(NWNXPopInt()));
@@ -67,6 +78,13 @@ public class NwnxTests
         NWNXPopString(); int type = NWNXPopInt(); int subtype = NWNXPopInt();
         Tell(IntToString(type) + " " + IntToString(subtype));
         """, "6 2")]
+    [InlineData("nwsqliteextensions", """
+        NWNXPushString(""); NWNXPushString(""); NWNXPushString("appearance"); NWNXCall("NWNX_NWSQLiteExtensions", "CreateVirtual2DATable");
+        int made = NWNXPopInt();
+        sqlquery q = SqlPrepareQueryObject(GetModule(), "SELECT LABEL FROM appearance WHERE rowid = 0");
+        SqlStep(q);
+        Tell(IntToString(made) + " " + SqlGetString(q, 0));
+        """, "1 Human")]
     [InlineData("nostack", """
         NWNXPushInt(2); NWNXPushInt(10); NWNXCall("NWNX_NoStack", "SetSpellBonusType");
         Tell("set");
@@ -289,5 +307,40 @@ public class NwnxTests
         player.Send(new DialogReplyMessage { Choice = line.Replies.Single(r => r.Text == "Show me your wares.").Id }.Write());
 
         Assert.Equal("Show me your wares. 2", Scripted.Told(player));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ALegalityScriptSeesWhatIsWrongWithACharacterAndMayLetItIn(bool judged)
+    {
+        using var server = Scripted.Server("--vault Local --character-selection --dm-password master", [("nx_elc", """
+            NWNXPushString("nx_judge"); NWNXCall("NWNX_ELC", "SetELCScript"); Tell("judging");
+            """), ("nx_judge", """
+            NWNXCall("NWNX_ELC", "GetValidationFailureType"); int type = NWNXPopInt();
+            NWNXCall("NWNX_ELC", "GetValidationFailureSubType"); int subtype = NWNXPopInt();
+            NWNXCall("NWNX_ELC", "SkipValidationFailure");
+            Tell(IntToString(type) + " " + IntToString(subtype));
+            """)], game => game.Options.EnforceLegalCharacters = true);
+        using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
+        dm.Enter();
+        if (judged) Assert.Equal("judging", Scripted.Run(dm, "nx_elc"));
+        using var player = server.Join("Tamsin");
+        player.Next(MessageType.CharacterList, CharacterListMessage.Read);
+
+        // A character without a class level.
+        player.Send(new CharacterChoiceMessage { Bic = Gff.Write(new GffStruct(uint.MaxValue)
+            .SetLocString("FirstName", new("Tamsin")).SetByte("Race", 0).SetList("ClassList", []), "BIC ") }.Write());
+
+        if (judged)
+        {
+            Assert.Equal("1 2", Scripted.Told(player));
+            player.Enter();
+        }
+        else
+        {
+            Assert.StartsWith("That character is not legal on this server", player.Chat(c => c.Channel == ChatChannel.Server).Text);
+            Assert.Null(player.TryNext(MessageType.LoadArea, LoadAreaMessage.Read));
+        }
     }
 }

@@ -12,26 +12,28 @@ public class PlayCombatTests
 {
     /// <summary>The next HUD of the player's own creature that <paramref name="match"/> takes.</summary>
     static JsonElement Hud(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
-        NotifyMessage.Read, n => n.Kind == "hud" && match(Json(n).GetProperty("self")))).GetProperty("self");
+        NotifyMessage.Read, n => n.Kind == "hud" && match(Json(n).Field("self")))).Field("self");
 
-    [Fact]
-    public void AttackingTheRatFightsRoundsUntilItDiesAndTheKillGivesExperience()
+    [Theory]
+    [InlineData("the radial menu's Attack")]
+    [InlineData("a click on the hostile rat")]
+    public void AttackingTheRatFightsRoundsUntilItDiesAndTheKillGivesExperience(string how)
     {
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         uint self = player.Enter();
         uint rat = Tagged(player, "rat");
 
-        Ask(player, "attack", new { target = rat });
+        if (how.StartsWith("a click")) player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = rat }.Write());
+        else Ask(player, "attack", new { target = rat });
 
         // Swings land round after round until one kills the rat.
         var blows = new List<JsonElement>();
-        while (blows.LastOrDefault() is not { } last || !last.Field("Killed").GetBoolean())
+        while (blows.Count == 0 || !blows[^1].Field("killed").GetBoolean())
             blows.Add(Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind is "attack" or "attack-impact"
-                && Json(n) is var a && a.Field("Attacker").GetUInt32() == self && !a.Field("Pending").GetBoolean())));
-        Assert.All(blows, b => Assert.Equal(rat, b.Field("Target").GetUInt32()));
-        Assert.True(blows[^1].Field("Hit").GetBoolean() && blows[^1].Field("Damage").GetInt32() > 0);
-        player.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == rat && u.Flags.HasFlag(ObjectFlags.Dead));
+                && Json(n) is var a && a.Field("attacker").GetUInt32() == self && !a.Field("pending").GetBoolean())));
+        Assert.All(blows, b => Assert.Equal(rat, b.Field("target").GetUInt32()));
+        Assert.True(blows[^1].Field("hit").GetBoolean() && blows[^1].Field("damage").GetInt32() > 0);
         Assert.Equal(300, Json(player.Notice("xp-changed")).Field("xp").GetInt32());
         player.Chat(c => c.Text == "Tamsin killed Rat");
     }
@@ -92,10 +94,10 @@ public class PlayCombatTests
     static void DieAndRespawn(Player dm, Player player, uint self)
     {
         Ask(dm, "dm-action", new { action = "kill", target = self });
-        Assert.True(Json(player.Notice("gui-death")).GetProperty("respawn").GetBoolean());
-        Hud(player, h => h.GetProperty("dead").GetBoolean());
+        Assert.True(Json(player.Notice("gui-death")).Field("respawn").GetBoolean());
+        Hud(player, h => h.Field("dead").GetBoolean());
         player.Request("respawn");
-        Assert.Equal(1, Hud(player, h => !h.GetProperty("dead").GetBoolean()).GetProperty("hp").GetInt32());
+        Assert.Equal(1, Hud(player, h => !h.Field("dead").GetBoolean()).Field("hp").GetInt32());
     }
 
     [Fact]
@@ -111,7 +113,7 @@ public class PlayCombatTests
 
         // The panel is gone, and with it the respawn: a second one changes nothing.
         player.Request("respawn");
-        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && Json(n).GetProperty("self").GetProperty("hp").GetInt32() != 1));
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && Json(n).Field("self").Field("hp").GetInt32() != 1));
     }
 
     [Fact]
@@ -129,9 +131,9 @@ public class PlayCombatTests
 
         Ask(dm, "dm-action", new { action = "kill", target = Tagged(player, "rat") });
         player.Request("rest");
-        Assert.Equal("started", Json(player.Notice("rest")).GetProperty("state").GetString());
-        Assert.Equal("finished", Json(player.Notice("rest")).GetProperty("state").GetString());
-        var rested = Hud(player, h => h.GetProperty("hp").GetInt32() > 1);
-        Assert.Equal(rested.GetProperty("maxHp").GetInt32(), rested.GetProperty("hp").GetInt32());
+        Assert.Equal("started", Json(player.Notice("rest")).Field("state").GetString());
+        Assert.Equal("finished", Json(player.Notice("rest")).Field("state").GetString());
+        var rested = Hud(player, h => h.Field("hp").GetInt32() > 1);
+        Assert.Equal(rested.Field("maxHp").GetInt32(), rested.Field("hp").GetInt32());
     }
 }

@@ -39,7 +39,7 @@ public class PlayConversationTests
         line = Talk(player, guard);
         Assert.Equal(["Show me your wares."], line.Replies.Select(r => r.Text));
         player.Send(new DialogReplyMessage { Choice = line.Replies[0].Id }.Write());
-        Assert.Equal("Shop", JsonDocument.Parse(player.Notice("store-open").Json).RootElement.GetProperty("Name").GetString());
+        Assert.Equal("Shop", JsonDocument.Parse(player.Notice("store-open").Json).RootElement.GetProperty("name").GetString());
     }
 
     [Theory]

@@ -13,9 +13,9 @@ public class PlayInventoryTests
     internal static JsonElement Inventory(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
         NotifyMessage.Read, n => n.Kind == "inventory-open" && match(Json(n))));
 
-    internal static JsonElement[] Items(JsonElement view, string list = "Items") => view.GetProperty(list).EnumerateArray().ToArray();
-    internal static JsonElement? Named(JsonElement view, string name, string list = "Items")
-        => Items(view, list).Cast<JsonElement?>().FirstOrDefault(i => i!.Value.GetProperty(list == "items" ? "name" : "Name").GetString() == name);
+    internal static JsonElement[] Items(JsonElement view, string list = "items") => view.Field(list).EnumerateArray().ToArray();
+    internal static JsonElement? Named(JsonElement view, string name, string list = "items")
+        => Items(view, list).Cast<JsonElement?>().FirstOrDefault(i => i!.Value.Field("name").GetString() == name);
 
     /// <summary>The next view of the open chest that <paramref name="match"/> takes.</summary>
     internal static JsonElement Chest(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
@@ -25,11 +25,11 @@ public class PlayInventoryTests
     internal static JsonElement EmptyTheChest(Player player)
     {
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "chest") }.Write());
-        Chest(player, c => Items(c, "items").Length == 3);
+        Chest(player, c => Items(c).Length == 3);
         player.Request("container-take-all", "{}");
-        Chest(player, c => Items(c, "items").Length == 0);
+        Chest(player, c => Items(c).Length == 0);
         player.Request("inventory");
-        return Inventory(player, i => i.GetProperty("Gold").GetInt32() == 20 && Items(i).Length == 2);
+        return Inventory(player, i => i.Field("gold").GetInt32() == 20 && Items(i).Length == 2);
     }
 
     [Fact]
@@ -43,15 +43,15 @@ public class PlayInventoryTests
         Ask(player, "pickup", new { item = torch });
         Inventory(player, i => Named(i, "Torch") is not null);
         Ask(player, "equip", new { item = torch });
-        var worn = Inventory(player, i => Items(i, "Equipped").Length == 1);
-        Assert.Equal((5, torch), (Items(worn, "Equipped")[0].GetProperty("Slot").GetInt32(), Items(worn, "Equipped")[0].GetProperty("Id").GetUInt32()));
+        var worn = Inventory(player, i => Items(i, "equipped").Length == 1);
+        Assert.Equal((5, torch), (Items(worn, "equipped")[0].Field("slot").GetInt32(), Items(worn, "equipped")[0].Field("id").GetUInt32()));
         Assert.Empty(Items(worn));
 
         Ask(player, "unequip", new { item = torch });
-        Inventory(player, i => Items(i, "Equipped").Length == 0 && Named(i, "Torch") is not null);
+        Inventory(player, i => Items(i, "equipped").Length == 0 && Named(i, "Torch") is not null);
         Ask(player, "item-move", new { item = torch, x = 3, y = 1 });
-        var moved = Named(Inventory(player, i => Named(i, "Torch")?.GetProperty("X").GetInt32() == 3), "Torch")!.Value;
-        Assert.Equal(1, moved.GetProperty("Y").GetInt32());
+        var moved = Named(Inventory(player, i => Named(i, "Torch")?.Field("x").GetInt32() == 3), "Torch")!.Value;
+        Assert.Equal(1, moved.Field("y").GetInt32());
     }
 
     [Fact]
@@ -62,23 +62,23 @@ public class PlayInventoryTests
         player.Enter();
 
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "chest") }.Write());
-        var chest = Chest(player, c => Items(c, "items").Length == 3);
-        uint ring = Named(chest, "Ring of Protection", "items")!.Value.GetProperty("id").GetUInt32();
+        var chest = Chest(player, c => Items(c).Length == 3);
+        uint ring = Named(chest, "Ring of Protection")!.Value.Field("id").GetUInt32();
 
         // Each change shows the chest again, and the pack when asked for.
         Ask(player, "container-take", new { item = ring });
-        Chest(player, c => Items(c, "items").Length == 2);
+        Chest(player, c => Items(c).Length == 2);
         player.Request("inventory");
-        Assert.Equal(ring, Items(Inventory(player, i => Items(i).Length == 1)).Single().GetProperty("Id").GetUInt32());
+        Assert.Equal(ring, Items(Inventory(player, i => Items(i).Length == 1)).Single().Field("id").GetUInt32());
 
         player.Request("container-take-all", "{}");
-        Chest(player, c => Items(c, "items").Length == 0);
+        Chest(player, c => Items(c).Length == 0);
         player.Request("inventory");
-        var all = Inventory(player, i => Items(i).Length == 2 && i.GetProperty("Gold").GetInt32() == 20);
-        Assert.Equal(5, Named(all, "Gem")!.Value.GetProperty("Stack").GetInt32());
+        var all = Inventory(player, i => Items(i).Length == 2 && i.Field("gold").GetInt32() == 20);
+        Assert.Equal(5, Named(all, "Gem")!.Value.Field("stack").GetInt32());
 
         Ask(player, "container-put", new { item = ring });
-        Assert.Equal(ring, Items(Chest(player, c => Items(c, "items").Length == 1), "items")[0].GetProperty("id").GetUInt32());
+        Assert.Equal(ring, Items(Chest(player, c => Items(c).Length == 1))[0].Field("id").GetUInt32());
         player.Request("inventory");
         Assert.Null(Named(Inventory(player, i => Items(i).Length == 1), "Ring of Protection"));
     }
@@ -89,17 +89,17 @@ public class PlayInventoryTests
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
         player.Enter();
-        uint gems = Named(EmptyTheChest(player), "Gem")!.Value.GetProperty("Id").GetUInt32();
+        uint gems = Named(EmptyTheChest(player), "Gem")!.Value.Field("id").GetUInt32();
 
         Ask(player, "item-split", new { item = gems, count = 2 });
 
-        var split = Inventory(player, i => Items(i).Count(x => x.GetProperty("Name").GetString() == "Gem") == 2);
-        Assert.Equal([2, 3], Items(split).Where(x => x.GetProperty("Name").GetString() == "Gem")
-            .Select(x => x.GetProperty("Stack").GetInt32()).Order());
+        var split = Inventory(player, i => Items(i).Count(x => x.Field("name").GetString() == "Gem") == 2);
+        Assert.Equal([2, 3], Items(split).Where(x => x.Field("name").GetString() == "Gem")
+            .Select(x => x.Field("stack").GetInt32()).Order());
     }
 
     [Fact]
-    public void ATorchDroppedLiesOnTheGroundAndIsPickedUpAgain()
+    public void ATorchDroppedLiesOnTheGroundAndIsTakenUpAgainStraightIntoTheHand()
     {
         using var server = new StandInServer();
         using var player = server.Join("Tamsin");
@@ -114,8 +114,8 @@ public class PlayInventoryTests
         player.Request("inventory");
         Inventory(player, i => Items(i).Length == 0);
 
-        Ask(player, "pickup", new { item = torch });
-        Inventory(player, i => Named(i, "Torch") is not null);
+        Ask(player, "equip-ground", new { item = torch });
+        Assert.Equal(torch, Items(Inventory(player, i => Items(i, "equipped").Length == 1), "equipped")[0].Field("id").GetUInt32());
     }
 
     [Fact]
@@ -126,13 +126,37 @@ public class PlayInventoryTests
         player.Enter();
         EmptyTheChest(player);
 
-        Ask(player, "drop-gold", new { count = 5 });
+        Ask(player, "drop-gold", new { amount = 5 });
         var pile = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Kind == ObjectKind.Item && s.Name == "Gold");
         player.Request("inventory");
-        Inventory(player, i => i.GetProperty("Gold").GetInt32() == 15);
+        Inventory(player, i => i.Field("gold").GetInt32() == 15);
 
         Ask(player, "pickup", new { item = pile.ObjectId });
-        Assert.Equal(20, Json(player.Notice("gold-changed")).GetProperty("Gold").GetInt32());
+        Assert.Equal(20, Json(player.Notice("gold-changed")).Field("gold").GetInt32());
+    }
+
+    [Theory]
+    [InlineData("equip", """{"item":"gems"}""")]
+    [InlineData("item-split", """{"item":"gems","count":5}""")]
+    [InlineData("drop-gold", """{"amount":25}""")]
+    [InlineData("container-take", """{"item":"torch"}""")]
+    [InlineData("pickup", """{"item":"gems"}""")]
+    public void ARequestTheRulesRefuseLeavesThePackAsItWas(string kind, string json)
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        var before = EmptyTheChest(player);
+        json = json.Replace("\"gems\"", Named(before, "Gem")!.Value.Field("id").ToString())
+            .Replace("\"torch\"", Tagged(player, "torch").ToString());
+
+        player.Request(kind, json);
+
+        // Queued work has had the time to finish (a drop takes 1.5 s), and every change of the pack shows it.
+        static string Pack(JsonElement view) => $"{view.Field("gold")} {Items(view, "equipped").Length} "
+            + string.Join(",", Items(view).Select(i => $"{i.Field("id")}x{i.Field("stack")}").Order());
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read,
+            n => n.Kind == "inventory-open" && Pack(Json(n)) != Pack(before), 2.5));
     }
 }
 

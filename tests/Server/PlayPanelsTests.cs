@@ -86,7 +86,7 @@ public class PlayPanelsTests
 
         var shown = Json(player.Notice("examine"));
         Assert.Equal((type, name, description),
-            (shown.GetProperty("type").GetString(), shown.GetProperty("name").GetString(), shown.GetProperty("description").GetString()));
+            (shown.GetProperty("kind").GetString(), shown.GetProperty("name").GetString(), shown.GetProperty("description").GetString()));
     }
 
     [Fact]
@@ -146,7 +146,7 @@ public class PlayPanelsTests
 
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = Tagged(player, "board") }.Write());
         var window = Json(player.Notice("nui-open"));
-        Assert.Equal(("board", "Notice"), (window.GetProperty("id").GetString(), window.GetProperty("definition").GetProperty("title").GetString()));
+        Assert.Equal(("board", "Notice"), (window.GetProperty("id").GetString(), window.GetProperty("window").GetProperty("title").GetString()));
         int token = window.GetProperty("token").GetInt32();
         Assert.Equal("Rats in the cellar.", Json(player.Notice("nui-bind")).GetProperty("value").GetString());
 
@@ -163,8 +163,8 @@ public class PlayPanelsTests
         using var player = server.Join("Tamsin");
         uint self = player.Enter();
         uint squire = Tagged(player, "squire");
-        bool Follows(NotifyMessage n) => n.Kind == "party" && Json(n).GetProperty("Members").EnumerateArray()
-            .Any(m => m.GetProperty("Id").GetUInt32() == squire && m.GetProperty("Master").GetUInt32() == self);
+        bool Follows(NotifyMessage n) => n.Kind == "party" && Json(n).GetProperty("members").EnumerateArray()
+            .Any(m => m.GetProperty("id").GetUInt32() == squire && m.GetProperty("master").GetUInt32() == self);
 
         player.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = squire }.Write());
         player.Next(MessageType.Notify, NotifyMessage.Read, Follows);

@@ -34,7 +34,7 @@ public class PlayProgressionTests
         EarnLevelTwo(player);
         player.Request("levelup-data");
         var data = Json(player.Notice("levelup-data"));
-        Assert.Equal((1000, 0), (data.GetProperty("xp").GetInt32(), data.GetProperty("classes")[0].GetProperty("cls").GetInt32()));
+        Assert.Equal((1000, 0), (data.GetProperty("xp").GetInt32(), data.GetProperty("classes")[0].GetProperty("id").GetInt32()));
         player.Request("levelup-apply", apply);
         var applied = Json(player.Notice("levelup-result"));
         Assert.True(applied.GetProperty("ok").GetBoolean(), applied.ToString());
@@ -50,6 +50,8 @@ public class PlayProgressionTests
 
     [Theory]
     [InlineData("""{"class":7}""", "class")]
+    [InlineData("""{"class":0,"skills":{"4":99}}""", "skills")]
+    [InlineData("""{"class":0,"feats":[999]}""", "feats")]
     public void AnIllegalLevelIsRefusedWithWhatItBreaksAndTheCharacterStaysAsItWas(string choice, string code)
     {
         using var server = new StandInServer("--vault Server --character-selection");
@@ -62,5 +64,122 @@ public class PlayProgressionTests
         var result = Json(player.Notice("levelup-result"));
         Assert.Equal((false, 1), (result.GetProperty("ok").GetBoolean(), result.GetProperty("level").GetInt32()));
         Assert.True(result.GetProperty("errors").EnumerateArray().Any(e => e.GetProperty("code").GetString() == code), result.ToString());
+    }
+
+    /// <summary>A first-level priest, who prepares the spell Spark.</summary>
+    internal const string Bea =
+        """{"character":{"firstName":"Bea","lastName":"Vale","race":0,"gender":1,"portraitId":0,"abilities":[10,10,14,10,16,10],"level":{"class":1}}}""";
+
+    static string J(object o) => JsonSerializer.Serialize(o);
+
+    /// <summary>Takes the player down to the cellar and waits for the barrel there.</summary>
+    static uint GoDown(Player player)
+    {
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = player.Seen.Values.Single(s => s.Tag == "to_cellar").ObjectId }.Write());
+        player.Next(MessageType.LoadArea, LoadAreaMessage.Read);
+        return player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "barrel").ObjectId;
+    }
+
+    /// <summary>The spellbook's level-0 slot 0 of the priest: its spell and whether it is ready.</summary>
+    static (int Spell, bool Ready) FirstSlot(JsonElement book) =>
+        book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("memorized")[0] is var slot
+            ? (slot.GetProperty("spell").GetInt32(), slot.GetProperty("ready").GetBoolean()) : default;
+
+    [Fact]
+    public void APriestMemorizesSparkRestsAndCastsItAtTheBarrel()
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using var player = Create(server, "Tamsin", Bea);
+        player.Enter();
+
+        player.Request("spell-memorize", J(new { @class = 1, level = 0, slot = 0, spell = 0 }));
+        Assert.Equal((0, false), FirstSlot(Json(player.Notice("spellbook"))));
+        uint barrel = GoDown(player);
+        player.Request("rest");
+        player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest" && Json(n).GetProperty("state").GetString() == "finished");
+        Assert.Equal((0, true), FirstSlot(Json(player.Notice("spellbook"))));
+
+        player.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 1 }));
+
+        Assert.Equal(barrel, Json(player.Notice("spell-cast")).GetProperty("target").GetUInt32());
+        Assert.Equal(-1, Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == barrel)).GetProperty("amount").GetInt32());
+    }
+
+    [Theory]
+    [InlineData(0, 0, 0, 0, "That class doesn't prepare spells.")]
+    [InlineData(1, 0, 9, 0, "There is no such spell slot.")]
+    [InlineData(1, 0, 0, 5, "Unknown spell.")]
+    [InlineData(1, 1, 0, 0, "You can't prepare that spell in this slot.")]
+    public void AMemorizationIsRefusedForAClassThatDoesNotPrepareASlotOrSpellThatIsNotThereOrASpellOfAnotherLevel(
+        int cls, int level, int slot, int spell, string refusal)
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using var player = Create(server, "Tamsin", Bea);
+        player.Enter();
+
+        player.Request("spell-memorize", J(new { @class = cls, level, slot, spell }));
+
+        Assert.Equal(refusal, Json(player.Notice("spellbook-error")).GetProperty("message").GetString());
+        Assert.Equal((-1, false), FirstSlot(Json(player.Notice("spellbook"))));
+    }
+
+    [Fact]
+    public void ACounterspellWithoutASpellPreparedLetsTheSpellThrough()
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using var bea = Create(server, "Tamsin", Bea);
+        using var cas = Create(server, "Corin", Bea.Replace("\"Bea\"", "\"Cas\""));
+        uint caster = bea.Enter();
+        cas.Enter();
+        bea.Request("spell-memorize", J(new { @class = 1, level = 0, slot = 0, spell = 0 }));
+        uint barrel = GoDown(bea);
+        GoDown(cas);
+        bea.Request("rest");
+        bea.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest" && Json(n).GetProperty("state").GetString() == "finished");
+
+        cas.Request("counterspell", J(new { target = caster }));
+        bea.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 1 }));
+
+        cas.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == barrel);
+        Assert.Null(cas.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "spell-countered", 0.2));
+    }
+
+    [Fact]
+    public void TheAbilitiesPanelOffersTheWarriorsFeatAndSkillsAndUsesThemAndAnItemsSpell()
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using var player = Create(server, "Tamsin", CharacterTests.Ada);
+        player.Enter();
+        uint rat = player.Seen.Values.Single(s => s.Tag == "rat").ObjectId, stone = player.Seen.Values.Single(s => s.Tag == "it_spark").ObjectId;
+        static (int Mode, bool On) Mode(NotifyMessage n) => (Json(n).GetProperty("mode").GetInt32(), Json(n).GetProperty("on").GetBoolean());
+
+        player.Request("abilities");
+        var offered = Json(player.Notice("abilities"));
+        Assert.Contains(offered.GetProperty("modes").EnumerateArray(), m => m.GetProperty("feat").GetInt32() == 28);
+        Assert.Contains(offered.GetProperty("skills").EnumerateArray(), s => s.GetProperty("skill").GetInt32() == 4);
+
+        player.Request("use-feat", J(new { feat = 28 }));
+        Assert.Equal((3, true), Mode(player.Notice("action-mode")));
+        player.Request("use-skill", J(new { skill = 5 }));
+        Assert.Equal((1, true), Mode(player.Notice("action-mode")));
+        player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = stone }.Write());
+        player.Notice("item-acquired");
+        player.Request("use-item", J(new { item = stone, prop = 0, target = rat }));
+        Assert.Equal((0, stone), Json(player.Notice("spell-cast")) is var cast ? (cast.GetProperty("spell").GetInt32(), cast.GetProperty("item").GetUInt32()) : default);
+        player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == rat);
+    }
+
+    [Fact]
+    public void AFeatTheCharacterLacksIsNotUsedAndHealingSomeoneUnhurtIsRefused()
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using var player = Create(server, "Tamsin", Bea);
+        uint self = player.Enter();
+
+        player.Request("use-feat", J(new { feat = 28 }));
+        player.Request("use-skill", J(new { skill = 4, target = self }));
+
+        player.Chat(c => c.Text == "Invalid Target. Valid targets for Heal are any creature that is diseased, poisoned, or injured.");
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "action-mode", 0.2));
     }
 }

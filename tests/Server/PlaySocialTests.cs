@@ -12,11 +12,11 @@ public class PlaySocialTests
     static (uint Leader, uint[] Players) Party(Player player, Func<JsonElement, bool> match)
     {
         var party = Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "party" && match(Json(n))));
-        return (party.GetProperty("Leader").GetUInt32(), party.GetProperty("Members").EnumerateArray()
-            .Where(m => m.GetProperty("IsPC").GetBoolean()).Select(m => m.GetProperty("Id").GetUInt32()).Order().ToArray());
+        return (party.GetProperty("leader").GetUInt32(), party.GetProperty("members").EnumerateArray()
+            .Where(m => m.GetProperty("isPC").GetBoolean()).Select(m => m.GetProperty("id").GetUInt32()).Order().ToArray());
     }
 
-    static int Size(JsonElement party) => party.GetProperty("Members").GetArrayLength();
+    static int Size(JsonElement party) => party.GetProperty("members").GetArrayLength();
 
     [Fact]
     public void APlayerInvitesAnotherWhoAcceptsIsMadeLeaderAndKicksTheFirstOut()
@@ -32,14 +32,14 @@ public class PlaySocialTests
 
         tamsin.Request("party-invite", Other(c));
         var invitation = Json(corin.Notice("party-invitation"));
-        Assert.Equal(t, invitation.GetProperty("From").GetUInt32());
+        Assert.Equal(t, invitation.GetProperty("from").GetUInt32());
         corin.Request("party-answer", JsonSerializer.Serialize(new { from = t, answer = "accept" }));
         var party = Party(tamsin, p => Size(p) == 2);
         Assert.Equal(t, party.Leader);
         Assert.Equal(new[] { t, c }.Order(), party.Players);
 
         tamsin.Request("party-leader", Other(c));
-        Assert.Equal(c, Party(corin, p => p.GetProperty("Leader").GetUInt32() == c).Leader);
+        Assert.Equal(c, Party(corin, p => p.GetProperty("leader").GetUInt32() == c).Leader);
         corin.Request("party-kick", Other(t));
         Assert.Equal([c], Party(corin, p => Size(p) == 1).Players);
     }
@@ -57,7 +57,7 @@ public class PlaySocialTests
         corin.Notice("party-invitation");
         corin.Request("party-answer", answer("decline"));
         tamsin.Request("player-list");
-        Assert.False(Json(tamsin.Notice("player-list")).GetProperty("isPartied").GetBoolean());
+        Assert.False(Json(tamsin.Notice("player-list")).GetProperty("inParty").GetBoolean());
 
         tamsin.Request("party-invite", Other(c));
         corin.Notice("party-invitation");

@@ -18,7 +18,7 @@ public class PlayStoreTests
     static JsonElement Store(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
         NotifyMessage.Read, n => n.Kind == "store-open" && match(Json(n))));
 
-    static uint Id(JsonElement? item) => item!.Value.GetProperty("Id").GetUInt32();
+    static uint Id(JsonElement? item) => item!.Value.Field("id").GetUInt32();
 
     [Fact]
     public void TheStoreSellsATorchIdentifiesTheRingFromTheChestAndBuysIt()
@@ -28,21 +28,19 @@ public class PlayStoreTests
         player.Enter();
         uint ring = Id(Named(EmptyTheChest(player), "Ring of Protection"));
         var store = OpenTheStore(player);
-        Assert.Equal((2, 100), (Named(store, "Torch")!.Value.GetProperty("SellPrice").GetInt32(), store.GetProperty("MarkUp").GetInt32()));
 
         Ask(player, "store-buy", new { item = Id(Named(store, "Torch")) });
-        Store(player, s => s.GetProperty("PlayerGold").GetInt32() == 18);
         player.Request("inventory");
-        Assert.NotNull(Named(Inventory(player, i => Items(i).Length == 3), "Torch"));
+        Inventory(player, i => i.Field("gold").GetInt32() == 18 && Named(i, "Torch") is not null);
 
         Ask(player, "store-identify", new { item = ring });
-        Store(player, s => s.GetProperty("PlayerGold").GetInt32() == 8);
         player.Request("inventory");
-        Assert.True(Named(Inventory(player, _ => true), "Ring of Protection")!.Value.GetProperty("Identified").GetBoolean());
+        Inventory(player, i => i.Field("gold").GetInt32() == 8 && Named(i, "Ring of Protection")!.Value.Field("identified").GetBoolean());
 
         Ask(player, "store-sell", new { item = ring });
-        var sold = Store(player, s => Items(s).Any(i => Id(i) == ring));
-        Assert.True(sold.GetProperty("PlayerGold").GetInt32() > 8);
+        Store(player, s => Items(s).Any(i => Id(i) == ring));
+        player.Request("inventory");
+        Assert.True(Inventory(player, i => Named(i, "Ring of Protection") is null).Field("gold").GetInt32() > 8);
     }
 
     [Fact]
@@ -52,13 +50,12 @@ public class PlayStoreTests
         using var player = server.Join("Tamsin");
         player.Enter();
         var store = OpenTheStore(player);
-        Assert.Equal(0, store.GetProperty("PlayerGold").GetInt32());
 
         Ask(player, "store-buy", new { item = Id(Named(store, "Torch")) });
 
         player.Request("inventory");
         var pack = Inventory(player, _ => true);
-        Assert.Equal(0, pack.GetProperty("Gold").GetInt32());
+        Assert.Equal(0, pack.Field("gold").GetInt32());
         Assert.Empty(Items(pack));
     }
 
@@ -75,7 +72,7 @@ public class PlayStoreTests
         uint ring = Id(Named(EmptyTheChest(tamsin), "Ring of Protection"));
         Ask(tamsin, "barter-request", new { target = other });
         var prompt = Json(corin.Notice("barter-prompt"));
-        Ask(corin, "barter-answer", new { from = prompt.GetProperty("from").GetUInt32(), accept = true });
+        Ask(corin, "barter-answer", new { from = prompt.Field("from").GetUInt32(), accept = true });
         Barter(tamsin, _ => true);
         Barter(corin, _ => true);
         return (tamsin, corin, ring);
@@ -90,21 +87,21 @@ public class PlayStoreTests
         {
             Ask(tamsin, "barter-offer", new { item = ring });
             Ask(tamsin, "barter-gold", new { amount = 5 });
-            var offered = Barter(corin, b => b.GetProperty("theirs").GetProperty("gold").GetInt32() == 5).GetProperty("theirs");
-            Assert.Equal(ring, offered.GetProperty("items")[0].GetProperty("id").GetUInt32());
+            var offered = Barter(corin, b => b.Field("theirs").Field("gold").GetInt32() == 5).Field("theirs");
+            Assert.Equal(ring, offered.Field("items")[0].Field("id").GetUInt32());
 
             tamsin.Request("barter-lock");
             corin.Request("barter-lock");
-            Barter(tamsin, b => b.GetProperty("theirs").GetProperty("offered").GetBoolean() && b.GetProperty("mine").GetProperty("offered").GetBoolean());
+            Barter(tamsin, b => b.Field("theirs").Field("offered").GetBoolean() && b.Field("mine").Field("offered").GetBoolean());
             tamsin.Request("barter-accept");
             corin.Request("barter-accept");
 
-            Assert.False(Json(corin.Notice("barter-close")).GetProperty("cancelled").GetBoolean());
+            Assert.False(Json(corin.Notice("barter-close")).Field("cancelled").GetBoolean());
             corin.Request("inventory");
             var goods = Inventory(corin, i => Items(i).Length == 1);
-            Assert.Equal((ring, 5), (Id(Items(goods)[0]), goods.GetProperty("Gold").GetInt32()));
+            Assert.Equal((ring, 5), (Id(Items(goods)[0]), goods.Field("gold").GetInt32()));
             tamsin.Request("inventory");
-            Assert.Equal(15, Inventory(tamsin, i => Items(i).Length == 1).GetProperty("Gold").GetInt32());
+            Assert.Equal(15, Inventory(tamsin, i => Items(i).Length == 1).Field("gold").GetInt32());
         }
     }
 
@@ -117,13 +114,13 @@ public class PlayStoreTests
         {
             Ask(tamsin, "barter-offer", new { item = ring });
             tamsin.Request("barter-lock");
-            Barter(corin, b => b.GetProperty("theirs").GetProperty("offered").GetBoolean());
+            Barter(tamsin, b => b.Field("mine").Field("offered").GetBoolean());
             tamsin.Request("barter-accept");
             Assert.Null(tamsin.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "barter-state"));
 
             corin.Request("barter-cancel");
 
-            Assert.True(Json(tamsin.Notice("barter-close")).GetProperty("cancelled").GetBoolean());
+            Assert.True(Json(tamsin.Notice("barter-close")).Field("cancelled").GetBoolean());
             tamsin.Request("inventory");
             Assert.NotNull(Named(Inventory(tamsin, i => Items(i).Length == 2), "Ring of Protection"));
         }

@@ -2047,7 +2047,7 @@ public sealed class CombatSystem : IWorldSystem
                 Concealed = o.Concealed,
                 Parried = o.Parried,
                 Deflected = o.Deflected,
-                EpicDodged = o.EpicDodged,
+                EpicDodge = o.EpicDodged,
                 Sneak = o.Damage?.Sneak ?? 0,
                 DeathAttack = o.Damage?.DeathAttack ?? false,
                 Killed = o.Killed,
@@ -2571,7 +2571,7 @@ public sealed class CombatSystem : IWorldSystem
         _world.Output?.Notify("creature-bump", c, new
         {
             From = new[] { from.X, from.Y, from.Z }, To = new[] { x, y, z },
-            Facing = c.Facing, PathFacing = c.Facing, Target = target.Id
+            Facing = c.Facing, ClipFacing = c.Facing, Face = target.Id
         });
         _world.MarkChanged(c);
     }
@@ -2618,7 +2618,7 @@ public sealed class CombatSystem : IWorldSystem
                 _world.Output?.Notify("creature-bump", c, new
                 {
                     From = new[] { from.X, from.Y, from.Z }, To = new[] { x, y, z },
-                    Facing = c.Facing, PathFacing = pathFacing, Target = target.Id
+                    Facing = c.Facing, ClipFacing = pathFacing, Face = target.Id
                 });
                 _world.MarkChanged(c);
                 return;

@@ -299,7 +299,7 @@ public static class DMActions
                 w.Output?.Notify("vfx", area,
                     new
                     {
-                        vfx, missile = false, scale = 1f, position = new[] { pos.X, pos.Y, pos.Z }, facing = 0f,
+                        vfx, missile = false, scale = 1f, pos = new[] { pos.X, pos.Y, pos.Z }, facing = 0f,
                         translate = zero, rotate = zero, duration = 0f, source = 0L,
                     });
             return true;

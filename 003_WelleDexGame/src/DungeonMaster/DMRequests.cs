@@ -36,12 +36,12 @@ public static class DMRequests
         // Blueprints are leaves that carry spawn data, and other nodes recurse into their
         // children. The cast to object lets the two anonymous shapes share one conditional.
         object Node(PaletteNode n) => n.IsBlueprint
-            ? (object)new { name = n.Name, resref = n.ResRef, cr = n.CR, faction = n.Faction }
-            : new { name = n.Name, children = n.Children.Select(Node).ToList() };
+            ? (object)new { n = n.Name, r = n.ResRef, cr = n.CR, faction = n.Faction }
+            : new { n = n.Name, c = n.Children.Select(Node).ToList() };
 
         var tree = DM(r).Palettes.Tree(p);
         // The whole tree goes in one notification, addressed to the requesting player only.
-        r.World.Output?.Notify("dm-palette", r.Player, new { kind = p.Key, title = p.Title, nodes = tree.Select(Node).ToList() }, r.Player);
+        r.World.Output?.Notify("dm-palette", r.Player, new { kind = p.Key, title = p.Title, tree = tree.Select(Node).ToList() }, r.Player);
     }
 
     [ClientRequest("dm-spawn")]
@@ -205,8 +205,8 @@ public static class DMRequests
         // The object is the subject of the message, and only the DM receives it.
         w.Output?.Notify("dm-examine", o, new
         {
-            id = o.Id,
-            type = o.Type.ToString().ToLowerInvariant(),
+            target = o.Id,
+            kind = o.Type.ToString().ToLowerInvariant(),
             name = o.Name.Resolve(talk),
             lines,
             items,
@@ -233,7 +233,7 @@ public static class DMRequests
             .Where(o => o is not null)
             .Select(o => new { id = o.Id, name = o.Name.Resolve(talk) })
             .ToList();
-        r.World.Output?.Notify("dm-limbo", r.Player, new { limbo = list }, r.Player);
+        r.World.Output?.Notify("dm-limbo", r.Player, new { creatures = list }, r.Player);
     }
 
     /// <summary>Who is in the game, for the jump lists.</summary>

@@ -29,7 +29,7 @@ public sealed class GroundReachNotice
         _chained = chained;
         world.Output?.Notify(
             "object-use", creature,
-            new { Target = target, Animation = "getlow", Duration = Math.Max(0f, remaining), Chained = chained });
+            new { Target = target, Animation = "getlow", Duration = Math.Max(0f, remaining), Chain = chained });
     }
 
     /// <summary>Ends the face when the action ends, if a notice was sent.</summary>
@@ -44,7 +44,7 @@ public sealed class GroundReachNotice
         _sent = false;
         world.Output?.Notify("object-use",
             creature,
-            new { Target = GameObject.InvalidId, Animation = "getlow", Duration = 0f, Chained = false, Cancelled = true });
+            new { Target = GameObject.InvalidId, Animation = "getlow", Duration = 0f, Chain = false, Cancelled = true });
     }
 
     /// <summary>

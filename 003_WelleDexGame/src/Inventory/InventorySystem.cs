@@ -1437,7 +1437,7 @@ namespace WelleDex.Game.Inventory
                 var v = ItemFactory.Visual(EquipSlot.Bit(slot), item);
                 vis = new { Slot = v.Slot, BaseItem = v.BaseItem, Model = v.ModelParts, Colors = v.Colors, Armor = v.ArmorParts };
             }
-            _world.Output.Notify("creature-equipment", c, new { Id = item.Id, Slot = slot, Visual = vis }, null);
+            _world.Output.Notify("creature-equipment", c, new { Item = item.Id, Slot = slot, Visual = vis }, null);
         }
 
 
@@ -1492,20 +1492,20 @@ namespace WelleDex.Game.Inventory
         public object InventoryView(Creature target)
         {
             var tlk = _world.Resources.Talk;
-            // The Light limit is read from the `Normal` column and the Medium one
+            // The normal load is read from the `Normal` column and the heavy one
             // from the `Heavy` column.
             var enc = _world.Resources.TwoDA("encumbrance");
             // The carrying strength is clamped to the table's rows.
             int row = Math.Clamp(Rules.CarryStrength(target), 0, Math.Max(0, enc.RowCount - 1));
             return new
             {
-                Id = target.Id, Gold = target.Gold,
-                Used = Rules.CarriedTenths(target),
-                Light = enc.GetInt(row, "Normal"),
-                Medium = enc.GetInt(row, "Heavy"),
+                Creature = target.Id, Gold = target.Gold,
+                Weight = Rules.CarriedTenths(target),
+                NormalLoad = enc.GetInt(row, "Normal"),
+                HeavyLoad = enc.GetInt(row, "Heavy"),
                 Limit = Rules.Encumbrance(target),
-                Backpack = new { Width = BackpackGrid.Width, Height = BackpackGrid.PageHeight, Pages = BackpackGrid.Pages },
-                Bag = new { Width = BagGrid.Width, Height = BagGrid.PageHeight, Pages = BagGrid.Pages },
+                Grid = new { Width = BackpackGrid.Width, PageHeight = BackpackGrid.PageHeight, Pages = BackpackGrid.Pages },
+                BagGrid = new { Width = BagGrid.Width, PageHeight = BagGrid.PageHeight, Pages = BagGrid.Pages },
                 Equipped = target.Equipment.Select(kv => new
                 {
                     Slot = EquipSlot.Index(kv.Key), Id = kv.Value.Id, Name = kv.Value.Name.Resolve(tlk),
@@ -1985,7 +1985,7 @@ namespace WelleDex.Game.Inventory
                     int max = MaxUsesPerDay(p);
                     // Worked example: 7 uses left against a maximum of 3 reads "(3/3 today)".
                     if (max > 0) text += $" ({Math.Min(p.UsesPerDay, max)}/{max} today)";
-                    properties.Add(new { Text = text, Negative = Rules.PropertyCost(p) < 0f, Temporary = p.DurationType == 1 });
+                    properties.Add(new { Text = text, Bad = Rules.PropertyCost(p) < 0f, Temporary = p.DurationType == 1 });
                 }
             }
 
@@ -2030,10 +2030,10 @@ namespace WelleDex.Game.Inventory
 
             return new
             {
-                Name = name,
+                Type = name,
                 Category = category,
                 Panel = Rules.StorePanel(item.BaseItem),
-                Sound = Rules.InventorySound(item),
+                InventorySound = Rules.InventorySound(item),
                 Damage = damage,
                 DamageType = damageType,
                 Critical = critical,
@@ -2328,15 +2328,15 @@ namespace WelleDex.Game.Inventory
             var tlk = _world.Resources.Talk;
             return new
             {
-                Id = s.Id, Name = s.Name.Resolve(tlk), MarkUp = s.MarkUp + up, MarkDown = s.MarkDown + down,
-                Gold = s.Gold, PlayerGold = pc.Gold, Grid = new { Width = StoreGrid.Width, Height = StoreGrid.PageHeight, Pages = StoreGrid.Pages }, Pages = s.CategoryPages,
-                MaxBuy = s.MaxBuyPrice, IdentifyPrice = s.IdentifyPrice, BlackMarket = s.BlackMarket,
-                PlayerItems = Items(pc).Where(i => SlotOf(pc, i) < 0).Select(i => new { Id = i.Id, BuyPrice = BuyPrice(s, i, pc) }).ToArray(),
+                Store = s.Id, Name = s.Name.Resolve(tlk), MarkUp = s.MarkUp + up, MarkDown = s.MarkDown + down,
+                Gold = s.Gold, PlayerGold = pc.Gold, Grid = new { Width = StoreGrid.Width, PageHeight = StoreGrid.PageHeight, Pages = StoreGrid.Pages }, CategoryPages = s.CategoryPages,
+                MaxBuy = s.MaxBuyPrice, IdentifyCost = s.IdentifyPrice, BlackMarket = s.BlackMarket,
+                Offers = Items(pc).Where(i => SlotOf(pc, i) < 0).Select(i => new { Id = i.Id, Price = BuyPrice(s, i, pc) }).ToArray(),
                 Items = s.Inventory.Where(i => !i.IsDestroyed).Select(i => new
                 {
                     Id = i.Id, Name = i.Name.Resolve(tlk), ResRef = i.ResRef, BaseItem = i.BaseItem, Stack = i.StackSize,
                     Panel = i.StorePanel >= 0 ? i.StorePanel : Rules.StorePanel(i.BaseItem), Infinite = i.Infinite, Identified = i.Identified,
-                    SellPrice = SellPrice(s, i, pc), Icon = Icon(i, pc),
+                    Price = SellPrice(s, i, pc), Icon = Icon(i, pc),
                     X = i.InvX, Y = i.InvY,
                     Info = ItemInfo(i, pc)
                 }).ToArray()

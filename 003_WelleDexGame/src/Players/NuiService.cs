@@ -138,7 +138,7 @@ namespace WelleDex.Game.Players
 				token = node.Token,
 				id,
 				resref,
-				definition = node.Definition?.DeepClone(),
+				window = node.Definition?.DeepClone(),
 			}, player);
 			return node.Token;
 		}

@@ -56,7 +56,7 @@ public static class ChargenData
         // dropping one changes what the screens read.
         return new
         {
-            abilities = new
+            pointBuy = new
             {
                 min = lo, max = hi, primaryMin = Ruleset.Int(w, "CHARGEN_BASE_ABILITY_MIN_PRIMARY", lo),
                 cost = Enumerable.Range(lo, hi - lo + 1).Select(s => ProgressionRules.PointBuyCost(w, s)).ToArray(),
@@ -64,10 +64,10 @@ public static class ChargenData
             races = Enumerable.Range(0, races.RowCount).Where(r => races.GetInt(r, "PlayerRace", 0) == 1 && races.Get(r, "Name").Length > 0).Select(r => new
             {
                 id = r, name = Tlk(w, "racialtypes", r, "Name"), description = Tlk(w, "racialtypes", r, "Description"),
-                adjustments = Enumerable.Range(0, 6).Select(a => ProgressionRules.RacialAdjustment(w, r, a)).ToArray(),
+                adjust = Enumerable.Range(0, 6).Select(a => ProgressionRules.RacialAdjustment(w, r, a)).ToArray(),
                 budget = ProgressionRules.PointBuyBudget(w, r), favored = races.GetInt(r, "Favored", -1),
                 appearance = races.GetInt(r, "Appearance", 0), age = races.GetInt(r, "AGE", 0),
-                pluralName = Tlk(w, "racialtypes", r, "NamePlural"), biography = Tlk(w, "racialtypes", r, "Biography"),
+                plural = Tlk(w, "racialtypes", r, "NamePlural"), biography = Tlk(w, "racialtypes", r, "Biography"),
                 nameTables = new[] { races.Get(r, "NameGenTableA"), races.Get(r, "NameGenTableB") }
                     .Where(x => x.Length > 0).Select(x => x.ToLowerInvariant()).ToArray(),
             }).ToArray(),
@@ -75,19 +75,19 @@ public static class ChargenData
             {
                 id = c, name = ProgressionRules.ClassName(w, c), description = Tlk(w, "classes", c, "Description"),
                 icon = classes.Get(c, "Icon").ToLowerInvariant(), hitDie = ProgressionRules.HitDie(w, c),
-                skillPointBase = classes.GetInt(c, "SkillPointBase", 0), primaryAbility = classes.Get(c, "PrimaryAbil"),
-                abilities = new[] { "Str", "Dex", "Con", "Int", "Wis", "Cha" }.Select(col => classes.GetInt(c, col, 10)).ToArray(),
-                playerClass = ProgressionRules.IsPlayerClass(w, c), prestige = ProgressionRules.IsPrestige(w, c),
-                spellcaster = CreatureRules.IsSpellCaster(w, c),
+                skillPoints = classes.GetInt(c, "SkillPointBase", 0), primary = classes.Get(c, "PrimaryAbil"),
+                recommended = new[] { "Str", "Dex", "Con", "Int", "Wis", "Cha" }.Select(col => classes.GetInt(c, col, 10)).ToArray(),
+                player = ProgressionRules.IsPlayerClass(w, c), prestige = ProgressionRules.IsPrestige(w, c),
+                caster = CreatureRules.IsSpellCaster(w, c),
                 alignments = Alignments.Select(a => ProgressionRules.AlignmentAllowed(w, c, a.Law, a.Good)).ToArray(),
                 packages = Enumerable.Range(0, packages.RowCount).Where(p => packages.GetInt(p, "ClassID", -1) == c && packages.GetInt(p, "PlayerClass", 0) == 1).ToArray(),
                 defaultPackage = PackageBuilder.DefaultPackage(w, c),
         }).ToArray(),
-            alignments = Alignments.Select(a => new { law = a.Law, good = a.Good, name = a.Name }).ToArray(),
+            alignments = Alignments.Select(a => new { lawChaos = a.Law, goodEvil = a.Good, name = a.Name }).ToArray(),
             skills = Enumerable.Range(0, skills.RowCount).Where(s => ProgressionRules.SkillExists(w, s)).Select(s => new
             {
                 id = s, name = ProgressionRules.SkillName(w, s), icon = skills.Get(s, "Icon").ToLowerInvariant(),
-                keyAbility = skills.Get(s, "KeyAbility"), untrained = skills.GetInt(s, "Untrained", 0) == 1,
+                ability = skills.Get(s, "KeyAbility"), untrained = skills.GetInt(s, "Untrained", 0) == 1,
                 hidden = PackageBuilder.IsHiddenSkill(w, s),
             }).ToArray(),
             feats = Enumerable.Range(0, feats.RowCount).Where(f => ProgressionRules.FeatExists(w, f)).Select(f => new
@@ -95,7 +95,7 @@ public static class ChargenData
                 id = f, name = ProgressionRules.FeatName(w, f), icon = feats.Get(f, "ICON").ToLowerInvariant(),
                 category = feats.Get(f, "TOOLSCATEGORIES"), master = feats.GetInt(f, "MASTERFEAT", -1),
             }).ToArray(),
-            masterFeats = Enumerable.Range(0, res.TwoDA("masterfeats").RowCount)
+            masterfeats = Enumerable.Range(0, res.TwoDA("masterfeats").RowCount)
                 .Where(m => res.TwoDA("masterfeats").Get(m, "STRREF").Length > 0).Select(m => new
                 {
                     id = m, name = Tlk(w, "masterfeats", m, "STRREF"),
@@ -107,11 +107,11 @@ public static class ChargenData
                     id = s, name = ProgressionRules.SpellName(w, s), icon = spells.Get(s, "IconResRef").ToLowerInvariant(),
                     school = spells.Get(s, "School"),
                 }).ToArray(),
-            pkgs = Enumerable.Range(0, packages.RowCount)
+            packages = Enumerable.Range(0, packages.RowCount)
                 .Where(p => packages.GetInt(p, "PlayerClass", 0) == 1 && packages.Get(p, "Name").Length > 0).Select(p => new
                 {
                     id = p, name = Tlk(w, "packages", p, "Name"), description = Tlk(w, "packages", p, "Description"),
-                    cls = packages.GetInt(p, "ClassID", -1),
+                    @class = packages.GetInt(p, "ClassID", -1),
                 }).ToArray(),
             domains = Enumerable.Range(0, domains.RowCount)
                 .Where(d => domains.Get(d, "Label").Length > 0 && domains.Get(d, "Name").Length > 0).Select(d => new
@@ -128,14 +128,14 @@ public static class ChargenData
             {
                 id = p, name = Tlk(w, "phenotype", p, "Name") is { Length: > 0 } pn ? pn : phenotypes.Get(p, "Label"),
             }).ToArray(),
-            voices = Enumerable.Range(0, soundsets.RowCount)
+            soundsets = Enumerable.Range(0, soundsets.RowCount)
                 .Where(s => soundsets.GetInt(s, "TYPE", -1) == 0 && soundsets.Get(s, "RESREF").Length > 0).Select(s => new
                 {
                     id = s, name = Tlk(w, "soundset", s, "STRREF") is { Length: > 0 } sn ? sn : soundsets.Get(s, "LABEL"),
                     gender = soundsets.GetInt(s, "GENDER", 0),
                 }).ToArray(),
-            allowCustomPortraits = Ruleset.Int(w, "CHARGEN_ALLOW_CUSTOM_PORTRAITS", 1) != 0,
-            allowRecommended = Ruleset.Int(w, "CHARGEN_ENABLE_RECOMMENDED_BUTTON", 1) != 0,
+            customPortraits = Ruleset.Int(w, "CHARGEN_ALLOW_CUSTOM_PORTRAITS", 1) != 0,
+            recommended = Ruleset.Int(w, "CHARGEN_ENABLE_RECOMMENDED_BUTTON", 1) != 0,
             clothing = ClothingVisual(w),
             wings = w.Resources.TwoDA("wingmodel").RowCount, tails = w.Resources.TwoDA("tailmodel").RowCount,
         };
@@ -233,7 +233,7 @@ public static class ChargenData
             // Plot portraits and any row with an inanimate type are never offered.
             if (t.GetInt(r, "Plot", 0) == 1 || t.Get(r, "InanimateType").Length > 0) continue;
             // The client receives the resource name with the po_ prefix, lowercased.
-            var entry = new { id = r, portrait = "po_" + baseRef.ToLowerInvariant() };
+            var entry = new { id = r, resref = "po_" + baseRef.ToLowerInvariant() };
             // A race outside racialtypes, or one that is not a player race, is dropped. The bounds
             // check keeps GetInt from reading past the last row.
             if (rowRace == race) own.Add(entry);
@@ -258,9 +258,9 @@ public static class ChargenData
             _ => ("", "", ""),
         };
         // An unknown kind gives empty text instead of an error, with kind and id echoed back.
-        if (table.Length == 0) return new { kind, id, name = "", detail = "" };
+        if (table.Length == 0) return new { kind, id, name = "", text = "" };
         // The id is not range-checked here. A row without a StrRef gives "" through Tlk.
-        return new { kind, id, name = Tlk(w, table, id, nameCol), detail = Tlk(w, table, id, descCol) };
+        return new { kind, id, name = Tlk(w, table, id, nameCol), text = Tlk(w, table, id, descCol) };
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ public static class ChargenData
         var after = p.After;
         // Combat figures only once the hero has a valid class and at least one level.
         bool hasClass = p.Class >= 0 && ProgressionRules.ClassExists(w, p.Class) && after.TotalLevel > 0;
-        // combat is null when hasClass is false, so the client has to handle a missing combat
+        // stats is null when hasClass is false, so the client has to handle a missing stats
         // section. Each save adds the modifier of one ability index to its base save: 2 for
         // fortitude, 1 for reflex and 4 for will. Spell-level keys are turned into strings so that
         // each level becomes a named property. Selection is present only when an automatic choice
@@ -283,22 +283,22 @@ public static class ChargenData
         {
             ok = p.Ok,
             errors = p.Errors.Select(e => new { code = e.Code, message = e.Message }).ToArray(),
-            @class = p.Class, newCharacterLevel = p.NewCharacterLevel, newClassLevel = p.NewClassLevel,
+            @class = p.Class, newLevel = p.NewCharacterLevel, newClassLevel = p.NewClassLevel,
             hitDie = p.HitDie, abilityIncrease = p.AbilityIncrease,
             skillPoints = new
             {
                 available = p.SkillPointsAvailable, carried = p.SkillPointsCarried,
                 gained = p.SkillPointsGained, spent = p.SkillPointsSpent, left = p.SkillPointsLeft,
             },
-            skills = p.Skills.Select(s => new { skill = s.Skill, cost = s.Cost, maxRanks = s.MaxRanks, current = s.Current, classSkill = s.ClassSkill }).ToArray(),
+            skills = p.Skills.Select(s => new { id = s.Skill, cost = s.Cost, max = s.MaxRanks, current = s.Current, classSkill = s.ClassSkill }).ToArray(),
             feats = new
             {
-                generalSlots = p.GeneralFeatSlots, bonusSlots = p.BonusFeatSlots,
+                general = p.GeneralFeatSlots, bonus = p.BonusFeatSlots,
                 granted = p.GrantedFeats, generalChoices = p.GeneralFeatChoices, bonusChoices = p.BonusFeatChoices,
             },
             spells = p.Spells.Select(s => new
             {
-                sourceClass = s.Class,
+                @class = s.Class,
                 perLevel = s.PerLevel.ToDictionary(k => k.Key.ToString(), k => k.Value),
                 anyLevel = s.AnyLevel, maxLevel = s.MaxLevel,
                 choices = s.Choices.ToDictionary(k => k.Key.ToString(), k => k.Value),
@@ -306,7 +306,7 @@ public static class ChargenData
             }).ToArray(),
             pickDomains = p.PickDomains, pickSchool = p.PickSchool,
             pickFamiliar = p.PickFamiliar, pickCompanion = p.PickCompanion,
-            combat = hasClass ? new
+            stats = hasClass ? new
             {
                 abilities = Enumerable.Range(0, 6)
                     .Select(i => CreatureRules.AbilityScore(w, after, i, true, true, true, true)).ToArray(),
@@ -315,7 +315,7 @@ public static class ChargenData
                 reflex = CreatureRules.BaseSave(w, after, 2) + CreatureRules.Modifier(CreatureRules.AbilityScore(w, after, 1, true, true, true, true)),
                 will = CreatureRules.BaseSave(w, after, 3) + CreatureRules.Modifier(CreatureRules.AbilityScore(w, after, 4, true, true, true, true)),
             } : null,
-            Selection = auto?.ToJson(),
+            auto = auto?.ToJson(),
         };
     }
 }

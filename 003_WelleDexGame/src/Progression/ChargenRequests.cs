@@ -28,7 +28,7 @@ public static class ChargenRequests
 
         World world = server.World;
         void Send(string k, object payload)
-            => s.Send(new NotifyMessage { Kind = k, Subject = 0x7F000000u, Json = JsonSerializer.Serialize(payload) }.Write(), true);
+            => s.Send(new NotifyMessage { Kind = k, Subject = 0x7F000000u, Json = JsonSerializer.Serialize(payload, JsonSerializerOptions.Web) }.Write(), true);
         try
         {
             switch (kind)
@@ -88,9 +88,9 @@ public static class ChargenRequests
         return new
         {
             plan = ChargenData.Plan(w, r.Plan, suggested),
-            errors = errors.Select(e => new { field = e.Code, message = e.Message }).ToArray(),
-            budget = ProgressionRules.PointBuyTotal(w, n.Abilities),
-            max = n.Race >= 0 ? ProgressionRules.PointBuyBudget(w, n.Race) : 0,
+            identity = errors.Select(e => new { code = e.Code, message = e.Message }).ToArray(),
+            pointsSpent = ProgressionRules.PointBuyTotal(w, n.Abilities),
+            pointsBudget = n.Race >= 0 ? ProgressionRules.PointBuyBudget(w, n.Race) : 0,
             sheet = withSheet ? PreviewSheet(w, n) : null,
         };
     }
@@ -180,7 +180,7 @@ public static class ChargenRequests
                 break;
             }
         }
-        return new { table, id, level, sheet };
+        return new { table, id, level, record = sheet };
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public static class ChargenRequests
         {
             reply("chargen-result", new
             {
-                success = false,
+                ok = false,
                 errors = new[] { new { field = "server", message = "This server does not allow new characters." } },
             });
             return;
@@ -234,7 +234,7 @@ public static class ChargenRequests
         {
             reply("chargen-result", new
             {
-                success = false,
+                ok = false,
                 errors = result.Errors.Select(e => new { field = e.Code, message = e.Message }).ToArray(),
             });
             return;
@@ -255,7 +255,7 @@ public static class ChargenRequests
             Console.WriteLine($"[server] saving {s.PlayerName}'s new character failed: {ex.Message}");
         }
         // The reply goes out even when the save failed; the log carries the reason.
-        reply("chargen-result", new { success = true, name = Path.GetFileNameWithoutExtension(saved), full_name = n.FullName });
+        reply("chargen-result", new { ok = true, name = Path.GetFileNameWithoutExtension(saved), full_name = n.FullName });
         // Entering follows the reply, and the server-vault export follows entering because it
         // works from the live creature.
         server.EnterWithNewCharacter(s, pc);

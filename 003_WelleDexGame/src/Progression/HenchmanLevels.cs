@@ -50,7 +50,7 @@ public static class HenchmanLevels
         {
             world.Output?.Notify("xp-changed", c, new
             {
-                c.Experience,
+                Xp = c.Experience,
                 Level = newLevel,
                 NextLevelXP = newLevel < CreatureRules.MaxLevel ? CreatureRules.XPForLevel(world, newLevel + 1) : -1,
                 CanLevelUp = CreatureRules.CanLevelUp(world, c),

@@ -108,7 +108,7 @@ public static class LevelUpRequests
         return new
         {
             cls = ch.Class,
-            hp = Math.Max(1, hp + CreatureRules.Modifier(CreatureRules.AbilityScore(w, plan.After, 2))),
+            hitPoints = Math.Max(1, hp + CreatureRules.Modifier(CreatureRules.AbilityScore(w, plan.After, 2))),
         };
     }
 
@@ -122,8 +122,8 @@ public static class LevelUpRequests
             .Select(cls =>
         {
             var errs = ProgressionRules.ClassErrors(w, c, cls, player: true);
-            return new { cls, level = CreatureRules.ClassLevel(c, cls), ok = errs.Count == 0,
-                eligible = errs.Select(e => e.Message).ToArray() };
+            return new { id = cls, level = CreatureRules.ClassLevel(c, cls), available = errs.Count == 0,
+                reasons = errs.Select(e => e.Message).ToArray() };
         }).ToArray();
         // next is -1 at the maximum level. asi is true when the coming level is a multiple of 4,
         // e.g. at level 3.
@@ -134,16 +134,16 @@ public static class LevelUpRequests
             xp = c.Experience,
             next = c.TotalLevel < CreatureRules.MaxLevel ? CreatureRules.XPForLevel(w, c.TotalLevel + 1) : -1,
             asi = (c.TotalLevel + 1) % 4 == 0,
-            base6 = Enumerable.Range(0, 6).Select(i => CreatureRules.AbilityScore(w, c, i)).ToArray(),
+            abilities = Enumerable.Range(0, 6).Select(i => CreatureRules.AbilityScore(w, c, i)).ToArray(),
             skillPoints = (int)c.Template.GetInt("SkillPoints"),
             classes,
             name = c.Name.Resolve(w.Resources.Talk),
             race = c.Race,
             // One entry per class the creature holds.
-            heldClasses = c.Classes.Select(k => new { cls = k.Class, level = k.Level }).ToArray(),
+            classLevels = c.Classes.Select(k => new { id = k.Class, level = k.Level }).ToArray(),
             lastClass = LastClass(c),
             // Current scores and skill ranks.
-            scores = c.Abilities.ToArray(), skills = c.Skills.ToArray(),
+            baseAbilities = c.Abilities.ToArray(), ranks = c.Skills.ToArray(),
             familiarType = c.FamiliarType, familiarName = c.FamiliarName,
             companionType = c.CompanionType, companionName = c.CompanionName,
         };

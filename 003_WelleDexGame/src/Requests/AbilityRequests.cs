@@ -276,9 +276,9 @@ public static class AbilityRequests
         var inv = r.World.Inventory;
         r.World.Output?.Notify("item-info", r.Player, new
         {
-            id = item.Id, name = item.Name.Resolve(r.World.Resources.Talk), icon = inv.Icon(item, r.Player), stack = item.StackSize,
+            item = item.Id, name = item.Name.Resolve(r.World.Resources.Talk), icon = inv.Icon(item, r.Player), stack = item.StackSize,
             equippable = inv.Rules.EquipableSlots(item.BaseItem) != 0, equipped = r.Player.Equipment.ContainsValue(item),
-            slot = InventorySystem.SlotOf(r.Player, item), slots = inv.Rules.EquipableSlots(item.BaseItem),
+            slot = InventorySystem.SlotOf(r.Player, item), equipSlots = inv.Rules.EquipableSlots(item.BaseItem),
         }, r.Player);
     }
 

@@ -119,9 +119,9 @@ public static class Examine
         }
         return new
         {
-            id = o.Id, type = typeName, name = o.Name.Resolve(tlk),
+            @object = o.Id, kind = typeName, name = o.Name.Resolve(tlk),
             description = description, portrait = portrait,
-            equipFillSlots = equipFillSlots, properties,
+            icon = equipFillSlots, properties,
             subtitle = subtitle, info = info,
             identified = !(o is Item u && !u.Identified),
         };

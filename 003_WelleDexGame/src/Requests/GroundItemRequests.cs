@@ -26,9 +26,9 @@ static class GroundItemRequests
             "ground-item-carry", item, new
             {
                 area = item.Area.Id, id = item.Id, name = item.Name.Resolve(request.World.Resources.Talk),
-                baseItem = item.BaseItem, stackSize = item.StackSize,
-                equipFillSlots = inv.Icon(item, request.Player),
-                identified = item.Identified, properties = inv.ItemInfo(item, request.Player),
+                baseItem = item.BaseItem, stack = item.StackSize,
+                icon = inv.Icon(item, request.Player),
+                identified = item.Identified, info = inv.ItemInfo(item, request.Player),
             }, request.Player);
     }
 

@@ -120,7 +120,7 @@ static class ItemRequests
     [ClientRequest("drop-gold")]
     static void DropGold(Request r)
     {
-        int n = r.Int("count");
+        int n = r.Int("amount");
         // The count must be from 1 to the current gold, so zero and negative counts are rejected.
         if (!(n > 0 && n <= r.Player.Gold)) return;
         if (!ActionQueues.Accepts(r.Player)) return;

@@ -38,7 +38,7 @@ internal static class PlayerListRequests
 		ev?.After();
 		// An explicit state equal to the current one sends nothing. A negative state always
 		// notifies.
-		if (r.World.PauseState != before || wanted < 0) r.World.NotifyAllPlayers("pause", new { r.World.PauseState });
+		if (r.World.PauseState != before || wanted < 0) r.World.NotifyAllPlayers("pause", new { state = r.World.PauseState });
 	}
 
 	[ClientRequest("player-list")]
@@ -123,11 +123,11 @@ internal static class PlayerListRequests
 			.OrderBy(p => p.name, StringComparer.OrdinalIgnoreCase).ToList();
 		var pvp = world.AreaPvp(me.Area);
 		world.Output?.Notify("player-list", player, new {
-			players = peers, isLeader = party.IsLeader(me), isPartied = party.PartyOf(me).Count > 1,
-			oneParty = world.OneParty, invitedBy, isDM = player.Player?.IsDM == true || player.IsDMAvatar,
-			areaPvp = (int)pvp,
+			players = peers, leader = party.IsLeader(me), inParty = party.PartyOf(me).Count > 1,
+			oneParty = world.OneParty, invitedBy, dm = player.Player?.IsDM == true || player.IsDMAvatar,
+			pvp = (int)pvp,
 			// This area's PvP setting as text, honouring any tlk override.
-			areaPvpText = world.TlkStringOverridden(pvp switch {
+			pvpText = world.TlkStringOverridden(pvp switch {
 				PvpSetting.Full => 8019,
 				PvpSetting.None => 8020,
 				_ => 8018,

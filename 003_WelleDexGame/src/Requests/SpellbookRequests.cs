@@ -185,15 +185,15 @@ namespace WelleDex.Game.Requests
                     {
                         total = CreatureRules.MemorizedSlotCount(w, c, cc.Class, level);
                         var slots = cc.Memorized[level];
-                        // The same spell with different metamagic forms separate groups. "total"
-                        // counts slots still flagged Ready, and "slots" counts every slot.
+                        // The same spell with different metamagic forms separate groups. "ready"
+                        // counts slots still flagged Ready, and "total" counts every slot.
                         foreach (var g in System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Where(slots, m => SpellTable.Exists(w, m.Spell)),
                                      m => (m.Spell, m.Meta)))
                         {
                             reachable.Add(g.Key.Spell);
                             casting.Add(new { spell = g.Key.Spell, meta = g.Key.Meta,
-                                              total = System.Linq.Enumerable.Count(g, m => m.Ready),
-                                              slots = System.Linq.Enumerable.Count(g) });
+                                              ready = System.Linq.Enumerable.Count(g, m => m.Ready),
+                                              total = System.Linq.Enumerable.Count(g) });
                         }
                         left = 0;
                         // Runs to the class's slot count rather than the stored list. Slots beyond
@@ -205,8 +205,8 @@ namespace WelleDex.Game.Requests
                             if (has && m.Ready) left++;
                             // DomainSlots is keyed by class index, the same index Memorize uses.
                             bool domain = c.DomainSlots.Contains((ci, level, s));
-                            memorized.Add(new { slot = s, spell = has ? m.Spell : -1,
-                                                meta = has ? m.Meta : 0, cast = has && m.Ready, domain });
+                            memorized.Add(new { index = s, spell = has ? m.Spell : -1,
+                                                meta = has ? m.Meta : 0, ready = has && m.Ready, domain });
                         }
                         // Preparable spells are listed only where the class has slots. Domain
                         // spells are appended without duplicates.
@@ -227,19 +227,19 @@ namespace WelleDex.Game.Requests
                         foreach (int s in System.Linq.Enumerable.Where(cc.KnownSpells[level], sp => SpellTable.Exists(w, sp)))
                         {
                             reachable.Add(s);
-                            casting.Add(new { spell = s, meta = 0, total = left, slots = total });
+                            casting.Add(new { spell = s, meta = 0, ready = left, total });
                         }
                     }
                     // Levels with nothing cast and no slots are left out.
                     if (casting.Count > 0 || memorized.Count > 0)
-                        levels.Add(new { level, casting, memorized, preparable, slots = total, left });
+                        levels.Add(new { level, spells = casting, slots = memorized, available = preparable, max = total, left });
                 }
                 classArr.Add(new {
-                    cls = cc.Class, name = res.TlkString((uint)classes.GetInt(cc.Class, "Name", 0)),
+                    @class = cc.Class, name = res.TlkString((uint)classes.GetInt(cc.Class, "Name", 0)),
                     icon = classes.Get(cc.Class, "Icon").ToLowerInvariant(), level = cc.Level,
                     casterLevel = CreatureRules.CasterLevel(w, c, cc.Class),
                     ability = classes.Get(cc.Class, "SpellcastingAbil").ToUpperInvariant(),
-                    prepares, fromBook = ProgressionRules.HasSpellbook(w, cc.Class), levels,
+                    memorizes = prepares, spellbook = ProgressionRules.HasSpellbook(w, cc.Class), levels,
                 });
             }
 
@@ -274,7 +274,7 @@ namespace WelleDex.Game.Requests
             var featTable = res.TwoDA("feat");
             var metaFeats = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(
                 MetaFeats, m => CreatureRules.HasFeat(w, c, m.Feat)),
-                m => new { bit = m.Bit, name = m.Name, slots = CreatureRules.MetaMagicCost(w, m.Bit),
+                m => new { meta = m.Bit, name = m.Name, levels = CreatureRules.MetaMagicCost(w, m.Bit),
                            icon = featTable.Get(m.Feat, "ICON").ToLowerInvariant() }));
 
             object Entry(int spell)
@@ -283,24 +283,24 @@ namespace WelleDex.Game.Requests
                 string hex = spells.Get(spell, "TargetType");
                 return new
                 {
-                    id = spell,
+                    spell,
                     name = Name(spell),
                     icon = spells.Get(spell, "IconResRef").ToLowerInvariant(),
                     range,
                     school = School(spells.Get(spell, "School")),
-                    vs = spells.Get(spell, "VS").ToUpperInvariant(),
+                    components = spells.Get(spell, "VS").ToUpperInvariant(),
                     innate = spells.GetInt(spell, "Innate", -1),
-                    meta = MetaMagicAllowed(w, spell),
-                    target = Convert.ToInt32(hex != null && hex.Length > 2 && hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                    metamagic = MetaMagicAllowed(w, spell),
+                    targetType = Convert.ToInt32(hex != null && hex.Length > 2 && hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
                         ? hex.Substring(2) : "0", 16),
                     hostile = SpellTable.Hostile(w, spell),
                 };
             }
 
             return new {
-                classes = classArr, ready, polymorphed = c.PolymorphForm != null,
-                innate, metaFeats,
-                reachable = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(reachable, Entry)),
+                classes = classArr, abilities = ready, polymorphed = c.PolymorphForm != null,
+                formAbilities = innate, metamagic = metaFeats,
+                info = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(reachable, Entry)),
             };
         }
     }

@@ -834,7 +834,7 @@ public sealed class EffectSystem : IWorldSystem
                     Creator = leaf.Creator,
                     Miss = leaf.Ints[1] != 0,
                     Scale = leaf.Floats[0],
-                    Position = Vec(location.Position),
+                    Pos = Vec(location.Position),
                     Facing = location.FacingDegrees,
                     Translate = Vec(leaf.Vectors[0]),
                     Rotate = Vec(leaf.Vectors[1]),
@@ -2240,7 +2240,7 @@ public sealed class EffectSystem : IWorldSystem
                 Vfx = e.Ints[0],
                 Miss = false,
                 Scale = 1f,
-                Position = Vec(location.Position),
+                Pos = Vec(location.Position),
                 Facing = location.FacingDegrees,
                 Translate = Vec(default),
                 Rotate = Vec(default),
@@ -2400,8 +2400,8 @@ public sealed class EffectSystem : IWorldSystem
 
     private static object BeamData(Effect e, float duration, long id) => new
     {
-        Beam = e.Ints[0],
-        Source = e.Objects[0],
+        Vfx = e.Ints[0],
+        From = e.Objects[0],
         BodyPart = e.Ints[1],
         Miss = e.Ints[2] != 0,
         Scale = e.Floats[0],

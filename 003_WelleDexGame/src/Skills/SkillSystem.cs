@@ -1077,7 +1077,7 @@ public sealed class SkillSystem : IWorldSystem
                     // creature enters stealth sends its state.
                     if (_shown.TryGetValue(key, out var previous) && previous.seen == seen && previous.heard == heard) continue; // unchanged
                     _shown[key] = (seen, heard);
-                    _world.Output.Notify("stealth-visibility", target, (target.Id, true, seen, heard), observer);
+                    _world.Output.Notify("stealth-visibility", target, new { target = target.Id, stealth = true, seen, heard }, observer);
                 }
         }
         // Pairs not visited this step are dropped. When both objects still exist, each is sent
@@ -1086,7 +1086,7 @@ public sealed class SkillSystem : IWorldSystem
         {
             _shown.Remove(key);
             if (_world.Get<Creature>(key.observer) is { } observer && _world.Get(key.target) is { } target)
-                _world.Output.Notify("stealth-visibility", target, (target.Id, false, true, true), observer);
+                _world.Output.Notify("stealth-visibility", target, new { target = target.Id, stealth = false, seen = true, heard = true }, observer);
         }
     }
 
@@ -1290,8 +1290,8 @@ public sealed class SkillSystem : IWorldSystem
             // disarms.
             case SkillIds.SubSkillExamineTrap:
                 Report(c, roll, trapObject, report);
-                if (roll.Success && c.IsPC) _world.Output?.Notify("examine", trapObject, (trapObject.Id, "trap", TrapSystem.TrapName(_world, t.TrapBaseType),
-                    TrapExamineText, "", new[] { _world.Resources.TwoDA("traps").Get(t.TrapBaseType, "IconResRef") }, Array.Empty<string>(), $"Difficulty Level: {Difficulty(c, t, synergy, take20, epicDisarm)}", (string?)null, true), c);
+                if (roll.Success && c.IsPC) _world.Output?.Notify("examine", trapObject, new { @object = trapObject.Id, kind = "trap", name = TrapSystem.TrapName(_world, t.TrapBaseType),
+                    description = TrapExamineText, portrait = "", icon = new[] { _world.Resources.TwoDA("traps").Get(t.TrapBaseType, "IconResRef") }, properties = Array.Empty<string>(), subtitle = $"Difficulty Level: {Difficulty(c, t, synergy, take20, epicDisarm)}", info = (string?)null, identified = true }, c);
                 return roll.Success;
             case SkillIds.SubSkillFlagTrap:
                 Report(c, roll, trapObject, report);

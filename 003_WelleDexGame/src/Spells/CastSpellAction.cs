@@ -115,12 +115,12 @@ public sealed class CastSpellAction : GameAction
                 _timer = (_phase == Phase.Conjure ? _conjureSeconds
                     : _phase == Phase.Cast ? _conjureSeconds + _castSeconds : _round) - _sinceConjure;
                 if (_phase == Phase.Conjure && _timer > 0 && oldConjure != _conjureSeconds)
-                    world.System<SpellSystem>().Notify("spell-conjure-timing", owner, new { spell = Spell, id = _presentationId, seconds = _timer });
+                    world.System<SpellSystem>().Notify("spell-conjure-timing", owner, new { spell = Spell, presentation = _presentationId, remaining = _timer });
                 if (_selfConjureLifetime && oldConjure != _conjureSeconds)
-                    world.System<SpellSystem>().Notify("spell-conjure-lifetime", owner, new { spell = Spell, id = _presentationId,
-                        seconds = Math.Max(0f, Math.Min(_initialConjureLifetime, _round) - _sinceConjure) });
+                    world.System<SpellSystem>().Notify("spell-conjure-lifetime", owner, new { spell = Spell, presentation = _presentationId,
+                        remaining = Math.Max(0f, Math.Min(_initialConjureLifetime, _round) - _sinceConjure) });
                 if (_selfConjureLifetime && oldConjure != _conjureSeconds && _phase is Phase.Cast or Phase.Recover)
-                    world.System<SpellSystem>().Notify("spell-cast-timing", owner, new { spell = Spell, id = _presentationId, seconds = Math.Max(0f, _round - _sinceConjure) });
+                    world.System<SpellSystem>().Notify("spell-cast-timing", owner, new { spell = Spell, presentation = _presentationId, remaining = Math.Max(0f, _round - _sinceConjure) });
             }
         }
 
@@ -149,7 +149,7 @@ public sealed class CastSpellAction : GameAction
                     if (!_waitingReady)
                     {
                         _waitingReady = true;
-                        world.System<SpellSystem>().Notify("spell-ready", owner, new { ready = true });
+                        world.System<SpellSystem>().Notify("spell-ready", owner, new { active = true });
                     }
                     return ActionStatus.InProgress;
                 }
@@ -249,12 +249,12 @@ public sealed class CastSpellAction : GameAction
         if (_waitingReady)
         {
             _waitingReady = false;
-            world.System<SpellSystem>().Notify("spell-ready", owner, new { ready = false });
+            world.System<SpellSystem>().Notify("spell-ready", owner, new { active = false });
         }
         if (_potionReady)
         {
             _potionReady = false;
-            world.System<SpellSystem>().Notify("potion-ready", owner, new { ready = false });
+            world.System<SpellSystem>().Notify("potion-ready", owner, new { active = false });
         }
         owner.Locals.Objects.Remove(AttemptedTargetLocal);
         return status;
@@ -522,17 +522,17 @@ public sealed class CastSpellAction : GameAction
         if (conjure > 0 && !IsItem)
         {
             if (conjureAnim >= 0) world.Output?.PlayAnimation(owner, conjureAnim, 1f, conjure);
-            world.System<SpellSystem>().Notify("spell-conjure", owner, new { spell = Spell, id = _presentationId, target = Target,
-                point = SpellSystem.Vec(AimPoint(world)), seconds = conjure,
-                lifetime = _selfConjureLifetime ? (float?)_initialConjureLifetime : null,
-                anim = spells.Get(Spell, "ConjAnim"), headVisual = spells.Get(Spell, "ConjHeadVisual"), handVisual = spells.Get(Spell, "ConjHandVisual"),
-                groundVisual = spells.Get(Spell, "ConjGrndVisual"), soundVisual = spells.Get(Spell, "ConjSoundVFX"), sound = conjSound,
+            world.System<SpellSystem>().Notify("spell-conjure", owner, new { spell = Spell, presentation = _presentationId, target = Target,
+                point = SpellSystem.Vec(AimPoint(world)), duration = conjure,
+                conjureLifetime = _selfConjureLifetime ? (float?)_initialConjureLifetime : null,
+                animation = spells.Get(Spell, "ConjAnim"), headVfx = spells.Get(Spell, "ConjHeadVisual"), handVfx = spells.Get(Spell, "ConjHandVisual"),
+                groundVfx = spells.Get(Spell, "ConjGrndVisual"), voice = spells.Get(Spell, "ConjSoundVFX"), sound = conjSound,
                 metaMagic = meta, fake = Fake });
         }
         if (_potion)
         {
             _potionReady = true;
-            world.System<SpellSystem>().Notify("potion-ready", owner, new { ready = true });
+            world.System<SpellSystem>().Notify("potion-ready", owner, new { active = true });
         }
         // The timer starts with the conjure duration.
         _timer = conjure;
@@ -596,10 +596,10 @@ public sealed class CastSpellAction : GameAction
             castSideTypeRules.Stats(castSideTypeRules.Weapons(castSideTypeCreature).Item1).IsBow)
             cast7Sound = "bowshot";
         Vector3 point = AimPoint(world);
-        world.System<SpellSystem>().Notify("spell-cast", owner, new { spell = Spell, id = _presentationId, target = Target,
-            point = SpellSystem.Vec(point), seconds = cast, recovery = _recoverySeconds, anim = spells.Get(Spell, "CastAnim"),
-            weaponSound = cast7Sound, headVisual = spells.Get(Spell, "CastHeadVisual"), handVisual = spells.Get(Spell, "CastHandVisual"),
-            groundVisual = spells.Get(Spell, "CastGrndVisual"), sound = spells.Get(Spell, "CastSound"), item = ItemId, fake = Fake });
+        world.System<SpellSystem>().Notify("spell-cast", owner, new { spell = Spell, presentation = _presentationId, target = Target,
+            point = SpellSystem.Vec(point), duration = cast, recovery = _recoverySeconds, animation = spells.Get(Spell, "CastAnim"),
+            weaponSound = cast7Sound, headVfx = spells.Get(Spell, "CastHeadVisual"), handVfx = spells.Get(Spell, "CastHandVisual"),
+            groundVfx = spells.Get(Spell, "CastGrndVisual"), sound = spells.Get(Spell, "CastSound"), item = ItemId, fake = Fake });
         _flight = 0;
         int projectilePath = ObjectPlugin.ProjectilePathOverride(world, owner, Spell);
         string projectileType = SpellTable.ProjectilePath(spells.Get(Spell, "ProjType"), projectilePath >= 0 ? projectilePath : ProjectilePathType);
@@ -608,10 +608,10 @@ public sealed class CastSpellAction : GameAction
         {
             float distance = Vector3.Distance(owner.Position, point);
             _flight = SpellTable.ProjectileFlightTime(distance, projectileType);
-            world.System<SpellSystem>().Notify("spell-projectile", owner, new { spell = Spell, id = _presentationId, target = Target,
+            world.System<SpellSystem>().Notify("spell-projectile", owner, new { spell = Spell, presentation = _presentationId, target = Target,
                 from = SpellSystem.Vec(owner.Position), to = SpellSystem.Vec(point), model = spells.Get(Spell, "ProjModel"), path = projectileType,
-                hasProjectile = spells.GetInt(Spell, "HasProjectile", 0) != 0, spawnPoint = spells.Get(Spell, "ProjSpwnPoint"),
-                sound = spells.Get(Spell, "ProjSound"), orientation = spells.Get(Spell, "ProjOrientation"), castSeconds = cast, flight = _flight });
+                showModel = spells.GetInt(Spell, "HasProjectile", 0) != 0, spawnPoint = spells.Get(Spell, "ProjSpwnPoint"),
+                sound = spells.Get(Spell, "ProjSound"), orientation = spells.Get(Spell, "ProjOrientation"), castSeconds = cast, travel = _flight });
         }
         // Example: a timed cast with conjure 1, cast 0.5 and 1.03 seconds elapsed gets 0.47.
         // Untimed casts use the full cast time.
@@ -627,7 +627,7 @@ public sealed class CastSpellAction : GameAction
         _released = true;
         // The release notice goes out before the cast event. The presentation therefore closes
         // even when a hook skips the cast.
-        if (_presentationId != 0) world.System<SpellSystem>().Notify("spell-release", owner, new { spell = Spell, id = _presentationId });
+        if (_presentationId != 0) world.System<SpellSystem>().Notify("spell-release", owner, new { spell = Spell, presentation = _presentationId });
         // A skipped cast event stops the impact, but the slot was already spent in StartCast.
         if (Fake || _info is null || !CastEvent(world, owner)) return;
         if (_castingLines is not null) CastingLines.Release(world, owner, Spell, _castingLines);

@@ -42,15 +42,15 @@ public sealed class AreaStateSync : IWorldSystem
 		{
 			output.Notify("area-audio", area, SoundService.AudioData(a), pc);
 			output.Notify("weather", area, WeatherSystem.Data(area, a), pc);
-			output.Notify("area-fog", area, new { a.SunFog, a.MoonFog }, pc);
-			output.Notify("area-skybox", area, new { a.SkyBox }, pc);
+			output.Notify("area-fog", area, new { sun = a.SunFog, moon = a.MoonFog }, pc);
+			output.Notify("area-skybox", area, new { skybox = a.SkyBox }, pc);
 			output.Notify("area-wind", area, new { Direction = SoundService.Vec(a.WindDirection), Magnitude = a.WindMagnitude, Yaw = a.WindYaw, Pitch = a.WindPitch, Scripted = a.WindScripted }, pc);
-			// Light 1 is the sun and 0 the moon. A direction is sent only when one has been set,
-			// and Transition 0 applies it with no blend.
-			if (a.SunDirectionSet) output.Notify("area-light-direction", area, new { Light = 1, Direction = SoundService.Vec(a.SunDirection), Transition = 0f }, pc);
-			if (a.MoonDirectionSet) output.Notify("area-light-direction", area, new { Light = 0, Direction = SoundService.Vec(a.MoonDirection), Transition = 0f }, pc);
+			// Type 1 is the sun and 0 the moon. A direction is sent only when one has been set,
+			// and Fade 0 applies it with no blend.
+			if (a.SunDirectionSet) output.Notify("area-light-direction", area, new { Type = 1, Direction = SoundService.Vec(a.SunDirection), Fade = 0f }, pc);
+			if (a.MoonDirectionSet) output.Notify("area-light-direction", area, new { Type = 0, Direction = SoundService.Vec(a.MoonDirection), Fade = 0f }, pc);
 			// Grass is authored per area, so an area that turns it off elsewhere isn't dragged here.
-			if (a.DefaultGrassDisabled) output.Notify("area-grass", area, new { Disabled = true }, pc);
+			if (a.DefaultGrassDisabled) output.Notify("area-grass", area, new { defaultDisabled = true }, pc);
 			// Overrides go out after the area-wide grass default.
 			foreach (var g in a.GrassOverrides.Values) output.Notify("area-grass", area, g, pc);
 			// What they've explored here on earlier visits.
@@ -63,11 +63,11 @@ public sealed class AreaStateSync : IWorldSystem
 		{
 			// The area's current state rides on the object — fired one-shots and spawn scripts mutate it, so a fresh client must get it too; everything of these replaces the original.
 			if (o.VisualTransforms is not null)
-				foreach (var (part, v) in o.VisualTransforms) output.Notify("visual-transform", o, new { Scope = part.Item2, Transform = part.Item1, v.From, v.To, v.LerpType, v.LerpDuration, v.PauseWithGame, v.Behavior, v.Repeats, Elapsed = _world.Time - v.StartTime }, pc);
+				foreach (var (part, v) in o.VisualTransforms) output.Notify("visual-transform", o, new { Scope = part.Item2, Transform = part.Item1, v.From, Value = v.To, Lerp = v.LerpType, Duration = v.LerpDuration, v.PauseWithGame, v.Behavior, v.Repeats, Elapsed = _world.Time - v.StartTime }, pc);
 			if (o.TextureReplacements is not null)
-				foreach (var (original, replacement) in o.TextureReplacements) output.Notify("object-texture", o, new { Original = original, Replacement = replacement }, pc);
+				foreach (var (original, replacement) in o.TextureReplacements) output.Notify("object-texture", o, new { old = original, @new = replacement }, pc);
 			if (o.AnimationReplacements is not null)
-				foreach (var (original, replacement) in o.AnimationReplacements) output.Notify("object-animation", o, new { Original = original, Replacement = replacement }, pc);
+				foreach (var (original, replacement) in o.AnimationReplacements) output.Notify("object-animation", o, new { old = original, @new = replacement }, pc);
 			if (o.SellarenlUniforms is not null)
 				foreach (var ((model, sellarenl), u) in o.SellarenlUniforms) output.Notify("sellarenl-uniform", o, u.Data(model, sellarenl), pc);
 			// Only traps this PC currently sees are reported.

@@ -40,7 +40,7 @@ public sealed class BattleMusicSystem(World world) : IWorldSystem
 		// out.
 		var ev = NwnxEvent.Begin(_world, "NWNX_ON_AREA_PLAY_BATTLE_MUSIC", pc.Area)?.Add("PLAY", true);
 		ev?.Before();
-		_world.Output?.Notify("battle-music", pc, new { Play = true }, pc);
+		_world.Output?.Notify("battle-music", pc, new { on = true }, pc);
 		ev?.After();
 	}
 
@@ -88,7 +88,7 @@ public sealed class BattleMusicSystem(World world) : IWorldSystem
 				_states.Remove(id);
 				var ev = NwnxEvent.Begin(_world, "NWNX_ON_AREA_PLAY_BATTLE_MUSIC", pc.Area)?.Add("PLAY", false);
 				ev?.Before();
-				_world.Output?.Notify("battle-music", pc, new { Play = false }, pc);
+				_world.Output?.Notify("battle-music", pc, new { on = false }, pc);
 				ev?.After();
 			}
 		}

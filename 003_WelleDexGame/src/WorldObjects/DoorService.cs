@@ -273,7 +273,7 @@ public static class DoorService
         // An empty cell or "****" means this state has no sound.
         if (res.Length == 0 || res == "****") return;
         if (state == "Destroyed")
-            world.Output?.Notify("play-sound", target, new { Sound = res, Position = SoundService.Vec(target.Position), Positional = true });
+            world.Output?.Notify("play-sound", target, new { Resref = res, Position = SoundService.Vec(target.Position), Positional = true });
         else SoundService.Play(world, target, res);
     }
 
@@ -289,7 +289,7 @@ public static class DoorService
             if (by is Creature c && c.IsPC)
             {
                 world.Output?.SendMessage(c, world.Resources.TlkString(8296));
-                world.Output?.Notify("lock-feedback", c, new { Id = c.Id, Text = world.Resources.TlkString(8307) }, c);
+                world.Output?.Notify("lock-feedback", c, new { Creature = c.Id, Feedback = world.Resources.TlkString(8307) }, c);
             }
             // The opener may be null when this comes from Open, so the target stands in as the
             // clicker.

@@ -11,8 +11,8 @@ public sealed record SellarenlUniform(string Type, float[] Value, int? Exact)
     /// <summary>The uniform's wire shape for one sellarenl parameter.</summary>
     public object Data(string sellarenl, string param)
     {
-        // Exact is left off the wire shape entirely when unset.
-        if (Exact is int exact) return new { Sellarenl = sellarenl, Param = param, Type, Value, Exact = exact };
+        // Int is left off the wire shape entirely when unset.
+        if (Exact is int exact) return new { Sellarenl = sellarenl, Param = param, Type, Value, Int = exact };
         return new { Sellarenl = sellarenl, Param = param, Type, Value };
     }
 }

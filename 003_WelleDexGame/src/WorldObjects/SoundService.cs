@@ -22,7 +22,7 @@ public static class SoundService
         // Negative strRef means none. The talk table is consulted only when no resref was passed.
         if (strRef >= 0 && resref.Length == 0) resref = world.Resources.Talk.Sound((uint)strRef);
         if (resref.Length == 0) return;
-        world.Output?.Notify("play-sound", source, new { Resref = resref, Pos = Vec(source.Position), Str = strRef });
+        world.Output?.Notify("play-sound", source, new { Resref = resref, Position = Vec(source.Position), Strref = strRef });
     }
 
     public static float[] Vec(System.Numerics.Vector3 v) => [v.X, v.Y, v.Z];
@@ -40,7 +40,7 @@ public static class SoundService
 
     /// <summary>A positional sound object's state for clients: its current play list and volume.</summary>
     public static void NotifySoundObject(World world, Sound s, string action)
-        => world.Output?.Notify("sound-object", s, new { Action = action, s.Active, s.Volume, Pos = Vec(s.Position), s.Sounds });
+        => world.Output?.Notify("sound-object", s, new { Action = action, s.Active, s.Volume, Position = Vec(s.Position), s.Sounds });
 
     /// <summary>
     /// Duration of a WAV, from its RIFF header, or 0 when it cannot be read. Some WAVs carry a 470-byte

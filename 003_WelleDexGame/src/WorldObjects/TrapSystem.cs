@@ -310,7 +310,7 @@ public sealed class TrapSystem : IWorldSystem
             Detected = detected,
             TrapBaseType = trap.TrapBaseType,
             Flagged = trap.Trap.Flagged,
-            IsPCTrap = IsOwnTrap(world, trapObject, pc),
+            Own = IsOwnTrap(world, trapObject, pc),
             Activated = trap.Trap.Active,
             Disarmable = trap.Trap.Disarmable,
             Recoverable = trap.Trap.Recoverable,

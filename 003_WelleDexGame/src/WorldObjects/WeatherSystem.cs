@@ -59,7 +59,7 @@ public sealed class WeatherSystem : IWorldSystem
     /// <summary>
     /// What clients see. Interior areas are always clear, whatever the override.
     /// </summary>
-    public static object Data(Area area, AreaEnvironment env) => new { Weather = Current(area, env), env.ChanceLightning };
+    public static object Data(Area area, AreaEnvironment env) => new { Weather = Current(area, env), Lightning = env.ChanceLightning };
 
     public static int Current(Area area, AreaEnvironment env)
         => area.IsInterior ? 0 : env.WeatherOverride >= 0 ? env.WeatherOverride : env.RolledWeather;

@@ -207,3 +207,27 @@ void SetAssociateListenPatterns(object oTarget = OBJECT_SELF);
 void SpeakString(string sStringToSpeak, int nTalkVolume = 0);
 object GetLastSpeaker();
 int GetIsObjectValid(object oObject);
+int ASSOCIATE_TYPE_SUMMONED = 4;
+int EFFECT_TYPE_ABILITY_INCREASE = 38;
+int EFFECT_TYPE_CUTSCENEIMMOBILIZE = 84;
+int EFFECT_TYPE_ETHEREAL = 60;
+int EFFECT_TYPE_INVISIBILITY = 63;
+int EFFECT_TYPE_POLYMORPH = 62;
+int EFFECT_TYPE_SANCTUARY = 64;
+int EFFECT_TYPE_SWARM = 65;
+int EFFECT_TYPE_TIMESTOP = 66;
+int INVISIBILITY_TYPE_IMPROVED = 3;
+
+// Spells.
+int INVISIBILITY_TYPE_NORMAL = 1;
+int EFFECT_TYPE_SPELL_FAILURE = 68;
+int SPELL_FAILURE_TYPE_ARCANE = 1;
+object GetSpellTargetObject();
+effect EffectDamage(int nDamageAmount, int nDamageType = 8, int nDamagePower = 0);
+
+// Plugin arguments of the engine's own types.
+void NWNXPushEffect(effect e);
+object GetModule();
+sqlquery SqlPrepareQueryObject(object oObject, string sQuery);
+int SqlStep(sqlquery sqlQuery);
+string SqlGetString(sqlquery sqlQuery, int nIndex);

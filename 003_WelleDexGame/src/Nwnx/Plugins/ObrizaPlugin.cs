@@ -749,7 +749,7 @@ public static class ObrizaPlugin
             c.VisualTransforms[(0, scale)] = new() { From = animSpeed, To = animSpeed, StartTime = w.Time, PauseWithGame = true };
             w.Output?.Notify("visual-transform", c, new
             {
-                transform = scale, scope = 0, from = animSpeed, to = animSpeed,
+                transform = scale, scope = 0, from = animSpeed, value = animSpeed,
                 lerp = 0, duration = 0f, pauseWithGame = true, behavior = 0, repeats = 0,
             });
         }

@@ -296,8 +296,8 @@ public static class PlayerPlugin
         {
             transform,
             elementField = 0,
-            fromValue = value,
-            toValue = value,
+            from = value,
+            value,
             type = 0,
             duration = 0f,
             wrap = true,
@@ -315,7 +315,7 @@ public static class PlayerPlugin
         if (pc == null) return;
         // An emitter outside any area is ignored, and the sound plays at the PC instead.
         GameObject subject = emitter is { Area: not null } ? emitter : pc;
-        n.World.Output?.Notify("play-sound", subject, new { sound = wav, position = Vec(subject.Position), node = -1 }, pc);
+        n.World.Output?.Notify("play-sound", subject, new { resref = wav, position = Vec(subject.Position), node = -1 }, pc);
     }
 
     private static object VfxData(int vfx, float scale, Vector3 translate, Vector3 rotate, float duration, long id) =>
@@ -336,7 +336,7 @@ public static class PlayerPlugin
             vfx,
             attach = false,
             scale,
-            applyPosition = Vec(apply),
+            pos = Vec(apply),
             duration = 0f,
             translate = Vec(translate),
             rotate = Vec(rotate),
@@ -419,7 +419,7 @@ public static class PlayerPlugin
             musicNight = Get("musicNight", env.MusicNight),
             musicBattle = Get("musicBattle", env.MusicBattle),
             musicDelay = env.MusicDelay,
-            playing = Getb("musicPlaying", env.MusicPlaying),
+            musicPlaying = Getb("musicPlaying", env.MusicPlaying),
             battlePlaying = Getb("battlePlaying", env.BattlePlaying),
             ambientDay = env.AmbientDay,
             ambientNight = env.AmbientNight,
@@ -493,8 +493,8 @@ public static class PlayerPlugin
         if (pc?.Area is not { } area) return;
         // One notice goes out for sun (type 1) and one for moon (type 2). Only the low 24 bits are
         // kept, so 0x12345678 becomes 0x345678.
-        n.World.Output?.Notify("fog-color", area, new { type = 1, color = sun & 0xFFFFFF, amount = 0f }, pc);
-        n.World.Output?.Notify("fog-color", area, new { type = 2, color = moon & 0xFFFFFF, amount = 0f }, pc);
+        n.World.Output?.Notify("fog-color", area, new { fogType = 1, color = sun & 0xFFFFFF, fadeTime = 0f }, pc);
+        n.World.Output?.Notify("fog-color", area, new { fogType = 2, color = moon & 0xFFFFFF, fadeTime = 0f }, pc);
     }
 
     [NwnxFunc(P, "UpdateFogAmount")]
@@ -621,7 +621,7 @@ public static class PlayerPlugin
         // The resref must be 1 to 16 characters. The lifetime may be empty but no longer than 16
         // characters.
         if (pc == null || resref.Length is 0 or > 16 || lifetime.Length > 16) return;
-        Tell(n, pc, new { apply = "resman-override", restype, resref, lifetime });
+        Tell(n, pc, new { op = "resman-override", type = restype, from = resref, to = lifetime });
     }
 
     /// <summary>Per-player pairs matched against <c>&lt;Custom:...&gt;</c> tokens during interpolation</summary>
@@ -830,14 +830,14 @@ public static class PlayerPlugin
         foreach (PaletteKind catalogue in Palettes.Kinds)
             n.World.Output?.Notify("dm-palette", pc, new
             {
-                catalogue = catalogue.Key, title = catalogue.Title,
-                nodes = palettes.Tree(catalogue).Select(Json).ToList()
+                kind = catalogue.Key, title = catalogue.Title,
+                tree = palettes.Tree(catalogue).Select(Json).ToList()
             }, pc);
         return;
 
         static object Json(PaletteNode p) => p.IsBlueprint
-            ? new { name = p.Name, resRef = p.ResRef, cr = p.CR, faction = p.Faction }
-            : (object)new { name = p.Name, children = p.Children.Select(Json).ToList() };
+            ? new { n = p.Name, r = p.ResRef, cr = p.CR, faction = p.Faction }
+            : (object)new { n = p.Name, c = p.Children.Select(Json).ToList() };
     }
 
     // ------------------------ inventory / store / journal ------------------------

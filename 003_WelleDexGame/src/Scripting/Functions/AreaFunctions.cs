@@ -397,7 +397,7 @@ internal static class AreaFunctions
         // and 1.
         if (c.I(0, 0) == 1) { s.SunDirection = direction; s.SunDirectionSet = true; }
         else { s.MoonDirection = direction; s.MoonDirectionSet = true; }
-        c.World.Output?.Notify("area-light-direction", a, new { light = c.I(0, 0), direction = Vec(c.V(1)), fade = c.F(3, 0f) });
+        c.World.Output?.Notify("area-light-direction", a, new { type = c.I(0, 0), direction = Vec(c.V(1)), fade = c.F(3, 0f) });
         return null;
     }
 
@@ -424,7 +424,7 @@ internal static class AreaFunctions
         if (c.Obj(0) is not Area a) return null;
         Env(c, a).LightingDirty = false;
         // Every placeable in the area is listed, not only the ones that changed.
-        var dirty = a.Objects.OfType<Placeable>().Select(p => new { id = p.Id, illuminated = p.Illuminated }).ToList();
+        var dirty = a.Objects.OfType<Placeable>().Select(p => new { id = p.Id, on = p.Illuminated }).ToList();
         c.World.Output?.Notify("area-recompute-lighting", a, new { placeables = dirty });
         return null;
     }
@@ -473,7 +473,7 @@ internal static class AreaFunctions
         new
         {
             index = i, id = a.Tiles[i].Id, orientation = (int)a.Tiles[i].Orientation, height = (int)a.Tiles[i].Height,
-            loop1 = (a.Tiles[i].AnimLoops & 1) != 0, loop2 = (a.Tiles[i].AnimLoops & 2) != 0, loop3 = (a.Tiles[i].AnimLoops & 4) != 0,
+            animLoop1 = (a.Tiles[i].AnimLoops & 1) != 0, animLoop2 = (a.Tiles[i].AnimLoops & 2) != 0, animLoop3 = (a.Tiles[i].AnimLoops & 4) != 0,
         };
 
     // Geometry-changing edits rebuild the walkmesh before clients are told.
@@ -544,10 +544,10 @@ internal static class AreaFunctions
         return null;
     }
 
-    // Asks running clients to rebuild the area's grass or border; the "kind" field says which.
+    // Asks running clients to rebuild the area's grass or border; the "what" field says which.
     private static object AreaReload(Call c, string what)
     {
-        if (c.Obj(0) is Area a) c.World.Output?.Notify("area-reload", a, new { kind = what });
+        if (c.Obj(0) is Area a) c.World.Output?.Notify("area-reload", a, new { what });
         return null;
     }
 
@@ -579,7 +579,7 @@ internal static class AreaFunctions
     private static object RemoveGrassOverride(Call c)
     {
         if (c.Obj(0) is Area a && Env(c, a).GrassOverrides.Remove(c.I(1, 0)))
-            c.World.Output?.Notify("area-grass", a, new { sellarenlId = c.I(1, 0), removed = true });
+            c.World.Output?.Notify("area-grass", a, new { sellarenl = c.I(1, 0), removed = true });
         return null;
     }
 
@@ -665,7 +665,7 @@ internal static class AreaFunctions
         o.VisualTransforms[key] = t;
         c.World.Output?.Notify("visual-transform", o, new
         {
-            transform = index, scope, from = current, to = t.To, lerpType = t.LerpType, lerpDuration = t.LerpDuration,
+            transform = index, scope, from = current, value = t.To, lerp = t.LerpType, duration = t.LerpDuration,
             pauseWithGame = t.PauseWithGame, behavior = t.Behavior, repeats = t.Repeats,
         });
         // The caller gets the starting value of the new transform, not its target.
@@ -710,7 +710,7 @@ internal static class AreaFunctions
         // The entry is written first and then removed if the replacement is empty. Clients are
         // still notified, with an empty new name. Keys ignore case.
         if (c.S(2).Length == 0) o.TextureReplacements.Remove(c.S(1));
-        c.World.Output?.Notify("object-texture", o, new { oldName = c.S(1), newName = c.S(2) });
+        c.World.Output?.Notify("object-texture", o, new { old = c.S(1), @new = c.S(2) });
         return null;
     }
 
@@ -722,7 +722,7 @@ internal static class AreaFunctions
         // The entry is written first and then removed if the replacement is empty. Clients are
         // still notified, with an empty new name. Keys ignore case.
         if (c.S(2).Length == 0) o.AnimationReplacements.Remove(c.S(1));
-        c.World.Output?.Notify("object-animation", o, new { oldName = c.S(1), newName = c.S(2) });
+        c.World.Output?.Notify("object-animation", o, new { old = c.S(1), @new = c.S(2) });
         return null;
     }
 
@@ -733,7 +733,7 @@ internal static class AreaFunctions
     [NwFunc("SetTextureOverride")]
     private static object TextureOverride(Call c)
     {
-        var v = new { oldName = c.S(0), newName = c.S(1) };
+        var v = new { old = c.S(0), @new = c.S(1) };
         if (c.Obj<Creature>(2) is { IsPC: true } pc)
             c.World.Output?.Notify("texture-override", pc, v, pc);
         else if (c.O(2) == GameObject.InvalidId)
@@ -783,8 +783,8 @@ internal static class AreaFunctions
         if (c.Obj<Creature>(0) is { IsPC: true } pc)
         {
             // Ints also travel in the float array, which loses precision past 2^24. Example:
-            // 16777217 arrives as 16777216. The exact field carries the int unchanged.
-            object data = exact is { } x ? new { index, type, value, exact = x } : new { index, type, value };
+            // 16777217 arrives as 16777216. The int field carries it unchanged.
+            object data = exact is { } x ? new { shader = index, type, value, @int = x } : new { shader = index, type, value };
             c.World.Output?.Notify("shader-uniform", pc, data, pc);
         }
         return null;

@@ -159,7 +159,7 @@ internal static class CreatureAppearanceFunctions
         var o = c.Obj(0); if (o == null) return null;
         // Only creatures keep the colour, but the notification goes out for any object.
         if (o is Creature cr) cr.HiliteColor = c.I(1);
-        c.World.Output?.Notify("hilite-color", o, c.I(1), null);
+        c.World.Output?.Notify("hilite-color", o, new { color = c.I(1) }, null);
         return null;
     }
 }

@@ -174,7 +174,7 @@ internal static class CreatureStateFunctions
         // Type 0 writes sun and moon fog both.
         if (c.I(0) is 0 or 1) a.Are.SetDWord("SunFogColor", SwapRedBlue(col));
         if (c.I(0) is 0 or 2) a.Are.SetDWord("MoonFogColor", SwapRedBlue(col));
-        c.World.Output?.Notify("fog-color", a, new { type = c.I(0), color = col, amount = c.F(3) }); return null; }
+        c.World.Output?.Notify("fog-color", a, new { fogType = c.I(0), color = col, fadeTime = c.F(3) }); return null; }
 
     [NwFunc("GetAreaLightColor")]
     private static object? AreaLight(Call c) { int n = c.I(0); var a = AreaOf(c, 1);
@@ -186,7 +186,7 @@ internal static class CreatureStateFunctions
     private static object? SetAreaLight(Call c) { int n = c.I(0); var a = AreaOf(c, 2);
         if (a == null || n is < 0 or > 3) return null; uint col = (uint)(c.I(1) & 0xffffff);
         a.Are.SetDWord(AreaLightFields[n], SwapRedBlue(col));
-        c.World.Output?.Notify("area-light-color", a, new { type = n, color = col, amount = c.F(3) }); return null; }
+        c.World.Output?.Notify("area-light-color", a, new { colorType = n, color = col, fadeTime = c.F(3) }); return null; }
 
     /// <summary>
     /// The location's position is truncated to a tile column and row. For example, (2.7, 1.2) in an
@@ -202,7 +202,7 @@ internal static class CreatureStateFunctions
     private static void NotifyTile(Call c, Area a, int index, int x, int y)
     {
         var t = a.Tiles[index];
-        c.World.Output?.Notify("tile-light", a, new { x, y, m1 = t.MainLight1, m2 = t.MainLight2, s1 = t.SourceLight1, s2 = t.SourceLight2 });
+        c.World.Output?.Notify("tile-light", a, new { x, y, mainLight1 = t.MainLight1, mainLight2 = t.MainLight2, sourceLight1 = t.SourceLight1, sourceLight2 = t.SourceLight2 });
     }
 
     [NwFunc("SetTileMainLightColor")]

@@ -110,7 +110,7 @@ public static class MiscFunctions
         // A removal is still broadcast, with empty text.
         if (text.Length == 0) c.World.TlkOverrides.Remove(strRef);
         else c.World.TlkOverrides[strRef] = text;
-        c.World.NotifyAllPlayers("tlk-override", new { strRef, text });
+        c.World.NotifyAllPlayers("tlk-override", new { strref = strRef, text });
         return null;
     }
 

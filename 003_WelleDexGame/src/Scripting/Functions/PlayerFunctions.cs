@@ -50,7 +50,7 @@ internal static class PlayerFunctions
         // A one-to-one delivery with no area: no other player's camera may move.
         Tell(c, SelfPc(c), "camera", new
         {
-            Action = "facing", Direction = c.F(0), Pitch = c.F(1, -1), Distance = c.F(2, -1), Transition = c.I(3)
+            Op = "facing", Direction = c.F(0), Pitch = c.F(1, -1), Distance = c.F(2, -1), Transition = c.I(3)
         });
         return null;
     }
@@ -61,7 +61,7 @@ internal static class PlayerFunctions
         // A player's camera is the engine's, stored where the script can reach it.
         if (SelfPc(c) is { } pc)
         {
-            Tell(c, pc, "camera", new { Action = "restore" });
+            Tell(c, pc, "camera", new { Op = "restore" });
             pc.StoredCamera = null;
         }
         return null;
@@ -76,7 +76,7 @@ internal static class PlayerFunctions
         if (Pc(c, 0) is { } pc && mode is >= 0 and <= 2)
         {
             pc.CameraMode = mode;
-            Tell(c, pc, "camera", new { Action = "mode", Mode = mode });
+            Tell(c, pc, "camera", new { Op = "mode", Mode = mode });
         }
         return null;
     }
@@ -87,7 +87,7 @@ internal static class PlayerFunctions
         if (Pc(c, 0) is { } pc)
         {
             pc.CameraHeight = c.F(1);
-            Tell(c, pc, "camera", new { Action = "height", Height = pc.CameraHeight });
+            Tell(c, pc, "camera", new { Op = "height", Height = pc.CameraHeight });
         }
         return null;
     }
@@ -98,7 +98,7 @@ internal static class PlayerFunctions
         // A limit of -1 restores the rule's default.
         Tell(c, Pc(c, 0), "camera", new
         {
-            Action = "limits", Above = c.F(1, -1), Below = c.F(2, -1), Back = c.F(3, -1), Front = c.F(4, -1)
+            Op = "limits", MinPitch = c.F(1, -1), MaxPitch = c.F(2, -1), MinDistance = c.F(3, -1), MaxDistance = c.F(4, -1)
         });
         return null;
     }
@@ -109,7 +109,7 @@ internal static class PlayerFunctions
         if (Pc(c, 0) is { } pc)
         {
             pc.CameraFlags = c.I(1);
-            Tell(c, pc, "camera", new { Action = "flags", Flags = pc.CameraFlags });
+            Tell(c, pc, "camera", new { Op = "flags", Flags = pc.CameraFlags });
         }
         return null;
     }
@@ -121,9 +121,9 @@ internal static class PlayerFunctions
         var target = c.Obj(1);
         // Only creatures and placeables can be attached; anything else, or nothing, detaches.
         pc.CameraAttachedTo = target is Creature or Placeable ? target.Id : GameObject.InvalidId;
-        // Subject is InvalidId when the target was rejected, so the client detaches rather than
+        // Target is InvalidId when the target was rejected, so the client detaches rather than
         // keeping an old subject.
-        Tell(c, pc, "camera", new { Action = "attach", Subject = pc.CameraAttachedTo, Orientation = c.I(2) != 0 });
+        Tell(c, pc, "camera", new { Op = "attach", Target = pc.CameraAttachedTo, FindClearView = c.I(2) != 0 });
         return null;
     }
 
@@ -141,7 +141,7 @@ internal static class PlayerFunctions
             // Only a change of state stores the camera. A second "on" call would otherwise store
             // the cutscene camera over the player's own.
             if (on) c.World.Output?.Notify("camera-store", cre, new { }, cre);
-            else Tell(c, cre, "camera", new { Action = "restore" });
+            else Tell(c, cre, "camera", new { Op = "restore" });
         }
 
         if (on)
@@ -164,7 +164,7 @@ internal static class PlayerFunctions
             cre.Plot = cre.PlotBeforeCutscene;
         }
 
-        if (cre.IsPC) Tell(c, cre, "cutscene", new { On = cre.InCutscene, LeftClick = cre.CutsceneLeftClick });
+        if (cre.IsPC) Tell(c, cre, "cutscene", new { Enabled = cre.InCutscene, LeftClick = cre.CutsceneLeftClick });
         return null;
     }
 
@@ -182,7 +182,7 @@ internal static class PlayerFunctions
         {
             // For example 5 becomes 2 and 0 becomes 0.1. Non-creatures keep nothing.
             cre.CutsceneCameraMoveRate = Math.Clamp(c.F(1), 0.1f, 2f);
-            if (cre.IsPC) Tell(c, cre, "camera", new { Action = "move-rate", Rate = cre.CutsceneCameraMoveRate });
+            if (cre.IsPC) Tell(c, cre, "camera", new { Op = "move-rate", Rate = cre.CutsceneCameraMoveRate });
         }
         return null;
     }
@@ -256,7 +256,7 @@ internal static class PlayerFunctions
         if (on) pc.DisabledGuiPanels[panel] = c.O(3);
         else pc.DisabledGuiPanels.Remove(panel);
 
-        Tell(c, pc, "gui-disable", new { Panel = panel, Disable = on, Originator = c.O(3) });
+        Tell(c, pc, "gui-disable", new { Panel = panel, Disabled = on, Target = c.O(3) });
         return null;
     }
 
@@ -305,7 +305,7 @@ internal static class PlayerFunctions
 
         Tell(c, pc, "targeting-mode", new
         {
-            Valid = valid, Targeting = targetingType, Origin = originType,
+            Types = valid, Cursor = targetingType, BadCursor = originType,
             Shape = shape?.Shape ?? 0, SizeX = shape?.SizeX ?? 0f, SizeY = shape?.SizeY ?? 0f,
             Flags = shape?.Flags ?? 0, Range = shape?.Range ?? 0f,
             Spell = shape?.Spell ?? -1, Feat = shape?.Feat ?? -1
@@ -440,7 +440,7 @@ internal static class PlayerFunctions
     {
         Tell(c, Pc(c, 0), "achievement", new
         {
-            PlatId = c.S(1), PercentComplete = c.I(2), Min = c.I(3), Max = c.I(4)
+            Id = c.S(1), PercentComplete = c.I(2), Min = c.I(3), Max = c.I(4)
         });
         return null;
     }
