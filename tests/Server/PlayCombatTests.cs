@@ -116,24 +116,36 @@ public class PlayCombatTests
         Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && Json(n).Field("self").Field("hp").GetInt32() != 1));
     }
 
-    [Fact]
-    public void RestIsRefusedWithTheRatNearAndOnceItIsDeadRestoresTheHitPoints()
+    /// <summary>Whether the priest's first level-0 slot holds Spark ready to cast, as her spellbook shows it.</summary>
+    static bool SparkReady(Player priest)
     {
-        using var server = new StandInServer("--dm-password master");
+        priest.Request("spellbook");
+        var slot = Json(priest.Notice("spellbook")).Field("classes")[0].Field("levels")[0].Field("memorized")[0];
+        Assert.Equal(0, slot.Field("spell").GetInt32());
+        return slot.Field("ready").GetBoolean();
+    }
+
+    [Fact]
+    public void RestIsRefusedWithTheRatNearAndOnceItIsDeadRestoresTheHitPointsAndTheSpells()
+    {
+        using var server = new StandInServer("--vault Server --character-selection --dm-password master");
         using var dm = server.Join("Gamemaster", dm: true, dmPassword: "master");
-        using var player = server.Join("Tamsin");
+        using var priest = PlayProgressionTests.Create(server, "Tamsin", PlayProgressionTests.Bea);
         dm.Enter();
-        uint self = player.Enter();
-        DieAndRespawn(dm, player, self);
+        uint self = priest.Enter();
+        Ask(priest, "spell-memorize", new { @class = 1, level = 0, slot = 0, spell = 0 });
+        Assert.False(SparkReady(priest));
+        DieAndRespawn(dm, priest, self);
 
-        player.Request("rest");
-        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest"));
+        priest.Request("rest");
+        Assert.Null(priest.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest"));
 
-        Ask(dm, "dm-action", new { action = "kill", target = Tagged(player, "rat") });
-        player.Request("rest");
-        Assert.Equal("started", Json(player.Notice("rest")).Field("state").GetString());
-        Assert.Equal("finished", Json(player.Notice("rest")).Field("state").GetString());
-        var rested = Hud(player, h => h.Field("hp").GetInt32() > 1);
+        Ask(dm, "dm-action", new { action = "kill", target = Tagged(priest, "rat") });
+        priest.Request("rest");
+        Assert.Equal("started", Json(priest.Notice("rest")).Field("state").GetString());
+        Assert.Equal("finished", Json(priest.Notice("rest")).Field("state").GetString());
+        var rested = Hud(priest, h => h.Field("hp").GetInt32() > 1);
         Assert.Equal(rested.Field("maxHp").GetInt32(), rested.Field("hp").GetInt32());
+        Assert.True(SparkReady(priest));
     }
 }

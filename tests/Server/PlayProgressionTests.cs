@@ -14,7 +14,7 @@ public class PlayProgressionTests
         player.Next(MessageType.CharacterList, CharacterListMessage.Read);
         player.Request("chargen-create", character);
         var result = Json(player.Notice("chargen-result"));
-        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
         return player;
     }
 
@@ -82,7 +82,7 @@ public class PlayProgressionTests
 
     /// <summary>The spellbook's level-0 slot 0 of the priest: its spell and whether it is ready.</summary>
     static (int Spell, bool Ready) FirstSlot(JsonElement book) =>
-        book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("memorized")[0] is var slot
+        book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("slots")[0] is var slot
             ? (slot.GetProperty("spell").GetInt32(), slot.GetProperty("ready").GetBoolean()) : default;
 
     [Fact]
