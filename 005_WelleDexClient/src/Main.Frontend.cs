@@ -359,6 +359,7 @@ public partial class Main
         };
         // The waypoint is passed on only when the request names one.
         if (request.Waypoint.Length > 0) _portalJoin["portal-waypoint"] = request.Waypoint;
+        if (request.Password.Length > 0) _portalJoin["password"] = request.Password;
 
         ExitToMainMenu();
     }

@@ -65,6 +65,7 @@ public partial class Main
         DMPassword = args.GetValueOrDefault("dm-password", ""),
         AreaReadyHandshake = true,
         PortalWaypoint = args.GetValueOrDefault("portal-waypoint", ""),
+        Password = args.GetValueOrDefault("password", ""),
     };
 
     /// <summary><c>--connect-nwn</c>: the bridge to a remote game server at a WebSocket address,

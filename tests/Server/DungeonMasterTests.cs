@@ -13,7 +13,7 @@ public class DungeonMasterTests
 
     /// <summary>The lines of the DM panel the server sends again after an action on <paramref name="target"/>.</summary>
     static string Panel(Player dm, uint target) => string.Join("\n", Json(dm.Next(MessageType.Notify, NotifyMessage.Read,
-        n => n.Kind == "dm-examine" && Json(n).GetProperty("id").GetUInt32() == target)).GetProperty("lines").EnumerateArray());
+        n => n.Kind == "dm-examine" && Json(n).GetProperty("target").GetUInt32() == target)).GetProperty("lines").EnumerateArray());
 
     [Theory]
     [InlineData("creature", "Vermin", "Rat", "rat")]
@@ -26,11 +26,11 @@ public class DungeonMasterTests
 
         dm.Request("dm-palette", JsonSerializer.Serialize(new { kind }));
 
-        var custom = Json(dm.Notice("dm-palette")).GetProperty("nodes")[0];
-        Assert.Equal("Custom", custom.GetProperty("name").GetString());
-        var blueprint = Assert.Single(custom.GetProperty("children").EnumerateArray(), f => f.GetProperty("name").GetString() == folder)
-            .GetProperty("children")[0];
-        Assert.Equal((name, resref), (blueprint.GetProperty("name").GetString(), blueprint.GetProperty("resref").GetString()));
+        var custom = Json(dm.Notice("dm-palette")).GetProperty("tree")[0];
+        Assert.Equal("Custom", custom.GetProperty("n").GetString());
+        var blueprint = Assert.Single(custom.GetProperty("c").EnumerateArray(), f => f.GetProperty("n").GetString() == folder)
+            .GetProperty("c")[0];
+        Assert.Equal((name, resref), (blueprint.GetProperty("n").GetString(), blueprint.GetProperty("r").GetString()));
     }
 
     [Fact]
@@ -85,13 +85,13 @@ public class DungeonMasterTests
 
         Act(dm, new { action = "limbo", target = guard });
         player.Next(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard);
-        var limbo = Json(dm.Notice("dm-limbo")).GetProperty("limbo");
+        var limbo = Json(dm.Notice("dm-limbo")).GetProperty("creatures");
         Assert.Equal(guard, Assert.Single(limbo.EnumerateArray()).GetProperty("id").GetUInt32());
 
         Act(dm, new { action = "from-limbo", target = guard, pos = new[] { 8f, 8f, 0f } });
         var back = player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.ObjectId == guard);
         Assert.Equal((8f, 8f), (back.Position.X, back.Position.Y));
-        Assert.Empty(Json(dm.Notice("dm-limbo")).GetProperty("limbo").EnumerateArray());
+        Assert.Empty(Json(dm.Notice("dm-limbo")).GetProperty("creatures").EnumerateArray());
     }
 
     [Theory]

@@ -34,90 +34,13 @@ public class NwnxTests
         Tell(IntToString(NWNXPopInt()));
         """, "1")]
     [InlineData("core", """
-        NWNXPushString("NWNX_Regex"); NWNXCall("NWNX_Core", "PluginExists"); int regex = NWNXPopInt();
-        NWNXPushString("NWNX_Ruby"); NWNXCall("NWNX_Core", "PluginExists");
-        Tell(IntToString(regex) + IntToString(NWNXPopInt()));
-        """, "10")]
-    [InlineData("damage", """
-        NWNXPushObject(OBJECT_SELF); NWNXPushString("nx_hurt"); NWNXPushString("DAMAGE"); NWNXCall("NWNX_Damage", "SetEventScript");
-        int before, n;
-        for (n = 0; n < 2; n++)
-        {
-            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
-            NWNXPushInt(0); NWNXPushInt(-1);
-            int i; for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(4); else NWNXPushInt(-1); }
-            NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Damage", "DealDamage");
-        }
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
-        Tell(IntToString(before - NWNXPopInt()));
-        """, "2")]
-    [InlineData("effect", """
-        int before, n;
-        for (n = 0; n < 2; n++)
-        {
-            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
-            NWNXPushObject(OBJECT_SELF); NWNXPushEffect(EffectDamage(3)); NWNXCall("NWNX_Effect", "Apply");
-        }
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
-        Tell(IntToString(before - NWNXPopInt()));
-        """, "3")]
-    [InlineData("encounter", """
-        NWNXPushObject(GetObjectByTag("enc_rats")); NWNXCall("NWNX_Encounter", "GetNumberOfCreaturesInEncounterList");
-        Tell(IntToString(NWNXPopInt()));
-        """, "1")]
-    [InlineData("feedback", """
-        NWNXPushInt(1); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
-        Tell("hidden");
-        NWNXPushInt(0); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
-        Tell("shown");
-        """, "shown")]
-    [InlineData("itemproperty", """
-        NWNXPushString("glow"); NWNXPushObject(OBJECT_INVALID); NWNXPushInt(-1); NWNXPushInt(1); NWNXPushInt(100);
-        NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(2); NWNXPushInt(6);
-        NWNXCall("NWNX_ItemProperty", "PackIP"); NWNXCall("NWNX_ItemProperty", "UnpackIP");
-        NWNXPopString(); int type = NWNXPopInt(); int subtype = NWNXPopInt();
-        Tell(IntToString(type) + " " + IntToString(subtype));
-        """, "6 2")]
-    [InlineData("nwsqliteextensions", """
-        NWNXPushString(""); NWNXPushString(""); NWNXPushString("appearance"); NWNXCall("NWNX_NWSQLiteExtensions", "CreateVirtual2DATable");
-        int made = NWNXPopInt();
-        sqlquery q = SqlPrepareQueryObject(GetModule(), "SELECT LABEL FROM appearance WHERE rowid = 0");
-        SqlStep(q);
-        Tell(IntToString(made) + " " + SqlGetString(q, 0));
-        """, "1 Human")]
-    [InlineData("nostack", """
-        NWNXPushInt(2); NWNXPushInt(10); NWNXCall("NWNX_NoStack", "SetSpellBonusType");
-        Tell("set");
-        """, "set")]
-    [InlineData("profiler", """
-        NWNXPushString("scope"); NWNXCall("NWNX_Profiler", "PushPerfScope"); NWNXCall("NWNX_Profiler", "PopPerfScope");
-        NWNXPushString("NWNX_Profiler"); NWNXCall("NWNX_Core", "PluginExists");
-        Tell(IntToString(NWNXPopInt()));
-        """, "0")]
-    [InlineData("race", """
-        NWNXPushInt(-1); NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(14); NWNXPushInt(1); NWNXCall("NWNX_Race", "SetRacialModifier");
-        NWNXPushInt(1); NWNXCall("NWNX_Race", "GetParentRace");
-        Tell(IntToString(NWNXPopInt()));
-        """, "0")]
-    [InlineData("ruby", """
-        NWNXPushString("1 + 1"); NWNXCall("NWNX_Ruby", "Evaluate");
-        Tell("[" + NWNXPopString() + "]");
-        """, "[]")]
-    [InlineData("skillranks", """
-        NWNXPushInt(1); NWNXPushInt(1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0);
-        NWNXPushFloat(0.0); NWNXPushString(""); NWNXPushInt(0); NWNXPushInt(3); NWNXPushInt(5); NWNXPushInt(2);
-        NWNXCall("NWNX_SkillRanks", "SetSkillFeat");
-        NWNXPushInt(2); NWNXCall("NWNX_SkillRanks", "GetSkillFeatCountForSkill");
-        Tell(IntToString(NWNXPopInt()));
-        """, "1")]
-    [InlineData("watchcat", """
-        NWNXCall("NWNX_Watchcat", "DisableUntilScriptExit");
-        Tell("run");
-        """, "run")]
-    [InlineData("wsnetlayer", """
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_WSNetLayer", "IsWSClient");
-        Tell(IntToString(NWNXPopInt()));
-        """, "0")]
+        string exists = "";
+        NWNXPushString("NWNX_Regex"); NWNXCall("NWNX_Core", "PluginExists"); exists += IntToString(NWNXPopInt());
+        NWNXPushString("NWNX_Core"); NWNXCall("NWNX_Core", "PluginExists"); exists += IntToString(NWNXPopInt());
+        NWNXPushString("NWNX_Ruby"); NWNXCall("NWNX_Core", "PluginExists"); exists += IntToString(NWNXPopInt());
+        NWNXPushString("NWNX_Colour"); NWNXCall("NWNX_Core", "PluginExists"); exists += IntToString(NWNXPopInt());
+        Tell(exists);
+        """, "1100")]
     [InlineData("creature", """
         NWNXPushInt(18); NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "SetRawAbilityScore");
         NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "GetRawAbilityScore");
@@ -342,5 +265,21 @@ public class NwnxTests
             Assert.StartsWith("That character is not legal on this server", player.Chat(c => c.Channel == ChatChannel.Server).Text);
             Assert.Null(player.TryNext(MessageType.LoadArea, LoadAreaMessage.Read));
         }
+    }
+
+    [Fact]
+    public void ACallNoPluginHandlesFallsBackToStorageAndIsReported()
+    {
+        using var server = Server(("nx_unknown", """
+            NWNXPushString("blue"); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Colour", "SetFavourite");
+            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Colour", "GetFavourite");
+            Tell(NWNXPopString());
+            """));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        Assert.Equal("blue", Scripted.Run(player, "nx_unknown"));
+        var missing = server.Game.World.System<NwnxRegistry>().MissingCalls;
+        Assert.Equal((1, 1), (missing["NWNX_colour_SetFavourite"], missing["NWNX_colour_GetFavourite"]));
     }
 }

@@ -116,13 +116,13 @@ public class PlayCombatTests
         Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hud" && Json(n).Field("self").Field("hp").GetInt32() != 1));
     }
 
-    /// <summary>Whether the priest's first level-0 slot holds Spark ready to cast, as her spellbook shows it.</summary>
-    static bool SparkReady(Player priest)
+    /// <summary>Waits for the priest's spellbook to show Spark in her first level-0 slot, <paramref name="ready"/> or not.</summary>
+    static void Spark(Player priest, bool ready)
     {
         priest.Request("spellbook");
-        var slot = Json(priest.Notice("spellbook")).Field("classes")[0].Field("levels")[0].Field("memorized")[0];
-        Assert.Equal(0, slot.Field("spell").GetInt32());
-        return slot.Field("ready").GetBoolean();
+        priest.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "spellbook"
+            && Json(n).Field("classes")[0].Field("levels")[0].Field("slots")[0] is var slot
+            && slot.Field("spell").GetInt32() == 0 && slot.Field("ready").GetBoolean() == ready);
     }
 
     [Fact]
@@ -134,7 +134,7 @@ public class PlayCombatTests
         dm.Enter();
         uint self = priest.Enter();
         Ask(priest, "spell-memorize", new { @class = 1, level = 0, slot = 0, spell = 0 });
-        Assert.False(SparkReady(priest));
+        Spark(priest, ready: false);
         DieAndRespawn(dm, priest, self);
 
         priest.Request("rest");
@@ -146,6 +146,6 @@ public class PlayCombatTests
         Assert.Equal("finished", Json(priest.Notice("rest")).Field("state").GetString());
         var rested = Hud(priest, h => h.Field("hp").GetInt32() > 1);
         Assert.Equal(rested.Field("maxHp").GetInt32(), rested.Field("hp").GetInt32());
-        Assert.True(SparkReady(priest));
+        Spark(priest, ready: true);
     }
 }

@@ -176,4 +176,48 @@ public class PlayPanelsTests
         player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "party" && !Follows(n));
         player.Chat(c => c.Text == "Farewell.");
     }
+
+    /// <summary>The quickbar's slots as the server last sent them.</summary>
+    static WelleDex.Content.QuickbarSlot?[] Quickbar(Player player)
+    {
+        player.Request("quickbar");
+        return Json(player.Notice("quickbar")).GetProperty("slots").Deserialize<WelleDex.Content.QuickbarSlot?[]>(JsonSerializerOptions.Web)!;
+    }
+
+    [Fact]
+    public void AQuickbarSlotIsSavedWithTheCharacterAndOfferedAgainAtTheNextLogIn()
+    {
+        using var server = new StandInServer("--vault Server --character-selection");
+        using (var first = PlayProgressionTests.Create(server, "Tamsin", CharacterTests.Ada))
+        {
+            first.Enter();
+            first.Request("quickbar-set", J(new { index = 0, slot = new { Kind = "feat", Id = 28 } }));
+            Assert.Equal(("feat", 28), Quickbar(first)[0] is { } set ? (set.Kind, set.Id) : default);
+        }
+
+        using var again = server.Join("Tamsin");
+        var entry = Assert.Single(again.Next(MessageType.CharacterList, CharacterListMessage.Read).Characters);
+        again.Send(new CharacterChoiceMessage { File = entry.File }.Write());
+        again.Enter();
+
+        var slots = Quickbar(again);
+        Assert.Equal(("feat", 28), slots[0] is { } saved ? (saved.Kind, saved.Id) : default);
+        Assert.All(slots.Skip(1), Assert.Null);
+    }
+
+    [Theory]
+    [InlineData("""{"index":36,"slot":{"Kind":"feat","Id":28}}""")]      // past the bar's 36 slots
+    [InlineData("""{"index":0,"slot":{"Kind":"potion","Id":28}}""")]     // a kind the bar has not
+    [InlineData("""{"index":0,"slot":{"Kind":"item","Item":4000}}""")]   // an item the player does not own
+    public void AQuickbarSlotOffTheBarOfAnUnknownKindOrAnItemNotOwnedIsNotSet(string request)
+    {
+        using var server = new StandInServer();
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        player.Request("quickbar-set", request);
+
+        player.Request("quickbar");
+        Assert.False(Json(player.Notice("quickbar")).GetProperty("slots").EnumerateArray().Any(s => s.ValueKind != JsonValueKind.Null));
+    }
 }

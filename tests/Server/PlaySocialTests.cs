@@ -18,6 +18,10 @@ public class PlaySocialTests
 
     static int Size(JsonElement party) => party.GetProperty("members").GetArrayLength();
 
+    /// <summary>The invitation the player is shown, once it is open (an answer closes it with another notice).</summary>
+    static JsonElement Invited(Player player) => Json(player.Next(MessageType.Notify, NotifyMessage.Read,
+        n => n.Kind == "party-invitation" && Json(n).GetProperty("open").GetBoolean()));
+
     [Fact]
     public void APlayerInvitesAnotherWhoAcceptsIsMadeLeaderAndKicksTheFirstOut()
     {
@@ -31,7 +35,7 @@ public class PlaySocialTests
         Assert.Equal((c, "Corin", false), (listed.GetProperty("id").GetUInt32(), listed.GetProperty("name").GetString(), listed.GetProperty("party").GetBoolean()));
 
         tamsin.Request("party-invite", Other(c));
-        var invitation = Json(corin.Notice("party-invitation"));
+        var invitation = Invited(corin);
         Assert.Equal(t, invitation.GetProperty("from").GetUInt32());
         corin.Request("party-answer", JsonSerializer.Serialize(new { from = t, answer = "accept" }));
         var party = Party(tamsin, p => Size(p) == 2);
@@ -54,13 +58,13 @@ public class PlaySocialTests
         string answer(string how) => JsonSerializer.Serialize(new { from = t, answer = how });
 
         tamsin.Request("party-invite", Other(c));
-        corin.Notice("party-invitation");
+        Invited(corin);
         corin.Request("party-answer", answer("decline"));
         tamsin.Request("player-list");
         Assert.False(Json(tamsin.Notice("player-list")).GetProperty("inParty").GetBoolean());
 
         tamsin.Request("party-invite", Other(c));
-        corin.Notice("party-invitation");
+        Invited(corin);
         corin.Request("party-answer", answer("accept"));
         Party(tamsin, p => Size(p) == 2);
         corin.Request("party-leave");

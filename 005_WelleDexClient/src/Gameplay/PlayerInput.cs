@@ -91,8 +91,8 @@ public partial class PlayerInput : Node
             else if (Pressed(e, "map")) ToggleMap?.Invoke();
             else if (Pressed(e, "spellbook")) ToggleSpellbook?.Invoke();
             else if (Pressed(e, "rest")) Session.Request("rest");
-            else if (Pressed(e, "stealth")) Session.Request("action-mode", new { Mode = 1, Enabled = !Stealth });
-            else if (Pressed(e, "detect")) Session.Request("action-mode", new { Mode = 0, Enabled = !Detect });
+            else if (Pressed(e, "stealth")) Session.Request("action-mode", new { mode = 1, on = !Stealth });
+            else if (Pressed(e, "detect")) Session.Request("action-mode", new { mode = 0, on = !Detect });
             else if (Pressed(e, "gesture")) Gesture();
             else if (Pressed(e, "attack")) Attack();
             else if (Pressed(e, "inventory")) ToggleInventory?.Invoke();

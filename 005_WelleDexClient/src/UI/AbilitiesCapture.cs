@@ -78,7 +78,7 @@ public static class AbilitiesCapture
 		await shot(dir, "51_actionbar_mode");
 
 		// Undo the power attack toggled on earlier.
-		session.Request("action-mode", new { Mode = 0, On = false });
+		session.Request("action-mode", new { mode = 0, on = false });
 
 		// Radial over self, each section.
 		var me = session.Controlled!;

@@ -34,7 +34,7 @@ public sealed class AbilityUser
 			// also skips the Used event.
 			if (Book.Polymorphed && slot.Class != 255) return;
 			if (target != null)
-				Session.Request("cast-spell", new { id = slot.Id, cls = slot.Class, meta = slot.Meta, target = target.ObjectId, form = slot.Arg == "form" });
+				Session.Request("cast-spell", new { spell = slot.Id, @class = slot.Class, meta = slot.Meta, target = target.ObjectId, form = slot.Arg == "form" });
 			else
 			{
 				// A spell missing from Info aims as TargetSelf, so it is sent at once with neither
@@ -43,9 +43,9 @@ public sealed class AbilityUser
 				// Passes null for the given object, since a given target was already sent above.
 				Aim(info?.TargetType ?? AbilityUser.TargetSelf, null, info?.Name ?? "the spell", (t, pos) =>
 				{
-					if (pos is Vector3 p) Session.Request("cast-spell", new { id = slot.Id, cls = slot.Class, meta = slot.Meta, pos = new[] { p.X, p.Y, p.Z }, form = slot.Arg == "form" });
-					else if (t is uint id) Session.Request("cast-spell", new { id = slot.Id, cls = slot.Class, meta = slot.Meta, target = id, form = slot.Arg == "form" });
-					else Session.Request("cast-spell", new { id = slot.Id, cls = slot.Class, meta = slot.Meta, form = slot.Arg == "form" });
+					if (pos is Vector3 p) Session.Request("cast-spell", new { spell = slot.Id, @class = slot.Class, meta = slot.Meta, pos = new[] { p.X, p.Y, p.Z }, form = slot.Arg == "form" });
+					else if (t is uint id) Session.Request("cast-spell", new { spell = slot.Id, @class = slot.Class, meta = slot.Meta, target = id, form = slot.Arg == "form" });
+					else Session.Request("cast-spell", new { spell = slot.Id, @class = slot.Class, meta = slot.Meta, form = slot.Arg == "form" });
 				}, ground: ground);
 			}
 			break;
@@ -87,7 +87,7 @@ public sealed class AbilityUser
 			{
 				// An item id of 0 marks a missing half. Look greys the same slot by the same test.
 				if (slot.Item == 0 || slot.SecondaryItem == 0) { Feedback?.Invoke("An item in this equipment pair is missing."); return; }
-				Session.Request("equip-pair", new { item = slot.Item, secondary = slot.SecondaryItem });
+				Session.Request("equip-pair", new { item = slot.Item, secondaryItem = slot.SecondaryItem });
 				break;
 			}
 			var it = Book.ResolveItem(slot);
@@ -189,7 +189,7 @@ public sealed class AbilityUser
 		{
 			// A command with no case and no voice (-1) does nothing.
 			var voice = BarCatalog.AssociateVoice(command);
-			if (voice >= 0) Session.Request("voice-chat", new { num = voice });
+			if (voice >= 0) Session.Request("voice-chat", new { id = voice });
 			break;
 		}
 		}

@@ -643,7 +643,7 @@ namespace WelleDex.Client.UI
             // Changes go to the server even when the local cache is off; only the file write below
             // depends on the cache.
             foreach (var (index, change) in _sync.Changes(_bars.SelectMany(bar => bar), changedSlot))
-                Session.Request("quickbar-set", new { owner = _ownerId, slot = index, value = change });
+                Session.Request("quickbar-set", new { creature = _ownerId, index, slot = change });
             if (!_sync.Ready || !_localCache) return;      // cache only a server-confirmed mirror
             var json = System.Text.Json.JsonSerializer.Serialize(new WelleDex.Client.Gameplay.QuickbarSave<BarSlot> { Page = _basePage, Bars = _bars });
             Godot.DirAccess.MakeDirRecursiveAbsolute(Dir);

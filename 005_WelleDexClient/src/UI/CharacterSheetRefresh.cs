@@ -76,7 +76,7 @@ public static class CharacterSheetRefresh
             // The known version is sent only if it was recorded for the creature now controlled.
             // Before any notice it is always null, so the server sends everything.
             _session.Request("character",
-                new { known = _creature == _session.ControlledId ? _version : null });
+                new { version = _creature == _session.ControlledId ? _version : null });
         }
     }
 }

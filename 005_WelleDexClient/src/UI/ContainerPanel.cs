@@ -59,9 +59,9 @@ public partial class ContainerPanel : UiTheme.Window
                 // A drag that starts inside this container is a move and carries the holder id;
                 // anything else is a put into the container at the dropped cell.
                 if (d.Source == "container")
-                    Session.Request("item-move", new { id = d.Item.Id, x, y, holder = _container });
+                    Session.Request("item-move", new { item = d.Item.Id, x, y, target = _container });
                 else
-                    Session.Request("container-put", new { id = d.Item.Id, x, y });
+                    Session.Request("container-put", new { item = d.Item.Id, x, y });
             },
             Clicked = Take,
             ContextRequested = (i, _) => Examine?.Invoke(i.Id),
@@ -90,7 +90,7 @@ public partial class ContainerPanel : UiTheme.Window
         var modernDrop = new ItemDropArea();
         modernDrop.AddThemeStyleboxOverride("panel", Styles.Inset(8));
         modernDrop.CanAccept = d => d.Source is "pack" or "bag";
-        modernDrop.Accept = d => Session.Request("container-put", new { id = d.Item.Id });
+        modernDrop.Accept = d => Session.Request("container-put", new { item = d.Item.Id });
         modernDrop.AddChild(modernScroll);
         _uniform = new GridContainer { Columns = ModernColumns };
         _uniform.AddThemeConstantOverride("h_separation", 6);
@@ -160,7 +160,7 @@ public partial class ContainerPanel : UiTheme.Window
                 Fill();
                 Visible = true;
                 // While the container is open, items put from the inventory go here.
-                Inventory.PutHandler = item => Session.Request("container-put", new { id = item.Id });
+                Inventory.PutHandler = item => Session.Request("container-put", new { item = item.Id });
                 // When the inventory window is already showing, a fresh inventory listing is
                 // requested.
                 if (Inventory.Visible) Session.Request("inventory");
@@ -173,7 +173,7 @@ public partial class ContainerPanel : UiTheme.Window
         }
     }
 
-    private void Take(ItemEntry item) => Session.Request("container-take", new { id = item.Id });
+    private void Take(ItemEntry item) => Session.Request("container-take", new { item = item.Id });
 
     private void Fill()
     {
@@ -207,7 +207,7 @@ public partial class ContainerPanel : UiTheme.Window
                 slot.Clicked = Take;
                 slot.ContextRequested = (i, _) => Examine?.Invoke(i.Id);
                 slot.CanAccept = d => d.Source is "pack" or "bag";
-                slot.Accept = d => Session.Request("container-put", new { id = d.Item.Id });
+                slot.Accept = d => Session.Request("container-put", new { item = d.Item.Id });
                 slot.TooltipExtra = _ => new ItemTooltip.Extra
                 {
                     Hint = "Click or drag to your inventory to take  ·  right-click to examine",
@@ -222,7 +222,7 @@ public partial class ContainerPanel : UiTheme.Window
                 // Empty tiles accept only pack or bag items. This view sends no coordinates, so a
                 // drag within the container has nothing to do.
                 blank.CanAccept = d => d.Source is "pack" or "bag";
-                blank.Accept = d => Session.Request("container-put", new { id = d.Item.Id });
+                blank.Accept = d => Session.Request("container-put", new { item = d.Item.Id });
                 _uniform.AddChild(blank);
             }
         }

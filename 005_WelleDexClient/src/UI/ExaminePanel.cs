@@ -53,7 +53,7 @@ public partial class ExaminePanel : UiTheme.Window
 	{
 		// A null Current allows the request; only an explicit false blocks it.
 		if (GuiPanels.Current?.AllowExamine(id) == false) return;
-		Session.Request("examine", new { id });
+		Session.Request("examine", new { @object = id });
 	}
 
 	// NwN2 lays a thing's thumbnail in a rarity-tinted slot on the same backing as a hotbar icon — so

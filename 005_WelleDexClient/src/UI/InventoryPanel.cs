@@ -1083,7 +1083,7 @@ public partial class InventoryPanel : UiTheme.Window
                 if (_bag != null)
                 {
                     // A drop arriving while no bag is set is ignored.
-                    _inv.Session.Request("item-move", new { item = d.Item.Id, x, y, container = _bag.Id });
+                    _inv.Session.Request("item-move", new { item = d.Item.Id, x, y, target = _bag.Id });
                 }
             };
             _grid.DoubleClicked = i => _inv.Primary(i);

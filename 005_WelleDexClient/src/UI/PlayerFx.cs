@@ -592,7 +592,7 @@ public partial class PlayerFx : CanvasLayer
             System.Numerics.Vector3 p = ground ?? (target is not null ? Rendering.Convert.N(target.Position) : System.Numerics.Vector3.Zero);
             Session.Request("target", new
             {
-                target = target?.ObjectId ?? InvalidObject,
+                @object = target?.ObjectId ?? InvalidObject,
                 position = new[] { p.X, p.Y, p.Z },
             });
         };

@@ -77,7 +77,7 @@ public partial class PlayerListPanel : UiTheme.Window
     public void Leave() => Session.Request("party-leave", null);
     public void SetLike(uint id, bool like) => Session.Request("pc-like", new { other = id, like });
     public void Answer(uint from, string answer) => Session.Request("party-answer", new { from, answer });
-    public void GuiEvent(int type, uint id) => Session.Request("gui-event", new { type, id });
+    public void GuiEvent(int type, uint id) => Session.Request("gui-event", new { type, @object = id });
 
     void OnNotify(NotifyMessage m)
     {

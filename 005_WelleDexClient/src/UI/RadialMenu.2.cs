@@ -44,7 +44,7 @@ public partial class RadialMenu : Control
             {
                 Label = entry.GetProperty("name").GetString() ?? "",
                 Glyph = "cog",
-                Act = () => Session.Request("tile-action", new { id, area = answeredArea, point = new[] { point.X, point.Y, point.Z } })
+                Act = () => Session.Request("tile-action", new { id, area = answeredArea, position = new[] { point.X, point.Y, point.Z } })
             }, entry.GetProperty("icon").GetString() ?? "");
         }
         Rebuild();

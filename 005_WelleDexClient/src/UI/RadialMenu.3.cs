@@ -195,7 +195,7 @@ public partial class RadialMenu : Control
                         Session.Request("attack", new { target = t.ObjectId }));
                     break;
                 case ObjectKind.Item:
-                    Public("Pick up", "pickup", () => Session.Request("pickup", new { target = t.ObjectId }));
+                    Public("Pick up", "pickup", () => Session.Request("pickup", new { item = t.ObjectId }));
                     break;
             }
             if (Fact("trapped"))
@@ -218,15 +218,15 @@ public partial class RadialMenu : Control
             list = FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye", Act = () => Examine?.Invoke(t.ObjectId) }),
                 (1, Category("Cast Spell", "magic", () => Spells(t, false))),
                 (4, Icon(new RadialEntry { Label = "Pick up", Glyph = "pickup",
-                    Act = () => Session.Request("pickup", new { target = t.ObjectId }) }, "ir_pickup")));
+                    Act = () => Session.Request("pickup", new { item = t.ObjectId }) }, "ir_pickup")));
             // The equip slots 2 and 6 appear only when the content facts allow them; otherwise
             // they stay hidden.
             if (Fact("equipGround"))
                 list[2] = Icon(new RadialEntry { Label = "Equip", Glyph = "weapon",
-                    Act = () => Session.Request("equip-ground", new { target = t.ObjectId }) }, "ir_equip_r");
+                    Act = () => Session.Request("equip-ground", new { item = t.ObjectId }) }, "ir_equip_r");
             if (Fact("equipOffhand"))
                 list[6] = Icon(new RadialEntry { Label = "Equip Offhand", Glyph = "offhand",
-                    Act = () => Session.Request("equip-offhand-ground", new { target = t.ObjectId }) }, "ir_equip_l");
+                    Act = () => Session.Request("equip-ground", new { item = t.ObjectId, offhand = true }) }, "ir_equip_l");
         }
         if (!self && t.Kind == ObjectKind.Creature)
         {
@@ -329,9 +329,9 @@ public partial class RadialMenu : Control
         OpenMenu(root, at, () => FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye",
             Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.Inspect, Target = trap.Id }.Write(), true) }),
             (1, new RadialEntry { Label = "Disarm Trap", Glyph = "trap",
-            Act = () => Session.Request("disarm-trap", new { target = trap.Id }) }),
+            Act = () => Session.Request("use-skill", new { skill = 2, sub = 0, target = trap.Id }) }),
             (2, new RadialEntry { Label = "Recover Trap", Glyph = "trap",
-            Act = () => Session.Request("recover-trap", new { target = trap.Id, position = trap.Position, name = trap.Name }) })));
+            Act = () => Session.Request("use-skill", new { skill = 2, sub = 101, target = trap.Id }) })));
     }
 
     /// <summary>An eight-slot ring holding the given entries; the other slots are hidden.</summary>
@@ -357,7 +357,7 @@ public partial class RadialMenu : Control
     private List<RadialEntry> Commands()
     {
         RadialEntry Command(string label, string icon, int voice) => Icon(new RadialEntry { Label = label,
-            Glyph = "command", Act = () => Session.Request("voice-chat", new { voice }) }, icon);
+            Glyph = "command", Act = () => Session.Request("voice-chat", new { id = voice }) }, icon);
         return FixedRing((2, Command("Attack Nearest", "ir_attacknearest", 0)),
             (3, Command("Follow", "ir_follow", 22)), (4, Command("Stand Your Ground", "ir_standgrnd", 10)),
             (5, Command("Guard Me", "ir_guard", 9)), (6, Command("Heal Me", "ir_healme", 4)));

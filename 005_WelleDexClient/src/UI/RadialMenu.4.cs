@@ -251,7 +251,7 @@ public partial class RadialMenu : Control
             if (t == null && _inventoryItem is { } container)
             {
                 var targetId = container.Id;
-                entry.Act = () => Session.Request("cast-spell", new { spell = first.Spell, cls = first.Class, meta = first.Meta, target = targetId });
+                entry.Act = () => Session.Request("cast-spell", new { spell = first.Spell, @class = first.Class, meta = first.Meta, target = targetId });
             }
             // Copies of the same spell and metamagic are merged and their counts summed: copies
             // with 1 of 2 and 0 of 1 ready show "1 of 3 ready". With none ready the entry is

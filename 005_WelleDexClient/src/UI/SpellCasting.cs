@@ -36,7 +36,7 @@ public sealed class SpellCasting
         // Types 0 and 1 need no target; every other type waits for a pick.
         if (info == null || info.TargetType is 0 or 1)
         {
-            Session.Request("cast-spell", new { spell, cls, meta }); return;
+            Session.Request("cast-spell", new { spell, @class = cls, meta }); return;
         }
 
         // Object and location spells have to be pointed at. Location travels as three floats.
@@ -49,17 +49,17 @@ public sealed class SpellCasting
             // pick sends nothing.
             if (target != null)
             {
-                Session.Request("cast-spell", new { spell, cls, meta, target = target.ObjectId });
+                Session.Request("cast-spell", new { spell, @class = cls, meta, target = target.ObjectId });
             }
             else if (ground is Vector3 position && (info.TargetType & 4) != 0)
             {
-                Session.Request("cast-spell", new { spell, cls, meta, position = new float[] { position.X, position.Y, position.Z } });
+                Session.Request("cast-spell", new { spell, @class = cls, meta, pos = new float[] { position.X, position.Y, position.Z } });
             }
         };
         // Bit 8 adds item targeting beside the object and ground handler.
         if ((info.TargetType & 8) != 0)
         {
-            Interaction.ItemTargeting = item => Session.Request("cast-spell", new { spell, cls, meta, target = item });
+            Interaction.ItemTargeting = item => Session.Request("cast-spell", new { spell, @class = cls, meta, target = item });
         }
     }
 }

@@ -642,7 +642,7 @@ public partial class SpellbookPanel : UiTheme.Window
     /// The change shows only when the next spellbook message arrives; nothing is updated locally.
     /// </summary>
     void Memorize(int classId, int level, int slot, int spell, int meta) =>
-        Session.Request("spell-memorize", new { classId, level, slot, spell, meta });
+        Session.Request("spell-memorize", new { @class = classId, level, slot, spell, meta });
 
     // ---- detail ----------------------------------------------------------------------------------
 

@@ -56,8 +56,8 @@ public partial class ClassicBarterWindow : ClassicWindow
         _mine = Grid(panel, "PlayerItems", "barter");                    // right well: mine, draggable to offer, click to take back
         // Only drags that start in my pack can become an offer.
         _mine.AcceptsFrom = d => d.Source == "pack";
-        _mine.Dropped = (d, _, _) => Ctx.Session.Request("barter-offer", new { id = d.Item.Id });
-        _mine.Clicked = i => { Ctx.Session.Request("barter-withdraw", new { id = i.Id }); return true; };
+        _mine.Dropped = (d, _, _) => Ctx.Session.Request("barter-offer", new { item = d.Item.Id });
+        _mine.Clicked = i => { Ctx.Session.Request("barter-withdraw", new { item = i.Id }); return true; };
         // Their well takes no drops at all.
         _theirs.AcceptsFrom = d => false;
         _theirs.Clicked = i => { _selected = i.Id; return true; };
@@ -87,7 +87,7 @@ public partial class ClassicBarterWindow : ClassicWindow
                 case "GoldButton":
                     // The limit is the purse plus the gold already on the table, e.g. 50 in
                     // Items.Data.Gold and 30 offered allows up to 80.
-                    Items.Split.ShowGold(Items.Data.Gold + _myGoldOffer, n => Ctx.Session.Request("barter-gold", new { count = n }));
+                    Items.Split.ShowGold(Items.Data.Gold + _myGoldOffer, n => Ctx.Session.Request("barter-gold", new { amount = n }));
                     break;
                 case "ExamineButton":
                     if (_selected != 0) Items.ExamineItem(_selected);

@@ -617,7 +617,7 @@ public partial class ClassicInventoryWindow : ClassicWindow
         g.Dropped = (d, x, y) =>
         {
             if (d.Source == "container")
-                Ctx.Session.Request("item-move", new { item = d.Item.Id, x, y, container = _container });
+                Ctx.Session.Request("item-move", new { item = d.Item.Id, x, y, target = _container });
             else
                 Ctx.Session.Request("container-put", new { item = d.Item.Id, x, y });
         };
@@ -653,7 +653,7 @@ public partial class ClassicInventoryWindow : ClassicWindow
         // The "is" pattern binds before &&, so bags are refused whatever their source, and a bag
         // never goes into a bag.
         g.AcceptsFrom = d => d.Source is "pack" or "bag" or "equip" && !d.Item.IsBag;
-        g.Dropped = (d, x, y) => Ctx.Session.Request("item-move", new { item = d.Item.Id, x, y, container = bag.Id });
+        g.Dropped = (d, x, y) => Ctx.Session.Request("item-move", new { item = d.Item.Id, x, y, target = bag.Id });
         g.Activated = Items.Primary;
         g.Context = Items.ShowMenu;
         g.DroppedOnWorld = d => Items.DropOnWorld(d.Item);
@@ -718,7 +718,7 @@ public partial class ClassicInventoryWindow : ClassicWindow
     public void PutInContainer(ItemEntry item)
     {
         if (_bag != null)
-            Ctx.Session.Request("item-move", new { item = item.Id, container = _bag.Id });
+            Ctx.Session.Request("item-move", new { item = item.Id, target = _bag.Id });
         else
             Ctx.Session.Request("container-put", new { item = item.Id });
     }

@@ -109,7 +109,7 @@ public partial class ClassicStackSplit : ClassicWindow
     public void Accept()
     {
         if (_accept is not null && _count > 0) _accept(_count);
-        else if (_item != null) Ctx.Session.Request("item-split", new { item = _item.Id, quantity = _count });
+        else if (_item != null) Ctx.Session.Request("item-split", new { item = _item.Id, count = _count });
         Close();
     }
 

@@ -227,8 +227,8 @@ public partial class ClassicStoreWindow : ClassicWindow
 
 		void Send()
 		{
-			if (cell is { } at) Ctx.Session.Request("store-buy", new { id = item.Id, page = at.Page, cell = at.Cell });
-			else Ctx.Session.Request("store-buy", new { id = item.Id });
+			if (cell is { } at) Ctx.Session.Request("store-buy", new { item = item.Id, page = at.Page, cell = at.Cell });
+			else Ctx.Session.Request("store-buy", new { item = item.Id });
 		}
 
 		if (confirm)
@@ -247,12 +247,12 @@ public partial class ClassicStoreWindow : ClassicWindow
 		// The selection clears only once the sale is actually sent.
 		if (confirm) Items.Confirm.Ask(TradeText(item, selling: true), () =>
 		{
-			Ctx.Session.Request("store-sell", new { id = item.Id });
+			Ctx.Session.Request("store-sell", new { item = item.Id });
 			if (_selected == item.Id) _selected = 0;
 		});
 		else
 		{
-			Ctx.Session.Request("store-sell", new { id = item.Id });
+			Ctx.Session.Request("store-sell", new { item = item.Id });
 			if (_selected == item.Id) _selected = 0;
 		}
 	}
@@ -272,7 +272,7 @@ public partial class ClassicStoreWindow : ClassicWindow
 	/// <summary>Asks the store to identify the item.</summary>
 	public void Identify(uint id)
 	{
-		if (CanIdentify(id)) Ctx.Session.Request("store-identify", new { id });
+		if (CanIdentify(id)) Ctx.Session.Request("store-identify", new { item = id });
 	}
 
 	private void OnNotify(NotifyMessage m)

@@ -249,7 +249,7 @@ public partial class DmCreatorWindow : UiTheme.Window
 			// ground point, and a click without one spawns nothing.
 			if (sel.Kind == "item" && target?.Kind is ObjectKind.Creature or ObjectKind.Creature)
 				// Items go to the clicked creature or player.
-				Session.Request("dm-spawn", new { kind = sel.Kind, resref = sel.Resref, target = target.ObjectId });
+				Session.Request("dm-spawn", new { kind = sel.Kind, resref = sel.Resref, into = target.ObjectId });
 			else if (g is { } ground)
 				SpawnAt(ground);
 		};
@@ -260,6 +260,6 @@ public partial class DmCreatorWindow : UiTheme.Window
 	{
 		if (Selected is not { } sel)
 			return;
-		Session.Request("dm-spawn", new { kind = sel.Kind, resref = sel.Resref, position = new[] { g.X, g.Y, g.Z }, facing = 0f });
+		Session.Request("dm-spawn", new { kind = sel.Kind, resref = sel.Resref, pos = new[] { g.X, g.Y, g.Z }, facing = 0f });
 	}
 }

@@ -250,10 +250,10 @@ public partial class DmUi : CanvasLayer
             case 1007: Act("goto", target); break;
             case 1008: Act("summon", target); break;
             case 1009: Ask("Give experience", "Experience points (negative takes):", "1000",
-                v => Act("give-xp", target, new { value = v })); break;
-            case 1010: Act("give-level", target, new { value = 1 }); break;
+                v => Act("give-xp", target, new { amount = v })); break;
+            case 1010: Act("give-level", target, new { amount = 1 }); break;
             case 1011: Ask("Give gold", "Gold pieces (negative takes):", "100",
-                v => Act("give-gold", target, new { value = v })); break;
+                v => Act("give-gold", target, new { amount = v })); break;
             // If the creator selection was cleared after the menu opened, nothing is sent.
             case 1012: if (Creator.Selected is { } selected) Act("give-item", target, new { resref = selected.Item2 }); break;
             case 1013: Act("limbo", target); break;
@@ -315,11 +315,11 @@ public partial class DmUi : CanvasLayer
             case 1:
                 Creator.SpawnAt(_groundPoint);
                 break;
-            case 2: Session.Request("dm-action", new { action = "jump-point", point = p }); break;
-            case 3: Session.Request("dm-action", new { action = "jump-all", point = p }); break;
+            case 2: Session.Request("dm-action", new { action = "jump-point", pos = p }); break;
+            case 3: Session.Request("dm-action", new { action = "jump-all", pos = p }); break;
             case 4:
                 Ask("Visual effect", "visualeffects.2da row:", "20",
-                    v => Session.Request("dm-action", new { action = "vfx", vfx = v, point = p }));
+                    v => Session.Request("dm-action", new { action = "vfx", value = v, pos = p }));
                 break;
             case 5: Creator.Open("creature"); break;
         }

@@ -35,7 +35,7 @@ public partial class DmExamineWindow : UiTheme.Window
     public void Examine(uint id)
     {
         _target = id;
-        Session.Request("dm-examine", new { id });
+        Session.Request("dm-examine", new { target = id });
     }
 
     void OnNotify(Net.NotifyMessage m)
@@ -79,7 +79,7 @@ public partial class DmExamineWindow : UiTheme.Window
                 var take = new Button { Text = "Take", FocusMode = FocusModeEnum.None };
                 take.Pressed += () =>
                 {
-                    Session.Request("dm-action", new { action = "take-item", id = itemId });
+                    Session.Request("dm-action", new { action = "take-item", item = itemId });
                     // Re-requests the current target after a take so the inventory list is rebuilt
                     // from the server's reply.
                     Examine(_target);
@@ -182,7 +182,7 @@ public partial class DmTimeWindow : UiTheme.Window
         row.AddChild(_hour);
         var set = new Button { Text = "Set time" };
         // The SpinBox limits the hour to 0–23, and the minute is always sent as 0.
-        set.Pressed += () => Session.Request("dm-action", new { action = "set-time", hour = (int)_hour.Value, minute = 0 });
+        set.Pressed += () => Session.Request("dm-action", new { action = "set-time", value = (int)_hour.Value, minute = 0 });
         row.AddChild(set);
 
         Body.AddChild(UiTheme.Label("Weather in this area", 15, UiTheme.Title));
@@ -194,7 +194,7 @@ public partial class DmTimeWindow : UiTheme.Window
         foreach (var (name, value) in modes)
         {
             var b = new Button { Text = name, FocusMode = FocusModeEnum.None };
-            b.Pressed += () => Session.Request("dm-action", new { action = "set-weather", mode = value });
+            b.Pressed += () => Session.Request("dm-action", new { action = "set-weather", value });
             wrow.AddChild(b);
         }
     }

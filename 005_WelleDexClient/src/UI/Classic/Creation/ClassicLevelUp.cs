@@ -112,7 +112,7 @@ public partial class ClassicLevelUp : CgFlow
 
         //Nwn3_LevelUp: PauseGame() — only if the game isn't already paused for a level-up
         _paused = SinglePlayer && (_pauseState & 2) == 0;
-        if (_paused) Session.Request("pause", new { paused = 1 });
+        if (_paused) Session.Request("pause", new { state = 1 });
 
         OpenClass();
     }
@@ -135,12 +135,12 @@ public partial class ClassicLevelUp : CgFlow
 
         PlayerInput.Blocked = false;
         // Unpauses only if this dialog requested the pause.
-        if (_paused) Session.Request("pause", new { paused = 0 });
+        if (_paused) Session.Request("pause", new { state = 0 });
         _paused = false;
     }
 
     protected override void Validate() =>
-        Session.Request("levelup-data", new { selected = _choice.ToJson(), auto = _pendingAuto != null });
+        Session.Request("levelup-data", new { choice = _choice.ToJson(), auto = _pendingAuto != null });
 
     protected override void Recommend(string part)
     {
@@ -344,7 +344,7 @@ public partial class ClassicLevelUp : CgFlow
     protected override void LevelStepsDone()
     {
         _waitingSummary = true;
-        Session.Request("levelup-data", new { selected = _choice.ToJson(), summary = true });
+        Session.Request("levelup-data", new { choice = _choice.ToJson(), summary = true });
     }
 
     protected override int CurrentRanks(int skill)
@@ -426,7 +426,7 @@ public partial class ClassicLevelUp : CgFlow
         }
 
         if (panel.Get<GuiButton>("OkButton") is { } ok)
-            ok.Pressed += () => Session.Request("levelup-apply", new { selected = _choice.ToJson() });
+            ok.Pressed += () => Session.Request("levelup-apply", new { choice = _choice.ToJson() });
         if (panel.Get<GuiButton>("CancelButton") is { } cancel)
             cancel.Pressed += Close;
     }

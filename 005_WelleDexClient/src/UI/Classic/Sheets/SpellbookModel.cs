@@ -59,7 +59,7 @@ public sealed class SpellbookModel
     {
         // A negative spell means clearing the slot.
         ClassicSounds.Play(Ctx.Assets, spell >= 0 ? "gui_spell_mem" : "gui_spell_erase");
-        Ctx.Session.Request("spell-memorize", new { classId, level, slot, spell, meta });
+        Ctx.Session.Request("spell-memorize", new { @class = classId, level, slot, spell, meta });
     }
     public void Cast(int spell, int classId, int meta = 0)
     {
