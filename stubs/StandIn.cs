@@ -16,9 +16,10 @@ namespace WelleDex.Stubs;
 /// <remarks>
 /// The module: the area <c>square</c> (2 × 2 tiles, the one at the far corner with a block in its middle) with
 /// the player's start, a guard who talks (dialog
-/// <c>guard</c>, which opens the journal quest <c>q_cellar</c> and the store), a door, a torch on the ground, a store and a
-/// transition trigger to the waypoint in the area <c>cellar</c> (1 tile); its chat script lets a Dungeon
-/// Master stop the server by saying <c>!shutdown</c>.
+/// <c>guard</c>, which opens the journal quest <c>q_cellar</c> and the store), a door, a torch on the ground, a store, a
+/// hostile rat, a chest with a ring, gems and gold, and a transition trigger to the waypoint in the area <c>cellar</c> (1 tile); its chat script lets a Dungeon
+/// Master stop the server by saying <c>!shutdown</c>. For the player's panels: a squire who joins as a henchman, a
+/// notice board that opens a script window, the shed key, a spark stone and, in the cellar, a barrel to cast at.
 /// </remarks>
 public static class StandIn
 {

@@ -20,7 +20,7 @@ public class CharacterTests
             Assert.Empty(list.Characters);
             first.Request("chargen-create", Ada);
             var result = first.Notice("chargen-result").Json;
-            Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("success").GetBoolean(), result);
+            Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("ok").GetBoolean(), result);
             first.Enter();
         }
 
@@ -50,7 +50,7 @@ public class CharacterTests
 
         player.Request("chargen-create", character);
         var result = JsonDocument.Parse(player.Notice("chargen-result").Json).RootElement;
-        Assert.False(result.GetProperty("success").GetBoolean());
+        Assert.False(result.GetProperty("ok").GetBoolean());
         Assert.Contains(result.GetProperty("errors").EnumerateArray(), e => e.GetProperty("field").GetString() == field);
     }
 }

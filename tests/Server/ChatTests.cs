@@ -23,7 +23,7 @@ public class ChatTests
             hearer.Notice("party-invitation");
             hearer.Request("party-answer", JsonSerializer.Serialize(new { from = self, answer = "accept" }));
             speaker.Next(MessageType.Notify, NotifyMessage.Read,
-                n => n.Kind == "party" && JsonDocument.Parse(n.Json).RootElement.GetProperty("Members").GetArrayLength() == 2);
+                n => n.Kind == "party" && JsonDocument.Parse(n.Json).RootElement.GetProperty("members").GetArrayLength() == 2);
         }
 
         speaker.Send(new ChatSendMessage { Channel = channel, Text = "Well met" }.Write());

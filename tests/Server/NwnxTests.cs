@@ -22,13 +22,17 @@ public class NwnxTests
         NWNXCall("NWNX_Damage", "SetDamageEventData");
         """;
 
+    // A script of the module, run by a player's dev command, calls one plugin group's functions as a module does
+    // (the arguments pushed last first, the results popped) and tells the player what came back.
     [Theory]
     [InlineData("appearance", """
+        NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Appearance", "GetOverride");
+        string before = IntToString(NWNXPopInt());
         NWNXPushInt(5); NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF);
         NWNXCall("NWNX_Appearance", "SetOverride");
         NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Appearance", "GetOverride");
-        Tell(IntToString(NWNXPopInt()));
-        """, "5")]
+        Tell(before + " " + IntToString(NWNXPopInt()));
+        """, "-1 5")]
     [InlineData("area", """
         NWNXPushObject(GetArea(OBJECT_SELF)); NWNXCall("NWNX_Area", "GetNumberOfPlayersInArea");
         Tell(IntToString(NWNXPopInt()));
@@ -41,10 +45,68 @@ public class NwnxTests
         NWNXPushString("NWNX_Colour"); NWNXCall("NWNX_Core", "PluginExists"); exists += IntToString(NWNXPopInt());
         Tell(exists);
         """, "1100")]
+    [InlineData("damage", """
+        NWNXPushObject(OBJECT_SELF); NWNXPushString("nx_hurt"); NWNXPushString("DAMAGE"); NWNXCall("NWNX_Damage", "SetEventScript");
+        int before, n;
+        for (n = 0; n < 2; n++)
+        {
+            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
+            NWNXPushInt(0); NWNXPushInt(-1);
+            int i; for (i = 31; i >= 0; i--) { if (i == 3) NWNXPushInt(4); else NWNXPushInt(-1); }
+            NWNXPushObject(OBJECT_SELF); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Damage", "DealDamage");
+        }
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
+        Tell(IntToString(before - NWNXPopInt()));
+        """, "2")]
+    [InlineData("effect", """
+        int before, n;
+        for (n = 0; n < 2; n++)
+        {
+            NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints"); before = NWNXPopInt();
+            NWNXPushObject(OBJECT_SELF); NWNXPushEffect(EffectDamage(3)); NWNXCall("NWNX_Effect", "Apply");
+        }
+        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
+        Tell(IntToString(before - NWNXPopInt()));
+        """, "3")]
+    [InlineData("encounter", """
+        NWNXPushObject(GetObjectByTag("enc_rats")); NWNXCall("NWNX_Encounter", "GetNumberOfCreaturesInEncounterList");
+        Tell(IntToString(NWNXPopInt()));
+        """, "1")]
+    [InlineData("feedback", """
+        NWNXPushInt(1); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
+        Tell("hidden");
+        NWNXPushInt(0); NWNXPushInt(11); NWNXPushInt(1); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Feedback", "SetMessageHidden");
+        Tell("shown");
+        """, "shown")]
+    [InlineData("itemproperty", """
+        NWNXPushString("glow"); NWNXPushObject(OBJECT_INVALID); NWNXPushInt(-1); NWNXPushInt(1); NWNXPushInt(100);
+        NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(2); NWNXPushInt(6);
+        NWNXCall("NWNX_ItemProperty", "PackIP"); NWNXCall("NWNX_ItemProperty", "UnpackIP");
+        NWNXPopString(); int type = NWNXPopInt(); int subtype = NWNXPopInt();
+        Tell(IntToString(type) + " " + IntToString(subtype));
+        """, "6 2")]
+    [InlineData("nwsqliteextensions", """
+        NWNXPushString(""); NWNXPushString(""); NWNXPushString("appearance"); NWNXCall("NWNX_NWSQLiteExtensions", "CreateVirtual2DATable");
+        int made = NWNXPopInt();
+        sqlquery q = SqlPrepareQueryObject(GetModule(), "SELECT LABEL FROM appearance WHERE rowid = 0");
+        SqlStep(q);
+        Tell(IntToString(made) + " " + SqlGetString(q, 0));
+        """, "1 Human")]
+    [InlineData("race", """
+        NWNXPushInt(-1); NWNXPushInt(-1); NWNXPushInt(0); NWNXPushInt(14); NWNXPushInt(1); NWNXCall("NWNX_Race", "SetRacialModifier");
+        NWNXPushInt(1); NWNXCall("NWNX_Race", "GetParentRace");
+        Tell(IntToString(NWNXPopInt()));
+        """, "0")]
+    [InlineData("skillranks", """
+        NWNXPushInt(1); NWNXPushInt(1); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0); NWNXPushInt(0);
+        NWNXPushFloat(0.0); NWNXPushString(""); NWNXPushInt(0); NWNXPushInt(3); NWNXPushInt(5); NWNXPushInt(2);
+        NWNXCall("NWNX_SkillRanks", "SetSkillFeat");
+        NWNXPushInt(2); NWNXCall("NWNX_SkillRanks", "GetSkillFeatCountForSkill");
+        Tell(IntToString(NWNXPopInt()));
+        """, "1")]
     [InlineData("creature", """
         NWNXPushInt(18); NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "SetRawAbilityScore");
-        NWNXPushInt(0); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Creature", "GetRawAbilityScore");
-        Tell(IntToString(NWNXPopInt()));
+        Tell(IntToString(GetAbilityScore(OBJECT_SELF, 0, TRUE)));
         """, "18")]
     [InlineData("data", """
         NWNXPushString("Corin"); NWNXPushString("names"); NWNXPushObject(OBJECT_SELF); NWNXPushInt(3);
@@ -55,15 +117,15 @@ public class NwnxTests
         Tell(IntToString(n) + " " + NWNXPopString());
         """, "1 Corin")]
     [InlineData("item", """
+        string before = IntToString(GetGoldPieceValue(GetObjectByTag("torch")));
         NWNXPushInt(7); NWNXPushObject(GetObjectByTag("torch")); NWNXCall("NWNX_Item", "SetBaseGoldPieceValue");
-        NWNXPushObject(GetObjectByTag("torch")); NWNXCall("NWNX_Item", "GetBaseGoldPieceValue");
-        Tell(IntToString(NWNXPopInt()));
-        """, "7")]
+        Tell(before + " " + IntToString(GetGoldPieceValue(GetObjectByTag("torch"))));
+        """, "2 7")]
     [InlineData("object", """
+        string before = IntToString(GetCurrentHitPoints(OBJECT_SELF));
         NWNXPushInt(3); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "SetCurrentHitPoints");
-        NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "GetCurrentHitPoints");
-        Tell(IntToString(NWNXPopInt()));
-        """, "3")]
+        Tell(before + " " + IntToString(GetCurrentHitPoints(OBJECT_SELF)));
+        """, "8 3")]
     [InlineData("regex", """
         NWNXPushString("^Tam"); NWNXPushString("Tamsin"); NWNXCall("NWNX_Regex", "Search");
         Tell(IntToString(NWNXPopInt()));
@@ -101,10 +163,11 @@ public class NwnxTests
         Tell(name + " " + IntToString(NWNXPopInt()));
         """, "nx_util 1")]
     [InlineData("weapon", """
+        NWNXPushInt(0); NWNXCall("NWNX_Weapon", "GetWeaponFinesseSize"); string before = IntToString(NWNXPopInt());
         NWNXPushInt(3); NWNXPushInt(0); NWNXCall("NWNX_Weapon", "SetWeaponFinesseSize");
         NWNXPushInt(0); NWNXCall("NWNX_Weapon", "GetWeaponFinesseSize");
-        Tell(IntToString(NWNXPopInt()));
-        """, "3")]
+        Tell(before + " " + IntToString(NWNXPopInt()));
+        """, "-1 3")]
     public void AScriptCallsAPluginGroupThroughTheRegistry(string group, string body, string expected)
     {
         using var server = Server(("nx_" + group, body), ("nx_hurt", Hurt));

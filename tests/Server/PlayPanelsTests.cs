@@ -16,12 +16,9 @@ public class PlayPanelsTests
         return player.Notice("area-map").Subject;
     }
 
-    /// <summary>The notes on the area map that <paramref name="match"/> takes: the module's and the player's own.</summary>
-    static string[] Pins(Player player, Func<JsonElement, bool>? match = null)
-    {
-        var map = Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "area-map" && (match?.Invoke(Json(n)) ?? true)));
-        return map.GetProperty("pins").EnumerateArray().Select(p => p.GetProperty("note").GetString()!).ToArray();
-    }
+    /// <summary>The notes on the next area map: the module's and the player's own.</summary>
+    static string[] Pins(Player player) =>
+        Json(player.Notice("area-map")).GetProperty("pins").EnumerateArray().Select(p => p.GetProperty("note").GetString()!).ToArray();
 
     [Fact]
     public void EnteringExploresTheTilesAroundAndThePlayersPinsAreAddedEditedAndRemovedOnTheMap()
@@ -217,7 +214,8 @@ public class PlayPanelsTests
 
         player.Request("quickbar-set", request);
 
+        // With nothing set the server has no bar to send.
         player.Request("quickbar");
-        Assert.False(Json(player.Notice("quickbar")).GetProperty("slots").EnumerateArray().Any(s => s.ValueKind != JsonValueKind.Null));
+        Assert.Equal(JsonValueKind.Null, Json(player.Notice("quickbar")).GetProperty("slots").ValueKind);
     }
 }

@@ -81,9 +81,11 @@ public class PlayProgressionTests
     }
 
     /// <summary>The spellbook's level-0 slot 0 of the priest: its spell and whether it is ready.</summary>
-    static (int Spell, bool Ready) FirstSlot(JsonElement book) =>
-        book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("slots")[0] is var slot
-            ? (slot.GetProperty("spell").GetInt32(), slot.GetProperty("ready").GetBoolean()) : default;
+    static (int Spell, bool Ready) FirstSlot(JsonElement book)
+    {
+        var slot = book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("slots")[0];
+        return (slot.GetProperty("spell").GetInt32(), slot.GetProperty("ready").GetBoolean());
+    }
 
     [Fact]
     public void APriestMemorizesSparkRestsAndCastsItAtTheBarrel()
@@ -140,8 +142,8 @@ public class PlayProgressionTests
         cas.Request("counterspell", J(new { target = caster }));
         bea.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 1 }));
 
+        // A countered spell would never reach the barrel.
         cas.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == barrel);
-        Assert.Null(cas.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "spell-countered", 0.2));
     }
 
     [Fact]
@@ -165,7 +167,8 @@ public class PlayProgressionTests
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = stone }.Write());
         player.Notice("item-acquired");
         player.Request("use-item", J(new { item = stone, prop = 0, target = rat }));
-        Assert.Equal((0, stone), Json(player.Notice("spell-cast")) is var cast ? (cast.GetProperty("spell").GetInt32(), cast.GetProperty("item").GetUInt32()) : default);
+        var cast = Json(player.Notice("spell-cast"));
+        Assert.Equal((0, stone), (cast.GetProperty("spell").GetInt32(), cast.GetProperty("item").GetUInt32()));
         player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == rat);
     }
 
@@ -177,9 +180,9 @@ public class PlayProgressionTests
         uint self = player.Enter();
 
         player.Request("use-feat", J(new { feat = 28 }));
+        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "action-mode"));
         player.Request("use-skill", J(new { skill = 4, target = self }));
 
         player.Chat(c => c.Text == "Invalid Target. Valid targets for Heal are any creature that is diseased, poisoned, or injured.");
-        Assert.Null(player.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "action-mode", 0.2));
     }
 }

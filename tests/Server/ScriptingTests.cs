@@ -87,7 +87,7 @@ public class ScriptingTests
         ["/xp 50"] = p => p.Notice("xp-changed").Json.Contains("\"xp\":50"),
         ["/god"] = p => p.Chat(c => c.Text == "God mode on.") is not null,
         ["/time 20"] = p => p.Next(MessageType.Time, r => r) is not null,
-        ["/store shop"] = p => p.Notice("store-open").Json.Contains("\"Name\":\"Shop\""),
+        ["/store shop"] = p => p.Notice("store-open").Json.Contains("\"name\":\"Shop\""),
         ["/journal q_cellar 1"] = p => p.Notice("journal").Json.Contains("\"tag\":\"q_cellar\""),
         ["/attack"] = p => p.Chat(c => c.Text.StartsWith("Tamsin attacks Rat")) is not null,
         ["/spawn rat"] = p => p.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "rat" && s.Position.X > 7.5f) is not null,

@@ -275,8 +275,7 @@ public partial class RadialMenu : Control
             if (!door | locked || Fact("lockable"))
                 list[6] = Icon(new RadialEntry { Label = locked ? "Unlock" : "Lock", Glyph = locked ? "unlock" : "lock",
                     Disabled = !locked && !Fact("lockable"),
-                    Act = () => Session.Send(new ActionRequestMessage { Target = t.ObjectId,
-                        Action = locked ? ActionKind.UnlockDoor : ActionKind.LockDoor }.Write(), true) },
+                    Act = () => Session.Request("lock-object", new { target = t.ObjectId, locked = !locked }) },
                     locked ? "ir_unlock" : "ir_lock");
         }
         if (Interaction.ExtendMenu != null && Dm(t) is { Count: > 0 } tools)
@@ -327,7 +326,7 @@ public partial class RadialMenu : Control
         // Unlike TrapCommands, this ring uses slots 0, 1 and 2 and sends its requests directly for
         // the trap id.
         OpenMenu(root, at, () => FixedRing((0, new RadialEntry { Label = "Examine", Glyph = "eye",
-            Act = () => Session.Send(new ActionRequestMessage { Action = ActionKind.Inspect, Target = trap.Id }.Write(), true) }),
+            Act = () => Session.Request("use-skill", new { skill = 2, sub = 102, target = trap.Id }) }),
             (1, new RadialEntry { Label = "Disarm Trap", Glyph = "trap",
             Act = () => Session.Request("use-skill", new { skill = 2, sub = 0, target = trap.Id }) }),
             (2, new RadialEntry { Label = "Recover Trap", Glyph = "trap",

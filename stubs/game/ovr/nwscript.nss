@@ -207,6 +207,8 @@ void SetAssociateListenPatterns(object oTarget = OBJECT_SELF);
 void SpeakString(string sStringToSpeak, int nTalkVolume = 0);
 object GetLastSpeaker();
 int GetIsObjectValid(object oObject);
+
+// The rest of what applying an effect reads by name.
 int ASSOCIATE_TYPE_SUMMONED = 4;
 int EFFECT_TYPE_ABILITY_INCREASE = 38;
 int EFFECT_TYPE_CUTSCENEIMMOBILIZE = 84;
@@ -231,3 +233,6 @@ object GetModule();
 sqlquery SqlPrepareQueryObject(object oObject, string sQuery);
 int SqlStep(sqlquery sqlQuery);
 string SqlGetString(sqlquery sqlQuery, int nIndex);
+int GetAbilityScore(object oCreature, int nAbilityType, int nBaseAbilityScore = FALSE);
+int GetGoldPieceValue(object oItem);
+int GetCurrentHitPoints(object oObject = OBJECT_SELF);
