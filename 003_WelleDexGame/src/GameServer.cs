@@ -831,8 +831,8 @@ public sealed class GameServer : IWorldOutput
             Players = _sessions.Count(x => x.Creature is not null && !x.IsDM),
             MaxPlayers = _options.MaxPlayers, MinLevel = Admin.MinLevel, MaxLevel = Admin.MaxLevel,
             Password = Admin.PlayerPassword.Length > 0,
-            ServerVault = _options.Vault == VaultMode.Local,
-        }) }.Write();
+            LocalCharacters = _options.Vault == VaultMode.Local,
+        }, System.Text.Json.JsonSerializerOptions.Web) }.Write();
 
     private void Login(PlayerSession s, HelloMessage hello)
     {

@@ -131,7 +131,7 @@ public partial class Main : Node3D
         var magic = Inventory.Carried.FirstOrDefault(m => m.Bag == 0 && (m.Info?.Properties.Count ?? 0) > 0);
         if (magic != null)
         {
-            _session.Request("examine", new { id = magic.Id });
+            _session.Request("examine", new { @object = magic.Id });
             var examined = await Notice(notices, "examine", 5);
             await Wait(1.0);
             GD.Print($"[nwn-inv] examined {magic.Name}: {examined != null}");

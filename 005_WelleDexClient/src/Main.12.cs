@@ -308,7 +308,7 @@ public partial class Main : Node3D
 
             // Memorizing only marks the slot. It becomes castable after the RestoreSpells call
             // below.
-            _session.Request("spell-memorize", new { Class = (int)NwRules.ClassCleric, Level = 1, Slot = 0, Spell = 6, Meta = 0 });
+            _session.Request("spell-memorize", new { @class = (int)NwRules.ClassCleric, level = 1, slot = 0, spell = 6, meta = 0 });
             await Wait(1);
             await State("00_spell_prepared_pending_rest");
             CreatureRules.RestoreSpells(world, pc);
@@ -361,7 +361,7 @@ public partial class Main : Node3D
                     throw new InvalidOperationException("Second hotbar cast failed.");
                 await State("02_spell_spent_again");
                 // Spell -1 clears the prepared slot.
-                _session.Request("spell-memorize", new { Class = (int)NwRules.ClassCleric, Level = 1, Slot = 0, Spell = -1, Meta = 0 });
+                _session.Request("spell-memorize", new { @class = (int)NwRules.ClassCleric, level = 1, slot = 0, spell = -1, meta = 0 });
                 await Wait(1.2);
                 await State("02_spell_unprepared_again");
             }

@@ -288,7 +288,7 @@ public partial class Main
             // If this pending target ever fires after the possession swap, the callback throws and
             // the run fails.
             ActionBar.User.Aim(2, null, "old owner target", (_, _) => throw new InvalidOperationException("stale target used"));
-            _session.Request("possess-familiar", new { by = familiar.Id });
+            _session.Request("possess-familiar", new { target = familiar.Id });
             await WaitForPossession(FamiliarControlled);
             // 36 slots means 3 bars of 12. For example, i = 25 checks bar 2, slot 1.
             Expect("native empty familiar bar", Enumerable.Range(0, 36).All(i => ActionBar.Get(i / 12, i % 12) == null));

@@ -144,7 +144,7 @@ public partial class Main : Node3D
         {
             GD.Print($"[nwn] casting {spell.Spell} ({spell.Class}, level {spell.Level})");
             // Cast on the controlled character itself.
-            _session.Request("cast-spell", new { spell = spell.Spell, cls = spell.Class, meta = spell.Meta, target = _session.ControlledId });
+            _session.Request("cast-spell", new { spell = spell.Spell, @class = spell.Class, meta = spell.Meta, target = _session.ControlledId });
             await Wait(0.7);
             await Shot(dir, "06_casting");
             await Wait(2.5);
@@ -156,7 +156,7 @@ public partial class Main : Node3D
         if (feat != null)
         {
             GD.Print($"[nwn] using feat {feat.Feat} ({feat.Uses} left)");
-            _session.Request("use-feat", new { feat = feat.Feat, subFeat = 0 });
+            _session.Request("use-feat", new { feat = feat.Feat, sub = 0 });
             await Wait(3.5);
             await Shot(dir, "08_feat_used");
         }

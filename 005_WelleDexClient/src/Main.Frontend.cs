@@ -490,7 +490,7 @@ public partial class Main
         string fade = "none";
         double clock = 0;
         _session.DialogReceived += d => dialog = d;
-        _session.NotifyReceived += n => { if (n.Kind == "cutscene") sawCutscene |= cutscene = System.Text.Json.JsonDocument.Parse(n.Json).RootElement.GetProperty("On").GetBoolean(); };
+        _session.NotifyReceived += n => { if (n.Kind == "cutscene") sawCutscene |= cutscene = System.Text.Json.JsonDocument.Parse(n.Json).RootElement.GetProperty("enabled").GetBoolean(); };
         // A new area clears the cutscene state.
         _session.AreaLoaded += () => { fade = "none"; cutscene = false; };
 

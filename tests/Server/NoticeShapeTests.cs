@@ -10,7 +10,7 @@ public class NoticeShapeTests
     [Theory]
     [InlineData("", "hud", "self.id self.hp self.maxHp self.tempHp self.xp self.xpLevel self.xpNext self.gold self.canLevelUp self.queue self.effects party")]
     [InlineData("inventory", "inventory-open", "creature gold weight normalLoad heavyLoad grid.pageHeight bagGrid.pageHeight equipped items")]
-    [InlineData("quickbar", "quickbar", "present slots")]
+    [InlineData("quickbar", "quickbar", "present slots authoritative")]
     [InlineData("abilities", "abilities", "feats modes skills items")]
     [InlineData("spellbook", "spellbook", "classes abilities formAbilities metamagic info")]
     [InlineData("levelup-data", "levelup-data", "level classes abilities")]

@@ -140,7 +140,9 @@ public class PlayCombatTests
         priest.Request("rest");
         Assert.Null(priest.TryNext(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest"));
 
-        Ask(dm, "dm-action", new { action = "kill", target = Tagged(priest, "rat") });
+        uint rat = Tagged(priest, "rat");
+        Ask(dm, "dm-action", new { action = "kill", target = rat });
+        priest.Next(MessageType.Update, UpdateMessage.Read, u => u.ObjectId == rat && u.Flags.HasFlag(ObjectFlags.Dead));
         priest.Request("rest");
         Assert.Equal("started", Json(priest.Notice("rest")).Field("state").GetString());
         Assert.Equal("finished", Json(priest.Notice("rest")).Field("state").GetString());

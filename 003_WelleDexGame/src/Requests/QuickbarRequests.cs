@@ -84,7 +84,7 @@ public static class QuickbarRequests
 			present = list != null,
 			//The slots keep their own property names, as the client's QuickbarSlot reads them
 			slots = JsonSerializer.SerializeToElement(list),
-			hasChangedSinceLoginAndCanSave,
+			authoritative = hasChangedSinceLoginAndCanSave,
 			canSave
 		}, r.Player);
 	}

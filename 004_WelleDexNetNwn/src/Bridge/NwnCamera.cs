@@ -32,7 +32,7 @@ public static class NwnCamera
                 ["direction"] = move.Angle is float radians ? Degrees(radians) : -1,
                 ["distance"] = move.Distance ?? -1,
                 ["pitch"] = move.Pitch ?? -1,
-                ["transition"] = (move.SmoothTranslation ?? 0) != 0,
+                ["transition"] = move.SmoothTranslation ?? 0,
             });
             return true;
 

@@ -165,7 +165,7 @@ public sealed class NwnInventory
                 break;
             case "barter-gold":
             {
-                var wanted = Math.Max(0, number("gold", 0));
+                var wanted = Math.Max(0, number("amount", 0));
                 // The whole gold offer is replaced. Every gold stack offered is withdrawn, then
                 // the new total goes in as one transfer. For example, with 50 offered and 80
                 // asked, the 50 stack is removed and 80 sent.
@@ -419,10 +419,10 @@ public sealed class NwnInventory
                 return true;
 
             case "drop-gold":
-                if (Int("count", 0) > 0)
+                if (Int("amount", 0) > 0)
                     send(new GoldTransferGold
                     {
-                        ObjectId = NoObject, Amount = Int("count", 0),
+                        ObjectId = NoObject, Amount = Int("amount", 0),
                         Barter = false, Destination = Spot(d)
                     });
                 return true;

@@ -46,7 +46,7 @@ public sealed class NwnRules(INwnBridgeData data, Action<byte[]> emit) : IWorldO
     {
         Kind = kind,
         Subject = Subject,
-        Json = payload as string ?? JsonSerializer.Serialize(payload),
+        Json = payload as string ?? JsonSerializer.Serialize(payload, JsonSerializerOptions.Web),
     }.Write());
 
     /// <summary>

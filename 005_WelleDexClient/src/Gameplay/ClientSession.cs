@@ -432,7 +432,7 @@ public partial class ClientSession : Node3D
 	private void InstallContent(WelcomeMessage welcome, ContentSync sync)
 	{
 		Content = new ClientContent(ResMan.ForClient(Paths, welcome.Haks, welcome.CustomTlk, sync.Resolved,
-			welcome.Files.Where(f => f.Kind == ContentKind.Hak).Select(f => f.Name)));
+			welcome.Files.Where(f => f.Kind == ContentKind.ModuleResources).Select(f => f.Name)));
 		// Portraits are cleared so none loaded from the previous content stay cached.
 		Portraits.Clear();
 		ContentChanged?.Invoke();

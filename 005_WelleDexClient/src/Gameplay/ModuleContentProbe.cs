@@ -83,12 +83,12 @@ public static class ModuleContentProbe
 			"initial audio uses first catalogue");
 		Send(new ControlObjectMessage { ObjectId = 77 }.Write());
 		SendReplicated("rest", new { state = "started", duration = 10f });
-		SendReplicated("cutscene", new { active = true });
+		SendReplicated("cutscene", new { enabled = true });
 		session._Process(0);
 		// Worked clock: duration 10 and this one-second tick gives elapsed 1. Pause arrives before
 		// the next tick, so the tick at 92 adds nothing and elapsed stays 1.
 		fx._Process(1);
-		SendReplicated("pause", new { value = 1 });
+		SendReplicated("pause", new { state = 1 });
 		session._Process(0);
 		fx._Process(1);
 		Check(!hud.Visible && dialog.Cutscene && !input.IsProcessing()
@@ -105,9 +105,9 @@ public static class ModuleContentProbe
 			"ordinary pending area does not clear within-module presentation");
 		// These resets queue behind pending area 2. The next Welcome must discard them, not apply
 		// them.
-		SendReplicated("cutscene", new { active = false });
-		SendReplicated("pause", new { value = 0 });
-		SendReplicated("rest", new { value = "cancelled" });
+		SendReplicated("cutscene", new { enabled = false });
+		SendReplicated("pause", new { state = 0 });
+		SendReplicated("rest", new { state = "cancelled" });
 
 		// The hash is of a random GUID and only 2 of 100 bytes are ever sent, so this download
 		// must never complete.

@@ -78,7 +78,7 @@ public partial class GoldCarry : Control
             && ItemDragging.OverWorld(this) && _pickGround(ItemDragging.Pointer(this)) is { } point)
         {
             _session.Request("drop-gold",
-                new { amount = _count, area = _area, pos = new[] { point.X, point.Y, point.Z } });
+                new { amount = _count, area = _area, position = new[] { point.X, point.Y, point.Z } });
         }
         // Freed whether or not a request was sent.
         QueueFree();
