@@ -280,7 +280,7 @@ void fragment() {
             // earlier ground point.
             Session.Request("tile-actions", new
             {
-                query = ++_tileQuery, areaId = Session.Area?.Info.AreaId,
+                query = ++_tileQuery, area = Session.Area?.Info.AreaId,
                 position = new[] { point.X, point.Y, point.Z },
             });
             var size = GetViewportRect().Size;
