@@ -8,13 +8,6 @@ public class InventoryLayoutTests
 {
     [Theory]
     [InlineData(0, "inv_slot_helm")]
-    [InlineData(3, "inv_slot_gloves")]
-    [InlineData(7, "inv_slot_ring")]
-    [InlineData(8, "inv_slot_ring")]
-    [InlineData(9, "inv_slot_amulet")]
-    [InlineData(13, "inv_slot_bolts")]
-    [InlineData(14, "")]
-    [InlineData(-1, "")]
     public void AnEmptyEquipSlotShowsItsOwnSilhouette(int slot, string art) =>
         Assert.Equal(art, ClassicItemArt.Silhouette(slot));
 

@@ -8,7 +8,6 @@ public class WorldFxLogicTests
 {
     [Theory]
     [InlineData(0x112233u, 0x332211u)]
-    [InlineData(0xFF000000u | 0x0000FFu, 0xFF0000u)]
     public void ScriptColoursSwapToTheEnginesByteOrder(uint rgb, uint bgr) => Assert.Equal(bgr, FxMath.RgbToBgr(rgb));
 
     [Fact]

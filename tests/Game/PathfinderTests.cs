@@ -36,7 +36,7 @@ public class PathfinderTests
     static readonly Vector3 West = new(5, 5, 0), East = new(15, 5, 0);
 
     [Fact]
-    public void A_path_goes_round_a_wall_in_legs_the_walkmesh_lets_through()
+    public void APathGoesRoundAWallInLegsTheWalkmeshLetsThrough()
     {
         var area = Walled(15);
 
@@ -56,7 +56,7 @@ public class PathfinderTests
     [Theory]
     [InlineData(20f, 15f, 5f)]    // the wall cuts the floor in two
     [InlineData(15f, 25f, 5f)]    // the goal lies beyond the floor
-    public void No_path_to_a_point_that_cannot_be_reached(float wallTop, float goalX, float goalY)
+    public void NoPathToAPointThatCannotBeReached(float wallTop, float goalX, float goalY)
     {
         var area = Walled(wallTop);
 
@@ -64,7 +64,7 @@ public class PathfinderTests
     }
 
     [Fact]
-    public void A_path_keeps_out_of_a_creature_standing_in_the_way()
+    public void APathKeepsOutOfACreatureStandingInTheWay()
     {
         var area = Walled(0);
         var creature = (Centre: new Vector2(10, 5), Radius: 1.5f);
@@ -83,7 +83,7 @@ public class PathfinderTests
     }
 
     [Fact]
-    public void A_closed_door_blocks_the_plan_but_not_the_walk_of_a_creature_opening_it()
+    public void AClosedDoorBlocksThePlanButNotTheWalkOfACreatureOpeningIt()
     {
         var area = Walled(20, ClosedDoor);
 

@@ -32,7 +32,7 @@ public class SaveGameServiceTests : IDisposable
     }
 
     [Fact]
-    public void Saves_are_filed_by_slot_and_name_and_listed_back()
+    public void SavesAreFiledBySlotAndNameAndListedBack()
     {
         var world = NewWorld();
         byte[] screen = [1, 2, 3];
@@ -55,7 +55,7 @@ public class SaveGameServiceTests : IDisposable
     [Theory]
     [InlineData("  ", null)]               // a manual save needs a name
     [InlineData("Copy", "000009 - Gone")]  // an import folder holding no save
-    public void A_save_that_cannot_be_filed_is_refused(string name, string? importFolder)
+    public void ASaveThatCannotBeFiledIsRefused(string name, string? importFolder)
     {
         var world = NewWorld();
 
@@ -64,7 +64,7 @@ public class SaveGameServiceTests : IDisposable
     }
 
     [Fact]
-    public void An_imported_save_is_copied_under_a_new_name_with_its_screen()
+    public void AnImportedSaveIsCopiedUnderANewNameWithItsScreen()
     {
         var world = NewWorld();
         var original = SaveGameService.Save(world, "Original", SaveSlotKind.Manual, [9, 9], null);
@@ -79,7 +79,7 @@ public class SaveGameServiceTests : IDisposable
     [InlineData("UTI ", true)]
     [InlineData("uti", true)]
     [InlineData("XYZ ", false)]
-    public void A_stored_item_is_read_back_by_its_file_type(string type, bool read)
+    public void AStoredItemIsReadBackByItsFileType(string type, bool read)
     {
         var world = NewWorld();
         var head = new GffStruct(uint.MaxValue).SetInt("BaseItem", 1).SetString("Tag", "blade");

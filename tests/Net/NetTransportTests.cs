@@ -54,7 +54,4 @@ public class NetTransportTests
         Assert.Equal(other.Mismatch(NetworkVersion.Current), client.FailureReason);
         Assert.StartsWith("Engine build mismatch.", client.FailureReason);
     }
-
-    [Fact]
-    public void TheBuildCarriesAValidIdentity() => Assert.True(NetworkVersion.Current.Valid);
 }

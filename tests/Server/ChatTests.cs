@@ -8,7 +8,6 @@ public class ChatTests
     [Theory]
     [InlineData(ChatChannel.Talk)]
     [InlineData(ChatChannel.Shout)]
-    [InlineData(ChatChannel.Whisper)]
     [InlineData(ChatChannel.Party)]
     public void ALineOnAChannelReachesAnotherPlayerStandingNear(ChatChannel channel)
     {

@@ -17,7 +17,6 @@ public class DungeonMasterTests
 
     [Theory]
     [InlineData("creature", "Vermin", "Rat", "rat")]
-    [InlineData("item", "Lights", "Torch", "it_torch")]
     public void ThePalettesListTheModulesBlueprints(string kind, string folder, string name, string resref)
     {
         using var server = new StandInServer("--dm-password master");

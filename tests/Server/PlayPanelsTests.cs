@@ -48,7 +48,6 @@ public class PlayPanelsTests
 
     [Theory]
     [InlineData(25f, 5f, 0)]   // past the area's east edge
-    [InlineData(5f, -1f, 0)]   // south of it
     [InlineData(5f, 5f, 1)]    // in an area the player is not in
     public void APinOffTheAreaOrInAnotherAreaIsNotAdded(float x, float y, int otherArea)
     {

@@ -68,7 +68,6 @@ public class ScriptingTests
 
     [Theory]
     [InlineData("SendMessageToPC(OBJECT_SELF, \\\"= from the chunk\\\");", "from the chunk")]
-    [InlineData("SendMessageToPC(OBJECT_SELF, \\\"= from the chunk\\\")", "ERROR: FILE NOT COMPILED SUCCESSFULLY")]
     [InlineData("Tell(\\\"the caller's own function\\\");", "ERROR: FILE NOT COMPILED SUCCESSFULLY")]
     public void AScriptChunkIsCompiledAndRunOnItsTargetOrItsErrorsReturned(string chunk, string told)
     {

@@ -62,7 +62,7 @@ public static class AbilityRequests
     static readonly Dictionary<int, int> ModeFeats = Modes.Where(m => m.Feat >= 0).ToDictionary(m => m.Feat, m => m.Type);
 
     /// <summary>The skills clicked from the abilities panel: the target types each accepts, and whether
-    /// the panel shows it as self-targeted.</summary>
+    /// the panel shows it as hostile.</summary>
     static readonly Dictionary<int, (int Skill, bool Hostile)> ActiveSkills = new()
     {
         [0] = (2, false),
@@ -166,7 +166,7 @@ public static class AbilityRequests
         var item = r.Obj<Item>("item");
         if (item != null && !r.Owns(item)) return;
         var target = w.Get(r.Id("target"));
-        // The Self flag in ActiveSkills only tells the panel how to show a skill; this fallback
+        // The Hostile flag in ActiveSkills only tells the panel how to show a skill; this fallback
         // reads the TargetSelf bit of the types. Skill 4 (3 = self and creature) and skill 15 (49
         // = self, door, placeable) take the player when nothing is clicked. Skills 13 and 18
         // (types 2) still need a target.

@@ -3,7 +3,7 @@ using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Messages;
 
-public static class SoundMessages
+public static partial class SoundMessages
 {
     /// <summary>
     /// This is a nested struct with no major/minor of its own. It travels inline inside

@@ -3,7 +3,7 @@ using WelleDex.Net.Nwn.Wire;
 
 namespace WelleDex.Net.Nwn.Messages
 {
-    public static class SoundMessages
+    public static partial class SoundMessages
     {
         /// sound_area_* family + AreaSound: Object/Location/SoundList variants by Which.
 

@@ -107,8 +107,8 @@ public partial class CreatureView : ObjectView
             && (_shownConditions & ObjectFlags.KnockedDown) != 0
         )
             down = (down & ~ObjectFlags.Asleep) | (_shownConditions & ObjectFlags.Asleep);
-        // Example: shown Unconscious|Sleeping, update brings Unconscious alone; down becomes
-        // Unconscious|Sleeping again and nothing is reapplied.
+        // Example: shown KnockedDown|Asleep, update brings KnockedDown alone; down becomes
+        // KnockedDown|Asleep again and nothing is reapplied.
         if (_conditionsShown && down == _shownConditions)
             return;
         // The first showing after a build always snaps, even when the caller asked for a blend.
