@@ -8,6 +8,8 @@ public class InventoryLayoutTests
 {
     [Theory]
     [InlineData(0, "inv_slot_helm")]
+    [InlineData(7, "inv_slot_ring")]
+    [InlineData(14, "")]
     public void AnEmptyEquipSlotShowsItsOwnSilhouette(int slot, string art) =>
         Assert.Equal(art, ClassicItemArt.Silhouette(slot));
 
