@@ -9,8 +9,8 @@ namespace WelleDex.Stubs.NwnServer;
 /// </summary>
 public sealed class NwnStandInData : INwnBridgeData
 {
-    /// <summary>Talk-table lines by strref.</summary>
-    public const uint FighterName = 1, WizardName = 2, GuardName = 3;
+    /// <summary>Talk-table lines by strref (the bridge tells of an item received with ItemReceived's).</summary>
+    public const uint FighterName = 1, WizardName = 2, GuardName = 3, ItemReceived = 10468;
 
     /// <summary>Class rows, as the classes table numbers them.</summary>
     public const int Fighter = 4, Wizard = 10;
@@ -22,6 +22,12 @@ public sealed class NwnStandInData : INwnBridgeData
             [Fighter] = new() { ["Label"] = "Fighter", ["Name"] = $"{FighterName}", ["PickSchool"] = "0", ["PickDomains"] = "0" },
             [Wizard] = new() { ["Label"] = "Wizard", ["Name"] = $"{WizardName}", ["PickSchool"] = "1", ["PickDomains"] = "0" },
         },
+        // The chest's gem and ring; an item's model is written in the shape its row's ModelType names.
+        ["baseitems"] = new()
+        {
+            [1] = new() { ["label"] = "gem", ["ModelType"] = "0" },
+            [2] = new() { ["label"] = "ring", ["ModelType"] = "0" },
+        },
     };
 
     private static readonly Dictionary<uint, string> Talk = new()
@@ -29,6 +35,7 @@ public sealed class NwnStandInData : INwnBridgeData
         [FighterName] = "Fighter",
         [WizardName] = "Wizard",
         [GuardName] = "Guard",
+        [ItemReceived] = "You now have <CUSTOM0>.",
     };
 
     /// <summary>A table's rows run up to its highest numbered row; a table it lacks has none.</summary>

@@ -3,12 +3,19 @@ using WelleDex.Net.Nwn.Messages;
 using static WelleDex.Net.Nwn.Messages.AreaMessages;
 using static WelleDex.Net.Nwn.Messages.CharListMessages;
 using static WelleDex.Net.Nwn.Messages.ChatMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageCombatMessages;
+using static WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
+using static WelleDex.Net.Nwn.Messages.DialogMessages;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdateAddMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateAnimationMessages;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdateAppearanceMessages;
+using static WelleDex.Net.Nwn.Messages.GameObjUpdateGuiMessages;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdateMessages;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdateSharedMessages;
 using static WelleDex.Net.Nwn.Messages.GameObjUpdateUpdateMessages;
+using static WelleDex.Net.Nwn.Messages.GuiContainerMessages;
 using static WelleDex.Net.Nwn.Messages.InputMessages;
+using static WelleDex.Net.Nwn.Messages.InventoryMessages;
 using static WelleDex.Net.Nwn.Messages.LoginMessages;
 using static WelleDex.Net.Nwn.Messages.ModuleMessages;
 using static WelleDex.Net.Nwn.Messages.ServerStatusMessages;
@@ -21,7 +28,8 @@ namespace WelleDex.Stubs.NwnServer;
 /// One client of the stand-in server. It answers the login packets in the order the client sends them
 /// (GNHI → GNHI, BNES → BNER, BNXI → BNXR, BNDS → BNDR, BNCS → BNCR, BNVS → BNVR, then a BNLM), checking the game
 /// password against the challenge it gave; then it serves the world: the server status, the character list, the
-/// chosen character in the module's one area with a guard and a chest, its moves, and its talk.
+/// chosen character in the module's one area with a guard and a chest, its moves, and its talk; then its deeds:
+/// examining the guard or the chest, a conversation with the guard, taking from the chest, and blows at the guard.
 /// </summary>
 public sealed class NwnStandInSession(NwnStandInServer server, int id)
 {
@@ -41,6 +49,24 @@ public sealed class NwnStandInSession(NwnStandInServer server, int id)
     private const byte MinutesPerHour = 2, StartHour = 8;
     private static readonly (float X, float Y, float Z) Start = (5f, 5f, 0f), GuardAt = (8f, 14f, 0f), ChestAt = (15f, 5f, 0f);
 
+    /// <summary>An item: its baseitems row, the name it shows and how many are stacked.</summary>
+    private sealed record Item(uint Id, uint BaseItem, string Name, uint Stack);
+
+    private const string GuardDescription = "A guard of the square in a leather coat. He keeps an eye on the chest.",
+        ChestDescription = "An iron-bound chest.";
+    private const int GuardHitPoints = 12, GuardArmourClass = 12;
+
+    /// <summary>The reply index of the close that carries no number of its own.</summary>
+    private const uint NoReply = uint.MaxValue;
+
+    /// <summary>The guard's conversation: each line, and its replies with the line each leads to (-1 ends it).
+    /// A line without replies is the last, and offers only the close.</summary>
+    private static readonly (string Text, (string Text, int Next)[] Replies)[] GuardTalk =
+    [
+        ("Halt. What brings you to the square?", [("Just passing through.", 1), ("Nothing. Farewell.", -1)]),
+        ("Then pass, and keep your hands off the chest.", []),
+    ];
+
     private readonly NwnSessionContext _context = new(server.Data.TwoDARowCount, server.Data.TwoDA);
     private readonly List<byte[]> _out = [];
     private byte[] _passwordChallenge = [];
@@ -48,6 +74,10 @@ public sealed class NwnStandInSession(NwnStandInServer server, int id)
     private bool _ready;
     private Character? _character;
     private (float X, float Y, float Z) _position;
+    private readonly List<Item> _chest = [new(0x21, 2, "Ring", 1), new(0x22, 1, "Gem", 5)];
+    private int _guardHitPoints = GuardHitPoints;
+    /// <summary>The guard's line on screen; -1 with no conversation.</summary>
+    private int _line = -1;
 
     public int Id => id;
 
@@ -166,6 +196,24 @@ public sealed class NwnStandInSession(NwnStandInServer server, int id)
                 // Talk is heard by everyone near the speaker, the speaker too.
                 Send(new ChatTalk { SpeakerId = Player, Message = talk.Message });
                 break;
+            case InputExamine examine when _character is not null:
+                Examine(examine.Target);
+                break;
+            case InputDialog dialog when _character is not null && dialog.Target == Guard && _guardHitPoints > 0:
+                Say(0);
+                break;
+            case DialogReply reply when _line >= 0 && reply.Owner == Guard && reply.CurrentEntryIndex == _line:
+                Reply(reply);
+                break;
+            case InputUseObject use when _character is not null && use.Target == Chest:
+                OpenChest();
+                break;
+            case InventoryRepositoryMoveC2S move when _character is not null && move.TargetRepository == Player:
+                Take(move.Item);
+                break;
+            case InputAttack attack when _character is not null && attack.Target == Guard && _guardHitPoints > 0:
+                Attack(_character);
+                break;
         }
     }
 
@@ -254,6 +302,141 @@ public sealed class NwnStandInSession(NwnStandInServer server, int id)
             update.Orientation = new OrientationUpdate { Full = true, Ox = dx / length, Oy = dy / length, Oz = 0f };
         }
         Send(new GameObjUpdateObjList { Entries = [update] });
+    }
+
+    /* ---- deeds ---- */
+
+    /// <summary>The guard and the chest are described; anything else has nothing to show.</summary>
+    private void Examine(uint target)
+    {
+        if (target == Guard)
+            Send(new GuiInfoPopupMessages.GuiInfoPopupExamineCreatureData
+                { Creature = Guard, Description = Description(GuardDescription) });
+        else if (target == Chest)
+            Send(new GuiInfoPopupMessages.GuiInfoPopupExaminePlaceableData
+                { Placeable = Chest, Description = Description(ChestDescription) });
+    }
+
+    private static NwnTagged Description(string text) => new(1, new GuiInfoPopupMessages.StringDescription { Text = text });
+
+    /// <summary>The guard speaks a line of his conversation and offers its replies.</summary>
+    private void Say(int line)
+    {
+        _line = line;
+        var (text, replies) = GuardTalk[line];
+        Send(new DialogEntry { Owner = Guard, Speaker = Guard, TokenTarget = Player, Entry = NwnLocString.FromText(text) });
+        List<DialogReplyLine> offered = replies.Length == 0
+            ? [new() { Text = NwnLocString.FromText(""), ReplyIndex = NoReply }]
+            : [.. replies.Select((r, i) => new DialogReplyLine
+                { Text = NwnLocString.FromText(r.Text), ReplyIndex = (uint)i })];
+        Send(new DialogReplies
+        {
+            CurrentEntryIndex = (uint)line, EndOfDialog = replies.Length == 0, TokenTarget = Player,
+            RepliesCount = (uint)offered.Count, Replies = offered,
+        });
+    }
+
+    /// <summary>The reply chosen to the line on screen: the guard answers with the line it leads to; the close,
+    /// or a reply that ends the conversation, closes it.</summary>
+    private void Reply(DialogReply reply)
+    {
+        var replies = GuardTalk[_line].Replies;
+        if (reply.ReplyIndex < replies.Length)
+        {
+            var (text, next) = replies[reply.ReplyIndex];
+            Send(new DialogReplyChosen
+            {
+                EndOfDialog = (byte)(next < 0 ? 1 : 0), ReplyIndex = reply.ReplyIndex, CurrentEntryIndex = (uint)_line,
+                TokenTarget = Player, Reply = NwnLocString.FromText(text),
+            });
+            if (next >= 0) { Say(next); return; }
+        }
+        _line = -1;
+        Send(new DialogClose());
+    }
+
+    /// <summary>Using the chest opens its panel, then lists what it holds, side by side.</summary>
+    private void OpenChest()
+    {
+        Send(new GuiContainerStatusS2C { Container = Chest });
+        if (_chest.Count > 0)
+            Send(new GameObjUpdateObjList
+            {
+                Entries = [.. _chest.Select((item, i) => new ObjListGuiEntry('C', 'A',
+                    new GuiContainerItemAdd { X = (byte)i, Y = 0, ItemId = item.Id, Item = Looks(item) }))],
+            });
+    }
+
+    private static ItemAppearanceAndProps Looks(Item item) => new()
+    {
+        BaseItemId = item.BaseItem, ModelData = new NwnTagged(0, new SimpleModel { Part1 = 1 }),
+        Name = new NwnTagged(0, new DisplayItemName { Name = item.Name }), Identified = true, StackSize = item.Stack,
+    };
+
+    /// <summary>An item taken from the chest into the backpack: the move is confirmed, the chest's panel loses
+    /// it and the player is told what they received. An item the chest doesn't hold is refused.</summary>
+    private void Take(uint id)
+    {
+        var item = _chest.FirstOrDefault(i => i.Id == id);
+        if (item is null)
+        {
+            Send(new InventoryRepositoryMoveCancel { Item = id });
+            return;
+        }
+        _chest.Remove(item);
+        Send(new InventoryRepositoryMove { Item = id });
+        Send(new GameObjUpdateObjList
+            { Entries = [new ObjListGuiEntry('C', 'D', new GuiContainerItemDelete { ItemId = id })] });
+        Send(new ClientSideMessageFeedback
+        {
+            Payload = new NwnTagged(40, new FeedbackItemReceived
+                { Item = new ItemData { BaseItemId = item.BaseItem, Name = new NwnTagged(0, item.Name) } }),
+        });
+    }
+
+    /// <summary>A blow at the guard: a d20 plus the attacker's level against his armour class (a 20 always hits,
+    /// a 1 always misses), a d8 of damage on a hit. The attacker's swing carries the result, the guard's damage
+    /// level his wounds, the combat log the roll and the damage; the blow that takes his last hit point kills
+    /// him.</summary>
+    private void Attack(Character attacker)
+    {
+        int roll = Random.Shared.Next(1, 21), bonus = attacker.Classes.Sum(c => c.Level);
+        bool hit = roll == 20 || roll != 1 && roll + bonus >= GuardArmourClass;
+        int damage = hit ? Random.Shared.Next(1, 9) : 0;
+        _guardHitPoints -= damage;
+        byte result = hit ? (byte)1 : (byte)4, wounds = _guardHitPoints <= 0 ? (byte)5
+            : (byte)Math.Ceiling(4.0 * (GuardHitPoints - _guardHitPoints) / GuardHitPoints);
+        Send(new GameObjUpdateObjList
+        {
+            Entries =
+            [
+                new GameObjUpdateObjListUpdateCreature
+                {
+                    ObjectId = Player, Flags = GameObjUpdateType.ObjectAnimationFlag, AnimSpeed = 1f, Waypoints = new(),
+                    AnimTypeData = new AnimTypeData
+                    {
+                        AnimType = AnimAttack,
+                        Attacks =
+                        [
+                            new() { TargetId = Guard, AnimLen = 800, Result = result, Damage = (ushort)damage,
+                                Killing = _guardHitPoints <= 0 },
+                        ],
+                    },
+                },
+                new GameObjUpdateObjListUpdateCreature
+                    { ObjectId = Guard, Flags = GameObjUpdateType.CreatureDamageLevelFlag, DamageLevel = wounds },
+            ],
+        });
+        Send(new ClientSideMessageComplexAttack
+            { Effector = Player, Target = Guard, ToHitRoll = (byte)roll, ToHitMod = (sbyte)bonus, AttackResult = result });
+        if (hit)
+            Send(new ClientSideMessageComplexDamage
+            {
+                // The weapon's damage is of the first damage type; the message carries all 32.
+                Effector = Player, Target = Guard,
+                Damages = [.. Enumerable.Range(0, 32).Select(i =>
+                    new DamageEntry { HasDamage = i == 0, Damage = i == 0 ? (ushort)damage : null })],
+            });
     }
 
     /* ---- frames ---- */

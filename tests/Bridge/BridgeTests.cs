@@ -12,7 +12,7 @@ namespace WelleDex.Tests.Bridge;
 
 /// <summary>The bridge as the client's session uses it, an <see cref="IConnection"/>, playing the stand-in remote
 /// server over a WebSocket on 127.0.0.1.</summary>
-public class BridgeTests
+public partial class BridgeTests
 {
     static readonly NwnCdKey Key = new("PUBKEY01", "private part");
 
