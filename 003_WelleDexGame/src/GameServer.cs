@@ -541,6 +541,7 @@ public sealed class GameServer : IWorldOutput
                 World.MarkChanged(s.Creature);
                 break;
             case ActionKind.Locomote:
+            case ActionKind.Attack:
                 Broadcast(s.Area, new PlayAnimationMessage { ObjectId = s.Creature.Id, Animation = a.Argument }.Write());
                 break;
             case ActionKind.MoveTo:
@@ -561,20 +562,28 @@ public sealed class GameServer : IWorldOutput
                 break;
             case ActionKind.Use:
             case ActionKind.Talk:
+            case ActionKind.Interact:
+            case ActionKind.Inspect:
                 if (s.Creature.IsDying || !ActionQueues.Accepts(s.Creature)) break;
                 Interact(s.Creature, World.Get(a.Target), a.Action == ActionKind.Talk);
                 break;
             case ActionKind.OpenDoor:
             case ActionKind.CloseDoor:
+            case ActionKind.UnlockDoor:
+            case ActionKind.LockDoor:
                 if (s.Creature is { IsDead: false } pc && World.Get<Door>(a.Target) is { } door && door.Area == pc.Area
                     && ActionQueues.Accepts(pc))
                 {
                     // A door recovery still in progress keeps the queue; the door order joins it
                     // instead of replacing it.
                     if (!DoorRecoveryAction.Pending(pc, door.Id)) ActionQueues.Clear(World, pc);
-                    pc.Actions.Add(a.Action == ActionKind.OpenDoor
-                        ? new OpenDoorAction { Target = door.Id, Run = true }
-                        : new CloseDoorAction { Target = door.Id, Run = true });
+                    // Unlocking opens the door with the key the opener carries.
+                    pc.Actions.Add(a.Action switch
+                    {
+                        ActionKind.CloseDoor => new CloseDoorAction { Target = door.Id, Run = true },
+                        ActionKind.LockDoor => new LockAction { Target = door.Id },
+                        _ => new OpenDoorAction { Target = door.Id, Run = true },
+                    });
                 }
                 break;
         }

@@ -13,7 +13,7 @@ public class NoticeShapeTests
     [InlineData("quickbar", "quickbar", "present slots authoritative")]
     [InlineData("abilities", "abilities", "feats modes skills items")]
     [InlineData("spellbook", "spellbook", "classes abilities formAbilities metamagic info")]
-    [InlineData("levelup-data", "levelup-data", "level classes abilities")]
+    [InlineData("levelup-data", "levelup-data", "level classes abilities next")]
     public void ANoticeCarriesTheFieldsTheClientReads(string request, string kind, string fields)
     {
         using var server = new StandInServer();

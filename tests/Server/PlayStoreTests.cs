@@ -7,7 +7,7 @@ namespace WelleDex.Tests.Server;
 public class PlayStoreTests
 {
     /// <summary>Talks to the guard and asks for his wares: the store's first view.</summary>
-    static JsonElement OpenTheStore(Player player)
+    internal static JsonElement OpenTheStore(Player player)
     {
         player.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = Tagged(player, "guard") }.Write());
         var line = player.Next(MessageType.Dialog, DialogMessage.Read);

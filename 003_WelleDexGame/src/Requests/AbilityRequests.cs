@@ -597,11 +597,11 @@ public static class AbilityRequests
             diseased = creature is { Race: 8 or 9 or 19 },
             pc = creature?.IsPC ?? false,
             associate = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature),
-            canPossess = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature) ? creature.AssociateType : 0,
+            associateType = creature != null && creature != pc && creature.Master != 0x7F000000u && AssociateService.CommandableBy(w, pc, creature) ? creature.AssociateType : 0,
             party = creature is { IsPC: true } && creature != pc ? PartyService.Of(w).Facts(pc, creature) : null,
             plot = o.Plot,
             canPossessFamiliar = familiar != null && (o == pc || o == familiar) && FamiliarPossession.CanPossess(w, pc, familiar),
-            mount = AssociateService.Get(w, pc, 3, 1)?.Id ?? 0x7F000000u,
+            familiar = AssociateService.Get(w, pc, 3, 1)?.Id ?? 0x7F000000u,
             canUnpossessFamiliar = o == pc && pc.Player?.FamiliarMaster != null,
             canCancelPolymorph = o == pc && CancellablePolymorph(w, pc) != null,
         };

@@ -111,7 +111,7 @@ public static class CharacterRequests
 
             // Abilities in STR, DEX, CON, INT, WIS, CHA order.
             abilities = AbilityNames.Select((name, i) => new { name, score = Rules.CreatureRules.AbilityScore(w, c, i),
-                baseScore = Rules.CreatureRules.AbilityScore(w, c, i, includeEffects: false), mod = Rules.CreatureRules.AbilityModifier(w, c, i) }).ToArray(),
+                @base = Rules.CreatureRules.AbilityScore(w, c, i, includeEffects: false), mod = Rules.CreatureRules.AbilityModifier(w, c, i) }).ToArray(),
 
             hp = c.CurrentHitPoints,
             maxHp = Rules.CreatureRules.MaxHitPoints(w, c),

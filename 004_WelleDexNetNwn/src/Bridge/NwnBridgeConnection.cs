@@ -247,11 +247,16 @@ public sealed class NwnBridgeConnection : IConnection, IConnectionStatus
             case ActionKind.Use:
             case ActionKind.Inspect:
             case ActionKind.OpenDoor:
+            case ActionKind.CloseDoor:
+            case ActionKind.UnlockDoor:
                 // The door request and the combat click are both computed for every one of these
                 // actions, whichever of them UseOrTalk ends up returning.
                 ToServer(UseOrTalk(action, _world.KindOf(action.Target),
                                    _world.DoorRequest(action.Target, use: action.Action == ActionKind.Interact),
                                    _combat.Click(action.Target)));
+                break;
+            case ActionKind.Talk:
+                ToServer(new InputDialog { Target = action.Target });
                 break;
             case ActionKind.Emote:
                 if (_presentation.Emote(action.Argument) is { } emote)

@@ -95,7 +95,7 @@ public partial class JournalPanel : UiTheme.Window
     public void Toggle()
     {
         if (Visible) Close();
-        else Visible = true;
+        else { Visible = true; Session.Request("journal"); }
     }
 
     /// <summary>Shows the completed quests (true) or the active ones (false).</summary>

@@ -162,13 +162,14 @@ void fragment() {
 
         private bool PointerOwned => ItemContext || _custom;
 
-        /// <summary>The door action the menu offers: open when the door is unlocked, unlock when it
-        /// is locked; none for anything that is not a door.</summary>
+        /// <summary>The door action the menu offers: close when the door is open, open when it is
+        /// unlocked, unlock when it is locked; none for anything that is not a door.</summary>
         internal static ActionKind DoorMenuAction(ObjectView target)
         {
             // Anything that is not a door gets ActionKind.None. A door with the DoorLocked flag
             // offers unlock rather than open.
             if (target.Kind != ObjectKind.Door) return ActionKind.None;
+            if ((target.Flags & ObjectFlags.Open) != 0) return ActionKind.CloseDoor;
             return (target.Flags & ObjectFlags.Locked) == 0 ? ActionKind.OpenDoor : ActionKind.UnlockDoor;
         }
         private Interaction Interaction => Casting.Interaction;

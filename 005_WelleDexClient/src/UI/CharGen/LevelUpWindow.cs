@@ -484,7 +484,7 @@ public partial class LevelUpWindow : UiTheme.Window
             Ui.TextStyle.Body, _choice.Class < 0 ? Palette.TextMuted : null));
         texts.AddChild(Ui.Text($"Character level {level}", Ui.TextStyle.Small));
         // The XP line appears only when both values are in the summary.
-        if (sum.TryGetProperty("xp", out var xp) && sum.TryGetProperty("nextLevelXp", out var next))
+        if (sum.TryGetProperty("xp", out var xp) && sum.TryGetProperty("next", out var next))
             texts.AddChild(Ui.Text($"{xp.GetInt32():N0} / {next.GetInt32():N0} XP", Ui.TextStyle.Caption));
     }
 

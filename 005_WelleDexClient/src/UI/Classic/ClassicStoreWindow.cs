@@ -217,8 +217,8 @@ public partial class ClassicStoreWindow : ClassicWindow
 		return true;
 	}
 
-	/// <summary>Buys a ware the store stocks and the player can afford; a cell names the page and cell it should land in.</summary>
-	public void Buy(ItemEntry item, (int Page, int Cell)? cell, bool confirm = true, bool playPickup = true)
+	/// <summary>Buys a ware the store stocks and the player can afford; a cell names the x and y of the pack cell it should land in.</summary>
+	public void Buy(ItemEntry item, (int X, int Y)? cell, bool confirm = true, bool playPickup = true)
 	{
 		// Stock and gold are checked when the buy is asked for, not when a confirmation is
 		// accepted.
@@ -227,7 +227,7 @@ public partial class ClassicStoreWindow : ClassicWindow
 
 		void Send()
 		{
-			if (cell is { } at) Ctx.Session.Request("store-buy", new { item = item.Id, page = at.Page, cell = at.Cell });
+			if (cell is { } at) Ctx.Session.Request("store-buy", new { item = item.Id, x = at.X, y = at.Y });
 			else Ctx.Session.Request("store-buy", new { item = item.Id });
 		}
 

@@ -79,16 +79,16 @@ public partial class DmListWindow : UiTheme.Window
             row.AddChild(label);
             if (_kind == "dm-limbo")
             {
-                Action("Bring here", new { kind = "from-limbo", id }, row);
+                Action("Bring here", new { action = "from-limbo", target = id }, row);
             }
             else
             {
-                Action("Go to", new { kind = "goto", id }, row);
-                Action("Summon", new { kind = "summon", id }, row);
+                Action("Go to", new { action = "goto", target = id }, row);
+                Action("Summon", new { action = "summon", target = id }, row);
                 // Caption and request both follow the current muted flag, so the button toggles
                 // it.
-                Action(e.GetProperty("muted").GetBoolean() ? "Unmute" : "Mute", new { kind = e.GetProperty("muted").GetBoolean() ? "unmute" : "mute", id }, row);
-                Action("Boot", new { kind = "boot", id, text = "Booted by a Dungeon Master." }, row);
+                Action(e.GetProperty("muted").GetBoolean() ? "Unmute" : "Mute", new { action = e.GetProperty("muted").GetBoolean() ? "unmute" : "mute", target = id }, row);
+                Action("Boot", new { action = "boot", target = id, reason = "Booted by a Dungeon Master." }, row);
             }
             _rows.AddChild(row);
         }

@@ -263,7 +263,7 @@ public partial class DmUi : CanvasLayer
             case 1018: Act("unmute", target); break;
             case 1015: DmExamine.Examine(target); break;
             case 1016: Ask("Visual effect", "visualeffects.2da row:", "20",
-                v => Act("vfx", target, new { vfx = v })); break;
+                v => Act("vfx", target, new { value = v })); break;
             // Calls the prompt directly because the boot reason is free text, not an int.
             case 1019: _prompt.Ask("Boot player", "Reason:", "Booted by a Dungeon Master.",
                 r => Act("boot", target, new { reason = r })); break;

@@ -64,6 +64,7 @@ public partial class ClassicJournal : ClassicWindow
     {
         base.Open();
         Ctx.Journal.SetAttention(false);
+        Ctx.Session.Request("journal");
     }
 
     /// <summary>Shows a tab: 0 active quests, 1 completed, 2 all, 3 world news.</summary>
