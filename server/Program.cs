@@ -56,7 +56,7 @@ public static class DedicatedServer
         var paths = new GamePaths(config.GameRoot, config.UserRoot, config.Language);
         var options = new ServerOptions
         {
-            ModulePath = FindModule(paths, switches.GetValueOrDefault("module", config.Module)),
+            ModulePath = paths.FindModule(switches.GetValueOrDefault("module", config.Module)),
             DMPassword = switches.GetValueOrDefault("dm-password"),
             MaxPlayers = int.Parse(switches.GetValueOrDefault("max-players", "0")),
             ServerName = switches.GetValueOrDefault("name", ""),
@@ -66,19 +66,6 @@ public static class DedicatedServer
         };
         if (switches.TryGetValue("vault", out var vault)) options.Vault = Enum.Parse<VaultMode>(vault, ignoreCase: true);
         return options;
-    }
-
-    /// <summary>A module by name in the user's modules folder or the game's nwm and mod folders (an archive or an
-    /// unpacked folder), else by path.</summary>
-    public static string FindModule(GamePaths paths, string name)
-    {
-        foreach (var folder in name.Length == 0 ? [] : new[] { Path.Combine(paths.UserRoot, "modules"),
-                     Path.Combine(paths.GameRoot, "data", "nwm"), Path.Combine(paths.GameRoot, "data", "mod") })
-            foreach (var file in new[] { name + ".mod", name + ".nwm", name })
-                if (Path.Combine(folder, file) is var path && (File.Exists(path) || Directory.Exists(path)))
-                    return path;
-        if (File.Exists(name) || Directory.Exists(name)) return Path.GetFullPath(name);
-        throw new FileNotFoundException($"Module '{name}' not found", name);
     }
 
     /// <summary>Loads the module into a new world with scripts and puts a server on it.</summary>

@@ -44,6 +44,9 @@ public partial class Main
         {
             _server = LocalServer(_args, _paths, _args.GetValueOrDefault("module", _cfg.Module),
                 line => { Console.WriteLine(line); VisualLog(line); });
+            // The capture tours' scripts (--capture-nui, --capture-fx) join the module's resources.
+            if (ScriptDir() is { } scripts) _server.World.Resources.Add(new DirectorySource(scripts));
+            if (_args.ContainsKey("capture-fx")) FxCapture.AddTestScripts(_server.World.Resources);
             var (client, host) = LoopbackConnection.CreatePair();
             _server.Accept(host);
             connection = client;
@@ -69,20 +72,23 @@ public partial class Main
     };
 
     /// <summary><c>--connect-nwn</c>: the bridge to a remote game server at a WebSocket address,
-    /// with the player's own CD key (<c>--cd-key</c>, <c>--cd-key-private</c>) and the local
-    /// install's data.</summary>
+    /// with the player's own CD key (<c>--cd-key</c>, <c>--cd-key-private</c>), the server's
+    /// <c>--password</c> and the local install's data.</summary>
     public static NwnBridgeConnection Bridge(string address, IReadOnlyDictionary<string, string> args, GamePaths paths) =>
         new(new NwnBridgeOptions(new Uri(address),
-                new NwnCdKey(args.GetValueOrDefault("cd-key", ""), args.GetValueOrDefault("cd-key-private", "")))
+                new NwnCdKey(args.GetValueOrDefault("cd-key", ""), args.GetValueOrDefault("cd-key-private", "")),
+                args.GetValueOrDefault("password", ""))
                 { Log = line => Console.WriteLine("[nwn] " + line) },
             new NwnResManData(paths));
 
-    /// <summary>The world on the module and a server for it, as a single-player host: the local
-    /// vault, saves, developer commands, and character selection unless <c>--character</c> names
-    /// one. <paramref name="log"/> receives the module scripts' log.</summary>
+    /// <summary>The world on the module (a name or a path, found as the dedicated server finds it) and
+    /// a server for it, as a single-player host: the local vault, saves, developer commands, the
+    /// <c>--dm-password</c>, and character selection unless <c>--character</c> names one.
+    /// <paramref name="log"/> receives the module scripts' log.</summary>
     public static GameServer LocalServer(IReadOnlyDictionary<string, string> args, GamePaths paths, string module,
         Action<string> log)
     {
+        module = paths.FindModule(module);
         var world = new World(ResMan.ForModule(paths, module));
         world.EnableScripts();
         world.Scripts!.Log = log;
@@ -92,6 +98,7 @@ public partial class Main
             ModulePath = module,
             StartArea = args.GetValueOrDefault("area"),
             DefaultCharacter = args.GetValueOrDefault("character"),
+            DMPassword = args.GetValueOrDefault("dm-password"),
             CharacterSelection = true,
             Vault = VaultMode.Local,
             SaveGames = true,
@@ -219,6 +226,7 @@ public partial class Main
         gen.Cancelled = select.Reopen;
         select.NewCharacterRequested = gen.Open;
         _frontLayer.AddChild(gen);
+        UI.Classic.Creation.ClassicCreation.Wire(hud, _session, select, gen, _server != null);
         var saves = SaveLoadPanel.Create(_session);
         saves.Input_ = _input;
         saves.Feedback = line => _chatLog.Feedback(line);

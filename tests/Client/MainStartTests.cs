@@ -33,9 +33,9 @@ public class MainStartTests
         {
             var config = LocalConfig.Load(StandIn.Write(root));
             var paths = new GamePaths(config.GameRoot, config.UserRoot, config.Language);
-            var module = Path.Combine(config.UserRoot, "modules", StandIn.Module + ".mod");
             var log = new List<string>();
-            var server = Main.LocalServer(new Dictionary<string, string> { ["character"] = "" }, paths, module, log.Add);
+            // The module by name (--module standin, or the stand-in config's module), found as the dedicated server finds it.
+            var server = Main.LocalServer(new Dictionary<string, string> { ["character"] = "" }, paths, StandIn.Module, log.Add);
             var (client, host) = LoopbackConnection.CreatePair();
             server.Accept(host);
             client.Send(Main.Hello(new Dictionary<string, string> { ["name"] = "Tam" }, "key-1").Write());

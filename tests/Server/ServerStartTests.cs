@@ -18,9 +18,9 @@ public sealed class ServerStartTests : IDisposable
         string archive = Path.Combine(config.UserRoot, "modules", "standin.mod");
 
         Assert.Equal(archive, DedicatedServer.Options(DedicatedServer.Switches([]), config).ModulePath);
-        Assert.Equal(archive, DedicatedServer.FindModule(paths, "standin"));
-        Assert.Equal(archive, DedicatedServer.FindModule(paths, archive));
-        Assert.Throws<FileNotFoundException>(() => DedicatedServer.FindModule(paths, "elsewhere"));
-        Assert.Throws<FileNotFoundException>(() => DedicatedServer.FindModule(paths, ""));
+        Assert.Equal(archive, paths.FindModule("standin"));
+        Assert.Equal(archive, paths.FindModule(archive));
+        Assert.Throws<FileNotFoundException>(() => paths.FindModule("elsewhere"));
+        Assert.Throws<FileNotFoundException>(() => paths.FindModule(""));
     }
 }

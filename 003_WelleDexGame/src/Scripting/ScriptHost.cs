@@ -129,12 +129,17 @@ public sealed class ScriptHost : IScriptEngine
     /// <summary>
     /// Misses and unreadable bytecode are cached as null too, so a bad or absent script is read and
     /// logged only once until forgotten. Lookup ignores case, and the program name is lowercased.
+    /// A script found only as source (the client's capture scripts) is compiled against the definitions.
     /// </summary>
     private NcsProgram Program(string resref)
     {
         if (_programs.TryGetValue(resref, out var p))
             return p;
         byte[] bytes = World.Resources.Read(resref, ResType.Ncs);
+        string error = "";
+        if (bytes is null && ScriptSource(resref) is { } source)
+            bytes = Compiler.NssCompiler.Compile(source, resref, Definitions, ScriptSource, out error);
+        if (error.Length > 0) Log($"[script error] {error}");
         try
         {
             p = bytes is null ? null : new NcsProgram(resref.ToLowerInvariant(), bytes);

@@ -633,7 +633,7 @@ public partial class Autopilot : Node
             case GoalKind.PickUp: Host.Session.Request("pickup", new { item = target.Id }); break;
             case GoalKind.Talk:
                 if (!await Click(target))
-                    Host.Session.Send(new ActionRequestMessage { Action = ActionKind.OpenDoor, Target = target.Id }.Write(), true);
+                    Host.Session.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = target.Id }.Write(), true);
                 break;
             default:
                 if (!await Click(target))

@@ -29,6 +29,19 @@ public sealed record GamePaths(string GameRoot, string UserRoot, string Language
 			?? Find(Path.Combine(GameRoot, "data", "tlk"), name + ".tlk")
 		: null;
 
+	/// <summary>A module by name in the user's modules folder or the game's nwm and mod folders (an archive or an
+	/// unpacked folder), else by path: what the dedicated server's and the local game's <c>--module</c> name.</summary>
+	public string FindModule(string name)
+	{
+		foreach (var folder in name.Length == 0 ? [] : new[] { Path.Combine(UserRoot, "modules"),
+			Path.Combine(GameRoot, "data", "nwm"), Path.Combine(GameRoot, "data", "mod") })
+			foreach (var file in new[] { name + ".mod", name + ".nwm", name })
+				if (Path.Combine(folder, file) is var path && (File.Exists(path) || Directory.Exists(path)))
+					return path;
+		if (File.Exists(name) || Directory.Exists(name)) return Path.GetFullPath(name);
+		throw new FileNotFoundException($"Module '{name}' not found", name);
+	}
+
 	/// <summary>First existing <c>{folder}/{file}</c>. Outside Windows the folder is also searched
 	/// for a name that differs only in case.</summary>
 	public static string? Find(string folder, string file)

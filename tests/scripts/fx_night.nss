@@ -1,0 +1,5 @@
+// Midnight.
+void main()
+{
+    SetTime(0, 0, 0, 0);
+}

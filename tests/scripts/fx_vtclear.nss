@@ -1,0 +1,5 @@
+// The cow's visual transforms are cleared.
+void main()
+{
+    ClearObjectVisualTransform(GetObjectByTag("FX_COW"));
+}
