@@ -25,6 +25,26 @@ public static class StandIn
 {
     public const string Module = "standin";
 
+    /// <summary>The classes table's rows, numbered as the code names them.</summary>
+    public const int Fighter = 4, Wizard = 10;
+
+    /// <summary>The base talk table's lines, by strref: the names the base tables point at (the dirt's tile action,
+    /// the race, the classes, the skills, the feat; the remote stand-in's guard) and the lines the server takes
+    /// from it by number (joining and leaving, an area's PvP setting, rest, barter and the party invitation).</summary>
+    static readonly Dictionary<uint, string> BaseTalk = new()
+    {
+        [1] = "Kneel", [2] = "Human", [3] = "Fighter", [4] = "Wizard", [5] = "Heal", [6] = "Hide", [7] = "Spellcraft",
+        [8] = "Power Attack", [10] = "Guard",
+        [6610] = "<PlayerName> has joined as a player", [6611] = "<PlayerName> has joined as a Dungeon Master",
+        [6612] = "<PlayerName> has left as a player", [6613] = "<PlayerName> has left as a Dungeon Master",
+        [6836] = "<FullName> would like to trade.",
+        [8013] = "Full PvP: players may attack each other anywhere in this area.",
+        [8014] = "Party PvP: players outside your party may attack you in this area.",
+        [8015] = "No PvP: players may not attack each other in this area.",
+        [66234] = "You cannot rest with enemies nearby.",
+        [66776] = "<CUSTOM0> has invited you to join a party.",
+    };
+
     /// <summary>Writes the stand-in under <paramref name="root"/> and returns the path of its config file.</summary>
     public static string Write(string root)
     {
@@ -60,6 +80,7 @@ public static class StandIn
         Gff("module", ResType.Jrl, Journal());
         Gff("it_torch", ResType.Uti, Torch());
         Gff("rat", ResType.Utc, Rat());
+        Gff("enc_rats", ResType.Ute, Encounter());
         Gff("creaturepalcus", ResType.Itp, Palette("Vermin", "rat", "Rat"));
         Gff("itempalcus", ResType.Itp, Palette("Lights", "it_torch", "Torch"));
         // A table only clients read: the module's loading screens.
@@ -82,7 +103,11 @@ public static class StandIn
         File.WriteAllBytes(Path.Combine(modules, Module + ".mod"), Erf.Write(entries, "MOD "));
         // The module's own talk table, which a server that serves content hands to joining clients.
         Directory.CreateDirectory(Path.Combine(user, "tlk"));
-        File.WriteAllBytes(Path.Combine(user, "tlk", Module + ".tlk"), TalkTable("Welcome to the stand-in."));
+        File.WriteAllBytes(Path.Combine(user, "tlk", Module + ".tlk"), TalkTable(new() { [0] = "Welcome to the stand-in." }));
+        // The install's base talk table, which the server and the client read names and lines from.
+        string data = Path.Combine(game, "lang", "en", "data");
+        Directory.CreateDirectory(data);
+        File.WriteAllBytes(Path.Combine(data, "dialog.tlk"), TalkTable(BaseTalk));
 
         string config = Path.Combine(root, "config", "local.json");
         Directory.CreateDirectory(Path.GetDirectoryName(config)!);
@@ -126,11 +151,9 @@ public static class StandIn
             .SetByte("Lockable", 1).SetByte("KeyRequired", 1).SetString("KeyName", "key_shed")
             .SetFloat("X", 15).SetFloat("Y", 5).SetFloat("Z", 0).SetFloat("Bearing", 0)])
         .SetList("WaypointList", [Waypoint("wp_square", new(3, 3, 0)).SetByte("HasMapNote", 1).SetLocString("MapNote", Text("The square"))])
-        .SetList("Encounter List", [new GffStruct(7)
-            .SetString("Tag", "enc_rats").SetLocString("LocalizedName", Text("Rats")).SetResRef("TemplateResRef", "enc_rats")
+        .SetList("Encounter List", [Encounter(7)
             .SetByte("Active", 0).SetFloat("XPosition", 10).SetFloat("YPosition", 2).SetFloat("ZPosition", 0)
-            .SetList("Geometry", Square(2).Select(p => new GffStruct(1).SetFloat("X", p.X).SetFloat("Y", p.Y).SetFloat("Z", 0)).ToList())
-            .SetList("CreatureList", [new GffStruct(0).SetResRef("ResRef", "rat").SetFloat("CR", 1)])])
+            .SetList("Geometry", Square(2).Select(p => new GffStruct(1).SetFloat("X", p.X).SetFloat("Y", p.Y).SetFloat("Z", 0)).ToList())])
         .SetList("TriggerList", [new GffStruct(1)
             .SetString("Tag", "to_cellar").SetLocString("LocalizedName", Text("To the cellar")).SetResRef("TemplateResRef", "to_cellar")
             .SetInt("Type", 1).SetString("LinkedTo", "wp_cellar").SetByte("LinkedToFlags", 2)
@@ -162,6 +185,11 @@ public static class StandIn
             .SetFloat("XPosition", 6).SetFloat("YPosition", 3).SetFloat("ZPosition", 0)
             .SetFloat("XOrientation", 1).SetFloat("YOrientation", 0)]);
 
+    /// <summary>The encounter of rats: the square's, and the blueprint a Dungeon Master spawns.</summary>
+    static GffStruct Encounter(uint id = uint.MaxValue) => new GffStruct(id)
+        .SetString("Tag", "enc_rats").SetLocString("LocalizedName", Text("Rats")).SetResRef("TemplateResRef", "enc_rats")
+        .SetList("CreatureList", [new GffStruct(0).SetResRef("ResRef", "rat").SetFloat("CR", 1)]);
+
     /// <summary>The corners of a square of side <paramref name="side"/> from the origin.</summary>
     static Vector2[] Square(float side) => [new(0, 0), new(side, 0), new(side, side), new(0, side)];
 
@@ -178,7 +206,7 @@ public static class StandIn
         .SetShort("CurrentHitPoints", 8).SetShort("MaxHitPoints", 8).SetShort("HitPoints", 8)
         .SetByte("Str", 12).SetByte("Dex", 10).SetByte("Con", 12).SetByte("Int", 10).SetByte("Wis", 10).SetByte("Cha", 10)
         .SetInt("WalkRate", 4)
-        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", Fighter).SetShort("ClassLevel", 1)])
         .SetFloat("XPosition", 4).SetFloat("YPosition", 12).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
@@ -191,7 +219,7 @@ public static class StandIn
         .SetShort("CurrentHitPoints", 6).SetShort("MaxHitPoints", 6).SetShort("HitPoints", 6)
         .SetByte("Str", 10).SetByte("Dex", 10).SetByte("Con", 10).SetByte("Int", 10).SetByte("Wis", 10).SetByte("Cha", 10)
         .SetInt("WalkRate", 4)
-        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", Fighter).SetShort("ClassLevel", 1)])
         .SetFloat("XPosition", 11).SetFloat("YPosition", 9).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
@@ -203,28 +231,31 @@ public static class StandIn
         .SetShort("CurrentHitPoints", 1).SetShort("MaxHitPoints", 1).SetShort("HitPoints", 1)
         .SetByte("Str", 3).SetByte("Dex", 3).SetByte("Con", 10).SetByte("Int", 2).SetByte("Wis", 10).SetByte("Cha", 2)
         .SetInt("WalkRate", 4)
-        .SetList("ClassList", [new GffStruct(2).SetInt("Class", 0).SetShort("ClassLevel", 1)])
+        .SetList("ClassList", [new GffStruct(2).SetInt("Class", Fighter).SetShort("ClassLevel", 1)])
         .SetFloat("XPosition", 7).SetFloat("YPosition", 5).SetFloat("ZPosition", 0)
         .SetFloat("XOrientation", -1).SetFloat("YOrientation", 0);
 
-    /// <summary>A talk table (TLK V3.0) holding <paramref name="texts"/> as its entries 0, 1, ….</summary>
-    static byte[] TalkTable(params string[] texts)
+    /// <summary>A talk table (TLK V3.0) holding <paramref name="texts"/> under their strrefs; the entries between
+    /// them hold no text.</summary>
+    static byte[] TalkTable(Dictionary<uint, string> texts)
     {
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream);
+        uint count = texts.Keys.Max() + 1;
         writer.Write("TLK V3.0"u8);
         writer.Write(0u);
-        writer.Write((uint)texts.Length);
-        writer.Write((uint)(20 + 40 * texts.Length));
+        writer.Write(count);
+        writer.Write(20 + 40 * count);
         uint offset = 0;
-        foreach (var text in texts)
+        for (uint strref = 0; strref < count; strref++)
         {
-            // Text present, no sound; where the text starts in the string data and how long it is.
-            writer.Write(1u); writer.Write(new byte[24]);
-            writer.Write(offset); writer.Write((uint)text.Length); writer.Write(0f);
-            offset += (uint)text.Length;
+            // Text present or not, no sound; where the text starts in the string data and how long it is.
+            uint length = texts.TryGetValue(strref, out var text) ? (uint)text.Length : 0;
+            writer.Write(text != null ? 1u : 0u); writer.Write(new byte[24]);
+            writer.Write(offset); writer.Write(length); writer.Write(0f);
+            offset += length;
         }
-        foreach (var text in texts) writer.Write(System.Text.Encoding.ASCII.GetBytes(text));
+        foreach (var (_, text) in texts.OrderBy(t => t.Key)) writer.Write(System.Text.Encoding.ASCII.GetBytes(text));
         return stream.ToArray();
     }
 

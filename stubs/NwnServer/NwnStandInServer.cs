@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using WelleDex.Net.Nwn.Bridge;
 using WelleDex.Net.Nwn.Session;
 
 namespace WelleDex.Stubs.NwnServer;
@@ -21,11 +22,13 @@ public sealed class NwnStandInServer : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private int _sessions;
 
+    /// <param name="data">The game install the server reads, the one its clients read.</param>
     /// <param name="password">The game password players must give; empty lets anyone in.</param>
     /// <param name="port">The port to listen on; 0 takes a free one.</param>
     /// <param name="version">The build the server reports at the end of the login.</param>
-    public NwnStandInServer(string password = "", int port = 0, NwnVersion? version = null)
+    public NwnStandInServer(INwnBridgeData data, string password = "", int port = 0, NwnVersion? version = null)
     {
+        Data = data;
         Password = password;
         Version = version ?? NwnVersion.Supported;
         _listener = new TcpListener(IPAddress.Loopback, port);
@@ -38,7 +41,7 @@ public sealed class NwnStandInServer : IDisposable
     public string SessionName => "WelleDex stand-in";
 
     /// <summary>The game data the server writes its messages with.</summary>
-    public NwnStandInData Data { get; } = new();
+    public INwnBridgeData Data { get; }
 
     /// <summary>What the server did, a line at a time; off when null.</summary>
     public Action<string>? Log { get; set; }

@@ -4,7 +4,6 @@ using WelleDex.Net;
 using WelleDex.Net.Nwn.Bridge;
 using WelleDex.Net.Nwn.Wire;
 using static WelleDex.Net.Nwn.Messages.GoldMessages;
-using WelleDex.Stubs.NwnServer;
 
 namespace WelleDex.Tests.Bridge;
 
@@ -16,14 +15,14 @@ public class BridgeNamesTests
     public void TheBridgeReadsAndWritesTheClientsNames()
     {
         var emitted = new List<byte[]>();
-        var rules = new NwnRules(new NwnStandInData(), emitted.Add);
+        var rules = new NwnRules(new NwnResManData(BridgeTests.Install), emitted.Add);
         rules.Notify("levelup-result", new { Ok = false, Errors = new[] { new { Code = "feat", Message = "Pick a feat." } }, Level = 3 });
         var root = JsonDocument.Parse(NotifyMessage.Read(new MessageReader(emitted.Single())).Json).RootElement;
         Assert.Equal((false, "Pick a feat.", 3),
             (root.GetProperty("ok").GetBoolean(), root.GetProperty("errors")[0].GetProperty("message").GetString(), root.GetProperty("level").GetInt32()));
 
         var toServer = new List<NwnMessage>();
-        var inventory = new NwnInventory(new NwnStandInData(),
+        var inventory = new NwnInventory(new NwnResManData(BridgeTests.Install),
             new NwnInventoryHost(toServer.Add, _ => { }, () => 7, () => new Vector3(1, 2, 0), _ => ""));
         Assert.True(inventory.FromClient("drop-gold", """{"amount":25,"area":1,"position":[4,5,0]}"""));
         var drop = Assert.IsType<GoldTransferGold>(Assert.Single(toServer));

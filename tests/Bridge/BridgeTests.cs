@@ -3,9 +3,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
+using WelleDex.Aurora.Resources;
+using WelleDex.Content;
 using WelleDex.Net;
 using WelleDex.Net.Nwn.Bridge;
 using WelleDex.Net.Nwn.Session;
+using WelleDex.Stubs;
 using WelleDex.Stubs.NwnServer;
 
 namespace WelleDex.Tests.Bridge;
@@ -48,8 +51,13 @@ public class BridgeTests
         }
     }
 
+    /// <summary>The stand-in install (written by <c>stubs</c>) that the remote stand-in and the bridge both read.</summary>
+    internal static readonly GamePaths Install = Paths(LocalConfig.Load(StandIn.Write(Path.Combine(AppContext.BaseDirectory, "standin-install"))));
+
+    static GamePaths Paths(LocalConfig config) => new(config.GameRoot, config.UserRoot, config.Language);
+
     static NwnBridgeConnection Bridge(Uri server, string password, string? recordTo = null) =>
-        new(new NwnBridgeOptions(server, Key, password) { RecordTo = recordTo }, new NwnStandInData());
+        new(new NwnBridgeOptions(server, Key, password) { RecordTo = recordTo }, new NwnResManData(Install));
 
     /// <summary>Pumps a bridge that has said hello until its session has failed, as a client waiting for its
     /// Welcome would, then disconnects it.</summary>
@@ -67,7 +75,7 @@ public class BridgeTests
     [Fact]
     public void PlaysARemoteServerThroughTheBridge()
     {
-        using var server = new NwnStandInServer("sesame");
+        using var server = new NwnStandInServer(new NwnResManData(Install), "sesame");
         var recording = Path.Combine(Directory.CreateTempSubdirectory("welledex-bridge").FullName, "session.jsonl.gz");
 
         var refused = Bridge(server.Address, "open up");
@@ -120,7 +128,7 @@ public class BridgeTests
     [InlineData("", 36u, "8193.36.17")]
     public void ALoginTheClientCannotFinishFails(string serverPassword, uint patch, string failure)
     {
-        using var server = new NwnStandInServer(serverPassword, version: new NwnVersion(8193, patch, 17));
+        using var server = new NwnStandInServer(new NwnResManData(Install), serverPassword, version: new NwnVersion(8193, patch, 17));
         var bridge = Bridge(server.Address, "");
         bridge.Send(new HelloMessage { PlayerName = "Tam" }.Write());
         Refused(bridge);
@@ -131,7 +139,7 @@ public class BridgeTests
     [Fact]
     public void ACharacterTheServerLacksIsRefused()
     {
-        using var server = new NwnStandInServer();
+        using var server = new NwnStandInServer(new NwnResManData(Install));
         var client = new Client(Bridge(server.Address, ""));
         client.Send(new HelloMessage { PlayerName = "Tam" }.Write());
         client.First(MessageType.CharacterList, CharacterListMessage.Read);

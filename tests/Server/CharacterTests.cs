@@ -7,7 +7,7 @@ public class CharacterTests
 {
     /// <summary>A legal first-level character of the stand-in's one class, as the creation wizard sends it.</summary>
     internal const string Ada =
-        """{"character":{"firstName":"Ada","lastName":"Vale","race":0,"gender":1,"portraitId":0,"abilities":[14,14,14,10,10,10],"level":{"class":0}}}""";
+        """{"character":{"firstName":"Ada","lastName":"Vale","race":0,"gender":1,"portraitId":0,"abilities":[14,14,14,10,10,10],"level":{"class":4}}}""";
 
     [Fact]
     public void ANewCharacterIsSavedToTheVaultListedAtTheNextLogInAndChosen()

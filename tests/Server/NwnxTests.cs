@@ -125,7 +125,7 @@ public class NwnxTests
         string before = IntToString(GetCurrentHitPoints(OBJECT_SELF));
         NWNXPushInt(3); NWNXPushObject(OBJECT_SELF); NWNXCall("NWNX_Object", "SetCurrentHitPoints");
         Tell(before + " " + IntToString(GetCurrentHitPoints(OBJECT_SELF)));
-        """, "8 3")]
+        """, "10 3")]
     [InlineData("regex", """
         NWNXPushString("^Tam"); NWNXPushString("Tamsin"); NWNXCall("NWNX_Regex", "Search");
         Tell(IntToString(NWNXPopInt()));

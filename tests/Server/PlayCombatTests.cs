@@ -133,7 +133,7 @@ public class PlayCombatTests
         using var priest = PlayProgressionTests.Create(server, "Tamsin", PlayProgressionTests.Bea);
         dm.Enter();
         uint self = priest.Enter();
-        Ask(priest, "spell-memorize", new { @class = 1, level = 0, slot = 0, spell = 0 });
+        Ask(priest, "spell-memorize", new { @class = 10, level = 0, slot = 0, spell = 0 });
         Spark(priest, ready: false);
         DieAndRespawn(dm, priest, self);
 

@@ -24,7 +24,7 @@ public class PlayProgressionTests
         using var server = new StandInServer("--vault Server --character-selection");
         using var player = Create(server, "Tamsin", CharacterTests.Ada);
         player.Enter();
-        const string apply = """{"choice":{"class":0}}""";
+        const string apply = """{"choice":{"class":4}}""";
 
         player.Request("levelup-apply", apply);
         var refused = Json(player.Notice("levelup-result"));
@@ -34,7 +34,7 @@ public class PlayProgressionTests
         EarnLevelTwo(player);
         player.Request("levelup-data");
         var data = Json(player.Notice("levelup-data"));
-        Assert.Equal((1000, 0), (data.GetProperty("xp").GetInt32(), data.GetProperty("classes")[0].GetProperty("id").GetInt32()));
+        Assert.Equal((1000, 4), (data.GetProperty("xp").GetInt32(), data.GetProperty("classes")[0].GetProperty("id").GetInt32()));
         player.Request("levelup-apply", apply);
         var applied = Json(player.Notice("levelup-result"));
         Assert.True(applied.GetProperty("ok").GetBoolean(), applied.ToString());
@@ -50,8 +50,8 @@ public class PlayProgressionTests
 
     [Theory]
     [InlineData("""{"class":7}""", "class")]
-    [InlineData("""{"class":0,"skills":{"4":99}}""", "skills")]
-    [InlineData("""{"class":0,"feats":[999]}""", "feats")]
+    [InlineData("""{"class":4,"skills":{"4":99}}""", "skills")]
+    [InlineData("""{"class":4,"feats":[999]}""", "feats")]
     public void AnIllegalLevelIsRefusedWithWhatItBreaksAndTheCharacterStaysAsItWas(string choice, string code)
     {
         using var server = new StandInServer("--vault Server --character-selection");
@@ -66,9 +66,9 @@ public class PlayProgressionTests
         Assert.True(result.GetProperty("errors").EnumerateArray().Any(e => e.GetProperty("code").GetString() == code), result.ToString());
     }
 
-    /// <summary>A first-level priest, who prepares the spell Spark.</summary>
+    /// <summary>A first-level wizard, who prepares the spell Spark.</summary>
     internal const string Bea =
-        """{"character":{"firstName":"Bea","lastName":"Vale","race":0,"gender":1,"portraitId":0,"abilities":[10,10,14,10,16,10],"level":{"class":1}}}""";
+        """{"character":{"firstName":"Bea","lastName":"Vale","race":0,"gender":1,"portraitId":0,"abilities":[10,10,14,16,10,10],"level":{"class":10}}}""";
 
     static string J(object o) => JsonSerializer.Serialize(o);
 
@@ -80,7 +80,7 @@ public class PlayProgressionTests
         return player.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Tag == "barrel").ObjectId;
     }
 
-    /// <summary>The spellbook's level-0 slot 0 of the priest: its spell and whether it is ready.</summary>
+    /// <summary>The spellbook's level-0 slot 0 of the wizard: its spell and whether it is ready.</summary>
     static (int Spell, bool Ready) FirstSlot(JsonElement book)
     {
         var slot = book.GetProperty("classes")[0].GetProperty("levels")[0].GetProperty("slots")[0];
@@ -94,24 +94,24 @@ public class PlayProgressionTests
         using var player = Create(server, "Tamsin", Bea);
         player.Enter();
 
-        player.Request("spell-memorize", J(new { @class = 1, level = 0, slot = 0, spell = 0 }));
+        player.Request("spell-memorize", J(new { @class = 10, level = 0, slot = 0, spell = 0 }));
         Assert.Equal((0, false), FirstSlot(Json(player.Notice("spellbook"))));
         uint barrel = GoDown(player);
         player.Request("rest");
         player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest" && Json(n).GetProperty("state").GetString() == "finished");
         Assert.Equal((0, true), FirstSlot(Json(player.Notice("spellbook"))));
 
-        player.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 1 }));
+        player.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 10 }));
 
         Assert.Equal(barrel, Json(player.Notice("spell-cast")).GetProperty("target").GetUInt32());
         Assert.Equal(-1, Json(player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == barrel)).GetProperty("amount").GetInt32());
     }
 
     [Theory]
-    [InlineData(0, 0, 0, 0, "That class doesn't prepare spells.")]
-    [InlineData(1, 0, 9, 0, "There is no such spell slot.")]
-    [InlineData(1, 0, 0, 5, "Unknown spell.")]
-    [InlineData(1, 1, 0, 0, "You can't prepare that spell in this slot.")]
+    [InlineData(4, 0, 0, 0, "That class doesn't prepare spells.")]
+    [InlineData(10, 0, 9, 0, "There is no such spell slot.")]
+    [InlineData(10, 0, 0, 5, "Unknown spell.")]
+    [InlineData(10, 1, 0, 0, "You can't prepare that spell in this slot.")]
     public void AMemorizationIsRefusedForAClassThatDoesNotPrepareASlotOrSpellThatIsNotThereOrASpellOfAnotherLevel(
         int cls, int level, int slot, int spell, string refusal)
     {
@@ -133,14 +133,14 @@ public class PlayProgressionTests
         using var cas = Create(server, "Corin", Bea.Replace("\"Bea\"", "\"Cas\""));
         uint caster = bea.Enter();
         cas.Enter();
-        bea.Request("spell-memorize", J(new { @class = 1, level = 0, slot = 0, spell = 0 }));
+        bea.Request("spell-memorize", J(new { @class = 10, level = 0, slot = 0, spell = 0 }));
         uint barrel = GoDown(bea);
         GoDown(cas);
         bea.Request("rest");
         bea.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest" && Json(n).GetProperty("state").GetString() == "finished");
 
         cas.Request("counterspell", J(new { target = caster }));
-        bea.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 1 }));
+        bea.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 10 }));
 
         // A countered spell would never reach the barrel.
         cas.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "hp-change" && n.Subject == barrel);
