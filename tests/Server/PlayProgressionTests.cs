@@ -42,7 +42,7 @@ public class PlayProgressionTests
     }
 
     /// <summary>Takes the player down to the cellar, whose script gives the experience for level 2.</summary>
-    static void EarnLevelTwo(Player player)
+    internal static void EarnLevelTwo(Player player)
     {
         player.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = player.Seen.Values.Single(s => s.Tag == "to_cellar").ObjectId }.Write());
         player.Notice("xp-changed");
