@@ -9,7 +9,8 @@ namespace WelleDex.Stubs;
 
 /// <summary>
 /// Writes the stand-in for the game's install, for running the server and its tests where the game can't be had:
-/// <c>game/ovr</c> (the checked-in base tables, script declarations, tileset and tile model), the module
+/// <c>game/ovr</c> (the checked-in base tables, script declarations, tileset and tile model), the base talk table
+/// <c>game/lang/en/data/dialog.tlk</c> (written by the talk-table writer here), the module
 /// <c>user/modules/standin.mod</c> built here with the project's own writers, and <c>config/local.json</c>
 /// pointing at both.
 /// </summary>
