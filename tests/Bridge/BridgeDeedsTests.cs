@@ -1,5 +1,6 @@
 using System.Text.Json;
 using WelleDex.Net;
+using WelleDex.Net.Nwn.Bridge;
 using WelleDex.Stubs.NwnServer;
 
 namespace WelleDex.Tests.Bridge;
@@ -37,7 +38,7 @@ public partial class BridgeTests
     [Fact]
     public void ExaminingTheGuardDescribesHim()
     {
-        using var server = new NwnStandInServer();
+        using var server = new NwnStandInServer(new NwnResManData(BridgeTests.Install));
         var (client, _, guard, _) = InTheSquare(server);
         client.Send(new ClientRequestMessage { Kind = "examine", Json = $"{{\"object\":{guard}}}" }.Write());
         var examined = Notice(client, "examine", e => e.GetProperty("object").GetUInt32() == guard);
@@ -48,9 +49,9 @@ public partial class BridgeTests
     [Fact]
     public void TheGuardAnswersTheReplyChosen()
     {
-        using var server = new NwnStandInServer();
+        using var server = new NwnStandInServer(new NwnResManData(BridgeTests.Install));
         var (client, _, guard, _) = InTheSquare(server);
-        client.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = guard, Argument = ActionRequestMessage.TalkCommand }.Write());
+        client.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = guard }.Write());
         var greeting = client.First(MessageType.Dialog, DialogMessage.Read);
         Assert.Equal((guard, 2), (greeting.Speaker, greeting.Replies.Count));
 
@@ -67,7 +68,7 @@ public partial class BridgeTests
     [Fact]
     public void TheChestShowsWhatItHoldsAndGivesItUp()
     {
-        using var server = new NwnStandInServer();
+        using var server = new NwnStandInServer(new NwnResManData(BridgeTests.Install));
         var (client, _, _, chest) = InTheSquare(server);
         client.Send(new ActionRequestMessage { Action = ActionKind.Use, Target = chest }.Write());
         var items = Notice(client, "container-open", c => c.GetProperty("items").GetArrayLength() == 2).GetProperty("items");
@@ -82,7 +83,7 @@ public partial class BridgeTests
     [Fact]
     public void ABlowAtTheGuardComesBackWithItsResult()
     {
-        using var server = new NwnStandInServer();
+        using var server = new NwnStandInServer(new NwnResManData(BridgeTests.Install));
         var (client, me, guard, _) = InTheSquare(server);
         JsonElement blow;
         do // blows until one lands; a miss leaves him standing

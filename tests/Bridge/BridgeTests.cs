@@ -160,23 +160,4 @@ public partial class BridgeTests
         Refused(bridge);
         Assert.StartsWith("connection failed", bridge.FailureReason);
     }
-
-    [Fact]
-    public void TalkThroughTheBridgeAsksTheRemoteServerForTheDialog()
-    {
-        using var server = new NwnStandInServer();
-        var recording = Path.Combine(Directory.CreateTempSubdirectory("welledex-bridge").FullName, "session.jsonl.gz");
-        var bridge = Bridge(server.Address, "", recording);
-        var client = new Client(bridge);
-        client.Send(new HelloMessage { PlayerName = "Tam" }.Write());
-        client.First(MessageType.CharacterList, CharacterListMessage.Read);
-        client.Send(new CharacterChoiceMessage { File = "tamsin" }.Write());
-        client.Send(new ClientRequestMessage { Kind = "area-ready", Json = $"{{\"token\":{client.First(MessageType.LoadArea, LoadAreaMessage.Read).LoadToken}}}" }.Write());
-        client.Until(() => client.All(MessageType.Spawn, SpawnMessage.Read).Any(s => s.Name == "Guard"));
-
-        client.Send(new ActionRequestMessage { Action = ActionKind.Talk, Target = client.All(MessageType.Spawn, SpawnMessage.Read).Single(s => s.Name == "Guard").ObjectId }.Write());
-        bridge.Disconnect();
-
-        Assert.Contains(NwnRecording.Read(recording), r => r.Sent && r.Frame[..3] is [(byte)'p', 6, 8]);
-    }
 }

@@ -4,6 +4,7 @@ using WelleDex.Client;
 using WelleDex.Content;
 using WelleDex.Game;
 using WelleDex.Net;
+using WelleDex.Net.Nwn.Bridge;
 using WelleDex.Net.Nwn.Session;
 using WelleDex.Stubs;
 using WelleDex.Stubs.NwnServer;
@@ -58,7 +59,7 @@ public sealed class LaunchSwitchTests : IDisposable
     [Fact]
     public void TheBridgeGivesTheRemoteServerThePassword()
     {
-        using var remote = new NwnStandInServer("sesame");
+        using var remote = new NwnStandInServer(new NwnResManData(_paths), "sesame");
         var refused = Main.Bridge(remote.Address.ToString(), new Dictionary<string, string> { ["password"] = "open up" }, _paths);
         var bridge = Main.Bridge(remote.Address.ToString(), new Dictionary<string, string> { ["password"] = "sesame" }, _paths);
         foreach (var connection in new[] { refused, bridge })
