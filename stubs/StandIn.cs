@@ -83,6 +83,9 @@ public static class StandIn
         Gff("module", ResType.Jrl, Journal());
         Gff("it_torch", ResType.Uti, Torch());
         Gff("rat", ResType.Utc, Rat());
+        // The cow the client's effects tour (tests/scripts/fx_spawn.nss) creates beside the player.
+        Gff("nw_cow", ResType.Utc, Rat().SetString("Tag", "nw_cow").SetResRef("TemplateResRef", "nw_cow")
+            .SetLocString("FirstName", Text("Cow")).SetWord("FactionID", 2));
         Gff("enc_rats", ResType.Ute, Encounter());
         Gff("creaturepalcus", ResType.Itp, Palette("Vermin", "rat", "Rat"));
         Gff("itempalcus", ResType.Itp, Palette("Lights", "it_torch", "Torch"));
