@@ -1,15 +1,52 @@
+using System.Diagnostics;
 using WelleDex.Aurora.Resources;
 using WelleDex.Client;
 using WelleDex.Content;
+using WelleDex.Game;
 using WelleDex.Net;
+using WelleDex.Net.Nwn.Bridge;
+using WelleDex.Net.Nwn.Session;
 using WelleDex.Stubs;
+using WelleDex.Stubs.NwnServer;
 
 namespace WelleDex.Tests.Client;
 
-/// <summary>The engine-free half of Main.StartGame: the Hello from the launch switches, and the local game's
-/// world and server on a module, reached over a loopback pair as the client reaches it.</summary>
-public class MainStartTests
+/// <summary>The engine-free half of Main.StartGame: the Hello from the launch switches, the local game's world and
+/// server on a module, reached over a loopback pair as the client reaches it, with <c>--dm-password</c>, and the
+/// bridge handing <c>--password</c> to a remote server.</summary>
+public sealed class MainStartTests : IDisposable
 {
+    readonly string _root = Directory.CreateTempSubdirectory("welledex-local").FullName;
+    readonly GamePaths _paths;
+
+    public MainStartTests()
+    {
+        var config = LocalConfig.Load(StandIn.Write(_root));
+        _paths = new GamePaths(config.GameRoot, config.UserRoot, config.Language);
+    }
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    /// <summary>Says the Hello from <paramref name="switches"/> over a loopback pair, as the client does; the local
+    /// game's answer: "welcome", or the refusal's reason.</summary>
+    static string Answer(GameServer server, Dictionary<string, string> switches)
+    {
+        var (client, host) = LoopbackConnection.CreatePair();
+        server.Accept(host);
+        client.Send(Main.Hello(switches, "key-" + switches.Count).Write());
+        for (int i = 0; i < 100; i++)
+        {
+            server.Tick(1f / 30);
+            while (client.TryReceive(out var m))
+            {
+                var reader = new MessageReader(m);
+                if (reader.Type == MessageType.Welcome) return "welcome";
+                if (reader.Type == MessageType.Notify && NotifyMessage.Read(reader) is { Kind: "login-refused" } refused) return refused.Json;
+            }
+        }
+        return "";
+    }
+
     [Fact]
     public void TheHelloCarriesTheLaunchSwitches()
     {
@@ -28,27 +65,41 @@ public class MainStartTests
     [Fact]
     public void ALocalGameAnswersTheHelloWithAWelcome()
     {
-        var root = Directory.CreateTempSubdirectory("welledex-local").FullName;
-        try
-        {
-            var config = LocalConfig.Load(StandIn.Write(root));
-            var paths = new GamePaths(config.GameRoot, config.UserRoot, config.Language);
-            var log = new List<string>();
-            // The module by name (--module standin, or the stand-in config's module), found as the dedicated server finds it.
-            var server = Main.LocalServer(new Dictionary<string, string> { ["character"] = "" }, paths, StandIn.Module, log.Add);
-            var (client, host) = LoopbackConnection.CreatePair();
-            server.Accept(host);
-            client.Send(Main.Hello(new Dictionary<string, string> { ["name"] = "Tam" }, "key-1").Write());
+        // The module by name (--module standin, or the stand-in config's module), found as the dedicated server finds it.
+        var server = Main.LocalServer(new Dictionary<string, string> { ["character"] = "" }, _paths, StandIn.Module, _ => { });
+        Assert.Equal("welcome", Answer(server, new() { ["name"] = "Tam" }));
+    }
 
-            byte[]? welcome = null;
-            for (int i = 0; i < 100 && welcome == null; i++)
-            {
-                server.Tick(1f / 30);
-                while (client.TryReceive(out var m))
-                    if (new MessageReader(m).Type == MessageType.Welcome) welcome = m;
-            }
-            Assert.NotNull(welcome);
+    [Fact]
+    public void TheLocalGameLetsADungeonMasterInWithTheDMPasswordOnly()
+    {
+        var switches = new Dictionary<string, string> { ["character"] = "", ["dm"] = "true", ["dm-password"] = "master" };
+        var server = Main.LocalServer(switches, _paths, StandIn.Module, _ => { });
+
+        Assert.Equal("welcome", Answer(server, switches));
+        Assert.Contains("Invalid DM password.", Answer(server, new(switches) { ["name"] = "Mallory", ["dm-password"] = "guess" }));
+    }
+
+    [Fact]
+    public void TheBridgeGivesTheRemoteServerThePassword()
+    {
+        using var remote = new NwnStandInServer(new NwnResManData(_paths), "sesame");
+        var refused = Main.Bridge(remote.Address.ToString(), new Dictionary<string, string> { ["password"] = "open up" }, _paths);
+        var bridge = Main.Bridge(remote.Address.ToString(), new Dictionary<string, string> { ["password"] = "sesame" }, _paths);
+        foreach (var connection in new[] { refused, bridge })
+            ((IConnection)connection).Send(new HelloMessage { PlayerName = "Tam" }.Write());
+
+        var clock = Stopwatch.StartNew();
+        bool welcomed = false;
+        while ((!welcomed || refused.IsConnected) && clock.Elapsed.TotalSeconds < 10)
+        {
+            welcomed |= ((IConnection)bridge).TryReceive(out var m) && m[0] == (byte)MessageType.Welcome;
+            ((IConnection)refused).TryReceive(out _);
+            Thread.Sleep(1);
         }
-        finally { Directory.Delete(root, true); }
+        Assert.True(welcomed, bridge.FailureReason);
+        Assert.Equal(NwnAuthResult.PasswordIncorrect, refused.Session.Rejection);
+        bridge.Disconnect();
+        refused.Disconnect();
     }
 }
