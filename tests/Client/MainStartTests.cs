@@ -13,7 +13,8 @@ namespace WelleDex.Tests.Client;
 
 /// <summary>The engine-free half of Main.StartGame: the Hello from the launch switches, the local game's world and
 /// server on a module, reached over a loopback pair as the client reaches it, with <c>--dm-password</c>, and the
-/// bridge handing <c>--password</c> to a remote server.</summary>
+/// bridge handing <c>--password</c> to a remote server; the scripts the <c>--capture-nui</c> and <c>--capture-fx</c>
+/// tours run with <c>/script</c>.</summary>
 public sealed class MainStartTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("welledex-local").FullName;
@@ -101,5 +102,47 @@ public sealed class MainStartTests : IDisposable
         Assert.Equal(NwnAuthResult.PasswordIncorrect, refused.Session.Rejection);
         bridge.Disconnect();
         refused.Disconnect();
+    }
+
+    [Fact]
+    public void TheToursScriptsCompileAndRunInTheLocalGame()
+    {
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "WelleDex.slnx"))) repo = repo.Parent!;
+
+        var log = new List<string>();
+        var server = Main.LocalServer(new Dictionary<string, string> { ["character"] = "tam" }, _paths, StandIn.Module, log.Add);
+        // The repository's tests/scripts, joined to the local game's resources as StartGame joins them.
+        server.World.Resources.Add(new DirectorySource(Path.Combine(repo.FullName, "tests", "scripts")));
+        var (client, host) = LoopbackConnection.CreatePair();
+        server.Accept(host);
+        client.Send(new HelloMessage { PlayerName = "Tam", PlayerKey = "key-1" }.Write());
+        var notices = new List<string>();
+        void Run(string line)
+        {
+            notices.Clear();
+            if (line.Length > 0) client.Send(new ChatSendMessage { Text = line }.Write());
+            for (int i = 0; i < 30; i++)
+            {
+                server.Tick(1f / 30);
+                while (client.TryReceive(out var m))
+                    if (new MessageReader(m) is { Type: MessageType.Notify } reader) notices.Add(NotifyMessage.Read(reader).Kind);
+            }
+        }
+        Run("");
+        // Each script and a notice that shows it did its part, in the tours' order; midnight shows on the clock.
+        foreach (var (script, notice) in new[] { ("nui_form", "nui-open"), ("fx_spawn", "vfx"), ("fx_rain", "weather"),
+                     ("fx_snow", "weather"), ("fx_clear", "weather"), ("fx_fog", "area-fog"), ("fx_tile", "tile-light"),
+                     ("fx_vt", "visual-transform"), ("fx_vtclear", "visual-transform-clear"), ("fx_beam", "beam"),
+                     ("fx_hilite", "hilite-color"), ("fx_texture", "texture-override"), ("fx_textureoff", "texture-override"),
+                     ("fx_anim", "object-animation"), ("fx_trap", "trap-detected"), ("fx_grass", "area-grass"),
+                     ("fx_sky", "area-skybox"), ("fx_night", null), ("fx_light", "tile-light"), ("fx_audio", "area-audio"),
+                     ("fx_lock", "camera-lock") })
+        {
+            Run("/script " + script);
+            if (notice != null) Assert.True(notices.Contains(notice), $"{script}: {string.Join("; ", log)}");
+        }
+        Assert.Equal(0, server.World.Clock.Hour);
+        Assert.DoesNotContain(log, line => line.Contains("error"));
     }
 }
