@@ -113,12 +113,12 @@ public static class AreaRotation
   /// </summary>
   public static float TurnedFacing(float degrees, int n)
   {
-    float off = MathF.Acos(Math.Clamp(MathF.Abs(MathF.Sin(degrees * MathF.PI / 180f)), 0, 1)) * 180f / MathF.PI;
+    float off = (degrees + 270f) % 360f;
     return n switch
     {
       1 => off,
       2 => (degrees + 180f) % 360f,
-      _ => 180f + off,
+      _ => (off + 180f) % 360f,
     };
   }
 }
