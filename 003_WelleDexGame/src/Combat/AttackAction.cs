@@ -198,6 +198,7 @@ namespace WelleDex.Game.Combat
             // The old pursuit is cancelled and the flag cleared before the target changes, so
             // nothing keeps chasing the old target.
             if (attack._pursuit != null) { attack._pursuit.Cancel(world, who); attack._pursuit = null; combat.State(who).Pursuing = false; }
+            if (attack._knock != null) { attack._knock.Cancel(world, who); attack._knock = null; }
             attack.Target = target;
             attack.Passive = passive;
             combat.Stop(who, false);
