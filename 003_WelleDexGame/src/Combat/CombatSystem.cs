@@ -813,6 +813,7 @@ public sealed class CombatSystem : IWorldSystem
             }
 
             if (s.Approach != null) { s.Approach.Cancel(_world, c); s.Approach = null; }
+            if (s.RoundStart < 0) StartRound(c, s);
 
             var attackTimes = AttackTimes(s.Plan.Count);
             // A hasted creature swings 0.2 s sooner, never before 0.05 s into the round. Example:
