@@ -181,7 +181,10 @@ public sealed class ConversationService : IWorldSystem
         // may end or replace the session, which the next check catches.
         s.NoSpeaker = s.InEntryAction = true;
         s.Node = (0, start, LinkPosition(s.Dialog.Starts, start));
-        if (line.Script.Length > 0) _world.Scripts?.Run(line.Script, s.Owner.Id, NodeContext(new EventContext(), s, 2));
+        // The event carries the line's parameters but no PCSpeaker, so NoSpeaker decides the speaker.
+        var ctx = new EventContext();
+        foreach (var (key, value) in line.ActionParams) ctx.Set("param:" + key, value);
+        if (line.Script.Length > 0) _world.Scripts?.Run(line.Script, s.Owner.Id, NodeContext(ctx, s, 2));
         s.NoSpeaker = s.InEntryAction = false;
         if (_byPc.GetValueOrDefault(s.Pc.Id) != s) return;
         _byPc.Remove(s.Pc.Id);
