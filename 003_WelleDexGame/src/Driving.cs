@@ -106,7 +106,8 @@ public static class Driving
         float y = drive.Direction.Y, x = drive.Direction.X;
         // Walking is requested explicitly, or whenever the keyboard is not moving forward.
         c.WalkRequested = drive.Walk || (!drive.Mouse && y <= 0);
-        float speed = Movement.MaxSpeed(world, c, out bool run);
+        float speed = Movement.MaxSpeed(world, c, out bool walking);
+        bool run = !walking;
         MovementMode mode = MovementMode.Stand;
         Vector2 direction;
         if (drive.Mouse)
@@ -126,7 +127,7 @@ public static class Driving
                 // c.Speed still holds last tick's speed here. From rest, with a limit of 4 and dt
                 // 0.1, the first tick reaches at most 0.4, and braking caps it near the target.
                 speed = Math.Min(c.Speed + speed * dt, Movement.BrakingStep(speed, distance, dt) / dt);
-                mode = run || speed <= c.WalkRate ? MovementMode.MouseWalk : MovementMode.MouseRun;
+                mode = !run || speed <= c.WalkRate ? MovementMode.MouseWalk : MovementMode.MouseRun;
             }
         }
         else
