@@ -252,7 +252,7 @@ public sealed class FactionTable
             _standard = [1, 4, 2, 3];
             for (int a = 1; a <= 4; a++)
                 for (int b = 0; b <= 4; b++)
-                    if (a != b) SetFactionReputation(a, b, a == 1 && b == 0 ? 0 : 100);
+                    if (a != b) SetFactionReputation(a, b, a == 1 || b == 1 ? 0 : 100);
         }
         else
         {
