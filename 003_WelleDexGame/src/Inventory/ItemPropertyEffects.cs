@@ -17,18 +17,30 @@ public static class ItemPropertyEffects
     /// <summary>Switches the property's effect off. Call Restore in a finally.</summary>
     public static void Suppress(ItemProperty p)
     {
-        // Suppressing a property that is already suppressed is not counted again, so one Restore
-        // undoes it.
-        if (_suppressed.TryAdd(p, p)) Interlocked.Increment(ref _count);
+        // Each Suppress of a property is counted, so it stays suppressed until as many Restore
+        // calls undo it.
+        var box = (StrongBox<int>)_suppressed.GetValue(p, _ => new StrongBox<int>());
+        lock (box)
+        {
+            if (box.Value++ == 0) Interlocked.Increment(ref _count);
+        }
     }
 
     public static void Restore(ItemProperty p)
     {
-        if (_count > 0 && _suppressed.Remove(p)) Interlocked.Decrement(ref _count);
+        if (_count > 0 && _suppressed.TryGetValue(p, out var o))
+        {
+            var box = (StrongBox<int>)o;
+            lock (box)
+            {
+                if (box.Value > 0 && --box.Value == 0) Interlocked.Decrement(ref _count);
+            }
+        }
     }
 
     /// <summary>False while the property is suppressed.</summary>
-    public static bool Active(ItemProperty p) => _count == 0 || !_suppressed.TryGetValue(p, out _);
+    public static bool Active(ItemProperty p) =>
+        _count == 0 || !(_suppressed.TryGetValue(p, out var o) && Volatile.Read(ref ((StrongBox<int>)o).Value) > 0);
 
     /// <summary>
     /// Weak keys, so suppression doesn't keep a property alive.
