@@ -153,10 +153,11 @@ public static class ChatPlugin
             PlayerWhisper or DMWhisper => 1,
             PlayerParty or DMParty => 5,
             PlayerDM or DMDM => 4,
+            SilentTalk => 3,
             _ => 0,
         };
-        // Example: DMShout (18) is spoken at talk volume 2. SilentTalk and the talk channels use
-        // 0.
+        // Example: DMShout (18) is spoken at talk volume 2. SilentTalk uses 3 and the talk channels
+        // use 0.
         WorldSpeech.Speak(n.World, sender, message, c);
         n.Push(1);
     }
