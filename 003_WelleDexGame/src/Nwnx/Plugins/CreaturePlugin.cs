@@ -757,8 +757,9 @@ internal static partial class CreaturePlugin
                     // A class whose level drops to 0 is removed from the class list entirely.
                     if (--last.Level <= 0) c.Classes.RemoveAt(c.Classes.Count - 1);
                     CreatureRules.SyncHitPoints(world, c);
-                    // Current hit points are put back to their pre-change value after the resync.
-                    c.CurrentHitPoints = paid;
+                    // Current hit points are put back to their pre-change value after the resync,
+                    // capped to the new maximum.
+                    c.CurrentHitPoints = Math.Min(paid, c.MaxHitPoints);
                 }
             }
             reverted = true;
