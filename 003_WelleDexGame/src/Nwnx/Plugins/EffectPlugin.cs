@@ -59,7 +59,9 @@ internal static class EffectPlugin
             // read as a race row.
             if (e.Ints[7] == NativeVision)
             {
-                var vision = UnpackIcon(w, e, 0);
+                var header = e.Copy(false);
+                header.Type = EffectConstants.Of(w).VisualEffect;
+                var vision = UnpackIcon(w, header, 0);
                 vision.Type = NativeVision;
                 vision.Ints[0] = e.Ints[0];
                 vision.ShowIcon = 0;
@@ -511,8 +513,8 @@ internal static class EffectPlugin
     }
 
     /// <summary>
-    /// Overwrites the stored effect at a true-effects index with the unpacked fields; icon and race rows
-    /// cannot be replaced.
+    /// Overwrites the stored effect at a true-effects index with the unpacked fields; icon, vision and
+    /// race rows cannot be replaced.
     /// </summary>
     [NwnxFunc(P, "ReplaceEffectByIndex")]
     private static void ReplaceByIndex(NwnxCall n)
@@ -521,8 +523,8 @@ internal static class EffectPlugin
         var index = n.PopInt();
         var u = PopUnpacked(n, false);
         var t = TrueEffects(n.World, o);
-        // Icon and race rows have no stored effect of their own to overwrite.
-        if (o is null || index < 0 || index >= t.Count || t[index].Icon > 0 || t[index].Race >= 0) return;
+        // Icon, vision and race rows have no stored effect of their own to overwrite.
+        if (o is null || index < 0 || index >= t.Count || t[index].Icon > 0 || t[index].Race >= 0 || t[index].Vision > 0) return;
         var target = t[index].Effect;
         var k = EffectConstants.Of(n.World);
         // The target keeps its own id; any id in the popped fields is ignored.
