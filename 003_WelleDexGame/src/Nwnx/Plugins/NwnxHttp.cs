@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
@@ -123,7 +124,7 @@ public static class NwnxHttp
                 result = new Result((int)response.StatusCode, Text.Windows1252.GetString(body), RateLimits(response));
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException
-                or OperationCanceledException or InvalidOperationException)
+                or OperationCanceledException or InvalidOperationException or IOException)
             {
                 // TaskCanceledException derives from OperationCanceledException, so every
                 // cancellation reads as a timeout.
