@@ -89,8 +89,8 @@ public static class PlayerPlugin
         // A non-PC creature keeps its slot data but receives no notification.
         if (c.IsPC) Tell(n, c, new
         {
-            apply = "quickbar", slot, objectId = data[2].Value, actionId = data[4].Value,
-            itemResRef = data[5].Value
+            apply = "quickbar", slot, objectId = data[0].Value, actionId = data[2].Value,
+            itemResRef = data[4].Value
         });
     }
 
