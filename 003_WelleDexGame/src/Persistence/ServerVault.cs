@@ -201,7 +201,7 @@ public static class ServerVault
                 if (other.Equals(uuid, StringComparison.OrdinalIgnoreCase))
                     return candidate;
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException)
             {
             }
         }
