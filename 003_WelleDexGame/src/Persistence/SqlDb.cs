@@ -248,15 +248,19 @@ namespace WelleDex.Game.Persistence
 			var tmp = Path.Combine(Path.GetTempPath(), $"welledex-sql-{Guid.NewGuid():N}.sqlite3");
 			try
 			{
-				raw.sqlite3_open_v2(tmp, out var image, raw.SQLITE_OPEN_READWRITE | raw.SQLITE_OPEN_CREATE, null);
+				int rc = raw.sqlite3_open_v2(tmp, out var image, raw.SQLITE_OPEN_READWRITE | raw.SQLITE_OPEN_CREATE, null);
 				using (image)
 				{
+					if (rc != raw.SQLITE_OK)
+						throw new IOException("sqlite: cannot open a temporary database image");
 					var backup = raw.sqlite3_backup_init(image, "main", Handle, "main");
 					// Passing -1 copies every page in one step.
-					raw.sqlite3_backup_step(backup, -1);
+					var ok = raw.sqlite3_backup_step(backup, -1);
 					raw.sqlite3_backup_finish(backup);
 					// The image is closed before the file is read back.
 					raw.sqlite3_close_v2(image);
+					if (ok != raw.SQLITE_DONE)
+						throw new IOException($"sqlite: saving database failed ({ok})");
 				}
 				return File.ReadAllBytes(tmp);
 			}
