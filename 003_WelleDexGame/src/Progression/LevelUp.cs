@@ -364,7 +364,7 @@ public static class PackageBuilder
             {
                 plan = ProgressionRules.Plan(w, c, ch, player, -1, player);
                 if (plan.PickFamiliar) ch.Familiar = associate;
-                if (plan.PickCompanion) ch.Companion = associate;
+                if (plan.PickCompanion && ch.Companion < 0) ch.Companion = associate;
             }
         }
         return ch;
