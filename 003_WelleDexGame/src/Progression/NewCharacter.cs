@@ -66,7 +66,7 @@ public sealed class NewCharacter
     /// </summary>
     private static int[]? Ints(System.Text.Json.JsonElement e, string name) =>
         e.TryGetProperty(name, out var a) && a.ValueKind == System.Text.Json.JsonValueKind.Array
-            ? a.EnumerateArray().Select(x => x.TryGetInt32(out int v) ? v : 0).ToArray() : null;
+            ? a.EnumerateArray().Select(x => x.ValueKind == System.Text.Json.JsonValueKind.Number && x.TryGetInt32(out int v) ? v : 0).ToArray() : null;
 
     /// <summary>
     /// Empty parts are skipped, so "Ann" with no last name gives "Ann" with no trailing space.
