@@ -375,6 +375,7 @@ public static partial class ProgressionRules
         var seen = new System.Collections.Generic.HashSet<int>();
         foreach (var (lvl, list) in ch.Spells)
         {
+            if (lvl < 0 || lvl > 9) { plan.Errors.Add(new RuleError("spells", $"There are no level {lvl} spells.")); continue; }
             // A level with no offered spells makes every pick at that level an error.
             var options = pick.Choices.GetValueOrDefault(lvl) ?? new();
             foreach (int sp in list)
