@@ -53,7 +53,7 @@ namespace WelleDex.Game.Requests
                 ? NwnxEvent.Begin(r.World, "NWNX_CLEAR_MEMORIZED_SPELL_SLOT", r.Player)?
                     .Add("SPELL_MULTICLASS", mc).Add("SPELL_LEVEL", level).Add("SPELL_SLOT", slot)
                 : NwnxEvent.Begin(r.World, "NWNX_SET_MEMORIZED_SPELL_SLOT", r.Player)?
-                    .Add("SPELL_MULTICLASS", mc).Add("SPELL_SLOT", slot).Add("SPELL_ID", spell)
+                    .Add("SPELL_MULTICLASS", mc).Add("SPELL_LEVEL", level).Add("SPELL_SLOT", slot).Add("SPELL_ID", spell)
                     .Add("SPELL_DOMAIN", mc >= 0 && r.Player.DomainSlots.Contains((mc, level, slot)) ? level : 0)
                     .Add("SPELL_METAMAGIC", meta).Add("SPELL_FROMCLIENT", true);
             // When the Before handler takes over, the rule side never runs. The book is resent so
