@@ -55,6 +55,7 @@ public static class ItemPropertyRules {
             // A param1 past iprp_paramtable's rows gives 0 rows, so every value is rejected.
             int rows = param1 < paramTable.RowCount ? resources.TwoDA(paramTable.Get(param1, "TableResRef").ToLowerInvariant()).RowCount : 0;
             if (param1Value < 0 || param1Value >= rows) return new ItemProperty();
+            made.Param1 = param1;
         }
         return made;
     }
