@@ -117,7 +117,7 @@ internal sealed class SnapshotWriter
 
     private static JsonNode? Primitive(object v, Type t)
     {
-        if (t.IsEnum) return JsonValue.Create(Convert.ToInt64(v, CultureInfo.InvariantCulture));
+        if (t.IsEnum) return JsonValue.Create(Enum.GetUnderlyingType(t) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(v, CultureInfo.InvariantCulture)) : Convert.ToInt64(v, CultureInfo.InvariantCulture));
         return v switch
         {
             bool b => JsonValue.Create(b), int i => JsonValue.Create(i), uint u => JsonValue.Create(u), long l => JsonValue.Create(l), ulong u => JsonValue.Create(u),
