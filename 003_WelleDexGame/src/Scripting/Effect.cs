@@ -79,7 +79,7 @@ public sealed class Effect
             VersusLawChaos = VersusLawChaos, VersusGoodEvil = VersusGoodEvil, VersusTraps = VersusTraps,
             Target = Target, AppliedAt = AppliedAt, NextTick = NextTick,
             AreaObject = AreaObject, SummonedObject = SummonedObject, FromInstant = FromInstant, ScriptId = ScriptId, Hidden = Hidden,
-            CurseBlockedAbilities = CurseBlockedAbilities, Innate = Innate
+            CurseBlockedAbilities = CurseBlockedAbilities, Innate = Innate, Property = Property
         };
 
         if (withLinks)
