@@ -103,7 +103,7 @@ internal static class CombatFunctions
     [NwFunc("GetLastWeaponUsed")]
     private static object LastWeapon(Call c)
     {
-        if (c.Obj<Creature>(0) is not { } creature) return ObjectInvalid;
+        if (c.ObjOrSelf(0) is not Creature creature) return ObjectInvalid;
         var state = Combat(c).TryState(creature);
         // Without last-attack state, the right-hand item is returned, or the invalid id if that
         // slot is empty.
