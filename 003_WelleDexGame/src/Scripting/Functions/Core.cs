@@ -257,7 +257,7 @@ public static partial class CoreFunctions
     [NwFunc("GetTickCount")]      static object Tick(Call c) => Environment.TickCount;
     [NwFunc("GetMicrosecondCounter")]
     static object Micros(Call c)
-        { var s = System.Diagnostics.Stopwatch.GetTimestamp(); return (int)(s * 1_000_000 / System.Diagnostics.Stopwatch.Frequency); }
+        { var s = System.Diagnostics.Stopwatch.GetTimestamp(); var f = System.Diagnostics.Stopwatch.Frequency; return (int)(s / f * 1_000_000 + s % f * 1_000_000 / f); }
     [NwFunc("GetUnixTime")]       static object Unix(Call c) => (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     [NwFunc("GetStringColorRGB")]
