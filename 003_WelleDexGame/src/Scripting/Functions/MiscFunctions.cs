@@ -36,7 +36,7 @@ public static class MiscFunctions
     {
         /*NAME_FIRST*/-1 => "names", /*NAME_FIRST_ANIMAL*/0 => "animal", /*NAME_FIRST_FAMILIAR*/1 => "familiar",
         2 => "dwarfm", 3 => "dwarff", 4 => "dwarfl", 5 => "elfm", 6 => "elff", 7 => "elfl", 8 => "gnomem",
-        9 => "gnomef", 10 => "gnomel", 11 => "humanm", 12 => "humanf", 13 => "halfelfl", 14 => "halflingm",
+        9 => "gnomef", 10 => "gnomel", 11 => "halfelfm", 12 => "halfelff", 13 => "halfelfl", 14 => "halflingm",
         15 => "halflingf", 16 => "halflingl", 17 => "halforcm", 18 => "halforcf", 19 => "halforcl",
         20 => "humanm", 21 => "humanf", 22 => "humanl", _ => "",
     };
