@@ -88,7 +88,7 @@ static class SocietyFunctions
         {
             return GameObject.InvalidId;
         }
-        var members = Service(c).FactionMembers(faction, c.I(1) != 0)
+        var members = Service(c).FactionMembers(faction, c.I(1, 1) != 0)
             .Select(m => m.Id).ToList();
         // Takes a snapshot of member ids, one cursor per faction. Each First call restarts it, and
         // any script iterating the same faction shares and advances the same cursor.
