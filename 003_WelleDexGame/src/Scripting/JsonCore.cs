@@ -54,7 +54,7 @@ public static class JsonCore
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.String => e.GetString()!,
-            JsonValueKind.Number => e.TryGetInt64(out var l) ? l : e.TryGetUInt64(out var u) ? u : e.GetDouble(),
+            JsonValueKind.Number => e.TryGetInt64(out var l) ? (object)l : e.TryGetUInt64(out var u) ? (object)u : e.GetDouble(),
             _ => 0L
         };
     }
