@@ -452,7 +452,7 @@ public sealed class ScriptThread
      /// by 1 gives -2 rather than -3.
      /// </summary>
      public void ShRight() { int n = Pop().I, a = Pop().I; Push(Cell.Int(a < 0 ? -(-a >> n) : a >> n)); }
-     public void UShRight() { int n = Pop().I, a = Pop().I; Push(Cell.Int(a >> n)); }
+     public void UShRight() { int n = Pop().I, a = Pop().I; Push(Cell.Int((int)((uint)a >> n))); }
 
      public void Arith(int type, int op)
      {
