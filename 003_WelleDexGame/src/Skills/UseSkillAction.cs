@@ -228,7 +228,7 @@ public sealed class UseSkillAction : ApproachAction
             // a whole extra step.
             if (world.GameTime < _resolveAt - 1e-4) return ActionStatus.InProgress;
             var ev = SkillEvent(world, c, trap ?? target, item);
-            if (ev?.Before() is true) { ev.Add("ACTION_RESULT", false).After(); return ActionStatus.Failed; }
+            if (ev?.Before() is true) { ev.Add("ACTION_RESULT", false).After(); TrapAfter(false); NwnxTimingBar.Ended(world, c, cancelled: false); return ActionStatus.Failed; }
             bool ok = Skill == 2
                 ? skills.DisableTrap(c, target, SubSkill)
                 : item is not null && skills.SetTrap(c, item, trap, Spot ?? target.Location);
