@@ -25,7 +25,7 @@ public static class AssociateService
     /// master's faction.</summary>
     public static void Add(World world, Creature master, Creature associate, int type)
     {
-        // A creature listed as its own associate would make MoveFaction recurse on itself forever.
+        // A creature is never listed as its own associate.
         if (ReferenceEquals(associate, master)) return;
         // Leaving the old master first restores the creature's own faction. AddNow then remembers
         // that faction, not the old master's.
@@ -91,9 +91,15 @@ public static class AssociateService
 
     private static void MoveFaction(World world, Creature c, int faction)
     {
+        MoveFaction(world, c, faction, new HashSet<Creature>(ReferenceEqualityComparer.Instance));
+    }
+
+    private static void MoveFaction(World world, Creature c, int faction, HashSet<Creature> visited)
+    {
+        if (!visited.Add(c)) return;
         c.Faction = faction;
         foreach (var associate in AllAssociates(world, c))
-            MoveFaction(world, associate, faction);
+            MoveFaction(world, associate, faction, visited);
     }
 
     /// <summary>Both ownership worlds of the reverse index: the master's own list and every
