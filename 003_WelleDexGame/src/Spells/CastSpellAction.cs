@@ -536,8 +536,8 @@ public sealed class CastSpellAction : GameAction
         }
         // The timer starts with the conjure duration.
         _timer = conjure;
-        _castSeconds = recovery;
-        _recoverySeconds = cast;
+        _castSeconds = cast;
+        _recoverySeconds = recovery;
         // Casting lines start only for plain creature casts of UserType 1 spells, not for items,
         // feats, potions, scrolls, instant or fake casts.
         if (owner is Creature && !Fake && !IsItem && !Instant && !_potion && !_scroll && FeatId < 0 && SpellTable.UserType(world, Spell) == 1)
