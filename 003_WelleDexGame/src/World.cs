@@ -317,7 +317,7 @@ public sealed class World
         var area = o.Area;
         if (area == null) return;
         // Trigger exit scripts run at once, while the area's OnExit is deferred to a timer.
-        foreach (var t in area.Objects.OfType<Trigger>())
+        foreach (var t in area.Objects.OfType<Trigger>().ToList())
             if (t.Inside.Remove(o.Id)) RunEvent(t, "ScriptOnExit", new EventContext().Set("Exiting", o.Id));
         area.Objects.Remove(o);
         if (o is Creature c) area.CreatureGrid.Remove(c);
