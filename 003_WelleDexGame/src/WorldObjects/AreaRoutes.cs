@@ -47,7 +47,7 @@ public static class AreaRoutes
         var queued = new List<(GameObject Trigger, Area Area)>();
         foreach (var (trigger, destinationArea, _) in exits)
         {
-            // Each area is claimed once per pass, which stops cycles.
+            // Each area is claimed while it is on the current path, which stops cycles.
             if (!seen.Add(destinationArea))
                 continue;
             queued.Add((trigger, destinationArea));
@@ -60,6 +60,7 @@ public static class AreaRoutes
                 return true;
             // Undo the hop so route holds only the current path.
             route.RemoveAt(route.Count - 1);
+            seen.Remove(item.Area);
         }
         return false;
     }
