@@ -188,7 +188,7 @@ public sealed partial class NwnAbilities
         if (skill < 0) return;
         // A skill used through a known item becomes that item's first activatable property. Any
         // "prop" in the request is ignored.
-        uint item = Id(d, "item"); if (item != 0x7F000000 && Look(item) is not null) { UseItem(new JsonObject { ["item"] = item, ["target"] = d["target"]?.DeepClone() }, true); return; }
+        uint item = Id(d, "item"); if (item != 0x7F000000 && Look(item) is not null) { UseItem(d, true); return; }
         uint target = Id(d, "target"); if (target == 0x7F000000) target = _player;
         // Without a position the origin is sent.
         send(new InputMessages.InputUseSkill { Skill = (byte)skill, SubSkill = (byte)Int(d, "sub", 0), Target = target, Position = Pos(d) ?? (0, 0, 0) });
