@@ -53,7 +53,7 @@ internal static class NwnChat
             { Channel = ChatChannel.Talk, Speaker = tt.SpeakerId, Text = Loc(tt.Message) },
 
             ChatTokenTalkNoBubble tn => new ChatMessage
-            { Channel = ChatChannel.Noughts, Speaker = tn.SpeakerId, Text = Loc(tn.Message) },
+            { Channel = ChatChannel.Talk, Speaker = tn.SpeakerId, Text = Loc(tn.Message) },
 
             _ => null,
         };
