@@ -1237,7 +1237,7 @@ public sealed class NwnInventory
         // The current panel is paged through before the next panel is asked for. For example, a
         // panel with 3 pages sends pages 1 and 2, since page 0 is what the panel opened on, and
         // only then dequeues the next panel.
-        if (_storePage + 1 < _storePages[_storePanel] && _storeViews.Count > 0)
+        if (_storePage + 1 < _storePages[_storePanel])
         {
             _storePage++;
             Host.ToServer(new StoreOpenPage { Page = (byte)Math.Min(_storePage, 255) });
