@@ -386,7 +386,7 @@ namespace WelleDex.Net.Nwn.Messages
                 this.Id = r.ReadInt(default(int));
                 this.Orientation = r.ReadInt(default(int));
                 this.Height = r.ReadInt(default(int));
-                this.Flags = (TileFlag)(r.ReadInteger(NwnWireType.Word, default(int)));
+                this.Flags = (TileFlag)(r.ReadInteger(NwnWireType.Byte, default(int)));
                 this.MainLight1 = (((NwnCond.Flag(this.Flags, 1L)))) ? r.ReadByte(default(byte)) : default(byte);
                 this.MainLight2 = (((NwnCond.Flag(this.Flags, 2L)))) ? r.ReadByte(default(byte)) : default(byte);
                 this.SourceLight1 = (((NwnCond.Flag(this.Flags, 4L)))) ? r.ReadByte(default(byte)) : default(byte);
@@ -402,7 +402,7 @@ namespace WelleDex.Net.Nwn.Messages
                 w.WriteInt(this.Id, default(int));
                 w.WriteInt(this.Orientation, default(int));
                 w.WriteInt(this.Height, default(int));
-                w.WriteInteger(NwnWireType.Word, (long)this.Flags, default(int));
+                w.WriteInteger(NwnWireType.Byte, (long)this.Flags, default(int));
                 if ((NwnCond.Flag(this.Flags, 1L))) { w.WriteByte(this.MainLight1, default(byte)); }
                 if ((NwnCond.Flag(this.Flags, 2L))) { w.WriteByte(this.MainLight2, default(byte)); }
                 if ((NwnCond.Flag(this.Flags, 4L))) { w.WriteByte(this.SourceLight1, default(byte)); }
