@@ -199,10 +199,10 @@ public static class ClientSideMessageCombatMessages
         {
             w.WriteObjectId(Effector);
             w.WriteObjectId(Target);
-            // Write emits one struct per list item with no count in front. Damages must therefore
-            // hold exactly 32 entries, or the reader's fixed loop runs into the flag and string
-            // that follow.
-            foreach (DamageEntry item in Damages) { w.WriteStruct(item); }
+            // Write emits exactly 32 structs with no count in front, to match the reader's fixed
+            // loop. Missing entries go out as empty structs, and entries beyond 32 are not written.
+            const int NumDamageTypes = 32;
+            for (int i = 0; i < NumDamageTypes; i++) { w.WriteStruct(i < Damages.Count ? Damages[i] : new DamageEntry()); }
             w.WriteBool(CombatDebugging);
             if (NwnCond.L(CombatDebugging) == 1) { w.WriteString(DebugString); }
         }
