@@ -808,10 +808,11 @@ public static class GameObjUpdateGuiMessages
             w.WriteByte(UnarmedDamageDie, bits: 5);
 
             // No count is written for creature weapons, and the reader always takes exactly three
-            // entries. CreatureWeapons must hold exactly three tuples, or every field after it
-            // shifts for the reader.
-            foreach (var t in CreatureWeapons)
+            // entries. Exactly three tuples are written: missing ones go out as zero and any beyond
+            // the third are left out, so no field after it shifts for the reader.
+            for (int i = 0; i < 3; i++)
             {
+                var t = i < CreatureWeapons.Count ? CreatureWeapons[i] : default;
                 w.WriteByte(t.Item1, bits: 5);
                 w.WriteByte(t.Item2, bits: 5);
                 w.WriteChar(t.Item3);
@@ -864,15 +865,15 @@ public static class GameObjUpdateGuiMessages
             int skills = w.Context.TwoDARowCount("skills");
             ulong mask = 0;
             // A mask bit can be set only for an index below the 2DA row count, below the list
-            // length and below 64. A null entry leaves its bit clear.
-            for (int i = 0; i < skills && i < Ranks.Count && i < 64; i++)
+            // length and below 32. A null entry leaves its bit clear.
+            for (int i = 0; i < skills && i < Ranks.Count && i < 32; i++)
                 if (Ranks[i] != null) mask |= 1ul << i;
             w.WriteInteger(NwnWireType.Dword, (long)mask);
             // Entries go out in ascending index order so they pair with the mask bits the reader
             // walks.
             for (int i = 0; i < skills && i < Ranks.Count; i++)
             {
-                if (Ranks[i] == null) continue;
+                if (i >= 32 || Ranks[i] == null) continue;
                 var s = Ranks[i]!.Value;
                 w.WriteChar(s.Ranks);
                 w.WriteBool(s.Untrained);
