@@ -44,7 +44,6 @@ public static class GameObjUpdatePlayerinfoMessages
             }
             else
             {
-            ExploreAll = false;
                 // The raw blob length is one byte, so 0 to 255 bytes follow.
                 int rawBytesCount = r.ReadByte(0);
                 var _g_raw_bytes = new byte[rawBytesCount];
