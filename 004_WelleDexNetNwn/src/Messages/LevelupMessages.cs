@@ -179,11 +179,11 @@ namespace WelleDex.Net.Nwn.Messages
                 ulong present = 0;
                 // Entries past the table's row count are not sent, and nulls leave their bit
                 // clear.
-                for (int i = 0; i < rows && i < Ranks.Count && i < 64; i++) if (Ranks[i].HasValue) present |= 1UL << i;
+                for (int i = 0; i < rows && i < Ranks.Count && i < 32; i++) if (Ranks[i].HasValue) present |= 1UL << i;
                 w.WriteInteger(NwnWireType.Dword, (long)present);
                 // Rank bytes follow in the same row order as the mask bits, which is the order
                 // Read expects.
-                for (int i = 0; i < rows && i < Ranks.Count; i++) if (Ranks[i].HasValue) w.WriteChar(Ranks[i]!.Value);
+                for (int i = 0; i < rows && i < Ranks.Count && i < 32; i++) if (Ranks[i].HasValue) w.WriteChar(Ranks[i]!.Value);
             }
         }
 
