@@ -236,7 +236,7 @@ public static class ResmanMessages
 				Operation = (ResourceOp)r.ReadInteger(NwnWireType.Dword);
 				// Write repeats this exact test, so the Store block is present on both sides or on
 				// neither.
-				if (NwnCond.Flag(Operation, (long)ResourceOp.Store))
+				if (NwnCond.L(Operation) == (long)ResourceOp.Store)
 				{
 					StoreValue = r.ReadStruct<Store>();
 				}
@@ -251,7 +251,7 @@ public static class ResmanMessages
 				w.WriteResRef(Name);
 				w.WriteShort(Restype);
 				w.WriteInteger(NwnWireType.Dword, (long)Operation);
-				if (NwnCond.Flag(Operation, (long)ResourceOp.Store))
+				if (NwnCond.L(Operation) == (long)ResourceOp.Store)
 				{
 					// StoreValue must be non-null whenever the test passes. The null-forgiving
 					// operator does not check this.
