@@ -61,6 +61,7 @@ public sealed class NwnWebSocketTransport : INwnTransport, IDisposable
             _open = true;
             var sender = Task.Run(SendLoop);
             await ReceiveLoop();
+            _outbox.CompleteAdding();
             await sender;
         }
         catch (OperationCanceledException) { }
@@ -98,6 +99,7 @@ public sealed class NwnWebSocketTransport : INwnTransport, IDisposable
             if (frame.Length + result.Count > MaxFrameBytes)
             {
                 _closeReason ??= "the server sent an oversized frame";
+                _ws.Abort();
                 break;
             }
             frame.Write(buffer, 0, result.Count);
