@@ -392,9 +392,9 @@ public partial class CreatureAnimator : AnimationTree
                 _ => "kdstand"
             }
         };
-        // A down kind whose state the model lacks is refused and left as not down.
+        // A down kind whose state the model lacks is refused and the previous down state is kept.
         if (kind != DownKind.None && !_downStates.Contains(target))
-        { _down = DownKind.None; return; }
+        { _down = previous; return; }
         // Getting up without its chain snaps straight to the idle pose.
         if (kind == DownKind.None && target != "recovered"
             && !_downStates.Contains(target)) target = "recovered";
