@@ -284,7 +284,7 @@ public partial class OrbitCamera : Camera3D
         // the previous frame.
         _lastTargetPos = pos;
         // An eased camera owns the roll until the glide lands.
-        if (Mode == CameraMode.TopDown || LockYaw
+        if (Mode == CameraMode.TopDown || NoTurn
             || !moving || _sinceManualTurn < 0.35 || _glide.HasValue)
             return;
 
