@@ -106,7 +106,8 @@ public partial class Main : Node3D
             }
             if (free is var (fx, fy))
             {
-                var overFree = new Vector2(grid.Cell / 2f + fx * grid.Cell, grid.Cell / 2f + fy * grid.Cell);
+                var overFree = grid.GetGlobalRect().Position
+                    + new Vector2(grid.Cell / 2f + fx * grid.Cell, grid.Cell / 2f + fy * grid.Cell);
                 await MoveMouse(from, overFree, held: true);
                 await Wait(0.3);
                 await Shot(dir, "items_06_drag_fits");
