@@ -92,7 +92,7 @@ public static class Hilite {
 		// The shared copies are bounded: a full flush costs one duplicate each on the next hilited frame.
 		if (Copies.Count > 4000) {
 			Copies.Clear();
-			OurCopies.Clear();
+			OurCopies.RemoveWhere(id => GodotObject.InstanceFromId(id) == null);
 		}
 		var id = root.GetInstanceId();
 		// A change of flat lighting or of kind, or a new colour on a shared hilite, can't be
