@@ -105,7 +105,7 @@ public sealed class PltTinter
 		if (!alpha)
 			image.Convert(Image.Format.Rgb8);
 		image.GenerateMipmaps();
-		_textures.Put(key, image, hasAlpha: false);
+		_textures.Put(key, image, hasAlpha: alpha);
 		return true;
 	}
 
