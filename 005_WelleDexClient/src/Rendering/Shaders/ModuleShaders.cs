@@ -78,7 +78,7 @@ public sealed class ModuleShaders
         if (retex != null && retex.HasCustomShader)
         {
             // The replacement has its own translated sellarenl, which is the right thing for what it was made to be.
-            ShaderSellarenl? combined = For(source.Mesh, retex, source.Texture, source.Kind);
+            ShaderSellarenl? combined = For(source.Mesh, retex, replacement, source.Kind);
             // The warning is only raised when the new sellarenl reads positions in mesh space and
             // the old one did not.
             if (combined != null && combined.HasMeta(MeshSpaceMeta) && !sellarenl.HasMeta(MeshSpaceMeta))
