@@ -79,7 +79,7 @@ public sealed class AbilityUser
 			if (slot.Id is 5 or 8) ToggleMode(1);          // hide, move silently: toggles
 			else if (slot.Id is 6 or 14 or 17) ToggleMode(0);  // listen, search, spot: the seek mode
 			else Aim(sk?.TargetType ?? TargetCreature, target, sk?.Name ?? "the skill", (t, pos) =>
-				Session.Request("use-skill", Args(new() { ["skill"] = slot.Id, ["sub"] = slot.Sub }, t, null)), allowSelfDefault: (sk?.TargetType ?? 0) == TargetSelf);
+				Session.Request("use-skill", Args(new() { ["skill"] = slot.Id, ["sub"] = slot.Sub }, t, pos)), allowSelfDefault: (sk?.TargetType ?? 0) == TargetSelf, ground: ground);
 			break;
 		}
 		case "item":
