@@ -239,6 +239,7 @@ namespace WelleDex.Client.UI
             private const float Size_ = 50f;
             private bool _hover;
             private bool _dragSource;
+            private int _dragPage;
             private double _flash;
             private double _sweep;
 
@@ -365,6 +366,7 @@ namespace WelleDex.Client.UI
                 data["fromBar"] = Bar.Page;
                 data["fromSlot"] = Index;
                 _dragSource = true;
+                _dragPage = Bar.Page;
                 SetDragPreview(SlotPreview.Centered(Bar.User.Look(slot), Bar.Session.Content));
                 return data;
             }
@@ -398,7 +400,7 @@ namespace WelleDex.Client.UI
                 _dragSource = false;
                 // A cell is emptied only when the drop landed nowhere and was not a swap. The flag
                 // is cleared either way so the next drag starts fresh.
-                if (!GetViewport().GuiIsDragSuccessful() && !Bar._dropHandled) Bar.Set(Bar.Page, Index, null);
+                if (!GetViewport().GuiIsDragSuccessful() && !Bar._dropHandled) Bar.Set(_dragPage, Index, null);
                 Bar._dropHandled = false;
                 QueueRedraw();
             }
