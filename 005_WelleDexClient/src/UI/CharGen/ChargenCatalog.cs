@@ -18,7 +18,7 @@ public sealed record ChargenEntry(int Id, string Name, string Icon, string Descr
     /// range also yields the fallback.
     /// </summary>
     public int Int(string name, int fallback = 0)
-        => Raw.TryGetProperty(name, out var e) && e.TryGetInt32(out var v) ? v : fallback;
+        => Raw.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : fallback;
 
     /// <summary>
     /// Only a JSON true counts. The string "true", the number 1 and a missing field all read as
