@@ -178,7 +178,7 @@ public partial class ClassicStoreWindow : ClassicWindow
 
 	public override void Close()
 	{
-		if (!Visible) return;
+		if (!Visible) { _serverClosed = false; return; }
 		base.Close();
 		Items.Confirm.Close();
 		// A close from the player tells the server; a close the server sent needs no answer.
@@ -205,6 +205,7 @@ public partial class ClassicStoreWindow : ClassicWindow
 	/// <summary>Examines the ware in examine mode; otherwise buys it, asking first unless shift is held.</summary>
 	private bool ClickWare(ItemEntry item, bool confirm)
 	{
+		_selected = item.Id;
 		ShowInfo(item, false);
 		if (Items.Inventory.ExamineMode) return Examine(item);
 		Buy(item, null, confirm: confirm);
