@@ -265,7 +265,7 @@ public partial class CgRecord : Control
         var off = weapons.ValueKind == JsonValueKind.Object && weapons.TryGetProperty("off", out var wo) ? wo : default;
         Weapon(main, 58290, offHand: false);   // "Primary Weapon:"
         Weapon(off, 58328, offHand: true);     // "Secondary Weapon:"
-        var saves = d.GetProperty("saves");
+        var saves = d.TryGetProperty("saves", out var sv) ? sv : default;
         var bases = CreationSaves && d.TryGetProperty("baseSaves", out var b) ? b : default;
         // Outside creation, or without baseSaves, nothing is subtracted. A fortitude of 5 with a
         // base of 2 shows 3.
