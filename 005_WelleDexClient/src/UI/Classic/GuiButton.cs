@@ -63,7 +63,7 @@ public partial class GuiButton : BaseButton
       Assets       = assets,
       Name         = resref,
       Font         = assets.Font(font),
-      _caption     = caption,
+      _caption     = caption ?? "",
       Model        = assets.Model(resref),
     };
 
