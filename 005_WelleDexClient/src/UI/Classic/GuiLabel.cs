@@ -59,7 +59,7 @@ public partial class GuiLabel : Control
             var textWidth = font.Measure(text);
             // With AlignH 0, the widened box starts at the left edge and the overflow runs right.
             if (textWidth > Size.X)
-                bound = new Rect2(-AlignH * textWidth, 0, textWidth,
+                bound = new Rect2(AlignH * (Size.X - textWidth), 0, textWidth,
                     Size.Y);
         }
         font.DrawBox(this, bound, text, Color, AlignH, AlignV, Wrap);
