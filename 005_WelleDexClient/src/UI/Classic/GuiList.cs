@@ -161,8 +161,8 @@ public partial class GuiListRow : Control
 
     public override void _Ready()
     {
-        // Non-clickable rows pass mouse events on, so wheel scrolling reaches the list.
-        MouseFilter = Clickable ? MouseFilterEnum.Stop : MouseFilterEnum.Pass;
+        // Rows pass unhandled mouse events on, so wheel scrolling reaches the list.
+        MouseFilter = MouseFilterEnum.Pass;
         MouseEntered += QueueRedraw;
         MouseExited += QueueRedraw;
         UpdateHeight();
