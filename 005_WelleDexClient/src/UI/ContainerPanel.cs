@@ -240,5 +240,18 @@ public partial class ContainerPanel : UiTheme.Window
         if (Visible) Fill();
     }
 
-    public override void _ExitTree() => InventorySettings.Changed -= OnViewChanged;
+    public override void _EnterTree()
+    {
+        // _Ready runs only once, so a panel returning to the tree listens for notifications and
+        // view changes again.
+        if (!IsNodeReady()) return;
+        InventorySettings.Changed += OnViewChanged;
+        Session.NotifyReceived += OnNotify;
+    }
+
+    public override void _ExitTree()
+    {
+        InventorySettings.Changed -= OnViewChanged;
+        Session.NotifyReceived -= OnNotify;
+    }
 }
