@@ -230,6 +230,7 @@ public partial class OptionsView : VBoxContainer
         _work = _saved.Clone();
         Settings.Preview(_saved.Clone());
         // Rebuild is needed because the controls still show the values from the discarded _work.
+        _capture = null;
         Rebuild();
         UpdateDirty();
     }
@@ -248,6 +249,7 @@ public partial class OptionsView : VBoxContainer
             case Page.Interface: _work.Interface = defaults.Interface; break;
             case Page.Gameplay: _work.Gameplay = defaults.Gameplay; break;
         }
+        _capture = null;
         Changed(rebuild: true);
         // The page name comes from the enum, for example "Audio reset to defaults". It is set
         // after Changed so UpdateDirty does not overwrite it.
