@@ -26,9 +26,9 @@ public partial class NuiChartView : NuiElement
         // With no data points at all, neither the series nor the legend is drawn.
         if (all.Count == 0) return;
 
-        // Floor at zero so bars have a base line.
+        // The range always includes zero so bars have a base line.
         var min = Mathf.Min(0, all.Min());
-        var max = all.Max();
+        var max = Mathf.Max(0, all.Max());
         // Flat data gets a span of 1 to avoid dividing by zero. For example, all zeros plot over
         // 0..1.
         if (max - min < 1e-6f) max = min + 1;
