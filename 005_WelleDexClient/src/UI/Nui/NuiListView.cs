@@ -98,7 +98,7 @@ public partial class NuiListView : NuiElement
       NuiLayout.Arrange(cell, _cells[i]);
     }
 
-    _scroll.SetContent(new Vector2(_contentWidth, Math.Max(total, 0)), showX, wouldScrollY);
+    _scroll.SetContent(new Vector2(_contentWidth, Math.Max(total, 0)), showX || (scrollbars == 4 && _contentWidth > viewport), wouldScrollY);
     // Width and cell rectangles may have changed, so every built row is dropped and SyncRows
     // rebuilds the visible ones.
     foreach (Control r in _rows.Values) r.QueueFree();
