@@ -98,8 +98,27 @@ public partial class NuiWindowView : Control
     {
         foreach (var c in n.GetChildren())
         {
-            if (c is Control ctrl) ctrl.MouseFilter = MouseFilterEnum.Ignore;
+            if (c is Control ctrl)
+            {
+                if (!ctrl.HasMeta(FilterMeta)) ctrl.SetMeta(FilterMeta, (int)ctrl.MouseFilter);
+                ctrl.MouseFilter = MouseFilterEnum.Ignore;
+            }
             IgnoreInput(c);
+        }
+    }
+
+    private const string FilterMeta = "nui_filter";
+
+    private static void RestoreInput(Node n)
+    {
+        foreach (var c in n.GetChildren())
+        {
+            if (c is Control ctrl && ctrl.HasMeta(FilterMeta))
+            {
+                ctrl.MouseFilter = (MouseFilterEnum)ctrl.GetMeta(FilterMeta).AsInt32();
+                ctrl.RemoveMeta(FilterMeta);
+            }
+            RestoreInput(c);
         }
     }
 
@@ -118,6 +137,7 @@ public partial class NuiWindowView : Control
         {
             MouseFilter = AcceptsInput ? MouseFilterEnum.Stop : MouseFilterEnum.Ignore;
             if (!AcceptsInput) IgnoreInput(this);
+            else RestoreInput(this);
         }
         if (NuiBinds.IsBind(Json["title"], out var matchedTitle) && matchedTitle == name)
             ApplyRect();
