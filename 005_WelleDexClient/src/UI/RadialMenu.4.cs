@@ -279,11 +279,11 @@ public partial class RadialMenu : Control
                     Label = first.MasterName.Length > 0 ? first.MasterName : first.Name,
                     Detail = $"{feats.Count} feats",
                     Look = new SlotLook(first.MasterName, new[] { first.MasterIcon }, "feat"),
-                    Open = () => feats.Select(f => FeatEntry(f, t, zeroBits => (f.TargetType & bits) != 0)).ToList()
+                    Open = () => feats.Select(f => FeatEntry(f, t, type => self || (type & bits) != 0)).ToList()
                 });
                 continue;
             }
-            entries.AddRange(feats.Select(f => FeatEntry(f, t, zeroBits => (f.TargetType & bits) != 0)));
+            entries.AddRange(feats.Select(f => FeatEntry(f, t, type => self || (type & bits) != 0)));
         }
         return entries;
     }
