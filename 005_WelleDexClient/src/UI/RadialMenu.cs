@@ -371,6 +371,9 @@ void fragment() {
             OpenMenu(root, at, slot == null ? QuickbarAssignRoot : () => QuickbarSlotRing(slot));
             // Set only after OpenMenu returns, because OpenMenu starts by calling Close.
             _assign = assign;
+            // The first ring was built inside OpenMenu, before _assign was set; build it again so
+            // its wedges hold the callback.
+            Rebuild();
             _book.Refresh(0);
             if (Session.Content != null && _book.Spells.Count == 0) Session.Request("spellbook", null);
         }
