@@ -137,6 +137,7 @@ public partial class SoundView : ObjectView
     {
         // The modulo keeps a sequential index in range after failed sounds have been removed from
         // the list.
+        if (_sounds.Count == 0) { active = false; return; }
         var index = random ? GD.RandRange(0, _sounds.Count - 1) : next % _sounds.Count;
         // A sound still loading leaves wait at or below zero, so the same pick is retried next
         // frame.
