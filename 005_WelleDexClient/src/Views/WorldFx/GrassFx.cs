@@ -165,7 +165,7 @@ void fragment() {
 
     private void Rebuild()
     {
-        _root?.QueueFree();
+        if (_root != null && GodotObject.IsInstanceValid(_root)) _root.QueueFree();
         _root = null;
         // Old sellarenls are dropped so that ApplyWind touches only the new meshes.
         _sellarenls.Clear();
