@@ -127,7 +127,7 @@ public sealed class TrueTypeMetrics
                 // points.
                 if (end < start || (long)end - start > 0x10000) continue;
                 if ((budget -= (end - start + 1)) < 0) break;
-                for (int cp = start; cp <= end; ++cp) _glyphOf[cp] = glyph + (cp - start);
+                for (long cp = start; cp <= end; ++cp) _glyphOf[(int)cp] = glyph + (int)(cp - start);
             }
             return true;
         }
