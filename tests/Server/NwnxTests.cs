@@ -1,5 +1,7 @@
 using WelleDex.Aurora.Formats;
 using WelleDex.Game.Nwnx;
+using WelleDex.Game.Rules;
+using WelleDex.Game.Scripting;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
@@ -252,6 +254,47 @@ public class NwnxTests
         Assert.Equal("kept psst on 1", Scripted.Told(speaker));
         hearer.Chat(c => c.Text == "hello");
         Assert.Null(hearer.TryNext(MessageType.Chat, ChatMessage.Read, c => c.Text == "psst", 0.2));
+    }
+
+    [Fact]
+    public void EveryEffectAppliedToAnUltravisionedCreatureUnpacks()
+    {
+        using var server = Scripted.Server("", [("nx_vision", """
+            object guard = GetObjectByTag("guard");
+            NWNXPushObject(guard); NWNXCall("NWNX_Effect", "GetAppliedEffectCount");
+            int count = NWNXPopInt(), i;
+            for (i = 0; i < count; i++)
+            {
+                // The applied effect left on the stack is what UnpackEffect takes.
+                NWNXPushInt(i); NWNXPushObject(guard); NWNXCall("NWNX_Effect", "GetAppliedEffect");
+                NWNXCall("NWNX_Effect", "UnpackEffect");
+            }
+            Tell(IntToString(count));
+            """)], game =>
+        {
+            var k = EffectConstants.Of(game.World);
+            game.World.System<EffectSystem>().Apply(new Effect { Type = k["EFFECT_TYPE_ULTRAVISION"] }, k.Permanent, game.World.ByTag("guard")[0], 0);
+        });
+        using var player = server.Join("Tamsin");
+        player.Enter();
+
+        Assert.Equal("4", Scripted.Run(player, "nx_vision"));
+    }
+
+    [Fact]
+    public void ASilentTalkLineAScriptSendsIsNotHeardAsChat()
+    {
+        using var server = Server(("nx_silent", """
+            NWNXPushObject(OBJECT_INVALID); NWNXPushObject(OBJECT_SELF); NWNXPushString("psst"); NWNXPushInt(13);
+            NWNXCall("NWNX_Chat", "SendMessage"); Tell("sent");
+            """));
+        using var speaker = server.Join("Tamsin");
+        using var hearer = server.Join("Corin");
+        speaker.Enter();
+        hearer.Enter();
+
+        Assert.Equal("sent", Scripted.Run(speaker, "nx_silent"));
+        Assert.Null(hearer.TryNext(MessageType.Chat, ChatMessage.Read, c => c.Text == "psst", 0.5));
     }
 
     [Fact]

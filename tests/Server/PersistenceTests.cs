@@ -104,6 +104,22 @@ public class PersistenceTests
     }
 
     [Fact]
+    public void AnUnreadableFileUnderTheCharactersNameInTheServerVaultLeavesItAnotherName()
+    {
+        using var server = Scripted.Server("--vault Server --character-selection", []);
+        string dir = Path.Combine(server.Root, "user", "servervault", "Tamsin"), taken = Path.Combine(dir, "adavale.bic");
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(taken, Enumerable.Repeat((byte)0xFF, 64).ToArray());
+        using var player = PlayAda(server);
+
+        var clock = Stopwatch.StartNew();
+        while (Directory.GetFiles(dir, "*.bic").Length < 2 && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(20);
+
+        string saved = Assert.Single(Directory.GetFiles(dir, "*.bic"), f => f != taken);
+        Assert.Equal("Ada", Gff.Read(File.ReadAllBytes(saved)).GetString("FirstName"));
+    }
+
+    [Fact]
     public void TheCharactersAreExportedToTheServerVaultPeriodically()
     {
         using var server = Scripted.Server("--vault Server --character-selection", [], game => game.Options.ExportInterval = 0.2f);
