@@ -48,18 +48,18 @@ public sealed class LevelChoice
                 {
                     // i advances for every element, including non-integers, so positions stay
                     // aligned with rows.
-                    if (v.TryGetInt32(out int n) && n != 0) c.Skills[i] = n;
+                    if (v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out int n) && n != 0) c.Skills[i] = n;
                     i++;
                 }
             }
             else if (sk.ValueKind == System.Text.Json.JsonValueKind.Object)
                 foreach (var p in sk.EnumerateObject())
-                    if (int.TryParse(p.Name, out int sr) && p.Value.TryGetInt32(out int n) && n != 0)
+                    if (int.TryParse(p.Name, out int sr) && p.Value.ValueKind == System.Text.Json.JsonValueKind.Number && p.Value.TryGetInt32(out int n) && n != 0)
                         c.Skills[sr] = n;
         }
         if (e.TryGetProperty("feats", out var f) && f.ValueKind == System.Text.Json.JsonValueKind.Array)
             foreach (var v in f.EnumerateArray())
-                if (v.TryGetInt32(out int n)) c.Feats.Add(n);
+                if (v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out int n)) c.Feats.Add(n);
         if (e.TryGetProperty("spells", out var sp))
         {
             // Array position is the spell level.
@@ -81,7 +81,7 @@ public sealed class LevelChoice
         if (list.ValueKind != System.Text.Json.JsonValueKind.Array || level < 0 || level > 9) return;
         var ids = new List<int>();
         foreach (var v in list.EnumerateArray())
-            if (v.TryGetInt32(out int n)) ids.Add(n);
+            if (v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out int n)) ids.Add(n);
         // An empty or all-non-integer list stores nothing; a non-empty list replaces any earlier
         // list for the same level.
         if (ids.Count > 0) c.Spells[level] = ids;
@@ -93,7 +93,7 @@ public sealed class LevelChoice
     /// </summary>
     internal static int Int(System.Text.Json.JsonElement e, string name, int fallback) =>
         e.ValueKind == System.Text.Json.JsonValueKind.Object &&
-        e.TryGetProperty(name, out var v) && v.TryGetInt32(out int n) ? n : fallback;
+        e.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out int n) ? n : fallback;
     internal static string Str(System.Text.Json.JsonElement e, string name) =>
         e.ValueKind == System.Text.Json.JsonValueKind.Object &&
         e.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String
