@@ -266,13 +266,16 @@ public sealed class PartyService : IWorldSystem
         PlayerListChanged();
     }
 
-    private void MoveWithAssociates(Creature master, int faction)
+    private void MoveWithAssociates(Creature master, int faction, HashSet<Creature>? moved = null)
     {
+        // A creature already moved is skipped, so two creatures mastering each other end the walk.
+        moved ??= new HashSet<Creature>(ReferenceEqualityComparer.Instance);
+        if (!moved.Add(master)) return;
         master.Faction = faction;
         // Recursion carries associates of associates along. The self check stops a creature from
         // recursing into itself.
         foreach (var a in AssociateService.AllAssociates(_world, master))
-            if (a != master) MoveWithAssociates(a, faction);
+            if (a != master) MoveWithAssociates(a, faction, moved);
     }
 
     /// <summary>Every member gets an update about the whole party.</summary>
