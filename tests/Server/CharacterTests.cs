@@ -1,4 +1,5 @@
 using System.Text.Json;
+using WelleDex.Game.Progression;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
@@ -52,5 +53,15 @@ public class CharacterTests
         var result = JsonDocument.Parse(player.Notice("chargen-result").Json).RootElement;
         Assert.False(result.GetProperty("ok").GetBoolean());
         Assert.Contains(result.GetProperty("errors").EnumerateArray(), e => e.GetProperty("field").GetString() == field);
+    }
+
+    [Fact]
+    public void ANullInThePostedCharacterReadsAsZeroOrTheFieldsDefault()
+    {
+        var posted = NewCharacter.FromJson(JsonDocument.Parse(
+            """{"abilities":[14,null,14,10,10,10],"level":{"class":null,"feats":[null]}}""").RootElement);
+
+        Assert.Equal([14, 0, 14, 10, 10, 10], posted.Abilities);
+        Assert.Equal((-1, 0), (posted.Level.Class, posted.Level.Feats.Count));
     }
 }

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using WelleDex.Game.Objects;
+using WelleDex.Game.Society;
 using WelleDex.Net;
 
 namespace WelleDex.Tests.Server;
@@ -171,6 +173,20 @@ public class PlayPanelsTests
         player.Request("associate-command", J(new { target = squire, command = -17 }));
         player.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "party" && !Follows(n));
         player.Chat(c => c.Text == "Farewell.");
+    }
+
+    [Fact]
+    public void TwoCreaturesMadeEachOthersHenchmanEndInOneFaction()
+    {
+        using var server = new StandInServer(setUp: game =>
+        {
+            var world = game.World;
+            var guard = world.AllObjects.OfType<Creature>().Single(c => c.Tag == "guard");
+            var squire = world.AllObjects.OfType<Creature>().Single(c => c.Tag == "squire");
+            AssociateService.Add(world, guard, squire, AssociateService.Henchman);
+            AssociateService.Add(world, squire, guard, AssociateService.Henchman);
+            Assert.Equal(guard.Faction, squire.Faction);
+        });
     }
 
     /// <summary>The quickbar's slots as the server last sent them.</summary>
