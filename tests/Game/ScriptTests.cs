@@ -22,6 +22,8 @@ public class ScriptTests
         void SetLocalInt(object oObject, string sVarName, int nValue);
         int GetLocalInt(object oObject, string sVarName);
         void DelayCommand(float fSeconds, action aActionToDelay);
+        void SetLocalObject(object oObject, string sVarName, object oValue);
+        object GetLastWeaponUsed(object oCreature = OBJECT_INVALID);
         """;
 
     private static (World World, Waypoint Self, List<string> Log) NewWorld()
@@ -137,5 +139,30 @@ public class ScriptTests
         Assert.True(world.Scripts.LastRunFailed);
         Assert.False(self.Locals.Ints.ContainsKey("r"));
         Assert.Contains(log, l => l.Contains("ERROR: " + message));
+    }
+
+    [Fact]
+    public void UnsignedRightShiftFillsWithZeros()
+    {
+        var (world, self, _) = NewWorld();
+        var program = Compile(world, "int StartingConditional() { int a = -8; return a >>> 28; }");
+
+        Assert.Equal(15, world.Scripts!.Run(program, "test", self.Id));
+    }
+
+    [Fact]
+    public void LastWeaponUsedWithoutAnArgumentIsTheCallersWeapon()
+    {
+        var (world, _, _) = NewWorld();
+        var sword = new Item();
+        world.Register(sword);
+        var creature = new Creature();
+        creature.Equipment[EquipSlot.RightHand] = sword;
+        world.Register(creature);
+        var program = Compile(world, "void main() { SetLocalObject(OBJECT_SELF, \"w\", GetLastWeaponUsed()); }");
+
+        world.Scripts!.Run(program, "test", creature.Id);
+
+        Assert.Equal(sword.Id, creature.Locals.Objects["w"]);
     }
 }
