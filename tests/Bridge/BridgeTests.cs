@@ -149,6 +149,27 @@ public partial class BridgeTests
     }
 
     [Fact]
+    public void AServerThatClosesTheConnectionFailsIt()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var socket = (await (await server.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            await socket.ReceiveAsync(new byte[1024], CancellationToken.None);
+            await socket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "shutting down", CancellationToken.None);
+        });
+        var bridge = Bridge(new Uri($"ws://127.0.0.1:{port}/"), "");
+        bridge.Send(new HelloMessage { PlayerName = "Tam" }.Write());
+        Refused(bridge);
+        Assert.Equal("shutting down", bridge.FailureReason);
+    }
+
+    [Fact]
     public void AServerThatIsNotThereFailsTheConnection()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);

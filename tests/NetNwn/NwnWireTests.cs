@@ -3,6 +3,7 @@ using WelleDex.Net.Nwn.Session;
 using WelleDex.Net.Nwn.Wire;
 using static WelleDex.Net.Nwn.Messages.CameraMessages;
 using static WelleDex.Net.Nwn.Messages.ClientSideMessageFeedbackMessages;
+using static WelleDex.Net.Nwn.Messages.ResmanMessages;
 
 namespace WelleDex.Tests.NetNwn;
 
@@ -57,6 +58,20 @@ public class NwnWireTests
         var received = Assert.IsType<FeedbackItemReceived>(got.Payload.Value);
         Assert.Equal(16u, received.Item.BaseItemId);
         Assert.Equal(NwnLocString.FromStrRef(1234, 1), received.Item.Name!.Value);
+    }
+
+    [Fact]
+    public void AStoredResourceKeepsItsData()
+    {
+        var stored = new ResmanSaveResources.Resource
+        {
+            Name = "notes", Restype = 10, Operation = ResourceOp.Store,
+            StoreValue = new ResmanSaveResources.Resource.Store { Data = [1, 2, 3] },
+        };
+
+        var got = Decode<ResmanSaveResources>(52, 5, Body(new ResmanSaveResources { Resources = [stored] }));
+
+        Assert.Equal([1, 2, 3], Assert.Single(got.Resources).StoreValue?.Data);
     }
 
     public static TheoryData<NwnPacket> LoginPackets => new()
