@@ -96,8 +96,9 @@ public partial class Main : Node3D
 
             if (blocked is var (bx, by))
             {
-                // Cell centre from cell indices. With Cell 40, cell (2,1) gives (100, 60).
-                var overBlocked = new Vector2(grid.Cell / 2f + bx * grid.Cell, grid.Cell / 2f + by * grid.Cell);
+                // Cell centre from cell indices. With Cell 40, cell (2,1) lies (100, 60) from the grid's corner.
+                var overBlocked = grid.GetGlobalRect().Position
+                    + new Vector2(grid.Cell / 2f + bx * grid.Cell, grid.Cell / 2f + by * grid.Cell);
                 await MoveMouse(from, overBlocked, held: true);
                 await Wait(0.3);
                 await Shot(dir, "items_06b_drag_blocked");
