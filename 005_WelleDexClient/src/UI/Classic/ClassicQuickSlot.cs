@@ -13,6 +13,7 @@ public partial class ClassicQuickSlot : Control, IClassicHover
 
     private GuiModel _model;
     private bool _hover, _pressed, _dragSource;
+    private int _dragPage;
     private double _flash, _sweep;
 
     public GuiModel Model
@@ -184,6 +185,7 @@ public partial class ClassicQuickSlot : Control, IClassicHover
         d["fromSlot"] = Index;
         // Marks this cap as the drag's source, so only it acts on the drag-end notification.
         _dragSource = true;
+        _dragPage = ActionBar.Page;
         SetDragPreview(DragPreview(ActionBar.User.Look(slot), slot));
         return d;
     }
@@ -247,7 +249,7 @@ public partial class ClassicQuickSlot : Control, IClassicHover
         // it.
         if (!GetViewport().GuiIsDragSuccessful() && !Bar.DropHandled)
         {
-            ActionBar.Set(ActionBar.Page, Index, null);
+            ActionBar.Set(_dragPage, Index, null);
             ClassicSounds.Play(Bar.Ctx.Assets, "gui_quick_erase");
         }
         // Reset on every drag end so the next drag starts unhandled.
