@@ -35,7 +35,7 @@ public sealed record ChargenEntry(int Id, string Name, string Icon, string Descr
     /// </summary>
     public int[] Ints(string name)
         => Raw.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Array
-            ? e.EnumerateArray().Select(x => x.TryGetInt32(out var v) ? v : 0).ToArray()
+            ? e.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out var v) ? v : 0).ToArray()
             : Array.Empty<int>();
 
     public bool[] Bools(string name)
@@ -252,9 +252,9 @@ public sealed class ChargenModel
         // Returns null when the entry has no appearance or when it is not a JSON object.
         if (e is null || !e.Raw.TryGetProperty("appearance", out var a) || a.ValueKind != JsonValueKind.Object)
             return null;
-        int I(string n) => a.TryGetProperty(n, out var v) && v.TryGetInt32(out var x) ? x : 0;
+        int I(string n) => a.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var x) ? x : 0;
         int[] Arr(string n) => a.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Array
-            ? v.EnumerateArray().Select(x => x.TryGetInt32(out var i) ? i : 0).ToArray() : [];
+            ? v.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out var i) ? i : 0).ToArray() : [];
         // Missing or non-integer fields become 0. Negative body parts are raised to 0, and colours
         // are clamped into 0..255 before narrowing.
         return new Appearance
