@@ -55,7 +55,7 @@ public partial class ClassicLevelUp : CgFlow
         Model?.Races.GetValueOrDefault(Int("race"))?.Ints("adjust") is { Length: 6 } a ? a : new int[6];
 
     private int Int(string name, int fallback = -1) =>
-        _summary is { } e && e.TryGetProperty(name, out var v) && v.TryGetInt32(out var i) ? i : fallback;
+        _summary is { } e && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : fallback;
 
     private int[] Ints(string name) =>
         _summary is { } e && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
