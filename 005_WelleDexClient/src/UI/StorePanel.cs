@@ -351,6 +351,8 @@ public partial class StorePanel : UiTheme.Window
 			case "store-close":
 				_serverClosed = true;
 				Close();
+				// Close does nothing while hidden, so the flag is cleared here as well.
+				_serverClosed = false;
 				break;
 		}
 	}
