@@ -65,14 +65,14 @@ public sealed class ClassicText
 
         Font font = ThemeDB.FallbackFont; // the build's UI font
         ResMan rm = assets.Content.Resources;
-        TrueTypeMetrics? fde = null;
+        TrueTypeMetrics? metrics = null;
         // A missing or empty blob keeps the UI face and leaves no metrics, so tracked drawing uses
         // the untracked path.
         byte[]? blob = rm.Read(resref, ResType.Ttf);
         if (blob is { Length: > 0 })
         {
             // Codepoint advances are read from the face itself.
-            fde = TrueTypeMetrics.Read(blob);
+            metrics = TrueTypeMetrics.Read(blob);
             try
             {
                 font = new FontFile
@@ -84,18 +84,18 @@ public sealed class ClassicText
                     KeepRoundingRemainders = false,
                 };
             }
-            catch (Exception) { font = ThemeDB.FallbackFont; fde = null; } // malformed font: keep the UI face rather than crash a CustomControl's first Draw
+            catch (Exception) { font = ThemeDB.FallbackFont; metrics = null; } // malformed font: keep the UI face rather than crash a CustomControl's first Draw
         }
 
         // Without a TXI, the default settings apply.
         TextureInfo ti = rm.Read(resref, ResType.Txi) is { } txi ? TextureDecoder.ParseTxi(txi) : new TextureInfo();
 
-        return cache[(resref, size)] = new(font, size, ti, fde);
+        return cache[(resref, size)] = new(font, size, ti, metrics);
     }
 
-    private ClassicText(Font font, int size, TextureInfo style, TrueTypeMetrics? fde = null)
+    private ClassicText(Font font, int size, TextureInfo style, TrueTypeMetrics? metrics = null)
     {
-        _fde = fde;
+        _metrics = metrics;
         // For example, spacingR 0.0078125 × 128 gives 1 px of tracking per element.
         Tracking = style.FontSpacingR * TrackingPerSpacingR;
         Font = font;
@@ -261,7 +261,7 @@ public sealed class ClassicText
     }
 
     /// <summary>Advance of one text element: the font's metric advance plus tracking, rounded.</summary>
-    private float TrackedAdvance(string ch) => _fde is { } m
+    private float TrackedAdvance(string ch) => _metrics is { } m
         ? MathF.Round(m.Advance(char.ConvertToUtf32(ch, 0), Size) + Tracking, MidpointRounding.AwayFromZero)
         // No metrics (missing/broken font data): Godot's own metrics.
         : Font.GetStringSize(ch, fontSize: Size).X;
@@ -274,7 +274,7 @@ public sealed class ClassicText
         while (e.MoveNext()) yield return (string)e.Current;
     }
 
-    private readonly TrueTypeMetrics? _fde;
+    private readonly TrueTypeMetrics? _metrics;
 
     public float MeasureTracked(string s) => Characters(s).Sum(TrackedAdvance);
 
@@ -282,7 +282,7 @@ public sealed class ClassicText
     public void DrawLineTracked(CanvasItem ci, Vector2 at, string text, Color color)
     {
         // With zero tracking or no metrics, this uses the untracked per-word path.
-        if (Tracking == 0f || _fde is null) { DrawLine(ci, at, text, color); return; }
+        if (Tracking == 0f || _metrics is null) { DrawLine(ci, at, text, color); return; }
         var outline = new Color(OutlineBrightness, OutlineBrightness, OutlineBrightness, OutlineAlpha * color.A);
         float x = MathF.Round(at.X), baseline = MathF.Round(at.Y + Ascent);
         foreach (var ch in Characters(text))
