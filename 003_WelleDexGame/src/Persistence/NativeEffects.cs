@@ -83,7 +83,7 @@ public static class NativeEffects
         // the expiry in the engine's own terms — ordinals of twenty-four-hourly days and milliseconds of the day:
         var clock = world.Clock;
         long dayMs = 24L * clock.HourMs;
-        (uint Day, uint Time) fsv(double worldTime)
+        (uint Day, uint Time) ToServerClock(double worldTime)
         {
             // Absolute server-clock milliseconds at expiry, with past times clamped to now. For
             // example, TotalMs 5,000,000 plus 3.5 s left gives 5,003,500. If dayMs were 2,880,000,
@@ -93,14 +93,14 @@ public static class NativeEffects
         }
         uint expireDay = 0, expireTime = 0;
         if (e.DurationType == k.Temporary && e.ExpiresAt > 0)
-            (expireDay, expireTime) = fsv(e.ExpiresAt);
+            (expireDay, expireTime) = ToServerClock(e.ExpiresAt);
         // the scheduler-driven effects carry their next tick in Ints[2..3], converted to the server clock:
         if (e.Type == k.Regenerate || e.Type == k.RunScript)
         {
             float seconds = e.Floats[0];
             // Without a scheduled tick, the next tick falls back to AppliedAt plus the interval in
             // Floats[0].
-            var (d, t) = fsv(e.NextTick > 0 ? e.NextTick : e.AppliedAt + seconds);
+            var (d, t) = ToServerClock(e.NextTick > 0 ? e.NextTick : e.AppliedAt + seconds);
             if (e.Type == k.RunScript) { ints[0] = (int)MathF.Round(seconds * 1000f); ints[1] = 0; }
             ints[2] = (int)d; ints[3] = (int)t;
             // The interval now travels in the ints. floats is a clone, so e.Floats keeps its
@@ -156,7 +156,7 @@ public static class NativeEffects
         var k = EffectConstants.Of(world);
         var clock = world.Clock;
         long dayMs = 24L * clock.HourMs;
-        // The inverse of fsv in Write: day times dayMs plus the time of day, giving absolute
+        // The inverse of ToServerClock in Write: day times dayMs plus the time of day, giving absolute
         // server-clock milliseconds. Zero means no expiry was stored.
         long expiresAt = s.GetInt("ExpireDay", 0) * dayMs + s.GetInt("ExpireTime", 0);
         // an effect of our own:
