@@ -71,13 +71,13 @@ public static partial class ObjectSerializer
                     world.QueueSpawn(c);
                     return c;
                 }
-                Vector3 ccp = at.Position;
+                Vector3 position = at.Position;
                 // Z snaps to the walkmesh ground height when one is found; otherwise the requested
                 // Z stands.
-                if (area.Walkmesh.GroundHeight(ccp.X, ccp.Y, ccp.Z, 2, false, false, false) is { } cgz) ccp.Z = cgz; // stand on the walkmesh
+                if (area.Walkmesh.GroundHeight(position.X, position.Y, position.Z, 2, false, false, false) is { } groundZ) position.Z = groundZ; // stand on the walkmesh
                 // Acquire events fire before the creature enters the area.
                 world.Inventory.FireSpawnAcquires(c);
-                world.AddToArea(c, area, ccp, facing, false, false);
+                world.AddToArea(c, area, position, facing, false, false);
                 world.QueueSpawn(c);
                 return c;
             }
