@@ -88,16 +88,16 @@ public partial class NuiManager : Control
 
     private JsonObject? LoadJui(string resref)
     {
-        byte[]? juio = null;
+        byte[]? bytes = null;
         if (JuiDirectory != null)
         {
             string p = Path.Combine(JuiDirectory, resref + ".jui");
-            if (File.Exists(p)) juio = File.ReadAllBytes(p);
+            if (File.Exists(p)) bytes = File.ReadAllBytes(p);
         }
         // A file in the override directory wins over the session resources.
-        juio ??= Session.Content?.Resources.Read(resref, JuiResType);
-        if (juio == null) return null;
-        try { return JsonNode.Parse(juio) as JsonObject; }
+        bytes ??= Session.Content?.Resources.Read(resref, JuiResType);
+        if (bytes == null) return null;
+        try { return JsonNode.Parse(bytes) as JsonObject; }
         catch (Exception e) { GD.PrintErr($"[nui] {resref}.jui: {e.Message}"); return null; }
     }
 
