@@ -749,9 +749,9 @@ public static class GameObjUpdateGuiMessages
             UnarmedDamageDie = r.ReadByte(bits: 5);
 
             // The creature weapon entries are fixed at three and have no count prefix.
-            int nuj = 3;
-            var list = new List<(byte, byte, sbyte)>(System.Math.Max(0, nuj));
-            for (int i = 0; i < nuj; i++)
+            int count = 3;
+            var list = new List<(byte, byte, sbyte)>(System.Math.Max(0, count));
+            for (int i = 0; i < count; i++)
             {
                 byte a = r.ReadByte(bits: 5);
                 byte b = r.ReadByte(bits: 5);
