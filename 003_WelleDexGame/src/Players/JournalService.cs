@@ -252,13 +252,13 @@ namespace WelleDex.Game.Players
 		{
 			var tlk = _world.Resources.Talk;
 			var conversations = _world.System<Conversations.ConversationService>();
-			string fra(LocString text) => conversations.Tokens(text.Resolve(tlk), pc, pc);
+			string resolve(LocString text) => conversations.Tokens(text.Resolve(tlk), pc, pc);
 			return new
 			{
 				tag = cat.Tag,
 				state = state.State,
-				name = fra(cat.Name),
-				text = entry != null ? fra(entry.Text) : "",
+				name = resolve(cat.Name),
+				text = entry != null ? resolve(entry.Text) : "",
 				end = entry?.End ?? false,
 				update,
 				priority = cat.Priority,
@@ -273,7 +273,7 @@ namespace WelleDex.Game.Players
 					.Select(e => new
 					{
 						state = e.State,
-						text = fra(cat.Entries[e.State].Text),
+						text = resolve(cat.Entries[e.State].Text),
 						day = e.Day,
 						time = e.Time,
 					})
