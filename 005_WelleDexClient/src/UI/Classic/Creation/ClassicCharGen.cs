@@ -449,14 +449,14 @@ public partial class ClassicCharGen : CgFlow
         if (Btn(tag) is not { } row) return;
         // Without the row's nodes, the arrows sit at 77% and 88% of its width, 4 pixels above the
         // bottom.
-        Godot.Vector2 ant(string n, float fx) =>
+        Godot.Vector2 arrowAt(string n, float fx) =>
             row.Model?.Node(n) is { } at ? at + row.Origin : new Godot.Vector2(row.Size.X * fx, row.Size.Y - 4);
         var l = CgButton.Make(A, "ctl_cg_btn_left", "");
-        l.PlaceOrigin(ant("button1", 0.77f));
+        l.PlaceOrigin(arrowAt("button1", 0.77f));
         l.Pressed += () => { step(-1); ShowLook(); };
         row.AddChild(l);
         var rt = CgButton.Make(A, "ctl_cg_btn_right", "");
-        rt.PlaceOrigin(ant("button2", 0.88f));
+        rt.PlaceOrigin(arrowAt("button2", 0.88f));
         rt.Pressed += () => { step(1); ShowLook(); };
         row.AddChild(rt);
     }
