@@ -764,12 +764,12 @@ public sealed class CastSpellAction : GameAction
         // even for potions and fake casts.
         _hits = null;
         if (_potion || owner is not Creature c || Fake || !SpellTable.UsesConcentration(world, Spell)) return true;
-        int aba = Math.Max(0, ConcentrationLevel(world, c));
+        int concentration = Math.Max(0, ConcentrationLevel(world, c));
         foreach (int damage in hits)
         {
             // Example: base 10 plus 12 damage plus spell level 3 gives DC 25. The minimum of 1
             // guards against negative ruleset values.
-            int dc = Math.Max(1, Ruleset.Int(world, "CONCENTRATION_BASE_DC", 10) + damage + aba);
+            int dc = Math.Max(1, Ruleset.Int(world, "CONCENTRATION_BASE_DC", 10) + damage + concentration);
             // The first failed check ends the loop, and the remaining hits are dropped.
             if (!CreatureRules.SkillCheck(world, c, SkillConcentration, dc)) { _failedCheck = true; return false; }
         }
