@@ -468,24 +468,24 @@ internal static class EffectPlugin
     {
         var target = n.PopObject();
         var e = n.PopEffect();
-        var neu = n.PopEffect();
+        var replacement = n.PopEffect();
         // Only applied effects (nonzero unique id) whose type matches the replacement are touched;
         // anything else pushes 0.
-        if (target is null || e is null || neu is null || e.UniqueId == 0 || e.Type != neu.Type) { n.Push(0); return; }
+        if (target is null || e is null || replacement is null || e.UniqueId == 0 || e.Type != replacement.Type) { n.Push(0); return; }
         var reg = Effects(n.World);
         var id = IdOf(n.World, e);
         var done = 0;
         // The list is snapshotted before the loop because Retime changes the effects being
         // matched.
-        foreach (var x in target.Effects.Where(x => x.Type == neu.Type && IdOf(n.World, x) == id).ToList())
+        foreach (var x in target.Effects.Where(x => x.Type == replacement.Type && IdOf(n.World, x) == id).ToList())
         {
             // Counting matches the true-effects list, where a shown effect with an icon also has
             // its own icon row.
             done += reg.IconFor(x) > 0 && !x.Hidden ? 2 : 1;
-            Retime(n.World, x, neu.SubType, neu.DurationType, neu.Duration);
-            x.Tag = neu.Tag;
-            x.SpellId = neu.SpellId;
-            x.CasterLevel = neu.CasterLevel;
+            Retime(n.World, x, replacement.SubType, replacement.DurationType, replacement.Duration);
+            x.Tag = replacement.Tag;
+            x.SpellId = replacement.SpellId;
+            x.CasterLevel = replacement.CasterLevel;
         }
         if (done > 0) n.World.MarkChanged(target);
         n.Push(done);
