@@ -19,8 +19,8 @@ public static class ClientSideMessageMiscMessages
         /// </summary>
         public const byte MajorId = 18;
         public const byte MinorId = 1;
-        public override byte Major => 18;
-        public override byte Minor => 1;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")]
@@ -48,8 +48,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 9;
-        public override byte Major => 18;
-        public override byte Minor => 9;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")]
@@ -102,8 +102,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 17;
-        public override byte Major => 18;
-        public override byte Minor => 17;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("morpher")]
@@ -135,8 +135,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 19;
-        public override byte Major => 18;
-        public override byte Minor => 19;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("motor")]
@@ -165,8 +165,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 20;
-        public override byte Major => 18;
-        public override byte Minor => 20;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         /// <summary>
@@ -206,8 +206,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 23;
-        public override byte Major => 18;
-        public override byte Minor => 23;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("valid_object_types")]
@@ -236,8 +236,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 8;
-        public override byte Major => 18;
-        public override byte Minor => 8;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")]
@@ -314,8 +314,8 @@ public static class ClientSideMessageMiscMessages
     {
         public const byte MajorId = 18;
         public const byte MinorId = 24;
-        public override byte Major => 18;
-        public override byte Minor => 24;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         /// <summary>

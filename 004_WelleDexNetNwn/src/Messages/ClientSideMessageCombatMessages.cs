@@ -18,8 +18,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 4;
 
-        public override byte Major => 18;
-        public override byte Minor => 4;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("killer")] public uint Killer { get; set; }
@@ -48,8 +48,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 10;
 
-        public override byte Major => 18;
-        public override byte Minor => 10;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")] public uint Target { get; set; }
@@ -75,8 +75,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 14;
 
-        public override byte Major => 18;
-        public override byte Minor => 14;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")] public uint Target { get; set; }
@@ -106,8 +106,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 12;
 
-        public override byte Major => 18;
-        public override byte Minor => 12;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("caster")] public uint Caster { get; set; }
@@ -167,8 +167,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 3;
 
-        public override byte Major => 18;
-        public override byte Minor => 3;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("effector")] public uint Effector { get; set; }
@@ -214,8 +214,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 5;
 
-        public override byte Major => 18;
-        public override byte Minor => 5;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("effector")] public uint Effector { get; set; }
@@ -296,8 +296,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 6;
 
-        public override byte Major => 18;
-        public override byte Minor => 6;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("effector")] public uint Effector { get; set; }
@@ -369,8 +369,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 7;
 
-        public override byte Major => 18;
-        public override byte Minor => 7;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")] public uint Target { get; set; }
@@ -424,8 +424,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 13;
 
-        public override byte Major => 18;
-        public override byte Minor => 13;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("attacker")] public uint Attacker { get; set; }
@@ -490,8 +490,8 @@ public static class ClientSideMessageCombatMessages
         public const byte MajorId = 18;
         public const byte MinorId = 15;
 
-        public override byte Major => 18;
-        public override byte Minor => 15;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("target")] public uint Target { get; set; }

@@ -18,8 +18,8 @@ public static class DeviceMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 1;
 
-        public override byte Major => 54;
-        public override byte Minor => 1;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("property")] public string Property { get; set; } = "";
@@ -50,8 +50,8 @@ public static class DeviceMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 2;
 
-        public override byte Major => 54;
-        public override byte Minor => 2;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.Both;
 
         [NwnField("data")] public byte[] Data { get; set; } = Array.Empty<byte>();
@@ -78,8 +78,8 @@ public static class DeviceMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 3;
 
-        public override byte Major => 54;
-        public override byte Minor => 3;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.Both;
 
         [NwnField("data")] public byte[] Data { get; set; } = Array.Empty<byte>();

@@ -33,8 +33,8 @@ public static class DialogMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 1;
 
-        public override byte Major => 20;
-        public override byte Minor => 1;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("owner")] public uint Owner { get; set; }
@@ -68,8 +68,8 @@ public static class DialogMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 2;
 
-        public override byte Major => 20;
-        public override byte Minor => 2;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("current_entry_index")] public uint CurrentEntryIndex { get; set; }
@@ -123,8 +123,8 @@ public static class DialogMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 3;
 
-        public override byte Major => 20;
-        public override byte Minor => 3;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("owner")] public uint Owner { get; set; }
@@ -158,8 +158,8 @@ public static class DialogMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 4;
 
-        public override byte Major => 20;
-        public override byte Minor => 4;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("end_of_dialog")] public byte EndOfDialog { get; set; }
@@ -196,8 +196,8 @@ public static class DialogMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 5;
 
-        public override byte Major => 20;
-        public override byte Minor => 5;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         public override void Read(NwnReader r)

@@ -14,8 +14,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 32;
 
-        public override byte Major => 39;
-        public override byte Minor => 32;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -52,8 +52,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 33;
 
-        public override byte Major => 39;
-        public override byte Minor => 33;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -90,8 +90,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 36;
 
-        public override byte Major => 39;
-        public override byte Minor => 36;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -128,8 +128,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 37;
 
-        public override byte Major => 39;
-        public override byte Minor => 37;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -166,8 +166,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 38;
 
-        public override byte Major => 39;
-        public override byte Minor => 38;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -204,8 +204,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 43;
 
-        public override byte Major => 39;
-        public override byte Minor => 43;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -242,8 +242,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 50;
 
-        public override byte Major => 39;
-        public override byte Minor => 50;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("targets")] public List<uint> Targets { get; set; } = new();
@@ -280,8 +280,8 @@ public static class DungeonMasterGroupMessages
         /// <summary>Minor message id (generated).</summary>
         public const byte MinorId = 130;
 
-        public override byte Major => 39;
-        public override byte Minor => 130;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("area")] public uint Area { get; set; }

@@ -28,12 +28,12 @@ public static partial class GameObjUpdateMessages
         /// <summary>
         /// Returns a literal rather than MajorId, so the two must be changed together.
         /// </summary>
-        public override byte Major => 5;
+        public override byte Major => MajorId;
 
         /// <summary>
         /// Returns a literal rather than MinorId, so the two must be changed together.
         /// </summary>
-        public override byte Minor => 1;
+        public override byte Minor => MinorId;
 
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
@@ -362,9 +362,9 @@ public static partial class GameObjUpdateMessages
         [NwnField("vt")]
         public NetTypesMessages.VisualTransformData? Vt { get; set; }
 
-        public override byte Major => 5;
+        public override byte Major => MajorId;
 
-        public override byte Minor => 3;
+        public override byte Minor => MinorId;
 
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
@@ -434,9 +434,9 @@ public static partial class GameObjUpdateMessages
         [NwnField("object_id")]
         public uint ObjectId { get; set; }
 
-        public override byte Major => 5;
+        public override byte Major => MajorId;
 
-        public override byte Minor => 2;
+        public override byte Minor => MinorId;
 
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 

@@ -20,8 +20,8 @@ namespace WelleDex.Net.Nwn.Messages
         public sealed class LevelUpNull : NwnMessage
         {
             public const byte MajorId = 0x1D, MinorId = 0x00;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x00;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
 
             [NwnField("class_leveled_up_in")] public byte ClassLeveledUpIn { get; set; }
@@ -224,8 +224,8 @@ namespace WelleDex.Net.Nwn.Messages
             /// MajorId and MinorId must match the Major and Minor overrides.
             /// </summary>
             public const byte MajorId = 0x1D, MinorId = 0x01;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x01;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
             public override void Read(NwnReader r) { }
             public override void Write(NwnWriter w) { }
@@ -235,8 +235,8 @@ namespace WelleDex.Net.Nwn.Messages
         public sealed class LevelUpDeny : NwnMessage
         {
             public const byte MajorId = 0x1D, MinorId = 0x02;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x02;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
             public override void Read(NwnReader r) { }
             public override void Write(NwnWriter w) { }
@@ -246,8 +246,8 @@ namespace WelleDex.Net.Nwn.Messages
         public sealed class LevelUpButtonOn : NwnMessage
         {
             public const byte MajorId = 0x1D, MinorId = 0x03;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x03;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             /// <summary>
             /// Marked as going in both directions, unlike the other bodiless notices here.
             /// </summary>
@@ -263,8 +263,8 @@ namespace WelleDex.Net.Nwn.Messages
             /// Shares 0x1D/0x04 with LevelUpBeginS2C. Only Direction tells the two apart.
             /// </summary>
             public const byte MajorId = 0x1D, MinorId = 0x04;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x04;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
             public override void Read(NwnReader r) { }
             public override void Write(NwnWriter w) { }
@@ -277,8 +277,8 @@ namespace WelleDex.Net.Nwn.Messages
         public sealed class LevelUpBeginS2C : NwnMessage
         {
             public const byte MajorId = 0x1D, MinorId = 0x04;
-            public override byte Major => 0x1D;
-            public override byte Minor => 0x04;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             /// <summary>

@@ -15,8 +15,8 @@ public static class MapPinMessages
         /// one must be made to the other.
         /// </summary>
         public const byte MajorId = 0x20, MinorId = 0x01;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x01;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
         [NwnField("map_pin")] public uint MapPin { get; set; }
         [NwnField("enabled")] public bool Enabled { get; set; }
@@ -31,8 +31,8 @@ public static class MapPinMessages
     public sealed class MapPinSetMapPinAt : NwnMessage
     {
         public const byte MajorId = 0x20, MinorId = 0x02;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x02;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
         [NwnField("position")] public (float X, float Y, float Z) Position { get; set; }
         /// <summary>
@@ -59,8 +59,8 @@ public static class MapPinMessages
     public sealed class MapPinDestroyMapPin : NwnMessage
     {
         public const byte MajorId = 0x20, MinorId = 0x03;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x03;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
         [NwnField("reference_number")] public int ReferenceNumber { get; set; }
         public override void Read(NwnReader r) => ReferenceNumber = r.ReadInt(0);
@@ -70,8 +70,8 @@ public static class MapPinMessages
     public sealed class MapPinReferenceNumber : NwnMessage
     {
         public const byte MajorId = 0x20, MinorId = 0x04;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x04;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
         [NwnField("position")] public (float X, float Y, float Z) Position { get; set; }
         [NwnField("note")] public string Note { get; set; } = "";
@@ -101,8 +101,8 @@ public static class MapPinMessages
     public sealed class MapPinChangePin : NwnMessage
     {
         public const byte MajorId = 0x20, MinorId = 0x05;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x05;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
         [NwnField("position")] public (float X, float Y, float Z) Position { get; set; }
         [NwnField("note")] public string Note { get; set; } = "";
@@ -126,8 +126,8 @@ public static class MapPinMessages
     public sealed class MapPinCreated : NwnMessage
     {
         public const byte MajorId = 0x20, MinorId = 0x06;
-        public override byte Major => 0x20;
-        public override byte Minor => 0x06;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
         [NwnField("map_pin")] public uint MapPin { get; set; }
         [NwnField("position")] public (float X, float Y, float Z) Position { get; set; }

@@ -19,8 +19,8 @@ namespace WelleDex.Net.Nwn.Messages
             /// </summary>
             public const byte MajorId = 3;
             public const byte MinorId = 1;
-            public override byte Major => 3;
-            public override byte Minor => 1;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
             
             [NwnField("resource_name")]
@@ -139,8 +139,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 2;
-            public override byte Major => 3;
-            public override byte Minor => 2;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
 
             /// <summary>
@@ -158,8 +158,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 3;
-            public override byte Major => 3;
-            public override byte Minor => 3;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             /// <summary>
@@ -251,8 +251,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 4;
-            public override byte Major => 3;
-            public override byte Minor => 4;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
             
             [NwnField("slot")]
@@ -288,8 +288,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 5;
-            public override byte Major => 3;
-            public override byte Minor => 5;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
             
             [NwnField("slot")]
@@ -325,8 +325,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 6;
-            public override byte Major => 3;
-            public override byte Minor => 6;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             public override void Read(NwnReader r)
@@ -341,8 +341,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 7;
-            public override byte Major => 3;
-            public override byte Minor => 7;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ClientToServer;
 
             public override void Read(NwnReader r)
@@ -357,8 +357,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 8;
-            public override byte Major => 3;
-            public override byte Minor => 8;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             public override void Read(NwnReader r)
@@ -373,8 +373,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 9;
-            public override byte Major => 3;
-            public override byte Minor => 9;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             [NwnField("state")]
@@ -423,8 +423,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 10;
-            public override byte Major => 3;
-            public override byte Minor => 10;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             [NwnField("first_name")]
@@ -462,8 +462,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 11;
-            public override byte Major => 3;
-            public override byte Minor => 11;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             public override void Read(NwnReader r)
@@ -479,8 +479,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 12;
-            public override byte Major => 3;
-            public override byte Minor => 12;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             [NwnField("success")]
@@ -504,8 +504,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 13;
-            public override byte Major => 3;
-            public override byte Minor => 13;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             [NwnField("status")]
@@ -526,8 +526,8 @@ namespace WelleDex.Net.Nwn.Messages
         {
             public const byte MajorId = 3;
             public const byte MinorId = 14;
-            public override byte Major => 3;
-            public override byte Minor => 14;
+            public override byte Major => MajorId;
+            public override byte Minor => MinorId;
             public override NwnDirection Direction => NwnDirection.ServerToClient;
 
             [NwnField("movie_name")]

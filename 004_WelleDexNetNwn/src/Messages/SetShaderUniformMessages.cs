@@ -12,8 +12,8 @@ public static class SetShaderUniformMessages
     {
         public const byte MajorId = 0x38;
         public const byte MinorId = 0x01;
-        public override byte Major => 0x38;
-        public override byte Minor => 0x01;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("index")] public byte Index { get; set; }
@@ -40,8 +40,8 @@ public static class SetShaderUniformMessages
     {
         public const byte MajorId = 0x38;
         public const byte MinorId = 0x02;
-        public override byte Major => 0x38;
-        public override byte Minor => 0x02;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("index")] public byte Index { get; set; }
@@ -64,8 +64,8 @@ public static class SetShaderUniformMessages
     {
         public const byte MajorId = 0x38;
         public const byte MinorId = 0x03;
-        public override byte Major => 0x38;
-        public override byte Minor => 0x03;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("index")] public byte Index { get; set; }

@@ -12,8 +12,8 @@ public static class ShutDownServerMessages
     {
         public const byte MajorId = 0x2F;
         public const byte MinorId = 0x00;
-        public override byte Major => 0x2F;
-        public override byte Minor => 0x00;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("forced")] public bool Forced { get; set; }
@@ -26,8 +26,8 @@ public static class ShutDownServerMessages
     {
         public const byte MajorId = 0x2F;
         public const byte MinorId = 0x00;
-        public override byte Major => 0x2F;
-        public override byte Minor => 0x00;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         /// <summary>

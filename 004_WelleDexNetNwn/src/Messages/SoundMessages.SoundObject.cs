@@ -104,8 +104,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x01;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x01;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.Both;
 
         public override void Read(NwnReader r)
@@ -125,8 +125,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x02;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x02;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }
@@ -139,8 +139,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x03;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x03;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }
@@ -157,8 +157,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x04;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x04;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }
@@ -181,8 +181,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x05;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x05;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }
@@ -213,8 +213,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x06;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x06;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }
@@ -247,8 +247,8 @@ public static partial class SoundMessages
     {
         public const byte MajorId = 0x17;
         public const byte MinorId = 0x07;
-        public override byte Major => 0x17;
-        public override byte Minor => 0x07;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         [NwnField("sound_object")] public uint SoundObject { get; set; }

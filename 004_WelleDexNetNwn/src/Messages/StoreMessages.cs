@@ -12,8 +12,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x01;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x01;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("item")] public uint Item { get; set; }
@@ -44,8 +44,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x02;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x02;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("item")] public uint Item { get; set; }
@@ -58,8 +58,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x03;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x03;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         /// <summary>
@@ -94,8 +94,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x04;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x04;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("panel")] public byte Panel { get; set; }
@@ -112,8 +112,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x04;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x04;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ServerToClient;
 
         /// <summary>
@@ -205,8 +205,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x05;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x05;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("page")] public byte Page { get; set; }
@@ -222,8 +222,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x06;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x06;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.Both;
 
         public override void Read(NwnReader r)
@@ -242,8 +242,8 @@ public static class StoreMessages
     {
         public const byte MajorId = 0x07;
         public const byte MinorId = 0x07;
-        public override byte Major => 0x07;
-        public override byte Minor => 0x07;
+        public override byte Major => MajorId;
+        public override byte Minor => MinorId;
         public override NwnDirection Direction => NwnDirection.ClientToServer;
 
         [NwnField("item")] public uint Item { get; set; }
