@@ -240,7 +240,7 @@ public sealed class NwnStandInSession(NwnStandInServer server, int id)
             Areas = [new ModuleInfo.Area { ObjectId = AreaId, Name = AreaName }],
         });
         var (hour, day) = Now();
-        Send(new ModuleTime { Flags = ModuleTime.F.Hour | ModuleTime.F.Day, Hour = hour, Day = day });
+        Send(new ModuleTime { Flags = ModuleTime.TimeFlag.Hour | ModuleTime.TimeFlag.Day, Hour = hour, Day = day });
     }
 
     /// <summary>Game time: an hour passes every <see cref="MinutesPerHour"/> minutes the server runs.</summary>

@@ -167,7 +167,7 @@ namespace WelleDex.Net.Nwn.Messages
             /// field of its own in this message.
             /// </summary>
             [Flags]
-            public enum F : long
+            public enum TimeFlag : long
             {
                 State = 1L << 0,
                 Hour = 1L << 1,
@@ -177,7 +177,7 @@ namespace WelleDex.Net.Nwn.Messages
             }
 
             [NwnField("flags")]
-            public F Flags { get; set; }
+            public TimeFlag Flags { get; set; }
 
             [NwnField("hour")]
             public byte? Hour { get; set; }
@@ -199,26 +199,26 @@ namespace WelleDex.Net.Nwn.Messages
             /// </summary>
             public override void Read(NwnReader r)
             {
-                Flags = (F)r.ReadInteger(NwnWireType.Byte);
+                Flags = (TimeFlag)r.ReadInteger(NwnWireType.Byte);
 
                 // A field whose bit is clear is set to null, so stale values from an earlier read
                 // never survive.
-                if (NwnCond.Flag(Flags, (long)F.Hour))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Hour))
                     Hour = r.ReadByte();
                 else
                     Hour = null;
 
-                if (NwnCond.Flag(Flags, (long)F.Day))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Day))
                     Day = r.ReadByte();
                 else
                     Day = null;
 
-                if (NwnCond.Flag(Flags, (long)F.Month))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Month))
                     Month = r.ReadByte();
                 else
                     Month = null;
 
-                if (NwnCond.Flag(Flags, (long)F.Year))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Year))
                     Year = r.ReadDword();
                 else
                     Year = null;
@@ -233,16 +233,16 @@ namespace WelleDex.Net.Nwn.Messages
             {
                 w.WriteInteger(NwnWireType.Byte, (long)Flags);
                 
-                if (NwnCond.Flag(Flags, (long)F.Hour))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Hour))
                     w.WriteByte(Hour.GetValueOrDefault());
 
-                if (NwnCond.Flag(Flags, (long)F.Day))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Day))
                     w.WriteByte(Day.GetValueOrDefault());
 
-                if (NwnCond.Flag(Flags, (long)F.Month))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Month))
                     w.WriteByte(Month.GetValueOrDefault());
 
-                if (NwnCond.Flag(Flags, (long)F.Year))
+                if (NwnCond.Flag(Flags, (long)TimeFlag.Year))
                     w.WriteDword(Year.GetValueOrDefault());
             }
         }
