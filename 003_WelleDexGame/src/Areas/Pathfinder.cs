@@ -183,7 +183,7 @@ public sealed class Pathfinder
         {
             if (_mesh.Trace(a, b, MaxStep, _doors) < TraceClear) return false;
             foreach (var (centre, r) in circles)
-                if (Vector2.DistanceSquared(Walkmesh.dcl(centre, Flat(a), Flat(b)), centre) < r * r) return false;
+                if (Vector2.DistanceSquared(Walkmesh.ClosestOnSegment(centre, Flat(a), Flat(b)), centre) < r * r) return false;
             if (radius <= 0) return true;
             float length = Vector2.Distance(Flat(a), Flat(b));
             int samples = (int)MathF.Ceiling(length / CellSize);

@@ -308,8 +308,8 @@ public sealed class Walkmesh
         var c = new Vector2(t.C.X, t.C.Y);
         // A point already inside the triangle is returned unchanged.
         if (t.TryHeightAt(p.X, p.Y, out _)) return p;
-        var q = dcl(p, a, b);
-        foreach (var edgePoint in new[] { dcl(p, b, c), dcl(p, c, a) })
+        var q = ClosestOnSegment(p, a, b);
+        foreach (var edgePoint in new[] { ClosestOnSegment(p, b, c), ClosestOnSegment(p, c, a) })
             if ((edgePoint - p).LengthSquared() < (q - p).LengthSquared()) q = edgePoint;
         // Move the edge point a small bounded step towards the centroid so
         // it lands inside the triangle.
@@ -321,7 +321,7 @@ public sealed class Walkmesh
     }
 
     // The closest point of segment [u,v] to p.
-    internal static Vector2 dcl(Vector2 p, Vector2 u, Vector2 v)
+    internal static Vector2 ClosestOnSegment(Vector2 p, Vector2 u, Vector2 v)
     {
         Vector2 dir = v - u;
         float speed = dir.LengthSquared();
