@@ -324,9 +324,9 @@ public sealed class Walkmesh
     internal static Vector2 ClosestOnSegment(Vector2 p, Vector2 u, Vector2 v)
     {
         Vector2 dir = v - u;
-        float speed = dir.LengthSquared();
+        float lengthSquared = dir.LengthSquared();
         // Clamped to [0, 1] so the result stays on the segment. A zero-length segment yields u.
-        float t = speed < 1e-9f ? 0 : float.Clamp(Vector2.Dot(p - u, dir) / speed, 0, 1);
+        float t = lengthSquared < 1e-9f ? 0 : float.Clamp(Vector2.Dot(p - u, dir) / lengthSquared, 0, 1);
         return u + dir * t;
     }
 
