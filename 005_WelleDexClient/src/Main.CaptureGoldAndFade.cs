@@ -11,7 +11,7 @@ namespace WelleDex.Client;
 
 public partial class Main : Node3D
 {
-	private async Task Drop(
+	private async Task CaptureGoldPlacement(
 		string dir
 	)
 	{

@@ -19,7 +19,7 @@ public partial class Main : Node3D
         // Each flag runs a single capture and returns. The first match in this order wins.
         if (_args.ContainsKey("inventory-placement-only")) { await CaptureInventoryPlacement(dir); return; }
         if (_args.ContainsKey("inventory-ground-only")) { await CaptureGroundInventory(dir); return; }
-        if (_args.ContainsKey("gold-placement-only")) { await Drop(dir); return; }
+        if (_args.ContainsKey("gold-placement-only")) { await CaptureGoldPlacement(dir); return; }
         if (_args.ContainsKey("quick-sell-only")) { await CaptureQuickSell(dir); return; }
         if (_args.ContainsKey("store-radial-only")) { await CaptureStoreRadial(dir); return; }
         if (_args.ContainsKey("inventory-drop-only")) { await CaptureInventoryDrop(dir); return; }
