@@ -113,7 +113,7 @@ public static class NWSQLiteExtensionsPlugin
         if (!n.Registry.EnvBool(Env2DA) || resref.Length == 0 ||
             !n.World.Resources.Contains(resref, TwoDAType))
         {
-            n.Push((int)0); return;
+            n.Push(0); return;
         }
         // An empty table name falls back to the resref.
         if (table.Length == 0) table = resref;
@@ -181,13 +181,13 @@ public static class NWSQLiteExtensionsPlugin
                 db.Exec($"DROP TRIGGER IF EXISTS temp.{Quote(table + "_nwnx_" + op.ToLowerInvariant())};" +
                     $"CREATE TEMP TRIGGER {Quote(table + "_nwnx_" + op.ToLowerInvariant())} BEFORE {op} ON main.{q} BEGIN SELECT RAISE(ABORT, '{msg}'); END;");
             db.UndroppableTables.Add(table);
-            n.Push((int)1);
+            n.Push(1);
         }
         catch (InvalidOperationException ex)
         {
             // A failed prepare lands here, and the call returns 0.
             n.Registry.Log($"[nwnx] {P}: cannot create table {table} for {resref}: {ex.Message}");
-            n.Push((int)0);
+            n.Push(0);
         }
     }
 }
