@@ -255,8 +255,7 @@ public partial class ItemGrid : Control
     }
     public override bool _CanDropData(Vector2 atPosition, Variant data)
     {
-        bool ok = ItemDragging.From(data) is { } d && CanDropHere(d);
-        return ok;
+        return ItemDragging.From(data) is { } d && CanDropHere(d);
     }
     public override void _DropData(Vector2 atPosition, Variant data)
     {
