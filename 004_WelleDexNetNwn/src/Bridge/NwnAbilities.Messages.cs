@@ -166,7 +166,7 @@ public sealed partial class NwnAbilities
         if (m.Starting)
         {
             // A non-rest start clears the flag, so its end can't cancel a rest.
-            _timingIsRest = m.EventType.GetValueOrDefault() == 6;
+            _timingIsRest = m.EventType.GetValueOrDefault() == TimingRest;
             if (!_timingIsRest) return;
             _resting = true;
             Notify("rest", new JsonObject { ["state"] = "started",

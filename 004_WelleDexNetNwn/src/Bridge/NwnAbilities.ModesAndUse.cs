@@ -22,7 +22,7 @@ public sealed partial class NwnAbilities
         int multi = _classes.FindIndex(c => c.Class == cls);
         // The class must be among the first eight of the player's classes and the level must be 0
         // to 9. Anything else is dropped without a message.
-        if (multi < 0 || multi >= 8 || lvl is < 0 or >= 10 || slot < 0) return;
+        if (multi < 0 || multi >= ClassSlots || lvl is < 0 or >= SpellLevels || slot < 0) return;
         // A missing or negative spell clears the slot instead of preparing one.
         if (spell < 0) { send(new InputMessages.InputUnMemorizeSpell { MultiClass = (byte)multi, SpellLevel = (byte)lvl, SpellSlot = (byte)slot}); return; }
         bool domain = _domainSlots.Contains((multi, lvl, slot));
@@ -52,11 +52,11 @@ public sealed partial class NwnAbilities
     /// <summary>
     /// Modes above ModeDefensiveStance, and mode 5, are never sent as toggles.
     /// </summary>
-    private void ToggleMode(int mode) { if (mode > ModeDefensiveStance || mode == 5) return; send(new InputMessages.InputToggleMode { Mode = (InputMessages.ToggleMode)mode }); }
+    private void ToggleMode(int mode) { if (mode > ModeDefensiveStance || mode == ModeCounterspell) return; send(new InputMessages.InputToggleMode { Mode = (InputMessages.ToggleMode)mode }); }
 
     /// <summary>Mode names: the feat's name where the row has a feat, otherwise the row's own name.</summary>
     private string ModeName(int mode)
-    { var modeRow = Modes.FirstOrDefault(x => x.Mode == mode); return modeRow.Name is null ? (mode == 5 ? "Counterspell" : "") : modeRow.Feat >= 0 ? FeatName(modeRow.Feat) : mode == 2 ? Tlk("skills", 10, "Name", modeRow.Name) : modeRow.Name; }
+    { var modeRow = Modes.FirstOrDefault(x => x.Mode == mode); return modeRow.Name is null ? (mode == ModeCounterspell ? "Counterspell" : "") : modeRow.Feat >= 0 ? FeatName(modeRow.Feat) : mode == ModeParry ? Tlk("skills", SkillParry, "Name", modeRow.Name) : modeRow.Name; }
 
     /// <summary>
     /// Skills at or above TargetPlaceable are never usable. Below that, the skill is a bit position
@@ -114,7 +114,7 @@ public sealed partial class NwnAbilities
         foreach (var m in Modes.Where(Qualifies))
         {
             // the feat's own icon, else the skill icon for the first three modes
-            string icon = m.Feat >= 0 ? Lower(data.TwoDA("feat", m.Feat, "ICON")) : m.Mode is >= 0 and <= 2 ? Lower(data.TwoDA("skills", m.Mode == 2 ? 10 : m.Mode == 1 ? 8 : SkillSearch, "Icon")) : "";
+            string icon = m.Feat >= 0 ? Lower(data.TwoDA("feat", m.Feat, "ICON")) : m.Mode is >= 0 and <= 2 ? Lower(data.TwoDA("skills", m.Mode == ModeParry ? SkillParry : m.Mode == ModeStealth ? SkillMoveSilently : SkillSearch, "Icon")) : "";
             arr.Add(new JsonObject { ["mode"] = m.Mode, ["name"] = ModeName(m.Mode), ["icon"] = icon, ["on"] = ModeOn(m.Mode), ["feat"] = m.Feat, ["combat"] = CombatModes.Contains(m.Mode) });
         }
         return arr;
@@ -127,7 +127,7 @@ public sealed partial class NwnAbilities
         {
             if (!SkillUsable(skill)) continue;
             JsonArray subs = [];
-            if (skill == 2)
+            if (skill == SkillDisableTrap)
             {
                 subs.Add(new JsonObject { ["id"] = 0, ["name"] = "Disarm Trap", ["icon"] = "ir_dis_trap" });
                 subs.Add(new JsonObject { ["id"] = 102, ["name"] = "Examine Trap", ["icon"] = "ir_examine" });
@@ -139,7 +139,7 @@ public sealed partial class NwnAbilities
         return arr;
     }
 
-    private static bool Activatable(GameObjUpdateAppearanceMessages.ItemPropertyEntry p) => p.Name is 15 or 55 or 70 or 80;
+    private static bool Activatable(GameObjUpdateAppearanceMessages.ItemPropertyEntry p) => p.Name is PropCastSpell or PropThievesTools or PropTrap or PropHealersKit;
     private static bool IsPotion(uint baseItem) => baseItem is 49 or 104;
 
     private JsonArray ItemList()
@@ -184,7 +184,7 @@ public sealed partial class NwnAbilities
         int skill = Int(d, "skill", -1);
         // These skills toggle modes 1 and 0 instead of sending a skill use. The check comes before
         // the skill < 0 test.
-        switch (skill) { case 5: case 8: ToggleMode(1); return; case 6: case 14: case 17: ToggleMode(0); return; }
+        switch (skill) { case SkillHide: case SkillMoveSilently: ToggleMode(ModeStealth); return; case SkillListen: case SkillSearch: case SkillSpot: ToggleMode(ModeDetect); return; }
         if (skill < 0) return;
         // A skill used through a known item becomes that item's first activatable property. Any
         // "prop" in the request is ignored.

@@ -101,7 +101,7 @@ public sealed partial class NwnAbilities
             Meta = s.MetaType, Sub = s.DomainLevel
         },
         ButtonSpellLikeAbility s => new() { Kind = "spell", Id = (int)s.SpellId, Class = 255, Meta = 0 },
-        ButtonSkill { SkillId: 5 or 8 } => new() { Kind = "mode", Id = 1 }, // hide / move silently
+        ButtonSkill { SkillId: SkillHide or SkillMoveSilently } => new() { Kind = "mode", Id = ModeStealth }, // hide / move silently
         ButtonSkill { SkillId: 6 or 14 or 17 } => new() { Kind = "mode", Id = 0 }, // listen / search / spot
         ButtonSkill { SkillId: 10 } => new() { Kind = "mode", Id = 2 }, // parry
         ButtonSkill s => new() { Kind = "skill", Id = s.SkillId },

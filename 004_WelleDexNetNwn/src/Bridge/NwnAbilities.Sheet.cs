@@ -247,5 +247,5 @@ public sealed partial class NwnAbilities
 
   // Class slots 0..7 whose 2da row says it casts, in class order.
   private IEnumerable<(int Index, ClassEntry Entry)> CasterClasses() =>
-      _classes.Select((c, i) => (i, c)).Where(x => x.i < 8 && IsCaster(x.c.Class));
+      _classes.Select((c, i) => (i, c)).Where(x => x.i < ClassSlots && IsCaster(x.c.Class));
 }
