@@ -351,12 +351,12 @@ public static class AbilityRequests
         // but the creature is still marked changed.
         var changed = on ? c.ActionModes.Add(mode) : c.ActionModes.Remove(mode);
         w.MarkChanged(c);
-        if (changed && on && mode == 10) NotifyMode(w, c, mode, true); // Defensive Casting's own message comes before the cancelled ones
+        if (changed && on && mode == ModeDefensiveCast) NotifyMode(w, c, mode, true); // Defensive Casting's own message comes before the cancelled ones
         foreach (var other in otherModes) NotifyMode(w, c, other, false);
         // Defensive Casting's ON message was already sent above. Every other mode reports after
         // the cancelled ones, so turning Expertise on over Power Attack sends Power Attack off,
         // then Expertise on.
-        if (changed && !(on && mode == 10)) NotifyMode(w, c, mode, on);
+        if (changed && !(on && mode == ModeDefensiveCast)) NotifyMode(w, c, mode, on);
         w.System<AbilitiesFeed>().Soon(c); // toggles open no action, and don't wait a tick for the panel
     }
 
