@@ -34,7 +34,7 @@ public partial class DmUi : CanvasLayer
     public bool IsDM { get; private set; }
 
     /// <summary>
-    /// ExtendMenu adds items with these ids and MenuChosen matches the same numbers as literals.
+    /// ExtendMenu adds items with these ids and MenuChosen matches them.
     /// </summary>
     private const int IdPossess = 1000, IdHeal = 1001, IdKill = 1002, IdInvulnerable = 1003,
         IdImmortal = 1004, IdAI = 1005, IdRest = 1006, IdGoto = 1007, IdSummon = 1008,
@@ -236,36 +236,34 @@ public partial class DmUi : CanvasLayer
     private void MenuChosen(long id, ObjectView t)
     {
         uint target = t.ObjectId;
-        // These literals must stay equal to the Id constants used when the menu items were added;
-        // a mismatch makes a choice do nothing or the wrong action.
         switch (id)
         {
-            case 1000: Act("possess", target); break;
-            case 1001: Act("heal", target); break;
-            case 1002: Act("kill", target); break;
-            case 1003: Act("invulnerable", target); break;
-            case 1004: Act("immortal", target); break;
-            case 1005: Act("ai", target); break;
-            case 1006: Act("rest", target); break;
-            case 1007: Act("goto", target); break;
-            case 1008: Act("summon", target); break;
-            case 1009: Ask("Give experience", "Experience points (negative takes):", "1000",
+            case IdPossess: Act("possess", target); break;
+            case IdHeal: Act("heal", target); break;
+            case IdKill: Act("kill", target); break;
+            case IdInvulnerable: Act("invulnerable", target); break;
+            case IdImmortal: Act("immortal", target); break;
+            case IdAI: Act("ai", target); break;
+            case IdRest: Act("rest", target); break;
+            case IdGoto: Act("goto", target); break;
+            case IdSummon: Act("summon", target); break;
+            case IdXP: Ask("Give experience", "Experience points (negative takes):", "1000",
                 v => Act("give-xp", target, new { amount = v })); break;
-            case 1010: Act("give-level", target, new { amount = 1 }); break;
-            case 1011: Ask("Give gold", "Gold pieces (negative takes):", "100",
+            case IdLevel: Act("give-level", target, new { amount = 1 }); break;
+            case IdGold: Ask("Give gold", "Gold pieces (negative takes):", "100",
                 v => Act("give-gold", target, new { amount = v })); break;
             // If the creator selection was cleared after the menu opened, nothing is sent.
-            case 1012: if (Creator.Selected is { } selected) Act("give-item", target, new { resref = selected.Item2 }); break;
-            case 1013: Act("limbo", target); break;
-            case 1014: Act("destroy", target); break;
-            case 1020: Act("lock", target); break;
-            case 1017: Act("mute", target); break;
-            case 1018: Act("unmute", target); break;
-            case 1015: DmExamine.Examine(target); break;
-            case 1016: Ask("Visual effect", "visualeffects.2da row:", "20",
+            case IdGiveItem: if (Creator.Selected is { } selected) Act("give-item", target, new { resref = selected.Item2 }); break;
+            case IdLimbo: Act("limbo", target); break;
+            case IdDestroy: Act("destroy", target); break;
+            case IdLock: Act("lock", target); break;
+            case IdMute: Act("mute", target); break;
+            case IdUnmute: Act("unmute", target); break;
+            case IdExamine: DmExamine.Examine(target); break;
+            case IdVfx: Ask("Visual effect", "visualeffects.2da row:", "20",
                 v => Act("vfx", target, new { value = v })); break;
             // Calls the prompt directly because the boot reason is free text, not an int.
-            case 1019: _prompt.Ask("Boot player", "Reason:", "Booted by a Dungeon Master.",
+            case IdBoot: _prompt.Ask("Boot player", "Reason:", "Booted by a Dungeon Master.",
                 r => Act("boot", target, new { reason = r })); break;
         }
     }
