@@ -234,7 +234,7 @@ public static class DamagePlugin
 
         var byType = new Dictionary<int, int>();
         for (var i = 0; i < NwnxDamageData.Types; i++)
-            if (i != 12 && damage.Values[i] > 0) byType[NwnxDamageData.Bit(i)] = damage.Values[i];
+            if (i != NwnxDamageData.BaseIndex && damage.Values[i] > 0) byType[NwnxDamageData.Bit(i)] = damage.Values[i];
         // No positive amount means no damage call at all.
         if (byType.Count == 0) return;
 
