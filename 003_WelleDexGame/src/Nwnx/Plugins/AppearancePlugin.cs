@@ -35,15 +35,15 @@ public static class AppearancePlugin
     [NwnxFunc(P, "SetOverride")]
     private static void SetOverride(NwnxCall n)
     {
-        Creature? subject = n.PopObject<Creature>();
         Creature? viewer = n.PopObject<Creature>();
+        Creature? subject = n.PopObject<Creature>();
         int option = n.PopInt();
         int value = n.PopInt();
-        // The subject must be a player character. Option numbers at or past Count are ignored, and
+        // The viewer must be a player character. Option numbers at or past Count are ignored, and
         // a negative option clears the whole pair.
-        if (subject is not { IsPC: true } || viewer == null || option >= Count) return;
+        if (viewer is not { IsPC: true } || subject == null || option >= Count) return;
         Dictionary<OverrideKey, int[]> map = Overrides(n.Registry);
-        OverrideKey key = new(subject.Id, viewer.Id);
+        OverrideKey key = new(viewer.Id, subject.Id);
         if (option < 0)
         {
             map.Remove(key);
@@ -63,13 +63,13 @@ public static class AppearancePlugin
     [NwnxFunc(P, "GetOverride")]
     private static void GetOverride(NwnxCall n)
     {
-        Creature? subject = n.PopObject<Creature>();
         Creature? viewer = n.PopObject<Creature>();
+        Creature? subject = n.PopObject<Creature>();
         int option = n.PopInt();
         // -1 is returned for bad arguments as well as for a missing override.
-        n.Push(subject != null && viewer != null && option >= 0 && option < Count &&
+        n.Push(viewer != null && subject != null && option >= 0 && option < Count &&
             _overrides.TryGetValue(n.Registry, out Dictionary<OverrideKey, int[]>? map) &&
-            map.TryGetValue(new(subject.Id, viewer.Id), out int[]? row) ? row[option] : -1);
+            map.TryGetValue(new(viewer.Id, subject.Id), out int[]? row) ? row[option] : -1);
     }
 
     /// <summary>Layers a viewer's override row onto an appearance block. Null when the viewer has
