@@ -62,14 +62,15 @@ public class PlayStoreTests
     static JsonElement Barter(Player player, Func<JsonElement, bool> match) => Json(player.Next(MessageType.Notify,
         NotifyMessage.Read, n => n.Kind == "barter-state" && match(Json(n))));
 
-    /// <summary>Tamsin, who has emptied the chest, asks Corin to trade and Corin agrees.</summary>
+    /// <summary>Tamsin, who has emptied the chest before Corin enters on the same entry point, asks Corin to trade
+    /// and Corin agrees.</summary>
     static (Player Tamsin, Player Corin, uint Ring) StartABarter(StandInServer server)
     {
         var tamsin = server.Join("Tamsin");
-        var corin = server.Join("Corin");
         tamsin.Enter();
-        uint other = corin.Enter();
         uint ring = Id(Named(EmptyTheChest(tamsin), "Ring of Protection"));
+        var corin = server.Join("Corin");
+        uint other = corin.Enter();
         Ask(tamsin, "barter-request", new { target = other });
         var prompt = Json(corin.Notice("barter-prompt"));
         Ask(corin, "barter-answer", new { from = prompt.Field("from").GetUInt32(), accept = true });
