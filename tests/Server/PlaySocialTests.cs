@@ -60,6 +60,8 @@ public class PlaySocialTests
         tamsin.Request("party-invite", Other(c));
         Invited(corin);
         corin.Request("party-answer", answer("decline"));
+        // The decline closes Corin's invitation; only then may Tamsin's second one count.
+        corin.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "party-invitation" && !Json(n).GetProperty("open").GetBoolean());
         tamsin.Request("player-list");
         Assert.False(Json(tamsin.Notice("player-list")).GetProperty("inParty").GetBoolean());
 
