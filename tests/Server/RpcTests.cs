@@ -18,13 +18,22 @@ public class RpcTests
     static void Settings(GameServer game, params (string Name, string Value)[] settings) =>
         game.World.System<NwnxRegistry>().EnvironmentVariable = name => settings.FirstOrDefault(s => s.Name == name).Value;
 
+    /// <summary>A port nothing listens on, below the range the system hands out for port 0 (from 32768 on Linux,
+    /// 49152 on Windows), so that no listener of a test running beside this one is given it in the meantime.</summary>
     static int FreePort()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        while (true)
+        {
+            int port = Random.Shared.Next(20000, 32768);
+            try
+            {
+                var probe = new TcpListener(IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return port;
+            }
+            catch (SocketException) { }
+        }
     }
 
     static async Task<(HttpStatusCode Status, string Body)> Post(int port, string path, string body, string secret = Secret)
