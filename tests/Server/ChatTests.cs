@@ -14,11 +14,10 @@ public class ChatTests
         using var server = new StandInServer();
         using var speaker = server.Join("Tamsin");
         using var hearer = server.Join("Corin");
-        uint self = speaker.Enter();
-        hearer.Enter();
+        uint self = speaker.Enter(), other = hearer.Enter();
         if (channel == ChatChannel.Party)
         {
-            speaker.Request("party-invite", JsonSerializer.Serialize(new { other = speaker.Next(MessageType.Spawn, SpawnMessage.Read, s => s.Name == "Corin").ObjectId }));
+            speaker.Request("party-invite", JsonSerializer.Serialize(new { other }));
             hearer.Notice("party-invitation");
             hearer.Request("party-answer", JsonSerializer.Serialize(new { from = self, answer = "accept" }));
             speaker.Next(MessageType.Notify, NotifyMessage.Read,
