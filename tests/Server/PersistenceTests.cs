@@ -126,6 +126,8 @@ public class PersistenceTests
         using var player = PlayAda(server);
 
         Scripted.Say(player, "/xp 50");
+        // Entering is sent before the first export, so the file is there once a later request is answered.
+        player.Notice("xp-changed");
 
         Assert.Equal(50, VaultExperience(server, 50));
     }
