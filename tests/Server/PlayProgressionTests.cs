@@ -140,6 +140,10 @@ public class PlayProgressionTests
         bea.Next(MessageType.Notify, NotifyMessage.Read, n => n.Kind == "rest" && Json(n).GetProperty("state").GetString() == "finished");
 
         cas.Request("counterspell", J(new { target = caster }));
+        // The counterspell sends nothing back, but Cas's requests are handled in order: the spellbook asked for next
+        // comes once the counterspell is in place, and only then does Bea cast.
+        cas.Request("spellbook");
+        cas.Notice("spellbook");
         bea.Request("cast-spell", J(new { spell = 0, target = barrel, @class = 10 }));
 
         // A countered spell would never reach the barrel.
