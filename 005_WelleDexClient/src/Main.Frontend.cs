@@ -512,9 +512,9 @@ public partial class Main
         for (int i = 0; i < 12 && dialog is not null && !dialog.Ended; i++)
         {
             var d = dialog;
-            var pick = d.Replies.FirstOrDefault(r => r.Text.Contains(want), d.Replies[0]);
-            // The choice shot is taken only when a reply matched; otherwise the first reply is
-            // sent without a shot.
+            var pick = d.Replies.FirstOrDefault(r => r.Text.Contains(want), d.Replies.Count > 0 ? d.Replies[0] : (Id: -1, Text: ""));
+            // The choice shot is taken only when a reply matched; otherwise the first reply, or -1
+            // when there is none, is sent without a shot.
             if (pick.Text.Contains(want)) await Shot(dir, $"c{shot++:00}_choice");
             // Cleared before sending, so the next DialogReceived is the answer to this reply. If
             // none arrives, the loop ends.
