@@ -352,13 +352,13 @@ public partial class Main : Node3D
             }
             Check("store and inventory open", items.Store.Visible && items.Inventory.IsOpen);
             // First throws if no carried item has that base item.
-            var potion = items.Data.Carried.First(i => i.BaseItem == 47);
+            var potion = items.Data.Carried.First(i => i.BaseItem == 49);
             int gold = pc.Gold;
             bool sold = await SellByShift(potion);
             Check("shift-click sells a single item at once", sold && pc.Gold > gold && !items.Confirm.IsOpen);
             await Shot(dir, "a_sold_single");
 
-            var dagger = items.Data.Carried.First(i => i.BaseItem == 3);
+            var dagger = items.Data.Carried.First(i => i.BaseItem == 22);
             gold = pc.Gold;
             sold = await SellByShift(dagger);
             Check("shift-click sells a whole stack instead of splitting it",
