@@ -1474,10 +1474,11 @@ public sealed class GameServer : IWorldOutput
         {
             // An object that moved away is despawned from sessions in other areas that knew it.
             // Its own player is exempt, since that client follows its creature.
-            if (o.IsDestroyed || o.Area == null) continue;
-            // An object that is now elsewhere is withdrawn from the players of the area it has left.
+            if (o.IsDestroyed) continue;
+            // An object that is now elsewhere, or in no area at all, is withdrawn from the players of the area it has left.
             foreach (var away in _sessions) if (away.Area != o.Area && !ReferenceEquals(away.Creature, o) && away.Known.Remove(o.Id))
                 away.Send(new DespawnMessage { ObjectId = o.Id }.Write(), reliable: true);
+            if (o.Area == null) continue;
             bool anyoneInArea = _sessions.Any(s => s.Area == o.Area);
             // With nobody in the area no snapshot is built, and a player creature's appearance
             // check is not queued either.

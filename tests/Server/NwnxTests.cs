@@ -217,6 +217,21 @@ public class NwnxTests
     }
 
     [Fact]
+    public void ACreatureAScriptSendsToLimboLeavesThePlayersView()
+    {
+        using var server = Server(("nx_limbo", """
+            NWNXPushObject(GetObjectByTag("guard")); NWNXCall("NWNX_Creature", "JumpToLimbo");
+            """));
+        using var player = server.Join("Tamsin");
+        player.Enter();
+        uint guard = player.Seen.Values.Single(s => s.Tag == "guard").ObjectId;
+
+        Scripted.Say(player, "/script nx_limbo");
+
+        player.Next(MessageType.Despawn, DespawnMessage.Read, d => d.ObjectId == guard);
+    }
+
+    [Fact]
     public void ANameAScriptBansIsRefusedAtLogIn()
     {
         using var server = Server(("nx_ban", """
